@@ -1,0 +1,13 @@
+/*
+ * Extends Result with a settable list of DataParameter values carried alongside it.
+ */
+using System.Collections.Generic;
+using Velrania.Server.Indexes.DataItems;
+
+namespace Velrania.Server.Core.Data
+{
+    public class ParameterizedResult : Result
+    {
+        public IList<DataParameter> Parameters { get; set; }
+    }
+}

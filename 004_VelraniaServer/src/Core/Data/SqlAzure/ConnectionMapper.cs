@@ -1,0 +1,18 @@
+/*
+ * AutoMapper profile mapping a DataConnectionDto onto the SqlAzure Connection by matching member
+ * names.
+ */
+using AutoMapper;
+using Velrania.Server.Core.Dto;
+
+namespace Velrania.Server.Core.Data.SqlAzure
+{
+    public class ConnectionMapper : Profile
+    {
+        protected override void Configure()
+        {
+            CreateMap<DataConnectionDto, Connection>();
+            base.Configure();
+        }
+    }
+}

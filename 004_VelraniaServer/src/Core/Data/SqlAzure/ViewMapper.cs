@@ -1,0 +1,18 @@
+/*
+ * AutoMapper profile mapping a DataViewDto or a general DataView onto the SqlAzure View type.
+ */
+using AutoMapper;
+using Velrania.Server.Core.Dto;
+
+namespace Velrania.Server.Core.Data.SqlAzure
+{
+    public class ViewMapper : Profile
+    {
+        protected override void Configure()
+        {
+            CreateMap<DataViewDto, View>();
+            CreateMap<DataView, View>();
+            base.Configure();
+        }
+    }
+}

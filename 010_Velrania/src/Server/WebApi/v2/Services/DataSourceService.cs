@@ -1,0 +1,104 @@
+/*
+ * Returns a dashboard's data sources for the calling user, mapped to the v2 shape with AutoMapper.
+ * A result that is not a data source list gives an empty error, and a successful load returns at
+ * once. When the load throws, the exception is dropped, the datasources key is added to the
+ * dashboard's key list and an empty response with no error is returned.
+ */
+using AutoMapper;
+using Velrania.Server.Core.Dto;
+using Velrania.Server.Core.Interfaces;
+using Velrania.Server.WebApi.v3.Services;
+using Velrania.Shared.Models.Dto.v2;
+using ServiceStack.CacheAccess;
+using ServiceStack.Common;
+using ServiceStack.Service;
+using ServiceStack.ServiceInterface;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Velrania.Server.WebApi.v2.Services
+{
+    [Auth.TokenRequestFilter]
+    public class DataSourceService : Service
+    {
+        readonly IDashboardService _dashboards;
+        readonly IMappingEngine _mapper;
+        readonly ICacheClient _cache;
+
+        public DataSourceService(IDashboardService dashboards, IMappingEngine mapper, ICacheClient cache)
+        {
+            this._dashboards = dashboards;
+            this._mapper = mapper;
+            this._cache = cache;
+        }
+
+        // POST
+        //  Url: "/api2/data/classifier"
+        //  Return code: 200 OK
+
+        public object Post(DataSourcesRequest request)
+        {
+            // Get from node
+
+            var cachekey = UrnId.CreateWithParts("datasources", request.Guid);
+            // The raw uid item is kept as is and turned into text only at the call below.
+            var execid = Request.Items["uid"];
+            var dashboardkey = UrnId.CreateWithParts("dashboard", request.Guid);
+
+            // Process request - the Magic Begins
+
+            try
+            {
+                var data = _dashboards.GetDataSources2(execid.ToString(), request.Guid);
+
+                // A non-list result, such as an error text, gives an error with no code or
+                // message.
+                if (!(data is IEnumerable<DataSourceItemDto>))
+                {
+                    return new DataSourcesResponse
+                    {
+                        Error = new Error()
+                    };
+                }
+
+                var results = _mapper.Map<IEnumerable<DataSourceItemDto>, IEnumerable<DataSourceItem>>(data as IEnumerable<DataSourceItemDto>);
+
+                var outFormat = new DataSourcesResponse
+                {
+                    Error = null,
+                    DataSources = results
+                };
+
+                return outFormat;
+            }
+            catch (Exception)
+            {
+                // Nothing more we can do, at least not here.  Can decorate error log in .Configure
+            }
+
+            // Save relationship: dashboard -> cache key
+
+            var existingkeys = this._cache.Get<string[]>(dashboardkey);
+            // Reached only after the call above has thrown, since both paths inside the try
+            // return.
+            if (existingkeys == null)
+            {
+                existingkeys = new string[] { cachekey };
+            }
+            else
+            {
+                existingkeys = existingkeys.Concat(new string[] { cachekey }).ToArray();
+            }
+
+            this._cache.Set(dashboardkey, existingkeys);
+
+            // Error is null and DataSources is unset, so this response looks like an empty
+            // success.
+            return new DataSourcesResponse
+            {
+                Error = null
+            };
+        }
+    }
+}

@@ -1,0 +1,14 @@
+/*
+ * Placement of ranges across a linear scale: top or left, bottom or right, or centred.
+ */
+using System.Windows.Markup;
+
+namespace ComponentArt.Win.DataVisualization.Gauges
+{
+    public enum LinearRangeAlignment
+    {
+        TopOrLeft,
+        BottomOrRight,
+        Center
+    }
+}

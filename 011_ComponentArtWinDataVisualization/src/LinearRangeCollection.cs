@@ -1,0 +1,9 @@
+/*
+ * Typed collection of range elements shown on a linear gauge.
+ */
+namespace ComponentArt.Win.DataVisualization.Gauges
+{
+    public class LinearRangeCollection : FrameworkElementCollection<LinearRange>
+    {
+    }
+}

@@ -1,0 +1,14 @@
+/*
+ * Placement of annotations on a radial scale: inside, outside, or centred on it.
+ */
+using System.Windows.Markup;
+
+namespace ComponentArt.Win.DataVisualization.Gauges
+{
+    public enum RadialAnnotationAlignment
+    {
+        Inside,
+        Outside,
+        Center
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Loads the delta background from its XAML, which declares a user control with no content of its
+ * own.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+
+namespace Velrania.Gallery.UserControls
+{
+    public sealed partial class DeltaBackground
+    {
+        public DeltaBackground()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+
+namespace Velrania.Rendering.Common
+{
+    /// <summary>
+    /// How to deliver the dashboard to viewer
+    /// </summary>
+    [Serializable]
+    public enum DeliveryMode
+	{
+        /// <summary>
+        /// undefined - not used
+        /// </summary>
+        NULL,
+		
+        /// <summary>
+		/// HTML5
+		/// </summary>
+		HTML5,
+		
+        /// <summary>
+        /// Image Set, adaptive JPG Qualities
+        /// </summary>
+        IMAGE,
+		
+        /// <summary>
+        /// Raw Image, adaptive PNG
+        /// </summary>
+        IMAGERAW,
+		
+        /// <summary>
+		/// A Frame with Embedded Image like GWT-Chart
+		/// </summary>
+		NOJS,
+
+        /// <summary>
+        /// REST requests
+        /// </summary>
+        REST
+    }
+}

@@ -40,6 +40,7 @@ namespace Velrania.Data
         Numeric,
         String,
         DateTime,
-        Boolean
+        Boolean,
+        DataQuery
     }
 }

@@ -74,7 +74,7 @@ namespace Velrania.Data
 			// "Date".
 			foreach (var column in SimulatedColumns)
 			{
-				if (column.ColumnType == SimulatedColumnKind.Date)
+				if (column.ColumnType == SimulatedColumnKind.DateCoordinate)
 				{
 					distinctColumnName = column.Name;
 					break;
@@ -126,7 +126,7 @@ namespace Velrania.Data
 			
 			var dt = new DynamicType();
 			
-			dt.AddProperty("Date", typeof(DateTime));
+			dt.AddProperty(distinctColumnName, typeof(DateTime));
 			var distinctColumn = new GenericPropertyInfo(distinctColumnName);
 			
 			

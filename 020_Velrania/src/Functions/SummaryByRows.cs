@@ -1,8 +1,9 @@
 /*
  * Produces one chart item per input row, labelled with the row's first property and valued by
- * combining all its other properties. Expression first aggregates the input by the category field
- * with Sum, then passes that result here. Each row's remaining properties are added into one
- * StatisticsItem, and the chosen AggregationKind reduces it to a number.
+ * combining all its other properties. Expression first groups the input by the category field
+ * with AggregationKind.None, which keeps each group's StatisticsItems, then passes that result
+ * here. Each row's remaining properties are added into one StatisticsItem, and the chosen
+ * AggregationKind reduces it to a number.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +18,7 @@ namespace Velrania.Functions
 	{
 		public static ValueExpression Expression(ValueExpression inputTableVE, string categoryFieldName, AggregationKind aggregationKind, IList<string> numericFieldNames)
 		{
-			ValueExpression inputAggregatedTableVE = AggregationByCategoryField.Expression(inputTableVE, AggregationKind.Sum, categoryFieldName, numericFieldNames);
+			ValueExpression inputAggregatedTableVE = AggregationByCategoryField.Expression(inputTableVE, AggregationKind.None, categoryFieldName, numericFieldNames);
             const string fSignature = "SummaryByRows";
             PartExpression source = PartExpression.FromFunction(fSignature, new [] { inputAggregatedTableVE, ValueExpression.FromValue(aggregationKind) });
 			return ValueExpression.FromOutputPoint(source, "Value");

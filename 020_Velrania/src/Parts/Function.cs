@@ -151,7 +151,7 @@ namespace Velrania.Parts
         //-----------------------------------------------------------------------------
         private string signature;
         private PropertyChangedEventHandler propertyChanged = null;
-        private object currentValue = ConnectionPoint.UdefinedValue;
+        private object currentValue = undefinedValue;
         /// <summary>
         /// One argument object is shared by every Value change notification, so raising the event
         /// allocates nothing.
@@ -161,13 +161,12 @@ namespace Velrania.Parts
 
         protected void AssertArgumentType(string argumentName, object argument, params Type[] types)
         {
-            // The argument passes if its runtime type equals one of the types or derives from it.
-            // A null argument passes when TypeExt.IsClass reports the type as a class.
-            // IsSubclassOf ignores implemented interfaces, so an interface in types never matches
-            // a non-null argument.
+            // The argument passes if it is an instance of one of the types, a class it derives from
+            // or an interface it implements. A null argument passes when TypeExt.IsClass reports
+            // the type as a class.
             foreach (var type in types)
                 if ((argument == null && TypeExt.IsClass(type)) || 
-                     (argument != null && (argument.GetType() == type || argument.GetType().IsSubclassOf(type))))
+                     (argument != null && (argument.GetType() == type || type.IsInstanceOfType(argument))))
                     return;
            
             // For types Int32 and Double the message names "one of Int32,Double". For a single

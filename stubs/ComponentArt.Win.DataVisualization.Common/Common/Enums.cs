@@ -1,0 +1,37 @@
+/*
+ * Stands in for ComponentArt's TimeUnit and AggregationKind enums. Both are bit flags; finer time
+ * units have larger values. The project spells "no unit" five ways, all the same value 0.
+ */
+using System;
+
+namespace ComponentArt.Win.DataVisualization.Common
+{
+    [Flags]
+    public enum TimeUnit
+    {
+        None = 0,
+        Undefined = 0,
+        Unspecified = 0,
+        NotSpecified = 0,
+        Default = 0,
+        Year = 1,
+        Quarter = 2,
+        Month = 4,
+        Week = 8,
+        Day = 16,
+        Hour = 32
+    }
+
+    [Flags]
+    public enum AggregationKind
+    {
+        None = 0,
+        Sum = 1,
+        Avg = 2,
+        Count = 4,
+        Min = 8,
+        Max = 16,
+        First = 32,
+        Last = 64
+    }
+}

@@ -1,0 +1,87 @@
+/*
+ * Stands in for ComponentArt's StatisticsItem: collects numbers and reduces them by an
+ * AggregationKind. Its statistics are also properties named like the AggregationKind members, all
+ * doubles. Avg, Min, Max, First and Last of no values are NaN; Sum and Count are 0. None (or no
+ * known flag) gives the sum.
+ */
+using ComponentArt.Win.DataVisualization.Common;
+
+namespace ComponentArt.Win.DataVisualization.Data
+{
+    public class StatisticsItem
+    {
+        public StatisticsItem()
+        {
+            Min = Max = First = Last = double.NaN;
+        }
+
+        public double Count { get; private set; }
+        public double Sum { get; private set; }
+        public double Min { get; private set; }
+        public double Max { get; private set; }
+        public double First { get; private set; }
+        public double Last { get; private set; }
+
+        public double Avg
+        {
+            get { return Count == 0 ? double.NaN : Sum / Count; }
+        }
+
+        public void Add(double value)
+        {
+            if (Count == 0)
+            {
+                Min = Max = First = value;
+            }
+            else
+            {
+                if (value < Min)
+                    Min = value;
+                if (value > Max)
+                    Max = value;
+            }
+            Last = value;
+            Sum += value;
+            Count++;
+        }
+
+        /// <summary>
+        /// The values of a followed by those of b.
+        /// </summary>
+        public static StatisticsItem operator +(StatisticsItem a, StatisticsItem b)
+        {
+            if (a == null || a.Count == 0)
+                return b;
+            if (b == null || b.Count == 0)
+                return a;
+            return new StatisticsItem
+            {
+                Count = a.Count + b.Count,
+                Sum = a.Sum + b.Sum,
+                Min = a.Min < b.Min ? a.Min : b.Min,
+                Max = a.Max > b.Max ? a.Max : b.Max,
+                First = a.First,
+                Last = b.Last
+            };
+        }
+
+        public double AggregateValue(AggregationKind kind)
+        {
+            if ((kind & AggregationKind.Sum) != 0)
+                return Sum;
+            if ((kind & AggregationKind.Avg) != 0)
+                return Avg;
+            if ((kind & AggregationKind.Count) != 0)
+                return Count;
+            if ((kind & AggregationKind.Min) != 0)
+                return Min;
+            if ((kind & AggregationKind.Max) != 0)
+                return Max;
+            if ((kind & AggregationKind.First) != 0)
+                return First;
+            if ((kind & AggregationKind.Last) != 0)
+                return Last;
+            return Sum;
+        }
+    }
+}

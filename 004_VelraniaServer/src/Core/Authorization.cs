@@ -16,7 +16,7 @@ using System.Linq;
 
 namespace Velrania.Server.Core
 {
-    public class Authorization
+    public static class Authorization
     {
         /// <summary>
         /// Returns one entry per value of TRoles, including roles that receive nothing, whose
@@ -24,7 +24,7 @@ namespace Velrania.Server.Core
         /// apply to. For example, a Hub with Hub.Role and target Dashboard yields the three
         /// dashboard operations for Owner and empty arrays for Publisher and Member.
         /// </summary>
-        public static IDictionary<Enum, OperationPermission[]> GetPermissionsFor<TEntity, TRoles, TTarget>(TEntity entity)
+        public static IDictionary<Enum, OperationPermission[]> GetPermissionsFor<TEntity, TRoles, TTarget>(this TEntity entity)
             where TEntity : IAuthorizableEntity
             where TRoles : struct
             where TTarget : IAuthorizableEntity
@@ -426,7 +426,7 @@ namespace Velrania.Server.Core
         /// </summary>
         /// <param name="perms"></param>
         /// <returns></returns>
-        public static IDictionary<Enum, OperationPermission[]> ReduceSet(IEnumerable<KeyValuePair<Enum,OperationPermission[]>> perms)
+        public static IDictionary<Enum, OperationPermission[]> ReduceSet(this IEnumerable<KeyValuePair<Enum,OperationPermission[]>> perms)
         {
             // Groups the pairs by role and concatenates their arrays in input order, so [Owner: A]
             // and [Owner: B, C] become Owner: A, B, C. Identical permissions are kept, not

@@ -2,7 +2,7 @@
  * Extends Result with a settable list of DataParameter values carried alongside it.
  */
 using System.Collections.Generic;
-using Velrania.Server.Indexes.DataItems;
+using static Velrania.Server.Indexes.DataItems;
 
 namespace Velrania.Server.Core.Data
 {

@@ -1,5 +1,6 @@
 using System.IdentityModel.Tokens;
 using Microsoft.IdentityModel.Tokens;
+using IssuerNameRegistry = Microsoft.IdentityModel.Tokens.IssuerNameRegistry;
 
 namespace Velrania.Server.Core.IdentityModel
 {

@@ -371,6 +371,24 @@ namespace Velrania.Server.Core.Providers
             return false;
         }
 
+        /// <summary>
+        /// Sign-in from the HTTP context or a request is not offered by this provider; all three
+        /// members throw NotSupportedException.
+        /// </summary>
+        public bool AuthenticateHttpContext(ref string username)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool AuthenticateHttpRequest(ref string username, HttpRequestBase request)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool AuthenticateHttpRequest(ref string username, HttpListenerRequest request)
+        {
+            throw new NotSupportedException();
+        }
         #endregion
 
         #region Non-Public Properties/Members

@@ -7,12 +7,15 @@
  * and reduced to its UPN claim. It is accepted only if a user with that username exists in the
  * document store, after which the lockout check runs.
  */
-using Velrania.Server.Core.Modules.Services;
 using Velrania.Server.Core.Util;
 using Microsoft.IdentityModel.Claims;
 using Microsoft.IdentityModel.Configuration;
 using Microsoft.IdentityModel.Protocols.WSFederation.Metadata;
 using Microsoft.IdentityModel.Tokens;
+using SecurityTokenHandlerCollection = Microsoft.IdentityModel.Tokens.SecurityTokenHandlerCollection;
+using SecurityTokenHandlerConfiguration = Microsoft.IdentityModel.Tokens.SecurityTokenHandlerConfiguration;
+using Saml2SecurityToken = Microsoft.IdentityModel.Tokens.Saml2.Saml2SecurityToken;
+using ServiceConfiguration = Microsoft.IdentityModel.Configuration.ServiceConfiguration;
 using Microsoft.IdentityModel.Tokens.Saml2;
 using Microsoft.IdentityModel.Web;
 using Raven.Client;

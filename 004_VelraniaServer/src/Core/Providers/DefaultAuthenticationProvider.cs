@@ -3,7 +3,9 @@
  * keeps the failed-attempt count up to date. Lockout is checked first, and a wrong password is
  * recorded before the bad-login count is checked.
  */
+using System;
 using System.Diagnostics;
+using System.Net;
 using System.Xml;
 using Raven.Abstractions.Extensions;
 using Raven.Client;
@@ -73,6 +75,24 @@ namespace Velrania.Server.Core.Providers
 
                 return ok;
             }
+        }
+        /// <summary>
+        /// Sign-in from the HTTP context or a request is not offered by this provider; all three
+        /// members throw NotSupportedException.
+        /// </summary>
+        public bool AuthenticateHttpContext(ref string username)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool AuthenticateHttpRequest(ref string username, HttpRequestBase request)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool AuthenticateHttpRequest(ref string username, HttpListenerRequest request)
+        {
+            throw new NotSupportedException();
         }
         #endregion
 

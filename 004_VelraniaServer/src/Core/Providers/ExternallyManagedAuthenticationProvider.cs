@@ -100,6 +100,14 @@ namespace Velrania.Server.Core.Providers
         }
 
         /// <summary>
+        /// Performs Velrania authentication from the request of the current HTTP context.
+        /// </summary>
+        public bool AuthenticateHttpContext(ref string username)
+        {
+            return AuthenticateHttpRequest(ref username, new HttpRequestWrapper(HttpContext.Current.Request));
+        }
+
+        /// <summary>
         /// Performs Velrania authentication within the context of an HTTP Request.
         /// </summary>
         /// <param name="username">The username of the person to be authenticated.</param>

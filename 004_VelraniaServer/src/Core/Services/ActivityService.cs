@@ -22,7 +22,6 @@ using NLog;
 using Velrania.Server.Core.Data;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
-using Velrania.Server.Core.Hubs;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Transformers;
 using Velrania.Server.Indexes;

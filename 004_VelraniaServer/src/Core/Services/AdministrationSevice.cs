@@ -24,8 +24,6 @@ using Velrania.Server.Core.Administration;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Core.Interfaces.Messaging;
-using Velrania.Server.Core.Messaging;
 using Velrania.Server.Core.Util;
 using Ionic.Zip;
 using NLog;
@@ -35,7 +33,6 @@ using NLog.Targets;
 using Raven.Client;
 using Raven.Imports.Newtonsoft.Json;
 using RestSharp;
-using RestSharp.Contrib;
 using Raven.Client.Document;
 using AutoMapper;
 using System.Security.Cryptography;
@@ -47,7 +44,7 @@ using Velrania.Server.Core.Logging;
 using Raven.Client.Listeners;
 using Raven.Database.Server;
 using Raven.Json.Linq;
-using Instance = Velrania.Server.Core.Administration.Instance;
+using Instance = Velrania.Server.Core.Instance;
 
 namespace Velrania.Server.Core.Services {
 	/// <summary>

@@ -268,8 +268,8 @@ namespace Velrania.Server.Core.Services
 				// Delete all child assets (for attachments and delete).
 				using (var session = _store.OpenSession())
 				{
-					var items = _auth.GetSecureItems<SecureItemsLookup.Result>(
-						null, 
+					var items = _auth.GetSecureItems(
+						(string)null, 
 						"Assets", 
 						x => 
 							x.Tag.EndsWith(id));
@@ -584,6 +584,53 @@ namespace Velrania.Server.Core.Services
 			}
 		}
 
+		/// <summary>
+		/// The first asset of a type for the server (key ':Server') and for each hub the user may
+		/// access (key '<hub id>:<hub name>', null when the hub has none), one page of hubs at a time;
+		/// pages is the number of hub pages.
+		/// </summary>
+		public object GetFirstForServerAndHubs(string execid, string assettype, int pagesize, int page, out int pages, bool wait = false)
+		{
+			var sw = Stopwatch.StartNew();
+			pages = 0;
+
+			try
+			{
+				var hubs = _auth.GetSecureItems(_auth.GetSecurePaths(execid, Hub.Operation.AccessHub.ToAuthString(), wait), "Hubs",
+					orderby: x => x.Tag, take: Int32.MaxValue, wait: wait).ToArray();
+
+				pages = pagesize > 0 ? (int)Math.Ceiling((double)hubs.Length / pagesize) : 0;
+
+				var result = new Dictionary<string, AssetDto>();
+
+				using (var session = _store.OpenSession())
+				{
+					Func<string, AssetDto> first = hubid =>
+					{
+						var query = session.Query<Asset>();
+						if (wait) query = query.Customize(x => x.WaitForNonStaleResultsAsOfNow());
+						var asset = query.Where(x => x.HubId == hubid && x.AssetType == assettype).OrderBy(x => x.Created).FirstOrDefault();
+						return asset == null ? null : _mapper.Map<Asset, AssetDto>(asset);
+					};
+
+					result.Add(":Server", first(null));
+
+					foreach (var hub in hubs.Skip((int)Math.Min((long)page * pagesize, Int32.MaxValue)).Take(pagesize))
+					{
+						result[hub.EntityId + ":" + hub.Tag] = first(hub.EntityId);
+					}
+				}
+
+				_logger.Elapsed("GetFirstForServerAndHubs", sw);
+
+				return result;
+			}
+			catch (Exception ex)
+			{
+				return _logger.ExceptionAsError(ex);
+			}
+		}
+
 		public object LoadForDashboard(string execid, string dashboardguid)
 		{
 			var sw = Stopwatch.StartNew();
@@ -601,7 +648,7 @@ namespace Velrania.Server.Core.Services
 						return "Permission denied.";
 					}
 					assets = _auth.GetSecureItems<AssetDto, Transformers.AssetTransformer>(
-						null, 
+						(string)null, 
 						"Assets", 
 						x => 
 							x.Tag.EndsWith(id));

@@ -27,7 +27,6 @@ namespace Velrania.Server.Core.Services
 
     using NLog;
 
-    using Raven.Abstractions.Authentication;
     using Raven.Abstractions.Data;
     using Raven.Bundles.Authorization.Model;
     using Raven.Client;

@@ -415,7 +415,7 @@ namespace Velrania.Server.Core.Services
         {
             using (var session = _store.OpenSession())
             {
-                var res = session.Query<ItemCounts.Result, ItemCounts>().Customize(x => x.WaitForNonStaleResultsAsOfNow()).SingleOrDefault(x => x.Parent == hubid && x.Item == ItemCounts.DashboardGroups);
+                var res = session.Query<ItemCounts.Result, ItemCounts>().Customize(x => x.WaitForNonStaleResultsAsOfNow()).SingleOrDefault(x => x.Parent == hubid && x.Item == "dashboardgroups_in_hub");
 
                 return (res == null) ? 0 : res.Count;
             }

@@ -212,6 +212,28 @@ namespace Velrania.Server.Core.Services
             }
         }
         
+        /// <summary>
+        /// The data sources of a dashboard the user may access, as DTOs; an empty list when the
+        /// dashboard is not found, the error text on failure.
+        /// </summary>
+        public object GetDataSources2(string execid, string guid)
+        {
+            var sp = Stopwatch.StartNew();
+            try
+            {
+                var items = GetDataSources(execid, guid) as IEnumerable<DashboardDataSource>;
+
+                var dtos = _mapper.Map<IEnumerable<DashboardDataSource>, IEnumerable<DataSourceItemDto>>(items ?? new DashboardDataSource[0]);
+
+                _logger.Elapsed("GetDataSources2", sp);
+                return dtos.ToArray();
+            }
+            catch (Exception ex)
+            {
+                return _logger.ExceptionAsError(ex);
+            }
+        }
+
         public object Load(string execid, string dashboardid)
         {
             var sp = Stopwatch.StartNew();
@@ -329,7 +351,7 @@ namespace Velrania.Server.Core.Services
                     session.SaveChanges();
                 }
 
-                _activity.AddActivity<Dashboard>(execid, _mapper.Map<Dashboard, DashboardDto>(item), "update", item.HubId);
+                _activity.AddActivity<DashboardDto>(execid, _mapper.Map<Dashboard, DashboardDto>(item), "update", item.HubId);
 
                 _logger.Elapsed("Update", sp);
                 _logger.Info("Updated {0}.", dashboardid);
@@ -422,7 +444,7 @@ namespace Velrania.Server.Core.Services
                 using (var session = _store.OpenSession())
                 {
                     item = session.Load<Dashboard>(dashboardid);
-                    _activity.AddActivity<Dashboard>(execid, _mapper.Map<Dashboard, DashboardDto>(item), "delete", item.HubId);
+                    _activity.AddActivity<DashboardDto>(execid, _mapper.Map<Dashboard, DashboardDto>(item), "delete", item.HubId);
                     session.Delete(item);
                     session.SaveChanges();
                 }
@@ -557,8 +579,8 @@ namespace Velrania.Server.Core.Services
             {
                 var authpath = "*/" + groupid + "/*";
                 var items = _auth.GetSecureItems<DashboardInfoDto, DashboardInfoTransformer>(
-                    null, "Dashboards", null,
-                    x => x.AuthorizationPath, authpath, take: Int32.MaxValue, returnAny: true);
+                    (string)null, "Dashboards", null,
+                    x => x.AuthorizationPath, authpath, take: Int32.MaxValue);
 
                 if (items.Count() == 0) return;
 

@@ -13,7 +13,6 @@ using NLog;
 using RestSharp;
 
 using Velrania.Server.Core.Util;
-using Velrania.Server.Core.Constants;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.DataProviders;
 

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Velrania.Server.Core.Client;
 using Velrania.Server.Core.Data;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
@@ -20,12 +19,11 @@ using NCrontab;
 using RestSharp;
 using Raven.Imports.Newtonsoft.Json;
 using Raven.Client.Exceptions;
-using Velrania.Server.ViewProviders;
-using Hub = Velrania.Server.Core.Data.Hub;
+using Hub = Velrania.Server.Core.Hub;
 
 namespace Velrania.Server.Core.Services
 {
-	public class DataService : DataServiceBase, IDataService
+	public partial class DataService : DataServiceBase, IDataService
 	{
 		private readonly IDashboardService _dashboards;
 		private readonly IHubService _hubs;
@@ -940,7 +938,7 @@ namespace Velrania.Server.Core.Services
 		public object Browse(string execid, string hubid, string nodeid, bool onlyshowadminableitems)
 		{
 			var sw = Stopwatch.StartNew();
-			Func<Enum> connectionoperation = () => onlyshowadminableitems ? DataConnection.Operation.AdminDataConnection : DataConnection.Operation.AccessDataConnection;
+			Func<Enum> connectionoperation = () => onlyshowadminableitems ? DataConnection.Operation.ModifyDataConnection : DataConnection.Operation.AccessDataConnection;
 
 			if (!_auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid))
 			{

@@ -489,7 +489,7 @@ namespace Velrania.Server.Core.Services
                         var u = session.Query<UserSearch.Result, UserSearch>().SingleOrDefault(x => x.UserId == userid);
                         if (u.UserGroups != null)
                         {
-                            var ugids = _auth.GetSecureItems<UserGroup, UserGroupWithUsersTransformer>(null, "UserGroups", x => x.Tag == hubid)
+                            var ugids = _auth.GetSecureItems<UserGroup, UserGroupWithUsersTransformer>((string)null, "UserGroups", x => x.Tag == hubid)
                                 .Select(x => x.Id).ToArray();
 
                             if (ugids != null)

@@ -18,12 +18,10 @@ namespace Velrania.Server.Core.Services
     using AutoMapper;
     using Data;
     using Dto;
-    using Facets;
-    using Indexes;
+    using Velrania.Server.Indexes;
     using Interfaces;
     using Raven.Abstractions.Data;
     using Raven.Client;
-    using Raven.Client.Authorization.Server;
     using Raven.Client.Connection;
     using Raven.Client.Embedded;
     using Raven.Client.Linq;
@@ -33,8 +31,6 @@ namespace Velrania.Server.Core.Services
     using Raven.Abstractions.Exceptions;
     using Attributes;
     using Extensions;
-    using Net;
-    using Properties;
     using Raven.Imports.Newtonsoft.Json.Linq;
     using Util;
 
@@ -291,7 +287,7 @@ namespace Velrania.Server.Core.Services
                     {
                         results = results.Customize(x => x.WaitForNonStaleResultsAsOfNow());
                     }
-                    var info = results.SingleOrDefault(x => x.Key == "users_in_instance");
+                    var info = results.SingleOrDefault(x => x.Item == "users_in_instance");
                     if (info != null)
                     {
                         count = info.Count;
@@ -316,9 +312,9 @@ namespace Velrania.Server.Core.Services
                 }
 
                 //trim out the stuff we don't need
-                count = _auth.GetSecureItems(prefix: null, pattern: "Users",
-                    filter: x => x.Tag.StartsWith("admin:") == false, secondindex: x => x.Tag, lookup: filter,
-                    fields: (x) => x.Tag, waitforresults: wait, skip: 0, take: int.MaxValue).Count();
+                count = _auth.GetSecureItems(searchinpaths: null, entitytype: "Users",
+                    filter: x => x.Tag.StartsWith("admin:") == false, search: x => x.Tag, searchterms: filter,
+                    orderby: (x) => x.Tag, wait: wait, skip: 0, take: int.MaxValue).Count();
             }
 
             // Users whose tag starts with "admin:" are never counted, and skip 0 with take
@@ -364,19 +360,19 @@ namespace Velrania.Server.Core.Services
                 // Pages are zero-based: pagesize 20 and page 2 skip 40 users and take the next 20,
                 // excluding "admin:" tags.
                 users = _auth.GetSecureItems<UserDto, UserTransformer>(
-                    prefix: null, pattern: "Users", filter: x => x.Tag.StartsWith("admin:") == false,
-                    secondindex: x => x.Tag, lookup: filter, fields: (x) => x.Tag, skip: pagesize*page, take: pagesize,
-                    waitforresults: wait);
+                    searchinpaths: null, entitytype: "Users", filter: x => x.Tag.StartsWith("admin:") == false,
+                    search: x => x.Tag, searchterms: filter, orderby: (x) => x.Tag, skip: pagesize*page, take: pagesize,
+                    wait: wait);
             }
             else
             {
                 // Without a term neither a secondary index nor a lookup is passed, so the page
                 // covers all non-admin users.
                 users = _auth.GetSecureItems<UserDto, UserTransformer>(
-                    prefix: null, pattern: "Users", filter: x => x.Tag.StartsWith("admin:") == false,
-                    secondindex: null, lookup: null, fields: (x) => x.Tag,
+                    searchinpaths: null, entitytype: "Users", filter: x => x.Tag.StartsWith("admin:") == false,
+                    search: null, searchterms: null, orderby: (x) => x.Tag,
                     skip: pagesize*page, take: pagesize,
-                    waitforresults: wait);
+                    wait: wait);
             }
 
             

@@ -11,12 +11,11 @@ using Velrania.Server.Indexes;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Transformers;
 using Raven.Client.Linq;
-using Velrania.Server.Indexes.Common;
 using AutoMapper;
 
 namespace Velrania.Server.Core.Services
 {
-    public class KpiService : DataServiceBase, IKpiService
+    public partial class KpiService : DataServiceBase, IKpiService
     { 
         #region DataServiceBase Interface
 
@@ -386,7 +385,7 @@ namespace Velrania.Server.Core.Services
                 }
 
                 // insert activity log
-                this._activity.AddActivity(execid, dto, "add", hubid);
+                this._activity.AddActivity<KpiDto>(execid, dto, "add", hubid);
 
                 this._logger.Info("Created kpi {0}.", newkpi.Id);
                 _logger.Elapsed("CreateKpi", sw);
@@ -436,7 +435,7 @@ namespace Velrania.Server.Core.Services
 
                 // remove references to this kpi in dashboards
                 var related = this.GetRelatedDashboards(execid, kpi.GroupId, kpi.Id, true);
-                if (related is Indexes.OrderedRelatedDashboardsByKpi.Result[])
+                if (related is Velrania.Server.Indexes.OrderedRelatedDashboardsByKpi.Result[])
                 {
                     this.ReplaceRelatedDashboards(execid, kpi.GroupId, kpi.Id, new string[0]);
                 }
@@ -497,7 +496,7 @@ namespace Velrania.Server.Core.Services
                 }
 
                 // insert activity log
-                _activity.AddActivity(execid, this._mapper.Map<Kpi, KpiDto>(existing), "delete", hubid);
+                _activity.AddActivity<KpiDto>(execid, this._mapper.Map<Kpi, KpiDto>(existing), "delete", hubid);
 
                 this._logger.Info("Deleted kpi {0}.", kpi.Id);
                 _logger.Elapsed("DeleteKpi", sw);
@@ -676,7 +675,7 @@ namespace Velrania.Server.Core.Services
                 }
 
                 // insert activity log
-                this._activity.AddActivity(execid, dto, "update", hubid);
+                this._activity.AddActivity<KpiDto>(execid, dto, "update", hubid);
 
                 this._logger.Info("Updated kpi {0}.", dto.Id);
                 _logger.Elapsed("CreateKpi", sw);

@@ -307,7 +307,7 @@ namespace Velrania.Server.Core.Services
             using (var session = _store.OpenSession())
             {
                 var total = session.Query<ItemCounts.Result, ItemCounts>()
-                    .FirstOrDefault(x => x.Type == "usergroups_in_hub" && x.Parent == hubid);
+                    .FirstOrDefault(x => x.Item == "usergroups_in_hub" && x.Parent == hubid);
 
                 // If the index has no row yet, the count is 1, just the everyone group. Otherwise
                 // the indexed count plus one, so 4 stored groups give 5.

@@ -4,7 +4,6 @@
  */
 #region
 
-using Velrania.Server.Indexes.SecureItemsLookup;
 using Raven.Client.Indexes;
 using Raven.Client.Linq;
 

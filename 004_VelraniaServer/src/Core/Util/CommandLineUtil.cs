@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace Velrania.Server.Core.Util
 {
-    public class CommandLineUtil
+    public static class CommandLineUtil
     {
         public static bool TryGetArgValue(string[] args, string name, System.Type type, ref object value)
         {
@@ -45,7 +45,7 @@ namespace Velrania.Server.Core.Util
             return false;
         }
 
-        public static T GetArgValue<T>(string[] args, string name)
+        public static T GetArgValue<T>(this string[] args, string name)
         {
             var arg = args.SingleOrDefault(x => x.ToLower().Trim().StartsWith(name));
 

@@ -139,7 +139,7 @@ namespace Velrania.Server.Core.Util
         /// short.
         /// </summary>
         public static string SerializeToJson(
-            IDataReader reader,
+            this IDataReader reader,
             string tableName,
             int startIndex = 0,
             int numberOfRows = -1,
@@ -150,7 +150,7 @@ namespace Velrania.Server.Core.Util
         }
 
         public static string SerializeToJson(
-            IDataReader reader,
+            this IDataReader reader,
             string tableName,
             out bool truncated,
             int startIndex = 0,
@@ -354,7 +354,7 @@ namespace Velrania.Server.Core.Util
         }
 
         public static string SerializeFirstColumnToJson(
-            IDataReader reader,
+            this IDataReader reader,
             int startIndex = 0,
             int numberOfRows = -1,
             IEnumerable<string> ignoreColumns = null)
@@ -364,7 +364,7 @@ namespace Velrania.Server.Core.Util
         }
 
         public static string SerializeFirstColumnToJson(
-            IDataReader reader,
+            this IDataReader reader,
             out bool truncated,
             int startIndex = 0,
             int numberOfRows = -1,

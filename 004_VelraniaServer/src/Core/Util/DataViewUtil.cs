@@ -32,7 +32,7 @@ namespace Velrania.Server.Core.Util
         {
             if (escapeFunc == null)
             {
-                escapeFunc = (x => x);
+                escapeFunc = (s => s);
             }
 
             // With fewer than three arguments there is no amount, so nothing can be computed.

@@ -8,7 +8,7 @@ using System.Web;
 
 namespace Velrania.Server.Core.Util
 {
-    public class HelperUtil
+    public static class HelperUtil
     {
         /// <summary>
         /// Gets a value from a possibly null dictionary with possibly nonexistent key
@@ -17,7 +17,7 @@ namespace Velrania.Server.Core.Util
         /// <param name="dictionary"></param>
         /// <param name="key"></param>
         /// <returns></returns>
-        public static TValue GetPossiblyNullDictionaryValue<TValue>(IDictionary<string, TValue> dictionary, string key)
+        public static TValue GetPossiblyNullDictionaryValue<TValue>(this IDictionary<string, TValue> dictionary, string key)
         {
             // Each of those cases yields default(TValue), which is null for reference types and 0
             // for ints, so callers cannot tell it apart from a stored default.

@@ -133,7 +133,7 @@ namespace Velrania.Server.Core.Util
             return license_obj;
         }
 
-        public static bool TryGetRestiction<T>(License license, string restriction, T result)
+        public static bool TryGetRestiction<T>(License license, string restriction, out T result)
         {
             object value;
             // A missing name returns false; a stored value of another type makes the cast throw
@@ -143,6 +143,7 @@ namespace Velrania.Server.Core.Util
                 result = (T)value;
                 return true;
             }
+            result = default(T);
             return false;
         }
     }

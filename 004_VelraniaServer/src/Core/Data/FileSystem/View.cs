@@ -72,7 +72,7 @@ namespace Velrania.Server.Core.Data.FileSystem
                                 {
                                     // A sheet not seen before gets a fresh Guid, formatted by
                                     // ToHexatridecimalString.
-                                    guid = Guid.NewGuid().ToHexatridecimalString();
+                                    guid = System.Guid.NewGuid().ToHexatridecimalString();
                                 }
 
                                 bool isComplete;

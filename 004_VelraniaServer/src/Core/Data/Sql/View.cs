@@ -12,7 +12,6 @@ using Velrania.Server.Core.Attributes;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Util;
 using Raven.Imports.Newtonsoft.Json;
-using Velrania.Server.Indexes.DataItems;
 
 namespace Velrania.Server.Core.Data.Sql
 {

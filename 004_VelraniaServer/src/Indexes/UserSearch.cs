@@ -72,13 +72,13 @@ namespace Velrania.Server.Indexes {
                                         h__TransparentIdentifier0.hub.Id + ":owner"
                                     },
                                     UserId = h__TransparentIdentifier0.member.UserId,
-                                    Username = null as string,
-                                    Email = null as string,
-                                    Name = null as string,
-                                    UserGroups = null as string[],
+                                    Username = (string)null,
+                                    Email = (string)null,
+                                    Name = (string)null,
+                                    UserGroups = (string[])null,
                                     IsActive = false,
                                     IsPasswordSet = false,
-                                    SecurityGroups = null as string[],
+                                    SecurityGroups = (string[])null,
                                     IsLockedOut = false
                                 })
             );
@@ -99,13 +99,13 @@ namespace Velrania.Server.Indexes {
                                         h__TransparentIdentifier1.hub.Id + ":publisher"
                                     },
                                     UserId = h__TransparentIdentifier1.member.UserId,
-                                    Username = null as string,
-                                    Email = null as string,
-                                    Name = null as string,
-                                    UserGroups = null as string[],
+                                    Username = (string)null,
+                                    Email = (string)null,
+                                    Name = (string)null,
+                                    UserGroups = (string[])null,
                                     IsActive = false,
                                     IsPasswordSet = false,
-                                    SecurityGroups = null as string[],
+                                    SecurityGroups = (string[])null,
                                     IsLockedOut = false
                                 })
             );
@@ -127,13 +127,13 @@ namespace Velrania.Server.Indexes {
                                         h__TransparentIdentifier2.hub.Id + ":member"
                                     },
                                     UserId = h__TransparentIdentifier2.member.UserId,
-                                    Username = null as string,
-                                    Email = null as string,
-                                    Name = null as string,
-                                    UserGroups = null as string[],
+                                    Username = (string)null,
+                                    Email = (string)null,
+                                    Name = (string)null,
+                                    UserGroups = (string[])null,
                                     IsActive = false,
                                     IsPasswordSet = false,
-                                    SecurityGroups = null as string[],
+                                    SecurityGroups = (string[])null,
                                     IsLockedOut = false
                                 })
             );
@@ -143,13 +143,13 @@ namespace Velrania.Server.Indexes {
                                   select new UserSearch.Result {
                                       // Empty arrays keep the hub fields present on the user row
                                       // while adding nothing when the reduce concatenates them.
-                                      Hubs = new string[0],
-                                      HubsAndRoles = new string[0],
+                                      Hubs = new string[] { },
+                                      HubsAndRoles = new string[] { },
                                       UserId = user.Id,
                                       Username = user.Username,
                                       Email = user.Email,
                                       Name = user.Name,
-                                      UserGroups = null as string[],
+                                      UserGroups = (string[])null,
                                       SecurityGroups = (from x in user.Roles
                                                         where x.StartsWith("security/")
                                                         select x
@@ -166,16 +166,16 @@ namespace Velrania.Server.Indexes {
                                             select new UserSearch.Result {
                                                 // Hub ids come only from the hub maps, so this row
                                                 // leaves Hubs unset.
-                                                Hubs = null as string[],
-                                                HubsAndRoles = new string[0],
+                                                Hubs = (string[])null,
+                                                HubsAndRoles = new string[] { },
                                                 UserId = userid,
-                                                Username = null as string,
-                                                Email = null as string,
-                                                Name = null as string,
+                                                Username = (string)null,
+                                                Email = (string)null,
+                                                Name = (string)null,
                                                 UserGroups = new[] { usergroup.Id },
                                                 IsActive = false,
                                                 IsPasswordSet = false,
-                                                SecurityGroups = null as string[],
+                                                SecurityGroups = (string[])null,
                                                 IsLockedOut = false
                                             }
             );

@@ -142,7 +142,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 			if (model.ADFSSettings.RPCertificateId != null)
 			{
 				try{
-					_adminService.SelectCertificate(currentId, CertificatePurpose.ADFS_RP, model.ADFSSettings.RPCertificateId);
+					_adminService.SelectCertificate(currentId, CertificatePurpose.AdfsRP, model.ADFSSettings.RPCertificateId);
 				} catch (Exception ex) {
 					output += ex.Message;
 				}
@@ -150,7 +150,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 			if (model.ADFSSettings.STSCertificateId != null)
 			{
 				try{
-					_adminService.SelectCertificate(currentId, CertificatePurpose.ADFS_STS, model.ADFSSettings.STSCertificateId);
+					_adminService.SelectCertificate(currentId, CertificatePurpose.AdfsSTS, model.ADFSSettings.STSCertificateId);
 				} catch (Exception ex) {
 					output += ex.Message;
 				}

@@ -67,7 +67,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 			// Check that current user is in [role:server administrator]
 			// the Instance-level authorization handler will take care of it, 
 			// but we want to send it to the lobby so they get a better experience...
-			var isInstanceAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(currentId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.ServerAdministrator);
+			var isInstanceAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(currentId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.InstanceAdmin);
 			if (!isInstanceAdmin)
 			{
 				return RedirectToAction("Index", "Account");

@@ -464,10 +464,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var dashboardGroupId = TempData.Peek("DashboardGroupId") as string;
                 if (dashboardGroupId != null)
                 {
-                    // Only the ids that FilterByExplicitPermissions returns for PermissionRead on
+                    // Only the ids that FilterByExplicitPermissions returns for AccessDashboardGroup on
                     // that group are marked as having access.
-                    groupAccesses = _ias.FilterByExplicitPermissions(al1.Select(x => x.Id), dashboardGroupId, DataConnection.Operation.PermissionRead);
-                    userAccesses = _ias.FilterByExplicitPermissions(al2.Select(x => x.UserId), dashboardGroupId, DataConnection.Operation.PermissionRead);
+                    groupAccesses = _ias.FilterByExplicitPermissions(al1.Select(x => x.Id), dashboardGroupId, DashboardGroup.Operation.AccessDashboardGroup);
+                    userAccesses = _ias.FilterByExplicitPermissions(al2.Select(x => x.UserId), dashboardGroupId, DashboardGroup.Operation.AccessDashboardGroup);
                 }
 
                 ViewData["DashboardsGroups"] = al1.Select(x => new GroupAccess() { Group = x, HasAccess = groupAccesses.Contains(x.Id) }).ToList();
@@ -497,8 +497,8 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var dashboardGroupId = TempData.Peek("DashboardGroupId") as string;
                 if (dashboardGroupId != null)
                 {
-                    groupAccesses = _ias.FilterByExplicitPermissions(al1.Select(x => x.Id), dashboardGroupId, DataConnection.Operation.PermissionRead);
-                    userAccesses = _ias.FilterByExplicitPermissions(al2.Select(x => x.UserId), dashboardGroupId, DataConnection.Operation.PermissionRead);
+                    groupAccesses = _ias.FilterByExplicitPermissions(al1.Select(x => x.Id), dashboardGroupId, DashboardGroup.Operation.AccessDashboardGroup);
+                    userAccesses = _ias.FilterByExplicitPermissions(al2.Select(x => x.UserId), dashboardGroupId, DashboardGroup.Operation.AccessDashboardGroup);
                 }
 
                 ViewData["DashboardsGroups"] = al1.Select(x => new GroupAccess() { Group = x, HasAccess = groupAccesses.Contains(x.Id) }).ToList();

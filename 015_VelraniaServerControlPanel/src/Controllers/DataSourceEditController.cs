@@ -1432,10 +1432,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var connectionId = this.TempData.Peek("DataConnectionId") as string;
                 if (connectionId != null)
                 {
-                    // Operation.None is passed to FilterByExplicitPermissions for both groups and
+                    // Operation.AccessDataConnection, which SetAccess grants, is checked for both groups and
                     // members.
-                    groupAccesses = _ias.FilterByExplicitPermissions(userIds: groups.Select(x => x.Id), entityId: connectionId, operation: Core.Data.DataConnection.Operation.None);
-                    userAccesses = _ias.FilterByExplicitPermissions(userIds: members.Select(x => x.UserId), entityId: connectionId, operation: Core.Data.DataConnection.Operation.None);
+                    groupAccesses = _ias.FilterByExplicitPermissions(userorusergroupids: groups.Select(x => x.Id), entityid: connectionId, operation: Core.Data.DataConnection.Operation.AccessDataConnection);
+                    userAccesses = _ias.FilterByExplicitPermissions(userorusergroupids: members.Select(x => x.UserId), entityid: connectionId, operation: Core.Data.DataConnection.Operation.AccessDataConnection);
                 }
 
                 this.ViewData["DataConnectionGroups"] = groups.Select(x => new GroupAccess() { Group = x, HasAccess = groupAccesses.Contains(x.Id) }).ToList();
@@ -1471,8 +1471,8 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var connectionId = this.TempData.Peek("DataConnectionId") as string;
                 if (connectionId != null)
                 {
-                    groupAccesses = _ias.FilterByExplicitPermissions(userIds: groups.Select(x => x.Id), entityId: connectionId, operation: Core.Data.DataConnection.Operation.None);
-                    userAccesses = _ias.FilterByExplicitPermissions(userIds: members.Select(x => x.UserId), entityId: connectionId, operation: Core.Data.DataConnection.Operation.None);
+                    groupAccesses = _ias.FilterByExplicitPermissions(userorusergroupids: groups.Select(x => x.Id), entityid: connectionId, operation: Core.Data.DataConnection.Operation.AccessDataConnection);
+                    userAccesses = _ias.FilterByExplicitPermissions(userorusergroupids: members.Select(x => x.UserId), entityid: connectionId, operation: Core.Data.DataConnection.Operation.AccessDataConnection);
                 }
 
                 this.ViewData["DataConnectionGroups"] = groups.Select(x => new GroupAccess() { Group = x, HasAccess = groupAccesses.Contains(x.Id) }).ToList();

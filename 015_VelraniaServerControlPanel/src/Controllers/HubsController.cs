@@ -128,7 +128,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             var adminUsername = (User.Identity as CustomIdentity).Id;
             var ownerUsername = adminUsername;
 
-            var isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(adminUsername, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.Admin);
+            var isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(adminUsername, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.InstanceAdmin);
             TempData["IsAdmin"] = isAdmin;
 
             var hub = new HubDto();

@@ -243,10 +243,10 @@ namespace Velrania.Server.ControlPanel.Controllers
             if (isActivity)
             {
                 var accessRead = _auth.FilterByExplicitPermissions(
-                    members.Select(x => x.UserId), objectId, Hub.Operation.CanRead);
+                    members.Select(x => x.UserId), objectId, Hub.Operation.ReadActivity);
 
                 var accessFull = _auth.FilterByExplicitPermissions(
-                    members.Select(x => x.UserId), objectId, Hub.Operation.CanManage);
+                    members.Select(x => x.UserId), objectId, Hub.Operation.ManageActivity);
 
                 var result = new PermissionUsersInfo()
                 {
@@ -275,12 +275,12 @@ namespace Velrania.Server.ControlPanel.Controllers
                 // neither "dashboardgroup/" nor "dashboard/" are checked as data connections.
                 var accesses = objectId.StartsWith("dashboardgroup/") ?
                                 _auth.FilterByExplicitPermissions(
-                                    members.Select(x => x.UserId), objectId, DashboardGroup.Operation.CanRead) :
+                                    members.Select(x => x.UserId), objectId, DashboardGroup.Operation.AccessDashboardGroup) :
                             objectId.StartsWith("dashboard/") ?
                                 _auth.FilterByExplicitPermissions(
-                                    members.Select(x => x.UserId), objectId, Dashboard.Operation.CanRead) :
+                                    members.Select(x => x.UserId), objectId, Dashboard.Operation.AccessDashboard) :
                                 _auth.FilterByExplicitPermissions(
-                                    members.Select(x => x.UserId), objectId, DataConnection.Operation.CanRead);
+                                    members.Select(x => x.UserId), objectId, DataConnection.Operation.AccessDataConnection);
 
                 // A null result from the permission filter is reported as a failure, not treated
                 // as an empty set.
@@ -346,10 +346,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                 // In activity mode, the levels are read against hubId, not objectId. Full beats
                 // Read, and anything else is None.
                 var accessRead = _auth.FilterByExplicitPermissions(
-                    userGroupsList.Select(x => x.Id), hubId, Hub.Operation.CanRead);
+                    userGroupsList.Select(x => x.Id), hubId, Hub.Operation.ReadActivity);
 
                 var accessFull = _auth.FilterByExplicitPermissions(
-                    userGroupsList.Select(x => x.Id), hubId, Hub.Operation.CanManage);
+                    userGroupsList.Select(x => x.Id), hubId, Hub.Operation.ManageActivity);
 
                 var result = new PermissionUserGroupsInfo()
                 {                     
@@ -370,12 +370,12 @@ namespace Velrania.Server.ControlPanel.Controllers
                 // The same prefix rule as for users picks the operation to check.
                 var accesses = objectId.StartsWith("dashboardgroup/") ?
                                 _auth.FilterByExplicitPermissions(
-                                    userGroupsList.Select(x => x.Id), objectId, DashboardGroup.Operation.CanRead) :
+                                    userGroupsList.Select(x => x.Id), objectId, DashboardGroup.Operation.AccessDashboardGroup) :
                             objectId.StartsWith("dashboard/") ?
                                 _auth.FilterByExplicitPermissions(
-                                    userGroupsList.Select(x => x.Id), objectId, Dashboard.Operation.CanRead) :
+                                    userGroupsList.Select(x => x.Id), objectId, Dashboard.Operation.AccessDashboard) :
                                 _auth.FilterByExplicitPermissions(
-                                    userGroupsList.Select(x => x.Id), objectId, DataConnection.Operation.CanRead);
+                                    userGroupsList.Select(x => x.Id), objectId, DataConnection.Operation.AccessDataConnection);
 
                 if (accesses == null)
                 {

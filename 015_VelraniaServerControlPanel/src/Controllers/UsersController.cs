@@ -86,7 +86,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                 PageSize = 10,
             };
             // Instance administrators skip the TempData ownership check below.
-            bool isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(userId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.Administrator);
+            bool isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(userId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.InstanceAdmin);
 
             if (!isAdmin)
             {
@@ -350,7 +350,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                     // The administrator role lets the caller register new accounts even when hub
                     // owners are not allowed to.
-                    var isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(userId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.Administrator);
+                    var isAdmin = _authService.GetRolesForUser<Instance, Instance.Role>(userId, SettingsUtil.INSTANCE_ID).Contains(Instance.Role.InstanceAdmin);
                     var dto = hub as HubDto;
                     var hubName = dto.Name;
 

@@ -87,7 +87,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
             // For SAML only the document is prepared here. Username and password stay null, and
             // the document reaches the shared Authenticate call below.
-            if (provider.Metadata.Provider == AuthenticationProvider.Saml)
+            if (provider.Metadata.Provider == AuthenticationProvider.ADFS)
             {
                 try
                 {
@@ -110,7 +110,7 @@ namespace Velrania.Server.WebApi.v3.Services
                     };
                 }
             }
-            else if (provider.Metadata.Provider == AuthenticationProvider.Intrinsic)
+            else if (provider.Metadata.Provider == AuthenticationProvider.External)
             {
                 // The intrinsic provider authenticates from the raw request and returns its own
                 // token. It fills u with the user it recognised.

@@ -50,7 +50,7 @@ namespace Velrania.Server.WebApi.v3.Services
             CacheKey = UrnId.CreateWithParts("avatar", userid, size, "v3");
 
             // Permission means the User View operation on the target user, checked for the caller.
-            if (RequiredArgsMissing(() => request.UserId) || HasCachedError() || CannotAccess(() => _auth.IsAllowed(UserId, User.Operation.View, userid)))
+            if (RequiredArgsMissing(() => request.UserId) || HasCachedError() || CannotAccess(() => _auth.IsAllowed(UserId, User.Operation.AccessUser, userid)))
             {
                 return Error;
             }

@@ -240,7 +240,7 @@ namespace Velrania.Server.WebApi.v3.Services
             {
                 // CheckAccess returns key/value pairs, and each becomes a Permission with the key
                 // and its allowed flag.
-                var p = _auth.CheckAccess(coredashboard.Id, UserId, new Enum[] { Dashboard.Operation.Configure, Dashboard.Operation.Delete });
+                var p = _auth.CheckAccess(coredashboard.Id, UserId, new Enum[] { Dashboard.Operation.UpdateDashboard, Dashboard.Operation.DeleteDashboard });
 	            permissions = p.Select(p1 => new Permission {Key = p1.Key, Allowed = p1.Value}).ToList();
             }
             else

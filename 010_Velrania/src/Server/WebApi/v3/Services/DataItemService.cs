@@ -148,7 +148,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			// Request parameters are keyed by the item guid; a null parameter list becomes an
 			// empty array.
 			var parmdict = new Dictionary<string, DataParameter[]> { { request.Guid, parms.ToArray() } };
-			var dataagg = _data.GetData(UserId, request.DashboardGuid, parmdict, refresh: false);
+			var dataagg = _data.GetData(UserId, request.DashboardGuid, parmdict, withauth: false);
 			if (!(dataagg is DataItems.Result[]))
 				return new DataItemResponse { Error = new Error { Message = (dataagg ?? "").ToString() } };
 			var data = (dataagg as DataItems.Result[]).FirstOrDefault();

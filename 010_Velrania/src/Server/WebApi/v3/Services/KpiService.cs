@@ -45,7 +45,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
 			var apiroot = Request.GetRouteRoot();
 
-			var kpiagg = _kpis.GetKpis(UserId, new[] { request.Id }, includediv: false);
+			var kpiagg = _kpis.GetKpis(UserId, new[] { request.Id }, toplevelonly: false);
 			// The KPI is set only when exactly one result comes back. Otherwise Kpi stays unset
 			// and the related lists are still built.
 			if (kpiagg is KpiDto[] && (kpiagg as KpiDto[]).Length == 1)
@@ -95,15 +95,15 @@ namespace Velrania.Server.WebApi.v3.Services
 			}
 
 			// Both results are cast with as, so a result of another type becomes null.
-			var relatedkpiids = _kpis.Browse(UserId, request.HubId, request.Id, includediv: false) as string[];
-			var relateddashboardresults = _kpis.GetRelatedDashboards(UserId, request.GroupId, request.Id, includediv: false) as Velrania.Server.Indexes.OrderedRelatedDashboardsByKpi.Result[];
+			var relatedkpiids = _kpis.Browse(UserId, request.HubId, request.Id, wait: false) as string[];
+			var relateddashboardresults = _kpis.GetRelatedDashboards(UserId, request.GroupId, request.Id, wait: false) as Velrania.Server.Indexes.OrderedRelatedDashboardsByKpi.Result[];
 
 			// Related KPIs are loaded only when Browse returned ids.
 			if (relatedkpiids.Length > 0)
 			{
 				// Only the text before the first colon is used as the id; for example "k1:3"
 				// becomes "k1".
-				var kpiaggs = _kpis.GetKpis(UserId, relatedkpiids.Select(x => x.Split(':')[0]).ToArray(), includediv: false) as KpiDto[];
+				var kpiaggs = _kpis.GetKpis(UserId, relatedkpiids.Select(x => x.Split(':')[0]).ToArray(), toplevelonly: false) as KpiDto[];
 				var kpis = _mapper.Map<KpiDto[], Kpi[]>(kpiaggs);
 				if (kpiformat == "dictionary")
 				{

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using AutoMapper;
+using NCrontab;
+using Raven.Client.Embedded;
+using Raven.Client.Indexes;
+using Raven.Client.UniqueConstraints;
+using Velrania.Server.Core.Data;
+using Velrania.Server.Core.Dto;
+using Velrania.Server.Core.Exceptions;
+using Velrania.Server.Core.Extensions;
+using Velrania.Server.Core.Providers;
+using Velrania.Server.Core.Services;
+using Velrania.Server.Core.Util;
+using Velrania.Server.Indexes;
+using Xunit;
+
+namespace Velrania.Server.Core.Tests
+{
+    // A new instance in an in-memory embedded store, set up as the core service's initialization
+    // does: instance roles and security, and the admin user/1 in the InstanceAdmin role.
+    public class StoreTests : IDisposable
+    {
+        static StoreTests()
+        {
+            AutoMapperConfiguration.Configure();
+        }
+
+        private readonly EmbeddableDocumentStore _store;
+        private readonly AuthorizationService _auth;
+        private readonly InstanceService _instance;
+        private readonly UserService _users;
+
+        public StoreTests()
+        {
+            _store = new EmbeddableDocumentStore { RunInMemory = true };
+            _store.Configuration.DefaultStorageTypeName = "munin";
+            foreach (var bundle in new[] { typeof(Raven.Bundles.UniqueConstraints.UniqueConstraintsPutTrigger), typeof(Raven.Bundles.Authorization.AuthorizationReadTrigger), typeof(Raven.Bundles.CascadeDelete.CascadeDeleteTrigger) })
+                _store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(bundle.Assembly));
+            _store.RegisterListener(new UniqueConstraintsStoreListener());
+            _store.Initialize();
+            // KpiDataViewTransformer has no transform function, which the store refuses.
+            var tasks = typeof(ItemCounts).Assembly.GetTypes().Where(x => !x.IsAbstract && x != typeof(Velrania.Server.Core.Transformers.KpiDataViewTransformer)
+                && (typeof(AbstractIndexCreationTask).IsAssignableFrom(x) || typeof(AbstractTransformerCreationTask).IsAssignableFrom(x)));
+            IndexCreation.CreateIndexes(new CompositionContainer(new TypeCatalog(tasks)), _store);
+
+            _auth = new AuthorizationService(_store);
+            _instance = new InstanceService(_store, _auth, Mapper.Engine);
+            _users = new UserService(_store, _auth, Mapper.Engine, new LicenseService(_instance, _store));
+
+            var instance = new Instance { Id = SettingsUtil.INSTANCE_ID, Settings = new Dictionary<string, string> { { "badloginthreshold", "3" }, { "badloginwindow", "10" } } };
+            var admin = new User { Id = "user/1", Username = "admin", Name = "Administrator", IsActive = true };
+            using (var session = _store.OpenSession())
+            {
+                session.Store(instance);
+                session.Store(admin);
+                instance.UpdateAuthorizationPath();
+                admin.UpdateAuthorizationPath();
+                session.SaveChanges();
+            }
+            _auth.CreateRoles(instance);
+            _auth.ApplySecurity(instance);
+            _auth.ApplySecurity(admin);
+            _auth.AddUsersToRoles(instance, new[] { "user/1" }, Instance.Role.InstanceAdmin);
+            _users.SetPassword("user/1", "user/1", "right".ToSecureString());
+        }
+
+        public void Dispose()
+        {
+            _store.Dispose();
+        }
+
+        [Fact]
+        public void BadLoginsAreCountedClearedBySuccessAndLockTheAccount()
+        {
+            var provider = new DefaultAuthenticationProvider(_store, _instance);
+            Func<string, bool> login = password => { var name = "admin"; return provider.Authenticate(ref name, password.ToSecureString()); };
+
+            Assert.False(login("wrong"));
+            Assert.False(login("wrong"));
+            Assert.True(login("right"));
+            Assert.False(login("wrong"));
+            Assert.False(login("wrong"));
+            Assert.Throws<AccountLockedOutException>(() => login("wrong"));
+            Assert.Throws<AccountLockedOutException>(() => login("right"));
+        }
+
+        [Fact]
+        public void WithoutALicenceTheSixthUserIsRefused()
+        {
+            Func<int, object> create = n => _users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true);
+
+            for (var n = 1; n <= 5; n++)
+                Assert.IsType<UserDto>(create(n));
+
+            var refused = create(6);
+            Assert.Contains("allows 5 users", refused as string);
+        }
+
+        [Fact]
+        public void RefreshingAViewRecordsItsStatusAndNextCrontabRun()
+        {
+            var connection = new Velrania.Server.Core.Data.Null.Connection { HubId = "hub/1", Name = "none", DataType = "Null" };
+            using (var session = _store.OpenSession())
+            {
+                session.Store(connection);
+                connection.UpdateAuthorizationPath();
+                session.SaveChanges();
+            }
+            _auth.CreateRoles(connection);
+            _auth.ApplySecurity(connection);
+            _auth.AddUsersToRoles(connection, new[] { "user/1" }, DataConnection.Role.Viewer);
+
+            var view = new DataView { Id = "dataview/1", Guid = Guid.NewGuid().ToString(), DataType = "Null", Name = "v", HubId = "hub/1", DataConnectionId = connection.Id, Crontab = "30 6 * * 1" };
+            using (var session = _store.OpenSession())
+            {
+                session.Store(view);
+                session.SaveChanges();
+            }
+
+            var before = DateTime.UtcNow;
+            new DataService(_store, _auth, _instance, _users, null, null, Mapper.Engine).UpdateView("user/1", view.Id);
+
+            using (var session = _store.OpenSession())
+            {
+                var updated = session.Load<DataView>(view.Id);
+                Assert.NotEqual("Failed", updated.LastStatus);
+                Assert.Null(updated.LastError);
+                var next = updated.NextRunTime.Value;
+                Assert.Equal(CrontabSchedule.Parse("30 6 * * 1").GetNextOccurrence(before), next);
+                Assert.Equal(DayOfWeek.Monday, next.DayOfWeek);
+                Assert.True(next > before && next <= before.AddDays(7));
+            }
+        }
+    }
+}

@@ -129,11 +129,11 @@ namespace Velrania.Server.Service
                 _instance.UpdateVersion(instanceid);
             }
 
-            // WARNING: do not store the instance var outside this code block.
-            Instance activeinstance = _instance.Load(instanceid);
-
             // First update the JS runtime in case the seeder uses it.
             UpdateJsRuntime();
+
+            // WARNING: do not store the instance var outside this code block.
+            Instance activeinstance = _instance.Load(instanceid);
 
             // Initializes ADFS message that is used to request security tokens
             InitializeAdfsSoapMessage(activeinstance);

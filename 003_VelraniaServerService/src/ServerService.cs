@@ -104,7 +104,8 @@ namespace Velrania.Server.Service
         private static string[] _configonlysettings = new[]
         {
             "instanceid",
-            "db_encryption_key"
+            "db_encryption_key",
+            "Raven/StorageTypeName"
         };
 
         public ServerService()
@@ -459,6 +460,13 @@ namespace Velrania.Server.Service
                 && ProcessUtil.IsRunningAsAdmin()
                 && args.GetArgValue<bool>("/console")
                 && !args.GetArgValue<bool>("/skipsslgeneration");
+
+            // No certificate loaded and none made: the API runs on plain http.
+            if (!doapigen)
+            {
+                settings.AddOrOverride("apiport_using_ssl", "false", null);
+                return false;
+            }
 
             if (doapigen)
             {

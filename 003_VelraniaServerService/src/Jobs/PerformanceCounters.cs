@@ -16,7 +16,7 @@ namespace Velrania.Server.Service.Jobs
         "Users",
         "Total number of users.",
         "Velrania Core Service",
-        counterType: PerformanceCounterType.NumberOfItems32)]
+        null, PerformanceCounterType.NumberOfItems32)]
     public class UsersPerformanceCounter
     { }
 
@@ -25,7 +25,7 @@ namespace Velrania.Server.Service.Jobs
         "Active users",
         "The number of active users.",
         "Velrania Core Service",
-        counterType: PerformanceCounterType.NumberOfItems32)]
+        null, PerformanceCounterType.NumberOfItems32)]
     public class ActiveUsersPerformanceCounter
     { }
 
@@ -34,7 +34,7 @@ namespace Velrania.Server.Service.Jobs
         "Repository size",
         "The size of the repository (MB).",
         "Velrania Core Service",
-        counterType: PerformanceCounterType.NumberOfItems32)]
+        null, PerformanceCounterType.NumberOfItems32)]
     public class RepositorySizePerformanceCounter
     { }
 
@@ -47,7 +47,7 @@ namespace Velrania.Server.Service.Jobs
         "Memory",
         "Memory in use.",
         "Velrania Core Service",
-        counterType: PerformanceCounterType.NumberOfItems32)]
+        null, PerformanceCounterType.NumberOfItems32)]
     public class MemoryPerformanceCounter
     { }
 
@@ -56,7 +56,7 @@ namespace Velrania.Server.Service.Jobs
         "Processor",
         "Processor percentage in use.",
         "Velrania Core Service",
-        counterType: PerformanceCounterType.NumberOfItems32)]
+        null, PerformanceCounterType.NumberOfItems32)]
     public class ProcessorPerformanceCounter
     { }
 }

@@ -35,11 +35,11 @@ namespace Velrania.Server.Service.Jobs
 
                 // The same identifier is used for the running check, the settings lookup and the
                 // backup call, so all three refer to one account.
-                if (!_admin.IsBackupRunning("user/1"))
+                if (!(bool)_admin.IsBackupRunning("user/1"))
                 {
                     _admin.PerformBackup(
                         "user/1",
-                        _admin.LoadBackupSettings("user/1").Directory);
+                        ((BackupSettings)_admin.LoadBackupSettings("user/1")).Directory);
                 }
                 else
                 {

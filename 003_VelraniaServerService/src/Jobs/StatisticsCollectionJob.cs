@@ -99,7 +99,7 @@ namespace Velrania.Server.Service.Jobs
                 {
                     var result = session
                         .Query<ItemCounts.Result, ItemCounts>()
-                        .SingleOrDefault(x => x["Key"] == "users_in_instance");
+                        .SingleOrDefault(x => x.Item == "users_in_instance");
 
                     // A missing index row reports zero users.
                     _perf.Get("Users").RawValue = result == null ? 0 : result.Count;
@@ -137,11 +137,11 @@ namespace Velrania.Server.Service.Jobs
                 int count = 0;
                 using (var session = _store.OpenSession())
                 {
-                    // Counts the index rows whose Key is "active_users", not the Count field
+                    // Counts the index rows whose Item is "active_users", not the Count field
                     // stored in them as UpdateUserCount does.
                     count = session
                         .Query<ItemCounts.Result, ItemCounts>()
-                        .Where(x => x["Key"] == "active_users")
+                        .Where(x => x.Item == "active_users")
                         .ToArray()
                         .Count();
 

@@ -761,7 +761,7 @@ namespace Velrania.Server.Service.Updates
                                         // value null.
                                         try {
                                             var reader = new RavenJTokenReader(definitiontoken);
-                                            deserializedDefinition = Raven.Imports.Newtonsoft.Json.JsonSerializer.Create().Deserialize(reader, typeof(System.Xml.Linq.XElement)).ToString();
+                                            deserializedDefinition = Raven.Imports.Newtonsoft.Json.JsonSerializer.Create(new Raven.Imports.Newtonsoft.Json.JsonSerializerSettings()).Deserialize(reader, typeof(System.Xml.Linq.XElement)).ToString();
                                         }
                                         catch  { }
 

@@ -446,7 +446,7 @@ namespace Velrania.Server.Service
                 session.Store(user);
                 session.SaveChanges();
 
-                user.Permissions.Add(new OperationPermission() { Allow = true, Operation = User.Operation.Superuse.ToAuthString(), Priority = 99, Tags = new List<string> { user.Id + "/" } });
+                user.Permissions.Add(new OperationPermission() { Allow = true, Operation = User.Operation.UpdateUser.ToAuthString(), Priority = 99, Tags = new List<string> { user.Id + "/" } });
                 user.UpdateAuthorizationPath();
 
                 session.SaveChanges();
@@ -455,7 +455,7 @@ namespace Velrania.Server.Service
             _auth.ApplySecurity(user);
 
             _users.SetPassword("user/1", "user/1", password ?? "admin".ToSecureString());
-            _auth.AddUsersToRoles(instance, new[] { "user/1" }, new Enum[] { Instance.Role.SuperAdmin });
+            _auth.AddUsersToRoles(instance, new[] { "user/1" }, new Enum[] { Instance.Role.InstanceAdmin });
         }
 
         void CreateEmailTemplates(string productname)

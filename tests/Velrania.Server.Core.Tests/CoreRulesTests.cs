@@ -106,5 +106,16 @@ namespace Velrania.Server.Core.Tests
         {
             Assert.Equal(quartz, CrontabUtil.ConvertCronTabToQuartzCronTab(crontab));
         }
+
+        [Fact]
+        public void ArgumentsMatchTheWholeSwitchName()
+        {
+            var args = new[] { "/console", "/dataport_restrict=false", "/dataport=9000" };
+
+            Assert.Equal("9000", args.GetArgValue<string>("/dataport"));
+            Assert.Equal("false", args.GetArgValue<string>("/dataport_restrict"));
+            Assert.True(args.GetArgValue<bool>("/console"));
+            Assert.False(args.GetArgValue<bool>("/shutdown"));
+        }
     }
 }

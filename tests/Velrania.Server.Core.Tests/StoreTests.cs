@@ -41,8 +41,7 @@ namespace Velrania.Server.Core.Tests
                 _store.Configuration.Catalog.Catalogs.Add(new AssemblyCatalog(bundle.Assembly));
             _store.RegisterListener(new UniqueConstraintsStoreListener());
             _store.Initialize();
-            // KpiDataViewTransformer has no transform function, which the store refuses.
-            var tasks = typeof(ItemCounts).Assembly.GetTypes().Where(x => !x.IsAbstract && x != typeof(Velrania.Server.Core.Transformers.KpiDataViewTransformer)
+            var tasks = typeof(ItemCounts).Assembly.GetTypes().Where(x => !x.IsAbstract
                 && (typeof(AbstractIndexCreationTask).IsAssignableFrom(x) || typeof(AbstractTransformerCreationTask).IsAssignableFrom(x)));
             IndexCreation.CreateIndexes(new CompositionContainer(new TypeCatalog(tasks)), _store);
 
@@ -50,7 +49,7 @@ namespace Velrania.Server.Core.Tests
             _instance = new InstanceService(_store, _auth, Mapper.Engine);
             _users = new UserService(_store, _auth, Mapper.Engine, new LicenseService(_instance, _store));
 
-            var instance = new Instance { Id = SettingsUtil.INSTANCE_ID, Settings = new Dictionary<string, string> { { "badloginthreshold", "3" }, { "badloginwindow", "10" } } };
+            var instance = new Instance { Id = SettingsUtil.INSTANCE_ID, Settings = new Dictionary<string, string> { { "badloginthreshold", "3" }, { "badloginwindow", "10" }, { "authtype", null } } };
             var admin = new User { Id = "user/1", Username = "admin", Name = "Administrator", IsActive = true };
             using (var session = _store.OpenSession())
             {
@@ -97,6 +96,41 @@ namespace Velrania.Server.Core.Tests
 
             var refused = create(6);
             Assert.Contains("allows 5 users", refused as string);
+        }
+
+        [Fact]
+        public void TokenForAdminResolvesBackToTheAdminUser()
+        {
+            var tokens = new AuthenticationTokenService(_store, _instance, new LicenseService(_instance, _store));
+
+            var token = tokens.Generate("admin");
+
+            Assert.Equal("user/1", tokens.ResolveUserId(token));
+            Assert.Null(tokens.Generate("nobody"));
+        }
+
+        // The hub rules rest on the server bundles: its roles and permissions (Authorization), the
+        // container name (UniqueConstraints) and the hub's child documents (cascade delete).
+        [Fact]
+        public void HubMembersPermissionsUniqueNamesAndCascadeDelete()
+        {
+            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
+            string owner = user(2), other = user(3), third = user(4);
+            var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
+            var hub = (HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Sales" }, memberlimit: 2);
+
+            Assert.Equal("Permission denied.", hubs.AddMembers(other, hub.Id, new[] { third }));
+            Assert.Null(hubs.AddMembers(owner, hub.Id, new[] { other }));
+            Assert.Equal("Member limit exceeded.", hubs.AddMembers(owner, hub.Id, new[] { third }));
+
+            var data = new DataService(_store, _auth, _instance, _users, hubs, null, Mapper.Engine);
+            var container = (DataContainerDto)data.CreateContainer(owner, hub.Id, null, new DataContainerDto { Name = "Reports" });
+            Assert.IsType<string>(data.CreateContainer(owner, hub.Id, null, new DataContainerDto { Name = "Reports" }));
+            Assert.Equal(container.Id, data.ResolveContainerName(owner, "Reports", hub.Id, null));
+
+            Assert.Null(hubs.Delete("user/1", hub.Id));
+            using (var session = _store.OpenSession())
+                Assert.Null(session.Load<DataContainer>(container.Id));
         }
 
         [Fact]

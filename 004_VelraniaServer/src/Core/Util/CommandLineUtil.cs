@@ -1,7 +1,7 @@
 /*
  * Reads and masks switches of the form name or name=value in a command-line array. TryGetArgValue
- * and GetArgValue find the single argument that starts with the name and strip the name= prefix,
- * and MaskArgValue calls GetArgValue to hide the value behind asterisks.
+ * and GetArgValue find the single argument that is the name or starts with name= and strip the
+ * name= prefix, and MaskArgValue calls GetArgValue to hide the value behind asterisks.
  */
 #region
 
@@ -19,7 +19,7 @@ namespace Velrania.Server.Core.Util
             // Matches on the lowercased, trimmed argument, so name must be lowercase to match;
             // SingleOrDefault throws if more than one argument starts with name. Example:
             // "-hosts=a,b" with type string[] yields {"a","b"}.
-            var arg = args.SingleOrDefault(x => x.ToLower().Trim().StartsWith(name));
+            var arg = args.SingleOrDefault(x => IsArg(x.ToLower().Trim(), name));
 
             if (arg != null)
             {
@@ -47,7 +47,7 @@ namespace Velrania.Server.Core.Util
 
         public static T GetArgValue<T>(this string[] args, string name)
         {
-            var arg = args.SingleOrDefault(x => x.ToLower().Trim().StartsWith(name));
+            var arg = args.SingleOrDefault(x => IsArg(x.ToLower().Trim(), name));
 
             if (arg != null)
             {
@@ -67,6 +67,13 @@ namespace Velrania.Server.Core.Util
             // A missing non-bool argument yields null, so T must be string or another reference
             // type, since a present value is cast from a string.
             return (T)(object)null;
+        }
+
+        // The argument is the name itself or the name followed by "=", so /dataport does not
+        // take /dataport_restrict=false.
+        private static bool IsArg(string arg, string name)
+        {
+            return arg.StartsWith(name) && (arg.Length == name.Length || name.EndsWith("=") || arg[name.Length] == '=');
         }
 
         public static void MaskArgValue<T>(ref string[] args, string name)

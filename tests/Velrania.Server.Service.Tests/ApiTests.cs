@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Web.Http.SelfHost;
+using Autofac;
+using Autofac.Integration.WebApi;
+using Newtonsoft.Json;
+using Quartz;
+using Quartz.Impl;
+using Raven.Client;
+using Raven.Client.Embedded;
+using Raven.Client.UniqueConstraints;
+using RestSharp;
+using Velrania.Server.Core;
+using Velrania.Server.Core.Administration;
+using Velrania.Server.Core.Extensions;
+using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Core.Util;
+using Velrania.Server.Service.Api;
+using Velrania.Server.Service.Updates;
+using Xunit;
+
+namespace Velrania.Server.Service.Tests
+{
+    // The core server's container and Web API as RegisterComponents joins them, over an in-memory
+    // store: the on-disk store and the system API key need a RavenDB licence, so the tests begin
+    // behind that check with the steps InitializationService.Start runs after it.
+    public class CoreServer : IDisposable
+    {
+        public readonly EmbeddableDocumentStore Store;
+        public readonly IContainer Container;
+        private readonly ApiService _api;
+
+        public CoreServer()
+        {
+            AutoMapperConfiguration.Configure();
+            var service = new ServerService();
+            var args = new[] { "/skipsslgeneration" };
+            var settings = (IDictionary<string, string>)Call(service, "LoadSettings", new object[] { args });
+            Call(service, "EnsureApiCert", args, settings);
+
+            Store = new EmbeddableDocumentStore { RunInMemory = true };
+            Store.Configuration.DefaultStorageTypeName = "munin";
+            foreach (var bundle in new[] { typeof(Raven.Bundles.UniqueConstraints.UniqueConstraintsPutTrigger), typeof(Raven.Bundles.Authorization.AuthorizationReadTrigger), typeof(Raven.Bundles.CascadeDelete.CascadeDeleteTrigger) })
+                Store.Configuration.Catalog.Catalogs.Add(new System.ComponentModel.Composition.Hosting.AssemblyCatalog(bundle.Assembly));
+            Store.RegisterListener(new UniqueConstraintsStoreListener());
+            Store.Initialize();
+
+            var builder = new ContainerBuilder();
+            builder.RegisterAssemblyModules<ModuleRegistration>(typeof(ModuleRegistration).Assembly);
+            builder.RegisterInstance(Store).As<IDocumentStore>();
+            builder.RegisterAssemblyTypes(typeof(ServerService).Assembly).Where(x => typeof(IJob).IsAssignableFrom(x));
+            builder.Register(c => new StdSchedulerFactory().GetScheduler()).As<IScheduler>().SingleInstance();
+            builder.RegisterApiControllers(typeof(ServerService).Assembly);
+            builder.RegisterType<InitializationService>().WithProperty("Settings", settings).WithProperty("args", args);
+            Container = builder.Build();
+
+            var init = Container.Resolve<InitializationService>();
+            Call(init, "CreateIndexesAndTransformers", typeof(ServerService).Assembly, Store, SchemaUpdates.CurrentVersion, false);
+            Call(init, "CreateIndexesAndTransformers", typeof(ModuleRegistration).Assembly, Store, SchemaUpdates.CurrentVersion, false);
+            Call(init, "Create", SettingsUtil.INSTANCE_ID, false, settings, "secret".ToSecureString(), "Velrania");
+
+            var config = new HttpSelfHostConfiguration("http://localhost:" + settings["apiport"]);
+            config.DependencyResolver = new AutofacWebApiDependencyResolver(Container);
+            config.MessageHandlers.Add(new AuthenticationHandler(Encoding.UTF8.GetBytes(SettingsUtil.INSTANCE_ID)));
+            _api = new ApiService(config);
+            _api.Start();
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        public IRestResponse Send(Method method, string resource, object body = null)
+        {
+            var request = new RestRequest(resource, method);
+            if (body != null)
+                request.AddParameter("application/json", JsonConvert.SerializeObject(body), ParameterType.RequestBody);
+            return ApiUtil.GetRestClient(Container.Resolve<IInstanceService>(), throwError: true).Execute(request);
+        }
+
+        public void Dispose()
+        {
+            _api.Dispose();
+            Container.Dispose();
+            Store.Dispose();
+        }
+    }
+
+    public class ApiTests : IClassFixture<CoreServer>
+    {
+        private readonly CoreServer _server;
+
+        public ApiTests(CoreServer server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void NewInstanceHoldsItsDocumentsAdminAndIndexes()
+        {
+            using (var session = _server.Store.OpenSession())
+            {
+                var instance = session.Load<Instance>(SettingsUtil.INSTANCE_ID);
+                Assert.Equal(SchemaUpdates.CurrentVersion, session.Advanced.GetMetadataFor(instance).Value<int>("Schema-Version"));
+                Assert.Contains("Null", instance.SupportedDataSources);
+                Assert.Equal("admin", session.Load<User>("user/1").Username);
+                Assert.All(new[] { "email/1", "email/2", "email/3" }, id => Assert.NotNull(session.Load<EmailTemplate>(id)));
+            }
+            Assert.Contains("UserSearch", _server.Store.DatabaseCommands.GetIndexNames(0, 100));
+        }
+
+        [Fact]
+        public void OnlyFreshSignedRequestsAreServed()
+        {
+            Assert.Equal(HttpStatusCode.OK, _server.Send(Method.GET, "administration/noop").StatusCode);
+
+            using (var client = new HttpClient())
+            {
+                var uri = new Uri("http://localhost:28953/api/administration/noop");
+                Func<string, HttpStatusCode> get = parameter =>
+                {
+                    var request = new HttpRequestMessage(HttpMethod.Get, uri);
+                    if (parameter != null)
+                        request.Headers.Authorization = new AuthenticationHeaderValue("des", parameter);
+                    return client.SendAsync(request).Result.StatusCode;
+                };
+                var key = Encoding.UTF8.GetBytes(SettingsUtil.INSTANCE_ID);
+                var signed = ApiUtil.CreateAuthorizationParameter("GET", uri, null, key);
+
+                Assert.Equal(HttpStatusCode.Unauthorized, get(null));
+                Assert.Equal(HttpStatusCode.OK, get(signed));
+                Assert.Equal(HttpStatusCode.Unauthorized, get(signed));
+                var stale = (ulong.Parse(ApiUtil.GetTimestamp()) - 600).ToString();
+                var nonce = Guid.NewGuid().ToString("N");
+                var hash = ApiUtil.HashSignature(ApiUtil.CreateSignature("GET", uri.ToString().ToLowerInvariant(), stale, nonce, string.Empty), key);
+                Assert.Equal(HttpStatusCode.Unauthorized, get(hash + ":" + nonce + ":" + stale));
+                Assert.Equal(HttpStatusCode.Unauthorized, get(ApiUtil.CreateAuthorizationParameter("GET", uri, null, Encoding.UTF8.GetBytes("other"))));
+            }
+        }
+
+        [Fact]
+        public void AdminPasswordIsValidated()
+        {
+            Assert.Equal("true", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "secret")).Content);
+            Assert.Equal("false", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong")).Content);
+        }
+    }
+}

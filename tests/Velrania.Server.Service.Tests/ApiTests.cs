@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Security;
+using System.Threading;
 using System.Text;
 using System.Web.Http.SelfHost;
 using Autofac;
 using Autofac.Integration.WebApi;
 using Newtonsoft.Json;
+using NLog;
+using NLog.Config;
+using NLog.Layouts;
 using Quartz;
 using Quartz.Impl;
 using Raven.Client;
@@ -19,10 +23,13 @@ using Raven.Client.UniqueConstraints;
 using RestSharp;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Administration;
+using Velrania.Server.Core.DataProviders;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Core.Logging;
 using Velrania.Server.Core.Util;
 using Velrania.Server.Service.Api;
+using Velrania.Server.Service.Jobs;
 using Velrania.Server.Service.Updates;
 using Xunit;
 
@@ -40,6 +47,12 @@ namespace Velrania.Server.Service.Tests
         public CoreServer()
         {
             AutoMapperConfiguration.Configure();
+            // The memory log that administration/events reads, as OnStart adds it.
+            var memory = new MemoryQueueTarget { Name = "memory", Layout = new SimpleLayout("${longdate}|${level}|${logger}|${message}") };
+            LogManager.Configuration = LogManager.Configuration ?? new LoggingConfiguration();
+            LogManager.Configuration.AddTarget("memory", memory);
+            LogManager.Configuration.LoggingRules.Add(new LoggingRule("Velrania*", LogLevel.Info, memory));
+            LogManager.ReconfigExistingLoggers();
             var service = new ServerService();
             var args = new[] { "/skipsslgeneration" };
             var settings = (IDictionary<string, string>)Call(service, "LoadSettings", new object[] { args });
@@ -144,6 +157,62 @@ namespace Velrania.Server.Service.Tests
                 Assert.Equal(HttpStatusCode.Unauthorized, get(hash + ":" + nonce + ":" + stale));
                 Assert.Equal(HttpStatusCode.Unauthorized, get(ApiUtil.CreateAuthorizationParameter("GET", uri, null, Encoding.UTF8.GetBytes("other"))));
             }
+        }
+
+        [Fact]
+        public void LoggedEventIsReturnedByEvents()
+        {
+            var admin = _server.Container.Resolve<IAdministrationService>();
+            var message = "remote " + Guid.NewGuid();
+
+            admin.LogToServer("user/1", DateTime.Now, "Info", "Velrania.ControlPanel", message, "tests");
+
+            RemoteLogEvent logged = null;
+            for (var i = 0; i < 50 && logged == null; i++, Thread.Sleep(100))
+                logged = ((RemoteLogEvent[])admin.RequestLogEntries("user/1", null)).FirstOrDefault(x => x.Message == message);
+            Assert.Equal("Velrania.ControlPanel", logged.Logger);
+            Assert.Equal("Info", logged.Level);
+        }
+
+        [Fact]
+        public void UserProviderSchemasAreServedFromTheirFolder()
+        {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dataproviderschemas");
+            Directory.CreateDirectory(folder);
+            var schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "004_VelraniaServer", "Resources", "DataProviderSchemas", "OdbcPostgreSql.xml"));
+            File.WriteAllText(Path.Combine(folder, "mine.xml"), schema.Replace("<id>odbcpostgresql</id>", "<id>mypostgresql</id>"));
+
+            var response = _server.Send(Method.GET, "administration/userdataproviderschemas");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("mypostgresql", JsonConvert.DeserializeObject<DataProviderSchema[]>(response.Content).Single().Id);
+        }
+
+        [Fact]
+        public void ScheduledPurgesRemoveExpiredTokensAndBadLogins()
+        {
+            var store = _server.Store;
+            var expired = new AuthenticationToken { UserId = "user/1", Created = DateTime.UtcNow.AddHours(-1) };
+            var fresh = new AuthenticationToken { UserId = "user/1" };
+            using (var session = store.OpenSession())
+            {
+                session.Store(expired);
+                session.Store(fresh);
+                session.SaveChanges();
+                session.Query<AuthenticationToken, Velrania.Server.Indexes.AuthTokensByExpiration>().Customize(x => x.WaitForNonStaleResults()).ToList();
+            }
+            _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong"));
+            Assert.NotEmpty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
+
+            _server.Container.Resolve<PurgeExpiredAuthTokensJob>().Execute(null);
+            _server.Container.Resolve<PurgeBadLoginsJob>().Execute(0);
+
+            using (var session = store.OpenSession())
+            {
+                Assert.Null(session.Load<AuthenticationToken>(expired.Id));
+                Assert.NotNull(session.Load<AuthenticationToken>(fresh.Id));
+            }
+            Assert.Empty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
         }
 
         [Fact]

@@ -429,7 +429,7 @@ namespace Velrania.Server.Core.Services {
 		/// <param name="message"></param>
 		/// <param name="source"></param>
 		public void LogToServer(string execid, DateTime date, string level, string logger, string message, string source) {
-			// Sends the entry to the admin log endpoint without waiting; the null callback means
+			// Sends the entry to the admin log endpoint without waiting; the empty callback means
 			// the response is never examined, so failures do not reach the caller.
 			var client = ApiUtil.GetRestClient(_instance, true);
 
@@ -448,7 +448,7 @@ namespace Velrania.Server.Core.Services {
 				Source = source
 			});
 
-			client.PostAsync(request, null);
+			client.PostAsync(request, (response, handle) => { });
 		}
 
 		#endregion

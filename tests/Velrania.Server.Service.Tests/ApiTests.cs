@@ -23,7 +23,9 @@ using Raven.Client.UniqueConstraints;
 using RestSharp;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Administration;
+using Velrania.Server.Core.Data;
 using Velrania.Server.Core.DataProviders;
+using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Logging;
@@ -55,6 +57,8 @@ namespace Velrania.Server.Service.Tests
             LogManager.ReconfigExistingLoggers();
             var service = new ServerService();
             var args = new[] { "/skipsslgeneration" };
+            // Connection secrets are encrypted at rest with this config-only key.
+            Call(service, "CheckConfigOnlySettings", new object[] { new[] { "/db_encryption_key=" + Convert.ToBase64String(Guid.NewGuid().ToByteArray()) } });
             var settings = (IDictionary<string, string>)Call(service, "LoadSettings", new object[] { args });
             Call(service, "EnsureApiCert", args, settings);
 
@@ -213,6 +217,76 @@ namespace Velrania.Server.Service.Tests
                 Assert.NotNull(session.Load<AuthenticationToken>(fresh.Id));
             }
             Assert.Empty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
+        }
+
+        // PostgreSQL on this machine, which .ci/run starts, through unixODBC.
+        private const string PostgreSql = "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=postgres;Uid=postgres;Pwd=velrania;";
+
+        private string CreateHub()
+        {
+            var user = (UserDto)_server.Container.Resolve<IUserService>().Create("user/1", new UserDto { Username = "owner" + Guid.NewGuid().ToString("N"), Email = Guid.NewGuid() + "@example.org", Name = "Owner" }, true);
+            return ((HubDto)_server.Container.Resolve<IHubService>().Create("user/1", user.Id, new HubDto { Name = "Hub " + Guid.NewGuid() }, 1, 1)).Id;
+        }
+
+        private DataConnectionDto Odbc(string connectionstring)
+        {
+            return new DataConnectionDto { Name = "pg " + Guid.NewGuid(), DataType = "Odbc", Properties = new Dictionary<string, string> { { "ConnectionString", connectionstring } } };
+        }
+
+        [Fact]
+        public void OdbcConnectionIsTestedOnPostgreSql()
+        {
+            var hub = CreateHub();
+
+            var right = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, Odbc(PostgreSql));
+            var wrong = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, Odbc(PostgreSql.Replace("5432", "5439")));
+
+            Assert.Equal("true", right.Content);
+            Assert.Contains("5439", wrong.StatusDescription + wrong.Content);
+        }
+
+        [Fact]
+        public void ConnectionRoundTripKeepsItsSecretEncryptedAtRest()
+        {
+            var hub = CreateHub();
+            var created = JsonConvert.DeserializeObject<DataConnectionDto>(_server.Send(Method.POST, "data/createconnection?execid=user/1&hubid=" + hub + "&containerid=&datatype=Odbc&iskpi=false", Odbc(PostgreSql)).Content);
+            created.Name = "renamed";
+
+            Assert.Equal(HttpStatusCode.OK, _server.Send(Method.POST, "data/updateconnection?execid=user/1&id=" + created.Id, created).StatusCode);
+            var loaded = JsonConvert.DeserializeObject<DataConnectionDto>(_server.Send(Method.GET, "data/loadconnection?execid=user/1&id=" + created.Id + "&dto=true").Content);
+
+            Assert.Equal("renamed", loaded.Name);
+            Assert.Equal(PostgreSql, loaded.Properties["ConnectionString"]);
+            using (var session = _server.Store.OpenSession())
+                Assert.NotEqual(PostgreSql, session.Load<DataConnection>(created.Id).Properties["ConnectionString"]);
+        }
+
+        [Fact]
+        public void ViewDataIsReadWithItsParameterAndStoredOnUpdate()
+        {
+            var hub = CreateHub();
+            var connection = (DataConnectionDto)_server.Container.Resolve<IDataService>().CreateConnection("user/1", hub, null, "Odbc", Odbc(PostgreSql));
+            var view = new DataViewDto { Name = "Sales", DataType = "Odbc", DataConnectionId = connection.Id, Properties = new Dictionary<string, string> { { "CommandText", "select region, amount from sales where region = {{ region }} order by amount" } }, Parameters = new List<DataParameter> { new DataParameter { Name = "region", Type = "String", Value = "East" } } };
+
+            var items = JsonConvert.DeserializeObject<DataItem[]>(_server.Send(Method.POST, "data/getdata?execid=user/1&hubid=" + hub, view).Content);
+            Assert.DoesNotContain("West", items.Single().Data);
+            Assert.Contains("East", items.Single().Data);
+
+            // A view as CreateView stores it; its own refresh request is sent without a body,
+            // which Mono's self-host never dispatches (see README).
+            var stored = new Velrania.Server.Core.Data.Odbc.View { Name = view.Name, DataType = "Odbc", HubId = hub, DataConnectionId = connection.Id, Properties = view.Properties, Parameters = view.Parameters, Guid = Guid.NewGuid().ToString() };
+            using (var session = _server.Store.OpenSession())
+            {
+                session.Store(stored);
+                session.SaveChanges();
+            }
+            Assert.Equal(HttpStatusCode.OK, _server.Send(Method.POST, "data/updateview?execid=user/1&viewid=" + stored.Id, new object()).StatusCode);
+            using (var session = _server.Store.OpenSession())
+                Assert.Equal("Success", session.Load<DataView>(stored.Id).LastStatus);
+            var key = _server.Store.DatabaseCommands.GetAttachmentHeadersStartingWith("data:dataview:" + stored.Id + ":", 0, 10).Single().Key;
+            var data = new StreamReader(_server.Store.DatabaseCommands.GetAttachment(key).Data()).ReadToEnd();
+            Assert.Contains("East", data);
+            Assert.DoesNotContain("West", data);
         }
 
         [Fact]

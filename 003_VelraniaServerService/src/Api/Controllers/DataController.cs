@@ -43,8 +43,9 @@ namespace Velrania.Server.Service.Api.Controllers
 
                 var res = _data.TestConnection(execid, hubid, condto);
 
+                // A driver's error text may run over several lines, which a reason phrase cannot hold.
                 if (!(res is bool))
-                    return new HttpResponseMessage(HttpStatusCode.InternalServerError) { ReasonPhrase = res as string };
+                    return new HttpResponseMessage(HttpStatusCode.InternalServerError) { ReasonPhrase = (res as string).Replace("\r", "").Replace("\n", " ") };
 
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {

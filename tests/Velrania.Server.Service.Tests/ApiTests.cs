@@ -57,8 +57,6 @@ namespace Velrania.Server.Service.Tests
             LogManager.ReconfigExistingLoggers();
             var service = new ServerService();
             var args = new[] { "/skipsslgeneration" };
-            // Connection secrets are encrypted at rest with this config-only key.
-            Call(service, "CheckConfigOnlySettings", new object[] { new[] { "/db_encryption_key=" + Convert.ToBase64String(Guid.NewGuid().ToByteArray()) } });
             var settings = (IDictionary<string, string>)Call(service, "LoadSettings", new object[] { args });
             Call(service, "EnsureApiCert", args, settings);
 
@@ -287,6 +285,22 @@ namespace Velrania.Server.Service.Tests
             var data = new StreamReader(_server.Store.DatabaseCommands.GetAttachment(key).Data()).ReadToEnd();
             Assert.Contains("East", data);
             Assert.DoesNotContain("West", data);
+        }
+
+        [Fact]
+        public void ManifestListsTheHubGroupAndDashboard()
+        {
+            var hub = CreateHub();
+            var group = (DashboardGroupDto)_server.Container.Resolve<IDashboardGroupService>().Create("user/1", hub, new DashboardGroupDto { Name = "Finance" });
+            _server.Container.Resolve<IDashboardService>().Create("user/1", group.Id, new DashboardDto { Name = "Quarter", Guid = Guid.NewGuid().ToString("N") });
+
+            for (var i = 0; i < 300 && _server.Store.DatabaseCommands.GetStatistics().StaleIndexes.Length > 0; i++)
+                Thread.Sleep(100);
+            var manifest = _server.Send(Method.POST, "manifest/generate?userid=user/1", new object()).Content;
+
+            Assert.Contains(hub, manifest);
+            Assert.Contains("Finance", manifest);
+            Assert.Contains("Quarter", manifest);
         }
 
         [Fact]

@@ -35,6 +35,9 @@ using Velrania.Server.Service.Jobs;
 using Velrania.Server.Service.Updates;
 using Xunit;
 
+// The two fixtures serve the API on the same port, one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Velrania.Server.Service.Tests
 {
     // The core server's container and Web API as RegisterComponents joins them, over an in-memory
@@ -308,6 +311,35 @@ namespace Velrania.Server.Service.Tests
         {
             Assert.Equal("true", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "secret")).Content);
             Assert.Equal("false", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong")).Content);
+        }
+    }
+    public class MigrationTests : IClassFixture<CoreServer>
+    {
+        private readonly CoreServer _server;
+
+        public MigrationTests(CoreServer server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void OlderSchemaIsBroughtToTheCurrentVersion()
+        {
+            Func<int> version = () =>
+            {
+                using (var session = _server.Store.OpenSession())
+                    return session.Advanced.GetMetadataFor(session.Load<Instance>(SettingsUtil.INSTANCE_ID)).Value<int>("Schema-Version");
+            };
+            using (var session = _server.Store.OpenSession())
+            {
+                session.Advanced.GetMetadataFor(session.Load<Instance>(SettingsUtil.INSTANCE_ID))["Schema-Version"] = 50;
+                session.SaveChanges();
+            }
+            var init = _server.Container.Resolve<InitializationService>();
+
+            Assert.True(init.ApplyUpdates("user/1", SettingsUtil.INSTANCE_ID));
+            Assert.Equal(SchemaUpdates.CurrentVersion, version());
+            Assert.False(init.ApplyUpdates("user/1", SettingsUtil.INSTANCE_ID));
         }
     }
 }

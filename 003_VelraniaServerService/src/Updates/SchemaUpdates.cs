@@ -2505,7 +2505,7 @@ namespace Velrania.Server.Service.Updates
 
                         // Replaces the metadata list with the rebuilt one; the user is saved with
                         // it because the callback returns true.
-                        metadata["Ensure-Unique-Constraints"] = RavenJToken.FromObject(newconstraints.ToArray());
+                        metadata["Ensure-Unique-Constraints"] = new RavenJArray(newconstraints);
 
                         // Checks the user against the unique constraints; documents found that are
                         // not this user indicate a clash.

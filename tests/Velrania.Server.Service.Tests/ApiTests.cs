@@ -194,28 +194,36 @@ namespace Velrania.Server.Service.Tests
         }
 
         [Fact]
-        public void ScheduledPurgesRemoveExpiredTokensAndBadLogins()
+        public void ScheduledJobsPurgeExpiredTokensBadLoginsAndCheckouts()
         {
             var store = _server.Store;
             var expired = new AuthenticationToken { UserId = "user/1", Created = DateTime.UtcNow.AddHours(-1) };
             var fresh = new AuthenticationToken { UserId = "user/1" };
+            var checkout = new DataViewCheckout { DataViewId = "dataview/1", Created = DateTime.UtcNow.AddHours(-1) };
             using (var session = store.OpenSession())
             {
                 session.Store(expired);
                 session.Store(fresh);
+                session.Store(checkout);
                 session.SaveChanges();
                 session.Query<AuthenticationToken, Velrania.Server.Indexes.AuthTokensByExpiration>().Customize(x => x.WaitForNonStaleResults()).ToList();
+                session.Query<DataViewCheckout, Velrania.Server.Indexes.CheckedOutDataViews>().Customize(x => x.WaitForNonStaleResults()).ToList();
             }
             _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong"));
             Assert.NotEmpty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
 
             _server.Container.Resolve<PurgeExpiredAuthTokensJob>().Execute(null);
             _server.Container.Resolve<PurgeBadLoginsJob>().Execute(0);
+            _server.Container.Resolve<PurgeExpiredDataViewCheckoutsJob>().Execute(null);
+            // The performance counters they read are Windows-only: these fail softly here.
+            _server.Container.Resolve<StatisticsCollectionJob>().Execute(null);
+            _server.Container.Resolve<IdleGCJob>().Execute(null);
 
             using (var session = store.OpenSession())
             {
                 Assert.Null(session.Load<AuthenticationToken>(expired.Id));
                 Assert.NotNull(session.Load<AuthenticationToken>(fresh.Id));
+                Assert.Null(session.Load<DataViewCheckout>(checkout.Id));
             }
             Assert.Empty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
         }
@@ -307,12 +315,37 @@ namespace Velrania.Server.Service.Tests
         }
 
         [Fact]
-        public void AdminPasswordIsValidated()
+        public void PasswordsAreValidatedAndDirectoryUsersRefusedWhileTheDirectoryIsUnreachable()
         {
-            Assert.Equal("true", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "secret")).Content);
-            Assert.Equal("false", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong")).Content);
+            Action<string> authtype = value =>
+            {
+                using (var session = _server.Store.OpenSession())
+                {
+                    session.Load<Instance>(SettingsUtil.INSTANCE_ID).Settings["authtype"] = value;
+                    session.SaveChanges();
+                }
+            };
+            var users = _server.Container.Resolve<IUserService>();
+            var name = "jdoe" + Guid.NewGuid().ToString("N");
+            users.SetPassword("user/1", ((UserDto)users.Create("user/1", new UserDto { Username = name, Email = name + "@example.org", Name = "J Doe" }, true)).Id, "secret".ToSecureString());
+            Func<string> validate = () => _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>(name, "secret")).Content;
+            Assert.Equal("true", validate());
+
+            authtype("ad");
+            try
+            {
+                Assert.Equal("false", validate());
+                Assert.Equal("false", _server.Send(Method.POST, "auth/validatesid", new KeyValuePair<string, string>(name, "S-1-5-21-1-2-3-1001")).Content);
+                Assert.Equal("true", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "secret")).Content);
+                Assert.Equal("false", _server.Send(Method.POST, "auth/validate", new KeyValuePair<string, string>("admin", "wrong")).Content);
+            }
+            finally
+            {
+                authtype(null);
+            }
         }
     }
+
     public class MigrationTests : IClassFixture<CoreServer>
     {
         private readonly CoreServer _server;

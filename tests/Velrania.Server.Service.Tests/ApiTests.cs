@@ -83,6 +83,8 @@ namespace Velrania.Server.Service.Tests
             Call(init, "CreateIndexesAndTransformers", typeof(ServerService).Assembly, Store, SchemaUpdates.CurrentVersion, false);
             Call(init, "CreateIndexesAndTransformers", typeof(ModuleRegistration).Assembly, Store, SchemaUpdates.CurrentVersion, false);
             Call(init, "Create", SettingsUtil.INSTANCE_ID, false, settings, "secret".ToSecureString(), "Velrania");
+            Call(init, "UpdateJsRuntime");
+            Call(init, "ConfigureScheduler", Container.Resolve<IInstanceService>().Load(SettingsUtil.INSTANCE_ID));
 
             var config = new HttpSelfHostConfiguration("http://localhost:" + settings["apiport"]);
             config.DependencyResolver = new AutofacWebApiDependencyResolver(Container);
@@ -133,6 +135,26 @@ namespace Velrania.Server.Service.Tests
                 Assert.All(new[] { "email/1", "email/2", "email/3" }, id => Assert.NotNull(session.Load<EmailTemplate>(id)));
             }
             Assert.Contains("UserSearch", _server.Store.DatabaseCommands.GetIndexNames(0, 100));
+            Assert.NotEmpty(_server.Store.DatabaseCommands.GetAttachmentHeadersStartingWith("jsruntime:", 0, 100));
+        }
+
+        [Fact]
+        public void BackupScheduleFollowsTheStoredSettings()
+        {
+            var scheduler = _server.Container.Resolve<IScheduler>();
+            var instance = _server.Container.Resolve<IInstanceService>().Load(SettingsUtil.INSTANCE_ID);
+            instance.BackupSettings = new BackupSettings { Directory = "backup", Enabled = true, Schedule = "30 2 * * *" };
+            _server.Container.Resolve<IInstanceService>().Flush(instance);
+
+            Assert.Equal(HttpStatusCode.OK, _server.Send(Method.POST, "administration/schedulebackup?execid=user/1", new object()).StatusCode);
+
+            var trigger = (ICronTrigger)scheduler.GetTrigger(new TriggerKey("ScheduledBackupJobTriggerKey"));
+            Assert.Equal("0 30 2 ? * *", trigger.CronExpressionString);
+            Assert.Equal(TriggerState.Normal, scheduler.GetTriggerState(trigger.Key));
+            instance.BackupSettings.Enabled = false;
+            _server.Container.Resolve<IInstanceService>().Flush(instance);
+            _server.Send(Method.POST, "administration/schedulebackup?execid=user/1", new object());
+            Assert.Equal(TriggerState.Paused, scheduler.GetTriggerState(trigger.Key));
         }
 
         [Fact]

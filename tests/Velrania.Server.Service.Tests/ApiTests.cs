@@ -35,9 +35,6 @@ using Velrania.Server.Service.Jobs;
 using Velrania.Server.Service.Updates;
 using Xunit;
 
-// The two fixtures serve the API on the same port, one after the other.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Velrania.Server.Service.Tests
 {
     // The core server's container and Web API as RegisterComponents joins them, over an in-memory
@@ -108,13 +105,21 @@ namespace Velrania.Server.Service.Tests
 
         public void Dispose()
         {
+            Container.Resolve<IScheduler>().Shutdown(true);
             _api.Dispose();
             Container.Dispose();
             Store.Dispose();
         }
     }
 
-    public class ApiTests : IClassFixture<CoreServer>
+    // One core server for the API and migration tests.
+    [CollectionDefinition("core server")]
+    public class CoreServerCollection : ICollectionFixture<CoreServer>
+    {
+    }
+
+    [Collection("core server")]
+    public class ApiTests
     {
         private readonly CoreServer _server;
 
@@ -368,7 +373,8 @@ namespace Velrania.Server.Service.Tests
         }
     }
 
-    public class MigrationTests : IClassFixture<CoreServer>
+    [Collection("core server")]
+    public class MigrationTests
     {
         private readonly CoreServer _server;
 
@@ -387,7 +393,7 @@ namespace Velrania.Server.Service.Tests
             };
             using (var session = _server.Store.OpenSession())
             {
-                session.Advanced.GetMetadataFor(session.Load<Instance>(SettingsUtil.INSTANCE_ID))["Schema-Version"] = 50;
+                session.Advanced.GetMetadataFor(session.Load<Instance>(SettingsUtil.INSTANCE_ID))["Schema-Version"] = 51;
                 session.SaveChanges();
             }
             var init = _server.Container.Resolve<InitializationService>();

@@ -95,6 +95,13 @@ namespace Velrania.Server.Service.Tests
             return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
         }
 
+        // Permission checks read indexes, which a person at a screen never outruns.
+        public void WaitForIndexes()
+        {
+            for (var i = 0; i < 300 && Store.DatabaseCommands.GetStatistics().StaleIndexes.Length > 0; i++)
+                Thread.Sleep(100);
+        }
+
         public IRestResponse Send(Method method, string resource, object body = null)
         {
             var request = new RestRequest(resource, method);
@@ -261,7 +268,9 @@ namespace Velrania.Server.Service.Tests
         private string CreateHub()
         {
             var user = (UserDto)_server.Container.Resolve<IUserService>().Create("user/1", new UserDto { Username = "owner" + Guid.NewGuid().ToString("N"), Email = Guid.NewGuid() + "@example.org", Name = "Owner" }, true);
-            return ((HubDto)_server.Container.Resolve<IHubService>().Create("user/1", user.Id, new HubDto { Name = "Hub " + Guid.NewGuid() }, 1, 1)).Id;
+            var hub = ((HubDto)_server.Container.Resolve<IHubService>().Create("user/1", user.Id, new HubDto { Name = "Hub " + Guid.NewGuid() }, 1, 1)).Id;
+            _server.WaitForIndexes();
+            return hub;
         }
 
         private DataConnectionDto Odbc(string connectionstring)
@@ -285,7 +294,9 @@ namespace Velrania.Server.Service.Tests
         public void ConnectionRoundTripKeepsItsSecretEncryptedAtRest()
         {
             var hub = CreateHub();
-            var created = JsonConvert.DeserializeObject<DataConnectionDto>(_server.Send(Method.POST, "data/createconnection?execid=user/1&hubid=" + hub + "&containerid=&datatype=Odbc&iskpi=false", Odbc(PostgreSql)).Content);
+            var response = _server.Send(Method.POST, "data/createconnection?execid=user/1&hubid=" + hub + "&containerid=&datatype=Odbc&iskpi=false", Odbc(PostgreSql));
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusDescription);
+            var created = JsonConvert.DeserializeObject<DataConnectionDto>(response.Content);
             created.Name = "renamed";
 
             Assert.Equal(HttpStatusCode.OK, _server.Send(Method.POST, "data/updateconnection?execid=user/1&id=" + created.Id, created).StatusCode);
@@ -302,6 +313,7 @@ namespace Velrania.Server.Service.Tests
         {
             var hub = CreateHub();
             var connection = (DataConnectionDto)_server.Container.Resolve<IDataService>().CreateConnection("user/1", hub, null, "Odbc", Odbc(PostgreSql));
+            _server.WaitForIndexes();
             var view = new DataViewDto { Name = "Sales", DataType = "Odbc", DataConnectionId = connection.Id, Properties = new Dictionary<string, string> { { "CommandText", "select region, amount from sales where region = {{ region }} order by amount" } }, Parameters = new List<DataParameter> { new DataParameter { Name = "region", Type = "String", Value = "East" } } };
 
             var items = JsonConvert.DeserializeObject<DataItem[]>(_server.Send(Method.POST, "data/getdata?execid=user/1&hubid=" + hub, view).Content);
@@ -332,8 +344,7 @@ namespace Velrania.Server.Service.Tests
             var group = (DashboardGroupDto)_server.Container.Resolve<IDashboardGroupService>().Create("user/1", hub, new DashboardGroupDto { Name = "Finance" });
             _server.Container.Resolve<IDashboardService>().Create("user/1", group.Id, new DashboardDto { Name = "Quarter", Guid = Guid.NewGuid().ToString("N") });
 
-            for (var i = 0; i < 300 && _server.Store.DatabaseCommands.GetStatistics().StaleIndexes.Length > 0; i++)
-                Thread.Sleep(100);
+            _server.WaitForIndexes();
             var manifest = _server.Send(Method.POST, "manifest/generate?userid=user/1", new object()).Content;
 
             Assert.Contains(hub, manifest);

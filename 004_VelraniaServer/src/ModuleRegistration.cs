@@ -32,6 +32,12 @@ namespace Velrania.Server
             // resolved together with its AuthenticationProvider value.
             builder.RegisterMetadataRegistrationSources();
 
+            // RavenDB's JSON emits a constructor for every contract, which Mono refuses for
+            // abstract types (RavenJToken in multi-get requests and results over HTTP), so it is
+            // made to take its late-bound factory.
+            typeof(Raven.Imports.Newtonsoft.Json.JsonConvert).Assembly.GetType("Raven.Imports.Newtonsoft.Json.Serialization.JsonTypeReflector")
+                .GetField("_dynamicCodeGeneration", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+
             // mapping
             builder.Register(c => AutoMapper.Mapper.Engine).As<IMappingEngine>().SingleInstance();
 

@@ -25,7 +25,7 @@ namespace Velrania.Server.DataService
         /// Static, so the container built in OnStart is shared by every instance; Dispose releases
         /// it and sets it to null.
         /// </summary>
-        internal static IContainer _container;
+        internal static Autofac.IContainer _container;
         internal UpdateScheduler _updateScheduler;
 
         public ServerService()

@@ -5,21 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
 using System.Threading;
 using System.Text;
-using System.Web.Http.SelfHost;
 using Autofac;
-using Autofac.Integration.WebApi;
 using Newtonsoft.Json;
-using NLog;
-using NLog.Config;
-using NLog.Layouts;
 using Quartz;
-using Quartz.Impl;
 using Raven.Client;
-using Raven.Client.Embedded;
-using Raven.Client.UniqueConstraints;
 using RestSharp;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Administration;
@@ -28,103 +19,13 @@ using Velrania.Server.Core.DataProviders;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Core.Logging;
 using Velrania.Server.Core.Util;
-using Velrania.Server.Service.Api;
 using Velrania.Server.Service.Jobs;
 using Velrania.Server.Service.Updates;
 using Xunit;
 
 namespace Velrania.Server.Service.Tests
 {
-    // The core server's container and Web API as RegisterComponents joins them, over an in-memory
-    // store: the on-disk store and the system API key need a RavenDB licence, so the tests begin
-    // behind that check with the steps InitializationService.Start runs after it.
-    public class CoreServer : IDisposable
-    {
-        public readonly EmbeddableDocumentStore Store;
-        public readonly IContainer Container;
-        private readonly ApiService _api;
-
-        public CoreServer()
-        {
-            AutoMapperConfiguration.Configure();
-            // The memory log that administration/events reads, as OnStart adds it.
-            var memory = new MemoryQueueTarget { Name = "memory", Layout = new SimpleLayout("${longdate}|${level}|${logger}|${message}") };
-            LogManager.Configuration = LogManager.Configuration ?? new LoggingConfiguration();
-            LogManager.Configuration.AddTarget("memory", memory);
-            LogManager.Configuration.LoggingRules.Add(new LoggingRule("Velrania*", LogLevel.Info, memory));
-            LogManager.ReconfigExistingLoggers();
-            var service = new ServerService();
-            var args = new[] { "/skipsslgeneration" };
-            var settings = (IDictionary<string, string>)Call(service, "LoadSettings", new object[] { args });
-            Call(service, "EnsureApiCert", args, settings);
-
-            Store = new EmbeddableDocumentStore { RunInMemory = true };
-            Store.Configuration.DefaultStorageTypeName = "munin";
-            foreach (var bundle in new[] { typeof(Raven.Bundles.UniqueConstraints.UniqueConstraintsPutTrigger), typeof(Raven.Bundles.Authorization.AuthorizationReadTrigger), typeof(Raven.Bundles.CascadeDelete.CascadeDeleteTrigger) })
-                Store.Configuration.Catalog.Catalogs.Add(new System.ComponentModel.Composition.Hosting.AssemblyCatalog(bundle.Assembly));
-            Store.RegisterListener(new UniqueConstraintsStoreListener());
-            Store.Initialize();
-
-            var builder = new ContainerBuilder();
-            builder.RegisterAssemblyModules<ModuleRegistration>(typeof(ModuleRegistration).Assembly);
-            builder.RegisterInstance(Store).As<IDocumentStore>();
-            builder.RegisterAssemblyTypes(typeof(ServerService).Assembly).Where(x => typeof(IJob).IsAssignableFrom(x));
-            builder.Register(c => new StdSchedulerFactory().GetScheduler()).As<IScheduler>().SingleInstance();
-            builder.RegisterApiControllers(typeof(ServerService).Assembly);
-            builder.RegisterType<InitializationService>().WithProperty("Settings", settings).WithProperty("args", args);
-            Container = builder.Build();
-
-            var init = Container.Resolve<InitializationService>();
-            Call(init, "CreateIndexesAndTransformers", typeof(ServerService).Assembly, Store, SchemaUpdates.CurrentVersion, false);
-            Call(init, "CreateIndexesAndTransformers", typeof(ModuleRegistration).Assembly, Store, SchemaUpdates.CurrentVersion, false);
-            Call(init, "Create", SettingsUtil.INSTANCE_ID, false, settings, "secret".ToSecureString(), "Velrania");
-            Call(init, "UpdateJsRuntime");
-            Call(init, "ConfigureScheduler", Container.Resolve<IInstanceService>().Load(SettingsUtil.INSTANCE_ID));
-
-            var config = new HttpSelfHostConfiguration("http://localhost:" + settings["apiport"]);
-            config.DependencyResolver = new AutofacWebApiDependencyResolver(Container);
-            config.MessageHandlers.Add(new AuthenticationHandler(Encoding.UTF8.GetBytes(SettingsUtil.INSTANCE_ID)));
-            _api = new ApiService(config);
-            _api.Start();
-        }
-
-        public static object Call(object target, string name, params object[] args)
-        {
-            return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
-        }
-
-        // Permission checks read indexes, which a person at a screen never outruns.
-        public void WaitForIndexes()
-        {
-            for (var i = 0; i < 300 && Store.DatabaseCommands.GetStatistics().StaleIndexes.Length > 0; i++)
-                Thread.Sleep(100);
-        }
-
-        public IRestResponse Send(Method method, string resource, object body = null)
-        {
-            var request = new RestRequest(resource, method);
-            if (body != null)
-                request.AddParameter("application/json", JsonConvert.SerializeObject(body), ParameterType.RequestBody);
-            return ApiUtil.GetRestClient(Container.Resolve<IInstanceService>(), throwError: true).Execute(request);
-        }
-
-        public void Dispose()
-        {
-            Container.Resolve<IScheduler>().Shutdown(true);
-            _api.Dispose();
-            Container.Dispose();
-            Store.Dispose();
-        }
-    }
-
-    // One core server for the API and migration tests.
-    [CollectionDefinition("core server")]
-    public class CoreServerCollection : ICollectionFixture<CoreServer>
-    {
-    }
-
     [Collection("core server")]
     public class ApiTests
     {
@@ -262,29 +163,13 @@ namespace Velrania.Server.Service.Tests
             Assert.Empty(store.DatabaseCommands.StartsWith("badlogin/", null, 0, 100));
         }
 
-        // PostgreSQL on this machine, which .ci/run starts, through unixODBC.
-        private const string PostgreSql = "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=postgres;Uid=postgres;Pwd=velrania;";
-
-        private string CreateHub()
-        {
-            var user = (UserDto)_server.Container.Resolve<IUserService>().Create("user/1", new UserDto { Username = "owner" + Guid.NewGuid().ToString("N"), Email = Guid.NewGuid() + "@example.org", Name = "Owner" }, true);
-            var hub = ((HubDto)_server.Container.Resolve<IHubService>().Create("user/1", user.Id, new HubDto { Name = "Hub " + Guid.NewGuid() }, 1, 1)).Id;
-            _server.WaitForIndexes();
-            return hub;
-        }
-
-        private DataConnectionDto Odbc(string connectionstring)
-        {
-            return new DataConnectionDto { Name = "pg " + Guid.NewGuid(), DataType = "Odbc", Properties = new Dictionary<string, string> { { "ConnectionString", connectionstring } } };
-        }
-
         [Fact]
         public void OdbcConnectionIsTestedOnPostgreSql()
         {
-            var hub = CreateHub();
+            var hub = _server.CreateHub();
 
-            var right = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, Odbc(PostgreSql));
-            var wrong = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, Odbc(PostgreSql.Replace("5432", "5439")));
+            var right = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, CoreServer.Odbc(CoreServer.PostgreSql));
+            var wrong = _server.Send(Method.POST, "data/testconnection?execid=user/1&hubid=" + hub, CoreServer.Odbc(CoreServer.PostgreSql.Replace("5432", "5439")));
 
             Assert.Equal("true", right.Content);
             Assert.Contains("5439", wrong.StatusDescription + wrong.Content);
@@ -293,8 +178,8 @@ namespace Velrania.Server.Service.Tests
         [Fact]
         public void ConnectionRoundTripKeepsItsSecretEncryptedAtRest()
         {
-            var hub = CreateHub();
-            var response = _server.Send(Method.POST, "data/createconnection?execid=user/1&hubid=" + hub + "&containerid=&datatype=Odbc&iskpi=false", Odbc(PostgreSql));
+            var hub = _server.CreateHub();
+            var response = _server.Send(Method.POST, "data/createconnection?execid=user/1&hubid=" + hub + "&containerid=&datatype=Odbc&iskpi=false", CoreServer.Odbc(CoreServer.PostgreSql));
             Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusDescription);
             var created = JsonConvert.DeserializeObject<DataConnectionDto>(response.Content);
             created.Name = "renamed";
@@ -303,16 +188,16 @@ namespace Velrania.Server.Service.Tests
             var loaded = JsonConvert.DeserializeObject<DataConnectionDto>(_server.Send(Method.GET, "data/loadconnection?execid=user/1&id=" + created.Id + "&dto=true").Content);
 
             Assert.Equal("renamed", loaded.Name);
-            Assert.Equal(PostgreSql, loaded.Properties["ConnectionString"]);
+            Assert.Equal(CoreServer.PostgreSql, loaded.Properties["ConnectionString"]);
             using (var session = _server.Store.OpenSession())
-                Assert.NotEqual(PostgreSql, session.Load<DataConnection>(created.Id).Properties["ConnectionString"]);
+                Assert.NotEqual(CoreServer.PostgreSql, session.Load<DataConnection>(created.Id).Properties["ConnectionString"]);
         }
 
         [Fact]
         public void ViewDataIsReadWithItsParameterAndStoredOnUpdate()
         {
-            var hub = CreateHub();
-            var connection = (DataConnectionDto)_server.Container.Resolve<IDataService>().CreateConnection("user/1", hub, null, "Odbc", Odbc(PostgreSql));
+            var hub = _server.CreateHub();
+            var connection = (DataConnectionDto)_server.Container.Resolve<IDataService>().CreateConnection("user/1", hub, null, "Odbc", CoreServer.Odbc(CoreServer.PostgreSql));
             _server.WaitForIndexes();
             var view = new DataViewDto { Name = "Sales", DataType = "Odbc", DataConnectionId = connection.Id, Properties = new Dictionary<string, string> { { "CommandText", "select region, amount from sales where region = {{ region }} order by amount" } }, Parameters = new List<DataParameter> { new DataParameter { Name = "region", Type = "String", Value = "East" } } };
 
@@ -340,7 +225,7 @@ namespace Velrania.Server.Service.Tests
         [Fact]
         public void ManifestListsTheHubGroupAndDashboard()
         {
-            var hub = CreateHub();
+            var hub = _server.CreateHub();
             var group = (DashboardGroupDto)_server.Container.Resolve<IDashboardGroupService>().Create("user/1", hub, new DashboardGroupDto { Name = "Finance" });
             _server.Container.Resolve<IDashboardService>().Create("user/1", group.Id, new DashboardDto { Name = "Quarter", Guid = Guid.NewGuid().ToString("N") });
 

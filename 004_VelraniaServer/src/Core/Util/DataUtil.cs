@@ -910,7 +910,7 @@ namespace Velrania.Server.Core.Util
             {
                 using (var writer = XmlWriter.Create(stringWriter, xmlWriterSettings))
                 {
-                    foreach (XmlSchema xmlSchema in xmlSchemaSet.Schemas("http://www.vendor.example/item"))
+                    foreach (XmlSchema xmlSchema in xmlSchemaSet.Schemas("http://www.velrania.com/item"))
                     {
                         xmlSchema.Write(writer);
                     }

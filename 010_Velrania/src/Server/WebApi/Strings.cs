@@ -1,7 +1,6 @@
 /*
  * Holds the category name used by the manifest performance counter attributes.
  */
-using Velrania.Common;
 
 namespace Velrania.Server.WebApi
 {

@@ -9,7 +9,7 @@ using System.Linq;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
 using Velrania.Shared.Models.Dto.v3;
-using Velrania.Server.Indexes.DataItems;
+using static Velrania.Server.Indexes.DataItems;
 using Velrania.Server.Core.Dto;
 
 namespace Velrania.Server.WebApi.Services.v3

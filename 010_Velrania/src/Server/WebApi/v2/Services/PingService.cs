@@ -14,7 +14,6 @@ using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Attributes;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Shared.Models.Dto.v2;
-using Velrania.Server.WebApi.Filters;
 using Velrania.Server.WebApi.Extensions;
 using Velrania.Server.WebApi.Auth;
 

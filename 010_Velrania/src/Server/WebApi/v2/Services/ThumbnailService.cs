@@ -15,7 +15,6 @@ using ServiceStack.Common.Utils;
 using ServiceStack.Common.Web;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
-using Velrania.Server.WebApi.Util;
 using Velrania.Shared.Models.Dto.v2;
 
 namespace Velrania.Server.WebApi.v2.Services

@@ -11,7 +11,6 @@ using System.Web;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Server.WebApi.Extensions;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.CacheAccess;

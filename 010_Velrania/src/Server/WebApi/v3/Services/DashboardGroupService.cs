@@ -9,7 +9,6 @@ using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.ServiceHost;
 

@@ -13,7 +13,6 @@ using AutoMapper;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Shared.Models.Dto.v3;
 using Newtonsoft.Json;
 using ServiceStack.CacheAccess;

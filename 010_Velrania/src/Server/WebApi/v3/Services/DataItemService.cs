@@ -9,7 +9,6 @@
 using AutoMapper;
 using Velrania.Server.Core.Attributes;
 using Velrania.Server.Core.Data;
-using Velrania.Server.Core.Extensions.Data;
 using Velrania.Server.WebApi.Auth;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.CacheAccess;

@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.CacheAccess;
 using ServiceStack.Common.Web;

@@ -7,7 +7,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Shared.Models.Dto.v3;
 using Raven.Abstractions.Data;
 using Raven.Client;

@@ -55,7 +55,7 @@ namespace Velrania.Server.WebApi.v3.Services
         /// Handles a manifest request in one pass: top-level links, then the optional full-client
         /// links, then the per-hub tree. The stopwatch covers all of it.
         /// </summary>
-        public ManifestResponse Get(GetManifest request)
+        public ManifestResponse Get(ManifestRequest request)
         {
             // Started before any lookup so the recorded time covers the manifest service call and
             // all mapping.
@@ -199,14 +199,14 @@ namespace Velrania.Server.WebApi.v3.Services
                                                                         HttpUtility.UrlEncode(k.Id),
                                                                         HttpUtility.UrlEncode(hub.Id),
                                                                         HttpUtility.UrlEncode(x.Key.Id),
-                                                                        HttpUtility.UrlEncode(request.Kpiformat));
+                                                                        HttpUtility.UrlEncode(request.KpiFormat));
                                                 kpi.ActivityLocation = string.Format("{0}/activity?entity={1}&before=&after=&max=20", apiroot, HttpUtility.UrlEncode(k.Id));
 
                                                 // The exact format "dictionary" passes the raw
                                                 // property bag through. Any other value, including
                                                 // null, uses the typed fields produced by
                                                 // AutoMapper.
-                                                if (request.Kpiformat == "dictionary")
+                                                if (request.KpiFormat == "dictionary")
                                                 {
                                                     kpi.Properties = k.Properties;
                                                 }

@@ -5,7 +5,6 @@
  * forms such as "kpi/12" or "dataconnection/4". GuidFormat and BoolFormat mark guid and boolean
  * text, and PathTraversal marks values such as names, keys and sizes.
  */
-using Velrania.Shared.Extensions;
 using ServiceStack.ServiceHost;
 using System;
 using System.Collections.Generic;

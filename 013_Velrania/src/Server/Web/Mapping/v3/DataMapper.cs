@@ -9,7 +9,7 @@ namespace Velrania.Server.Web.Mapping.v3
 
     using Velrania.Server.Core.Data;
     using Velrania.Server.Core.Dto;
-    using Velrania.Server.Indexes.DataItems;
+    using static Velrania.Server.Indexes.DataItems;
     using Velrania.Shared.Models.Dto.v3;
 
     using DataItem = Velrania.Shared.Models.Dto.v3.DataItem;

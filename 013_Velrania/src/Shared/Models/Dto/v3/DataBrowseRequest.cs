@@ -4,7 +4,6 @@
  */
 namespace Velrania.Shared.Models.Dto.v3
 {
-    using System.ComponentModel.DataAnnotations;
 
     using Velrania.Shared.Models;
 

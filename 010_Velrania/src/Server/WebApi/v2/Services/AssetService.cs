@@ -44,7 +44,7 @@ namespace Velrania.Server.WebApi.v2.Services
 
 			#region get asset
 
-			urassetnotfound = CacheContextUtil.GetUrnId(CacheContext, CacheUrns.AssetNotFound, Request.Items["uid"], hub, request.Id);
+			urassetnotfound = CacheContextUtil.GetUrnId("v2", CacheUrns.AssetNotFound, Request.Items["uid"], hub, request.Id);
 
 			var test404 = _cache.Get<object>(urassetnotfound);
 

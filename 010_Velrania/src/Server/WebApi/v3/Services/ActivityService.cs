@@ -13,6 +13,7 @@ using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 using System.Collections.Generic;
 using System.Linq;
@@ -136,7 +137,7 @@ namespace Velrania.Server.WebApi.v3.Services
                     {
                         Error = new Error
                         {
-                            Code = ErrorCode.Unknown,
+                            Code = ErrorCodes.ActivityUpdateNotAllowed,
                             Message = "Can't create comment"
                         }
                     };
@@ -176,7 +177,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 {
                     Error = new Error
                     {
-                        Code = ErrorCode.Unknown,
+                        Code = ErrorCodes.ActivityUpdateNotAllowed,
                         Message = (edited ?? "") as string
                     }
                 };
@@ -202,7 +203,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 {
                     Error = new Error
                     {
-                        Code = ErrorCode.Unknown,
+                        Code = ErrorCodes.ActivityUpdateNotAllowed,
                         Message = removed as string
                     }
                 };

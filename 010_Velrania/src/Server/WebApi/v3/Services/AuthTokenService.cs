@@ -12,9 +12,11 @@ using ServiceStack.ServiceHost;
 using ServiceStack.ServiceInterface;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Attributes;
+using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Util;
 using Velrania.Server.WebApi.Extensions;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 using System.Collections.Generic;
 using System.Net;
@@ -79,7 +81,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 {
                     Error = new Error
                     {
-                        Code = ErrorCode.ProviderNotSupported,
+                        Code = ErrorCodes.AuthenticationProviderNotSupported,
                         Message = "Required authentication provider is not supported in this api"
                     }
                 };
@@ -104,7 +106,7 @@ namespace Velrania.Server.WebApi.v3.Services
                     {
                         Error = new Error
                         {
-                            Code = ErrorCode.SamlInvalid,
+                            Code = ErrorCodes.AuthenticationFailedCannotParseSaml,
                             Message = "Saml invalid"
                         }
                     };
@@ -149,7 +151,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 {
                     Error = new Error
                     {
-                        Code = ErrorCode.UsernameOrPasswordInvalid
+                        Code = ErrorCodes.AuthenticationFailedCredentialsInvalid
                     }
                 };
             }
@@ -182,7 +184,7 @@ namespace Velrania.Server.WebApi.v3.Services
                     {
                         Error = new Error
                         {
-                            Code = ErrorCode.CredentialsMissing,
+                            Code = ErrorCodes.AuthenticationFailedCredentialsNotSupplied,
                             Message = "Credentials not supplied"
                         }
                     };
@@ -206,7 +208,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 {
                     Error = new Error
                     {
-                        Code = ErrorCode.UsernameOrPasswordInvalid,
+                        Code = ErrorCodes.AuthenticationFailedCredentialsInvalid,
                         Message = "Invalid username or password"
                     }
                 };

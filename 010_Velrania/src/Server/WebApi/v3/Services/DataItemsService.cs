@@ -14,6 +14,7 @@ using Velrania.Server.Core.Interfaces;
 using static Velrania.Server.Indexes.DataItems;
 using Velrania.Server.WebApi.Auth;
 using Velrania.Shared.Models.Dto.v3;
+using DataItem = Velrania.Shared.Models.Dto.v3.DataItem;
 using ServiceStack.CacheAccess;
 using Velrania.Server.WebApi.Extensions;
 

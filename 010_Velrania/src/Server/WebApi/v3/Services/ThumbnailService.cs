@@ -9,6 +9,7 @@ using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Util;
 using Velrania.Server.WebApi.Auth;
 using Velrania.Shared.Models.Dto;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 
 using ServiceStack.Common;
@@ -72,7 +73,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 ? CreateCachedError(404, "Not found", "image/png")
                 : CreateCachedError(new Velrania.Shared.Models.Dto.v3.Error
                 {
-                    Code = (int)ErrorCode.ThumbnailNotFound,
+                    Code = (int)ErrorCodes.ThumbnailNotFound,
                     Message = "Thumbnail not found"
                 });
         }

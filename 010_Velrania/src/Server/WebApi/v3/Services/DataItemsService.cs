@@ -11,10 +11,10 @@ using System.Linq;
 using AutoMapper;
 using Velrania.Server.Core.Data;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Indexes.DataItems;
+using static Velrania.Server.Indexes.DataItems;
 using Velrania.Server.WebApi.Auth;
-using Velrania.Server.WebApi.ServiceInterface;
 using Velrania.Shared.Models.Dto.v3;
+using DataItem = Velrania.Shared.Models.Dto.v3.DataItem;
 using ServiceStack.CacheAccess;
 using Velrania.Server.WebApi.Extensions;
 

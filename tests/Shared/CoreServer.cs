@@ -47,13 +47,7 @@ namespace Velrania.Server.Service.Tests
         protected CoreServer(bool http)
         {
             AutoMapperConfiguration.Configure();
-            // Mono's System.Web puts its web configuration system in place when HttpRuntime first
-            // loads (the store's HTTP queries load it); that reads the runner's exe config, not the
-            // test assembly's, so it is loaded here and the client configuration system put back.
-            var configsystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            var client = configsystem.GetValue(null);
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
-            configsystem.SetValue(null, client);
+            Velrania.Tests.MonoConfiguration.KeepTestSettings();
             // The memory log that administration/events reads, as OnStart adds it.
             var memory = new MemoryQueueTarget { Name = "memory", Layout = new SimpleLayout("${longdate}|${level}|${logger}|${message}") };
             LogManager.Configuration = LogManager.Configuration ?? new LoggingConfiguration();

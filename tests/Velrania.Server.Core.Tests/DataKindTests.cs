@@ -24,6 +24,7 @@ namespace Velrania.Server.Core.Tests
 
         public DataKindTests()
         {
+            Velrania.Tests.MonoConfiguration.KeepTestSettings();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             _url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;

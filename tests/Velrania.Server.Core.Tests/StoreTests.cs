@@ -35,6 +35,7 @@ namespace Velrania.Server.Core.Tests
 
         public StoreTests()
         {
+            Velrania.Tests.MonoConfiguration.KeepTestSettings();
             _store = new EmbeddableDocumentStore { RunInMemory = true };
             _store.Configuration.DefaultStorageTypeName = "munin";
             foreach (var bundle in new[] { typeof(Raven.Bundles.UniqueConstraints.UniqueConstraintsPutTrigger), typeof(Raven.Bundles.Authorization.AuthorizationReadTrigger), typeof(Raven.Bundles.CascadeDelete.CascadeDeleteTrigger) })

@@ -330,7 +330,7 @@ namespace ComponentArt.Win.DataVisualization.TimeNavigator
             }
             var timeNode = timeNodes[0];
             var timeUnit = timeNode.TimeUnit;
-            var context = timeNode.Context;
+            var context = timeNode.TimeContext;
 
             if (schemas != null)
             {

@@ -1,12 +1,14 @@
 /*
- * Stands in for ComponentArt's calendar model: TimeContext (culture, fiscal offset, first day of
- * week, effective date and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
- * its unit), TimeNode (one such period, [Start, End)) and FiscalOffset. Years, quarters and months
+ * Stands in for ComponentArt's calendar model: TimeContext (culture and its calendar, fiscal
+ * offset, first day of week, effective date, each change reported, and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
+ * its unit), TimeNode (one such period, [Start, End), with its siblings and the periods of the next
+ * finer unit under a root node that bounds them) and FiscalOffset. Years, quarters and months
  * share one grid that the fiscal offset shifts by whole months and days; weeks start on
  * FirstDayOfWeek.
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 
 namespace ComponentArt.Win.DataVisualization.Common
@@ -23,8 +25,13 @@ namespace ComponentArt.Win.DataVisualization.Common
         public int Days { get; private set; }
     }
 
-    public class TimeContext
+    public class TimeContext : INotifyPropertyChanged
     {
+        private CultureInfo culture;
+        private FiscalOffset fiscalOffset;
+        private DayOfWeek firstDayOfWeek;
+        private DateTime? effectiveDate;
+
         public TimeContext()
         {
             Culture = CultureInfo.CurrentCulture;
@@ -37,11 +44,48 @@ namespace ComponentArt.Win.DataVisualization.Common
             }
         }
 
-        public CultureInfo Culture { get; set; }
-        public FiscalOffset FiscalOffset { get; set; }
-        public DayOfWeek FirstDayOfWeek { get; set; }
-        public DateTime? EffectiveDate { get; set; }
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public CultureInfo Culture
+        {
+            get { return culture; }
+            set { culture = value; OnPropertyChanged("Culture"); }
+        }
+
+        public FiscalOffset FiscalOffset
+        {
+            get { return fiscalOffset; }
+            set { fiscalOffset = value; OnPropertyChanged("FiscalOffset"); }
+        }
+
+        public DayOfWeek FirstDayOfWeek
+        {
+            get { return firstDayOfWeek; }
+            set { firstDayOfWeek = value; OnPropertyChanged("FirstDayOfWeek"); }
+        }
+
+        public DateTime? EffectiveDate
+        {
+            get { return effectiveDate; }
+            set { effectiveDate = value; OnPropertyChanged("EffectiveDate"); }
+        }
+
         public Dictionary<TimeUnit, TimeLevel> LevelMap { get; private set; }
+
+        /// <summary>
+        /// The culture's calendar, which bounds the dates the context can name.
+        /// </summary>
+        public Calendar Calendar
+        {
+            get { return (Culture ?? CultureInfo.InvariantCulture).Calendar; }
+        }
+
+        private void OnPropertyChanged(string propertyName)
+        {
+            var handler = PropertyChanged;
+            if (handler != null)
+                handler(this, new PropertyChangedEventArgs(propertyName));
+        }
     }
 
     public class TimeLevel
@@ -156,5 +200,111 @@ namespace ComponentArt.Win.DataVisualization.Common
         public TimeUnit TimeUnit { get; private set; }
         public DateTime Start { get; private set; }
         public DateTime End { get; private set; }
+
+        public TimeSpan Length
+        {
+            get { return End - Start; }
+        }
+
+        /// <summary>
+        /// The node of unit Undefined that bounds this node's siblings; null for nodes made
+        /// outside a hierarchy, whose siblings are unbounded. A node of unit Undefined is its own
+        /// root.
+        /// </summary>
+        private TimeNode root;
+
+        private TimeNode Root
+        {
+            get { return root ?? (TimeUnit == TimeUnit.Undefined ? this : null); }
+        }
+
+        /// <summary>
+        /// The node spanning [start, end) that a hierarchy of periods hangs from.
+        /// </summary>
+        public static TimeNode CreateRootNode(TimeContext timeContext, DateTime start, DateTime end)
+        {
+            return new TimeNode(timeContext, TimeUnit.Undefined, start, end);
+        }
+
+        /// <summary>
+        /// The periods of the unit that overlap [start, end), at least one; for unit Undefined,
+        /// the root.
+        /// </summary>
+        public TimeNode[] GetNodes(TimeUnit timeUnit, DateTime start, DateTime end)
+        {
+            if (timeUnit == TimeUnit.Undefined)
+                return new[] { Root ?? this };
+            var nodes = TimeContext.LevelMap[timeUnit].GetNodes(TimeContext, start, end);
+            foreach (var node in nodes)
+                node.root = Root;
+            return nodes;
+        }
+
+        /// <summary>
+        /// The periods of the next finer unit (year, quarter, month, day, hour) that overlap this
+        /// node; null below hours.
+        /// </summary>
+        public TimeNode[] GetChildNodes()
+        {
+            TimeUnit childUnit = ChildUnit(TimeUnit);
+            if (childUnit == TimeUnit.Undefined)
+                return null;
+            return GetNodes(childUnit, Start, End);
+        }
+
+        public TimeNode GetFirstChildNode()
+        {
+            var children = GetChildNodes();
+            return children == null ? null : children[0];
+        }
+
+        /// <summary>
+        /// The next period of the same unit, or null when it starts at or after the root's end.
+        /// </summary>
+        public TimeNode GetNextSibling()
+        {
+            if (TimeUnit == TimeUnit.Undefined)
+                return null;
+            var level = TimeContext.LevelMap[TimeUnit];
+            DateTime start = End;
+            var root = Root;
+            if (root != null && start >= root.End)
+                return null;
+            return new TimeNode(TimeContext, TimeUnit, start, level.Next(TimeContext, start)) { root = root };
+        }
+
+        /// <summary>
+        /// The previous period of the same unit, or null when it ends at or before the root's start.
+        /// </summary>
+        public TimeNode GetPreviousSibling()
+        {
+            if (TimeUnit == TimeUnit.Undefined)
+                return null;
+            var level = TimeContext.LevelMap[TimeUnit];
+            DateTime end = Start;
+            var root = Root;
+            if (root != null && end <= root.Start)
+                return null;
+            return new TimeNode(TimeContext, TimeUnit, level.Floor(TimeContext, end.AddTicks(-1)), end) { root = root };
+        }
+
+        private static TimeUnit ChildUnit(TimeUnit timeUnit)
+        {
+            switch (timeUnit)
+            {
+                case TimeUnit.Undefined:
+                    return TimeUnit.Year;
+                case TimeUnit.Year:
+                    return TimeUnit.Quarter;
+                case TimeUnit.Quarter:
+                    return TimeUnit.Month;
+                case TimeUnit.Month:
+                case TimeUnit.Week:
+                    return TimeUnit.Day;
+                case TimeUnit.Day:
+                    return TimeUnit.Hour;
+            }
+            return TimeUnit.Undefined;
+        }
     }
 }

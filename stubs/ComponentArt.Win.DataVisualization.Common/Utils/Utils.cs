@@ -1,6 +1,7 @@
 /*
  * Stands in for ComponentArt's Utils helpers: TypeExt (type queries), DispatcherQueue (runs each
- * queued method once, later, on the dispatcher of the thread that queued it) and XmlDocumentExt
+ * queued method once, later, on the dispatcher of the thread that queued it; a waiting method can
+ * be dropped or looked for), DateTimeExt (a DateTime out of a boxed value) and XmlDocumentExt
  * (the WinRT-style NodeValue and GetXml calls over System.Xml).
  */
 using System;
@@ -65,6 +66,27 @@ namespace ComponentArt.Win.DataVisualization.Utils
             }
         }
 
+        /// <summary>
+        /// Drops a method still waiting to run.
+        /// </summary>
+        public void RemoveMethod(QueuedMethod method)
+        {
+            pending.Remove(method);
+        }
+
+        public bool IsQueued(QueuedMethod method)
+        {
+            return pending.Contains(method);
+        }
+
+        /// <summary>
+        /// Runs the method later on the same dispatcher, every time it is asked.
+        /// </summary>
+        public void InvokeMethod(QueuedMethod method)
+        {
+            dispatcher.BeginInvoke(DispatcherPriority.Background, method);
+        }
+
         private void Flush()
         {
             flushScheduled = false;
@@ -72,6 +94,27 @@ namespace ComponentArt.Win.DataVisualization.Utils
             pending.Clear();
             foreach (var method in methods)
                 method();
+        }
+    }
+
+    public static class DateTimeExt
+    {
+        /// <summary>
+        /// A boxed DateTime as it is, a DateTimeOffset's date and time, text read in the invariant
+        /// culture; null gives DateTime.MinValue.
+        /// </summary>
+        public static DateTime GetFrom(object value)
+        {
+            if (value == null)
+                return DateTime.MinValue;
+            if (value is DateTime)
+                return (DateTime)value;
+            if (value is DateTimeOffset)
+                return ((DateTimeOffset)value).DateTime;
+            var text = value as string;
+            if (text != null)
+                return DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+            return Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 

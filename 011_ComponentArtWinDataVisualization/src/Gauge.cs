@@ -1158,7 +1158,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 		/// </summary>
 		protected void BindChildren(Type childType, DependencyProperty childProperty, string propertyName, bool forceBinding = false)
 		{
-			foreach (UIElement child in Visual.SelectiveWalkVisualTreeBreadthFirst(this, element => childType.IsInstanceOfType(element)))
+			foreach (UIElement child in Utils.Visual.SelectiveWalkVisualTreeBreadthFirst(this, element => childType.IsInstanceOfType(element)))
 			{
 				if (forceBinding || !child.IsPropertySetOrHasBinding(childProperty))
 				{

@@ -121,7 +121,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             {
                 // Example: with a scale height of 40 and a Size of 0.5, Relative mode gives 20.
                 // Relative mode with no scale gives 0.
-                if (this.MappingMode != MappingMode.Relative)
+                if (this.MappingMode != PointerMappingMode.RelativeToScale)
                 {
                     return this.Size;
                 }

@@ -219,7 +219,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 					Color a;
 					Color b;
 
-					if (stops.MappingMode == ColorStopMappingMode.Value)
+					if (stops.MappingMode == ColorStopMappingMode.Absolute)
 					{
 						a = stops.GetColor(value - arcLength * invert);
 						b = stops.GetColor(value + arcLength * invert);
@@ -397,7 +397,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 			}
 
 			Color c;
-			if (stops.MappingMode == ColorStopMappingMode.Value)
+			if (stops.MappingMode == ColorStopMappingMode.Absolute)
 			{
 				c = stops.GetColor(value);
 			}
@@ -422,7 +422,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 				return Foreground;
 			}
 
-			if (stops.MappingMode == ColorStopMappingMode.Value)
+			if (stops.MappingMode == ColorStopMappingMode.Absolute)
 			{
 				return new SolidColorBrush(stops.GetColor(value));
 			}
@@ -489,7 +489,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 		{
 			// If we are using relative sizes,
 			// convert them to actual sizes during plotting.
-			if (MappingMode == TickMarkMappingMode.Relative)
+			if (MappingMode == TickMarkMappingMode.RelativeToScale)
 			{
 				RadialScale scale = Scale;
 				return scale == null ? 0 : scale.GetActualRadius(this) * value;

@@ -753,6 +753,9 @@ namespace Velrania.Server.Service
             builder.Register<ApiService>(c =>
             {
                 var config = new HttpSelfHostConfiguration(string.Format("http{0}://localhost:{1}", settings ["apiport_using_ssl"] == "true" ? "s" : "", int.Parse(ConfigurationManager.AppSettings ["apiport"])));
+                // Mono's WCF channel holds a pool thread for each pending receive; the default of 100 per
+                // processor starves the pool that the store and the handlers run on.
+                config.MaxConcurrentRequests = Environment.ProcessorCount;
                 config.DependencyResolver = new AutofacWebApiDependencyResolver(c.Resolve<ILifetimeScope>());
                 // The authentication handler is given the instance id as UTF-8 bytes.
                 config.MessageHandlers.Add(new AuthenticationHandler(Encoding.UTF8.GetBytes(SettingsUtil.INSTANCE_ID)));

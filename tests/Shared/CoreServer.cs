@@ -89,7 +89,8 @@ namespace Velrania.Server.Service.Tests
             Call(init, "ConfigureScheduler", Container.Resolve<IInstanceService>().Load(SettingsUtil.INSTANCE_ID));
             init.Startup();
 
-            var config = new HttpSelfHostConfiguration("http://localhost:" + settings["apiport"]);
+            // As RegisterComponents configures the API.
+            var config = new HttpSelfHostConfiguration("http://localhost:" + settings["apiport"]) { MaxConcurrentRequests = Environment.ProcessorCount };
             config.DependencyResolver = new AutofacWebApiDependencyResolver(Container);
             config.MessageHandlers.Add(new AuthenticationHandler(Encoding.UTF8.GetBytes(SettingsUtil.INSTANCE_ID)));
             _api = new ApiService(config);

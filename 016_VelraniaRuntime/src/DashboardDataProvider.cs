@@ -15,9 +15,9 @@ namespace Velrania.Runtime
     using ComponentArt.Win.DataVisualization.Common;
     using ComponentArt.Win.DataVisualization.Data;
     using ComponentArt.Win.DataVisualization.TimeNavigator;
+    using TimeRange = ComponentArt.Win.DataVisualization.Data.TimeRange;
     using ComponentArt.Win.DataVisualization.Utils;
     using Velrania.Data;
-    using Velrania.Runtime.FilterElements;
     using Parts;
     using System;
     using System.Collections.Generic;
@@ -725,7 +725,10 @@ namespace Velrania.Runtime
                     table = GenericTableSerializer.Deserialize(tableNode);
 
                     // Now try to desialize as a parameterized data table
-                    table = GenericTableReduced.Deserialize(tableNode, this);
+                    if (table == null)
+                    {
+                        table = GenericTableReduced.Deserialize(tableNode, this);
+                    }
 
                     if (table != null)
                     {
@@ -760,9 +763,9 @@ namespace Velrania.Runtime
                 // Sources are registered only after all have been read; every source in the
                 // dictionary is added to the engine, including any that were there before this
                 // call.
-                foreach (GenericTableSource gts in this.GenericTableSources)
+                foreach (GenericTableSource source in this.GenericTableSources)
                 {
-                    this.ComputingEngine.Add(gts);
+                    this.ComputingEngine.Add(source);
                 } 
             }
         }

@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Controls;
 
 using ComponentArt.Win.DataVisualization;
+using ComponentArt.Win.DataVisualization.Common;
 
 namespace Velrania.Runtime
 {

@@ -193,7 +193,7 @@ namespace Velrania.Runtime
 				// the mappings play no part for a URI target.
 				List<DashboardParameter> parameters = initiator.DataProvider.Dashboard.AllElements
 					.OfType<IProvideDashboardParameters>()
-					.SelectMany(o => o.GetDashboardParameters(recurse: true))
+					.SelectMany(o => o.GetDashboardParameters(includeInitiatorParameters: true))
 					.ToList();
 				string uri = this.FormatUri(this.TargetUri, parameters);
 				initiator.DataProvider.Dashboard.DrillThrough(uri);

@@ -7,20 +7,12 @@
  */
 using Velrania.Data;
 using System;
-using Velrania.Text;
 using System.Xml.Schema;
-using Velrania.VisualizationParts;
-using Velrania.Descriptor;
-using Velrania.Serialization;
-using Velrania.Composition;
 using System.Windows.Controls;
 using Velrania.ComputationParts;
 using ComponentArt.Win.DataVisualization.Charting;
-using ComponentArt.Win.DataVisualization.Utils.Thread;
-using ComponentArt.Win.DataVisualization.Charting.Primitives;
 using ComponentArt.Win.DataVisualization.Data;
 using Velrania.Parts;
-using ComponentArt.Win.DataVisualization.Charting.Styling;
 using ComponentArt.Win.DataVisualization;
 using System.Windows;
 using System.Collections.ObjectModel;

@@ -25,7 +25,6 @@ using ComponentArt.Win.DataVisualization.Data;
 using ComponentArt.Win.DataVisualization.TimeNavigator;
 using ComponentArt.Win.DataVisualization.Utils;
 using Velrania.Data;
-using Velrania.Mapping;
 using Velrania.Runtime;
 using Parts;
 

@@ -12,6 +12,7 @@ namespace ComponentArt.Win.DataVisualization.Common
     public enum ThemeVariant
     {
         Default,
+        Automatic = Default,
         Light,
         Dark
     }
@@ -72,6 +73,15 @@ namespace ComponentArt.Win.DataVisualization.Common
                 }
                 return defaultPalette;
             }
+        }
+
+        /// <summary>
+        /// The palette of a name: this stand-in knows the default palette only, so any other name
+        /// gives null and the control falls back to the default.
+        /// </summary>
+        public static Palette GetPalette(string name)
+        {
+            return string.Equals(name, "Default", System.StringComparison.OrdinalIgnoreCase) ? Default : null;
         }
 
         /// <summary>

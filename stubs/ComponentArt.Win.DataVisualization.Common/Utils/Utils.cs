@@ -117,7 +117,10 @@ namespace ComponentArt.Win.DataVisualization.Utils
             return Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
+}
 
+namespace ComponentArt.Win.DataVisualization.Common
+{
     public static class XmlDocumentExt
     {
         public static object NodeValue(this XmlNode node)

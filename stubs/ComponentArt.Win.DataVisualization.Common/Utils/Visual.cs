@@ -1,6 +1,7 @@
 /*
- * Stands in for ComponentArt's visual tree helpers: SelectiveWalkVisualTreeBreadthFirst visits
- * the elements below a root, level by level, and yields those the predicate accepts.
+ * Stands in for ComponentArt's visual tree helpers: WalkVisualTreeBreadthFirst visits the elements
+ * below a root, level by level; SelectiveWalkVisualTreeBreadthFirst yields those the predicate
+ * accepts.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,14 @@ namespace ComponentArt.Win.DataVisualization.Utils
 {
     public static class Visual
     {
+        /// <summary>
+        /// Every element below a root, level by level.
+        /// </summary>
+        public static IEnumerable<DependencyObject> WalkVisualTreeBreadthFirst(this DependencyObject root)
+        {
+            return SelectiveWalkVisualTreeBreadthFirst(root, o => true);
+        }
+
         public static IEnumerable<DependencyObject> SelectiveWalkVisualTreeBreadthFirst(DependencyObject root, Func<DependencyObject, bool> predicate)
         {
             var queue = new Queue<DependencyObject>();

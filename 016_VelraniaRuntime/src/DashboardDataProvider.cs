@@ -456,7 +456,7 @@ namespace Velrania.Runtime
                 this.GenericTables.Remove(currentT);
             }
 
-            this.AddGenericTable(t);            
+            this.AddGenericTable(newT);
         }
 
         public void RefreshData()

@@ -20,7 +20,6 @@ using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Utils;
 using ComponentArt.Win.DataVisualization.Data;
 
-using Velrania.ComputationEngine;
 using Velrania.Runtime;
 
 using Parts;

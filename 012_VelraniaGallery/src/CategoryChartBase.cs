@@ -16,8 +16,6 @@ using ComponentArt.Win.DataVisualization.Mapping;
 using ComponentArt.Win.DataVisualization.Charting;
 using ComponentArt.Win.DataVisualization.DataGrids;
 using ComponentArt.Win.DataVisualization.Gauges;
-using ComponentArt.Win.DataVisualization.Charting.ComponentModel;
-using ComponentArt.Win.DataVisualization.Charting.Primitives;
 using ComponentArt.Win.DataVisualization.Utils;
 using ComponentArt.Win.DataVisualization.Data;
 using Velrania.Runtime;

@@ -19,7 +19,6 @@ using System.Windows.Media;
 using ComponentArt.Win.DataVisualization;
 using ComponentArt.Win.DataVisualization.Charting;
 using ComponentArt.Win.DataVisualization.Common;
-using ComponentArt.Win.DataVisualization.VisualElements;
 using ComponentArt.Win.DataVisualization.Utils;
 using ComponentArt.Win.DataVisualization.Data;
 

@@ -25,6 +25,7 @@ using ComponentArt.Win.DataVisualization.Mapping;
 using ComponentArt.Win.DataVisualization.Gauges;
 using ComponentArt.Win.DataVisualization.TimeNavigator;
 using ComponentArt.Win.DataVisualization.DataGrids;
+using TimeRange = ComponentArt.Win.DataVisualization.Data.TimeRange;
 
 using Velrania.Runtime;
 using Velrania.Parts;

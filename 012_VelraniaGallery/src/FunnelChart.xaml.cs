@@ -23,7 +23,7 @@ using Velrania.Runtime;
 
 namespace Velrania.Gallery
 {
-public sealed partial class FunnelChart : GalleryElement, Parts.ICanEvaluate
+public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEvaluate
     {
         /// <summary>
         /// These Ids name the schema items, and MainSeriesId also links the series descriptor to

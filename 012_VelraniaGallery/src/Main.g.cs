@@ -5,7 +5,7 @@ namespace Velrania.Gallery {
     
     [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1812:AvoidUninstantiatedInternalClasses")]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-    public sealed partial class ComparisonTotalsChart : Velrania.Gallery.TotalsChartBase, System.Windows.Markup.IComponentConnector, Parts.ICanEvaluate {
+    public sealed partial class ComparisonTotalsChart : Velrania.Gallery.TotalsChartBase, System.Windows.Markup.IComponentConnector, global::Parts.ICanEvaluate {
         
         internal Velrania.Gallery.NoDataControl NoData;
         

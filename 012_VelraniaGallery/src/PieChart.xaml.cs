@@ -19,7 +19,6 @@ using System.Windows.Markup;
 using ComponentArt.Win.DataVisualization.Charting;
 using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Data;
-using ComponentArt.Win.DataVisualization.Primitives;
 using ComponentArt.Win.DataVisualization.Utils;
 using Velrania.Runtime;
 using Parts;

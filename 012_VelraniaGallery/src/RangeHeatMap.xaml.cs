@@ -18,7 +18,6 @@ using Velrania.Runtime;
 using ComponentArt.Win.DataVisualization.Data;
 using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Mapping;
-using Velrania.Serialization;
 using System.Xml;
 
 namespace Velrania.Gallery

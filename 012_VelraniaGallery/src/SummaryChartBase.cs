@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using ComponentArt.Win.DataVisualization.Charting;
-using ComponentArt.Win.DataVisualization.Charting.DataAdapters;
 using ComponentArt.Win.DataVisualization.Gauges;
 using ComponentArt.Win.DataVisualization.Utils;
 using Velrania.Runtime;

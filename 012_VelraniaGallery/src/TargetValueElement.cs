@@ -261,7 +261,7 @@ namespace Velrania.Gallery
         private void UpdateDeltaIndicatorControls()
         {
             // A null Content yields no indicators, so nothing is changed.
-            var deltaIndicators = GetChildElements<DeltaIndicator>((UIElement)Content);
+            var deltaIndicators = GetChildElements<ComponentArt.Win.DataVisualization.Common.DeltaIndicator>((UIElement)Content);
                 
             foreach (var deltaIndicator in deltaIndicators)
             {
@@ -275,7 +275,7 @@ namespace Velrania.Gallery
         /// Value clears FormatPercent and leaves PercentageFormat as it was. Any value not listed
         /// leaves the indicator unchanged.
         /// </summary>
-        protected virtual void UpdateDeltaIndicatorControl(DeltaIndicator deltaIndicator)
+        protected virtual void UpdateDeltaIndicatorControl(ComponentArt.Win.DataVisualization.Common.DeltaIndicator deltaIndicator)
         {
             switch (DeltaFormat)
             {

@@ -23,14 +23,6 @@ using ComponentArt.Win.DataVisualization.Utils;
 using ComponentArt.Win.DataVisualization.Charting;
 using ComponentArt.Win.DataVisualization.Data;
 using Velrania.Runtime;
-using Velrania.Runtime.ModelBasedUIUtils;
-using Velrania.Runtime.Presentation;
-using Velrania.Runtime.Value;
-using Velrania.Runtime.Expression;
-using Velrania.Runtime.Definition;
-using Velrania.Runtime.Elements;
-using Velrania.Runtime.ComputationParts.Interfaces;
-using Velrania.ComputationParts.Comparisons;
 using Parts;
 
 namespace Velrania.Gallery

@@ -20,7 +20,6 @@ using System.Xml;
 using Velrania.Runtime;
 using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Data;
-using ComponentArt.Win.DataVisualization.Charting.DataAdapters;
 using ComponentArt.Win.DataVisualization.Utils;
 
 namespace Velrania.Gallery

@@ -36,6 +36,22 @@ namespace Velrania.Rendering.Common
         /// <summary>
         /// REST requests
         /// </summary>
-        REST
+        REST,
+
+        /// <summary>
+        /// A PDF written to a file, asked for outside a web request
+        /// </summary>
+        PdfFile,
+
+        // The names the rendering server, service and viewer read, each standing for the mode above it serves.
+        Html5 = HTML5,
+        DynamicHtml = HTML5,
+        RendererOnly = HTML5,
+        Image = IMAGE,
+        ImageNoJs = IMAGE,
+        RenderBothToFiles = IMAGE,
+        ImageRaw = IMAGERAW,
+        NoJs = NOJS,
+        StaticHtml = NOJS
     }
 }

@@ -7,7 +7,6 @@ using ComponentArt.Win.DataVisualization.Charting;
 using Velrania.Runtime;
 using System.Windows.Interop;
 using Enyim.Caching.Memcached;
-using Velrania.Caching;
 
 namespace Velrania.Rendering.Common
 {

@@ -6,7 +6,6 @@ using System;
 
 using ComponentArt.Win.DataVisualization.Charting;
 using ComponentArt.Win.DataVisualization;
-using ComponentArt.Charting;
 using System.Windows;
 
 namespace Velrania.Rendering.Common

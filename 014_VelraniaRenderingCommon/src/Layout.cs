@@ -10,6 +10,12 @@ namespace Velrania.Rendering.Common
     {
         Auto = 0,
         Master = 1,
-        Phone = 2
+        Phone = 2,
+
+        // The names the viewer, service and rendering server read: a new request picks its layout by
+        // orientation; thumbnails and the whole dashboard use the master layout.
+        New = Auto,
+        ScaleToFit = Master,
+        dashboard = Master
     }
 }

@@ -21,7 +21,6 @@ using System.Threading;
 using System.IO.IsolatedStorage;
 using ComponentArt.Html5.DataVisualization;
 using System.Text.RegularExpressions;
-using Velrania.Caching;
 using System.Windows.Interop;
 using NLog;
 using System.Windows.Media.Effects;
@@ -39,7 +38,7 @@ namespace Velrania.Rendering.Common
         /// <summary>
         /// Shared by every instance; both progress messages in Wait go to the Viewer logger.
         /// </summary>
-        internal static Logger logger = LogManager.GetLogger("Viewer");
+        internal static Logger logger = NLog.LogManager.GetLogger("Viewer");
         private double width;
         private double height;
         private string xamlFileName;

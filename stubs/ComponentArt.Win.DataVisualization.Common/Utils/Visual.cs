@@ -10,7 +10,7 @@ using System.Windows.Media;
 
 namespace ComponentArt.Win.DataVisualization.Utils
 {
-    public static class Visual
+    public static partial class Visual
     {
         /// <summary>
         /// Every element below a root, level by level.

@@ -476,7 +476,7 @@ namespace ComponentArt.Html5.DataVisualization
             // The position is computed from the border itself against the root canvas. Sizes are
             // appended with plain double formatting instead of GetDoubleString, so they keep full
             // precision.
-            Point p = Visual.PositionRelativeTo(b, c);
+            Point p = ComponentArt.Win.DataVisualization.Utils.Visual.PositionRelativeTo(b, c);
 
             if (b.Background != null)
             {

@@ -150,9 +150,9 @@ namespace Velrania.Gallery
                     {
                         Id = "Keys",
                         //+ any inputs will do here, but make sure the Kind is restricted
-                        InputTableType = InputTableKind.InputRow,
-                        InputFieldType = (InputColumnKind.WebRegionText | InputColumnKind.WebState),
-                        InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = (InputColumnKind.StringField | InputColumnKind.StringField),
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AggregationRule = AggregationKind.None,
                         AvailableAggregationRules = AggregationKind.None,
                         //+ this is extra information that helps us provide a default databinding for the newly inserted element.
@@ -164,9 +164,9 @@ namespace Velrania.Gallery
                     {
                         Id = "Values",
                         //+ any inputs will do here, but make sure the Kind is restricted
-                        InputTableType = InputTableKind.InputRow,
-                        InputFieldType = InputColumnKind.Numeric,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = InputColumnKind.NumericField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         Input = SimulatedDataManager.SimulatedGeographyTableValue,
                         AggregationRule = AggregationKind.Sum,
                         AvailableAggregationRules = AggregationKind.All ^ AggregationKind.None,

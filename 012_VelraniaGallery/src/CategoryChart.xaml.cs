@@ -115,7 +115,7 @@ namespace Velrania.Gallery {
                 return;
             }
             
-            InputTableKind tableKind =  InputTableKind.Dataset;
+            InputTableKind tableKind =  InputTableKind.AnyTable;
             
             if (!schemaObjectsBuilt) {
                 
@@ -128,8 +128,8 @@ namespace Velrania.Gallery {
                 {
                     Id = XCoordinateId,
                     InputTableType = tableKind,
-                    InputFieldType = InputColumnKind.Category,
-                    InputColumnCollectionKind = InputColumnCollectionKind.SingleInput, //  only 1 category field
+                    InputFieldType = InputColumnKind.StringField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, //  only 1 category field
                     AggregationRule = AggregationKind.None,       
                     AvailableAggregationRules = AggregationKind.None, // none needed
                     Input = SimulatedDataManager.SimulatedCategoryTableRegion,
@@ -142,14 +142,14 @@ namespace Velrania.Gallery {
                     Id = MainSeriesId,
                     SharesTableWithLeadingItem = true,
                     InputTableType =  tableKind,
-                    InputFieldType = InputColumnKind.Measure, 
-                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleInput, // handles 1 field as well
+                    InputFieldType = InputColumnKind.NumericField, 
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn, // handles 1 field as well
                     Input = SimulatedDataManager.SimulatedCategoryTableSales + "," + SimulatedDataManager.SimulatedCategoryTableSales2,
                                         
                     AggregationRule = AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Sum | AggregationKind.SampleCount | 
+                    AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Count | 
                         AggregationKind.Avg | AggregationKind.Max | AggregationKind.Min | 
-                        AggregationKind.PopDev | AggregationKind.SampleDev,
+                        AggregationKind.None | AggregationKind.None,
                     Description = "Main Series"
                 };
 
@@ -158,8 +158,8 @@ namespace Velrania.Gallery {
                 // rules, Sum is the only rule.
                 sortingItem = new DashboardElementSchemaItem {
                      Id = SortingItemId,
-                     InputColumnCollectionKind = InputColumnCollectionKind.MultipleInput, // handles 1 field as well
-                     InputFieldType = InputColumnKind.Measure,   
+                     InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn, // handles 1 field as well
+                     InputFieldType = InputColumnKind.NumericField,   
                      InputTableType =  tableKind,                    
                     SharesTableWithLeadingItem = true,
                     Input = mainSeriesItem.Input,
@@ -228,7 +228,7 @@ namespace Velrania.Gallery {
                 return;
             }
             
-            if (chart.RuntimeMode == RuntimeMode.Normal)
+            if (chart.RuntimeMode == RuntimeMode.Running)
             {
                 chart.Refresh();
             }
@@ -260,7 +260,7 @@ namespace Velrania.Gallery {
                 return;
             }
             
-            if (chart.RuntimeMode == RuntimeMode.Normal)
+            if (chart.RuntimeMode == RuntimeMode.Running)
             {
                 chart.Refresh();
             }
@@ -480,7 +480,7 @@ namespace Velrania.Gallery {
             if (toHide) {
                 // In Normal mode with empty data this returns without touching visibility, so the
                 // chart keeps its current visibility and the notice stays as it was.
-                if (RuntimeMode == RuntimeMode.Normal) {
+                if (RuntimeMode == RuntimeMode.Running) {
                     return;
                 }
                 NoData.Visibility = inputEverDefined ? Visibility.Visible : Visibility.Collapsed;
@@ -535,7 +535,7 @@ namespace Velrania.Gallery {
             }
             
             FormFactor = (e as FormFactorChangedEventArgs).NewFormFactor;
-            CurrentXYChart = Utils.GetFirstDescendantOfType(FormFactor.Content as  DependencyObject, typeof(XYChart)) as XYChart;
+            CurrentXYChart = Velrania.Runtime.Utils.GetFirstDescendantOfType(FormFactor.Content as  DependencyObject, typeof(XYChart)) as XYChart;
             needLegendRefresh = true;
             
             Refresh();

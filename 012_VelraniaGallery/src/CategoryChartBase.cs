@@ -68,7 +68,7 @@ namespace Velrania.Gallery
             // running interactively, because the format is copied into each sub-series only when
             // it is created.
             chart.ViewModel.NumberFormat = (NumberFormat)e.NewValue;
-            if (chart.RuntimeMode == RuntimeMode.Interactive)
+            if (chart.RuntimeMode == RuntimeMode.Running)
             {
                 chart.needsSeriesRebuilding = true;
                 chart.Refresh();
@@ -99,7 +99,7 @@ namespace Velrania.Gallery
             // The schema is rebuilt in every runtime mode; reconnecting and refreshing happen only
             // in interactive mode.
             chart.PopulateGESchema();
-            if (chart.RuntimeMode == RuntimeMode.Interactive)
+            if (chart.RuntimeMode == RuntimeMode.Running)
             {
                 chart.ConnectToDataProvider();
                 chart.Refresh();
@@ -123,7 +123,7 @@ namespace Velrania.Gallery
             CategoryChartBase c = (CategoryChartBase)o;
             // Like NumberFormat, this only marks the series for rebuilding and refreshes, and does
             // nothing outside interactive mode.
-            if (c.RuntimeMode == RuntimeMode.Interactive)
+            if (c.RuntimeMode == RuntimeMode.Running)
             {
                 c.needsSeriesRebuilding = true;
                 c.Refresh();
@@ -256,7 +256,7 @@ namespace Velrania.Gallery
         {
             // Treated like a number format change: flag a rebuild and refresh, only in interactive
             // mode.
-            if (RuntimeMode == RuntimeMode.Interactive)
+            if (RuntimeMode == RuntimeMode.Running)
             {
                 needsSeriesRebuilding = true;
                 Refresh();
@@ -317,13 +317,13 @@ namespace Velrania.Gallery
         #endregion Design-time support
 
         // select data point: Parameter-SelectedDataPoint
-        DashboardParameter selectedDataPointPar = new DashboardParameter("SelectedDataPoint", GenericTableParameterKind.Input, "", "");
+        DashboardParameter selectedDataPointPar = new DashboardParameter("SelectedDataPoint", GenericTableParameterKind.String, "", "");
 
         /// <summary>
         /// Both parameters are created once per element and reused; GetDashboardParameters rewrites
         /// their owner fields on each call.
         /// </summary>
-        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", GenericTableParameterKind.Input, "", "");
+        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", GenericTableParameterKind.String, "", "");
 
         public override System.Collections.Generic.IEnumerable<DashboardParameter> GetDashboardParameters(bool includeInitiatorParameters)
         {

@@ -61,7 +61,7 @@ namespace Velrania.Gallery
     /// </summary>
     public static readonly DependencyProperty ValueOrientationProperty =
         DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(CategoryWaterfallChart),
-        new PropertyMetadata(ValueOrientation.Horizontal, new PropertyChangedCallback(OnValueOrientationChanged)));
+        new PropertyMetadata(ValueOrientation.Standard, new PropertyChangedCallback(OnValueOrientationChanged)));
 
     /// <summary>
     /// Label of the closing total column, defaulting to "Total".
@@ -142,20 +142,20 @@ namespace Velrania.Gallery
       if (this.IsDisposed || this.DataProvider == null)
         return;
 
-      const InputTableKind tableKind = InputTableKind.CategoryRegion;
+      const InputTableKind tableKind = InputTableKind.CategorialTable;
 
       if (!schemaObjectsBuilt)
       {
         mainSeriesDescriptor = new SeriesDescriptor() { SeriesSchemaItemId = MainSeriesId };
 
         xCoordinateItem = new DashboardElementSchemaItem() { Id = XCoordinateId, InputTableType = tableKind,
-          InputFieldType = InputColumnKind.CategoryField, InputColumnCollectionKind = InputColumnCollectionKind.Named, AggregationRule = AggregationKind.None,
+          InputFieldType = InputColumnKind.StringField, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, AggregationRule = AggregationKind.None,
           AvailableAggregationRules = AggregationKind.None, Input = this.SimulatedDataManager.SimulatedCategoryTableRegion,
           Description = "Category Coordinate" };
 
         mainSeriesItem = new DashboardElementSchemaItem() { Id = MainSeriesId, SharesTableWithLeadingItem = true, InputTableType = tableKind, 
-          InputFieldType = InputColumnKind.MeasureField, InputColumnCollectionKind = InputColumnCollectionKind.Named, Input = this.SimulatedDataManager.SimulatedCategoryTableSales,
-          AggregationRule = AggregationKind.Sum, AvailableAggregationRules = AggregationKind.CommonAggregatorSet, 
+          InputFieldType = InputColumnKind.NumericField, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, Input = this.SimulatedDataManager.SimulatedCategoryTableSales,
+          AggregationRule = AggregationKind.Sum, AvailableAggregationRules = AggregationKind.All, 
           Description = "Main Series"};
 
         schemaObjectsBuilt = true;
@@ -176,8 +176,8 @@ namespace Velrania.Gallery
         {
           // Created lazily and kept afterwards; it reads the same input table as the main series
           // and is always summed.
-          sortingItem = new DashboardElementSchemaItem() { Id = SortingItemId, InputColumnCollectionKind = InputColumnCollectionKind.Indexed,
-            InputFieldType = InputColumnKind.MeasureField, InputTableType = tableKind, SharesTableWithLeadingItem = true, Input = mainSeriesItem.Input, AggregationRule = AggregationKind.Sum,
+          sortingItem = new DashboardElementSchemaItem() { Id = SortingItemId, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
+            InputFieldType = InputColumnKind.NumericField, InputTableType = tableKind, SharesTableWithLeadingItem = true, Input = mainSeriesItem.Input, AggregationRule = AggregationKind.Sum,
             AvailableAggregationRules = AggregationKind.None, 
             Description = "Sort by total value of fields"};
         }
@@ -214,7 +214,7 @@ namespace Velrania.Gallery
     private static void OnTypeOfInputDataChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
     {
         CategoryWaterfallChart That = (CategoryWaterfallChart)o;
-        if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.User)
+        if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.Running)
         {
             That.Refresh();
         }
@@ -230,7 +230,7 @@ namespace Velrania.Gallery
     private static void OnValueOrientationChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
     {
       CategoryWaterfallChart That = (CategoryWaterfallChart)o;
-      if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.User)
+      if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.Running)
       {
         That.Refresh();
       }
@@ -246,7 +246,7 @@ namespace Velrania.Gallery
     private static void OnLastColumnLabelChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
     {
       CategoryWaterfallChart That = (CategoryWaterfallChart)o;
-      if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.User)
+      if (That.RuntimeMode == global::Velrania.Runtime.RuntimeMode.Running)
       {
         That.Refresh();
       }
@@ -313,7 +313,7 @@ namespace Velrania.Gallery
 
         DashboardStyle dashboardStyle = this.DashboardStyle;
         Brush positiveValueBrush = dashboardStyle.PositiveValueBrush;
-        Palette palette = dashboardStyle.Palette;
+        Palette palette = dashboardStyle.Palette is string ? Palette.GetPalette((string)dashboardStyle.Palette) : (Palette)dashboardStyle.Palette;
         // find out which is positive, and which is negative colored
         ColorTable gaugeStops = palette.GaugesStops;
         // Neutral colour, used for the first bar and the closing total column.
@@ -323,7 +323,7 @@ namespace Velrania.Gallery
         string positiveColor = ColorExt.ToString(gaugeStops[0]);
         string negativeColor = ColorExt.ToString(gaugeStops[2]);
         // switch to the other convention if the orientation is inverted
-        if (ValueOrientation == ValueOrientation.Vertical)
+        if (ValueOrientation == ValueOrientation.Reversed)
         {
             string t = positiveColor;
             positiveColor = negativeColor;
@@ -548,7 +548,7 @@ namespace Velrania.Gallery
         if (toHide)
         {
           // In User runtime mode the current visibility is left as it is when there is no data.
-          if (RuntimeMode == global::Velrania.Runtime.RuntimeMode.User)
+          if (RuntimeMode == global::Velrania.Runtime.RuntimeMode.Running)
             return;
           NoData.Visibility = inputEverDefined ? Visibility.Visible : Visibility.Collapsed;
           mffcc.Visibility = Visibility.Collapsed;

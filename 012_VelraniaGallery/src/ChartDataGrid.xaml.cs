@@ -41,10 +41,10 @@ namespace Velrania.Gallery
 
             Schema.Add(new DashboardElementSchemaItem
             {
-                Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.Derived,
+                Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                 Input = SimulatedDataManager.SimulatedChartGridTableName,
-                InputTableType = InputTableKind.Derived,
-                AggregationRule = AggregationKind.SUM,
+                InputTableType = InputTableKind.AnyTable,
+                AggregationRule = AggregationKind.Sum,
                 AvailableAggregationRules = AggregationKind.None,
                 Description = "Data for the Grid View"
                           
@@ -52,11 +52,11 @@ namespace Velrania.Gallery
 
             Schema.Add(new DashboardElementSchemaItem
             {
-                Id = "ChartData", InputColumnCollectionKind = InputColumnCollectionKind.Derived,
+                Id = "ChartData", InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                 Input = SimulatedDataManager.SimulatedTableName,
-                InputTableType = InputTableKind.Derived,
+                InputTableType = InputTableKind.AnyTable,
                 AvailableAggregationRules = AggregationKind.None,
-                AggregationRule = AggregationKind.SUM
+                AggregationRule = AggregationKind.Sum
                 ,
                 Description = "Reference Data for Chart Visualizations"
             });
@@ -69,8 +69,8 @@ namespace Velrania.Gallery
                     aggregateFieldSchemaItem = new DashboardElementSchemaItem
                     {
                         Id = "AggregationField",
-                        InputColumnCollectionKind = InputColumnCollectionKind.Lookup, InputFieldType = InputColumnKind.String,
-                        InputTableType = InputTableKind.Derived,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, InputFieldType = InputColumnKind.StringField,
+                        InputTableType = InputTableKind.AnyTable,
                         AvailableAggregationRules = AggregationKind.None,
                         AggregationRule = AggregationKind.None,
                         Input = SimulatedDataManager.SimulatedTableName,

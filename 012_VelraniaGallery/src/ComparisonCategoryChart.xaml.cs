@@ -62,7 +62,7 @@ namespace Velrania.Gallery
         {
             var ch = (ComparisonCategoryChart)o;
             if (ch.IsDisposed) { return;}
-            if (ch.RuntimeMode == RuntimeMode.View)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -88,7 +88,7 @@ namespace Velrania.Gallery
         {
             ComparisonCategoryChart ch = (ComparisonCategoryChart)o;
             if (ch.IsDisposed) { return; }
-            if (ch.RuntimeMode == RuntimeMode.View)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -120,7 +120,7 @@ namespace Velrania.Gallery
         {
             var ch = (ComparisonCategoryChart)o;
             if (ch.IsDisposed) { return; }
-            if (ch.RuntimeMode == RuntimeMode.View)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -219,7 +219,7 @@ namespace Velrania.Gallery
         {
             if (IsDisposed || DataProvider == null) { return; }
 
-            const InputTableKind TableKind = InputTableKind.CategoryTable;
+            const InputTableKind TableKind = InputTableKind.CategorialTable;
 
             if (!schemaObjectsBuilt)
             {
@@ -244,8 +244,8 @@ namespace Velrania.Gallery
                 xCoordinateItem = new DashboardElementSchemaItem
                 {
                     Id = XCoordinateId,
-                    InputColumnCollectionKind = InputColumnCollectionKind.SingleField,
-                    InputFieldType = InputColumnKind.CategoryField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
+                    InputFieldType = InputColumnKind.StringField,
                     InputTableType = TableKind,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                     AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
@@ -258,26 +258,26 @@ namespace Velrania.Gallery
                 mainSeriesItem = new DashboardElementSchemaItem
                 {
                     Id = MainSeriesId,
-                    InputColumnCollectionKind = InputColumnCollectionKind.RepeatableField,
-                    InputFieldType = InputColumnKind.InformationField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
+                    InputFieldType = InputColumnKind.StringField,
                     InputTableType = TableKind,
                     SharesTableWithLeadingItem = true,
                     Input = SimulatedDataManager.SimulatedCategoryTableSales + "," + SimulatedDataManager.SimulatedCategoryTableSales2,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.CountDistinct | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.Variance | AggregationKind.VariancePopulation,
+                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.Count | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.None | AggregationKind.None,
                     Description = "Main Series"
                 };
 
                 comparisonSeriesItem = new DashboardElementSchemaItem
                 {
                     Id = ComparisonSeriesId,
-                    InputColumnCollectionKind = InputColumnCollectionKind.RepeatableField,
-                    InputFieldType = InputColumnKind.InformationField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
+                    InputFieldType = InputColumnKind.StringField,
                     InputTableType = TableKind,
                     SharesTableWithLeadingItem = true,
                     Input = SimulatedDataManager.SimulatedCategoryTableTarget + "," + SimulatedDataManager.SimulatedCategoryTableTarget2,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.CountDistinct | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.Variance | AggregationKind.VariancePopulation,
+                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.Count | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.None | AggregationKind.None,
                     Description = "Comparison series"
                 };
 
@@ -286,8 +286,8 @@ namespace Velrania.Gallery
                 sortingItem = new DashboardElementSchemaItem
                 {
                     Id = SortingItemId,
-                    InputColumnCollectionKind = InputColumnCollectionKind.RepeatableField,
-                    InputFieldType = InputColumnKind.InformationField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
+                    InputFieldType = InputColumnKind.StringField,
                     InputTableType = TableKind,
                     SharesTableWithLeadingItem = true,
                     Input = mainSeriesItem.Input,
@@ -331,7 +331,7 @@ namespace Velrania.Gallery
 
             FormFactor = ((FormFactorChangedEventArgs)e).NewFormFactor;
 
-            CurrentXYChart = Utils.GetFirstDescendantOfType(FormFactor.Content as DependencyObject, typeof(XYChart)) as XYChart;
+            CurrentXYChart = Velrania.Runtime.Utils.GetFirstDescendantOfType(FormFactor.Content as DependencyObject, typeof(XYChart)) as XYChart;
 
             needLegendRefresh = true;
             Refresh();
@@ -584,7 +584,7 @@ namespace Velrania.Gallery
             {
                 if (toHide)
                 {
-                    if (RuntimeMode != RuntimeMode.View)
+                    if (RuntimeMode != RuntimeMode.Running)
                     {
                         NoData.Visibility = inputEverDefined ? Visibility.Visible : Visibility.Collapsed;
 

@@ -80,7 +80,7 @@ namespace Velrania.Gallery
             ComparisonTimeChart comparisonTimeChart = (ComparisonTimeChart)o;
             if (comparisonTimeChart.IsDisposed) return;
             comparisonTimeChart.SetVizualization();
-            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Runtime) comparisonTimeChart.Refresh();
+            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Running) comparisonTimeChart.Refresh();
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace Velrania.Gallery
         {
             ComparisonTimeChart comparisonTimeChart = (ComparisonTimeChart)o;
             if (comparisonTimeChart.IsDisposed) return;
-            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Runtime) comparisonTimeChart.Refresh();
+            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Running) comparisonTimeChart.Refresh();
         }
         /// <summary>
         /// Direction in which values grow on the chart; it is mirrored into ViewModel, where the
@@ -129,7 +129,7 @@ namespace Velrania.Gallery
             ComparisonTimeChart comparisonTimeChart = (ComparisonTimeChart)d;
             if (comparisonTimeChart.IsDisposed) return;
             comparisonTimeChart.ViewModel.ValueDirection = (ValueOrientation)e.NewValue;
-            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Runtime) comparisonTimeChart.Refresh();
+            if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Running) comparisonTimeChart.Refresh();
         }
 
         public FormatType DeltastripFormatType
@@ -290,7 +290,7 @@ namespace Velrania.Gallery
         /// </summary>
         private void ThisXYChart_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (this.RuntimeMode == RuntimeMode.Runtime)
+            if (this.RuntimeMode == RuntimeMode.Running)
             {
                 this.needsSeriesRebuilding = true;
                 this.Refresh();
@@ -386,11 +386,11 @@ namespace Velrania.Gallery
             ValueExpression chartUnitVE;
             // SameAsTable takes the global time unit when the main item uses the date coordinate;
             // otherwise it takes the unit of the item's filtered table.
-            if (ChartUnit == ChartTimeUnit.SameAsTable)
+            if (ChartUnit == ChartTimeUnit.Auto)
             {
                 chartUnitVE = mainSeriesItem.UsesDateCoordinate
                     ? Velrania.ComputationParts.Velrania.ComputingPart.SpecialExpression.GlobalTimeUnit()
-                    : Functions.TimeUnitFromTable.Expression(mainSeriesItem.FilteredTableVE());
+                    : Functions.TimeUnitFromTable.Expression(mainSeriesItem.FilteredTableVE(false));
             }
             else
             {
@@ -405,7 +405,7 @@ namespace Velrania.Gallery
             var nonDefaultNav = mainSeriesItem.UsesDefaultTimeNavFilter == false;
             var timeRangeVE = nonDefaultNav
                 ? Functions.TimeRangeFromTable.Expression(
-                    mainSeriesItem.FilteredTableVE())
+                    mainSeriesItem.FilteredTableVE(false))
                 : Velrania.ComputationParts.Velrania.ComputingPart.SpecialExpression.GlobalTimeRange();
 
             // Dynamic series: each value field is split into series by the first field of its
@@ -419,7 +419,7 @@ namespace Velrania.Gallery
             {
                 // Static series with SameAsTable use the item's own unit and range, so no range or
                 // unit expression is passed.
-                if (ChartUnit == ChartTimeUnit.SameAsTable)
+                if (ChartUnit == ChartTimeUnit.Auto)
                 {
                     DefineInputProperty("MainDataSource", Schema["MainSeries"].TimeVariablesValuesByTimeUnitVE());
                     DefineInputProperty("CompDataSource", Schema["ComparisonSeries"].TimeVariablesValuesByTimeUnitVE());
@@ -477,7 +477,7 @@ namespace Velrania.Gallery
 
             if (this.refreshScheduled == false)
             {
-                if (this.RuntimeMode == RuntimeMode.Runtime)
+                if (this.RuntimeMode == RuntimeMode.Running)
                 {
                     this.needsSeriesRebuilding = true;
                 }
@@ -611,7 +611,7 @@ namespace Velrania.Gallery
                     GetChart().TimeContext = this.ComputingEngine.GlobalTimeContext;
                     // Main, with sub-series
                     SeriesDescriptor sd = this.SeriesDescriptors[0]; // main
-                    CompositeSeries series = this.CreateCompositeSeries(MainDataSource, sd.SeriesStyle, sd.CompositionKind);
+                    CompositeSeries series = this.CreateCompositeSeries(MainDataSource, sd.SeriesStyle, sd.CompositionKind, true, 0);
                     if (series == null)
                     {
                         // Returning here leaves the main area empty and skips the delta strip and
@@ -678,7 +678,7 @@ namespace Velrania.Gallery
 
             if (toHide)
             {
-                if (this.RuntimeMode == RuntimeMode.Runtime)
+                if (this.RuntimeMode == RuntimeMode.Running)
                 {
                     return;
                 }
@@ -791,12 +791,12 @@ namespace Velrania.Gallery
                     {
                         Id = "MainSeries",
                         Input = SimulatedDataManager.SimulatedTimeTableValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Numeric,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.NumericField,
                         UsesDateCoordinate = true,
                         AggregationRule = AggregationKind.Sum,
-                        AvailableAggregationRules = AggregationKind.NumericRuleFlags,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Multiple,
+                        AvailableAggregationRules = AggregationKind.All,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                         Description = "Main Series"
                     };
 
@@ -804,11 +804,11 @@ namespace Velrania.Gallery
                     {
                         Id = "ComparisonSeries",
                         Input = SimulatedDataManager.SimulatedTimeComparisonTableValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Numeric,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.NumericField,
                         AggregationRule = AggregationKind.Sum,
-                        AvailableAggregationRules = AggregationKind.NumericRuleFlags,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Multiple,
+                        AvailableAggregationRules = AggregationKind.All,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                         Description = "Comparison series"
                     };
                 }
@@ -838,10 +838,10 @@ namespace Velrania.Gallery
                     {
                         Id = "MainSeriesValueField",
                         Input = SimulatedDataManager.SimulatedTimeTableValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Numeric,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.NumericField,
                         UsesDateCoordinate = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Single,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AggregationRule = AggregationKind.Sum,
                         AvailableAggregationRules = AggregationKind.None,
                         Description = "Main Series Value Field"
@@ -851,10 +851,10 @@ namespace Velrania.Gallery
                     {
                         Id = "MainSeriesField",
                         Input = SimulatedDataManager.SimulatedTimeTableCategoryValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Text,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.StringField,
                         SharesTableWithLeadingItem = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Single,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AvailableAggregationRules = AggregationKind.None,
                         Description = "Main Series Name Field"
                     };
@@ -863,10 +863,10 @@ namespace Velrania.Gallery
                     {
                         Id = "ComparisonSeriesValueField",
                         Input = SimulatedDataManager.SimulatedTimeComparisonTableValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Numeric,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.NumericField,
                         UsesDateCoordinate = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Single,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AggregationRule = AggregationKind.Sum,
                         AvailableAggregationRules = AggregationKind.None,
                         Description = "Comparison Series Value Field"
@@ -876,10 +876,10 @@ namespace Velrania.Gallery
                     {
                         Id = "ComparisonSeriesField",
                         Input = SimulatedDataManager.SimulatedTimeTableCategoryValue,
-                        InputTableType = InputTableKind.Main,
-                        InputFieldType = InputColumnKind.Text,
+                        InputTableType = InputTableKind.TimeTable,
+                        InputFieldType = InputColumnKind.StringField,
                         SharesTableWithLeadingItem = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Single,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AvailableAggregationRules = AggregationKind.None,
                         Description = "Comparison Series Name Field"
                     };

@@ -131,7 +131,7 @@ namespace Velrania.Gallery
             // We may have skipped Refresh() when the chart is in the editor, 
             // but in the editor we need to Refresh to keep consistency between
             // annotation style (depends on display mode) and chart.
-            if (c.RuntimeMode == Runtime.RuntimeMode.Editor)
+            if (c.RuntimeMode == Runtime.RuntimeMode.DesignSurfaceView)
             {
                 c.Refresh();
             }
@@ -180,9 +180,9 @@ namespace Velrania.Gallery
                 this.xCoordinateItem = new DashboardElementSchemaItem()
                 {
                     Id = ComparisonTotalsChart.XCoordinateId,
-                    InputTableType = InputTableKind.FromDataProvider,
-                    InputFieldType = InputColumnKind.ComparisonSeries,
-                    InputColumnCollectionKind = InputColumnCollectionKind.CollapsedCategories,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     Input = this.SimulatedDataManager.SimulatedCategoryTableRegion,
                     AvailableAggregationRules = AggregationKind.None,
                     Description = "Category Column"
@@ -193,24 +193,24 @@ namespace Velrania.Gallery
                 this.mainSeriesItem = new DashboardElementSchemaItem()
                 {
                     Id = ComparisonTotalsChart.MainSeriesId,
-                    InputTableType = InputTableKind.FromDataProvider,
-                    InputFieldType = InputColumnKind.Quantitative,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Series,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     Input = this.SimulatedDataManager.SimulatedCategoryTableSalesComposite,
                     AvailableAggregationRules = AggregationKind.None,
-                    AggregationRule = AggregationKind.SUM,
+                    AggregationRule = AggregationKind.Sum,
                     Description = "Main Series"
                 };
 
                 this.compSeriesItem = new DashboardElementSchemaItem()
                 {
                     Id = ComparisonTotalsChart.CompSeriesId,
-                    InputTableType = InputTableKind.FromDataProvider,
-                    InputFieldType = InputColumnKind.Quantitative,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Series,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     Input = this.SimulatedDataManager.SimulatedCategoryTableTargetsComposite,
                     AvailableAggregationRules = AggregationKind.None,
-                    AggregationRule = AggregationKind.SUM,
+                    AggregationRule = AggregationKind.Sum,
                     Description = "Comparison Series"
                 };
 
@@ -408,7 +408,7 @@ namespace Velrania.Gallery
             {
                 // In the editor, hiding does nothing at all, so both the chart and NoData keep
                 // their current visibility.
-                if (this.RuntimeMode == Runtime.RuntimeMode.Editor)
+                if (this.RuntimeMode == Runtime.RuntimeMode.DesignSurfaceView)
                 {
                     // Keep the chart visible in editor because it contains commit buttons.
                     return;

@@ -53,7 +53,7 @@ namespace Velrania.Gallery
         /// <summary>
         /// Orientation of the values.<para />
         /// For example, in a simple setup, <see cref="Value"/> can be sales this year and <see cref="Comparison"/> sales last year.<para />
-        /// In such a case, the <see cref="DeltaDataItem.ValueOrientation"/> should be set to <see cref="ComponentArt.Win.DataVisualization.Common.ValueOrientation.PositiveUp"/>,<para />
+        /// In such a case, the <see cref="DeltaDataItem.ValueOrientation"/> should be set to <see cref="ComponentArt.Win.DataVisualization.Common.ValueOrientation.Standard"/>,<para />
         /// as higher <see cref="DeltaDataItem.Value"/> is desired
         /// </summary>
         public ValueOrientation ValueOrientation { get; set; }
@@ -71,7 +71,7 @@ namespace Velrania.Gallery
             // and below that is worse. With Comparison 100: Value 110 gives 1, 85 gives 0 (85 >=
             // 80), and 70 gives -1. With Comparison 0: any positive Value gives 1, exactly 0 gives
             // 0, and any negative Value gives -1.
-            if (ValueOrientation == ValueOrientation.PositiveUp)
+            if (ValueOrientation == ValueOrientation.Standard)
             {
                 if (Value > Comparison)
                 {

@@ -28,7 +28,7 @@ namespace Velrania.Gallery
         }
     }
 
-    public class TargetValueElementViewModel : NumberViewModel
+    public partial class TargetValueElementViewModel : NumberViewModel
     {
         private double target;
         private ValueOrientation valueOrientation;
@@ -43,6 +43,17 @@ namespace Velrania.Gallery
         {
             get { return valueOrientation; }
             set { if (valueOrientation != value) { valueOrientation = value; OnPropertyChanged("ValueOrientation"); } }
+        }
+    }
+
+    public partial class TargetValueElementViewModel
+    {
+        private DeltaFormat deltaFormat;
+
+        public DeltaFormat DeltaFormat
+        {
+            get { return deltaFormat; }
+            set { if (deltaFormat != value) { deltaFormat = value; OnPropertyChanged("DeltaFormat"); } }
         }
     }
 

@@ -97,9 +97,9 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
                 {
                     Id = XCoordinateId,
 
-                    InputTableType  = InputTableKind.SingleTable,
-                    InputFieldType = InputColumnKind.GroupingField,
-                    InputColumnCollectionKind=  InputColumnCollectionKind.All,
+                    InputTableType  = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.StringField,
+                    InputColumnCollectionKind=  InputColumnCollectionKind.AllColumns,
 
                     Input = SimulatedDataManager.SimulatedCategoryTableRegion,
                     Description = "Category Column"
@@ -113,14 +113,14 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
                     Id = MainSeriesId,
                     SharesTableWithLeadingItem = true,
 
-                    InputTableType = InputTableKind.SingleTable,
-                    InputFieldType = InputColumnKind.MeasureField,
-                    InputColumnCollectionKind = InputColumnCollectionKind.MeasureFieldsOnly,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     AggregationRule = AggregationKind.Sum,
 
                     AvailableAggregationRules = AggregationKind.Count | AggregationKind.Avg |
                                                        AggregationKind.Max | AggregationKind.Min | 
-                                                       AggregationKind.VarP | AggregationKind.StDevP| 
+                                                       AggregationKind.None | AggregationKind.None| 
                                                        AggregationKind.Sum,
                     Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite,
                     Description = "Main Series"
@@ -231,7 +231,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
             // In Run mode the simulated data is reduced first. The schema is rebuilt before the
             // input is reconnected, because ConnectToDataProvider reads the items that
             // PopulateGESchema arranges.
-            if (fc.RuntimeMode == RuntimeMode.Run)
+            if (fc.RuntimeMode == RuntimeMode.Running)
                 fc.DataProvider.ReduceSimulatedData();
             fc.PopulateGESchema();
             fc.ConnectToDataProvider();
@@ -293,7 +293,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
                 base.OnDashboardStyleChanged();
                 // Outside Run mode no redraw is queued from here. The proxy background is still
                 // updated.
-                if (RuntimeMode == RuntimeMode.Run)
+                if (RuntimeMode == RuntimeMode.Running)
                     Refresh();
             }
             catch { }
@@ -301,7 +301,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
 
         protected override void OnLanguageChanged()
         {
-            if (RuntimeMode == RuntimeMode.Run)
+            if (RuntimeMode == RuntimeMode.Running)
                 Refresh();
         }
 
@@ -396,7 +396,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
             // In Design Mode show a placeholder
             if (toHide == true)
             {
-                if (RuntimeMode == RuntimeMode.Run) return;
+                if (RuntimeMode == RuntimeMode.Running) return;
                 NoData.Visibility = (inputEverDefined == true) ? Visibility.Visible : Visibility.Collapsed;
                 xMFFCC.Visibility = System.Windows.Visibility.Collapsed;
             }
@@ -437,7 +437,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
             {
                 HideChart(false);
             }
-            if (RuntimeMode == RuntimeMode.Run)
+            if (RuntimeMode == RuntimeMode.Running)
                 CurrentChart.DataSource = null;
 
 

@@ -204,7 +204,7 @@ namespace Velrania.Gallery
             // every mode change.
             var oldIsRunning = IsRunning;
             // Any mode other than Playback counts as not running.
-            IsRunning = newMode == RuntimeMode.Playback;
+            IsRunning = newMode == RuntimeMode.Running;
             if (oldIsRunning != IsRunning)
                 LoadGridData();
         }
@@ -459,7 +459,7 @@ namespace Velrania.Gallery
                             // Only the exact text "Higher is Good" gives HigherIsPositive.
                             // Anything else, including the unset orientation of the gauge column
                             // generated for simulated data, gives HigherIsNegative.
-                            var orn = (cd as GridViewGaugeColumnDefinition).ValueOrientation == "Higher is Good" ? ValueOrientation.HigherIsPositive : ValueOrientation.HigherIsNegative;
+                            var orn = (cd as GridViewGaugeColumnDefinition).ValueOrientation == "Higher is Good" ? ValueOrientation.Standard : ValueOrientation.Reversed;
 
                             // Three gauge colours are taken from the palette: index 0 for ahead of
                             // target, 1 for on target, and 2 for every other status.
@@ -1199,16 +1199,16 @@ namespace Velrania.Gallery
                     // Hidden columns offer no parameter.
                     if (cd.IsVisible)
                     {
-                        var parameterKind = GenericTableParameterKind.Text;
+                        var parameterKind = GenericTableParameterKind.String;
                         // Only the four plain types become parameters; gauge and chart types such
                         // as "Delta Background" or "Column" hit the default branch and are
                         // skipped.
                         switch (cd.ColumnType)
                         {
-                            case "Text": parameterKind = GenericTableParameterKind.Text; break;
-                            case "Number": parameterKind = GenericTableParameterKind.Number; break;
-                            case "Date": parameterKind = GenericTableParameterKind.Date; break;
-                            case "Boolean": parameterKind = GenericTableParameterKind.Logical; break;
+                            case "Text": parameterKind = GenericTableParameterKind.String; break;
+                            case "Number": parameterKind = GenericTableParameterKind.Numeric; break;
+                            case "Date": parameterKind = GenericTableParameterKind.DateTime; break;
+                            case "Boolean": parameterKind = GenericTableParameterKind.Boolean; break;
                             default: continue;
                         }
 

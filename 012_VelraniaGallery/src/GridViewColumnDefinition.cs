@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Data;
-using System.Windows.Markup;
 using ComponentArt.Win.DataVisualization.Utils;
 
 namespace Velrania.Gallery
@@ -46,6 +45,11 @@ namespace Velrania.Gallery
             get { return isVisible; }
             set { Set(ref isVisible, value, "IsVisible"); }
         }
+
+        /// <summary>
+        /// The width the column's widest measured text asks for.
+        /// </summary>
+        public double DesiredWidth { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -184,7 +188,7 @@ namespace Velrania.Gallery
     /// </summary>
     public class GridViewFormatConverter : IValueConverter
     {
-        public XmlLanguage Language { get; set; }
+        public string Language { get; set; }
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

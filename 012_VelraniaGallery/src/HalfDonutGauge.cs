@@ -45,7 +45,7 @@ namespace Velrania.Gallery
                 NumberFormat = this.NumberFormat,
                 ValueOrientation = this.ValueOrientation,
                 RangeStops = this.RangeStops,
-                RingType = HalfDonutRingType.Single
+                RingType = HalfDonutRingType.HalfRing
             };
             return viewModel;
         }
@@ -54,7 +54,7 @@ namespace Velrania.Gallery
         {
             get
             {
-                RangeStops result = new RangeStops { Minimum = 0, Maximum = 1, NeutralStart = 0.5, NeutralEnd = 0.75, ValueOrientation = ValueOrientation.Positive };
+                RangeStops result = new RangeStops { Minimum = 0, Maximum = 1, NeutralStart = 0.5, NeutralEnd = 0.75, ValueOrientation = ValueOrientation.Standard };
                 return result;
             }
         }
@@ -106,7 +106,7 @@ namespace Velrania.Gallery
             }
             else
             {
-                this.RingType = HalfDonutRingType.Single;
+                this.RingType = HalfDonutRingType.HalfRing;
             }
         }
     }

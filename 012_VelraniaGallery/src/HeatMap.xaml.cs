@@ -29,7 +29,7 @@ namespace Velrania.Gallery
         /// </summary>
         public static readonly DependencyProperty ValueOrientationProperty =
             DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(HeatMap),
-                new PropertyMetadata(ValueOrientation.Bottom, OnValueOrientationPropertyChanged));
+                new PropertyMetadata(ValueOrientation.Reversed, OnValueOrientationPropertyChanged));
 
         [UIProperty("Value Direction")]
         public ValueOrientation ValueOrientation
@@ -70,7 +70,7 @@ namespace Velrania.Gallery
                 Color[] colors = map.EffectivePalette.GetColors("Mapping", "", 3);
                 // Of the three palette colors, Bottom takes the first as the max color and any
                 // other direction takes the third; only MaxColor is changed.
-                map.Layers[0].FillRule.MaxColor = ValueOrientation == ValueOrientation.Bottom ? colors[0] : colors[2];
+                map.Layers[0].FillRule.MaxColor = ValueOrientation == ValueOrientation.Reversed ? colors[0] : colors[2];
             }
         }
 
@@ -92,9 +92,9 @@ namespace Velrania.Gallery
                     {
                         Id = "Keys",
                         //+ any inputs will do here, but make sure the Kind is restricted
-                        InputTableType = InputTableKind.InputRow,
-                        InputFieldType = (InputColumnKind.WebRegionText | InputColumnKind.WebState),
-                        InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = (InputColumnKind.StringField | InputColumnKind.StringField),
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AggregationRule = AggregationKind.None,
                         AvailableAggregationRules = AggregationKind.None,
                         //+ this is extra information that helps us provide a default databinding for the newly inserted element.
@@ -104,9 +104,9 @@ namespace Velrania.Gallery
                     {
                         Id = "Values",
                         //+ any inputs will do here, but make sure the Kind is restricted
-                        InputTableType = InputTableKind.InputRow,
-                        InputFieldType = InputColumnKind.Numeric,
-			            InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = InputColumnKind.NumericField,
+			            InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         Input = SimulatedDataManager.SimulatedGeographyTableValue,
                         AggregationRule = AggregationKind.Sum,
                         AvailableAggregationRules = AggregationKind.All ^ AggregationKind.None,

@@ -39,9 +39,9 @@ namespace Velrania.Gallery
 
             Schema.Add(new DashboardElementSchemaItem
             {
-                Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.Derived, Input = SimulatedDataInput,
-                InputFieldType = InputColumnKind.Any,
-                InputTableType = InputTableKind.Derived,
+                Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn, Input = SimulatedDataInput,
+                InputFieldType = InputColumnKind.AnyField,
+                InputTableType = InputTableKind.AnyTable,
                 AvailableAggregationRules = AggregationKind.None,
                 AggregationRule = AggregationKind.None,
                 Description = "Data for the Grid View"
@@ -55,8 +55,8 @@ namespace Velrania.Gallery
                     aggregateFieldSchemaItem = new DashboardElementSchemaItem
                     {
                         Id = "AggregationField",
-                        InputColumnCollectionKind = InputColumnCollectionKind.Lookup, InputFieldType = InputColumnKind.String,
-                        InputTableType = InputTableKind.Derived,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, InputFieldType = InputColumnKind.StringField,
+                        InputTableType = InputTableKind.AnyTable,
                         AvailableAggregationRules = AggregationKind.None,
                         AggregationRule = AggregationKind.None,
                         Input = SimulatedDataManager.SimulatedTableName,

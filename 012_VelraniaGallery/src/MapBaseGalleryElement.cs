@@ -58,8 +58,8 @@ namespace Velrania.Gallery
         /// `GetDashboardParameters` call, which only refreshes their owner fields.
         /// </summary>
         private DashboardParameter selectedItemParam = new DashboardParameter("SelectedItem", GenericTableParameterKind.String, "", "");
-        private DashboardParameter selectedXParam = new DashboardParameter("X", GenericTableParameterKind.Double, "", "");
-        private DashboardParameter selectedYParam = new DashboardParameter("Y", GenericTableParameterKind.Double, "", "");
+        private DashboardParameter selectedXParam = new DashboardParameter("X", GenericTableParameterKind.Numeric, "", "");
+        private DashboardParameter selectedYParam = new DashboardParameter("Y", GenericTableParameterKind.Numeric, "", "");
 
         protected MapBaseGalleryElement() { }
 

@@ -783,7 +783,7 @@ namespace Velrania.Gallery
 
                                         // Only the exact text "Higher is Good" selects AtLeast.
                                         // Any other orientation, including null, selects AtLowest.
-                                        ValueOrientation orientation = cd.ValueOrientation == "Higher is Good" ? ValueOrientation.AtLeast : ValueOrientation.AtLowest;
+                                        ValueOrientation orientation = cd.ValueOrientation == "Higher is Good" ? ValueOrientation.Standard : ValueOrientation.Reversed;
                                         DeltaDataItem delta = new DeltaDataItem()
                                         {
                                             Value = matchingRows.Sum(x =>
@@ -973,9 +973,9 @@ namespace Velrania.Gallery
                 keysSchemaItem = new DashboardElementSchemaItem()
                 {
                     Id = "Keys",
-                    InputTableType = InputTableKind.TableConstant,
-                    InputFieldType = InputColumnKind.SimulatedAll,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Separate,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     AggregationRule = AggregationKind.None,
                     AvailableAggregationRules = AggregationKind.None,
                     Input = SimulatedDataManager.SimulatedHierarchyTableItemKey
@@ -983,9 +983,9 @@ namespace Velrania.Gallery
                 labelsSchemaItem = new DashboardElementSchemaItem()
                 {
                     Id = "Labels",
-                    InputTableType = InputTableKind.TableConstant,
-                    InputFieldType = InputColumnKind.Field,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Separate,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     SharesTableWithLeadingItem = true,
                     AvailableAggregationRules = AggregationKind.None,
                     AggregationRule = AggregationKind.None,
@@ -995,9 +995,9 @@ namespace Velrania.Gallery
                 {
                     Id = "DataKeys",
                     Description = "Data Keys",
-                    InputTableType = InputTableKind.TableConstant,
-                    InputFieldType = InputColumnKind.SimulatedAll,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Separate,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     AvailableAggregationRules = AggregationKind.None,
                     AggregationRule = AggregationKind.None,
                     Input = SimulatedDataManager.SimulatedTimeTableFilterKeyValue
@@ -1027,9 +1027,9 @@ namespace Velrania.Gallery
                     {
                         Id = "ParentKeys",
                         Description = "Parent Keys",
-                        InputTableType = InputTableKind.TableConstant,
-                        InputFieldType = InputColumnKind.SimulatedAll,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Separate,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = InputColumnKind.AnyField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                         SharesTableWithLeadingItem = true,
                         AvailableAggregationRules = AggregationKind.None,
                         AggregationRule = AggregationKind.None,

@@ -171,7 +171,7 @@ namespace Velrania.Gallery
 
             // Legend layout depends on the element size, so it is redone after a resize, but only
             // in interactive mode.
-            if (RuntimeMode == RuntimeMode.Interactive)
+            if (RuntimeMode == RuntimeMode.Running)
                 RefreshLegend();
         }
 
@@ -272,7 +272,7 @@ namespace Velrania.Gallery
 
             base.OnDashboardStyleChanged();
 
-            if (RuntimeMode == RuntimeMode.Interactive)
+            if (RuntimeMode == RuntimeMode.Running)
                 Refresh();
         }
 
@@ -303,7 +303,7 @@ namespace Velrania.Gallery
 
             element.PopulateGESchema();
 
-            if (element.RuntimeMode == RuntimeMode.Interactive)
+            if (element.RuntimeMode == RuntimeMode.Running)
             {
                 element.DataProvider.ReduceSimulatedData();
                 element.ConnectToDataProvider();
@@ -412,8 +412,8 @@ namespace Velrania.Gallery
                 xCoordinateItem = new DashboardElementSchemaItem
                 {
                     Id = XCoordinateId,
-                    InputTableType = InputTableKind.CategoryTable,
-                    InputFieldType = InputColumnKind.String,
+                    InputTableType = InputTableKind.CategorialTable,
+                    InputFieldType = InputColumnKind.StringField,
                     InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.None,
                     AvailableAggregationRules = AggregationKind.None,
@@ -424,11 +424,11 @@ namespace Velrania.Gallery
                 mainSeriesItem = new DashboardElementSchemaItem
                 {
                     Id = MainSeriesId,
-                    InputTableType = InputTableKind.CategoryTable,
-                    InputFieldType = InputColumnKind.NumericOrEmpty,
-                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumnOrEmpty,
+                    InputTableType = InputTableKind.CategorialTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Default,
+                    AvailableAggregationRules = AggregationKind.All,
                     Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite,
                     Description = "Main Series",
                 };
@@ -436,11 +436,11 @@ namespace Velrania.Gallery
                 mainSeriesByRowItem = new DashboardElementSchemaItem
                 {
                     Id = MainSeriesId,
-                    InputTableType = InputTableKind.CategoryTable,
-                    InputFieldType = InputColumnKind.NumericOrEmpty,
+                    InputTableType = InputTableKind.CategorialTable,
+                    InputFieldType = InputColumnKind.NumericField,
                     InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Default,
+                    AvailableAggregationRules = AggregationKind.All,
                     Input = SimulatedDataManager.SimulatedCategoryTableSales,
                     SharesTableWithLeadingItem = true,
                     Description = "Main Series Column",
@@ -571,7 +571,7 @@ namespace Velrania.Gallery
             element.ViewModel.ShowPercent = element.annotationVisualizationSchema.ShowPercentsOnLegend;
             element.ViewModel.SetFormaterTemplate(element.annotationVisualizationSchema.LegendAnnotationTemplate);
 
-            if (element.RuntimeMode == RuntimeMode.Interactive)
+            if (element.RuntimeMode == RuntimeMode.Running)
             {
                 element.Refresh();
                 element.RefreshLegend();
@@ -775,7 +775,7 @@ namespace Velrania.Gallery
             { 
                 // In interactive mode an empty source leaves the visibility untouched, so the last
                 // drawn state stays on screen.
-                if (RuntimeMode == RuntimeMode.Interactive)
+                if (RuntimeMode == RuntimeMode.Running)
                     return;
 
                 // The no-data panel appears only after input has ever been defined. Before that
@@ -1083,7 +1083,7 @@ namespace Velrania.Gallery
              if (ViewModel != null)
                 ViewModel.Language = Language;
             
-            if (this.RuntimeMode == Velrania.Runtime.RuntimeMode.Interactive)
+            if (this.RuntimeMode == Velrania.Runtime.RuntimeMode.Running)
                 Refresh();
         }
 

@@ -28,7 +28,7 @@ namespace Velrania.Gallery
 
         public static readonly DependencyProperty ValueOrientationProperty =
             DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(RangeHeatMap),
-                new PropertyMetadata(ValueOrientation.Bottom, OnValueOrientationPropertyChanged));
+                new PropertyMetadata(ValueOrientation.Reversed, OnValueOrientationPropertyChanged));
 
         [UIProperty("Value Direction")]
         public ValueOrientation ValueOrientation
@@ -64,7 +64,7 @@ namespace Velrania.Gallery
         /// rather than a shared object. The defaults are minimum 0, a neutral band from 0.75 to 1,
         /// maximum 1.5 and the Bottom direction.
         /// </summary>
-        private RangeStops DefaultRangeStops { get { return new RangeStops() { Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1, ValueOrientation = ValueOrientation.Bottom }; } }
+        private RangeStops DefaultRangeStops { get { return new RangeStops() { Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1, ValueOrientation = ValueOrientation.Reversed }; } }
 
         #region RangeStopsProperty
 
@@ -119,11 +119,11 @@ namespace Velrania.Gallery
                     // default stops, 0 gets the third palette color, 0.75 the second and 1 the
                     // first; any other direction swaps the outer two. Maximum is not written here.
                     Color[] colors = map.EffectivePalette.GetColors("Gauges", "", 3);  // for RangeStops
-                    layerFillRule.Colors[0].Color = colors[ValueOrientation == ValueOrientation.Bottom ? 2 : 0];
+                    layerFillRule.Colors[0].Color = colors[ValueOrientation == ValueOrientation.Reversed ? 2 : 0];
                     layerFillRule.Colors[0].Value = RangeStops.Minimum;
                     layerFillRule.Colors[1].Color = colors[1];
                     layerFillRule.Colors[1].Value = RangeStops.NeutralStart;
-                    layerFillRule.Colors[2].Color = colors[ValueOrientation == ValueOrientation.Bottom ? 0 : 2];
+                    layerFillRule.Colors[2].Color = colors[ValueOrientation == ValueOrientation.Reversed ? 0 : 2];
                     layerFillRule.Colors[2].Value = RangeStops.NeutralEnd;
                 }
                 // The fill rule's direction follows the map even when the stops or the palette are
@@ -156,9 +156,9 @@ namespace Velrania.Gallery
                 {
                     Id = "Keys",
                     //+ any inputs will do here, but make sure the Kind is restricted
-                    InputTableType = InputTableKind.InputRow,
-                    InputFieldType = (InputColumnKind.WebRegionText | InputColumnKind.WebState),
-                    InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = (InputColumnKind.StringField | InputColumnKind.StringField),
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.None,
                     AvailableAggregationRules = AggregationKind.None,
                     //+ this is extra information that helps us provide a default databinding for the newly inserted element.
@@ -168,9 +168,9 @@ namespace Velrania.Gallery
                 {
                     Id = "Values",
                     //+ any inputs will do here, but make sure the Kind is restricted
-                    InputTableType = InputTableKind.InputRow,
-                    InputFieldType = InputColumnKind.Numeric,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.Sum,
                     AvailableAggregationRules = AggregationKind.All ^ AggregationKind.None,
                     Input = SimulatedDataManager.SimulatedGeographyTableValue,
@@ -182,9 +182,9 @@ namespace Velrania.Gallery
                 {
                     Id = "Targets",
                     //+ any inputs will do here, but make sure the Kind is restricted
-                    InputTableType = InputTableKind.InputRow,
-                    InputFieldType = InputColumnKind.Numeric,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Undefined,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     Input = SimulatedDataManager.SimulatedGeographyTableTarget,
                     AggregationRule = AggregationKind.Sum,
                     AvailableAggregationRules = AggregationKind.All ^ AggregationKind.None,

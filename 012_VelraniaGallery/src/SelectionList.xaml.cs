@@ -157,7 +157,7 @@ namespace Velrania.Gallery
                 return;
             }
             (HierarchyTreeList as TreeList).ShowCheckBoxes = AllowMultiSelect;
-            (HierarchyTreeList as TreeList).Indent = Structure == StructureType.Flat ? 0 : 20;
+            (HierarchyTreeList as TreeList).Indent = Structure == StructureType.List ? 0 : 20;
 
             // The indent set just above follows Structure: Flat gives 0 so all items line up at
             // the left, any other structure gives 20. The accent choice below then picks the
@@ -417,9 +417,9 @@ namespace Velrania.Gallery
                 keysSchemaItem = new Velrania.Runtime.DashboardElementSchemaItem
                  {
                      Id = "Keys",
-                     InputTableType = Velrania.Runtime.InputTableKind.Hierarchy,
-                     InputFieldType = Velrania.Runtime.InputColumnKind.Key,
-                     InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.Default,
+                     InputTableType = Velrania.Runtime.InputTableKind.CategorialTable,
+                     InputFieldType = Velrania.Runtime.InputColumnKind.StringField,
+                     InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.SingleColumn,
                      AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                      AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                      Input = SimulatedDataManager.SimulatedHierarchyTableItemKey
@@ -430,9 +430,9 @@ namespace Velrania.Gallery
                 labelsSchemaItem = new Velrania.Runtime.DashboardElementSchemaItem
                  {
                      Id = "Labels",
-                     InputTableType = Velrania.Runtime.InputTableKind.Hierarchy,
-                     InputFieldType = Velrania.Runtime.InputColumnKind.Key,
-                     InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.Default,
+                     InputTableType = Velrania.Runtime.InputTableKind.CategorialTable,
+                     InputFieldType = Velrania.Runtime.InputColumnKind.StringField,
+                     InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.SingleColumn,
                      SharesTableWithLeadingItem = true,
                      AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                      AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
@@ -470,9 +470,9 @@ namespace Velrania.Gallery
                      {
                          Id = "ParentKeys",
                          Description = "Parent Keys",
-                         InputTableType = Velrania.Runtime.InputTableKind.Hierarchy,
-                         InputFieldType = Velrania.Runtime.InputColumnKind.Key,
-                         InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.Default,
+                         InputTableType = Velrania.Runtime.InputTableKind.CategorialTable,
+                         InputFieldType = Velrania.Runtime.InputColumnKind.StringField,
+                         InputColumnCollectionKind = Velrania.Runtime.InputColumnCollectionKind.SingleColumn,
                          SharesTableWithLeadingItem = true,
                          AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                          AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,

@@ -34,9 +34,9 @@ namespace Velrania.Gallery
             {
                 Schema.Add(new DashboardElementSchemaItem
                 {
-                    Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.Derived,
-                    InputFieldType = InputColumnKind.Any,
-                    InputTableType = InputTableKind.Derived,
+                    Id = "Data", InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputTableType = InputTableKind.AnyTable,
                     AvailableAggregationRules = AggregationKind.None,
                     AggregationRule = AggregationKind.None,
                     Input = SimulatedDataManager.SimulatedTableName,
@@ -53,8 +53,8 @@ namespace Velrania.Gallery
                     aggregateFieldSchemaItem = new DashboardElementSchemaItem
                     {
                         Id = "AggregationField",
-                        InputColumnCollectionKind = InputColumnCollectionKind.Lookup, InputFieldType = InputColumnKind.String,
-                        InputTableType = InputTableKind.Derived,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, InputFieldType = InputColumnKind.StringField,
+                        InputTableType = InputTableKind.AnyTable,
                         AvailableAggregationRules = AggregationKind.None,
                         AggregationRule = AggregationKind.None,
                         Input = SimulatedDataManager.SimulatedTableName,

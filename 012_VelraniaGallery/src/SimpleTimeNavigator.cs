@@ -193,7 +193,7 @@ namespace Velrania.Gallery
         /// <summary>
         /// Orientation of the values.
         /// For example, in a simple setup, <see cref="Value"/> can be sales this year and <see cref="Target"/> sales last year.<para />
-        /// In such a case, the <see cref="DeltaDataItem.ValueOrientation"/> should be set to <see cref="ComponentArt.Win.DataVisualization.Common.ValueOrientation.PositiveUp"/>,<para />
+        /// In such a case, the <see cref="DeltaDataItem.ValueOrientation"/> should be set to <see cref="ComponentArt.Win.DataVisualization.Common.ValueOrientation.Standard"/>,<para />
         /// as higher <see cref="Value"/> is desired
         /// </summary>
         public ValueOrientation ValueOrientation

@@ -104,11 +104,11 @@ namespace Velrania.Gallery
         /// a state dictionary, and GetDashboardParameterValue matches requests against these names
         /// rather than against object identity.
         /// </summary>
-        private DashboardParameter timeStart = new DashboardParameter("SelectedStartTime", GenericTableParameterKind.Time);
-        private DashboardParameter timeEnd = new DashboardParameter("SelectedEndTime", GenericTableParameterKind.Time);
-        private DashboardParameter wpStart = new DashboardParameter("ViewportStartTime", GenericTableParameterKind.Time);
-        private DashboardParameter wpEnd = new DashboardParameter("ViewportEndTime", GenericTableParameterKind.Time);
-        private DashboardParameter timeUnitPar = new DashboardParameter("TimeUnit", GenericTableParameterKind.String);
+        private DashboardParameter timeStart = new DashboardParameter("SelectedStartTime", GenericTableParameterKind.DateTime, "", "");
+        private DashboardParameter timeEnd = new DashboardParameter("SelectedEndTime", GenericTableParameterKind.DateTime, "", "");
+        private DashboardParameter wpStart = new DashboardParameter("ViewportStartTime", GenericTableParameterKind.DateTime, "", "");
+        private DashboardParameter wpEnd = new DashboardParameter("ViewportEndTime", GenericTableParameterKind.DateTime, "", "");
+        private DashboardParameter timeUnitPar = new DashboardParameter("TimeUnit", GenericTableParameterKind.String, "", "");
 
         /// <summary>
         /// Order matters here: TimeContext is assigned before TimeLevels because
@@ -591,7 +591,7 @@ namespace Velrania.Gallery
                     Maximum = 1.5d,
                     NeutralStart = 0.75d,
                     NeutralEnd = 1,
-                    ValueOrientation = ValueOrientation.Standard,
+                    ValueOrientation = ComponentArt.Win.DataVisualization.Common.ValueOrientation.Standard,
                 };
             }
         }
@@ -782,12 +782,12 @@ namespace Velrania.Gallery
                 {
                     Id = "MainSeries",
                     UsesDateCoordinate = true,
-                    InputTableType = InputTableKind.PrimaryInput,
-                    InputFieldType = InputColumnKind.TimeCoordinate,
-                    InputColumnCollectionKind = InputColumnCollectionKind.TimeCoordinateToAggregate,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     Description = "Series for background chart",
                     AggregationRule = AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.AllRules,
+                    AvailableAggregationRules = AggregationKind.All,
                     Input = SimulatedDataManager.SimulatedTimeTableValue
                 };
 
@@ -795,11 +795,11 @@ namespace Velrania.Gallery
                 {
                     Id = "ComparisonSeries",
                     UsesDateCoordinate = true,
-                    InputTableType = InputTableKind.PrimaryInput,
-                    InputFieldType = InputColumnKind.TimeCoordinate,
-                    InputColumnCollectionKind = InputColumnCollectionKind.TimeCoordinateToAggregate,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.AnyField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.AllRules,
+                    AvailableAggregationRules = AggregationKind.All,
                     Description = "Comparison series for tiles data",
 
                     Input = SimulatedDataManager.SimulatedTimeComparisonTableValue
@@ -2073,7 +2073,7 @@ namespace Velrania.Gallery
             // Outside edit time all tiles are discarded and rebuilt on each pass; removing from
             // index 0 until one child remains keeps the navigator, which always sits after the
             // tiles. At edit time the existing tiles are kept and reused.
-            if (RuntimeMode != RuntimeMode.EditTime)
+            if (RuntimeMode != RuntimeMode.DesignSurfaceView)
             {
                 presetTiles.Clear();
 

@@ -44,8 +44,8 @@ namespace Velrania.Gallery
         /// GetDashboardParameters call. Their Name values are what GetDashboardParameterValue
         /// matches against.
         /// </summary>
-        DashboardParameter selectedDataPointPar = new DashboardParameter("SelectedDataPoint", Data.GenericTableParameterKind.Output, "", "");
-        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", Data.GenericTableParameterKind.Output, "", "");
+        DashboardParameter selectedDataPointPar = new DashboardParameter("SelectedDataPoint", Data.GenericTableParameterKind.String, "", "");
+        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", Data.GenericTableParameterKind.String, "", "");
 
         #region Construction and Disposal
 
@@ -121,7 +121,7 @@ namespace Velrania.Gallery
         /// </summary>
         protected override void OnLanguageChanged()
         {
-            if (RuntimeMode == RuntimeMode.Run)
+            if (RuntimeMode == RuntimeMode.Running)
             {
                 Refresh();
             }

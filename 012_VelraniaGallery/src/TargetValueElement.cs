@@ -36,7 +36,7 @@ namespace Velrania.Gallery
         /// </summary>
         public static readonly DependencyProperty ValueOrientationProperty
             = DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(TargetValueElement),
-                                          new PropertyMetadata(ValueOrientation.AlignEnd, OnValueOrientationChanged));
+                                          new PropertyMetadata(ValueOrientation.Standard, OnValueOrientationChanged));
 
         /// <summary>
         /// Three-section .NET formats for positive, negative and zero values. With this one 0.125
@@ -488,7 +488,7 @@ namespace Velrania.Gallery
                 {
                     // In Render mode the hidden states change nothing, so the control keeps
                     // whatever it showed before.
-                    if (this.RuntimeMode == RuntimeMode.Render)
+                    if (this.RuntimeMode == RuntimeMode.Running)
                     {
                         return;
                     }
@@ -561,23 +561,23 @@ namespace Velrania.Gallery
                 valueItem = new DashboardElementSchemaItem
                 {
                     Id = "Value",
-                    InputTableType = InputTableKind.Derived,
-                    InputFieldType = InputColumnKind.Numeric,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Lookup,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     Input = SimulatedDataManager.SimulatedTimeTableValue,
                     AvailableAggregationRules = AggregationKind.All,
-                    AggregationRule = AggregationKind.SUM,
+                    AggregationRule = AggregationKind.Sum,
                     Description = "Main Value"
                 };
                 comparisonItem = new DashboardElementSchemaItem
                 {
                     Id = "ComparisonValue",
-                    InputTableType = InputTableKind.Derived,
-                    InputFieldType = InputColumnKind.Numeric,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Lookup,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     Input = SimulatedDataManager.SimulatedTimeComparisonTableValue,
                     AvailableAggregationRules = AggregationKind.All,
-                    AggregationRule = AggregationKind.SUM,
+                    AggregationRule = AggregationKind.Sum,
                     Description = "Comparison Value"
                 };
             }

@@ -48,7 +48,7 @@ namespace Velrania.Gallery
         {
             get
             {
-                RangeStops result = new RangeStops{Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1.0, ValueOrientation = ValueOrientation.Positive};
+                RangeStops result = new RangeStops{Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1.0, ValueOrientation = ValueOrientation.Standard};
 
                 return result;
             }

@@ -21,6 +21,7 @@ namespace Velrania.Gallery
     using Velrania.Parts;
     using Velrania.Runtime;
     using Velrania.ComputationParts.Velrania;
+    using Velrania.ComputationParts.Velrania.ComputingPart;
     using System.Xml;
     using System.Windows.Markup;
 
@@ -293,7 +294,7 @@ namespace Velrania.Gallery
             FormFactor = ((FormFactorChangedEventArgs)e).NewFormFactor;
             // Takes the first XYChart under the new form factor's content. In the Big form factor
             // that is ThisXYChart, which sits beside the two legends.
-            CurrentXYChart = Utils.GetFirstDescendantOfType(FormFactor.Content as DependencyObject, typeof(XYChart)) as XYChart;
+            CurrentXYChart = Velrania.Runtime.Utils.GetFirstDescendantOfType(FormFactor.Content as DependencyObject, typeof(XYChart)) as XYChart;
             // A new form factor needs its own legend layout, which the next DoRefresh queues.
             needLegendRefresh = true;
 
@@ -360,7 +361,7 @@ namespace Velrania.Gallery
             {
                 // At edit time every queued refresh rebuilds the series, because shape, columns
                 // and kind can change freely while editing.
-                if (RuntimeMode == RuntimeMode.EditTime)
+                if (RuntimeMode == RuntimeMode.DesignSurfaceView)
                 {
                     needsSeriesRebuilding = true;
                 }
@@ -379,13 +380,13 @@ namespace Velrania.Gallery
             // A fixed ChartUnit becomes a constant. With FromData, the global time unit is used if
             // the item uses date coordinates, otherwise the unit is derived from the item's
             // filtered table.
-            ValueExpression VEtimeUnit = ChartUnit == ChartTimeUnit.FromData ?
-                (itemValueOrMainSeries.UsesDateCoordinate ? SpecialExpression.GlobalTimeUnit() : Functions.TimeUnitFromTable.Expression(itemValueOrMainSeries.FilteredTableVE()))
+            ValueExpression VEtimeUnit = ChartUnit == ChartTimeUnit.Auto ?
+                (itemValueOrMainSeries.UsesDateCoordinate ? SpecialExpression.GlobalTimeUnit() : Functions.TimeUnitFromTable.Expression(itemValueOrMainSeries.FilteredTableVE(false)))
                 : ValueExpression.FromValue(ChartUnit);
 
             // The global time range is used when the item relies on the default time navigation
             // filter, otherwise the range is derived from the filtered table.
-            ValueExpression VEtimeRange = itemValueOrMainSeries.UsesDefaultTimeNavFilter ? SpecialExpression.GlobalTimeRange() : Functions.TimeRangeFromTable.Expression(itemValueOrMainSeries.FilteredTableVE());
+            ValueExpression VEtimeRange = itemValueOrMainSeries.UsesDefaultTimeNavFilter ? SpecialExpression.GlobalTimeRange() : Functions.TimeRangeFromTable.Expression(itemValueOrMainSeries.FilteredTableVE(false));
 
             if (HasDynamicSeries)
             {
@@ -393,7 +394,7 @@ namespace Velrania.Gallery
                 // SeriesField, within the chosen range and unit.
                 DefineRequiredInputProperty("DataSource", Schema["ValueField"].DynamicTimeVariablesValuesByTimeUnitVE(Schema["SeriesField"].FieldNames[0], VEtimeRange, VEtimeUnit));
             }
-            else if (ChartUnit == ChartTimeUnit.FromData)
+            else if (ChartUnit == ChartTimeUnit.Auto)
             {
                 // With FromData and static series, the overload without range and unit arguments
                 // is used.
@@ -472,7 +473,7 @@ namespace Velrania.Gallery
             if (toHide)
             {
                 // At edit time a request to hide leaves the chart on screen unchanged.
-                if (RuntimeMode == RuntimeMode.EditTime)
+                if (RuntimeMode == RuntimeMode.DesignSurfaceView)
                 {
                     // At the EditTime and when the chart is removed from the visual tree
                     // The best thing would have been to store the last render to a RenderTargetBitmap
@@ -500,7 +501,7 @@ namespace Velrania.Gallery
                 return;
             }
 
-            if (Utils.IsNullOrEmpty(DataSource))
+            if (Velrania.Runtime.Utils.IsNullOrEmpty(DataSource))
             {
                 HideChart(true);
                 return;
@@ -516,7 +517,7 @@ namespace Velrania.Gallery
             if (HasDynamicSeries)
             {
                 CurrentChart.XYChartMainArea.Clear();
-                var series = CreateCompositeSeries(this.DataSource, this.SeriesKind.ToString(), this.CompositionKind);
+                var series = CreateCompositeSeries(this.DataSource, this.SeriesKind.ToString(), this.CompositionKind, false, 0);
                 if (series == null)
                 {
                     // Seems there is no valid data
@@ -543,7 +544,7 @@ namespace Velrania.Gallery
                 {
                     CurrentChart.XYChartMainArea.Clear();
 
-                    var series = CreateCompositeSeries(this.DataSource, this.SeriesKind.ToString(), this.CompositionKind);
+                    var series = CreateCompositeSeries(this.DataSource, this.SeriesKind.ToString(), this.CompositionKind, false, 0);
                     // A null series leaves the main area empty after the Clear above.
                     if (series == null)
                     {
@@ -598,12 +599,12 @@ namespace Velrania.Gallery
                     {
                         Id = "MainSeries",
                         Input = this.SimulatedDataManager.SimulatedTimeTableValue,
-                        InputTableType = InputTableKind.SameFilterContext,
-                        InputFieldType = InputColumnKind.Number,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = InputColumnKind.NumericField,
                         UsesDateCoordinate = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Multivalue,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                         AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
-                        AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.Average | ComponentArt.Win.DataVisualization.Common.AggregationKind.Min | ComponentArt.Win.DataVisualization.Common.AggregationKind.Max | ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum | ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
+                        AvailableAggregationRules = ComponentArt.Win.DataVisualization.Common.AggregationKind.Avg | ComponentArt.Win.DataVisualization.Common.AggregationKind.Min | ComponentArt.Win.DataVisualization.Common.AggregationKind.Max | ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum | ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                         Description = "Main Series",
                     };
                 }
@@ -628,10 +629,10 @@ namespace Velrania.Gallery
                 {
                     Id = "ValueField",
                     Input = this.SimulatedDataManager.SimulatedTimeTableValue,
-                    InputTableType = InputTableKind.SameFilterContext,
-                    InputFieldType = InputColumnKind.Number,
+                    InputTableType = InputTableKind.AnyTable,
+                    InputFieldType = InputColumnKind.NumericField,
                     UsesDateCoordinate = true,
-                    InputColumnCollectionKind = InputColumnCollectionKind.Singlevalue,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.None,
                     AvailableAggregationRules = default(ComponentArt.Win.DataVisualization.Common.AggregationKind),
                     Description = "Value Field",
@@ -643,10 +644,10 @@ namespace Velrania.Gallery
                     {
                         Id = "SeriesField",
                         Input = this.SimulatedDataManager.SimulatedTimeTableCategoryValue,
-                        InputTableType = InputTableKind.SameFilterContext,
-                        InputFieldType = InputColumnKind.Text,
+                        InputTableType = InputTableKind.AnyTable,
+                        InputFieldType = InputColumnKind.StringField,
                         SharesTableWithLeadingItem = true,
-                        InputColumnCollectionKind = InputColumnCollectionKind.Singlevalue,
+                        InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                         AvailableAggregationRules = default(ComponentArt.Win.DataVisualization.Common.AggregationKind),
                         Description = "Series Name Field",
                     };
@@ -773,7 +774,7 @@ namespace Velrania.Gallery
         {
             needsSeriesRebuilding = true;
 
-            if (DataSource != null && RuntimeMode == RuntimeMode.EditTime)
+            if (DataSource != null && RuntimeMode == RuntimeMode.DesignSurfaceView)
             {
                 Refresh();
             }

@@ -96,13 +96,13 @@ namespace Velrania.Gallery
         protected DateTime xEnd = DateTime.MinValue;
 	
         // dynamic parameters
-        DashboardParameter dataPointStartTimePar = new DashboardParameter("DataPointStartTime", GenericTableParameterKind.Time);
+        DashboardParameter dataPointStartTimePar = new DashboardParameter("DataPointStartTime", GenericTableParameterKind.DateTime, "", "");
         /// <summary>
         /// These instances are reused: GetDashboardParameters restamps their owner fields on every
         /// call, and requested values are matched against them by Name.
         /// </summary>
-        DashboardParameter dataPointEndTimePar = new DashboardParameter("DataPointEndTime", GenericTableParameterKind.Time);
-        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", GenericTableParameterKind.String);
+        DashboardParameter dataPointEndTimePar = new DashboardParameter("DataPointEndTime", GenericTableParameterKind.DateTime, "", "");
+        DashboardParameter seriesNamePar = new DashboardParameter("SeriesName", GenericTableParameterKind.String, "", "");
 
         public TimeChartBase()
         {
@@ -158,7 +158,7 @@ namespace Velrania.Gallery
         {
             TimeChartBase c = (TimeChartBase)o;
             // Redraws only in executing mode; at design time the new unit is just stored.
-            if (c.RuntimeMode == RuntimeMode.Executing)
+            if (c.RuntimeMode == RuntimeMode.Running)
                 c.Refresh();
         }
 
@@ -191,7 +191,7 @@ namespace Velrania.Gallery
             // them, so they must be rebuilt for a new format to appear in popups.
             c.needsSeriesRebuilding = true;
 
-            if (c.RuntimeMode == RuntimeMode.Executing)
+            if (c.RuntimeMode == RuntimeMode.Running)
                 c.Refresh();
 
             c.Refresh();
@@ -213,7 +213,7 @@ namespace Velrania.Gallery
             TimeChartBase c = (TimeChartBase)o;
 
             c.needsSeriesRebuilding = true;
-            if (c.RuntimeMode == RuntimeMode.Executing)
+            if (c.RuntimeMode == RuntimeMode.Running)
                 c.Refresh();
         }
         
@@ -306,7 +306,7 @@ namespace Velrania.Gallery
         {
             // Flags a series rebuild and refreshes only while executing; at design time language
             // changes are ignored here.
-            if (RuntimeMode == RuntimeMode.Executing)
+            if (RuntimeMode == RuntimeMode.Running)
             {
                 needsSeriesRebuilding = true;
                 Refresh();

@@ -110,8 +110,8 @@ namespace Velrania.Gallery
             {
                 // SeriesSchemaItemId ties this bar descriptor to mainSeriesItem by id.
                 mainSeriesDescriptor = new SeriesDescriptor() { SeriesSchemaItemId = MainSeriesId, SeriesStyle = "Bar" };
-                xCoordinateItem = new DashboardElementSchemaItem() { Id = XCoordinateId, InputTableType = InputTableKind.Category, InputFieldType = InputColumnKind.Leading, InputColumnCollectionKind = InputColumnCollectionKind.Scalar, Input = SimulatedDataManager.SimulatedCategoryTableRegion, AvailableAggregationRules = AggregationKind.None, Description = "Category Column" };
-                mainSeriesItem = new DashboardElementSchemaItem() { Id = MainSeriesId, InputTableType = InputTableKind.Category, InputFieldType = InputColumnKind.Data, InputColumnCollectionKind = InputColumnCollectionKind.Repeating, Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite, AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Average | AggregationKind.Count | AggregationKind.Max | AggregationKind.Min, AggregationRule = AggregationKind.Sum, Description = "Main Series" };
+                xCoordinateItem = new DashboardElementSchemaItem() { Id = XCoordinateId, InputTableType = InputTableKind.CategorialTable, InputFieldType = InputColumnKind.NumericField, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, Input = SimulatedDataManager.SimulatedCategoryTableRegion, AvailableAggregationRules = AggregationKind.None, Description = "Category Column" };
+                mainSeriesItem = new DashboardElementSchemaItem() { Id = MainSeriesId, InputTableType = InputTableKind.CategorialTable, InputFieldType = InputColumnKind.NumericField, InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn, Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite, AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Avg | AggregationKind.Count | AggregationKind.Max | AggregationKind.Min, AggregationRule = AggregationKind.Sum, Description = "Main Series" };
                         dataSourceItem = new DashboardElementSchemaItem() { Id = DataSourceId, IsDesignerVisible = false };
                 schemaObjectsBuilt = true;
             }
@@ -272,7 +272,7 @@ namespace Velrania.Gallery
                         Sorter.FieldName = "X";
                     }
 
-                    IEnumerable agt = ReformatDataSource( DataSource );
+                    IEnumerable agt = ReformatDataSource( DataSource, true );
                     agt = Sorter.Sort(agt);
 
                     CurrentXYChart.DataSource = agt;
@@ -297,7 +297,7 @@ namespace Velrania.Gallery
 
             if( toHide )
             {
-                if( RuntimeMode == RuntimeMode.ModelBased )
+                if( RuntimeMode == RuntimeMode.DesignDataView )
                 {
                     return;
                 }

@@ -42,7 +42,7 @@ namespace Velrania.Gallery
             actualSize = e.NewSize;
             // Runs in every mode except design, unlike the property callbacks, which refresh only
             // in run mode.
-            if(RuntimeMode != RuntimeMode.Design)
+            if(RuntimeMode != RuntimeMode.DesignSurfaceView)
             {
                 SetXAnnotationStyle();
                 Refresh();
@@ -83,7 +83,7 @@ namespace Velrania.Gallery
         static void OnXAxisAnnotationKindChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             var ch = (TotalsChartBase)o;
-            if (ch.RuntimeMode == RuntimeMode.Run)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.SetXAnnotationStyle();
                 ch.Refresh();
@@ -110,7 +110,7 @@ namespace Velrania.Gallery
             // this only when the value actually changes, so the sorter keeps its own kind until
             // Sorting is set to a different value.
             ch.Sorter.Kind = (SeriesSorter.SortingKind)e.NewValue;
-            if (ch.RuntimeMode == RuntimeMode.Run)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -132,7 +132,7 @@ namespace Velrania.Gallery
         static void OnAdjustYRangeToValuesChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             var ch = (TotalsChartBase)o;
-            if (ch.RuntimeMode == RuntimeMode.Run)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -154,7 +154,7 @@ namespace Velrania.Gallery
         static void OnShowPercentageTotalsChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             var ch = (TotalsChartBase)o;
-            if (ch.RuntimeMode == RuntimeMode.Run)
+            if (ch.RuntimeMode == RuntimeMode.Running)
             {
                 ch.Refresh();
             }
@@ -283,7 +283,7 @@ namespace Velrania.Gallery
             }
 
             // One data-point color is requested from the dashboard style's palette for each row.
-            Color[] colors = ((ComponentArt.Win.DataVisualization.Palette)base.DashboardStyle.Palette).GetColors("Charting", "DataPoints", itemsCount);
+            Color[] colors = ((ComponentArt.Win.DataVisualization.Common.Palette)base.DashboardStyle.Palette).GetColors("Charting", "DataPoints", itemsCount);
 
             // Font size follows the space per row. With a height of 400 and 5 rows, 400 / 5 - 15 =
             // 65, then floor(65 * 0.3) = 19, and the cap of 24 leaves 19.

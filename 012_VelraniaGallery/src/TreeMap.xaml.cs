@@ -117,7 +117,7 @@ namespace Velrania.Gallery
 
             // Redraws happen only in Dashboard runtime mode; in other modes the new value waits
             // for the next render.
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
             { 
                 em.Refresh();
 
@@ -156,7 +156,7 @@ namespace Velrania.Gallery
             em.PopulateGESchema();
 
 
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
             {
                 em.Refresh();
 
@@ -192,7 +192,7 @@ namespace Velrania.Gallery
                 return;
 
 
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
                 em.Refresh();
 
         }
@@ -244,7 +244,7 @@ namespace Velrania.Gallery
             if (em.IsDisposed)
                 return;
 
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
                 em.Refresh();
 
         }
@@ -281,7 +281,7 @@ namespace Velrania.Gallery
 
 
 
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
             {
                 // Switching into the custom centre mode reconnects so that the CenterValue input
                 // is declared; the other modes just redraw.
@@ -301,7 +301,7 @@ namespace Velrania.Gallery
         /// Copied onto the map's ValueOrientation at each RenderChart; defaults to Horizontal.
         /// </summary>
         public static readonly DependencyProperty ValueOrientationProperty = DependencyProperty.Register(
-            "ValueOrientation", typeof(ValueOrientation), typeof(TreeMap), new PropertyMetadata(ValueOrientation.Horizontal, OnValueOrientationChanged));
+            "ValueOrientation", typeof(ValueOrientation), typeof(TreeMap), new PropertyMetadata(ValueOrientation.Standard, OnValueOrientationChanged));
 
         [UIProperty("Value Orientation")]
         public ValueOrientation ValueOrientation
@@ -317,7 +317,7 @@ namespace Velrania.Gallery
         {
             TreeMap em = (TreeMap)o;
 
-            if (em.RuntimeMode == RuntimeMode.Dashboard)
+            if (em.RuntimeMode == RuntimeMode.Running)
                 em.Refresh();
 
         }
@@ -795,9 +795,9 @@ namespace Velrania.Gallery
                         AggregationRule = AggregationKind.Sum,
                         AvailableAggregationRules = AggregationKind.All,
                         Input = SimulatedDataManager.SimulatedTreeMapTableMetric,
-                        InputTableType = InputTableKind.Dimensional,
-                        InputFieldType = InputColumnKind.Metric,
-                        InputColumnCollectionKind = InputColumnCollectionKind.MetricsAndCategories
+                        InputTableType = InputTableKind.CategorialTable,
+                        InputFieldType = InputColumnKind.NumericField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn
                     };
 
                 colorSchemaItem =
@@ -805,14 +805,14 @@ namespace Velrania.Gallery
                     {
                         Id = "Color",
                         Description = "Color Represents",
-                        AggregationRule = AggregationKind.Average,
+                        AggregationRule = AggregationKind.Avg,
                         AvailableAggregationRules = AggregationKind.All,
 
                         SharesTableWithLeadingItem = true,
                         Input = SimulatedDataManager.SimulatedTreeMapTableTarget,
-                        InputTableType = InputTableKind.Dimensional,
-                        InputFieldType = InputColumnKind.Metric,
-                        InputColumnCollectionKind = InputColumnCollectionKind.MetricsAndCategories,
+                        InputTableType = InputTableKind.CategorialTable,
+                        InputFieldType = InputColumnKind.NumericField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
 
                     };
 
@@ -824,9 +824,9 @@ namespace Velrania.Gallery
 
                             SharesTableWithLeadingItem = true,
                             Input = SimulatedDataManager.SimulatedTreeMapCategory,
-                            InputTableType = InputTableKind.Dimensional,
-                            InputFieldType = InputColumnKind.Category,
-                            InputColumnCollectionKind = InputColumnCollectionKind.MetricsAndCategories,
+                            InputTableType = InputTableKind.CategorialTable,
+                            InputFieldType = InputColumnKind.StringField,
+                            InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
 
                         };
 
@@ -838,9 +838,9 @@ namespace Velrania.Gallery
 
                         SharesTableWithLeadingItem = true,
                         Input = SimulatedDataManager.SimulatedTreeMapCategory,
-                        InputTableType = InputTableKind.Dimensional,
-                        InputFieldType = InputColumnKind.Category,
-                        InputColumnCollectionKind = InputColumnCollectionKind.MetricsAndCategories,
+                        InputTableType = InputTableKind.CategorialTable,
+                        InputFieldType = InputColumnKind.StringField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
 
                     };
 
@@ -851,8 +851,8 @@ namespace Velrania.Gallery
                            Description = "Popup Labels",
                            SharesTableWithLeadingItem = true,
                            Input = SimulatedDataManager.SimulatedTreeMapTableMetric + "," + SimulatedDataManager.SimulatedTreeMapTableTarget + "," + SimulatedDataManager.SimulatedTreeMapFilterKey,
-                           InputTableType = InputTableKind.Dimensional,
-                           InputFieldType = InputColumnKind.Any,
+                           InputTableType = InputTableKind.CategorialTable,
+                           InputFieldType = InputColumnKind.AnyField,
                            InputColumnCollectionKind = InputColumnCollectionKind.AllColumns,
                        };
             }
@@ -867,12 +867,12 @@ namespace Velrania.Gallery
                     {
                         Id = "CustomCenterValue",
                         Description = "Custom Center Value",
-                        AggregationRule = AggregationKind.Average,
+                        AggregationRule = AggregationKind.Avg,
                         AvailableAggregationRules = AggregationKind.All,
                         Input = colorSchemaItem.Input,
-                        InputTableType = InputTableKind.Dimensional,
-                        InputFieldType = InputColumnKind.Metric,
-                        InputColumnCollectionKind = InputColumnCollectionKind.MetricsAndCategories,
+                        InputTableType = InputTableKind.CategorialTable,
+                        InputFieldType = InputColumnKind.NumericField,
+                        InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                     };
                 }
             }
@@ -996,7 +996,7 @@ namespace Velrania.Gallery
             {
                 Visualization = VisualizationKind.HeatMap;
             }
-            ValueOrientation tmpOrientation = ValueOrientation.Horizontal;
+            ValueOrientation tmpOrientation = ValueOrientation.Standard;
 
 
             if (System.Enum.TryParse<ValueOrientation>(rootNode.GetAttribute("ValueOrientation"), out tmpOrientation))

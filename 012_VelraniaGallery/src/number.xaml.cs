@@ -298,11 +298,11 @@ namespace Velrania.Gallery
             this.Schema.Add(new DashboardElementSchemaItem
             {
                 Id = "Value",
-                InputTableType = InputTableKind.Fact,
-                InputFieldType = InputColumnKind.Measure,
-                InputColumnCollectionKind = InputColumnCollectionKind.Columns,
+                InputTableType = InputTableKind.AnyTable,
+                InputFieldType = InputColumnKind.NumericField,
+                InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
                 Description = "Main Value",
-                AvailableAggregationRules = AggregationKind.Availablevalues,
+                AvailableAggregationRules = AggregationKind.All,
                 AggregationRule = AggregationKind.First,
                 Input = base.SimulatedDataManager.SimulatedTimeTableValue
             });

@@ -35,7 +35,7 @@ namespace Velrania.Gallery
                     Maximum = 1,
                     NeutralStart = 0.5,
                     NeutralEnd = 0.75,
-                    ValueOrientation = ValueOrientation.Horizontal,
+                    ValueOrientation = ValueOrientation.Standard,
                 };
             }
         }

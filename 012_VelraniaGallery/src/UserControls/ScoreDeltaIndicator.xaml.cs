@@ -23,7 +23,7 @@ namespace Velrania.Gallery.UserControls
             DependencyProperty.Register("Value", typeof(object), typeof(ScoreDeltaIndicator), new PropertyMetadata(null, OnDataChange));
 
         public static readonly DependencyProperty ValueOrientationProperty =
-            DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(ScoreDeltaIndicator), new PropertyMetadata(ValueOrientation.None, OnDataChange));            
+            DependencyProperty.Register("ValueOrientation", typeof(ValueOrientation), typeof(ScoreDeltaIndicator), new PropertyMetadata(ValueOrientation.Standard, OnDataChange));            
 
         public static readonly DependencyProperty TargetProperty =
             DependencyProperty.Register("Target", typeof(object), typeof(ScoreDeltaIndicator), new PropertyMetadata(null, OnDataChange));
@@ -69,8 +69,8 @@ namespace Velrania.Gallery.UserControls
             // accepts up to 20% above target: with Target 100, values from 100 to 120 are Neutral
             // and 121 is Up. Other orientations have no band, so a value equal to its target shows
             // Down.
-            if (((sbb.ValueOrientation == ValueOrientation.None) && (0.8M * tar <= val) && (val <= tar)) ||
-                ((sbb.ValueOrientation == ValueOrientation.Down) && (tar <= val) && (val <= 1.2M * tar)))
+            if (((sbb.ValueOrientation == ValueOrientation.Standard) && (0.8M * tar <= val) && (val <= tar)) ||
+                ((sbb.ValueOrientation == ValueOrientation.Reversed) && (tar <= val) && (val <= 1.2M * tar)))
             {
                 sbb.Up.Opacity = 0.0;
                 sbb.Neutral.Opacity = 1.0;

@@ -4,10 +4,13 @@
  * members the project calls and draw nothing.
  */
 using System;
+using System.Collections;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
+using System.Windows.Media;
 
 namespace ComponentArt.Win.DataVisualization.Common
 {
@@ -41,26 +44,119 @@ namespace ComponentArt.Win.DataVisualization.Common
             {
                 if (currentFormFactor == value)
                     return;
+                var old = currentFormFactor;
                 currentFormFactor = value;
                 Content = value;
-                FormFactorChanged?.Invoke(this, EventArgs.Empty);
+                FormFactorChanged?.Invoke(this, new FormFactorChangedEventArgs { OldFormFactor = old, NewFormFactor = value });
             }
         }
     }
 
+    public class FormFactorChangedEventArgs : EventArgs
+    {
+        public FormFactor OldFormFactor { get; set; }
+        public FormFactor NewFormFactor { get; set; }
+    }
+
     public class Legend : Control
     {
+        public DataTemplate ItemDescriptionTemplate { get; set; }
+
+        public Size ContainerSize { get; set; }
+
+        public void ArrangeItems()
+        {
+            InvalidateArrange();
+        }
+    }
+
+    /// <summary>
+    /// What the percentage of a delta indicator is taken of.
+    /// </summary>
+    public enum PercentageFormat
+    {
+        Value,
+        Target,
+        FromTarget,
+        OfTarget
     }
 
     public class DeltaIndicator : Control
     {
+        public Visibility ValueVisibility { get; set; }
+        public Visibility PercentVisibility { get; set; }
+        public Visibility IndicatorVisibility { get; set; }
+        public string FormatPercent { get; set; }
+        public PercentageFormat PercentageFormat { get; set; }
     }
 
-    public class TreeList : Control
+    public class ScrollChangedEventArgs : EventArgs
+    {
+        public double Value { get; set; }
+    }
+
+    /// <summary>
+    /// The items, selection and check marks of a tree list.
+    /// </summary>
+    public abstract class TreeListBase : Control
+    {
+        private readonly ObservableCollection<object> selectedItems = new ObservableCollection<object>();
+        private readonly ObservableCollection<object> checkedItems = new ObservableCollection<object>();
+        private readonly ObservableCollection<object> items = new ObservableCollection<object>();
+        private object selectedItem;
+
+        public event SelectionChangedEventHandler SelectionChanged;
+
+        public IEnumerable ItemsSource { get; set; }
+
+        public ObservableCollection<object> Items
+        {
+            get { return items; }
+        }
+
+        public object SelectedItem
+        {
+            get { return selectedItem; }
+            set
+            {
+                if (object.Equals(selectedItem, value))
+                    return;
+                var old = selectedItem;
+                selectedItem = value;
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent,
+                    old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+            }
+        }
+
+        public ObservableCollection<object> SelectedItems
+        {
+            get { return selectedItems; }
+        }
+
+        public ObservableCollection<object> CheckedItems
+        {
+            get { return checkedItems; }
+        }
+
+        public double Indent { get; set; }
+        public bool ShowCheckBoxes { get; set; }
+        public DataTemplate ItemTemplate { get; set; }
+        public DataTemplate LeafIconTemplate { get; set; }
+        public DataTemplate NonLeafIconTemplate { get; set; }
+        public Brush ItemSelectedBackground { get; set; }
+        public Brush ItemSelectedForeground { get; set; }
+    }
+
+    public class TreeList : TreeListBase
+    {
+        public event EventHandler<ScrollChangedEventArgs> HorizontallyScrolled;
+    }
+
+    public class DropDownTreeList : TreeListBase
     {
     }
 
-    public class DropDownTreeList : Control
+    public class DropDownList : Selector
     {
     }
 }
@@ -70,11 +166,7 @@ namespace ComponentArt.Win.DataVisualization.Common
     /// <summary>
     /// A tile of a dashboard panel.
     /// </summary>
-    public class DashboardTile : ContentControl
-    {
-    }
-
-    public class ScrollChangedEventArgs : EventArgs
+    public class DashboardTile : RadioButton
     {
     }
 }

@@ -32,6 +32,7 @@ namespace ComponentArt.Win.DataVisualization.Common
         Min = 8,
         Max = 16,
         First = 32,
-        Last = 64
+        Last = 64,
+        All = Sum | Avg | Count | Min | Max | First | Last
     }
 }

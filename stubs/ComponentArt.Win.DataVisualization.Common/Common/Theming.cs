@@ -5,6 +5,7 @@
  * work out the effective values the controls read.
  */
 using System.Collections.ObjectModel;
+using System;
 using System.Windows.Media;
 
 namespace ComponentArt.Win.DataVisualization.Common
@@ -73,6 +74,41 @@ namespace ComponentArt.Win.DataVisualization.Common
                 }
                 return defaultPalette;
             }
+        }
+
+        /// <summary>
+        /// A number of colours of a part of a visual: the palette's own data-point colours when it
+        /// has them (repeated as needed), else hues spread evenly around the colour wheel.
+        /// </summary>
+        public Color[] GetColors(string control, string part, int count)
+        {
+            var colors = new Color[Math.Max(count, 0)];
+            for (int i = 0; i < colors.Length; i++)
+            {
+                if (DataPoints.Count > 0)
+                {
+                    colors[i] = DataPoints[i % DataPoints.Count];
+                }
+                else
+                {
+                    colors[i] = FromHue(360.0 * i / Math.Max(count, 1));
+                }
+            }
+            return colors;
+        }
+
+        /// <summary>
+        /// The data-point colours of charts, maps and grids.
+        /// </summary>
+        public ColorTable DataPoints { get; set; } = new ColorTable();
+
+        private static Color FromHue(double hue)
+        {
+            double x = 1 - Math.Abs((hue / 60) % 2 - 1);
+            double r = 0, g = 0, b = 0;
+            if (hue < 60) { r = 1; g = x; } else if (hue < 120) { r = x; g = 1; } else if (hue < 180) { g = 1; b = x; }
+            else if (hue < 240) { g = x; b = 1; } else if (hue < 300) { r = x; b = 1; } else { r = 1; b = x; }
+            return Color.FromRgb((byte)(r * 200 + 30), (byte)(g * 200 + 30), (byte)(b * 200 + 30));
         }
 
         /// <summary>

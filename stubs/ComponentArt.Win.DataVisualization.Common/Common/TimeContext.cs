@@ -7,6 +7,7 @@
  * FirstDayOfWeek.
  */
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -31,6 +32,13 @@ namespace ComponentArt.Win.DataVisualization.Common
         private FiscalOffset fiscalOffset;
         private DayOfWeek firstDayOfWeek;
         private DateTime? effectiveDate;
+
+        /// <summary>
+        /// The time units a navigator offers, and whether the user chose them.
+        /// </summary>
+        public TimeUnit Levels { get; set; }
+
+        public bool LevelsAreSetByUser { get; set; }
 
         public TimeContext()
         {
@@ -250,6 +258,18 @@ namespace ComponentArt.Win.DataVisualization.Common
             if (childUnit == TimeUnit.Undefined)
                 return null;
             return GetNodes(childUnit, Start, End);
+        }
+
+        /// <summary>
+        /// The child nodes that overlap [start, end); null when there are none.
+        /// </summary>
+        public TimeNode[] GetChildNodes(DateTime start, DateTime end)
+        {
+            var children = GetChildNodes();
+            if (children == null)
+                return null;
+            children = children.Where(n => n.End > start && n.Start < end).ToArray();
+            return children.Length == 0 ? null : children;
         }
 
         public TimeNode GetFirstChildNode()

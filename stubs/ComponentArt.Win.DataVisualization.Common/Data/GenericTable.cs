@@ -83,6 +83,28 @@ namespace ComponentArt.Win.DataVisualization.Data
             get { return Columns.Where(c => IsNumeric(c.ValueType)).ToList(); }
         }
 
+        public IList<GenericTableColumn> StringColumns
+        {
+            get { return Columns.Where(c => c.ValueType == typeof(string)).ToList(); }
+        }
+
+        /// <summary>
+        /// True when the table holds no rows.
+        /// </summary>
+        public bool IsNullOrEmpty()
+        {
+            return !GetEnumerator().MoveNext();
+        }
+
+        /// <summary>
+        /// The rows, each able to read its cells by column.
+        /// </summary>
+        public IEnumerable<GenericTableRow> GenericRows()
+        {
+            foreach (var row in this)
+                yield return new GenericTableRow(row);
+        }
+
         public string DateTimeColumnName { get; set; }
 
         /// <summary>
@@ -290,6 +312,21 @@ namespace ComponentArt.Win.DataVisualization.Data
             var enumerable = type.GetInterfaces().Concat(new[] { type })
                 .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
             return enumerable == null ? null : enumerable.GetGenericArguments()[0];
+        }
+    }
+
+    public class GenericTableRow
+    {
+        public GenericTableRow(object row)
+        {
+            Row = row;
+        }
+
+        public object Row { get; private set; }
+
+        public object GetValue(GenericTableColumn column)
+        {
+            return column.GetValue(Row);
         }
     }
 }

@@ -152,6 +152,12 @@ namespace ComponentArt.Win.DataVisualization.Data
             return new TimeDependentVariable(times.ToArray(), values.ToArray()) { Id = field, TimeContext = timeContext };
         }
 
+        internal static TimeDependentVariable Combine(IEnumerable<TimeDependentVariable> variables, string id, TimeContext timeContext)
+        {
+            var list = variables.ToList();
+            return new TimeDependentVariable(list.SelectMany(v => v.times).ToArray(), list.SelectMany(v => v.values).ToArray()) { Id = id, TimeContext = timeContext };
+        }
+
         public override TimeRange InputDataTimeRange
         {
             get { return times.Length == 0 ? null : new TimeRange(times[0], times[times.Length - 1]); }
@@ -185,6 +191,15 @@ namespace ComponentArt.Win.DataVisualization.Data
             variables.Add(variable);
         }
 
+        /// <summary>
+        /// One variable holding the samples of all members, so its value over a range is their
+        /// total.
+        /// </summary>
+        public TimeDependentVariable GetTotalVariable()
+        {
+            return TimeDependentVariable.Combine(variables, Id, TimeContext);
+        }
+
         public override TimeRange InputDataTimeRange
         {
             get { return variables.Aggregate((TimeRange)null, (range, v) => TimeRange.Union(range, v.InputDataTimeRange)); }
@@ -201,6 +216,20 @@ namespace ComponentArt.Win.DataVisualization.Data
         internal override IEnumerable<StatisticsItem> Collect(TimeRange range)
         {
             return variables.SelectMany(v => v.Collect(range));
+        }
+    }
+
+    /// <summary>
+    /// A variable and its comparison side by side: each range gives the value of both.
+    /// </summary>
+    public class TimeDependentComparison : TimeDependentCompositeVariable
+    {
+        public static TimeDependentComparison CreateFromVariables(TimeDependentVariable value, TimeDependentVariable comparison)
+        {
+            var result = new TimeDependentComparison { TimeContext = value.TimeContext ?? comparison.TimeContext };
+            result.Add(value);
+            result.Add(comparison);
+            return result;
         }
     }
 }

@@ -12,6 +12,10 @@ namespace ComponentArt.Win.DataVisualization.Data
 {
     public class TimeRange
     {
+        public TimeRange()
+        {
+        }
+
         public TimeRange(DateTime start, DateTime end)
         {
             Start = start;

@@ -1,7 +1,8 @@
 /*
  * Stands in for ComponentArt's number formats, under the names the project uses, and their
  * formatting: plain and abbreviated numbers (K, M, B), currency, and percentages of a fraction
- * or, for the "Normalized" kinds, of a value already in percent, with or without a sign.
+ * or, for the "Normalized" kinds, of a value already in percent, with or without a sign; and
+ * the language helper of the visuals' texts.
  */
 using System;
 using System.Globalization;
@@ -41,12 +42,31 @@ namespace ComponentArt.Win.DataVisualization.Utils
     {
         public static string FormatNumber(double value, NumberFormat format, XmlLanguage language)
         {
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            if (language != null)
+            return FormatNumber(value, format, Culture(language == null ? null : language.IetfLanguageTag));
+        }
+
+        /// <summary>
+        /// A boxed number (null gives an empty text) in the culture of a language tag.
+        /// </summary>
+        public static string FormatNumber(object value, NumberFormat format, string language)
+        {
+            if (value == null)
+                return string.Empty;
+            return FormatNumber(Convert.ToDouble(value, CultureInfo.InvariantCulture), format, Culture(language));
+        }
+
+        internal static CultureInfo Culture(string language)
+        {
+            if (!string.IsNullOrEmpty(language))
             {
-                try { culture = language.GetEquivalentCulture(); }
-                catch (InvalidOperationException) { }
+                try { return CultureInfo.GetCultureInfo(language); }
+                catch (CultureNotFoundException) { }
             }
+            return CultureInfo.CurrentCulture;
+        }
+
+        private static string FormatNumber(double value, NumberFormat format, CultureInfo culture)
+        {
             switch (format)
             {
                 case NumberFormat.Number:
@@ -110,16 +130,20 @@ namespace ComponentArt.Win.DataVisualization.Utils
     /// </summary>
     public class LanguageHelper
     {
-        public LanguageHelper(XmlLanguage language)
+        public LanguageHelper(string language)
         {
-            Culture = CultureInfo.CurrentCulture;
-            if (language != null)
-            {
-                try { Culture = language.GetEquivalentCulture(); }
-                catch (InvalidOperationException) { }
-            }
+            Culture = NumberFormatting.Culture(language);
         }
 
         public CultureInfo Culture { get; private set; }
+
+        /// <summary>
+        /// The display text of a resource id. The stand-in holds no translations, so the id is
+        /// its own text.
+        /// </summary>
+        public string GetString(string id)
+        {
+            return id;
+        }
     }
 }

@@ -13,6 +13,17 @@ namespace ComponentArt.Win.DataVisualization.Utils
     public static class Visual
     {
         /// <summary>
+        /// The nearest ancestor of a type in the visual tree, or null.
+        /// </summary>
+        public static T ParentOfType<T>(this DependencyObject element) where T : DependencyObject
+        {
+            var parent = element == null ? null : VisualTreeHelper.GetParent(element);
+            while (parent != null && !(parent is T))
+                parent = VisualTreeHelper.GetParent(parent);
+            return (T)parent;
+        }
+
+        /// <summary>
         /// Every element below a root, level by level.
         /// </summary>
         public static IEnumerable<DependencyObject> WalkVisualTreeBreadthFirst(this DependencyObject root)

@@ -148,8 +148,7 @@ namespace Velrania.Gallery {
                                         
                     AggregationRule = AggregationKind.Sum,
                     AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Count | 
-                        AggregationKind.Avg | AggregationKind.Max | AggregationKind.Min | 
-                        AggregationKind.None | AggregationKind.None,
+                        AggregationKind.Avg | AggregationKind.Max | AggregationKind.Min,
                     Description = "Main Series"
                 };
 

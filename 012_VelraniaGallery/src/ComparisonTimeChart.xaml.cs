@@ -384,7 +384,7 @@ namespace Velrania.Gallery
         {
             DashboardElementSchemaItem mainSeriesItem = HasDynamicSeries ? Schema["MainSeriesValueField"] : Schema["MainSeries"];
             ValueExpression chartUnitVE;
-            // SameAsTable takes the global time unit when the main item uses the date coordinate;
+            // Auto takes the global time unit when the main item uses the date coordinate;
             // otherwise it takes the unit of the item's filtered table.
             if (ChartUnit == ChartTimeUnit.Auto)
             {
@@ -417,7 +417,7 @@ namespace Velrania.Gallery
             }
             else
             {
-                // Static series with SameAsTable use the item's own unit and range, so no range or
+                // Static series with Auto use the item's own unit and range, so no range or
                 // unit expression is passed.
                 if (ChartUnit == ChartTimeUnit.Auto)
                 {

@@ -119,8 +119,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
                     AggregationRule = AggregationKind.Sum,
 
                     AvailableAggregationRules = AggregationKind.Count | AggregationKind.Avg |
-                                                       AggregationKind.Max | AggregationKind.Min | 
-                                                       AggregationKind.None | AggregationKind.None| 
+                                                       AggregationKind.Max | AggregationKind.Min| 
                                                        AggregationKind.Sum,
                     Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite,
                     Description = "Main Series"

@@ -377,7 +377,7 @@ namespace Velrania.Gallery
             // In dynamic-series mode the ValueField item describes the data, otherwise MainSeries
             // does.
             var itemValueOrMainSeries = HasDynamicSeries ? Schema["ValueField"] : Schema["MainSeries"];
-            // A fixed ChartUnit becomes a constant. With FromData, the global time unit is used if
+            // A fixed ChartUnit becomes a constant. With Auto, the global time unit is used if
             // the item uses date coordinates, otherwise the unit is derived from the item's
             // filtered table.
             ValueExpression VEtimeUnit = ChartUnit == ChartTimeUnit.Auto ?
@@ -396,7 +396,7 @@ namespace Velrania.Gallery
             }
             else if (ChartUnit == ChartTimeUnit.Auto)
             {
-                // With FromData and static series, the overload without range and unit arguments
+                // With Auto and static series, the overload without range and unit arguments
                 // is used.
                 DefineRequiredInputProperty("DataSource", Schema["MainSeries"].TimeVariablesValuesByTimeUnitVE());
             }

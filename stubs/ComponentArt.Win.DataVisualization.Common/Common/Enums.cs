@@ -1,6 +1,7 @@
 /*
  * Stands in for ComponentArt's TimeUnit and AggregationKind enums. Both are bit flags; finer time
- * units have larger values. The project spells "no unit" five ways, all the same value 0.
+ * units have larger values. The project spells "no unit" five ways, all the same value 0. All
+ * is every aggregation kind, for the lists of kinds an input offers.
  */
 using System;
 

@@ -1,7 +1,8 @@
 /*
  * Stands in for ComponentArt's theme and palette model: the ThemeVariant enum, the interfaces a
  * themed control implements, Palette (named colours, with the three gauge range colours in
- * GaugesStops) and ColorTable. Nothing here draws; UpdateTheme and UpdateEffectivePalette only
+ * GaugesStops, and data-point colours handed out by GetColors) and ColorTable. Automatic is
+ * another name of the Default variant. Nothing here draws; UpdateTheme and UpdateEffectivePalette only
  * work out the effective values the controls read.
  */
 using System.Collections.ObjectModel;

@@ -1,6 +1,7 @@
 /*
  * Stands in for ComponentArt's calendar model: TimeContext (culture and its calendar, fiscal
- * offset, first day of week, effective date, each change reported, and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
+ * offset, first day of week, effective date, each change reported, the time units a navigator
+ * offers, and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
  * its unit), TimeNode (one such period, [Start, End), with its siblings and the periods of the next
  * finer unit under a root node that bounds them) and FiscalOffset. Years, quarters and months
  * share one grid that the fiscal offset shifts by whole months and days; weeks start on

@@ -1,6 +1,7 @@
 /*
  * Stands in for ComponentArt's table model: GenericTable (named rows with typed columns, string
- * attributes, a date-time column and a row time unit), GenericTableColumn, the marker
+ * attributes, a date-time column, numeric and string columns and a row time unit; its rows can
+ * also be read as GenericTableRows), GenericTableColumn, the marker
  * ISelfPopulatingGenericTable and GenericTableFromIEnumerable, which wraps any sequence (lazy
  * iterators included) and derives its columns on first use from the first row: the properties of
  * a DynamicInstance's type, else the public properties of the row's CLR type, else of the

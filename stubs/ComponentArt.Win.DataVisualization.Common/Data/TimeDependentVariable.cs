@@ -1,7 +1,8 @@
 /*
  * Stands in for ComponentArt's time-dependent series: TimeDependentData (the shared base),
  * TimeDependentVariable (dated samples of one table field), TimeDependentCompositeVariable (several
- * variables side by side), and their results: DynamicTypeTimeRangeItem (one row per time range,
+ * variables side by side, and their total as one variable), TimeDependentComparison (a variable and
+ * its comparison), and their results: DynamicTypeTimeRangeItem (one row per time range,
  * with a "TimeRange" property, one double per value and the sample count) and
  * EnumerableItemsByTimeUnit / TimeDependentDistributionRange (such rows per period of a time
  * unit). A value over a range is the sum of the samples dated in [Start, End).

@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Data;
+using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Utils;
 
 namespace Velrania.Gallery
@@ -174,11 +175,16 @@ namespace Velrania.Gallery
     }
 
     /// <summary>
-    /// The aggregations a numeric grid column offers; the first is the default.
+    /// The aggregations a numeric grid column offers, by AggregationKind name (the grid parses them
+    /// back); the first is the default.
     /// </summary>
     public static class DataGridAggregationTypes
     {
-        public static readonly ReadOnlyCollection<string> All = new ReadOnlyCollection<string>(new[] { "Sum", "Average", "Min", "Max", "Count" });
+        public static readonly ReadOnlyCollection<string> All = new ReadOnlyCollection<string>(new[]
+        {
+            AggregationKind.Sum.ToString(), AggregationKind.Avg.ToString(), AggregationKind.Min.ToString(),
+            AggregationKind.Max.ToString(), AggregationKind.Count.ToString()
+        });
     }
 
     /// <summary>

@@ -136,6 +136,20 @@ namespace Velrania.Runtime.Tests
         }
 
         [Fact]
+        public void ReducedSimulatedTableIsSavedAsItsFieldsAndReadBackFromTheCache()
+        {
+            var reduced = SimulatedDataManager.GetSimulatedTableReduced(SimulatedDataManager.simulatedMainTableName, new[] { "Category", "Metric1" });
+            var root = Root();
+
+            reduced.Serialize(root);
+            var node = (XmlElement)root.FirstChild;
+
+            Assert.Equal("Category,Metric1", node.GetAttribute("Fields"));
+            Assert.Same(reduced, GenericTableReduced.Deserialize(node, null));
+            Assert.Null(GenericTableReduced.Deserialize(root, null));
+        }
+
+        [Fact]
         public void UnknownSimulatedTableIsRefusedAndAllTablesGoToJson()
         {
             var e = Assert.Throws<Exception>(() => SimulatedDataManager.GetSimulatedTable("Nope"));

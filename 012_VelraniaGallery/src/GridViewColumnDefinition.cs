@@ -11,7 +11,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Data;
-using System.Windows.Markup;
+using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Utils;
 
 namespace Velrania.Gallery
@@ -46,6 +46,11 @@ namespace Velrania.Gallery
             get { return isVisible; }
             set { Set(ref isVisible, value, "IsVisible"); }
         }
+
+        /// <summary>
+        /// The width the column's widest measured text asks for.
+        /// </summary>
+        public double DesiredWidth { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -170,11 +175,16 @@ namespace Velrania.Gallery
     }
 
     /// <summary>
-    /// The aggregations a numeric grid column offers; the first is the default.
+    /// The aggregations a numeric grid column offers, by AggregationKind name (the grid parses them
+    /// back); the first is the default.
     /// </summary>
     public static class DataGridAggregationTypes
     {
-        public static readonly ReadOnlyCollection<string> All = new ReadOnlyCollection<string>(new[] { "Sum", "Average", "Min", "Max", "Count" });
+        public static readonly ReadOnlyCollection<string> All = new ReadOnlyCollection<string>(new[]
+        {
+            AggregationKind.Sum.ToString(), AggregationKind.Avg.ToString(), AggregationKind.Min.ToString(),
+            AggregationKind.Max.ToString(), AggregationKind.Count.ToString()
+        });
     }
 
     /// <summary>
@@ -184,7 +194,7 @@ namespace Velrania.Gallery
     /// </summary>
     public class GridViewFormatConverter : IValueConverter
     {
-        public XmlLanguage Language { get; set; }
+        public string Language { get; set; }
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

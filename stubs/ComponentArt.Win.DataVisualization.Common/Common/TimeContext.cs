@@ -1,12 +1,14 @@
 /*
  * Stands in for ComponentArt's calendar model: TimeContext (culture and its calendar, fiscal
- * offset, first day of week, effective date, each change reported, and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
+ * offset, first day of week, effective date, each change reported, the time units a navigator
+ * offers, and one TimeLevel per time unit), TimeLevel (cuts a span into the periods of
  * its unit), TimeNode (one such period, [Start, End), with its siblings and the periods of the next
  * finer unit under a root node that bounds them) and FiscalOffset. Years, quarters and months
  * share one grid that the fiscal offset shifts by whole months and days; weeks start on
  * FirstDayOfWeek.
  */
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -31,6 +33,13 @@ namespace ComponentArt.Win.DataVisualization.Common
         private FiscalOffset fiscalOffset;
         private DayOfWeek firstDayOfWeek;
         private DateTime? effectiveDate;
+
+        /// <summary>
+        /// The time units a navigator offers, and whether the user chose them.
+        /// </summary>
+        public TimeUnit Levels { get; set; }
+
+        public bool LevelsAreSetByUser { get; set; }
 
         public TimeContext()
         {
@@ -250,6 +259,18 @@ namespace ComponentArt.Win.DataVisualization.Common
             if (childUnit == TimeUnit.Undefined)
                 return null;
             return GetNodes(childUnit, Start, End);
+        }
+
+        /// <summary>
+        /// The child nodes that overlap [start, end); null when there are none.
+        /// </summary>
+        public TimeNode[] GetChildNodes(DateTime start, DateTime end)
+        {
+            var children = GetChildNodes();
+            if (children == null)
+                return null;
+            children = children.Where(n => n.End > start && n.Start < end).ToArray();
+            return children.Length == 0 ? null : children;
         }
 
         public TimeNode GetFirstChildNode()

@@ -1,6 +1,7 @@
 /*
  * Stands in for ComponentArt's table model: GenericTable (named rows with typed columns, string
- * attributes, a date-time column and a row time unit), GenericTableColumn, the marker
+ * attributes, a date-time column, numeric and string columns and a row time unit; its rows can
+ * also be read as GenericTableRows), GenericTableColumn, the marker
  * ISelfPopulatingGenericTable and GenericTableFromIEnumerable, which wraps any sequence (lazy
  * iterators included) and derives its columns on first use from the first row: the properties of
  * a DynamicInstance's type, else the public properties of the row's CLR type, else of the
@@ -81,6 +82,28 @@ namespace ComponentArt.Win.DataVisualization.Data
         public IList<GenericTableColumn> NumericColumns
         {
             get { return Columns.Where(c => IsNumeric(c.ValueType)).ToList(); }
+        }
+
+        public IList<GenericTableColumn> StringColumns
+        {
+            get { return Columns.Where(c => c.ValueType == typeof(string)).ToList(); }
+        }
+
+        /// <summary>
+        /// True when the table holds no rows.
+        /// </summary>
+        public bool IsNullOrEmpty()
+        {
+            return !GetEnumerator().MoveNext();
+        }
+
+        /// <summary>
+        /// The rows, each able to read its cells by column.
+        /// </summary>
+        public IEnumerable<GenericTableRow> GenericRows()
+        {
+            foreach (var row in this)
+                yield return new GenericTableRow(row);
         }
 
         public string DateTimeColumnName { get; set; }
@@ -290,6 +313,21 @@ namespace ComponentArt.Win.DataVisualization.Data
             var enumerable = type.GetInterfaces().Concat(new[] { type })
                 .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
             return enumerable == null ? null : enumerable.GetGenericArguments()[0];
+        }
+    }
+
+    public class GenericTableRow
+    {
+        public GenericTableRow(object row)
+        {
+            Row = row;
+        }
+
+        public object Row { get; private set; }
+
+        public object GetValue(GenericTableColumn column)
+        {
+            return column.GetValue(Row);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Velrania.Rendering.Viewer
             element.SetAttributeValue("Name", source.Name);
             element.SetAttributeValue("WorksheetIndex", source.WorksheetIndex);
 
-            if (source.SourceType == DataSourceType.ExcelFile)
+            if (source.SourceType == DataSourceType.Disconnected)
             {
                 element.SetAttributeValue("OriginalPath", source.OriginalPath);
                 element.SetAttributeValue("OriginalWorksheet", source.OriginalWorksheet);
@@ -80,7 +80,7 @@ namespace Velrania.Rendering.Viewer
             int.TryParse(worksheetStr, out worksheetIndex);
             source.WorksheetIndex = worksheetIndex;
 
-            if (source.SourceType == DataSourceType.ExcelFile)
+            if (source.SourceType == DataSourceType.Disconnected)
             {
                 source.OriginalPath = GetAttributeValue(element, "OriginalPath");
                 source.OriginalWorksheet = GetAttributeValue(element, "OriginalWorksheet");

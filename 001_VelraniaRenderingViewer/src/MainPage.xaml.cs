@@ -239,7 +239,7 @@ namespace Velrania.Rendering.Viewer
                 // definition is deserialized. Both stay in place until the filter state has been
                 // applied further down.
                 dashboard.DataProvider.WaitingForState = true;
-                dashboard.RuntimeMode = RuntimeMode.Static;
+                dashboard.RuntimeMode = RuntimeMode.Running;
                 dashboard.IsRemoteRendered = IsHtml5;
 
                 if (Layout == Layout.Phone)
@@ -572,7 +572,7 @@ namespace Velrania.Rendering.Viewer
                             bmp.CacheOption = BitmapCacheOption.OnLoad;
                             bmp.StreamSource = s;
                             bmp.EndInit();
-                            image = new Image { Source = bmp, Stretch = Stretch.UniformToFill };
+                            image = new System.Windows.Controls.Image { Source = bmp, Stretch = Stretch.UniformToFill };
                         }
                     }
                 }

@@ -57,7 +57,7 @@ namespace Velrania.Rendering.Viewer
                     if (param != null)
                     {
                         GetParameterType((string)param["type"]);
-                        AddParameter(key, GenericTableParameterKind.Text, null);
+                        AddParameter(key, GenericTableParameterKind.String, null);
                     }
                 }
             }
@@ -68,12 +68,12 @@ namespace Velrania.Rendering.Viewer
             switch (type.ToLower())
             {
                 case "number":
-                    return GenericTableParameterKind.Number;
+                    return GenericTableParameterKind.Numeric;
                 case "datetime":
                     return GenericTableParameterKind.DateTime;
             }
 
-            return GenericTableParameterKind.Text;
+            return GenericTableParameterKind.String;
         }
 
         public override void BeginTableCreation(IDictionary<string, object> parameters, Action<GenericTable> callback)

@@ -57,14 +57,14 @@ namespace Velrania.Rendering.Common
         
         /// <summary>
         /// Returns the key parts only when CacheSettings has "cache.enabled" containing "true" in
-        /// any letter case, and the data is marked valid or overrideCacheValid is set. The override
+        /// any letter case or set to "1", as the cache itself reads it, and the data is marked valid or overrideCacheValid is set. The override
         /// form leaves out Token and BrowserUserAgent, so one entry serves every user and browser.
         /// Otherwise it returns a new GUID, a key that matches no stored entry. CacheSettings must
         /// be non-null, and so must Filters whenever the key parts are built.
         /// </summary>
         public object[] CreateCacheKey(bool overrideCacheValid = false)
         {            
-            if ((CacheSettings["cache.enabled"] ?? "").ToLower().Contains("true"))
+            if ((CacheSettings["cache.enabled"] ?? "").ToLower().Contains("true") || CacheSettings["cache.enabled"] == "1")
             {
                 if (CacheValid || overrideCacheValid)
                 {

@@ -92,5 +92,21 @@ namespace Velrania.Rendering.Common.Tests
             back.CacheValid = idd.CacheValid = true;
             Assert.Equal(Cache.CreateKey("", ".png", idd.CreateCacheKey()), Cache.CreateKey("", ".png", back.CreateCacheKey()));
         }
+
+        [Theory]
+        [InlineData("true")]
+        [InlineData("1")]
+        public void CacheEnabledAsTheCacheReadsItGivesTheSameKeyTwice(string enabled)
+        {
+            var idd = new InterDomainData
+            {
+                XamlFile = "sales", Token = "", RootPanel = "", BrowserUserAgent = "Mozilla/5.0", CacheValid = true,
+                Filters = new Dictionary<string, string>(),
+                CacheSettings = new NameValueCollection { { "cache.enabled", enabled } }
+            };
+
+            Assert.True(CacheFor(idd.CacheSettings).IsEnabled);
+            Assert.Equal(Cache.CreateKey("", ".png", idd.CreateCacheKey()), Cache.CreateKey("", ".png", idd.CreateCacheKey()));
+        }
     }
 }

@@ -32,7 +32,6 @@ using Raven.Client;
 using ServiceStack.CacheAccess;
 using ServiceStack.CacheAccess.Providers;
 using ServiceStack.Common;
-using Velrania.Shared.Extensions;
 
 #endregion
 

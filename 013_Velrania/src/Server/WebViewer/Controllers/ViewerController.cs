@@ -471,7 +471,7 @@ namespace Velrania.Server.WebViewer.Controllers
                 {
                 }
 
-                var response = ReadText(httpContext.Server.MapPath("~\\Content\\Templates\\Login.html"));
+                var response = ReadText(httpContext.Server.MapPath("~/Content/Templates/Login.html"));
                 response = new StringBuilder(response)
                     .Replace("[GUEST_BUTTON_CLASS]", hasGuest ? "guest" : "hidden")
                     .Replace("[BRAND_CSS_FILE]", theme + "Html-Style.css")
@@ -486,7 +486,7 @@ namespace Velrania.Server.WebViewer.Controllers
             }
             catch
             {
-                var response = ReadText(httpContext.Server.MapPath("~\\Content\\Templates\\NotReady.html"));
+                var response = ReadText(httpContext.Server.MapPath("~/Content/Templates/NotReady.html"));
                 return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(response, Encoding.UTF8, "text/html") };
             }
         }
@@ -892,23 +892,23 @@ namespace Velrania.Server.WebViewer.Controllers
 
             var requestedSheets = new List<string>
                                       {
-                                          "~/content/stylesheets/normalize.min.css" + bust,
-                                          "~/content/stylesheets/" + root + "spinner.css" + bust,
+                                          "~/Content/stylesheets/normalize.min.css" + bust,
+                                          "~/Content/stylesheets/" + root + "spinner.css" + bust,
                                       };
             switch (page.ToLower())
             {
                 case "login":
-                    requestedSheets.Add("~/content/stylesheets/" + root + "login.css" + bust);
+                    requestedSheets.Add("~/Content/stylesheets/" + root + "login.css" + bust);
                     break;
                 case "list":
-                    requestedSheets.Add("~/content/stylesheets/" + root + "list.css" + bust);
+                    requestedSheets.Add("~/Content/stylesheets/" + root + "list.css" + bust);
                     break;
                 case "relatedcontent":
-                    requestedSheets.Add("~/content/stylesheets/" + root + "list.css" + bust);
-                    requestedSheets.Add("~/content/stylesheets/" + root + "relatedcontent.css" + bust);
+                    requestedSheets.Add("~/Content/stylesheets/" + root + "list.css" + bust);
+                    requestedSheets.Add("~/Content/stylesheets/" + root + "relatedcontent.css" + bust);
                     break;
                 default:
-                    requestedSheets.Add("~/content/stylesheets/" + root + "list.css" + bust);
+                    requestedSheets.Add("~/Content/stylesheets/" + root + "list.css" + bust);
                     break;
             }
 
@@ -940,35 +940,35 @@ namespace Velrania.Server.WebViewer.Controllers
 
             var requestedScripts = new List<string>
                                        {
-                                           "~/content/scripts/" + root + "plugins.js" + bust,
-                                           "~/content/scripts/" + root + "viewer.js" + bust,
-                                           "~/content/scripts/" + root + "viewer.controls.spinner.js" + bust,
-                                           "~/content/scripts/" + root + "viewer.pages." + page.ToLower() + ".js" + bust
+                                           "~/Content/scripts/" + root + "plugins.js" + bust,
+                                           "~/Content/scripts/" + root + "viewer.js" + bust,
+                                           "~/Content/scripts/" + root + "viewer.controls.spinner.js" + bust,
+                                           "~/Content/scripts/" + root + "viewer.pages." + page.ToLower() + ".js" + bust
                                        };
             if (page.ToLower() == "list" || page.ToLower() == "relatedcontent")
             {
                 // for formatting numbers, dates, globalization
-                requestedScripts.Add("~/content/scripts/globalize.min.js");
-                requestedScripts.Add("~/content/scripts/cultures/min/globalize.culture.en-US.js");
+                requestedScripts.Add("~/Content/scripts/globalize.min.js");
+                requestedScripts.Add("~/Content/scripts/cultures/min/globalize.culture.en-US.js");
 
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.js" + bust);
 
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.texthelper.js" + bust);
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.formatter.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.texthelper.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.formatter.js" + bust);
 
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.dashboardtile.js" + bust);
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.group.js" + bust);
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.kpitile.js" + bust);
-                requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.microchart.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.dashboardtile.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.group.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.kpitile.js" + bust);
+                requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.microchart.js" + bust);
                 
                 if (page.ToLower() == "list")
                 {
-                    requestedScripts.Add("~/content/scripts/" + root + "viewer.controls.list.js" + bust);
+                    requestedScripts.Add("~/Content/scripts/" + root + "viewer.controls.list.js" + bust);
                 }
 
                 if (page.ToLower() == "relatedcontent")
                 {
-                    requestedScripts.Add("~/content/scripts/" + root + "velrania.controls.activityitem.js" + bust);
+                    requestedScripts.Add("~/Content/scripts/" + root + "velrania.controls.activityitem.js" + bust);
                 }
             }
 
@@ -988,7 +988,7 @@ namespace Velrania.Server.WebViewer.Controllers
                     foreach (var culture in languages)
                     {
                         // include culture description files
-                        requestedScripts.Add("~/content/scripts/cultures/min/globalize.culture." + culture.ToLower() +
+                        requestedScripts.Add("~/Content/scripts/cultures/min/globalize.culture." + culture.ToLower() +
                                              ".js");
                     }
                 }
@@ -996,7 +996,7 @@ namespace Velrania.Server.WebViewer.Controllers
 
             var scripts = new StringBuilder();
 
-            var scriptsRoot = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/content/scripts/"));
+            var scriptsRoot = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/Content/scripts/"));
             if (!scriptsRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 scriptsRoot += Path.DirectorySeparatorChar;
@@ -1021,7 +1021,7 @@ namespace Velrania.Server.WebViewer.Controllers
         {
             var httpContext = HttpContext.Current;
 
-            var response = ReadText(httpContext.Server.MapPath("~\\Content\\Templates\\Shell.html"));
+            var response = ReadText(httpContext.Server.MapPath("~/Content/Templates/Shell.html"));
 
             var shellView = (httpContext.Request.QueryString.AllKeys.Contains("view") ? httpContext.Request.QueryString["view"] : "Login");
             
@@ -1390,7 +1390,7 @@ namespace Velrania.Server.WebViewer.Controllers
         private string GenerateList(string userid, string token)
         {
             var context = HttpContext.Current;
-            var response = ReadText(context.Server.MapPath("~\\Content\\Templates\\List.html"));
+            var response = ReadText(context.Server.MapPath("~/Content/Templates/List.html"));
 
             var theme = GetThemeAssetUrlPrefix(userid, token);
 
@@ -1432,7 +1432,7 @@ namespace Velrania.Server.WebViewer.Controllers
                 userName = session.Load<Velrania.Server.Core.User>(userid).Username;
             }
 
-            var response = ReadText(context.Server.MapPath("~\\Content\\Templates\\RelatedContent.html"));
+            var response = ReadText(context.Server.MapPath("~/Content/Templates/RelatedContent.html"));
             response = new StringBuilder(response)
                 .Replace("[SERVER_TOKEN]", token)
                 .Replace("[DASHBOARD_SERVER]", context.Request.Url.Host)
@@ -1808,7 +1808,7 @@ namespace Velrania.Server.WebViewer.Controllers
             else
             {
                 var context = HttpContext.Current;
-                return ReadStream(context.Server.MapPath("~\\Content\\Brand\\" + key));
+                return ReadStream(context.Server.MapPath("~/Content/Brand/" + key));
             }
         }
 
@@ -1837,7 +1837,7 @@ namespace Velrania.Server.WebViewer.Controllers
                 }
             }
 
-            return "/viewer/content/brand/";
+            return "/viewer/Content/Brand/";
         }
 
         private string GetThemeId(string userid)

@@ -209,6 +209,10 @@ namespace Velrania.Stubs.Xsp
         public override string GetHttpVersion() { return _exchange.Protocol; }
         public override string GetUriPath() { return _path; }
         public override string GetRawUrl() { return _exchange.RawUrl; }
+        // The whole path is the file path, as xsp4 hands it on: no path info is split off.
+        public override string GetFilePath() { return _path; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, Relative(_path)); }
         public override string GetQueryString() { return _query; }
         public override string GetRemoteAddress() { return _exchange.RemoteAddress; }
         public override int GetRemotePort() { return _exchange.RemotePort; }

@@ -454,7 +454,7 @@ namespace Velrania.Server.WebViewer.Controllers
 
                 if (hasGuestString == null)
                 {
-                    hasGuestString = (!string.IsNullOrEmpty(_tokens.ResolveUserId(GUEST_USER))).ToString();
+                    hasGuestString = (!string.IsNullOrEmpty(_tokens.Generate(GUEST_USER))).ToString();
                     _cache.Set(hasGuestKey, hasGuestString);
                 }
 

@@ -46,8 +46,7 @@ namespace Velrania.Server.WebViewer.Tests
             var kpis = Container.Resolve<IKpiService>();
             var kpigroup = Created<DataConnectionDto>(kpis.CreateGroup("user/1", hub, "Null", new DataConnectionDto { Name = "Targets", DataType = "Null", Culture = "en-US", Properties = new Dictionary<string, string>() }));
             WaitForIndexes();
-            var kpi = Created<KpiDto>(kpis.CreateKpi("user/1", hub, new KpiDto { Name = "Revenue", GroupId = kpigroup.Id, Properties = new Dictionary<string, string> { { "Visualization", "none" }, { "ValueFormat", "n0" } },
-                CurrentValues = new Dictionary<string, string> { { "Value", "1250" }, { "Goal", "1000" }, { "Status", "1" }, { "Trend", "1" }, { "TrendSet", "[900,1100,1250]" } }, Views = new Dictionary<string, DataViewDto>() }));
+            var kpi = Created<KpiDto>(kpis.CreateKpi("user/1", hub, new KpiDto { Name = "Revenue", GroupId = kpigroup.Id, Properties = new Dictionary<string, string> { { "Visualization", "none" }, { "ValueFormat", "n0" } }, Views = new Dictionary<string, DataViewDto>() }));
             KpiId = kpi.Id;
             WaitForIndexes();
             kpis.AddRelatedDashboard("user/1", kpigroup.Id, kpi.Id, dashboard.Id, 0);

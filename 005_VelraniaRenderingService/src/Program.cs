@@ -30,9 +30,10 @@ namespace Velrania.Rendering.Service
 
             AlwaysSaveImages = false;
             SpreadsheetInfo.SetLicense("YOUR-LICENSE-KEY");
-            // Interactive runs start the service directly, run until Escape is pressed, then stop
-            // it and pause one second before Main returns.
-            if (Environment.UserInteractive)
+            // Interactive runs (or /console, as Mono never reports an interactive session) start
+            // the service directly, run until Escape is pressed, then stop it and pause one second
+            // before Main returns.
+            if (Environment.UserInteractive || Array.IndexOf(args, "/console") >= 0)
             {
                 var ds = new VelraniaThumbnailService();
                 ds.ConsoleOnStart(null);

@@ -9,7 +9,7 @@ using Velrania.Rendering.Service.ResponseHandlers;
 using Velrania.Server.Core.Data;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Indexes.DataItems;
+using Result = Velrania.Server.Indexes.DataItems.Result;
 using Ionic.Zip;
 using Lidgren.Network;
 using NLog;
@@ -470,7 +470,7 @@ namespace Velrania.Rendering.Service.RequestSources
         {
             stream.Position = 0;
 
-            var excelFile = ExcelFile.Load(stream, LoadOptions.XlsxDefault);
+            var excelFile = ExcelFile.Load(stream, GemBox.Spreadsheet.LoadOptions.XlsxDefault);
 
             return excelFile;
         }

@@ -1,14 +1,11 @@
 /*
- * Runs the ASP.NET application start-up. It registers the style bundles, then maps the "thumbnail"
- * route to a WCF Web HTTP service host for the Thumbnail type. The other lifecycle events are left
- * empty.
+ * Runs the ASP.NET application start-up. It registers the style bundles; the handlers, Thumbnail
+ * among them, are mapped in Web.config. The other lifecycle events are left empty.
  */
 using System;
 using System.Web;
 using System.Web.Optimization;
 using System.Web.Routing;
-
-using System.ServiceModel.Activation;
 
 namespace Velrania.Rendering.Server
 {
@@ -52,9 +49,8 @@ namespace Velrania.Rendering.Server
 
         private void RegisterRoutes() 
         {
-            // WebServiceHostFactory hosts Thumbnail as a REST-style WCF service under the
-            // "thumbnail" path.
-            RouteTable.Routes.Add(new ServiceRoute("thumbnail", new WebServiceHostFactory(), typeof(Thumbnail)));    
+            // Thumbnail is an IHttpHandler with no WCF service contract, so no WCF host can serve it:
+            // Web.config maps the "thumbnail" path to it.
         }
     }
 }

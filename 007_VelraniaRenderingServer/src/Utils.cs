@@ -528,7 +528,7 @@ namespace Velrania.Rendering.Server
             switch (edition.ToLower())
             {
                 case "base": 
-                    fi = new System.IO.FileInfo(appPath + "\\bin\\Velrania.Rendering.Server.dll");
+                    fi = new System.IO.FileInfo(System.IO.Path.Combine(appPath, "bin", "Velrania.Rendering.Server.dll"));
 					return fi.LastWriteTime.Ticks.ToString();
 
                 case "html": 

@@ -146,7 +146,7 @@ namespace Velrania.Rendering.Server
                     {
                         if (serverAssembly == null)
                         {
-                            serverAssembly = Assembly.ReflectionOnlyLoadFrom(AppDomain.CurrentDomain.BaseDirectory + "\\bin\\Velrania.Rendering.Server.dll");
+                            serverAssembly = Assembly.ReflectionOnlyLoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "Velrania.Rendering.Server.dll"));
                         }
                         return serverAssembly;
                     }

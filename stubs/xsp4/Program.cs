@@ -37,6 +37,9 @@ namespace Velrania.Stubs.Xsp
             }
             if (applications.Count == 0)
                 applications.Add("/:.");
+            // Each application's domain loads this host from its bin folder (xsp4's own is in the GAC).
+            foreach (var a in applications)
+                File.Copy(typeof(Program).Assembly.Location, Path.Combine(Path.GetFullPath(a.Split(new[] { ':' }, 2)[1]), "bin", "xsp4.exe"), true);
 
             var hosts = applications.Select(a => a.Split(new[] { ':' }, 2)).Select(a => new
             {
@@ -208,6 +211,11 @@ namespace Velrania.Stubs.Xsp
         public override string GetHttpVerbName() { return _exchange.Verb; }
         public override string GetHttpVersion() { return _exchange.Protocol; }
         public override string GetUriPath() { return _path; }
+        // The whole path is the file path, as xsp4 gives it (SimpleWorkerRequest would take the
+        // first segment as the page and the rest as path info).
+        public override string GetFilePath() { return _path; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return System.IO.Path.Combine(GetAppPathTranslated(), Relative(_path)); }
         public override string GetRawUrl() { return _exchange.RawUrl; }
         public override string GetQueryString() { return _query; }
         public override string GetRemoteAddress() { return _exchange.RemoteAddress; }

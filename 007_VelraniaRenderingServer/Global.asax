@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Velrania.Rendering.Server.Global" Language="C#" %>

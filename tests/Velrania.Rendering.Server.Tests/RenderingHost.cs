@@ -20,6 +20,7 @@ namespace Velrania.Rendering.Server.Tests
         public const int SocketPort = 9141;
         public readonly string ServiceDir = NewDir("service");
         public readonly string AppDir = NewDir("app");
+        public readonly string NoServiceDir = NewDir("nosvc");
         private readonly StringBuilder _output = new StringBuilder();
         private readonly Process _service;
         private readonly Process _web;
@@ -61,8 +62,12 @@ namespace Velrania.Rendering.Server.Tests
             var web = XDocument.Load(Path.Combine(app, "Web.config"));
             web.Descendants("add").Single(x => (string)x.Attribute("key") == "renderer1").SetAttributeValue("value", "127.0.0.1:" + SocketPort);
             web.Save(Path.Combine(AppDir, "Web.config"));
+            // The same app at /nosvc, its renderer setting naming a port where no service listens.
+            Copy(AppDir, NoServiceDir);
+            web.Descendants("add").Single(x => (string)x.Attribute("key") == "renderer1").SetAttributeValue("value", "127.0.0.1:" + (SocketPort + 8));
+            web.Save(Path.Combine(NoServiceDir, "Web.config"));
             var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release", "xsp4.exe");
-            _web = Process.Start(new ProcessStartInfo("mono", "\"" + xsp + "\" --address 127.0.0.1 --port 9014 --root \"" + AppDir + "\" --nonstop") { UseShellExecute = false });
+            _web = Process.Start(new ProcessStartInfo("mono", "\"" + xsp + "\" --address 127.0.0.1 --port 9014 --applications \"/:" + AppDir + ",/nosvc:" + NoServiceDir + "\" --nonstop") { UseShellExecute = false });
             WaitFor(() => Get("JsCache.axd?set=none").StatusCode == HttpStatusCode.OK, 60);
         }
 
@@ -146,7 +151,7 @@ namespace Velrania.Rendering.Server.Tests
             Kill(_web);
             Kill(_service);
             base.Dispose();
-            foreach (var dir in new[] { ServiceDir, AppDir })
+            foreach (var dir in new[] { ServiceDir, AppDir, NoServiceDir })
                 try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }

@@ -128,6 +128,15 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Contains("<a href=\"Renderer?xaml=" + guid + "\">Quarter</a>", page);
         }
 
+        // With no rendering service answering, the server is left out and the request ends in 503.
+        [Fact]
+        public void RequestsEndIn503WhenNoRenderingServiceAnswers()
+        {
+            var response = RenderingHost.Get("nosvc/Manifest");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+            Assert.Equal("Could not contact a rendering server.", RenderingHost.Text(response));
+        }
+
         // R13: a dashboard request goes to the service, which loads the definition from the store
         // and queues it for the viewer pool; with no viewer to take it, the queue times it out and
         // the error comes back through 007.

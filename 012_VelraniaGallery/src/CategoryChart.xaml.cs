@@ -148,7 +148,8 @@ namespace Velrania.Gallery {
                                         
                     AggregationRule = AggregationKind.Sum,
                     AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Count | 
-                        AggregationKind.Avg | AggregationKind.Max | AggregationKind.Min,
+                        AggregationKind.Avg | AggregationKind.Max | AggregationKind.Min | 
+                        AggregationKind.PopDev | AggregationKind.SampleDev,
                     Description = "Main Series"
                 };
 

@@ -264,7 +264,7 @@ namespace Velrania.Gallery
                     SharesTableWithLeadingItem = true,
                     Input = SimulatedDataManager.SimulatedCategoryTableSales + "," + SimulatedDataManager.SimulatedCategoryTableSales2,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum,
+                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.CountDistinct | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.Variance | AggregationKind.VariancePopulation,
                     Description = "Main Series"
                 };
 
@@ -277,7 +277,7 @@ namespace Velrania.Gallery
                     SharesTableWithLeadingItem = true,
                     Input = SimulatedDataManager.SimulatedCategoryTableTarget + "," + SimulatedDataManager.SimulatedCategoryTableTarget2,
                     AggregationRule = ComponentArt.Win.DataVisualization.Common.AggregationKind.Sum,
-                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum,
+                    AvailableAggregationRules = AggregationKind.Count | AggregationKind.CountDistinct | AggregationKind.Max | AggregationKind.Min | AggregationKind.Sum | AggregationKind.Variance | AggregationKind.VariancePopulation,
                     Description = "Comparison series"
                 };
 

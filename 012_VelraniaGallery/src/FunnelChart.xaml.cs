@@ -119,7 +119,8 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
                     AggregationRule = AggregationKind.Sum,
 
                     AvailableAggregationRules = AggregationKind.Count | AggregationKind.Avg |
-                                                       AggregationKind.Max | AggregationKind.Min| 
+                                                       AggregationKind.Max | AggregationKind.Min | 
+                                                       AggregationKind.VarP | AggregationKind.StDevP| 
                                                        AggregationKind.Sum,
                     Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite,
                     Description = "Main Series"

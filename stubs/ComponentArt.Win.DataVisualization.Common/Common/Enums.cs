@@ -1,7 +1,10 @@
 /*
  * Stands in for ComponentArt's TimeUnit and AggregationKind enums. Both are bit flags; finer time
  * units have larger values. The project spells "no unit" five ways, all the same value 0. All
- * is every aggregation kind, for the lists of kinds an input offers.
+ * is every aggregation kind, for the lists of kinds an input offers. Variance is the sample
+ * variance, VariancePopulation (also VarP) the population variance, SampleDev the sample standard
+ * deviation, StDevP (also PopDev) the population standard deviation, CountDistinct the number of
+ * distinct values.
  */
 using System;
 
@@ -34,6 +37,13 @@ namespace ComponentArt.Win.DataVisualization.Common
         Max = 16,
         First = 32,
         Last = 64,
-        All = Sum | Avg | Count | Min | Max | First | Last
+        Variance = 128,
+        VariancePopulation = 256,
+        VarP = VariancePopulation,
+        SampleDev = 512,
+        StDevP = 1024,
+        PopDev = StDevP,
+        CountDistinct = 2048,
+        All = Sum | Avg | Count | Min | Max | First | Last | Variance | VariancePopulation | SampleDev | StDevP | CountDistinct
     }
 }

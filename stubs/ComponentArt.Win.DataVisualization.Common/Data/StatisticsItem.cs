@@ -2,8 +2,11 @@
  * Stands in for ComponentArt's StatisticsItem: collects numbers and reduces them by an
  * AggregationKind. Its statistics are also properties named like the AggregationKind members, all
  * doubles. Avg, Min, Max, First and Last of no values are NaN; Sum and Count are 0. None (or no
- * known flag) gives the sum.
+ * known flag) gives the sum. The variances and deviations (from the sum of squares; the sample
+ * ones need two values, else NaN) and the distinct count are given by AggregateValue only.
  */
+using System;
+using System.Collections.Generic;
 using ComponentArt.Win.DataVisualization.Common;
 
 namespace ComponentArt.Win.DataVisualization.Data
@@ -14,6 +17,9 @@ namespace ComponentArt.Win.DataVisualization.Data
         {
             Min = Max = First = Last = double.NaN;
         }
+
+        private double sumOfSquares;
+        private HashSet<double> distinct = new HashSet<double>();
 
         public double Count { get; private set; }
         public double Sum { get; private set; }
@@ -42,6 +48,8 @@ namespace ComponentArt.Win.DataVisualization.Data
             }
             Last = value;
             Sum += value;
+            sumOfSquares += value * value;
+            distinct.Add(value);
             Count++;
         }
 
@@ -54,15 +62,24 @@ namespace ComponentArt.Win.DataVisualization.Data
                 return b;
             if (b == null || b.Count == 0)
                 return a;
-            return new StatisticsItem
+            var sum = new StatisticsItem
             {
                 Count = a.Count + b.Count,
                 Sum = a.Sum + b.Sum,
                 Min = a.Min < b.Min ? a.Min : b.Min,
                 Max = a.Max > b.Max ? a.Max : b.Max,
                 First = a.First,
-                Last = b.Last
+                Last = b.Last,
+                sumOfSquares = a.sumOfSquares + b.sumOfSquares
             };
+            sum.distinct.UnionWith(a.distinct);
+            sum.distinct.UnionWith(b.distinct);
+            return sum;
+        }
+
+        private double SquaredDeviations()
+        {
+            return Math.Max(0, sumOfSquares - Sum * Sum / Count);
         }
 
         public double AggregateValue(AggregationKind kind)
@@ -81,6 +98,18 @@ namespace ComponentArt.Win.DataVisualization.Data
                 return First;
             if ((kind & AggregationKind.Last) != 0)
                 return Last;
+            if ((kind & (AggregationKind.Variance | AggregationKind.SampleDev)) != 0)
+            {
+                var variance = Count < 2 ? double.NaN : SquaredDeviations() / (Count - 1);
+                return (kind & AggregationKind.Variance) != 0 ? variance : Math.Sqrt(variance);
+            }
+            if ((kind & (AggregationKind.VariancePopulation | AggregationKind.StDevP)) != 0)
+            {
+                var variance = Count == 0 ? double.NaN : SquaredDeviations() / Count;
+                return (kind & AggregationKind.VariancePopulation) != 0 ? variance : Math.Sqrt(variance);
+            }
+            if ((kind & AggregationKind.CountDistinct) != 0)
+                return distinct.Count;
             return Sum;
         }
     }

@@ -1,7 +1,8 @@
 /*
  * Wraps Newtonsoft.Json for generic serialization and for filling an existing object from the host
  * data's DataContext string. It also converts WPF points, sizes and rectangles into integer
- * records that serialize with lowercase property names.
+ * records that serialize with lowercase property names. Serialize and ToJsonRect are also called
+ * as extension methods.
  */
 using System;
 using System.Web;
@@ -12,13 +13,13 @@ using System.Windows;
 
 namespace Velrania.Rendering.Common
 {
-    public class JsonHelper
+    public static class JsonHelper
     {
         static JsonHelper()
         {
         }
 
-        public static string Serialize<T>(T obj)
+        public static string Serialize<T>(this T obj)
         {
             return JsonConvert.SerializeObject(obj);
         }
@@ -84,7 +85,7 @@ namespace Velrania.Rendering.Common
         /// right edge. X 0.5 and Width 0.5 give 0 and 0, while the original right edge of 1.0
         /// rounds to 1.
         /// </summary>
-        public static JsonRect ToJsonRect(Rect rect)
+        public static JsonRect ToJsonRect(this Rect rect)
         {
             return new JsonRect
             {

@@ -29,7 +29,7 @@ namespace ComponentArt.Win.DataVisualization.Charting
         public Brush TreeNodeHeaderBrush { get; set; }
     }
 
-    public class XYChart : ChartBase
+    public partial class XYChart : ChartBase
     {
         private readonly ObservableCollection<UIElement> mainArea = new ObservableCollection<UIElement>();
         private readonly ObservableCollection<Axis> axes = new ObservableCollection<Axis>();
@@ -137,7 +137,7 @@ namespace ComponentArt.Win.DataVisualization.Charting
         public TreeMapNodeAnnotation NodeAnnotation { get; } = new TreeMapNodeAnnotation();
     }
 
-    public class TreeMap : Control
+    public partial class TreeMap : Control
     {
         private readonly ObservableCollection<TreeMapLevel> levels = new ObservableCollection<TreeMapLevel>();
 

@@ -44,7 +44,7 @@ namespace ComponentArt.Win.DataVisualization.Charting
         }
     }
 
-    public abstract class SeriesBase : FrameworkElement
+    public abstract class SeriesBase : MainChartAreaMember
     {
         public static readonly DependencyProperty PopupValueFormatProperty = DependencyProperty.Register(
             "PopupValueFormat", typeof(NumberFormat), typeof(SeriesBase), new PropertyMetadata(NumberFormat.Default));
@@ -77,7 +77,7 @@ namespace ComponentArt.Win.DataVisualization.Charting
         }
     }
 
-    public class Series : SeriesBase
+    public partial class Series : SeriesBase
     {
     }
 
@@ -123,9 +123,13 @@ namespace ComponentArt.Win.DataVisualization.Charting
         public LineKind LineKind { get; set; }
     }
 
-    public class BarSeries : Series
+    public class BarSeriesBase : Series
     {
         public bool UsesRectangleTemplate { get; set; }
+    }
+
+    public class BarSeries : BarSeriesBase
+    {
     }
 
     public class BarSeriesRange : Series
@@ -142,7 +146,7 @@ namespace ComponentArt.Win.DataVisualization.Charting
     /// <summary>
     /// One point of a series as the chart shows it.
     /// </summary>
-    public class DataPoint
+    public partial class DataPoint
     {
         public SeriesBase Series { get; set; }
         public object X { get; set; }

@@ -55,17 +55,17 @@ namespace Velrania.Rendering.Html5.Charting
             {
                 // Only these three gallery base types carry a NumberFormat; for any other element
                 // numberFormat keeps its earlier value.
-                if (context.GalleryElement is Gallery.TimeChartBase)
+                if (context.GalleryElement is Velrania.Gallery.TimeChartBase)
                 {
-                    numberFormat = (context.GalleryElement as Gallery.TimeChartBase).NumberFormat;
+                    numberFormat = (context.GalleryElement as Velrania.Gallery.TimeChartBase).NumberFormat;
                 }
-                else if (context.GalleryElement is Gallery.SummaryChartBase)
+                else if (context.GalleryElement is Velrania.Gallery.SummaryChartBase)
                 {
-                    numberFormat = (context.GalleryElement as Gallery.SummaryChartBase).NumberFormat;
+                    numberFormat = (context.GalleryElement as Velrania.Gallery.SummaryChartBase).NumberFormat;
                 }
-                else if (context.GalleryElement is Gallery.CategoryChartBase)
+                else if (context.GalleryElement is Velrania.Gallery.CategoryChartBase)
                 {
-                    numberFormat = (context.GalleryElement as Gallery.CategoryChartBase).NumberFormat;
+                    numberFormat = (context.GalleryElement as Velrania.Gallery.CategoryChartBase).NumberFormat;
                 }
 
                 if (context.GalleryElement.Language != null)

@@ -19,7 +19,6 @@ using System.Windows.Media;
 using ComponentArt.Win.DataVisualization.Common;
 using Velrania.Rendering.Common;
 using Velrania.Runtime;
-using Velrania.Runtime.Extensions;
 using Velrania.Gallery;
 using Velrania.Server;
 using Velrania.Server.Core.Interfaces;

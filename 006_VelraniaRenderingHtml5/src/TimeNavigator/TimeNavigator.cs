@@ -8,6 +8,7 @@
  * browser script.
  */
 using ComponentArt.Win.DataVisualization;
+using ComponentArt.Win.DataVisualization.Common;
 using Velrania.Rendering.Common;
 using Velrania.Runtime;
 using Newtonsoft.Json;

@@ -147,12 +147,12 @@ namespace ComponentArt.Win.DataVisualization.Common
         public Brush ItemSelectedForeground { get; set; }
     }
 
-    public class TreeList : TreeListBase
+    public partial class TreeList : TreeListBase
     {
         public event EventHandler<ScrollChangedEventArgs> HorizontallyScrolled;
     }
 
-    public class DropDownTreeList : TreeListBase
+    public partial class DropDownTreeList : TreeListBase
     {
     }
 

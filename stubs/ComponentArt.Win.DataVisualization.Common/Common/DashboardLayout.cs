@@ -6,7 +6,7 @@ using System.Windows.Controls;
 
 namespace ComponentArt.Win.DataVisualization.Common
 {
-    public class DashboardLayout : ContentControl
+    public partial class DashboardLayout : ContentControl
     {
     }
 }

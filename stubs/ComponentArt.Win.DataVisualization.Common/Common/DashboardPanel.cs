@@ -47,7 +47,7 @@ namespace ComponentArt.Win.DataVisualization.Common
         }
     }
 
-    public class DashboardPanel : DashboardPanelBase
+    public partial class DashboardPanel : DashboardPanelBase
     {
     }
 }

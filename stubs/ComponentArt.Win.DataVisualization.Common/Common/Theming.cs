@@ -2,7 +2,7 @@
  * Stands in for ComponentArt's theme and palette model: the ThemeVariant enum, the interfaces a
  * themed control implements, Palette (named colours, with the three gauge range colours in
  * GaugesStops, and data-point colours handed out by GetColors) and ColorTable. Automatic is
- * another name of the Default variant. Nothing here draws; UpdateTheme and UpdateEffectivePalette only
+ * another name of the Default variant; Accent is the variant drawn in the accent colour. Nothing here draws; UpdateTheme and UpdateEffectivePalette only
  * work out the effective values the controls read.
  */
 using System.Collections.ObjectModel;
@@ -16,7 +16,8 @@ namespace ComponentArt.Win.DataVisualization.Common
         Default,
         Automatic = Default,
         Light,
-        Dark
+        Dark,
+        Accent
     }
 
     public interface IControl

@@ -55,7 +55,7 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Matches("href=\"/main.css\\?v=[^\"]+\"", page);
         }
 
-        // R2: the base set in its order from the assembly's resources, gzip when accepted; admin its own list.
+        // R2: the base set in its order from the assembly's resources, gzip when accepted; admin and html5 their own lists.
         [Fact]
         public void JsBundlesConcatenateTheSetsScripts()
         {
@@ -75,6 +75,9 @@ namespace Velrania.Rendering.Server.Tests
             var admin = RenderingHost.Text(RenderingHost.Get("JsCache.axd?set=admin"));
             Assert.Contains("$.xml", admin);
             Assert.DoesNotContain("Modernizr", admin);
+
+            // The html5 set comes from the HTML5 renderers' assembly.
+            Assert.Contains("function swapDiv(", RenderingHost.Text(RenderingHost.Get("JsCache.axd?set=html5")));
         }
 
         // R3: the page's bundle URLs serve the assets' style sheets, the main one in its order.

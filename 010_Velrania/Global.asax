@@ -1,0 +1,1 @@
+<%@ Application Inherits="Velrania.Server.WebApi.ApiApplication" Language="C#" %>

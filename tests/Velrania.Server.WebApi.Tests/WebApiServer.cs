@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Velrania.Server.Service.Tests;
+using Xunit;
+
+namespace Velrania.Server.WebApi.Tests
+{
+    // The core server over HTTP, and the REST API under xsp4 at / against it.
+    public class WebApiServer : CoreServer, IDisposable
+    {
+        public readonly WebApp Api;
+
+        public WebApiServer() : base(true)
+        {
+            Api = new WebApp(this, 9011, new Dictionary<string, string>());
+        }
+
+        public new void Dispose()
+        {
+            Api.Dispose();
+            base.Dispose();
+        }
+    }
+
+    [CollectionDefinition("web api")]
+    public class WebApiCollection : ICollectionFixture<WebApiServer>
+    {
+    }
+
+    // A copy of the app folder with its Web.config pointed at the core server, served by xsp4 on
+    // a port of its own until disposed.
+    public class WebApp : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "velrania-webapi-" + Guid.NewGuid().ToString("N"));
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+        public readonly string Url;
+
+        public WebApp(CoreServer server, int port, IDictionary<string, string> settings)
+        {
+            var app = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "010_Velrania"));
+            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)))
+            {
+                var target = Path.Combine(_dir, file.Substring(app.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var configfile = Path.Combine(_dir, "Web.config");
+            var config = XDocument.Load(configfile);
+            settings["instanceid"] = Velrania.Server.Core.Util.SettingsUtil.INSTANCE_ID;
+            settings["db_encryption_key"] = System.Configuration.ConfigurationManager.AppSettings["db_encryption_key"];
+            foreach (var setting in settings)
+                config.Descendants("add").Single(x => (string)x.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);
+            config.Descendants("add").Single(x => (string)x.Attribute("name") == "velraniaserver").SetAttributeValue("connectionString", "Url=" + server.Url);
+            config.Save(configfile);
+
+            Url = "http://127.0.0.1:" + port;
+            _process = Process.Start(new ProcessStartInfo("xsp4", "--address 127.0.0.1 --port " + port + " --root " + _dir + " --nonstop")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            for (var i = 0; i < 120 && Send("GET", "/api/ping").Status == 0; i++)
+                Thread.Sleep(1000);
+        }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        public class Answer
+        {
+            public int Status;
+            public string ContentType;
+            public string Location;
+            public byte[] Body = new byte[0];
+
+            public string Text
+            {
+                get { return Encoding.UTF8.GetString(Body); }
+            }
+        }
+
+        public Answer Send(string method, string path, string token = null, string contenttype = null, byte[] body = null, IDictionary<string, string> headers = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(Url + path);
+            request.Method = method;
+            request.AllowAutoRedirect = false;
+            request.Timeout = 120000;
+            request.Accept = "application/json";
+            if (token != null)
+                request.Headers["des-token"] = token;
+            foreach (var header in headers ?? new Dictionary<string, string>())
+                request.Headers[header.Key] = header.Value;
+            if (body != null)
+            {
+                request.ContentType = contenttype;
+                using (var stream = request.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e)
+            {
+                response = e.Response as HttpWebResponse;
+                if (response == null)
+                    return new Answer();
+            }
+            using (response)
+            using (var memory = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(memory);
+                return new Answer { Status = (int)response.StatusCode, ContentType = response.ContentType, Location = response.Headers["Location"], Body = memory.ToArray() };
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+                _process.Kill();
+            _process.WaitForExit(10000);
+            Directory.Delete(_dir, true);
+        }
+    }
+}

@@ -7,19 +7,56 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
+using Autofac;
+using Velrania.Server.Core;
+using Velrania.Server.Core.Dto;
+using Velrania.Server.Core.Extensions;
+using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Service.Tests;
 using Xunit;
 
 namespace Velrania.Server.WebApi.Tests
 {
-    // The core server over HTTP, and the REST API under xsp4 at / against it.
+    // The core server over HTTP, and the REST API under xsp4 at / against it. A user with a
+    // password who owns a hub with a dashboard group, a dashboard, a KPI group and a KPI related
+    // to the dashboard.
     public class WebApiServer : CoreServer, IDisposable
     {
+        public const string Password = "s3cret!";
+        public readonly string UserName = "jdoe" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string UserId, HubId, GroupId, DashboardId, KpiGroupId, KpiId;
+        public readonly string DashboardGuid = Guid.NewGuid().ToString("N");
         public readonly WebApp Api;
 
         public WebApiServer() : base(true)
         {
+            var users = Container.Resolve<IUserService>();
+            UserId = Created<UserDto>(users.Create("user/1", new UserDto { Username = UserName, Email = UserName + "@example.org", Name = "J Doe" }, true)).Id;
+            users.SetPassword("user/1", UserId, Password.ToSecureString());
+            HubId = Created<HubDto>(Container.Resolve<IHubService>().Create("user/1", UserId, new HubDto { Name = "Sales " + Guid.NewGuid().ToString("N") }, 5, 5)).Id;
+            GroupId = Created<DashboardGroupDto>(Container.Resolve<IDashboardGroupService>().Create("user/1", HubId, new DashboardGroupDto { Name = "Finance" })).Id;
+            DashboardId = Created<Dashboard>(Container.Resolve<IDashboardService>().Create("user/1", GroupId, new DashboardDto { Name = "Quarter", Guid = DashboardGuid })).Id;
+            var kpis = Container.Resolve<IKpiService>();
+            KpiGroupId = Created<DataConnectionDto>(kpis.CreateGroup("user/1", HubId, "Null", new DataConnectionDto { Name = "Targets", DataType = "Null", Culture = "en-US", Properties = new Dictionary<string, string>() })).Id;
+            WaitForIndexes();
+            KpiId = Created<KpiDto>(kpis.CreateKpi("user/1", HubId, new KpiDto { Name = "Revenue", GroupId = KpiGroupId, Properties = new Dictionary<string, string> { { "Visualization", "none" } }, Views = new Dictionary<string, DataViewDto>() })).Id;
+            WaitForIndexes();
+            kpis.AddRelatedDashboard("user/1", KpiGroupId, KpiId, DashboardId, 0);
+            WaitForIndexes();
             Api = new WebApp(this, 9011, new Dictionary<string, string>());
+        }
+
+        // The services answer with the created item, or with a message saying why not.
+        private static T Created<T>(object result)
+        {
+            if (!(result is T))
+                throw new InvalidOperationException(Convert.ToString(result));
+            return (T)result;
+        }
+
+        public string Token()
+        {
+            return Container.Resolve<IAuthenticationTokenService>().Generate(UserName);
         }
 
         public new void Dispose()
@@ -35,7 +72,7 @@ namespace Velrania.Server.WebApi.Tests
     }
 
     // A copy of the app folder with its Web.config pointed at the core server, served by xsp4 on
-    // a port of its own until disposed.
+    // a port of its own until disposed (xsp4's stand-in: see the README).
     public class WebApp : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "velrania-webapi-" + Guid.NewGuid().ToString("N"));
@@ -45,7 +82,8 @@ namespace Velrania.Server.WebApi.Tests
 
         public WebApp(CoreServer server, int port, IDictionary<string, string> settings)
         {
-            var app = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "010_Velrania"));
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+            var app = Path.Combine(root, "010_Velrania");
             foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)))
             {
                 var target = Path.Combine(_dir, file.Substring(app.Length + 1));
@@ -62,12 +100,15 @@ namespace Velrania.Server.WebApi.Tests
             config.Save(configfile);
 
             Url = "http://127.0.0.1:" + port;
-            _process = Process.Start(new ProcessStartInfo("xsp4", "--address 127.0.0.1 --port " + port + " --root " + _dir + " --nonstop")
+            var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port " + port + " --root \"" + _dir + "\" --nonstop")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
-            });
+            };
+            start.EnvironmentVariables["MONO_PATH"] = xsp;
+            _process = Process.Start(start);
             _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();

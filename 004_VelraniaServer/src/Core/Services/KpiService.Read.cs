@@ -88,6 +88,9 @@ namespace Velrania.Server.Core.Services
                 var dto = _mapper.Map<Kpi, KpiDto>(kpi);
                 dto.Views = views.Where(x => x.KpiId == kpi.Id)
                     .ToDictionary(x => x.KpiType, x => _mapper.Map<DataView, DataViewDto>(x));
+                // The KPI's current values, which the apps' mappers look up by key: none are kept
+                // with the KPI itself, so the set starts empty.
+                dto.CurrentValues = dto.CurrentValues ?? new Dictionary<string, string>();
                 return dto;
             }).ToArray();
         }

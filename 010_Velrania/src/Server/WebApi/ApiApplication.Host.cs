@@ -1,7 +1,8 @@
 /*
  * Sets up the ServiceStack host that Start hands the container to: services are resolved through
  * the Autofac adapter, the route table comes from AddRoutes, every request DTO passes
- * ValidateRequest, and RouteHandler answers the site root before ServiceStack looks for a route.
+ * ValidateRequest, RouteHandler answers the site root before ServiceStack looks for a route, and
+ * the v2 routes get their requests as v2.RestServiceRequest.
  */
 using ServiceStack.Configuration;
 
@@ -17,6 +18,7 @@ namespace Velrania.Server.WebApi
 			this.AddRoutes(host.Routes);
 			host.RequestFilters.Add(ValidateRequest);
 			host.Config.RawHttpHandlers.Add(RouteHandler);
+			host.Config.RawHttpHandlers.Add(v2.RestServiceHandler.ForRequest);
 
 			host.Init();
 		}

@@ -23,6 +23,7 @@ namespace Velrania.Server.WebApi.Tests
     public class WebApiServer : CoreServer, IDisposable
     {
         public const string Password = "s3cret!";
+        public static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
         public readonly string UserName = "jdoe" + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly string UserId, HubId, GroupId, DashboardId, KpiGroupId, KpiId;
         public readonly string DashboardGuid = Guid.NewGuid().ToString("N");
@@ -32,6 +33,8 @@ namespace Velrania.Server.WebApi.Tests
         {
             var users = Container.Resolve<IUserService>();
             UserId = Created<UserDto>(users.Create("user/1", new UserDto { Username = UserName, Email = UserName + "@example.org", Name = "J Doe" }, true)).Id;
+            // The small avatar, stored as the user service stores it.
+            Store.DatabaseCommands.PutAttachment(UserId + ":sm-avatar", null, new MemoryStream(Png), new Raven.Json.Linq.RavenJObject());
             users.SetPassword("user/1", UserId, Password.ToSecureString());
             HubId = Created<HubDto>(Container.Resolve<IHubService>().Create("user/1", UserId, new HubDto { Name = "Sales " + Guid.NewGuid().ToString("N") }, 5, 5)).Id;
             GroupId = Created<DashboardGroupDto>(Container.Resolve<IDashboardGroupService>().Create("user/1", HubId, new DashboardGroupDto { Name = "Finance" })).Id;

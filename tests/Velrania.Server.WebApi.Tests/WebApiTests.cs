@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autofac;
+using Newtonsoft.Json.Linq;
+using Velrania.Server.Core.Interfaces;
+using Xunit;
+
+namespace Velrania.Server.WebApi.Tests
+{
+    // Each route group over HTTP, as the mobile and web clients call it, against the app under
+    // xsp4 and the data the core services made.
+    [Collection("web api")]
+    public class WebApiTests
+    {
+        private readonly WebApiServer _server;
+        private readonly WebApp _api;
+
+        public WebApiTests(WebApiServer server)
+        {
+            _server = server;
+            _api = server.Api;
+        }
+
+        private JObject Json(string method, string path, string token = null, string form = null)
+        {
+            var answer = _api.Send(method, path, token ?? _server.Token(), form == null ? null : "application/x-www-form-urlencoded", form == null ? null : Encoding.UTF8.GetBytes(form));
+            Assert.True(answer.Status == 200, answer.Status + " " + answer.Text);
+            return JObject.Parse(answer.Text);
+        }
+
+        private static Dictionary<string, string> Basic(string user, string password)
+        {
+            return new Dictionary<string, string> { { "Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)) } };
+        }
+
+        [Fact]
+        public void PingAnswersTheVersionOnEachApi()
+        {
+            Assert.Equal(200, _api.Send("GET", "/api/ping").Status);
+            Assert.Equal("1.0", _api.Send("GET", "/api/ping").Text.Trim());
+            Assert.Equal("1.0", (string)Json("GET", "/api2/ping")["Version"]);
+            Assert.Equal("1.0", (string)Json("GET", "/api3/ping")["Version"]);
+        }
+
+        [Fact]
+        public void SignInGivesATokenThatOpensTheTokenRoutes()
+        {
+            var v2 = _api.Send("GET", "/api2/auth", null, headers: Basic(_server.UserName, WebApiServer.Password));
+            var token = (string)JObject.Parse(v2.Text)["Token"];
+            Assert.Equal("/api2/manifest", (string)JObject.Parse(v2.Text)["ManifestLocation"]);
+            var v3 = _api.Send("POST", "/api3/auth", null, "application/x-www-form-urlencoded", new byte[0], new Dictionary<string, string> { { "des-username", _server.UserName }, { "des-password", WebApiServer.Password } });
+            Assert.Equal("/api3/manifest", (string)JObject.Parse(v3.Text)["ManifestLocation"]);
+
+            Assert.Equal(200, _api.Send("GET", "/api3/auth/keepalive", token).Status);
+            Assert.Equal(200, _api.Send("GET", "/api3/auth/keepalive", (string)JObject.Parse(v3.Text)["Token"]).Status);
+            Assert.Equal(401, _api.Send("GET", "/api3/auth/keepalive", "").Status);
+            Assert.Equal(401, _api.Send("GET", "/api3/manifest", Guid.NewGuid().ToString()).Status);
+            var wrong = JObject.Parse(_api.Send("GET", "/api3/auth", null, headers: Basic(_server.UserName, "wrong")).Text);
+            Assert.Equal(2001, (int)wrong["Error"]["Code"]);
+            Assert.Null(wrong["Token"]);
+        }
+
+        [Fact]
+        public void ManifestHoldsTheUsersHubGroupDashboardAndKpis()
+        {
+            foreach (var api in new[] { "api2", "api3" })
+            {
+                var hub = Json("GET", "/" + api + "/manifest")["Hubs"].Single(x => (string)x["Id"] == _server.HubId);
+                var group = hub["Groups"].Single(x => (string)x["Id"] == _server.GroupId);
+                Assert.Contains(group["Dashboards"], x => (string)x["Id"] == _server.DashboardGuid && (string)x["Name"] == "Quarter");
+                Assert.Equal("Revenue", (string)hub["KpiGroups"].Single(x => (string)x["Id"] == _server.KpiGroupId)["Items"].Single()["Name"]);
+            }
+        }
+
+        [Fact]
+        public void KpiComesWithItsRelatedDashboards()
+        {
+            foreach (var api in new[] { "api2", "api3" })
+            {
+                var kpi = Json("GET", "/" + api + "/kpi?id=" + _server.KpiId + "&hubid=" + _server.HubId + "&groupid=" + _server.KpiGroupId);
+                Assert.Equal("Revenue", (string)kpi["Kpi"]["Name"]);
+                Assert.Equal(_server.DashboardGuid, (string)kpi["RelatedDashboards"].Single()["Guid"]);
+            }
+        }
+
+        [Fact]
+        public void CommentsArePostedListedAndDeleted()
+        {
+            var posted = Json("POST", "/api3/activity", null, "Entity=" + _server.DashboardGuid + "&Comment=Looks+good");
+            var id = (string)posted["Items"].Single(x => (string)x["Text"] == "Looks good")["Id"];
+            _server.WaitForIndexes();
+            Assert.Contains(Json("GET", "/api2/activity?max=20&entity=" + _server.DashboardGuid)["Items"], x => (string)x["Id"] == id);
+            Json("DELETE", "/api3/activity?id=" + id);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain(Json("GET", "/api3/activity?max=20&entity=" + _server.DashboardGuid)["Items"], x => (string)x["Id"] == id);
+        }
+
+        [Fact]
+        public void AvatarIsThePngStoredWithTheUser()
+        {
+            foreach (var api in new[] { "api2", "api3" })
+            {
+                var avatar = _api.Send("GET", "/" + api + "/user/" + _server.UserId.Replace("user/", "") + "/avatar?size=sm", _server.Token());
+                Assert.Equal("image/png", avatar.ContentType);
+                Assert.Equal(WebApiServer.Png, avatar.Body);
+            }
+        }
+
+        // A posted dashboard (multipart: its JSON in "dto", files named type:name:key) is stored
+        // with its definition and assets, served through the asset routes, and deleted.
+        [Fact]
+        public void PostedDashboardKeepsItsDefinitionAndAssetsUntilDeleted()
+        {
+            var guid = Guid.NewGuid().ToString("N");
+            var boundary = "----velrania" + guid;
+            var dto = new JObject { { "Guid", guid }, { "Hub", _server.HubId }, { "Group", _server.GroupId }, { "Name", "Posted" }, { "Definition", "<Dashboard />" } };
+            var body = new MemoryStream();
+            var head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"dto\"\r\n\r\n" + dto.ToString(Newtonsoft.Json.Formatting.None) + "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"image:logo:logo.png\"\r\nContent-Type: image/png\r\n\r\n");
+            body.Write(head, 0, head.Length);
+            body.Write(WebApiServer.Png, 0, WebApiServer.Png.Length);
+            var tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+            body.Write(tail, 0, tail.Length);
+            var posted = _api.Send("POST", "/api3/dashboard", _server.Token(), "multipart/form-data; boundary=" + boundary, body.ToArray());
+            Assert.Equal("Posted", (string)JObject.Parse(posted.Text)["Dashboard"]["Name"]);
+
+            Assert.Equal("Posted", (string)Json("GET", "/api3/dashboard?guid=" + guid)["Dashboard"]["Name"]);
+            Assert.Equal("<Dashboard />", (string)Json("GET", "/api3/dashboard/definition?guid=" + guid)["Definition"]);
+            Assert.Equal("<Dashboard />", (string)Json("GET", "/api2/dashboard/definition?guid=" + guid)["Definition"]);
+            var asset = Json("GET", "/api3/dashboard/assets?guid=" + guid)["Items"].Single();
+            Assert.Equal("logo", (string)asset["Name"]);
+            Assert.Single(Json("GET", "/api2/dashboard/assets?guid=" + guid)["Items"]);
+            var item = _api.Send("GET", (string)asset["Location"], _server.Token());
+            Assert.Equal("image/png", item.ContentType);
+            Assert.Equal(WebApiServer.Png, item.Body);
+            var id = Uri.UnescapeDataString(((string)asset["Location"]).Split('=')[1].Split('&')[0]);
+            Assert.Equal("logo.png", (string)Json("GET", "/api3/asset?id=" + id + "&hub=" + _server.HubId)["Items"].Single()["Key"]);
+            Assert.Equal(WebApiServer.Png, _api.Send("GET", "/api2/asset/item?id=" + id + "&key=logo.png", _server.Token()).Body);
+
+            Json("DELETE", "/api3/dashboard?guid=" + guid);
+            Assert.Null(JObject.Parse(_api.Send("GET", "/api3/dashboard?guid=" + guid, _server.Token()).Text)["Dashboard"]);
+        }
+
+        [Fact]
+        public void DashboardGroupIsCreatedInTheHub()
+        {
+            var v3 = Json("POST", "/api3/dashboardgroup", null, "HubId=" + _server.HubId + "&Name=Created3");
+            var v2 = Json("POST", "/api2/dashboardgroup", null, "HubId=" + _server.HubId + "&Name=Created2");
+            var groups = Json("GET", "/api3/manifest")["Hubs"].Single(x => (string)x["Id"] == _server.HubId)["Groups"];
+            Assert.Contains(groups, x => (string)x["Id"] == (string)v3["Group"]["Id"] && (string)x["Name"] == "Created3");
+            Assert.Contains(groups, x => (string)x["Id"] == (string)v2["Group"]["Id"] && (string)x["Name"] == "Created2");
+        }
+
+        [Fact]
+        public void BrowsingAnswersItemListsForTheHub()
+        {
+            Assert.NotNull(Json("GET", "/api2/data/browse?hub=" + _server.HubId)["Items"]);
+            Assert.NotNull(Json("GET", "/api3/data/browse?hub=" + _server.HubId)["Items"]);
+            Assert.NotNull(Json("GET", "/api3/asset/browse?hub=" + _server.HubId + "&assettype=image")["Items"]);
+            Assert.NotNull(Json("GET", "/api2/asset/browse?hub=" + _server.HubId + "&assettype=image")["Items"]);
+            Assert.NotNull(Json("GET", "/api3/dashboard/datasources?guid=" + _server.DashboardGuid)["DataSources"]);
+            Assert.NotNull(Json("POST", "/api2/dashboard/datasources", null, "guid=" + _server.DashboardGuid)["DataSources"]);
+        }
+
+        [Fact]
+        public void ThumbnailIsThePngStoredForTheDashboard()
+        {
+            _server.Container.Resolve<IDashboardService>().SetThumbnail("user/1", _server.DashboardGuid, "sm", new MemoryStream(WebApiServer.Png));
+            foreach (var api in new[] { "api2", "api3" })
+            {
+                var thumbnail = _api.Send("GET", "/" + api + "/dashboard/thumbnail?guid=" + _server.DashboardGuid + "&size=sm", _server.Token());
+                Assert.Equal("image/png", thumbnail.ContentType);
+                Assert.Equal(WebApiServer.Png, thumbnail.Body);
+            }
+        }
+
+        [Fact]
+        public void JsRuntimeIsTheStoredMobileZip()
+        {
+            var zip = _api.Send("GET", "/api3/jsruntime?version=1.0.0");
+            Assert.Equal(200, zip.Status);
+            var stored = new MemoryStream();
+            _server.Store.DatabaseCommands.GetAttachment("jsruntime:mobile:mobile.zip").Data().CopyTo(stored);
+            Assert.Equal(stored.ToArray(), zip.Body);
+        }
+
+        [Fact]
+        public void RootRedirectsToTheViewer()
+        {
+            var root = _api.Send("GET", "/");
+            Assert.Equal(302, root.Status);
+            Assert.Equal("/viewer/", root.Location);
+        }
+
+        [Fact]
+        public void RequestFailingItsDtoValidationGets400()
+        {
+            Assert.Equal(400, _api.Send("GET", "/api3/user/abc/avatar", _server.Token()).Status);
+            Assert.Equal(400, _api.Send("DELETE", "/api3/activity?id=comment-1", _server.Token()).Status);
+        }
+    }
+}

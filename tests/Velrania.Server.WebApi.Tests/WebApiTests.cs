@@ -141,6 +141,11 @@ namespace Velrania.Server.WebApi.Tests
 
             Json("DELETE", "/api3/dashboard?guid=" + guid);
             Assert.Null(JObject.Parse(_api.Send("GET", "/api3/dashboard?guid=" + guid, _server.Token()).Text)["Dashboard"]);
+            var other = Guid.NewGuid().ToString("N");
+            _server.Container.Resolve<IDashboardService>().Create("user/1", _server.GroupId, new Velrania.Server.Core.Dto.DashboardDto { Name = "Old", Guid = other });
+            Assert.NotNull(Json("GET", "/api3/dashboard?guid=" + other)["Dashboard"]);
+            Assert.Null(Json("DELETE", "/api2/dashboard?guid=" + other)["Error"]);
+            Assert.Null(JObject.Parse(_api.Send("GET", "/api3/dashboard?guid=" + other, _server.Token()).Text)["Dashboard"]);
         }
 
         [Fact]

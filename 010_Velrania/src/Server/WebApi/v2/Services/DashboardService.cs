@@ -1,9 +1,11 @@
 /*
  * Handles v2 dashboard writes. Saving always answers 501 Not Implemented. Deleting resolves the
  * dashboard from its guid or path, deletes it and its assets, and clears every cache entry listed
- * for it. The cache-aware base supplies the caller's id and the cache cleanup.
+ * for it. The cache-aware base supplies the caller's id, which the token filter sets, and the
+ * cache cleanup.
  */
 using Velrania.Server.Core.Interfaces;
+using Velrania.Server.WebApi.Auth;
 using Velrania.Server.WebApi.v3.Services;
 using Velrania.Shared.Models.Dto.v2;
 using ServiceStack.CacheAccess;
@@ -14,6 +16,7 @@ using System.Net;
 
 namespace Velrania.Server.WebApi.v2.Services
 {
+    [TokenRequestFilter]
     public class DashboardService : CacheAwareService
     {
         IDashboardService _dashboards;

@@ -191,6 +191,36 @@ namespace Velrania.Server.WebApi.Tests
             Assert.Equal(stored.ToArray(), zip.Body);
         }
 
+        // With a cache, a repeated request is answered from it even after the store changed;
+        // without one (the app's default), from the store. Memcached is Debian's, which .ci/run
+        // starts; azure is the AppFabric stand-in. (Redis: see the README.)
+        [Theory]
+        [InlineData("memory", 9112)]
+        [InlineData("memcached", 9114)]
+        [InlineData("azure", 9115)]
+        public void CachedAppAnswersARepeatedRequestFromItsCache(string type, int port)
+        {
+            var attachment = _server.Store.DatabaseCommands.GetAttachment("jsruntime:mobile:mobile.zip");
+            var stored = new MemoryStream();
+            attachment.Data().CopyTo(stored);
+            var version = attachment.Metadata.Value<string>("Version");
+            using (var cached = new WebApp(_server, port, new Dictionary<string, string> { { "cache.enabled", "true" }, { "cache.type", type } }))
+            {
+                var path = "/api3/jsruntime?version=" + version;
+                try
+                {
+                    Assert.Equal(stored.ToArray(), cached.Send("GET", path).Body);
+                    _server.Store.DatabaseCommands.PutAttachment("jsruntime:mobile:mobile.zip", null, new MemoryStream(new byte[] { 1, 2, 3 }), attachment.Metadata);
+                    Assert.Equal(stored.ToArray(), cached.Send("GET", path).Body);
+                    Assert.Equal(new byte[] { 1, 2, 3 }, _api.Send("GET", path).Body);
+                }
+                finally
+                {
+                    _server.Store.DatabaseCommands.PutAttachment("jsruntime:mobile:mobile.zip", null, new MemoryStream(stored.ToArray()), attachment.Metadata);
+                }
+            }
+        }
+
         [Fact]
         public void RootRedirectsToTheViewer()
         {

@@ -4,6 +4,7 @@
  * ValidateRequest, RouteHandler answers the site root before ServiceStack looks for a route, and
  * the v2 routes get their requests as v2.RestServiceRequest.
  */
+using ServiceStack.CacheAccess;
 using ServiceStack.Configuration;
 
 namespace Velrania.Server.WebApi
@@ -14,13 +15,16 @@ namespace Velrania.Server.WebApi
 		{
 			var host = new WebApiAppHost();
 
-			host.Container.Adapter = adapter;
 			this.AddRoutes(host.Routes);
 			host.RequestFilters.Add(ValidateRequest);
 			host.Config.RawHttpHandlers.Add(RouteHandler);
 			host.Config.RawHttpHandlers.Add(v2.RestServiceHandler.ForRequest);
 
+			// The container joins after Init: Init looks up a cache client and disposes what it
+			// finds, which would close the app's one shared client.
 			host.Init();
+			host.Container.Adapter = adapter;
+			host.Container.Register(c => adapter.Resolve<ICacheClient>());
 		}
 	}
 }

@@ -221,6 +221,41 @@ namespace Velrania.Server.WebApi.Tests
             }
         }
 
+        // A view over PostgreSQL (which .ci/run starts), refreshed as the data service does: its
+        // data item is served alone, with others, and by its hash.
+        [Fact]
+        public void DataItemsOfARefreshedViewAreServed()
+        {
+            var data = _server.Container.Resolve<IDataService>();
+            var connection = (Velrania.Server.Core.Dto.DataConnectionDto)data.CreateConnection(_server.UserId, _server.HubId, null, "Odbc", Velrania.Server.Service.Tests.CoreServer.Odbc(Velrania.Server.Service.Tests.CoreServer.PostgreSql));
+            var view = new Velrania.Server.Core.Data.DataView { Name = "sales", DataType = "Odbc", HubId = _server.HubId, DataConnectionId = connection.Id, IsActive = true, Crontab = "0 * * * *", Properties = new Dictionary<string, string> { { "CommandText", "select region, amount from sales order by amount" } }, Guid = Guid.NewGuid().ToString() };
+            using (var session = _server.Store.OpenSession())
+            {
+                session.Store(view);
+                session.SaveChanges();
+            }
+            ((Velrania.Server.Core.Services.DataService)data).UpdateView("user/1", view.Id);
+            _server.WaitForIndexes();
+            using (var session = _server.Store.OpenSession())
+                view = session.Load<Velrania.Server.Core.Data.DataView>(view.Id);
+            var guid = view.DataItems.First().Guid;
+
+            Assert.Contains("[\"West\",20.0]", (string)Json("GET", "/api3/data/item/" + guid)["DataItem"]["Data"]);
+            var items = new JObject { { "Items", new JArray { new JObject { { "Guid", guid } } } } }.ToString();
+            Assert.Contains("\"West\",20", (string)Post("/api2/data/item", items)["Result"].Single()["Data"]);
+            Assert.Equal(guid, (string)Post("/api3/data/items", items)["Result"].Single()["Guid"]);
+            var hashed = Post("/api3/data/hash", new JObject { { "Guids", new JArray { guid } } }.ToString())["Items"].Single();
+            Assert.Equal(guid, (string)hashed["Id"]);
+            Assert.False(string.IsNullOrEmpty((string)hashed["Hash"]));
+        }
+
+        private JObject Post(string path, string json)
+        {
+            var answer = _api.Send("POST", path, _server.Token(), "application/json", Encoding.UTF8.GetBytes(json));
+            Assert.True(answer.Status == 200, answer.Status + " " + answer.Text);
+            return JObject.Parse(answer.Text);
+        }
+
         [Fact]
         public void RootRedirectsToTheViewer()
         {

@@ -42,7 +42,7 @@ namespace Velrania.Server.WebApi.Tests
             var kpis = Container.Resolve<IKpiService>();
             KpiGroupId = Created<DataConnectionDto>(kpis.CreateGroup("user/1", HubId, "Null", new DataConnectionDto { Name = "Targets", DataType = "Null", Culture = "en-US", Properties = new Dictionary<string, string>() })).Id;
             WaitForIndexes();
-            KpiId = Created<KpiDto>(kpis.CreateKpi("user/1", HubId, new KpiDto { Name = "Revenue", GroupId = KpiGroupId, Properties = new Dictionary<string, string> { { "Visualization", "none" } }, Views = new Dictionary<string, DataViewDto>() })).Id;
+            KpiId = Created<KpiDto>(kpis.CreateKpi("user/1", HubId, new KpiDto { Name = "Revenue", GroupId = KpiGroupId, Properties = new Dictionary<string, string> { { "Visualization", "none" }, { "ValueFormat", "N0" } }, Views = new Dictionary<string, DataViewDto>() })).Id;
             WaitForIndexes();
             kpis.AddRelatedDashboard("user/1", KpiGroupId, KpiId, DashboardId, 0);
             WaitForIndexes();

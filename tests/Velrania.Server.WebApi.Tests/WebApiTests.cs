@@ -96,6 +96,7 @@ namespace Velrania.Server.WebApi.Tests
             Json("DELETE", "/api3/activity?id=" + id);
             _server.WaitForIndexes();
             Assert.DoesNotContain(Json("GET", "/api3/activity?max=20&entity=" + _server.DashboardGuid)["Items"], x => (string)x["Id"] == id);
+            Assert.Contains(Json("POST", "/api2/activity", null, "Entity=" + _server.KpiId + "&Comment=On+target")["Items"], x => (string)x["Text"] == "On target");
         }
 
         [Fact]

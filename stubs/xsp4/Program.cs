@@ -107,7 +107,6 @@ namespace Velrania.Stubs.Xsp
 
         public string Verb { get { return _context.Request.HttpMethod; } }
         public string RawUrl { get { return _context.Request.RawUrl; } }
-        public string Protocol { get { return "HTTP/" + _context.Request.ProtocolVersion; } }
         public string RemoteAddress { get { return _context.Request.RemoteEndPoint.Address.ToString(); } }
         public int RemotePort { get { return _context.Request.RemoteEndPoint.Port; } }
         public string LocalAddress { get { return _context.Request.LocalEndPoint.Address.ToString(); } }
@@ -209,7 +208,8 @@ namespace Velrania.Stubs.Xsp
         }
 
         public override string GetHttpVerbName() { return _exchange.Verb; }
-        public override string GetHttpVersion() { return _exchange.Protocol; }
+        // HTTP/1.0 to HttpRuntime, so it does not chunk a body that HttpListener chunks again.
+        public override string GetHttpVersion() { return "HTTP/1.0"; }
         public override string GetUriPath() { return _path; }
         // The whole path is the file path, as xsp4 gives it (SimpleWorkerRequest would take the
         // first segment as the page and the rest as path info).

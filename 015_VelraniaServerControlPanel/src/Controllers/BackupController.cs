@@ -11,7 +11,6 @@ using System.Web.Mvc;
 using AutoMapper;
 using Velrania.Server.Core.Administration;
 using Velrania.Server.Core.Extensions;
-using Velrania.Server.Core.Filters;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.ControlPanel.Filters;
 using Velrania.Server.ControlPanel.Models;

@@ -224,7 +224,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 				return Json("\r\nNot a compressed (\".zip\") file.");
 			}
 
-			var listExisting = _assets.Browse(currentId, _assetType, hubId);
+			var listExisting = _assets.Browse(currentId, _assetType, hubId, null);
 			if (listExisting is String[])
 			{
 				foreach (var existingItem in listExisting as String[])

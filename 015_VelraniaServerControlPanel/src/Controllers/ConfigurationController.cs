@@ -18,7 +18,6 @@ using Velrania.Server.ControlPanel.Filters;
 using Velrania.Server.ControlPanel.Models;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Extensions;
-using Velrania.Server.Core.Filters;
 using Velrania.Server.Core.Interfaces;
 using Ionic.Zip;
 

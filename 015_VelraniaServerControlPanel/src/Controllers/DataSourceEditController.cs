@@ -15,7 +15,7 @@ using AutoMapper;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Exceptions;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Indexes.DataHierarchy;
+using static Velrania.Server.Indexes.DataHierarchy;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1063,7 +1063,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                         // An update also counts as success in the check below because response is
                         // the loaded DTO. When the connection cannot be loaded, response stays
                         // null and the result is "Failed.".
-                        _ids.UpdateConnection(userId: currentId, connectionId: dcid, connection: (DataConnectionDto)existingConnection);
+                        _ids.UpdateConnection(execid: currentId, id: dcid, update: (DataConnectionDto)existingConnection);
                     }
                 }
                 else
@@ -1073,14 +1073,14 @@ namespace Velrania.Server.ControlPanel.Controllers
                         // KPI groups are created through the KPI service with the culture;
                         // ordinary connections go to the data service inside the chosen container.
                         response = _ikpi.CreateGroup(
-                            userId: currentId,
-                            hubId: hubId,
-                            type: type,
-                            item: new DataConnectionDto { Name = name, Properties = connectionProperties, Culture = culture });
+                            execid: currentId,
+                            hubid: hubId,
+                            datatype: type,
+                            connection: new DataConnectionDto { Name = name, Properties = connectionProperties, Culture = culture });
                     }
                     else
                     {
-                        response = _ids.CreateConnection(userId: currentId, hubId: hubId, containerId: containerId, type: type, connection: new DataConnectionDto { Name = name, Properties = connectionProperties });
+                        response = _ids.CreateConnection(execid: currentId, hubid: hubId, containerid: containerId, datatype: type, connection: new DataConnectionDto { Name = name, Properties = connectionProperties });
                     }
                 }
 
@@ -1416,8 +1416,8 @@ namespace Velrania.Server.ControlPanel.Controllers
             if (string.IsNullOrEmpty(hubId) == false && string.IsNullOrEmpty(userId) == false)
             {
                 // Int32.MaxValue with offset 0 fetches every group and member in one call.
-                var groups = _ius.GetUserGroups(currentUserId: userId, hubId: hubId, count: Int32.MaxValue, offset: 0);
-                var members = _hubs.GetMembers(currentUserId: userId, hubId: hubId, count: Int32.MaxValue, offset: 0) as IEnumerable<MemberDto>;
+                var groups = _ius.GetUserGroups(execid: userId, hubid: hubId, pagesize: Int32.MaxValue, page: 0);
+                var members = _hubs.GetMembers(execid: userId, hubid: hubId, pagesize: Int32.MaxValue, page: 0) as IEnumerable<MemberDto>;
 
                 // When either list cannot be obtained, the partial renders without the ViewData
                 // lists.
@@ -1457,8 +1457,8 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             if (string.IsNullOrEmpty(hubId) == false && string.IsNullOrEmpty(userId) == false)
             {
-                var groups = _ius.GetUserGroups(currentUserId: userId, hubId: hubId, count: Int32.MaxValue, offset: 0);
-                var members = _hubs.GetMembers(currentUserId: userId, hubId: hubId, count: Int32.MaxValue, offset: 0) as IEnumerable<MemberDto>;
+                var groups = _ius.GetUserGroups(execid: userId, hubid: hubId, pagesize: Int32.MaxValue, page: 0);
+                var members = _hubs.GetMembers(execid: userId, hubid: hubId, pagesize: Int32.MaxValue, page: 0) as IEnumerable<MemberDto>;
 
                 if (groups == null || members == null)
                 {

@@ -19,11 +19,9 @@ using Velrania.Server.ControlPanel.Filters;
 using Velrania.Server.ControlPanel.Models;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.Core.Security.Roles;
 using Microsoft.IdentityModel.Claims;
 using AutoMapper;
 using Velrania.Server.Core.Util;
-using Velrania.Server.Core.OdataUtils.DataServiceUtils;
 
 namespace Velrania.Server.ControlPanel.Controllers
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web.Mvc;
 using Velrania.Server.ControlPanel.Models;
 using Velrania.Server.ControlPanel.Filters;
-using Velrania.Server.ControlPanel.Resources;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Administration;

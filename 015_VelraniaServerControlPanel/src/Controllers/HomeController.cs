@@ -9,7 +9,6 @@ using System.Linq;
 using Velrania.Server.ControlPanel.Models;
 using Velrania.Server.ControlPanel.Filters;
 using Velrania.Server.Core.Interfaces;
-using Velrania.Server.ControlPanel.Resources;
 using Velrania.Server.Core.Dto;
 
 namespace Velrania.Server.ControlPanel.Controllers

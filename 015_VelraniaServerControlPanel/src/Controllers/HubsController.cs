@@ -9,7 +9,6 @@ using AutoMapper;
 using Velrania.Server.ControlPanel.Models;
 using System.Web.Security;
 using Velrania.Server.ControlPanel.Filters;
-using Velrania.Server.ControlPanel.Resources;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.Core.Dto;
 using Raven.Client;

@@ -105,7 +105,7 @@ namespace Velrania.Server.ControlPanel.Controllers
       // Two levels are read: one Browse call lists the hub's groups, then one Browse per group
       // lists its KPIs, so a hub with N groups costs N+1 service calls. A result that is not a
       // string array leaves the model empty.
-      var results = _kpi.Browse(currentId, currentHubId);
+      var results = _kpi.Browse(currentId, currentHubId, null);
       if (results is string[]) {
         var arr = results as string[];
         foreach (var raw in arr) {

@@ -177,7 +177,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             // Every group on this first page is marked as allowed. The real per-object access is
             // computed by GetUserGroupsForId.
-            var userGroups = _users.GetUserGroups(userId, hubId, model.PageSize);
+            var userGroups = _users.GetUserGroups(userId, hubId, model.PageSize, 0);
             model.UserGroups = userGroups.Select(o =>
                 new PermissionGroup { AllowAccess = true, Id = o.Id, Name = o.Name }).ToArray();
 

@@ -14,7 +14,6 @@ using System.Web.Security;
 using Velrania.Server.ControlPanel.Models;
 using Velrania.Server.Core.Interfaces;
 
-using Velrania.Server.Core.Security;
 
 namespace Velrania.Server.ControlPanel.Filters
 {

@@ -8,7 +8,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Web;
 using System.Security;
 
-using Velrania.Server.Core.IO;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Logging;

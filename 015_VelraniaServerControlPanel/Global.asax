@@ -1,0 +1,1 @@
+<%@ Application Codebehind="MvcApplication.cs" Inherits="Velrania.Server.ControlPanel.MvcApplication" Language="C#" %>

@@ -24,7 +24,7 @@ namespace Microsoft.IdentityModel.Claims
 		public string Value { get; private set; }
 	}
 
-	public interface IClaimsIdentity
+	public interface IClaimsIdentity : System.Security.Principal.IIdentity
 	{
 		IList<Claim> Claims { get; }
 	}

@@ -198,7 +198,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             // The ticket and e-mail are URL-encoded so that characters such as '+' or '&' survive
             // in the query string. For example, "a+b" becomes "a%2bb".
-            string url = UriUtil.BASE_URI + "/Account/ResetPassword?token=" + HttpUtility.UrlEncode(ticket) + "&email=" + HttpUtility.UrlEncode(u.Email);
+            string url = UriUtil.BASE_URI + "Account/ResetPassword?token=" + HttpUtility.UrlEncode(ticket) + "&email=" + HttpUtility.UrlEncode(u.Email);
             // Fills the link placeholder and turns each [cr] marker into a CRLF line break.
             msg.Body = template.Body.Replace("[ForgotPasswordLink]", url).Replace("[cr]", "\r\n");
             // An exception from Send is not caught here, so it leaves the action instead of

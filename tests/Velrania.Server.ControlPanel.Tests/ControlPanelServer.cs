@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Xml.Linq;
+using Autofac;
+using Velrania.Server.Core.Dto;
+using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Service.Tests;
+using Xunit;
+
+namespace Velrania.Server.ControlPanel.Tests
+{
+    // The core server over HTTP, and the control panel under xsp4 (the stand-in, see the README)
+    // from a copy of its folder whose Web.config points at it and mails into a pickup folder.
+    public class ControlPanelServer : CoreServer, IDisposable
+    {
+        public const string Url = "http://127.0.0.1:9013";
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "velrania-controlpanel-" + Guid.NewGuid().ToString("N"));
+        public const int SmtpPort = 9131;
+        private readonly List<string> _mails = new List<string>();
+        private readonly System.Net.Sockets.TcpListener _smtp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, SmtpPort);
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+
+        public ControlPanelServer() : base(true)
+        {
+            _smtp.Start();
+            new Thread(Receive) { IsBackground = true }.Start();
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+            var app = Path.Combine(root, "015_VelraniaServerControlPanel");
+            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(Path.Combine(app, "Views"), "*", SearchOption.AllDirectories)))
+            {
+                var target = Path.Combine(Dir, file.Substring(app.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var configfile = Path.Combine(Dir, "Web.config");
+            var config = XDocument.Load(configfile);
+            Action<string, string> set = (key, value) => config.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
+            set("instanceid", Velrania.Server.Core.Util.SettingsUtil.INSTANCE_ID);
+            set("db_encryption_key", System.Configuration.ConfigurationManager.AppSettings["db_encryption_key"]);
+            config.Descendants("add").Single(x => (string)x.Attribute("name") == "velraniaserver").SetAttributeValue("connectionString", "Url=" + base.Url);
+            config.Descendants("network").Single().SetAttributeValue("port", SmtpPort);
+            config.Save(configfile);
+
+            var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release");
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port 9013 --root \"" + Dir + "\" --nonstop")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.EnvironmentVariables["MONO_PATH"] = xsp;
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            for (var i = 0; i < 120 && new Browser().Get("/Account/LogOn").Status == 0; i++)
+                Thread.Sleep(1000);
+        }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        // A user with a password, as the services create one.
+        public UserDto CreateUser(string password)
+        {
+            var name = "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var user = (UserDto)Container.Resolve<IUserService>().Create("user/1", new UserDto { Username = name, Email = name + "@example.org", Name = "User " + name }, true);
+            Container.Resolve<IUserService>().SetPassword("user/1", user.Id, password.ToSecureStringForTests());
+            WaitForIndexes();
+            return user;
+        }
+
+        // The mails the app has sent, oldest first.
+        public string[] Mails()
+        {
+            lock (_mails)
+                return _mails.ToArray();
+        }
+
+        // A mail server on loopback that takes every mail and keeps its text.
+        private void Receive()
+        {
+            while (true)
+            {
+                System.Net.Sockets.TcpClient accepted;
+                try
+                {
+                    accepted = _smtp.AcceptTcpClient();
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return;
+                }
+                using (var client = accepted)
+                using (var stream = client.GetStream())
+                {
+                    var reader = new StreamReader(stream);
+                    var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                    writer.WriteLine("220 localhost");
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        var command = line.ToUpperInvariant();
+                        if (command.StartsWith("DATA"))
+                        {
+                            writer.WriteLine("354 go on");
+                            var mail = new StringBuilder();
+                            while ((line = reader.ReadLine()) != null && line != ".")
+                                mail.AppendLine(line);
+                            lock (_mails)
+                                _mails.Add(mail.ToString());
+                            writer.WriteLine("250 kept");
+                        }
+                        else if (command.StartsWith("QUIT"))
+                        {
+                            writer.WriteLine("221 bye");
+                            break;
+                        }
+                        else
+                            writer.WriteLine("250 ok");
+                    }
+                }
+            }
+        }
+
+        void IDisposable.Dispose()
+        {
+            if (!_process.HasExited)
+                _process.Kill();
+            _process.WaitForExit(10000);
+            _smtp.Stop();
+            Directory.Delete(Dir, true);
+            base.Dispose();
+        }
+    }
+
+    public static class TestExtensions
+    {
+        public static System.Security.SecureString ToSecureStringForTests(this string value)
+        {
+            return Velrania.Server.Core.Extensions.StringExtensions.ToSecureString(value);
+        }
+    }
+
+    [CollectionDefinition("control panel")]
+    public class ControlPanelCollection : ICollectionFixture<ControlPanelServer>
+    {
+    }
+
+    // A browser: keeps cookies, follows redirects, and posts forms with the anti-forgery token of
+    // the last page it read.
+    public class Browser
+    {
+        private readonly CookieContainer _cookies = new CookieContainer();
+        private string _token;
+
+        public class Page
+        {
+            public int Status;
+            public string Url;
+            public string Text = "";
+        }
+
+        public Page Get(string path)
+        {
+            return Send("GET", path, null);
+        }
+
+        public Page Post(string path, params string[] fields)
+        {
+            var form = new List<string>();
+            for (var i = 0; i < fields.Length; i += 2)
+                form.Add(HttpUtility.UrlEncode(fields[i]) + "=" + HttpUtility.UrlEncode(fields[i + 1]));
+            if (_token != null)
+                form.Add("__RequestVerificationToken=" + HttpUtility.UrlEncode(_token));
+            return Send("POST", path, string.Join("&", form));
+        }
+
+        private Page Send(string method, string path, string form)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : ControlPanelServer.Url + path);
+            request.Method = method;
+            request.CookieContainer = _cookies;
+            request.Timeout = 120000;
+            if (form != null)
+            {
+                request.ContentType = "application/x-www-form-urlencoded";
+                var body = Encoding.UTF8.GetBytes(form);
+                using (var stream = request.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e)
+            {
+                response = e.Response as HttpWebResponse;
+                if (response == null)
+                    return new Page();
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                var page = new Page { Status = (int)response.StatusCode, Url = response.ResponseUri.PathAndQuery, Text = reader.ReadToEnd() };
+                var token = Regex.Match(page.Text, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"");
+                if (!token.Success)
+                    token = Regex.Match(page.Text, "name=\"__RequestVerificationToken\"[^>]*value=\"([^\"]*)\"");
+                if (token.Success)
+                    _token = HttpUtility.HtmlDecode(token.Groups[1].Value);
+                return page;
+            }
+        }
+
+        public Page SignIn(string username, string password)
+        {
+            Get("/Account/LogOn");
+            return Post("/Account/LogOn", "userName", username, "password", password);
+        }
+    }
+}

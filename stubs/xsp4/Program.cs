@@ -206,8 +206,12 @@ namespace Velrania.Stubs.Xsp
         }
 
         public override string GetHttpVerbName() { return _exchange.Verb; }
-        public override string GetHttpVersion() { return _exchange.Protocol; }
+        // HTTP/1.0 to HttpRuntime, so it does not chunk a body that HttpListener chunks again.
+        public override string GetHttpVersion() { return "HTTP/1.0"; }
         public override string GetUriPath() { return _path; }
+        // As xsp4, a path holds no path info unless a file (with an extension) comes before it.
+        public override string GetFilePath() { return _path; }
+        public override string GetPathInfo() { return ""; }
         public override string GetRawUrl() { return _exchange.RawUrl; }
         public override string GetQueryString() { return _query; }
         public override string GetRemoteAddress() { return _exchange.RemoteAddress; }

@@ -35,7 +35,7 @@ namespace Velrania.Server.ControlPanel.Tests
             new Thread(Receive) { IsBackground = true }.Start();
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             var app = Path.Combine(root, "015_VelraniaServerControlPanel");
-            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(Path.Combine(app, "Views"), "*", SearchOption.AllDirectories)))
+            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)).Concat(new[] { "Views", "Images" }.SelectMany(x => Directory.GetFiles(Path.Combine(app, x), "*", SearchOption.AllDirectories))))
             {
                 var target = Path.Combine(Dir, file.Substring(app.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -63,6 +63,8 @@ namespace Velrania.Server.ControlPanel.Tests
             _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+            Owner = CreateUser(Guid.NewGuid().ToString());
+            Member = CreateUser(MemberPassword);
             for (var i = 0; i < 120 && new Browser().Get("/Account/LogOn").Status == 0; i++)
                 Thread.Sleep(1000);
         }
@@ -70,6 +72,20 @@ namespace Velrania.Server.ControlPanel.Tests
         public string Output
         {
             get { lock (_output) return _output.ToString(); }
+        }
+
+        // The store is unlicensed, which allows five users: the administrator, the owner of the
+        // tests' hubs (the administrator may own none), a member, and those the tests create and
+        // register.
+        public UserDto Owner, Member;
+        public const string MemberPassword = "member-password";
+
+        // A hub the administrator owns, with room for members.
+        public string CreateHub(int memberlimit)
+        {
+            var hub = ((HubDto)Container.Resolve<IHubService>().Create("user/1", Owner.Id, new HubDto { Name = "Hub " + Guid.NewGuid() }, memberlimit, memberlimit)).Id;
+            WaitForIndexes();
+            return hub;
         }
 
         // A user with a password, as the services create one.

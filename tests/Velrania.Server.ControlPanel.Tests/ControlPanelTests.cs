@@ -57,7 +57,7 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.StartsWith("/Account/LogOn", browser.Get("/Hubs/Index").Url);
 
             // Reset from the mailed link; the link sets a password once.
-            var user = _server.CreateUser("first-password");
+            var user = _server.Member;
             var admin = Admin();
             admin.Get("/ServerUsers/Index");
             var mails = _server.Mails().Length;
@@ -68,10 +68,186 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("New passwords do not match.", reset.Post(link, "ResetToken", Regex.Match(link, "token=([^&]*)").Groups[1].Value, "Email", user.Email, "ResetNewPassword", "second-password", "ResetConfirmNewPassword", "other").Text);
             var form = new[] { "ResetToken", HttpUtility.UrlDecode(Regex.Match(link, "token=([^&]*)").Groups[1].Value), "Email", user.Email, "ResetNewPassword", "second-password", "ResetConfirmNewPassword", "second-password" };
             Assert.Contains("Your password has been set.", reset.Post(link, form).Text);
-            Assert.Contains("The user name or password is incorrect.", new Browser().SignIn(user.Username, "first-password").Text);
+            Assert.Contains("The user name or password is incorrect.", new Browser().SignIn(user.Username, ControlPanelServer.MemberPassword).Text);
             Assert.Contains("My hubs", new Browser().SignIn(user.Username, "second-password").Text);
             reset.Get(link);
             Assert.Contains("The link is not valid.", reset.Post(link, form).Text);
+            Service<IUserService>().SetPassword("user/1", user.Id, ControlPanelServer.MemberPassword.ToSecureStringForTests());
+        }
+
+        private static string Key(string id)
+        {
+            return id.Substring(id.IndexOf('/') + 1);
+        }
+
+        private static string Json(string text, string field)
+        {
+            return Regex.Match(text, "\"" + field + "\":\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void P2HubSelection()
+        {
+            var hub = _server.CreateHub(5);
+            var page = Admin().Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("<h3 id=\"hub\">" + Hub(hub).Name + "</h3>", page.Text);
+
+            var browser = new Browser();
+            browser.SignIn(_server.Member.Username, ControlPanelServer.MemberPassword);
+            Assert.StartsWith("/Account/LogOn", browser.Get("/Home/SetHub?hubId=hub/999999").Url);
+        }
+
+        [Fact]
+        public void P3HubCreateUpdateDelete()
+        {
+            var browser = Admin();
+            browser.Get("/Hubs/Index");
+            var name = "Hub " + Guid.NewGuid();
+            Assert.Equal("\"\"", browser.Post("/Hubs/Create", "hubId", "", "name", name, "owner", _server.Member.Username, "memberLimit", "5", "publisherLimit", "2").Text);
+            _server.WaitForIndexes();
+            var hub = Service<IHubService>().GetHubs("user/1").Single(x => x.Name == name);
+            Assert.Contains(name, browser.Get("/Hubs/Index").Text);
+
+            Assert.Equal("\"\"", browser.Post("/Hubs/Update", "hubId", hub.Id, "name", name + " renamed", "memberLimit", "10", "publisherLimit", "3").Text);
+            Assert.Equal(10, Hub(hub.Id).MemberLimit);
+            Assert.Equal(name + " renamed", Hub(hub.Id).Name);
+
+            Assert.Contains("incorrect admin password", browser.Post("/Hubs/Delete", "HubId", hub.Id, "Name", name, "Password", "wrong-password").Text);
+            Assert.Contains("Hub was successfully deleted.", browser.Post("/Hubs/Delete", "HubId", hub.Id, "Name", name, "Password", "secret").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain(Service<IHubService>().GetHubs("user/1"), x => x.Id == hub.Id);
+        }
+
+        [Fact]
+        public void P4ServerUsersListAndDelete()
+        {
+            var user = _server.CreateUser("some-password");
+            var browser = Admin();
+            Assert.Contains("Server users", browser.Get("/ServerUsers/Index").Text);
+            Assert.Contains(user.Username, browser.Post("/ServerUsers/PageGrid", "index", "0", "pageSize", "10", "search", user.Username).Text);
+            Assert.Equal("\"\"", browser.Post("/ServerUsers/DeleteUser", "userId", user.Id, "username", user.Username).Text);
+            Assert.IsNotType<UserDto>(Service<IUserService>().Load("user/1", user.Id));
+        }
+
+        [Fact]
+        public void P5HubMembers()
+        {
+            var hub = _server.CreateHub(5);
+            var user = _server.Member;
+            Assert.Null(Service<IHubService>().AddMembers("user/1", hub, new[] { user.Id }));
+            _server.WaitForIndexes();
+            var browser = Admin();
+            Assert.Contains(user.Username, browser.Get("/Users/Index/" + Key(hub)).Text);
+            Assert.Equal("\"Your change was saved successfully.\"", browser.Post("/Users/SetPublisher", "hubId", hub, "userId", user.Id, "isPublisher", "true").Text);
+            _server.WaitForIndexes();
+            Func<MemberDto> member = () => ((MemberDto[])Service<IHubService>().GetMembers("user/1", hub, 100, 0)).SingleOrDefault(x => x.UserId == user.Id);
+            Assert.True(member().IsPublisher);
+            Assert.Equal("\"\"", browser.Post("/Users/DeleteUser", "hubId", hub, "userId", user.Id, "username", user.Username).Text);
+            _server.WaitForIndexes();
+            Assert.Null(member());
+        }
+
+        [Fact]
+        public void P6AddUsersPastTheMemberLimitRefused()
+        {
+            var hub = _server.CreateHub(1);
+            var user = _server.Member;
+            var browser = Admin();
+            browser.Get("/Users/AddToHub/" + Key(hub));
+            Assert.Contains("Hub member limit (1) cannot support 1 new users.", browser.Post("/Users/AddToHub/" + Key(hub), "Usernames", user.Username).Text);
+            Service<IHubService>().AdjustLimits("user/1", hub, 2, 1);
+            _server.WaitForIndexes();
+            browser.Get("/Users/AddToHub/" + Key(hub));
+            browser.Post("/Users/AddToHub/" + Key(hub), "Usernames", user.Username);
+            _server.WaitForIndexes();
+            Assert.Contains((MemberDto[])Service<IHubService>().GetMembers("user/1", hub, 100, 0), x => x.UserId == user.Id);
+        }
+
+        [Fact]
+        public void P7InviteByMailAndRegisterFromTheLink()
+        {
+            var hub = _server.CreateHub(5);
+            var address = "new" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
+            var browser = Admin();
+            browser.Get("/Users/Invite/" + Key(hub));
+            var mails = _server.Mails().Length;
+            Assert.Contains("The invitations have been sent.", browser.Post("/Users/Invite/" + Key(hub), "EmailAddresses", address).Text);
+            var link = Link(_server.Mails().Skip(mails).Single(), "Account/Activate");
+            var invited = new Browser();
+            invited.Get(link);
+            var username = address.Substring(0, 13);
+            invited.Post(link, "RegisterToken", HttpUtility.UrlDecode(Regex.Match(link, "RegisterToken=([^&]*)").Groups[1].Value), "EmailAddress", address, "CreateRegisteredUserName", username, "FullName", "New Member", "ResetNewPassword", "new-password", "ResetConfirmNewPassword", "new-password");
+            var home = new Browser().SignIn(username, "new-password");
+            Assert.Contains(Hub(hub).Name, home.Text);
+        }
+
+        [Fact]
+        public void P8UserGroupsAndTheirMembers()
+        {
+            var hub = _server.CreateHub(5);
+            var user = _server.Member;
+            Service<IHubService>().AddMembers("user/1", hub, new[] { user.Id });
+            _server.WaitForIndexes();
+            var browser = Admin();
+            browser.Get("/UserGroups/Index/" + Key(hub));
+            var group = Json(browser.Post("/UserGroups/CreateUserGroup", "hubId", hub, "name", "Analysts", "id", Key(hub)).Text, "Id");
+            Assert.NotEqual("", group);
+            _server.WaitForIndexes();
+            Assert.Contains("Analysts", browser.Get("/UserGroups/Index/" + Key(hub)).Text);
+            Assert.Equal("\"Added user.\"", browser.Post("/UserGroups/AddUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
+            _server.WaitForIndexes();
+            Assert.Contains(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
+            Assert.Contains(user.Username, browser.Get("/UserGroups/AddRemoveUsers/" + Key(hub) + "?userGroupId=" + HttpUtility.UrlEncode(group)).Text);
+            Assert.NotEqual("", browser.Post("/UserGroups/RemoveUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
+        }
+
+        private string Dashboard(string hub, out string group)
+        {
+            group = ((DashboardGroupDto)Service<IDashboardGroupService>().Create("user/1", hub, new DashboardGroupDto { Name = "Finance" })).Id;
+            var dashboard = ((Velrania.Server.Core.Dashboard)Service<IDashboardService>().Create("user/1", group, new DashboardDto { Name = "Quarter", Guid = Guid.NewGuid().ToString("N") })).Id;
+            _server.WaitForIndexes();
+            return dashboard;
+        }
+
+        [Fact]
+        public void P9DashboardsAndGroups()
+        {
+            var hub = _server.CreateHub(5);
+            string group;
+            var dashboard = Dashboard(hub, out group);
+            var browser = Admin();
+            var page = browser.Get("/Dashboards/Index/" + Key(hub));
+            Assert.Contains("Quarter", page.Text);
+            Assert.Equal("\"Your change was saved successfully.\"", browser.Post("/Dashboards/SetHidden", "dashboardId", dashboard, "isHidden", "true").Text);
+            Assert.NotEqual("", browser.Post("/Dashboards/EditDashboard", "dashboardId", dashboard, "newName", "Year").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Year", browser.Get("/Dashboards/Index/" + Key(hub)).Text);
+            var thumbnail = browser.Get(Regex.Match(page.Text, "href=\"([^\"]*GetThumbnail[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&"));
+            Assert.Equal("/Images/dashboards/thumb.png", thumbnail.Url);
+            Assert.Equal(200, thumbnail.Status);
+            Assert.NotEqual("", browser.Post("/Dashboards/DeleteDashboard", "dashboardId", dashboard, "name", "Year").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("Year", browser.Get("/Dashboards/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P10PermissionsGrantAndRevoke()
+        {
+            var hub = _server.CreateHub(5);
+            var user = _server.Member;
+            Service<IHubService>().AddMembers("user/1", hub, new[] { user.Id });
+            string group;
+            var dashboard = Dashboard(hub, out group);
+            var browser = Admin();
+            Assert.Contains("Quarter", browser.Get("/Permissions/Index/" + Key(hub)).Text);
+            Assert.Equal("\"\"", browser.Post("/Permissions/SetAccessForId", "accessorId", user.Id, "objectId", dashboard, "allowAccess", "true").Text);
+            _server.WaitForIndexes();
+            Assert.True(Service<IAuthorizationService>().IsAllowed(user.Id, Velrania.Server.Core.Dashboard.Operation.AccessDashboard, dashboard));
+            Assert.Equal("\"\"", browser.Post("/Permissions/SetAccessForId", "accessorId", user.Id, "objectId", dashboard, "allowAccess", "false").Text);
+            _server.WaitForIndexes();
+            Assert.False(Service<IAuthorizationService>().IsAllowed(user.Id, Velrania.Server.Core.Dashboard.Operation.AccessDashboard, dashboard));
         }
     }
 }

@@ -177,8 +177,9 @@ namespace Velrania.Server.ControlPanel.Tests
             invited.Get(link);
             var username = address.Substring(0, 13);
             invited.Post(link, "RegisterToken", HttpUtility.UrlDecode(Regex.Match(link, "RegisterToken=([^&]*)").Groups[1].Value), "EmailAddress", address, "CreateRegisteredUserName", username, "FullName", "New Member", "ResetNewPassword", "new-password", "ResetConfirmNewPassword", "new-password");
+            _server.WaitForIndexes();
             var home = new Browser().SignIn(username, "new-password");
-            Assert.Contains(Hub(hub).Name, home.Text);
+            Assert.True(home.Text.Contains(Hub(hub).Name), Regex.Replace(home.Text, "<[^>]*>|\\s+", " "));
         }
 
         [Fact]
@@ -217,9 +218,18 @@ namespace Velrania.Server.ControlPanel.Tests
             var hub = _server.CreateHub(5);
             string group;
             var dashboard = Dashboard(hub, out group);
+            var second = ((Velrania.Server.Core.Dashboard)Service<IDashboardService>().Create("user/1", group, new DashboardDto { Name = "Month", Guid = Guid.NewGuid().ToString("N") })).Id;
+            _server.WaitForIndexes();
             var browser = Admin();
             var page = browser.Get("/Dashboards/Index/" + Key(hub));
             Assert.Contains("Quarter", page.Text);
+            Assert.Contains(_server.Owner.Username, browser.Get("/Dashboards/DashboardsPermissionsUsers/" + Key(hub)).Text);
+            Assert.NotEqual("", Json(browser.Post("/Dashboards/CreateGroup", "hubId", hub, "name", "Sales", "userIds", _server.Owner.Id, "groupIds", "").Text, "Id") + "x");
+            browser.Post("/Dashboards/ReorderDashboard", "dashboardId", second, "newIndex", "0");
+            _server.WaitForIndexes();
+            page = browser.Get("/Dashboards/Index/" + Key(hub));
+            Assert.True(page.Text.IndexOf("Month") < page.Text.IndexOf("Quarter"), page.Text);
+            Assert.Contains("Sales", page.Text);
             Assert.Equal("\"Your change was saved successfully.\"", browser.Post("/Dashboards/SetHidden", "dashboardId", dashboard, "isHidden", "true").Text);
             Assert.NotEqual("", browser.Post("/Dashboards/EditDashboard", "dashboardId", dashboard, "newName", "Year").Text);
             _server.WaitForIndexes();

@@ -171,8 +171,15 @@ namespace Velrania.Server.ControlPanel.Tests
             var browser = Admin();
             browser.Get("/Users/Invite/" + Key(hub));
             var mails = _server.Mails().Length;
-            Assert.Contains("The invitations have been sent.", browser.Post("/Users/Invite/" + Key(hub), "EmailAddresses", address).Text);
-            var link = Link(_server.Mails().Skip(mails).Single(), "Account/Activate");
+            Assert.Contains("The invitations have been sent.", browser.Post("/Users/Invite/" + Key(hub), "EmailAddresses", address + "," + _server.Member.Email).Text);
+            var link = Link(_server.Mails().Skip(mails).Single(x => x.Contains(address)), "Account/Activate");
+
+            // An existing user is added and mailed a link to the hub's page.
+            var added = Link(_server.Mails().Skip(mails).Single(x => x.Contains(_server.Member.Email)), "Account/hub");
+            var member = new Browser();
+            member.SignIn(_server.Member.Username, ControlPanelServer.MemberPassword);
+            Assert.Contains("<h3 id=\"hub\">" + Hub(hub).Name + "</h3>", member.Get(added).Text);
+
             var invited = new Browser();
             invited.Get(link);
             var username = address.Substring(0, 13);

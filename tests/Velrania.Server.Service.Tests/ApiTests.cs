@@ -108,8 +108,13 @@ namespace Velrania.Server.Service.Tests
             admin.LogToServer("user/1", DateTime.Now, "Info", "Velrania.ControlPanel", message, "tests");
 
             RemoteLogEvent logged = null;
+            object answer = null;
             for (var i = 0; i < 50 && logged == null; i++, Thread.Sleep(100))
-                logged = ((RemoteLogEvent[])admin.RequestLogEntries("user/1", null)).FirstOrDefault(x => x.Message == message);
+            {
+                answer = admin.RequestLogEntries("user/1", null);
+                logged = (answer as RemoteLogEvent[] ?? new RemoteLogEvent[0]).FirstOrDefault(x => x.Message == message);
+            }
+            Assert.True(logged != null, answer as string);
             Assert.Equal("Velrania.ControlPanel", logged.Logger);
             Assert.Equal("Info", logged.Level);
         }

@@ -204,16 +204,33 @@ namespace Velrania.Server.ControlPanel.Tests
             return Send("POST", path, string.Join("&", form));
         }
 
+        // A raw upload as the pages' upload scripts send it: the body, the X-File-* headers and
+        // the page's anti-forgery token as "aft".
+        public Page Upload(string path, byte[] body, string name)
+        {
+            return Send("POST", path + (path.Contains("?") ? "&" : "?") + "aft=" + HttpUtility.UrlEncode(_token), body, name);
+        }
+
         private Page Send(string method, string path, string form)
+        {
+            return Send(method, path, form == null ? null : Encoding.UTF8.GetBytes(form), null);
+        }
+
+        private Page Send(string method, string path, byte[] body, string upload)
         {
             var request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : ControlPanelServer.Url + path);
             request.Method = method;
             request.CookieContainer = _cookies;
             request.Timeout = 120000;
-            if (form != null)
+            if (upload != null)
             {
-                request.ContentType = "application/x-www-form-urlencoded";
-                var body = Encoding.UTF8.GetBytes(form);
+                request.Headers["X-File-Name"] = upload;
+                request.Headers["X-File-Type"] = "application/zip";
+                request.Headers["X-File-Size"] = body.Length.ToString();
+            }
+            if (body != null)
+            {
+                request.ContentType = upload != null ? "application/octet-stream" : "application/x-www-form-urlencoded";
                 using (var stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
             }

@@ -266,5 +266,107 @@ namespace Velrania.Server.ControlPanel.Tests
             _server.WaitForIndexes();
             Assert.False(Service<IAuthorizationService>().IsAllowed(user.Id, Velrania.Server.Core.Dashboard.Operation.AccessDashboard, dashboard));
         }
+
+        [Fact]
+        public void P16KpisCreateEditRelatedDashboardsDelete()
+        {
+            var hub = _server.CreateHub(5);
+            string group;
+            var dashboard = Dashboard(hub, out group);
+            var kpigroup = ((DataConnectionDto)Service<IKpiService>().CreateGroup("user/1", hub, "Null", new DataConnectionDto { Name = "Targets", DataType = "Null", Culture = "en-US", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            _server.WaitForIndexes();
+            var browser = Admin();
+            Assert.Contains("Targets", browser.Get("/Kpis/Index/" + Key(hub)).Text);
+            Assert.Contains("Create KPI in Targets", browser.Get("/Kpis/NewKpi?groupId=" + HttpUtility.UrlEncode(kpigroup)).Text);
+            Func<string, string, string[]> form = (kpi, name) => new[] { "id", Key(hub), "kpiId", kpi, "name", name, "groupId", kpigroup, "parentId", "", "dataType", "Null", "properties[0].Key", "Visualization", "properties[0].Value", "none" }
+                .Concat(new[] { "goal", "value", "status", "trend", "trendset" }.SelectMany(x => new[] { x + "[0].Key", "value", x + "[0].Value", "none" })).ToArray();
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form("", "Revenue")).Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Kpis/Index/" + Key(hub)).Text;
+            var id = HttpUtility.UrlDecode(Regex.Match(page, "kpiId=([^&\"]*)").Groups[1].Value);
+            Assert.Contains("Revenue", browser.Get("/Kpis/KPI/" + Key(hub) + "?kpiId=" + HttpUtility.UrlEncode(id) + "&groupId=" + HttpUtility.UrlEncode(kpigroup)).Text);
+            Assert.Contains("Update KPI", browser.Get("/Kpis/EditKpi/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id)).Text);
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form(id, "Margin")).Text);
+            _server.WaitForIndexes();
+            Assert.Equal("Margin", ((KpiDto)Service<IKpiService>().Load("user/1", kpigroup, id)).Name);
+
+            var related = "/Kpis/RelatedDashboards/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id);
+            Assert.Contains("Quarter", browser.Get(related).Text);
+            Assert.Equal("\"\"", browser.Post("/Kpis/UpdateRelatedDashboards/" + Key(hub), "groupId", kpigroup, "kpiId", id, "rawDashboardIds", dashboard).Text);
+            _server.WaitForIndexes();
+            System.Threading.Thread.Sleep(1000); // the page is output-cached for a second
+            Assert.Contains("value=\"" + dashboard + "\"", browser.Get(related).Text);
+
+            Assert.Equal("\"\"", browser.Post("/Kpis/DeleteKpi", "hubId", hub, "groupId", kpigroup, "kpiId", id, "name", "Margin").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("Margin", browser.Get("/Kpis/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P21EmailTemplates()
+        {
+            var browser = Admin();
+            var page = browser.Get("/EmailTemplates/Index").Text;
+            // The page's own fields, posted back with one subject changed, then as they were.
+            Func<string, string, string[]> form = (text, subject) => Regex.Matches(text, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>\\s*([^<]*)</textarea>|<input[^>]*name=\"([^\"]*Subject)\"[^>]*value=\"([^\"]*)\"").Cast<Match>()
+                .SelectMany(x => x.Groups[1].Success ? new[] { x.Groups[1].Value, HttpUtility.HtmlDecode(x.Groups[2].Value) } : new[] { x.Groups[3].Value, x.Groups[3].Value == "ForgotPassword.Subject" && subject != null ? subject : HttpUtility.HtmlDecode(x.Groups[4].Value) }).ToArray();
+            var original = form(page, null);
+            Assert.Equal(12, original.Length);
+            var changed = "Reset " + Guid.NewGuid();
+            Assert.Contains("Successfully updated email templates.", browser.Post("/EmailTemplates/Index", form(page, changed)).Text);
+            Assert.Contains(changed, browser.Get("/EmailTemplates/Index").Text);
+            Assert.Contains("Successfully updated email templates.", browser.Post("/EmailTemplates/Index", original).Text);
+        }
+
+        [Fact]
+        public void P19ConfigurationLicenceRuntimeAndSchema()
+        {
+            var browser = Admin();
+            var page = browser.Get("/Configuration/Index").Text;
+            Assert.Contains("<td>Unlicensed</td>", page);
+            Assert.Contains("<th>Licensed User Count</th><td>5</td>", page);
+            Assert.Contains("xs:schema", browser.Get("/Configuration/DownloadSchema").Text);
+
+            var zip = new System.IO.MemoryStream();
+            using (var file = new Ionic.Zip.ZipFile())
+            {
+                file.AddEntry("metadata.json", "{\"Version\":\"9.1.0\"}");
+                file.AddEntry("web/app.js", "var app;");
+                file.AddEntry("mobile/app.js", "var app;");
+                file.Save(zip);
+            }
+            browser.Get("/Configuration/UploadRuntime");
+            Assert.Equal("\"\"", browser.Upload("/Configuration/UploadRuntime", zip.ToArray(), "runtime.zip").Text);
+            Assert.Contains("Dashboard runtime: 9.1.0", browser.Get("/Configuration/Index").Text);
+        }
+
+        [Fact]
+        public void P20AuthenticationSettings()
+        {
+            var browser = Admin();
+            Assert.Contains("ADSettings.Server", browser.Get("/Authentication/Index").Text);
+            var page = browser.Post("/Authentication/Index", "ADSettings.Server", "dc.example.org", "ADSettings.Domain", "EXAMPLE", "ADSettings.Username", "reader", "ADSettings.Password", "",
+                "ADFSSettings.AudienceURI", "https://panel.example.org/", "ADFSSettings.STSLocation", "https://sts.example.org/adfs/ls/", "ExternalSettings.SelectedType", "Cookie", "ExternalSettings.Key", "X-User").Text;
+            Assert.Contains("<p id=\"status\"></p>", page);
+            var settings = Service<IInstanceService>().Load().Settings;
+            Assert.Equal("EXAMPLE", settings["ad_domain"]);
+            Assert.Equal("https://sts.example.org/adfs/ls/", settings["adfs_sts_endpoint"]);
+            Assert.Equal("cookie", settings["external_auth_type"]);
+            Assert.Contains("value=\"https://panel.example.org/\"", browser.Get("/Authentication/Index").Text);
+        }
+
+        [Fact]
+        public void P22LogViewerShowsCoreServerEntries()
+        {
+            var message = "Logged " + Guid.NewGuid();
+            Service<IAdministrationService>().LogToServer("user/1", DateTime.Now, "Info", "Velrania.ControlPanel", message, "tests");
+            var browser = Admin();
+            var page = "";
+            for (var i = 0; i < 50 && !page.Contains(message); i++, System.Threading.Thread.Sleep(200))
+                page = browser.Get("/LogViewer/Index").Text;
+            Assert.Contains("<td>" + message + "</td>", page);
+            Assert.Contains(message, browser.Post("/LogViewer/Refresh", "since", "0").Text);
+        }
+
     }
 }

@@ -368,5 +368,46 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains(message, browser.Post("/LogViewer/Refresh", "since", "0").Text);
         }
 
+        [Fact]
+        public void P11DataSourceBrowserFolders()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            Assert.Contains("CreateFolder", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+            var name = "Reports " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            browser.Post("/DataSources/CreateFolder", "hubId", hub, "parentId", "", "name", name);
+            _server.WaitForIndexes();
+            var page = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            Assert.Contains(name, page);
+            var folder = HttpUtility.UrlDecode(Regex.Match(page, "containerId=([^&\"]*)\">" + name).Groups[1].Value);
+            Assert.Equal("\"Container was successfully updated.\"", browser.Post("/DataSources/EditFolder", "hubId", hub, "id", folder, "newName", name + " renamed").Text);
+            _server.WaitForIndexes();
+            Assert.Contains(name + " renamed", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P12DataViewsListRefreshAndPreview()
+        {
+            var hub = _server.CreateHub(5);
+            var data = Service<IDataService>();
+            var connection = ((DataConnectionDto)data.CreateConnection("user/1", hub, null, "Odbc", Velrania.Server.Service.Tests.CoreServer.Odbc(Velrania.Server.Service.Tests.CoreServer.PostgreSql))).Id;
+            var view = new Velrania.Server.Core.Data.DataView { Name = "sales", DataType = "Odbc", HubId = hub, DataConnectionId = connection, IsActive = true, Crontab = "0 * * * *", Properties = new System.Collections.Generic.Dictionary<string, string> { { "CommandText", "select region, amount from sales order by amount" } }, Guid = Guid.NewGuid().ToString() };
+            using (var session = _server.Store.OpenSession())
+            {
+                session.Store(view);
+                session.SaveChanges();
+            }
+            ((Velrania.Server.Core.Services.DataService)data).UpdateView("user/1", view.Id);
+            _server.WaitForIndexes();
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            var page = browser.Get("/DataSources/DataViews/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(connection)).Text;
+            Assert.True(page.Contains("<td>" + view.Id + "</td><td>sales</td>"), page);
+            var guid = Regex.Match(page, "<td>" + Regex.Escape(view.Id) + "</td><td>sales</td><td>[^<]*</td><td>([^<]*)</td>").Groups[1].Value;
+            var preview = browser.Post("/DataSources/PreviewDataView", "id", Key(hub), "name", "sales", "guid", guid).Text;
+            Assert.Contains("West", preview);
+            Assert.Equal("\"\"", browser.Post("/DataSources/RefreshDataView", "connectionId", connection, "viewId", view.Id).Text);
+        }
+
     }
 }

@@ -96,6 +96,8 @@ namespace Velrania.Server.Core.Util
             public void Authenticate(IRestClient client, IRestRequest request)
             {
                 var body = request.Parameters.FirstOrDefault(x => x.Type == ParameterType.RequestBody);
+                // A POST without a body goes with an empty one, so that it carries Content-Length: 0.
+                if (body == null && request.Method == Method.POST) request.AddParameter("application/octet-stream", new byte[0], ParameterType.RequestBody);
                 var bytes = body == null || body.Value == null ? null
                     : body.Value as byte[] ?? Encoding.UTF8.GetBytes(body.Value.ToString());
 

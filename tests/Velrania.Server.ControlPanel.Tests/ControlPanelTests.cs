@@ -409,5 +409,17 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"\"", browser.Post("/DataSources/RefreshDataView", "connectionId", connection, "viewId", view.Id).Text);
         }
 
+        [Fact]
+        public void P23BackupSettingsAndRun()
+        {
+            var browser = Admin();
+            var directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "velrania-backup-" + Guid.NewGuid().ToString("N"));
+            browser.Get("/Backup/Index");
+            Assert.Equal("\"\"", browser.Post("/Backup/SaveBackupSettings", "directory", directory, "enabled", "true", "schedule", "0 2 * * *").Text);
+            Assert.Contains("<td>" + directory + "</td>", browser.Get("/Backup/Index").Text);
+            // The tests' store runs in memory, and RavenDB refuses to back it up: the page passes that on.
+            Assert.Contains("There was a problem requesting a backup. Backup operation is not supported", browser.Post("/Backup/RequestBackup", "directory", directory).Text);
+        }
+
     }
 }

@@ -421,5 +421,15 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("There was a problem requesting a backup. Backup operation is not supported", browser.Post("/Backup/RequestBackup", "directory", directory).Text);
         }
 
+        [Fact]
+        public void P15ConnectionTests()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/DataSources/Index/" + Key(hub));
+            Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestFileSystemConnection", "id", Key(hub), "type", "FileSystem", "path", System.IO.Path.GetTempPath()).Text);
+            Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestFileSystemConnection", "id", Key(hub), "type", "FileSystem", "path", System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).Text);
+        }
+
     }
 }

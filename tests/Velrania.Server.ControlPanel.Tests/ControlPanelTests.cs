@@ -431,5 +431,28 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestFileSystemConnection", "id", Key(hub), "type", "FileSystem", "path", System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).Text);
         }
 
+        [Fact]
+        public void P18BrandingUploadDownloadReset()
+        {
+            var browser = Admin();
+            var zip = new System.IO.MemoryStream();
+            using (var file = new Ionic.Zip.ZipFile())
+            {
+                file.AddEntry("theme.css", "body { color: navy; }");
+                file.Save(zip);
+            }
+            browser.Get("/Branding/AjaxUpload");
+            Assert.Equal("\"\"", browser.Upload("/Branding/AjaxUpload", zip.ToArray(), "Navy.zip").Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Branding/Index").Text;
+            Assert.Contains("<td>Navy</td>", page);
+            var download = Regex.Match(page, "href=\"([^\"]*Download[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
+            Assert.StartsWith("PK", browser.Get(download).Text);
+            var brand = HttpUtility.UrlDecode(Regex.Match(download, "assetId=([^&]*)").Groups[1].Value);
+            Assert.Equal("\"Brand successfully deleted.\"", browser.Post("/Branding/DeleteBranding", "hubId", "", "brandId", brand, "name", "Navy").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("<td>Navy</td>", browser.Get("/Branding/Index").Text);
+        }
+
     }
 }

@@ -211,12 +211,26 @@ namespace Velrania.Server.ControlPanel.Tests
             return Send("POST", path + (path.Contains("?") ? "&" : "?") + "aft=" + HttpUtility.UrlEncode(_token), body, name);
         }
 
+        // A multipart form with the page's anti-forgery token: fields, then files (name, file name, text).
+        public Page PostFiles(string path, string[] fields, params string[] files)
+        {
+            var boundary = "----" + Guid.NewGuid().ToString("N");
+            var body = new StringBuilder();
+            var parts = fields.Concat(new[] { "__RequestVerificationToken", _token }).ToArray();
+            for (var i = 0; i < parts.Length; i += 2)
+                body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + parts[i] + "\"\r\n\r\n" + parts[i + 1] + "\r\n");
+            for (var i = 0; i < files.Length; i += 3)
+                body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + files[i] + "\"; filename=\"" + files[i + 1] + "\"\r\nContent-Type: application/octet-stream\r\n\r\n" + files[i + 2] + "\r\n");
+            body.Append("--" + boundary + "--\r\n");
+            return Send("POST", path, Encoding.UTF8.GetBytes(body.ToString()), null, "multipart/form-data; boundary=" + boundary);
+        }
+
         private Page Send(string method, string path, string form)
         {
             return Send(method, path, form == null ? null : Encoding.UTF8.GetBytes(form), null);
         }
 
-        private Page Send(string method, string path, byte[] body, string upload)
+        private Page Send(string method, string path, byte[] body, string upload, string type = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : ControlPanelServer.Url + path);
             request.Method = method;
@@ -230,7 +244,7 @@ namespace Velrania.Server.ControlPanel.Tests
             }
             if (body != null)
             {
-                request.ContentType = upload != null ? "application/octet-stream" : "application/x-www-form-urlencoded";
+                request.ContentType = type ?? (upload != null ? "application/octet-stream" : "application/x-www-form-urlencoded");
                 using (var stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
             }

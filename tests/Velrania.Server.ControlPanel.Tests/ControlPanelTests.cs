@@ -454,5 +454,25 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.DoesNotContain("<td>Navy</td>", browser.Get("/Branding/Index").Text);
         }
 
+        [Fact]
+        public void P17MapsUploadFolderDelete()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/Maps/Index/" + Key(hub));
+            var folder = browser.Post("/Maps/CreateFolder", "hubId", hub, "parentId", "", "name", "Regions").Text.Trim('"');
+            _server.WaitForIndexes();
+            Assert.Contains("Regions", browser.Get("/Maps/Index/" + Key(hub)).Text);
+            browser.Get("/Maps/UploadMap/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder));
+            Assert.Contains("The map States was uploaded.", browser.PostFiles("/Maps/UploadMap/" + Key(hub), new[] { "ContainerId", folder, "MapName", "States" }, "uploadFiles", "states.shp", "shape", "uploadFiles", "states.dbf", "table").Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Maps/Index/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder)).Text;
+            var map = Regex.Match(page, "<td>States</td><td>([^<]*)</td>").Groups[1].Value;
+            Assert.NotEqual("", map);
+            Assert.Equal("\"Map was successfully deleted.\"", browser.Post("/Maps/DeleteMap", "mid", map, "hubId", hub, "name", "States").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("<td>States</td>", browser.Get("/Maps/Index/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder)).Text);
+        }
+
     }
 }

@@ -474,5 +474,25 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.DoesNotContain("<td>States</td>", browser.Get("/Maps/Index/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder)).Text);
         }
 
+        [Fact]
+        public void P13ConnectionWizard()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("not supported", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Carrier").Text);
+            Assert.Contains("FileSystemStep2", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem").Text);
+            var step = new[] { "name", "", "path", System.IO.Path.GetTempPath(), "refresh", "0 * * * *", "allowcaching", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true" };
+            var error = browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step);
+            Assert.Contains("ConnectionError", error.Url);
+            Assert.Contains("FileSystemStep1/" + Key(hub), error.Text);
+            browser.Get("/DataSourceEdit/FileSystemStep1/" + Key(hub));
+            step[1] = "Exports";
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+        }
+
     }
 }

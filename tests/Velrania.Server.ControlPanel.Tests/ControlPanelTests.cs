@@ -494,5 +494,26 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
         }
 
+        [Fact]
+        public void P14DataViewWizardAndSchedule()
+        {
+            var hub = _server.CreateHub(5);
+            var connection = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "Odbc", Velrania.Server.Service.Tests.CoreServer.Odbc(Velrania.Server.Service.Tests.CoreServer.PostgreSql))).Id;
+            _server.WaitForIndexes();
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("0 0/4 * * *", browser.Get("/DataSourceEdit/Schedule").Text);
+            Assert.Contains("DBViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(connection)).Text);
+            Assert.Contains("FinishView", browser.Post("/DataSourceEdit/DBViewStep2/" + Key(hub), "name", "Regions", "query", "select region, amount from sales order by amount", "refresh", "30 6 * * 1", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true").Text);
+            Assert.Contains("Invalid parameter name.", browser.Post("/DataSourceEdit/UpdateParameters", "names", "region", "types", "String", "defaultValues", "East").Text);
+            Assert.Equal("\"\"", browser.Post("/DataSourceEdit/UpdateParameters", "names", "@region", "types", "String", "defaultValues", "East").Text);
+            Assert.Contains("@region", browser.Post("/DataSourceEdit/GetParameters").Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishView/" + Key(hub)).Text);
+            _server.WaitForIndexes();
+            Assert.Contains("<td>Regions</td>", browser.Get("/DataSources/DataViews/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(connection)).Text);
+            using (var session = _server.Store.OpenSession())
+                Assert.Equal("30 6 * * 1", session.Query<Velrania.Server.Core.Data.DataView>().Customize(x => x.WaitForNonStaleResults()).Where(x => x.DataConnectionId == connection).ToList().Single().Crontab);
+        }
+
     }
 }

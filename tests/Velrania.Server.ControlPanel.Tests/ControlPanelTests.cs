@@ -492,6 +492,21 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
             _server.WaitForIndexes();
             Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+
+            // A database connection from the PostgreSQL provider schema, tested, then saved.
+            browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Odbc&provider=odbcpostgresql").Text);
+            Func<string, string[]> properties = port => new[] { "Driver", "{PostgreSQL Unicode}", "Server", "127.0.0.1", "Port", port, "Database", "postgres", "Uid", "postgres", "Pwd", "velrania" }
+                .SelectMany((x, i) => new[] { "connection-property-" + (i % 2 == 0 ? "name-" : "value-") + i / 2, x }).ToArray();
+            Assert.Contains("TestDBConnection", browser.Post("/DataSourceEdit/DBConnectionStep2/" + Key(hub), new[] { "name", "Warehouse", "culture", "en-US", "ispersonalized", "false" }.Concat(properties("5432")).ToArray()).Text);
+            var test = new[] { "type", "Odbc", "provider", "odbcpostgresql", "isPersonalized", "false" };
+            Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5439")).ToArray()).Text);
+            // A second test, and the finish, still find the wizard's masked-property state.
+            Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5432")).ToArray()).Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Warehouse", browser.Get("/DataSources/Index/" + Key(hub)).Text);
         }
 
         [Fact]

@@ -1795,7 +1795,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             var providerSchema = this.TempData["DataConnectionDataProviderSchema"] as DataProviderSchema;
             if (providerSchema != null)
             {
-                var type = (string)this.TempData["DataConnectionType"];
+                var type = (string)this.TempData.Peek("DataConnectionType");
                 // The merged schema replaces the stored one for redisplay, but validation below
                 // runs against the schema as it was before merging.
                 var mergedSchema = _idps.MergeDataProviderSchema(type, providerSchema, providerInput);
@@ -2078,7 +2078,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                 // The masked set is copied so the test does not change the wizard state that
                 // FinishConnection relies on.
-                var maskedPropertiesWithValues = new HashSet<string>(this.TempData["DataConnectionMaskedPropertiesWithValues"] as HashSet<string>);
+                var maskedPropertiesWithValues = new HashSet<string>(this.TempData.Peek("DataConnectionMaskedPropertiesWithValues") as HashSet<string>);
                 providerInput.Properties.Each(p => { maskedPropertiesWithValues.Remove(p.Name.ToUpper()); });
                 providerInput.Properties = providerInput.Properties.Where(p => !string.IsNullOrEmpty(p.Value)).ToList();
                 

@@ -481,6 +481,8 @@ namespace Velrania.Server.ControlPanel.Tests
             var browser = Admin();
             browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
             Assert.Contains("not supported", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Carrier").Text);
+            foreach (var kind in new[] { "Soap", "OData", "SharePoint" })
+                Assert.Contains(kind + "Step2", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=" + kind).Text);
             Assert.Contains("FileSystemStep2", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem").Text);
             var step = new[] { "name", "", "path", System.IO.Path.GetTempPath(), "refresh", "0 * * * *", "allowcaching", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true" };
             var error = browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step);

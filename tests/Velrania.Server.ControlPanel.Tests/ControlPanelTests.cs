@@ -520,6 +520,12 @@ namespace Velrania.Server.ControlPanel.Tests
             var browser = Admin();
             browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
             Assert.Contains("0 0/4 * * *", browser.Get("/DataSourceEdit/Schedule").Text);
+            var odata = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "OData", new DataConnectionDto { Name = "Feed", DataType = "OData", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            Assert.Contains("ODataViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata)).Text);
+            var sharepoint = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "SharePoint", new DataConnectionDto { Name = "Lists", DataType = "SharePoint", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            Assert.Contains("SharePointViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(sharepoint)).Text);
+            browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata));
+            Assert.Contains("FinishView", browser.Post("/DataSourceEdit/ODataViewStep2/" + Key(hub), "name", "Orders", "url", "Orders", "refresh", "1 hour", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "false").Text);
             Assert.Contains("DBViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(connection)).Text);
             Assert.Contains("FinishView", browser.Post("/DataSourceEdit/DBViewStep2/" + Key(hub), "name", "Regions", "query", "select region, amount from sales order by amount", "refresh", "30 6 * * 1", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true").Text);
             Assert.Contains("Invalid parameter name.", browser.Post("/DataSourceEdit/UpdateParameters", "names", "region", "types", "String", "defaultValues", "East").Text);

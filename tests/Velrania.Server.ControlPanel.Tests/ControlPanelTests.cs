@@ -266,5 +266,277 @@ namespace Velrania.Server.ControlPanel.Tests
             _server.WaitForIndexes();
             Assert.False(Service<IAuthorizationService>().IsAllowed(user.Id, Velrania.Server.Core.Dashboard.Operation.AccessDashboard, dashboard));
         }
+
+        [Fact]
+        public void P16KpisCreateEditRelatedDashboardsDelete()
+        {
+            var hub = _server.CreateHub(5);
+            string group;
+            var dashboard = Dashboard(hub, out group);
+            var kpigroup = ((DataConnectionDto)Service<IKpiService>().CreateGroup("user/1", hub, "Null", new DataConnectionDto { Name = "Targets", DataType = "Null", Culture = "en-US", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            _server.WaitForIndexes();
+            var browser = Admin();
+            Assert.Contains("Targets", browser.Get("/Kpis/Index/" + Key(hub)).Text);
+            Assert.Contains("Create KPI in Targets", browser.Get("/Kpis/NewKpi?groupId=" + HttpUtility.UrlEncode(kpigroup)).Text);
+            Func<string, string, string[]> form = (kpi, name) => new[] { "id", Key(hub), "kpiId", kpi, "name", name, "groupId", kpigroup, "parentId", "", "dataType", "Null", "properties[0].Key", "Visualization", "properties[0].Value", "none" }
+                .Concat(new[] { "goal", "value", "status", "trend", "trendset" }.SelectMany(x => new[] { x + "[0].Key", "value", x + "[0].Value", "none" })).ToArray();
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form("", "Revenue")).Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Kpis/Index/" + Key(hub)).Text;
+            var id = HttpUtility.UrlDecode(Regex.Match(page, "kpiId=([^&\"]*)").Groups[1].Value);
+            Assert.Contains("Revenue", browser.Get("/Kpis/KPI/" + Key(hub) + "?kpiId=" + HttpUtility.UrlEncode(id) + "&groupId=" + HttpUtility.UrlEncode(kpigroup)).Text);
+            Assert.Contains("Update KPI", browser.Get("/Kpis/EditKpi/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id)).Text);
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form(id, "Margin")).Text);
+            _server.WaitForIndexes();
+            Assert.Equal("Margin", ((KpiDto)Service<IKpiService>().Load("user/1", kpigroup, id)).Name);
+
+            var related = "/Kpis/RelatedDashboards/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id);
+            Assert.Contains("Quarter", browser.Get(related).Text);
+            Assert.Equal("\"\"", browser.Post("/Kpis/UpdateRelatedDashboards/" + Key(hub), "groupId", kpigroup, "kpiId", id, "rawDashboardIds", dashboard).Text);
+            _server.WaitForIndexes();
+            System.Threading.Thread.Sleep(1000); // the page is output-cached for a second
+            Assert.Contains("value=\"" + dashboard + "\"", browser.Get(related).Text);
+
+            Assert.Equal("\"\"", browser.Post("/Kpis/DeleteKpi", "hubId", hub, "groupId", kpigroup, "kpiId", id, "name", "Margin").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("Margin", browser.Get("/Kpis/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P21EmailTemplates()
+        {
+            var browser = Admin();
+            var page = browser.Get("/EmailTemplates/Index").Text;
+            // The page's own fields, posted back with one subject changed, then as they were.
+            Func<string, string, string[]> form = (text, subject) => Regex.Matches(text, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>\\s*([^<]*)</textarea>|<input[^>]*name=\"([^\"]*Subject)\"[^>]*value=\"([^\"]*)\"").Cast<Match>()
+                .SelectMany(x => x.Groups[1].Success ? new[] { x.Groups[1].Value, HttpUtility.HtmlDecode(x.Groups[2].Value) } : new[] { x.Groups[3].Value, x.Groups[3].Value == "ForgotPassword.Subject" && subject != null ? subject : HttpUtility.HtmlDecode(x.Groups[4].Value) }).ToArray();
+            var original = form(page, null);
+            Assert.Equal(12, original.Length);
+            var changed = "Reset " + Guid.NewGuid();
+            Assert.Contains("Successfully updated email templates.", browser.Post("/EmailTemplates/Index", form(page, changed)).Text);
+            Assert.Contains(changed, browser.Get("/EmailTemplates/Index").Text);
+            Assert.Contains("Successfully updated email templates.", browser.Post("/EmailTemplates/Index", original).Text);
+        }
+
+        [Fact]
+        public void P19ConfigurationLicenceRuntimeAndSchema()
+        {
+            var browser = Admin();
+            var page = browser.Get("/Configuration/Index").Text;
+            Assert.Contains("<td>Unlicensed</td>", page);
+            Assert.Contains("<th>Licensed User Count</th><td>5</td>", page);
+            Assert.Contains("xs:schema", browser.Get("/Configuration/DownloadSchema").Text);
+
+            var zip = new System.IO.MemoryStream();
+            using (var file = new Ionic.Zip.ZipFile())
+            {
+                file.AddEntry("metadata.json", "{\"Version\":\"9.1.0\"}");
+                file.AddEntry("web/app.js", "var app;");
+                file.AddEntry("mobile/app.js", "var app;");
+                file.Save(zip);
+            }
+            browser.Get("/Configuration/UploadRuntime");
+            Assert.Equal("\"\"", browser.Upload("/Configuration/UploadRuntime", zip.ToArray(), "runtime.zip").Text);
+            Assert.Contains("Dashboard runtime: 9.1.0", browser.Get("/Configuration/Index").Text);
+        }
+
+        [Fact]
+        public void P20AuthenticationSettings()
+        {
+            var browser = Admin();
+            Assert.Contains("ADSettings.Server", browser.Get("/Authentication/Index").Text);
+            var page = browser.Post("/Authentication/Index", "ADSettings.Server", "dc.example.org", "ADSettings.Domain", "EXAMPLE", "ADSettings.Username", "reader", "ADSettings.Password", "",
+                "ADFSSettings.AudienceURI", "https://panel.example.org/", "ADFSSettings.STSLocation", "https://sts.example.org/adfs/ls/", "ExternalSettings.SelectedType", "Cookie", "ExternalSettings.Key", "X-User").Text;
+            Assert.Contains("<p id=\"status\"></p>", page);
+            var settings = Service<IInstanceService>().Load().Settings;
+            Assert.Equal("EXAMPLE", settings["ad_domain"]);
+            Assert.Equal("https://sts.example.org/adfs/ls/", settings["adfs_sts_endpoint"]);
+            Assert.Equal("cookie", settings["external_auth_type"]);
+            Assert.Contains("value=\"https://panel.example.org/\"", browser.Get("/Authentication/Index").Text);
+        }
+
+        [Fact]
+        public void P22LogViewerShowsCoreServerEntries()
+        {
+            var message = "Logged " + Guid.NewGuid();
+            Service<IAdministrationService>().LogToServer("user/1", DateTime.Now, "Info", "Velrania.ControlPanel", message, "tests");
+            var browser = Admin();
+            var page = "";
+            for (var i = 0; i < 50 && !page.Contains(message); i++, System.Threading.Thread.Sleep(200))
+                page = browser.Get("/LogViewer/Index").Text;
+            Assert.Contains("<td>" + message + "</td>", page);
+            Assert.Contains(message, browser.Post("/LogViewer/Refresh", "since", "0").Text);
+        }
+
+        [Fact]
+        public void P11DataSourceBrowserFolders()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            Assert.Contains("CreateFolder", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+            var name = "Reports " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            browser.Post("/DataSources/CreateFolder", "hubId", hub, "parentId", "", "name", name);
+            _server.WaitForIndexes();
+            var page = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            Assert.Contains(name, page);
+            var folder = HttpUtility.UrlDecode(Regex.Match(page, "containerId=([^&\"]*)\">" + name).Groups[1].Value);
+            Assert.Equal("\"Container was successfully updated.\"", browser.Post("/DataSources/EditFolder", "hubId", hub, "id", folder, "newName", name + " renamed").Text);
+            _server.WaitForIndexes();
+            Assert.Contains(name + " renamed", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P12DataViewsListRefreshAndPreview()
+        {
+            var hub = _server.CreateHub(5);
+            var data = Service<IDataService>();
+            var connection = ((DataConnectionDto)data.CreateConnection("user/1", hub, null, "Odbc", Velrania.Server.Service.Tests.CoreServer.Odbc(Velrania.Server.Service.Tests.CoreServer.PostgreSql))).Id;
+            var view = new Velrania.Server.Core.Data.DataView { Name = "sales", DataType = "Odbc", HubId = hub, DataConnectionId = connection, IsActive = true, Crontab = "0 * * * *", Properties = new System.Collections.Generic.Dictionary<string, string> { { "CommandText", "select region, amount from sales order by amount" } }, Guid = Guid.NewGuid().ToString() };
+            using (var session = _server.Store.OpenSession())
+            {
+                session.Store(view);
+                session.SaveChanges();
+            }
+            ((Velrania.Server.Core.Services.DataService)data).UpdateView("user/1", view.Id);
+            _server.WaitForIndexes();
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            var page = browser.Get("/DataSources/DataViews/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(connection)).Text;
+            Assert.True(page.Contains("<td>" + view.Id + "</td><td>sales</td>"), page);
+            var guid = Regex.Match(page, "<td>" + Regex.Escape(view.Id) + "</td><td>sales</td><td>[^<]*</td><td>([^<]*)</td>").Groups[1].Value;
+            var preview = browser.Post("/DataSources/PreviewDataView", "id", Key(hub), "name", "sales", "guid", guid).Text;
+            Assert.Contains("West", preview);
+            Assert.Equal("\"\"", browser.Post("/DataSources/RefreshDataView", "connectionId", connection, "viewId", view.Id).Text);
+        }
+
+        [Fact]
+        public void P23BackupSettingsAndRun()
+        {
+            var browser = Admin();
+            var directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "velrania-backup-" + Guid.NewGuid().ToString("N"));
+            browser.Get("/Backup/Index");
+            Assert.Equal("\"\"", browser.Post("/Backup/SaveBackupSettings", "directory", directory, "enabled", "true", "schedule", "0 2 * * *").Text);
+            Assert.Contains("<td>" + directory + "</td>", browser.Get("/Backup/Index").Text);
+            // The tests' store runs in memory, and RavenDB refuses to back it up: the page passes that on.
+            Assert.Contains("There was a problem requesting a backup. Backup operation is not supported", browser.Post("/Backup/RequestBackup", "directory", directory).Text);
+        }
+
+        [Fact]
+        public void P15ConnectionTests()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/DataSources/Index/" + Key(hub));
+            Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestFileSystemConnection", "id", Key(hub), "type", "FileSystem", "path", System.IO.Path.GetTempPath()).Text);
+            Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestFileSystemConnection", "id", Key(hub), "type", "FileSystem", "path", System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).Text);
+        }
+
+        [Fact]
+        public void P18BrandingUploadDownloadReset()
+        {
+            var browser = Admin();
+            var zip = new System.IO.MemoryStream();
+            using (var file = new Ionic.Zip.ZipFile())
+            {
+                file.AddEntry("theme.css", "body { color: navy; }");
+                file.Save(zip);
+            }
+            browser.Get("/Branding/AjaxUpload");
+            Assert.Equal("\"\"", browser.Upload("/Branding/AjaxUpload", zip.ToArray(), "Navy.zip").Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Branding/Index").Text;
+            Assert.Contains("<td>Navy</td>", page);
+            var download = Regex.Match(page, "href=\"([^\"]*Download[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
+            Assert.StartsWith("PK", browser.Get(download).Text);
+            var brand = HttpUtility.UrlDecode(Regex.Match(download, "assetId=([^&]*)").Groups[1].Value);
+            Assert.Equal("\"Brand successfully deleted.\"", browser.Post("/Branding/DeleteBranding", "hubId", "", "brandId", brand, "name", "Navy").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("<td>Navy</td>", browser.Get("/Branding/Index").Text);
+        }
+
+        [Fact]
+        public void P17MapsUploadFolderDelete()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/Maps/Index/" + Key(hub));
+            var folder = browser.Post("/Maps/CreateFolder", "hubId", hub, "parentId", "", "name", "Regions").Text.Trim('"');
+            _server.WaitForIndexes();
+            Assert.Contains("Regions", browser.Get("/Maps/Index/" + Key(hub)).Text);
+            browser.Get("/Maps/UploadMap/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder));
+            Assert.Contains("The map States was uploaded.", browser.PostFiles("/Maps/UploadMap/" + Key(hub), new[] { "ContainerId", folder, "MapName", "States" }, "uploadFiles", "states.shp", "shape", "uploadFiles", "states.dbf", "table").Text);
+            _server.WaitForIndexes();
+            var page = browser.Get("/Maps/Index/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder)).Text;
+            var map = Regex.Match(page, "<td>States</td><td>([^<]*)</td>").Groups[1].Value;
+            Assert.NotEqual("", map);
+            Assert.Equal("\"Map was successfully deleted.\"", browser.Post("/Maps/DeleteMap", "mid", map, "hubId", hub, "name", "States").Text);
+            _server.WaitForIndexes();
+            Assert.DoesNotContain("<td>States</td>", browser.Get("/Maps/Index/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder)).Text);
+        }
+
+        [Fact]
+        public void P13ConnectionWizard()
+        {
+            var hub = _server.CreateHub(5);
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("not supported", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Carrier").Text);
+            foreach (var kind in new[] { "Soap", "OData", "SharePoint" })
+                Assert.Contains(kind + "Step2", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=" + kind).Text);
+            Assert.Contains("FileSystemStep2", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem").Text);
+            var step = new[] { "name", "", "path", System.IO.Path.GetTempPath(), "refresh", "0 * * * *", "allowcaching", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true" };
+            var error = browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step);
+            Assert.Contains("ConnectionError", error.Url);
+            Assert.Contains("FileSystemStep1/" + Key(hub), error.Text);
+            browser.Get("/DataSourceEdit/FileSystemStep1/" + Key(hub));
+            step[1] = "Exports";
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+
+            // A database connection from the PostgreSQL provider schema, tested, then saved.
+            browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Odbc&provider=odbcpostgresql").Text);
+            Func<string, string[]> properties = port => new[] { "Driver", "{PostgreSQL Unicode}", "Server", "127.0.0.1", "Port", port, "Database", "postgres", "Uid", "postgres", "Pwd", "velrania" }
+                .SelectMany((x, i) => new[] { "connection-property-" + (i % 2 == 0 ? "name-" : "value-") + i / 2, x }).ToArray();
+            Assert.Contains("TestDBConnection", browser.Post("/DataSourceEdit/DBConnectionStep2/" + Key(hub), new[] { "name", "Warehouse", "culture", "en-US", "ispersonalized", "false" }.Concat(properties("5432")).ToArray()).Text);
+            var test = new[] { "type", "Odbc", "provider", "odbcpostgresql", "isPersonalized", "false" };
+            Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5439")).ToArray()).Text);
+            // A second test, and the finish, still find the wizard's masked-property state.
+            Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5432")).ToArray()).Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Warehouse", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+        }
+
+        [Fact]
+        public void P14DataViewWizardAndSchedule()
+        {
+            var hub = _server.CreateHub(5);
+            var connection = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "Odbc", Velrania.Server.Service.Tests.CoreServer.Odbc(Velrania.Server.Service.Tests.CoreServer.PostgreSql))).Id;
+            _server.WaitForIndexes();
+            var browser = Admin();
+            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            Assert.Contains("0 0/4 * * *", browser.Get("/DataSourceEdit/Schedule").Text);
+            var odata = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "OData", new DataConnectionDto { Name = "Feed", DataType = "OData", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            Assert.Contains("ODataViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata)).Text);
+            var sharepoint = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "SharePoint", new DataConnectionDto { Name = "Lists", DataType = "SharePoint", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
+            Assert.Contains("SharePointViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(sharepoint)).Text);
+            browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata));
+            Assert.Contains("FinishView", browser.Post("/DataSourceEdit/ODataViewStep2/" + Key(hub), "name", "Orders", "url", "Orders", "refresh", "1 hour", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "false").Text);
+            Assert.Contains("DBViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(connection)).Text);
+            Assert.Contains("FinishView", browser.Post("/DataSourceEdit/DBViewStep2/" + Key(hub), "name", "Regions", "query", "select region, amount from sales order by amount", "refresh", "30 6 * * 1", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true").Text);
+            Assert.Contains("Invalid parameter name.", browser.Post("/DataSourceEdit/UpdateParameters", "names", "region", "types", "String", "defaultValues", "East").Text);
+            Assert.Equal("\"\"", browser.Post("/DataSourceEdit/UpdateParameters", "names", "@region", "types", "String", "defaultValues", "East").Text);
+            Assert.Contains("@region", browser.Post("/DataSourceEdit/GetParameters").Text);
+            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishView/" + Key(hub)).Text);
+            _server.WaitForIndexes();
+            Assert.Contains("<td>Regions</td>", browser.Get("/DataSources/DataViews/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(connection)).Text);
+            using (var session = _server.Store.OpenSession())
+                Assert.Equal("30 6 * * 1", session.Query<Velrania.Server.Core.Data.DataView>().Customize(x => x.WaitForNonStaleResults()).Where(x => x.DataConnectionId == connection).ToList().Single().Crontab);
+        }
+
     }
 }

@@ -210,8 +210,8 @@ namespace Velrania.Server.Service.Tests
             Assert.DoesNotContain("West", items.Single().Data);
             Assert.Contains("East", items.Single().Data);
 
-            // A view as CreateView stores it; its own refresh request is sent without a body,
-            // which Mono's self-host never dispatches (see README).
+            // A view as CreateView stores it, stored directly so that the refresh below is the
+            // request under test.
             var stored = new Velrania.Server.Core.Data.Odbc.View { Name = view.Name, DataType = "Odbc", HubId = hub, DataConnectionId = connection.Id, Properties = view.Properties, Parameters = view.Parameters, Guid = Guid.NewGuid().ToString() };
             using (var session = _server.Store.OpenSession())
             {

@@ -110,7 +110,6 @@ namespace Velrania.Server.WebApi.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            start.EnvironmentVariables["MONO_PATH"] = xsp;
             _process = Process.Start(start);
             _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };

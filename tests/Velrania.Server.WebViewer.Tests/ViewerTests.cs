@@ -70,7 +70,6 @@ namespace Velrania.Server.WebViewer.Tests
 
             var xsp = Path.GetFullPath(Path.Combine(app, "..", "stubs", "xsp4", "bin", "Release"));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port 9012 --applications /viewer:\"" + _dir + "\" --nonstop") { UseShellExecute = false };
-            start.EnvironmentVariables["MONO_PATH"] = xsp;
             _xsp = Process.Start(start);
             // The first request starts the application (its container and the store's client).
             for (var i = 0; i < 120; i++, Thread.Sleep(1000))

@@ -110,6 +110,9 @@ namespace Velrania.Server.WebApi.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            // The home whose Mono store trusts the CA of .ci/run's TLS redis-server.
+            if (Environment.GetEnvironmentVariable("REDIS_TLS_HOME") != null)
+                start.EnvironmentVariables["HOME"] = Environment.GetEnvironmentVariable("REDIS_TLS_HOME");
             _process = Process.Start(start);
             _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };

@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Xml.Linq;
 using Autofac;
 using Newtonsoft.Json.Linq;
+using Velrania.Server.Core;
 using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Core.Util;
 using Xunit;
 
 namespace Velrania.Server.WebApi.Tests
@@ -194,9 +199,10 @@ namespace Velrania.Server.WebApi.Tests
 
         // With a cache, a repeated request is answered from it even after the store changed;
         // without one (the app's default), from the store. Memcached is Debian's, which .ci/run
-        // starts; azure is the AppFabric stand-in. (Redis: see the README.)
+        // starts; redis is the TLS redis-server it starts (see there); azure is the AppFabric stand-in.
         [Theory]
         [InlineData("memory", 9112)]
+        [InlineData("redis", 9113)]
         [InlineData("memcached", 9114)]
         [InlineData("azure", 9115)]
         public void CachedAppAnswersARepeatedRequestFromItsCache(string type, int port)
@@ -205,7 +211,7 @@ namespace Velrania.Server.WebApi.Tests
             var stored = new MemoryStream();
             attachment.Data().CopyTo(stored);
             var version = attachment.Metadata.Value<string>("Version");
-            using (var cached = new WebApp(_server, port, new Dictionary<string, string> { { "cache.enabled", "true" }, { "cache.type", type } }))
+            using (var cached = new WebApp(_server, port, new Dictionary<string, string> { { "cache.enabled", "true" }, { "cache.type", type }, { "cache.redis.endpoints", "127.0.0.1:6380" }, { "cache.redis.ssl", "true" } }))
             {
                 var path = "/api3/jsruntime?version=" + version;
                 try
@@ -255,6 +261,37 @@ namespace Velrania.Server.WebApi.Tests
             var answer = _api.Send("POST", path, _server.Token(), "application/json", Encoding.UTF8.GetBytes(json));
             Assert.True(answer.Status == 200, answer.Status + " " + answer.Text);
             return JObject.Parse(answer.Text);
+        }
+
+        [Fact]
+        public void FederatedMetadataNamesTheAudienceAndTheSelectedCertificate()
+        {
+            // An administrator puts the two certificates in the machine store and selects them
+            // with the audience, as the control panel's authentication page does.
+            var admin = _server.Container.Resolve<IAdministrationService>();
+            var rp = CertUtil.GenerateCertificate("Velrania RP " + Guid.NewGuid().ToString("N"), new SecureString());
+            var sts = CertUtil.GenerateCertificate("Velrania STS " + Guid.NewGuid().ToString("N"), new SecureString());
+            try
+            {
+                CertUtil.AddCertificateToStore(rp, StoreName.My);
+                CertUtil.AddCertificateToStore(sts, StoreName.My);
+                admin.SelectCertificate("user/1", CertificatePurpose.AdfsRP, rp.Thumbprint);
+                admin.SelectCertificate("user/1", CertificatePurpose.AdfsSTS, sts.Thumbprint);
+                Assert.Null(admin.UpdateSetting("user/1", "adfs_audience_uri", "https://velrania.test/"));
+
+                var answer = _api.Send("GET", "/api3/federatedmetadata");
+                Assert.True(answer.Status == 200, answer.Status + " " + answer.Text);
+                Assert.StartsWith("application/xml", answer.ContentType);
+                var metadata = XDocument.Parse(answer.Text);
+                Assert.Equal("https://velrania.test/", (string)metadata.Root.Attribute("entityID"));
+                Assert.Contains(Convert.ToBase64String(rp.RawData), answer.Text);
+                Assert.Contains(_api.Url.TrimEnd('/') + "/viewer/adfslogin", answer.Text);
+            }
+            finally
+            {
+                CertUtil.RemoveCertificateFromStore(rp.Thumbprint, StoreName.My);
+                CertUtil.RemoveCertificateFromStore(sts.Thumbprint, StoreName.My);
+            }
         }
 
         [Fact]

@@ -103,6 +103,14 @@ namespace Velrania.Server.Service.Tests
         }
 
         // Permission checks read indexes, which a person at a screen never outruns.
+        // The services answer with the created item, or with a message saying why not.
+        protected static T Created<T>(object result)
+        {
+            if (!(result is T))
+                throw new InvalidOperationException(Convert.ToString(result));
+            return (T)result;
+        }
+
         public void WaitForIndexes()
         {
             for (var i = 0; i < 300 && Store.DatabaseCommands.GetStatistics().StaleIndexes.Length > 0; i++)

@@ -82,18 +82,7 @@ namespace Velrania.Rendering.Server.Tests
             request.Timeout = 120000;
             if (acceptencoding != null)
                 request.Headers["Accept-Encoding"] = acceptencoding;
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException e) when (e.Response != null)
-            {
-                return (HttpWebResponse)e.Response;
-            }
-            catch (WebException)
-            {
-                return null;
-            }
+            return HostedApp.Answer(request);
         }
 
         public static string Text(HttpWebResponse response)

@@ -22,55 +22,21 @@ namespace Velrania.Server.ControlPanel.Tests
     public class ControlPanelServer : CoreServer, IDisposable
     {
         public const string Url = "http://127.0.0.1:9013";
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "velrania-controlpanel-" + Guid.NewGuid().ToString("N"));
         public const int SmtpPort = 9131;
         private readonly List<string> _mails = new List<string>();
         private readonly System.Net.Sockets.TcpListener _smtp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, SmtpPort);
-        private readonly Process _process;
-        private readonly StringBuilder _output = new StringBuilder();
+        private readonly HostedApp _app;
 
         public ControlPanelServer() : base(true)
         {
             _smtp.Start();
             new Thread(Receive) { IsBackground = true }.Start();
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            var app = Path.Combine(root, "015_VelraniaServerControlPanel");
-            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)).Concat(new[] { "Views", "Images" }.SelectMany(x => Directory.GetFiles(Path.Combine(app, x), "*", SearchOption.AllDirectories))))
-            {
-                var target = Path.Combine(Dir, file.Substring(app.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var configfile = Path.Combine(Dir, "Web.config");
-            var config = XDocument.Load(configfile);
-            Action<string, string> set = (key, value) => config.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
-            set("instanceid", Velrania.Server.Core.Util.SettingsUtil.INSTANCE_ID);
-            set("db_encryption_key", System.Configuration.ConfigurationManager.AppSettings["db_encryption_key"]);
-            config.Descendants("add").Single(x => (string)x.Attribute("name") == "velraniaserver").SetAttributeValue("connectionString", "Url=" + base.Url);
-            config.Descendants("network").Single().SetAttributeValue("port", SmtpPort);
-            config.Save(configfile);
-
-            var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release");
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port 9013 --root \"" + Dir + "\" --nonstop")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            _process = Process.Start(start);
-            _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            _app = new HostedApp(this, "015_VelraniaServerControlPanel", new[] { "Views", "Images" }, 9013, "/", new Dictionary<string, string>(),
+                config => config.Descendants("network").Single().SetAttributeValue("port", SmtpPort));
             Owner = CreateUser(Guid.NewGuid().ToString());
             Member = CreateUser(MemberPassword);
             for (var i = 0; i < 120 && new Browser().Get("/Account/LogOn").Status == 0; i++)
                 Thread.Sleep(1000);
-        }
-
-        public string Output
-        {
-            get { lock (_output) return _output.ToString(); }
         }
 
         // The store is unlicensed, which allows five users: the administrator, the owner of the
@@ -152,11 +118,8 @@ namespace Velrania.Server.ControlPanel.Tests
 
         void IDisposable.Dispose()
         {
-            if (!_process.HasExited)
-                _process.Kill();
-            _process.WaitForExit(10000);
+            _app.Dispose();
             _smtp.Stop();
-            Directory.Delete(Dir, true);
             base.Dispose();
         }
     }
@@ -247,17 +210,9 @@ namespace Velrania.Server.ControlPanel.Tests
                 using (var stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
             }
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException e)
-            {
-                response = e.Response as HttpWebResponse;
-                if (response == null)
-                    return new Page();
-            }
+            var response = HostedApp.Answer(request);
+            if (response == null)
+                return new Page();
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream()))
             {

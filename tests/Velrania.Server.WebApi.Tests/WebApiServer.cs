@@ -49,14 +49,6 @@ namespace Velrania.Server.WebApi.Tests
             Api = new WebApp(this, 9011, new Dictionary<string, string>());
         }
 
-        // The services answer with the created item, or with a message saying why not.
-        private static T Created<T>(object result)
-        {
-            if (!(result is T))
-                throw new InvalidOperationException(Convert.ToString(result));
-            return (T)result;
-        }
-
         public string Token()
         {
             return Container.Resolve<IAuthenticationTokenService>().Generate(UserName);
@@ -74,57 +66,18 @@ namespace Velrania.Server.WebApi.Tests
     {
     }
 
-    // A copy of the app folder with its Web.config pointed at the core server, served by xsp4 on
-    // a port of its own until disposed (xsp4's stand-in: see the README).
+    // The REST API at / of a copy of its folder (see HostedApp), and a client for it.
     public class WebApp : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "velrania-webapi-" + Guid.NewGuid().ToString("N"));
-        private readonly Process _process;
-        private readonly StringBuilder _output = new StringBuilder();
+        private readonly HostedApp _app;
         public readonly string Url;
 
         public WebApp(CoreServer server, int port, IDictionary<string, string> settings)
         {
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            var app = Path.Combine(root, "010_Velrania");
-            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x)).Concat(Directory.GetFiles(Path.Combine(app, "bin"), "*", SearchOption.AllDirectories)))
-            {
-                var target = Path.Combine(_dir, file.Substring(app.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var configfile = Path.Combine(_dir, "Web.config");
-            var config = XDocument.Load(configfile);
-            settings["instanceid"] = Velrania.Server.Core.Util.SettingsUtil.INSTANCE_ID;
-            settings["db_encryption_key"] = System.Configuration.ConfigurationManager.AppSettings["db_encryption_key"];
-            foreach (var setting in settings)
-                config.Descendants("add").Single(x => (string)x.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);
-            config.Descendants("add").Single(x => (string)x.Attribute("name") == "velraniaserver").SetAttributeValue("connectionString", "Url=" + server.Url);
-            config.Save(configfile);
-
+            _app = new HostedApp(server, "010_Velrania", new string[0], port, "/", settings);
             Url = "http://127.0.0.1:" + port;
-            var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release");
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port " + port + " --root \"" + _dir + "\" --nonstop")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            // The home whose Mono store trusts the CA of .ci/run's TLS redis-server.
-            if (Environment.GetEnvironmentVariable("REDIS_TLS_HOME") != null)
-                start.EnvironmentVariables["HOME"] = Environment.GetEnvironmentVariable("REDIS_TLS_HOME");
-            _process = Process.Start(start);
-            _process.OutputDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (o, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
             for (var i = 0; i < 120 && Send("GET", "/api/ping").Status == 0; i++)
                 Thread.Sleep(1000);
-        }
-
-        public string Output
-        {
-            get { lock (_output) return _output.ToString(); }
         }
 
         public class Answer
@@ -157,17 +110,9 @@ namespace Velrania.Server.WebApi.Tests
                 using (var stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
             }
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException e)
-            {
-                response = e.Response as HttpWebResponse;
-                if (response == null)
-                    return new Answer();
-            }
+            var response = HostedApp.Answer(request);
+            if (response == null)
+                return new Answer();
             using (response)
             using (var memory = new MemoryStream())
             {
@@ -178,10 +123,7 @@ namespace Velrania.Server.WebApi.Tests
 
         public void Dispose()
         {
-            if (!_process.HasExited)
-                _process.Kill();
-            _process.WaitForExit(10000);
-            Directory.Delete(_dir, true);
+            _app.Dispose();
         }
     }
 }

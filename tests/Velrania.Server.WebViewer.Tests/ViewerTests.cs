@@ -31,8 +31,7 @@ namespace Velrania.Server.WebViewer.Tests
         public readonly string Hub = "Sales " + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly string DashboardGuid = Guid.NewGuid().ToString("N");
         public readonly string KpiId;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "velrania-viewer-" + Guid.NewGuid().ToString("N"));
-        private readonly Process _xsp;
+        private readonly HostedApp _app;
 
         public ViewerServer() : base(true)
         {
@@ -52,25 +51,7 @@ namespace Velrania.Server.WebViewer.Tests
             kpis.AddRelatedDashboard("user/1", kpigroup.Id, kpi.Id, dashboard.Id, 0);
             WaitForIndexes();
 
-            var app = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "013_Velrania"));
-            foreach (var file in new[] { "Global.asax", "Web.config" }.Select(x => Path.Combine(app, x))
-                .Concat(new[] { "bin", "Content" }.SelectMany(x => Directory.GetFiles(Path.Combine(app, x), "*", SearchOption.AllDirectories))))
-            {
-                var target = Path.Combine(_dir, file.Substring(app.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var configfile = Path.Combine(_dir, "Web.config");
-            var config = XDocument.Load(configfile);
-            Action<string, string> set = (key, value) => config.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
-            set("instanceid", SettingsUtil.INSTANCE_ID);
-            set("db_encryption_key", System.Configuration.ConfigurationManager.AppSettings["db_encryption_key"]);
-            config.Descendants("add").Single(x => (string)x.Attribute("name") == "velraniaserver").SetAttributeValue("connectionString", "Url=" + Url);
-            config.Save(configfile);
-
-            var xsp = Path.GetFullPath(Path.Combine(app, "..", "stubs", "xsp4", "bin", "Release"));
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port 9012 --applications /viewer:\"" + _dir + "\" --nonstop") { UseShellExecute = false };
-            _xsp = Process.Start(start);
+            _app = new HostedApp(this, "013_Velrania", new[] { "Content" }, 9012, "/viewer", new Dictionary<string, string>());
             // The first request starts the application (its container and the store's client).
             for (var i = 0; i < 120; i++, Thread.Sleep(1000))
             {
@@ -84,14 +65,6 @@ namespace Velrania.Server.WebViewer.Tests
                 }
             }
             throw new Exception("The viewer did not answer.");
-        }
-
-        // The services answer with the created item, or with a message saying why not.
-        private static T Created<T>(object result)
-        {
-            if (!(result is T))
-                throw new InvalidOperationException(Convert.ToString(result));
-            return (T)result;
         }
 
         public HttpResponseMessage Send(HttpMethod method, string path, string cookies = null, IDictionary<string, string> form = null, IDictionary<string, string> headers = null)
@@ -162,10 +135,7 @@ namespace Velrania.Server.WebViewer.Tests
 
         public new void Dispose()
         {
-            if (!_xsp.HasExited)
-                _xsp.Kill();
-            _xsp.WaitForExit(10000);
-            Directory.Delete(_dir, true);
+            _app.Dispose();
             base.Dispose();
         }
     }

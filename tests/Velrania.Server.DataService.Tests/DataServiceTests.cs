@@ -115,7 +115,7 @@ namespace Velrania.Server.DataService.Tests
             Assert.True(Stop(), Output);
             Assert.Contains("Starting Velrania Data Service...", Output);
             Assert.Contains("Stopping Velrania Data Service...", Output);
-            Assert.Equal(0, _process.ExitCode);
+            Assert.True(_process.ExitCode == 0, _process.ExitCode + " " + Output);
         }
 
         private DataView StoreView(string hub, string connection, string name, int dueinminutes)

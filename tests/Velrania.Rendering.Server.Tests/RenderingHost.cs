@@ -68,7 +68,8 @@ namespace Velrania.Rendering.Server.Tests
             web.Save(Path.Combine(NoServiceDir, "Web.config"));
             var xsp = Path.Combine(root, "stubs", "xsp4", "bin", "Release", "xsp4.exe");
             _web = Process.Start(new ProcessStartInfo("mono", "\"" + xsp + "\" --address 127.0.0.1 --port 9014 --applications \"/:" + AppDir + ",/nosvc:" + NoServiceDir + "\" --nonstop") { UseShellExecute = false });
-            WaitFor(() => Get("JsCache.axd?set=none").StatusCode == HttpStatusCode.OK, 60);
+            // Up once a known script set is served (an unknown set answers 500 under Mono).
+            WaitFor(() => { using (var answer = Get("JsCache.axd?set=base")) return answer.StatusCode == HttpStatusCode.OK; }, 60);
         }
 
         public string Output

@@ -254,6 +254,10 @@ namespace Velrania.Server.WebApi.Tests
             var hashed = Post("/api3/data/hash", new JObject { { "Guids", new JArray { guid } } }.ToString())["Items"].Single();
             Assert.Equal(guid, (string)hashed["Id"]);
             Assert.False(string.IsNullOrEmpty((string)hashed["Hash"]));
+            // A second refresh with the same data keeps the attachment and the hash.
+            ((Velrania.Server.Core.Services.DataService)data).UpdateView("user/1", view.Id);
+            _server.WaitForIndexes();
+            Assert.Equal((string)hashed["Hash"], (string)Post("/api3/data/hash", new JObject { { "Guids", new JArray { guid } } }.ToString())["Items"].Single()["Hash"]);
         }
 
         private JObject Post(string path, string json)

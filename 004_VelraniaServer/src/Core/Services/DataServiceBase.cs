@@ -609,11 +609,11 @@ namespace Velrania.Server.Core.Services
             if (dataitem.Data != null)
             {
                 var hash = CryptoUtil.GetMd5(dataitem.Data);
+                dataitem.Hash = hash;
                 if ((olddataitemhash != null) && (olddataitemhash == hash))
                     dataitem.Data = null;
                 else
                 {
-                    dataitem.Hash = hash;
                     DataUtil.PersistDataItemAsAttachment(_store, dataitemkey, dataitem);
                 }
             }

@@ -113,6 +113,13 @@ namespace Velrania.Server.WebApi.Tests
                 Assert.Equal("image/png", avatar.ContentType);
                 Assert.Equal(WebApiServer.Png, avatar.Body);
             }
+            var name = "avatar" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var created = _server.Container.Resolve<IUserService>().Create("user/1", new Velrania.Server.Core.Dto.UserDto { Username = name, Email = name + "@example.org", Name = "A Vatar" }, true, () => new MemoryStream(WebApiServer.Png), () => new MemoryStream(WebApiServer.Png));
+            Assert.True(created is Velrania.Server.Core.Dto.UserDto, Convert.ToString(created));
+            var user = (Velrania.Server.Core.Dto.UserDto)created;
+            var token = _server.Container.Resolve<IAuthenticationTokenService>().Generate(name);
+            foreach (var size in new[] { "sm", "lg" })
+                Assert.Equal(WebApiServer.Png, _api.Send("GET", "/api3/user/" + user.Id.Replace("user/", "") + "/avatar?size=" + size, token).Body);
         }
 
         // A posted dashboard (multipart: its JSON in "dto", files named type:name:key) is stored

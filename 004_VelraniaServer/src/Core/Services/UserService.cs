@@ -794,18 +794,18 @@ namespace Velrania.Server.Core.Services
                     if (largeavatar != null)
                     {
                         session.Advanced.DocumentStore.DatabaseCommands.PutAttachment(
-                            newUser.Id + ":lg-avatar", null, largeavatar(), null);
+                            newUser.Id + ":lg-avatar", null, largeavatar(), new RavenJObject());
 
-                        session.Advanced.AddCascadingChildAttachments(user, newUser.Id + ":lg-avatar");
+                        session.Advanced.AddCascadingChildAttachments(newUser, newUser.Id + ":lg-avatar");
                         session.SaveChanges();
                     }
 
                     if (smallavatar != null)
                     {
                         session.Advanced.DocumentStore.DatabaseCommands.PutAttachment(
-                            newUser.Id + ":sm-avatar", null, smallavatar(), null);
+                            newUser.Id + ":sm-avatar", null, smallavatar(), new RavenJObject());
 
-                        session.Advanced.AddCascadingChildAttachments(user, newUser.Id + ":sm-avatar");
+                        session.Advanced.AddCascadingChildAttachments(newUser, newUser.Id + ":sm-avatar");
                         session.SaveChanges();
                     }
                 }

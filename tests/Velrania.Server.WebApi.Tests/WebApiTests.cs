@@ -202,6 +202,7 @@ namespace Velrania.Server.WebApi.Tests
             var stored = new MemoryStream();
             _server.Store.DatabaseCommands.GetAttachment("jsruntime:mobile:mobile.zip").Data().CopyTo(stored);
             Assert.Equal(stored.ToArray(), zip.Body);
+            Assert.Equal(404, _api.Send("GET", "/api3/jsruntime?version=0.0.404").Status);
         }
 
         // With a cache, a repeated request is answered from it even after the store changed;

@@ -163,20 +163,7 @@ namespace Velrania.Server.WebApi.v3.Services
             var errors = _cache.Get<CachedError>(CacheErrorKey);
             if (errors != null)
             {
-                if (errors.Response == null)
-                {
-                    var error = new HttpError(errors.StatusCode, errors.StatusDescription);
-                    if (errors.ContentType != null)
-                    {
-                        error.ContentType = errors.ContentType;
-                    }
-
-                    Error = error;
-                }
-                else
-                {
-                    Error = errors.Response;
-                }
+                Error = errors.Answer();
                 return true;
             }
             return false;
@@ -212,9 +199,10 @@ namespace Velrania.Server.WebApi.v3.Services
 
         /// <summary>
         /// Both overloads store the error under CacheErrorKey for the full cache timeout, so
-        /// HasCachedError replays it for later requests that use the same key.
+        /// HasCachedError replays it for later requests that use the same key, and answer it as
+        /// HasCachedError does.
         /// </summary>
-        internal CachedError CreateCachedError(Error error)
+        internal object CreateCachedError(Error error)
         {
             var cached = new CachedError
             {
@@ -223,10 +211,10 @@ namespace Velrania.Server.WebApi.v3.Services
 
             this._cache.Set(CacheErrorKey, cached, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));
 
-            return cached;
+            return cached.Answer();
         }
 
-        internal CachedError CreateCachedError(int statuscode, string statusdescription, string contenttype = null)
+        internal object CreateCachedError(int statuscode, string statusdescription, string contenttype = null)
         {
             var cached = new CachedError
             {
@@ -237,7 +225,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
             this._cache.Set(CacheErrorKey, cached, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));
 
-            return cached;
+            return cached.Answer();
         }
 
         internal void CacheRelateToDashboard(string guid)

@@ -113,6 +113,13 @@ namespace Velrania.Server.WebApi.Tests
                 Assert.Equal("image/png", avatar.ContentType);
                 Assert.Equal(WebApiServer.Png, avatar.Body);
             }
+            var name = "avatar" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var created = _server.Container.Resolve<IUserService>().Create("user/1", new Velrania.Server.Core.Dto.UserDto { Username = name, Email = name + "@example.org", Name = "A Vatar" }, true, () => new MemoryStream(WebApiServer.Png), () => new MemoryStream(WebApiServer.Png));
+            Assert.True(created is Velrania.Server.Core.Dto.UserDto, Convert.ToString(created));
+            var user = (Velrania.Server.Core.Dto.UserDto)created;
+            var token = _server.Container.Resolve<IAuthenticationTokenService>().Generate(name);
+            foreach (var size in new[] { "sm", "lg" })
+                Assert.Equal(WebApiServer.Png, _api.Send("GET", "/api3/user/" + user.Id.Replace("user/", "") + "/avatar?size=" + size, token).Body);
         }
 
         // A posted dashboard (multipart: its JSON in "dto", files named type:name:key) is stored
@@ -195,6 +202,7 @@ namespace Velrania.Server.WebApi.Tests
             var stored = new MemoryStream();
             _server.Store.DatabaseCommands.GetAttachment("jsruntime:mobile:mobile.zip").Data().CopyTo(stored);
             Assert.Equal(stored.ToArray(), zip.Body);
+            Assert.Equal(404, _api.Send("GET", "/api3/jsruntime?version=0.0.404").Status);
         }
 
         // With a cache, a repeated request is answered from it even after the store changed;
@@ -254,6 +262,10 @@ namespace Velrania.Server.WebApi.Tests
             var hashed = Post("/api3/data/hash", new JObject { { "Guids", new JArray { guid } } }.ToString())["Items"].Single();
             Assert.Equal(guid, (string)hashed["Id"]);
             Assert.False(string.IsNullOrEmpty((string)hashed["Hash"]));
+            // A second refresh with the same data keeps the attachment and the hash.
+            ((Velrania.Server.Core.Services.DataService)data).UpdateView("user/1", view.Id);
+            _server.WaitForIndexes();
+            Assert.Equal((string)hashed["Hash"], (string)Post("/api3/data/hash", new JObject { { "Guids", new JArray { guid } } }.ToString())["Items"].Single()["Hash"]);
         }
 
         private JObject Post(string path, string json)

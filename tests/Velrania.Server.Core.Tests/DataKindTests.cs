@@ -67,12 +67,17 @@ namespace Velrania.Server.Core.Tests
                     body = "<feed " + Atom + "><title type=\"text\">Sales</title>" + (request.QueryString["$filter"] == "Region eq 'O''Hara'" ? Entry("<d:Region>O'Hara</d:Region><d:Amount m:type=\"Edm.Int32\">7</d:Amount>") : "") + "</feed>";
                 else if (request.Url.AbsolutePath == "/sp/_vti_bin/listdata.svc/")
                     body = "<service xmlns=\"http://www.w3.org/2007/app\"/>";
+                else if (request.Url.AbsolutePath == "/sp/_vti_bin/listdata.svc/Sales" && request.Headers["Authorization"] == null)
+                    context.Response.AddHeader("WWW-Authenticate", "Basic");
                 else if (request.Url.AbsolutePath == "/sp/_vti_bin/listdata.svc/Sales")
                     body = request.QueryString["$skiptoken"] == null
                         ? "<feed " + Atom + "><title>Sales</title>" + Entry("<d:Title>East</d:Title><d:Amount>10</d:Amount><d:ContentType>Item</d:ContentType><d:Version>1.0</d:Version>") + "<link rel=\"next\" href=\"" + _url + "/sp/_vti_bin/listdata.svc/Sales?$skiptoken=1\"/></feed>"
                         : "<feed " + Atom + "><title>Sales</title>" + Entry("<d:Title>West</d:Title><d:Amount>20</d:Amount><d:ContentType>Item</d:ContentType><d:Version>1.0</d:Version>") + "</feed>";
                 var bytes = Encoding.UTF8.GetBytes(body ?? "");
-                context.Response.StatusCode = body == null ? 404 : 200;
+                context.Response.StatusCode = body != null ? 200 : context.Response.Headers["WWW-Authenticate"] != null ? 401 : 404;
+                // Each answer has its length and closes its connection, as an HTTP/1.0 server's does.
+                context.Response.KeepAlive = false;
+                context.Response.ContentLength64 = bytes.Length;
                 context.Response.ContentType = "application/xml";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -102,7 +107,7 @@ namespace Velrania.Server.Core.Tests
             Assert.DoesNotContain("West", data);
             Assert.Contains("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("reader:secret")), _authorizations);
             Assert.Equal(true, new Data.Soap.Connection { Properties = new Dictionary<string, string> { { "Url", _url + "/soap/sales.xml" } } }.Test());
-            Assert.IsType<string>(new Data.Soap.Connection { Properties = new Dictionary<string, string> { { "Url", _url + "/soap/missing.xml" } } }.Test());
+            Assert.Contains("404", (string)new Data.Soap.Connection { Properties = new Dictionary<string, string> { { "Url", _url + "/soap/missing.xml" } } }.Test());
         }
 
         [Fact]
@@ -120,7 +125,7 @@ namespace Velrania.Server.Core.Tests
             Assert.Contains("7", feed);
             Assert.Contains("Sales", service);
             view.Url = _url + "/odata/Missing";
-            Assert.IsType<string>(view.GetData(connection, CancellationToken.None, 100, 30));
+            Assert.Contains("404", (string)view.GetData(connection, CancellationToken.None, 100, 30));
         }
 
         [Fact]
@@ -129,7 +134,10 @@ namespace Velrania.Server.Core.Tests
             var connection = new Data.SharePoint.Connection { Properties = new Dictionary<string, string> { { "Server", _url + "/sp" }, { "Username", "u" }, { "Password", "p" } } };
             var view = new Data.SharePoint.View { Name = "Sales", Guid = "g3", Properties = new Dictionary<string, string> { { "ListName", "Sales" }, { "QueryString", "" } } };
 
+            // Three refreshes: each must close its responses, or Mono holds the connections.
             var data = Item(view.GetData(connection, CancellationToken.None, 100, 30));
+            Assert.Equal(data, Item(view.GetData(connection, CancellationToken.None, 100, 30)));
+            Assert.Equal(data, Item(view.GetData(connection, CancellationToken.None, 100, 30)));
 
             Assert.Contains("East", data);
             Assert.Contains("West", data);

@@ -99,9 +99,8 @@ namespace Velrania.Server.Core.Data.OData
 
                     // The response stream is read inside the using block, before the client is
                     // disposed.
-                    var stream = client.OpenRead(url);
-
-                    results = LoadAtomXmlData(stream);
+                    using (var stream = client.OpenRead(url))
+                        results = LoadAtomXmlData(stream);
                 }
 
                 bool isComplete = false;

@@ -91,8 +91,9 @@ namespace Velrania.Server.Core.Data.SharePoint
                         wc.Credentials = new NetworkCredential(connection.Properties["Username"], connection.Properties["Password"]);
                         var uri = new Uri(sharepointUri);
                         wc.Headers.Add(HttpRequestHeader.Accept, "application/atom+xml,application/xml");
-                        var stream = wc.OpenRead(uri);
-                        var xdoc = XDocument.Load(stream);
+                        XDocument xdoc;
+                        using (var stream = wc.OpenRead(uri))
+                            xdoc = XDocument.Load(stream);
 
                         var table = Connection.LoadXmlData(xdoc);
 

@@ -35,8 +35,8 @@ namespace Velrania.Server.Core.Data.Soap
                 DataSet data;
                 using (var wc = new System.Net.WebClient())
                 {
-                    var stream = wc.OpenRead(Url);
-                    data = LoadXmlData(stream);
+                    using (var stream = wc.OpenRead(Url))
+                        data = LoadXmlData(stream);
                 }
 
                 return data.Tables.Count > 0 ? (object)true : "Couldn't load data.";

@@ -52,8 +52,8 @@ namespace Velrania.Server.Core.Data.Soap
                     {
                         wc.Headers.Add(HttpRequestHeader.Authorization, "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(connection.Properties["Username"] + ":" + connection.Properties["Password"])));
                     }
-                    var stream = wc.OpenRead(uri);
-                    data = Connection.LoadXmlData(stream);
+                    using (var stream = wc.OpenRead(uri))
+                        data = Connection.LoadXmlData(stream);
                 }
                 bool complete;
                 // Only the first table is serialized, up to maxrows rows.

@@ -29,6 +29,15 @@ namespace Velrania.Server.ControlPanel.Tests
             return browser;
         }
 
+        // The owner of the tests' hubs, who is no administrator, signed in.
+        private Browser HubOwner()
+        {
+            Service<IUserService>().SetPassword("user/1", _server.Owner.Id, "owner-password".ToSecureStringForTests());
+            var browser = new Browser();
+            browser.SignIn(_server.Owner.Username, "owner-password");
+            return browser;
+        }
+
         private T Service<T>()
         {
             return _server.Container.Resolve<T>();
@@ -92,6 +101,11 @@ namespace Velrania.Server.ControlPanel.Tests
             var page = Admin().Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
             Assert.Contains("<h3 id=\"hub\">" + Hub(hub).Name + "</h3>", page.Text);
 
+            // The hub's owner is shown as its owner and manages its user groups.
+            var owner = HubOwner();
+            Assert.Contains("<td>" + Hub(hub).Name + "</td><td>Owner</td>", owner.Get("/Account/Index").Text);
+            Assert.StartsWith("/UserGroups/Index/" + Key(hub), owner.Get("/UserGroups/Index/" + Key(hub)).Url);
+
             var browser = new Browser();
             browser.SignIn(_server.Member.Username, ControlPanelServer.MemberPassword);
             Assert.StartsWith("/Account/LogOn", browser.Get("/Home/SetHub?hubId=hub/999999").Url);
@@ -116,6 +130,7 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("Hub was successfully deleted.", browser.Post("/Hubs/Delete", "HubId", hub.Id, "Name", name, "Password", "secret").Text);
             _server.WaitForIndexes();
             Assert.DoesNotContain(Service<IHubService>().GetHubs("user/1"), x => x.Id == hub.Id);
+            Assert.Contains("<h2>My hubs</h2>", HubOwner().Get("/Hubs/Index").Text);
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             var username = (User.Identity as CustomIdentity).Id;
             if (username != "user/1")
             {
-                RedirectToAction("Index", "Account");
+                return RedirectToAction("Index", "Account");
             }
             
             var hubs = CookieManager.LoadMyHubs(_mapper, _hubs, username);

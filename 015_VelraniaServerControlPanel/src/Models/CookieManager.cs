@@ -91,9 +91,9 @@ namespace Velrania.Server.ControlPanel.Models {
                         hub.MyRole = "Owner";
                     } else {
                         string[] roles = hub.Roles;
-                        // Roles are checked in order and case-sensitively: a hub with roles
-                        // publisher and owner becomes Owner, and one with none of these lowercase
-                        // names becomes Member.
+                        // The hub service gives the roles lowercase; they are checked in order: a
+                        // hub with roles publisher and owner becomes Owner, and one with neither
+                        // becomes Member.
                         if (roles.Contains("owner")) {
                             hub.MyRole = "Owner";
                         } else if (roles.Contains("publisher")) {

@@ -32,7 +32,7 @@ namespace Velrania.Server.Core.Services
 
                 foreach (var dto in dtos)
                 {
-                    dto.Roles = _auth.GetRolesForUser<Hub, Hub.Role>(execid, dto.Id).Select(x => x.ToAuthString()).ToArray();
+                    dto.Roles = _auth.GetRolesForUser<Hub, Hub.Role>(execid, dto.Id).Select(x => x.ToAuthString().ToLower()).ToArray();
 
                     if (withcounts)
                     {

@@ -506,13 +506,13 @@ namespace Velrania.Server.ControlPanel.Tests
             browser.Get("/DataSourceEdit/FileSystemStep1/" + Key(hub));
             step[1] = "Exports";
             Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
-            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            Func<string> finish = () => browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text;
+            Assert.Equal("OK", finish());
             _server.WaitForIndexes();
             Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
 
-            // A database connection from the PostgreSQL provider schema, tested, then saved.
-            browser = Admin();
-            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            // A database connection from the PostgreSQL provider schema, tested, then saved, in the
+            // same sign-in.
             Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Odbc&provider=odbcpostgresql").Text);
             Func<string, string[]> properties = port => new[] { "Driver", "{PostgreSQL Unicode}", "Server", "127.0.0.1", "Port", port, "Database", "postgres", "Uid", "postgres", "Pwd", "velrania" }
                 .SelectMany((x, i) => new[] { "connection-property-" + (i % 2 == 0 ? "name-" : "value-") + i / 2, x }).ToArray();
@@ -521,9 +521,32 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5439")).ToArray()).Text);
             // A second test, and the finish, still find the wizard's masked-property state.
             Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5432")).ToArray()).Text);
-            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            Assert.Equal("OK", finish());
             _server.WaitForIndexes();
-            Assert.Contains("Warehouse", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+            var list = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            Assert.Contains("Warehouse", list);
+
+            // The database connection renamed through the edit wizard, then another new connection.
+            var warehouse = Regex.Match(list, "<td>Warehouse</td><td>[^<]*</td><td>([^<]*)</td>").Groups[1].Value;
+            Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/EditConnection/" + Key(hub) + "?isKpiGroup=false&dcid=" + HttpUtility.UrlEncode(warehouse)).Text);
+            Assert.Contains("TestDBConnection", browser.Post("/DataSourceEdit/DBConnectionStep2/" + Key(hub), new[] { "name", "Stores", "culture", "en-US", "ispersonalized", "false" }.Concat(properties("5432")).ToArray()).Text);
+            Assert.Equal("OK", finish());
+            browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem");
+            step[1] = "Imports";
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
+            Assert.Equal("OK", finish());
+
+            // A SharePoint connection, tested twice, then saved.
+            browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=SharePoint");
+            var sharepoint = new[] { "server", "http://127.0.0.1:9/", "user", "reader", "pass", "secret" };
+            for (var i = 0; i < 2; i++)
+                Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestSharePointConnection/" + Key(hub), new[] { "type", "SharePoint" }.Concat(sharepoint).ToArray()).Text);
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/SharePointStep2/" + Key(hub), new[] { "name", "Lists" }.Concat(sharepoint).ToArray()).Text);
+            Assert.Equal("OK", finish());
+            _server.WaitForIndexes();
+            list = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            foreach (var name in new[] { "Stores", "Imports", "Lists" })
+                Assert.Contains("<td>" + name + "</td>", list);
         }
 
         [Fact]

@@ -638,6 +638,9 @@ namespace Velrania.Server.ControlPanel.Controllers
             {
                 this.TempData[key] = _hashedErrorMessage;
             }
+            // A new connection has no id: FinishConnection takes any id held, the marker too, as the
+            // connection to update.
+            this.TempData.Remove("DataConnectionId");
             this.TempData["ErrorMessage"] = _hashedErrorMessage;
             this.TempData["BackUrl"] = _hashedErrorMessage;
 
@@ -2212,7 +2215,7 @@ namespace Velrania.Server.ControlPanel.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult TestSharePointConnection(string id, string type, string server, string user, string pass)
         {
-            var maskedPropertiesWithValues = new HashSet<string>(this.TempData["DataConnectionMaskedPropertiesWithValues"] as HashSet<string>);
+            var maskedPropertiesWithValues = new HashSet<string>(this.TempData.Peek("DataConnectionMaskedPropertiesWithValues") as HashSet<string>);
             if (pass != null)
             {
                 maskedPropertiesWithValues.Remove("PASSWORD");

@@ -6,6 +6,7 @@ using Autofac;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Core.Util;
 using Xunit;
 
 namespace Velrania.Server.ControlPanel.Tests
@@ -220,7 +221,9 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"Added user.\"", browser.Post("/UserGroups/AddUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
             _server.WaitForIndexes();
             Assert.Contains(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
-            Assert.Contains(user.Username, browser.Get("/UserGroups/AddRemoveUsers/" + Key(hub) + "?userGroupId=" + HttpUtility.UrlEncode(group)).Text);
+            var members = browser.Get("/UserGroups/AddRemoveUsers/" + Key(hub) + "?userGroupId=" + HttpUtility.UrlEncode(group)).Text;
+            Assert.Contains(user.Username, members);
+            Assert.Contains("(1 of 2)", members);
             Assert.NotEqual("", browser.Post("/UserGroups/RemoveUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
             _server.WaitForIndexes();
             Assert.DoesNotContain(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
@@ -304,6 +307,12 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form(id, "Margin")).Text);
             _server.WaitForIndexes();
             Assert.Equal("Margin", ((KpiDto)Service<IKpiService>().Load("user/1", kpigroup, id)).Name);
+            // A KPI without a name is listed with the others.
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form("", "")).Text);
+            _server.WaitForIndexes();
+            var list = browser.Get("/Kpis/Index/" + Key(hub));
+            Assert.Equal(200, list.Status);
+            Assert.Contains("Margin", list.Text);
 
             var related = "/Kpis/RelatedDashboards/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id);
             Assert.Contains("Quarter", browser.Get(related).Text);
@@ -368,6 +377,18 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("https://sts.example.org/adfs/ls/", settings["adfs_sts_endpoint"]);
             Assert.Equal("cookie", settings["external_auth_type"]);
             Assert.Contains("value=\"https://panel.example.org/\"", browser.Get("/Authentication/Index").Text);
+
+            // A certificate in the machine store is offered.
+            var certificate = CertUtil.GenerateCertificate("Velrania panel " + Guid.NewGuid().ToString("N"), new System.Security.SecureString());
+            try
+            {
+                CertUtil.AddCertificateToStore(certificate, System.Security.Cryptography.X509Certificates.StoreName.My);
+                Assert.Contains("value=\"" + certificate.Thumbprint + "\"", browser.Get("/Authentication/Index").Text);
+            }
+            finally
+            {
+                CertUtil.RemoveCertificateFromStore(certificate.Thumbprint, System.Security.Cryptography.X509Certificates.StoreName.My);
+            }
         }
 
         [Fact]
@@ -398,6 +419,13 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"Container was successfully updated.\"", browser.Post("/DataSources/EditFolder", "hubId", hub, "id", folder, "newName", name + " renamed").Text);
             _server.WaitForIndexes();
             Assert.Contains(name + " renamed", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+
+            // A folder without a name is listed with the others.
+            browser.Post("/DataSources/CreateFolder", "hubId", hub, "parentId", "", "name", "");
+            _server.WaitForIndexes();
+            var list = browser.Get("/DataSources/Index/" + Key(hub));
+            Assert.Equal(200, list.Status);
+            Assert.Contains(name + " renamed", list.Text);
         }
 
         [Fact]

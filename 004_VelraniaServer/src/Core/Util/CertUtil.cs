@@ -56,8 +56,8 @@ namespace Velrania.Server.Core.Util
         }
 
         /// <summary>
-        /// Lists every certificate in the named LocalMachine store, opened read-only; the lazy Cast
-        /// wraps the collection that was read from the store before Close.
+        /// Lists every certificate in the named LocalMachine store, opened read-only; they are copied
+        /// out before Close, which empties the store's collection under Mono.
         /// </summary>
         public static IEnumerable<X509Certificate2> GetCertificatesFromStore(StoreName name)
         {
@@ -66,7 +66,7 @@ namespace Velrania.Server.Core.Util
             store.Open(OpenFlags.ReadOnly);
 
             var list = store.Certificates;
-            certs = list.Cast<X509Certificate2>();
+            certs = list.Cast<X509Certificate2>().ToArray();
 
             store.Close();
 

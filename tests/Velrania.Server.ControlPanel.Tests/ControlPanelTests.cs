@@ -6,6 +6,7 @@ using Autofac;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Interfaces;
+using Velrania.Server.Core.Util;
 using Xunit;
 
 namespace Velrania.Server.ControlPanel.Tests
@@ -26,6 +27,15 @@ namespace Velrania.Server.ControlPanel.Tests
         {
             var browser = new Browser();
             Assert.Contains("My hubs", browser.SignIn("admin", "secret").Text);
+            return browser;
+        }
+
+        // The owner of the tests' hubs, who is no administrator, signed in.
+        private Browser HubOwner()
+        {
+            Service<IUserService>().SetPassword("user/1", _server.Owner.Id, "owner-password".ToSecureStringForTests());
+            var browser = new Browser();
+            browser.SignIn(_server.Owner.Username, "owner-password");
             return browser;
         }
 
@@ -92,6 +102,11 @@ namespace Velrania.Server.ControlPanel.Tests
             var page = Admin().Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
             Assert.Contains("<h3 id=\"hub\">" + Hub(hub).Name + "</h3>", page.Text);
 
+            // The hub's owner is shown as its owner and manages its user groups.
+            var owner = HubOwner();
+            Assert.Contains("<td>" + Hub(hub).Name + "</td><td>Owner</td>", owner.Get("/Account/Index").Text);
+            Assert.StartsWith("/UserGroups/Index/" + Key(hub), owner.Get("/UserGroups/Index/" + Key(hub)).Url);
+
             var browser = new Browser();
             browser.SignIn(_server.Member.Username, ControlPanelServer.MemberPassword);
             Assert.StartsWith("/Account/LogOn", browser.Get("/Home/SetHub?hubId=hub/999999").Url);
@@ -116,6 +131,7 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("Hub was successfully deleted.", browser.Post("/Hubs/Delete", "HubId", hub.Id, "Name", name, "Password", "secret").Text);
             _server.WaitForIndexes();
             Assert.DoesNotContain(Service<IHubService>().GetHubs("user/1"), x => x.Id == hub.Id);
+            Assert.Contains("<h2>My hubs</h2>", HubOwner().Get("/Hubs/Index").Text);
         }
 
         [Fact]
@@ -205,7 +221,9 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"Added user.\"", browser.Post("/UserGroups/AddUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
             _server.WaitForIndexes();
             Assert.Contains(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
-            Assert.Contains(user.Username, browser.Get("/UserGroups/AddRemoveUsers/" + Key(hub) + "?userGroupId=" + HttpUtility.UrlEncode(group)).Text);
+            var members = browser.Get("/UserGroups/AddRemoveUsers/" + Key(hub) + "?userGroupId=" + HttpUtility.UrlEncode(group)).Text;
+            Assert.Contains(user.Username, members);
+            Assert.Contains("(1 of 2)", members);
             Assert.NotEqual("", browser.Post("/UserGroups/RemoveUser", "userId", user.Id, "userGroupId", group, "username", user.Username).Text);
             _server.WaitForIndexes();
             Assert.DoesNotContain(user.Id, Service<IUserService>().FilterUsersByUserGroup("user/1", group, hub, new[] { user.Id }, true));
@@ -289,6 +307,12 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form(id, "Margin")).Text);
             _server.WaitForIndexes();
             Assert.Equal("Margin", ((KpiDto)Service<IKpiService>().Load("user/1", kpigroup, id)).Name);
+            // A KPI without a name is listed with the others.
+            Assert.Equal("\"\"", browser.Post("/Kpis/FinishKpi", form("", "")).Text);
+            _server.WaitForIndexes();
+            var list = browser.Get("/Kpis/Index/" + Key(hub));
+            Assert.Equal(200, list.Status);
+            Assert.Contains("Margin", list.Text);
 
             var related = "/Kpis/RelatedDashboards/" + Key(hub) + "?groupId=" + HttpUtility.UrlEncode(kpigroup) + "&kpiId=" + HttpUtility.UrlEncode(id);
             Assert.Contains("Quarter", browser.Get(related).Text);
@@ -353,6 +377,18 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("https://sts.example.org/adfs/ls/", settings["adfs_sts_endpoint"]);
             Assert.Equal("cookie", settings["external_auth_type"]);
             Assert.Contains("value=\"https://panel.example.org/\"", browser.Get("/Authentication/Index").Text);
+
+            // A certificate in the machine store is offered.
+            var certificate = CertUtil.GenerateCertificate("Velrania panel " + Guid.NewGuid().ToString("N"), new System.Security.SecureString());
+            try
+            {
+                CertUtil.AddCertificateToStore(certificate, System.Security.Cryptography.X509Certificates.StoreName.My);
+                Assert.Contains("value=\"" + certificate.Thumbprint + "\"", browser.Get("/Authentication/Index").Text);
+            }
+            finally
+            {
+                CertUtil.RemoveCertificateFromStore(certificate.Thumbprint, System.Security.Cryptography.X509Certificates.StoreName.My);
+            }
         }
 
         [Fact]
@@ -383,6 +419,13 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Equal("\"Container was successfully updated.\"", browser.Post("/DataSources/EditFolder", "hubId", hub, "id", folder, "newName", name + " renamed").Text);
             _server.WaitForIndexes();
             Assert.Contains(name + " renamed", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+
+            // A folder without a name is listed with the others.
+            browser.Post("/DataSources/CreateFolder", "hubId", hub, "parentId", "", "name", "");
+            _server.WaitForIndexes();
+            var list = browser.Get("/DataSources/Index/" + Key(hub));
+            Assert.Equal(200, list.Status);
+            Assert.Contains(name + " renamed", list.Text);
         }
 
         [Fact]
@@ -491,13 +534,13 @@ namespace Velrania.Server.ControlPanel.Tests
             browser.Get("/DataSourceEdit/FileSystemStep1/" + Key(hub));
             step[1] = "Exports";
             Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
-            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            Func<string> finish = () => browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text;
+            Assert.Equal("OK", finish());
             _server.WaitForIndexes();
             Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
 
-            // A database connection from the PostgreSQL provider schema, tested, then saved.
-            browser = Admin();
-            browser.Get("/Home/SetHub?hubId=" + HttpUtility.UrlEncode(hub));
+            // A database connection from the PostgreSQL provider schema, tested, then saved, in the
+            // same sign-in.
             Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Odbc&provider=odbcpostgresql").Text);
             Func<string, string[]> properties = port => new[] { "Driver", "{PostgreSQL Unicode}", "Server", "127.0.0.1", "Port", port, "Database", "postgres", "Uid", "postgres", "Pwd", "velrania" }
                 .SelectMany((x, i) => new[] { "connection-property-" + (i % 2 == 0 ? "name-" : "value-") + i / 2, x }).ToArray();
@@ -506,9 +549,32 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5439")).ToArray()).Text);
             // A second test, and the finish, still find the wizard's masked-property state.
             Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5432")).ToArray()).Text);
-            Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishConnection/" + Key(hub), "parameters[0].Key", "users", "parameters[0].Value", "", "parameters[1].Key", "groups", "parameters[1].Value", "").Text);
+            Assert.Equal("OK", finish());
             _server.WaitForIndexes();
-            Assert.Contains("Warehouse", browser.Get("/DataSources/Index/" + Key(hub)).Text);
+            var list = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            Assert.Contains("Warehouse", list);
+
+            // The database connection renamed through the edit wizard, then another new connection.
+            var warehouse = Regex.Match(list, "<td>Warehouse</td><td>[^<]*</td><td>([^<]*)</td>").Groups[1].Value;
+            Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/EditConnection/" + Key(hub) + "?isKpiGroup=false&dcid=" + HttpUtility.UrlEncode(warehouse)).Text);
+            Assert.Contains("TestDBConnection", browser.Post("/DataSourceEdit/DBConnectionStep2/" + Key(hub), new[] { "name", "Stores", "culture", "en-US", "ispersonalized", "false" }.Concat(properties("5432")).ToArray()).Text);
+            Assert.Equal("OK", finish());
+            browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem");
+            step[1] = "Imports";
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/FileSystemStep2/" + Key(hub), step).Text);
+            Assert.Equal("OK", finish());
+
+            // A SharePoint connection, tested twice, then saved.
+            browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=SharePoint");
+            var sharepoint = new[] { "server", "http://127.0.0.1:9/", "user", "reader", "pass", "secret" };
+            for (var i = 0; i < 2; i++)
+                Assert.StartsWith("<span class=\"error\">", browser.Post("/DataSourceEdit/TestSharePointConnection/" + Key(hub), new[] { "type", "SharePoint" }.Concat(sharepoint).ToArray()).Text);
+            Assert.Contains("FinishConnection", browser.Post("/DataSourceEdit/SharePointStep2/" + Key(hub), new[] { "name", "Lists" }.Concat(sharepoint).ToArray()).Text);
+            Assert.Equal("OK", finish());
+            _server.WaitForIndexes();
+            list = browser.Get("/DataSources/Index/" + Key(hub)).Text;
+            foreach (var name in new[] { "Stores", "Imports", "Lists" })
+                Assert.Contains("<td>" + name + "</td>", list);
         }
 
         [Fact]

@@ -558,6 +558,8 @@ namespace Velrania.Server.ControlPanel.Tests
             var warehouse = Regex.Match(list, "<td>Warehouse</td><td>[^<]*</td><td>([^<]*)</td>").Groups[1].Value;
             Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/EditConnection/" + Key(hub) + "?isKpiGroup=false&dcid=" + HttpUtility.UrlEncode(warehouse)).Text);
             Assert.Contains("TestDBConnection", browser.Post("/DataSourceEdit/DBConnectionStep2/" + Key(hub), new[] { "name", "Stores", "culture", "en-US", "ispersonalized", "false" }.Concat(properties("5432")).ToArray()).Text);
+            // A test in the edit wizard keeps the id of the connection being edited.
+            Assert.Equal("<span class=\"success\">Connection successful.</span>", browser.Post("/DataSourceEdit/TestDBConnection/" + Key(hub), test.Concat(properties("5432")).ToArray()).Text);
             Assert.Equal("OK", finish());
             browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=FileSystem");
             step[1] = "Imports";
@@ -575,6 +577,7 @@ namespace Velrania.Server.ControlPanel.Tests
             list = browser.Get("/DataSources/Index/" + Key(hub)).Text;
             foreach (var name in new[] { "Stores", "Imports", "Lists" })
                 Assert.Contains("<td>" + name + "</td>", list);
+            Assert.DoesNotContain("<td>Warehouse</td>", list);
         }
 
         [Fact]

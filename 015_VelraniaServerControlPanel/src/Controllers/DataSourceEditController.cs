@@ -2057,9 +2057,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             }
 
             string userId = ((CustomIdentity)this.User.Identity).Id;
-            // Reading through the indexer, not Peek, is how this action takes the id of the
-            // connection being edited.
-            string dcid = (this.TempData.ContainsKey("DataConnectionId")) ? this.TempData["DataConnectionId"] as string : null;
+            string dcid = this.TempData.Peek("DataConnectionId") as string;
 
             string connectionString = null;
             if (schema == null)
@@ -2225,7 +2223,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                 pass = "";
 
                 string userId = ((CustomIdentity)this.User.Identity).Id;
-                string dcid = (this.TempData.ContainsKey("DataConnectionId")) ? this.TempData["DataConnectionId"] as string : null;
+                string dcid = this.TempData.Peek("DataConnectionId") as string;
 
                 if (!string.IsNullOrEmpty(dcid))
                 {

@@ -93,7 +93,8 @@ namespace Velrania.Rendering.Viewer
         // layout sizes
         public Dictionary<Layout, LayoutSize> LayoutSizes { get; set; }
         internal string DefaultThreadCulture = "en-US";
-        private Regex EmptyPhoneLayout = new Regex("<DashboardLayout(.+)Name=\"Phone\"(.+)/>", RegexOptions.Multiline);
+        private Regex EmptyPhoneLayout = new Regex("<DashboardLayout([^>]+)Name=\"Phone\"([^>]+)/>", RegexOptions.Multiline);
+        private Exception LastFilteredException;
         private Regex DashboardLanguage = new Regex("<DashboardLanguage>(.+?)</DashboardLanguage>", RegexOptions.Singleline);
 
         public App()
@@ -166,14 +167,19 @@ namespace Velrania.Rendering.Viewer
         /// </summary>
         private void Dispatcher_UnhandledExceptionFilter(object sender, System.Windows.Threading.DispatcherUnhandledExceptionFilterEventArgs e)
         {
+            LastFilteredException = e.Exception;
             CurrentResponse.Idd.Error = new Common.Error(e.Exception);
             RenderFailed(e.Exception);
         }
 
         private void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            CurrentResponse.Idd.Error = new Common.Error(e.Exception);
-            RenderFailed(e.Exception);
+            e.Handled = true;
+            if (CurrentResponse != null && e.Exception != LastFilteredException)
+            {
+                CurrentResponse.Idd.Error = new Common.Error(e.Exception);
+                RenderFailed(e.Exception);
+            }
         }
 
         private void AppDomain_UnhandledException(object sender, System.UnhandledExceptionEventArgs e)
@@ -218,29 +224,33 @@ namespace Velrania.Rendering.Viewer
                     {
                         // Each setting is taken from the text of its serialized XML value; a
                         // setting that is absent leaves the field at its default.
-                        var settings = (ClientSettingsSection)appSection.Sections.Get(ServiceExeName + ".Properties.Settings");
+                        var settings = (ClientSettingsSection)appSection.Sections.Get(ServiceExeName + ".Properties.Settings") ?? new ClientSettingsSection();
 
                         if (settings.Settings.Get("RequestMemoryFileSize") != null)
                         {
-                            bool isValid = int.TryParse(settings.Settings.Get("RequestMemoryFileSize").Value.ValueXml.FirstChild.Value, out RequestMemoryFileSize);
+                            int tmpSize;
+                            bool isValid = int.TryParse(settings.Settings.Get("RequestMemoryFileSize").Value.ValueXml.InnerText, out tmpSize);
                             if (isValid)
                             {
+                                RequestMemoryFileSize = tmpSize;
                                 logger.Info("App[{0}] using Service value for RequestMemoryFileSize: {1}", MMF_POS, RequestMemoryFileSize);
                             }
                         }
 
                         if (settings.Settings.Get("ResponseMemoryFileSize") != null)
                         {
-                            bool isValid = int.TryParse(settings.Settings.Get("ResponseMemoryFileSize").Value.ValueXml.FirstChild.Value, out ResponseMemoryFileSize);
+                            int tmpSize;
+                            bool isValid = int.TryParse(settings.Settings.Get("ResponseMemoryFileSize").Value.ValueXml.InnerText, out tmpSize);
                             if (isValid)
                             {
+                                ResponseMemoryFileSize = tmpSize;
                                 logger.Info("App[{0}] using Service value for ResponseMemoryFileSize: {1}", MMF_POS, ResponseMemoryFileSize);
                             }
                         }
 
                         if (settings.Settings.Get("DefaultThreadCulture") != null)
                         {
-                            DefaultThreadCulture = settings.Settings.Get("DefaultThreadCulture").Value.ValueXml.FirstChild.Value;
+                            DefaultThreadCulture = settings.Settings.Get("DefaultThreadCulture").Value.ValueXml.InnerText;
                             if (!string.IsNullOrEmpty(DefaultThreadCulture))
                             {
                                 logger.Info("App[{0}] using Service value for DefaultThreadCulture: {1}", MMF_POS, DefaultThreadCulture);
@@ -258,7 +268,7 @@ namespace Velrania.Rendering.Viewer
                             // Parsing into a temporary keeps the current default when the value is
                             // not a valid boolean.
                             bool tmpVal = UseCaching;
-                            bool isValid = bool.TryParse(settings.Settings.Get("ViewerPageCacheEnabled").Value.ValueXml.FirstChild.Value, out tmpVal);
+                            bool isValid = bool.TryParse(settings.Settings.Get("ViewerPageCacheEnabled").Value.ValueXml.InnerText, out tmpVal);
                             if (isValid)
                             {
                                 logger.Info("App[{0}] using Service value for ViewerPageCacheEnabled: {1}", MMF_POS, tmpVal);
@@ -429,11 +439,15 @@ namespace Velrania.Rendering.Viewer
             PageCache.Remove(CurrentPage);
             // If the response was already written only cleanup happens; otherwise RenderComplete
             // writes one carrying any error stored in Idd.
+            var failedResponse = CurrentResponse;
             if (!ResponseSent)
             {
                 RenderComplete();
             }
-            CurrentResponse = null;
+            if (CurrentResponse == failedResponse)
+            {
+                CurrentResponse = null;
+            }
         }
 
         /// <summary>
@@ -654,8 +668,8 @@ namespace Velrania.Rendering.Viewer
 
         private bool CheckDefinitionHasPhoneLayout()
         {
-            // Matches a DashboardLayout tag with Name="Phone" that ends in "/>" later on the same
-            // line, which counts as no phone layout; e.g. <DashboardLayout Id="2" Name="Phone" />
+            // Matches a self-closing DashboardLayout tag with Name="Phone", which counts as no
+            // phone layout; e.g. <DashboardLayout Id="2" Name="Phone" />
             // makes this return false.
             if (EmptyPhoneLayout.IsMatch(CurrentResponse.Definition))
             {

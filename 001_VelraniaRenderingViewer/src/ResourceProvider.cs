@@ -9,6 +9,7 @@ namespace Velrania.Rendering.Viewer
     class ResourceProvider : IResourceProvider
     {
         private IDictionary<string, IDictionary<string, byte[]>> assets;
+        private IDictionary<KeyValuePair<string, string>, string> tempFiles = new Dictionary<KeyValuePair<string, string>, string>();
 
         public ResourceProvider(IDictionary<string, IDictionary<string, byte[]>> assets)
         {
@@ -39,6 +40,13 @@ namespace Velrania.Rendering.Viewer
                 var subassets = assets[assetKey];
                 if (subassets.ContainsKey(resourceKey))
                 {
+                    var cacheKey = new KeyValuePair<string, string>(assetKey, resourceKey);
+                    string cached;
+                    if (tempFiles.TryGetValue(cacheKey, out cached) && File.Exists(cached))
+                    {
+                        return new Uri(cached);
+                    }
+
                     string tempFile = Path.GetTempFileName();
 
                     try
@@ -49,9 +57,13 @@ namespace Velrania.Rendering.Viewer
                             file.Write(bytes, 0, bytes.Length);
                         }
 
+                        tempFiles[cacheKey] = tempFile;
                         return new Uri(tempFile);
                     }
-                    catch { }
+                    catch
+                    {
+                        try { File.Delete(tempFile); } catch { }
+                    }
                 }
             }
 

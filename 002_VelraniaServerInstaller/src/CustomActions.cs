@@ -154,15 +154,20 @@ namespace Velrania.Server.Installer
 			session.Log(@"Begin PlaceEncryptionKeyInClipboard");
 
 			var copyText = session[@"VELRANIA_ENCRYPTION_KEY"];
+			Exception error = null;
 
 			try
 			{
 				// Clipboard calls need a single-threaded apartment, so the copy runs on a
 				// dedicated STA thread, and Join blocks until the copy is done.
-				var t = new Thread(ClipboardThread);
+				var t = new Thread(o => { try { ClipboardThread(o); } catch (Exception e) { error = e; } });
 				t.SetApartmentState(ApartmentState.STA);
 				t.Start(copyText);
 				t.Join();
+				if (error != null)
+				{
+					throw error;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -186,13 +191,18 @@ namespace Velrania.Server.Installer
 			session.Log(@"Begin PlaceInstanceIdInClipboard");
 
 			var copyText = session[@"VELRANIA_INSTANCE_ID"];
+			Exception error = null;
 
 			try
 			{
-				var t = new Thread(ClipboardThread);
+				var t = new Thread(o => { try { ClipboardThread(o); } catch (Exception e) { error = e; } });
 				t.SetApartmentState(ApartmentState.STA);
 				t.Start(copyText);
 				t.Join();
+				if (error != null)
+				{
+					throw error;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -356,9 +366,12 @@ namespace Velrania.Server.Installer
 						user = username.Split('@')[0];
 					}
 
-					// The context connects using the same credentials it then validates, so a
-					// failed bind throws and is caught below.
-					using (var principal = new PrincipalContext(ContextType.Domain, domain, user, password))
+					// A name qualified with this machine's name is checked against local accounts.
+					// Otherwise the context connects using the same credentials it then validates,
+					// so a failed bind throws and is caught below.
+					using (var principal = domain.ToUpper() == Environment.MachineName.ToUpper()
+						? new PrincipalContext(ContextType.Machine)
+						: new PrincipalContext(ContextType.Domain, domain, user, password))
 					{
 						valid = principal.ValidateCredentials(user, password);
 					}

@@ -24,7 +24,7 @@ namespace Velrania.Server.Service.Api
 
         public void Start()
         {
-            _server.OpenAsync();
+            _server.OpenAsync().Wait();
         }
 
         #region IDisposable

@@ -114,13 +114,13 @@ namespace Velrania.Server.Service.Api
             var req = UInt64.Parse(timestamp);
 
             long age = (long)(srv - req);
-            if (age > _maxage)
+            if (age > _maxage || age < -_maxage)
             {
                 _logger.Trace(string.Format("Request age exceeded maximum age; maximum age: {0}; request age: {1}", _maxage, age));
                 return true;
             }
 
-            MemoryCache.Default.Add(nonce, timestamp, DateTimeOffset.UtcNow.AddSeconds(_maxage));
+            MemoryCache.Default.Add(nonce, timestamp, DateTimeOffset.UtcNow.AddSeconds(_maxage - Math.Min(age, 0)));
             return false;
         }
     }

@@ -69,7 +69,7 @@ namespace Velrania.Server.Service
             Instance instance = _instance.Load(instanceid) ?? _instance.LoadExisting();
 
             if (instance != null && instance.Id != instanceid)
-                throw new ApplicationException(String.Format("Found existing instance {0} which does not match {1}. Aborting!", instance.Id, SettingsUtil.INSTANCE_ID));
+                throw new ApplicationException(String.Format("Found existing instance {0} which does not match {1}. Aborting!", instance.Id, instanceid));
 
             EnsureApiKey(instanceid);
 
@@ -249,6 +249,7 @@ namespace Velrania.Server.Service
                     proc.StartInfo.Arguments = String.Join(" ", new[] { "/skipdata" });
 
                 proc.Start();
+                proc.Dispose();
             }
         }
 

@@ -68,7 +68,7 @@ namespace Velrania.Server.Service.Jobs
             }
             catch (Exception ex)
             {
-                _logger.Debug("Error in PurgeBadLoginsJob: {0}", ex.Message);
+                _logger.Error("Error in PurgeBadLoginsJob: {0}", ex.ToString());
             }
         }
     }

@@ -65,9 +65,9 @@ namespace Velrania.Server.Service.Jobs
             }
             catch (Exception ex)
             {
-                // Failures are logged at Debug level and swallowed, so the job keeps running on
-                // later triggers.
-                _logger.Debug("Error in PurgeExpiredAuthTokensTask: {0}", ex.Message);
+                // Failures are logged as errors and swallowed, so the job keeps running on later
+                // triggers.
+                _logger.Error("Error in PurgeExpiredAuthTokensTask: {0}", ex.ToString());
             }
         }
     }

@@ -82,9 +82,9 @@ namespace Velrania.Server.Service.Jobs
             }
             catch (Exception ex)
             {
-                // Exceptions are logged at Debug level and swallowed, so the scheduler keeps the
-                // job's trigger.
-                _logger.Debug("Error in PurgeExpiredDataViewCheckoutsJob: {0}", ex.Message);
+                // Exceptions are logged as errors and swallowed, so the scheduler keeps the job's
+                // trigger.
+                _logger.Error("Error in PurgeExpiredDataViewCheckoutsJob: {0}", ex.ToString());
             }
         }
     }

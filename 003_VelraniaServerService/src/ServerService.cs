@@ -609,11 +609,22 @@ namespace Velrania.Server.Service
         internal void DoStop()
         {
             // wait for startup to complete
-            if ((_startup != null) && (_startup.Status == TaskStatus.Running))
+            if (_startup != null)
             {
                 // Blocks until component registration and Startup have finished, so the container
                 // and InitializationService exist before they are shut down.
-                _startup.Wait();
+                try
+                {
+                    _startup.Wait();
+                }
+                catch (AggregateException)
+                {
+                }
+            }
+
+            if (_container == null)
+            {
+                return;
             }
 
             try
@@ -634,7 +645,10 @@ namespace Velrania.Server.Service
             // Settings are written after the scheduler stops but before the container is disposed,
             // because WriteSettings still resolves IInstanceService to load from the database.
             DoStop();
-            this.WriteSettings();
+            if (_container != null)
+            {
+                this.WriteSettings();
+            }
             base.OnStop();
         }
 

@@ -100,7 +100,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                 return OwningLayer.GetBoundingRectangle(OwningLayer.GetLargestPolygon(Points), true);
             else if (Point != null)
             {
-                Point p1 = new Point();
+                Point p1 = Point;
                 return new Rect(p1.X, p1.Y, 0, 0);
             }
             else
@@ -240,13 +240,19 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         {
             //make an adjustment to the left/right
             if (p.X < X)
+            {
+                Width += X - p.X;
                 X = p.X;
+            }
             else if (p.X > this.Right)
                 Width = p.X - X;
 
             //make an adjustment to the top/bottom
             if (p.Y < Y)
+            {
+                Height += Y - p.Y;
                 Y = p.Y;
+            }
             else if (p.Y > this.Bottom)
                 Height = p.Y - Y;
 

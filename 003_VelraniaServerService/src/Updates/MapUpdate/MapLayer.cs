@@ -206,6 +206,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         {
             int indexOffset = Items.Count;
             LoadShp(e.Result);
+            e.Result.Dispose();
             // An attribute stream that finished downloading first was parked in _dbfStream. It is
             // applied now against the items this load added, and the field is then released.
             if (!_dbfLoaded && _dbfStream != null)
@@ -247,6 +248,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             // Applies the attribute rows from the offset onward, then sets _dbfLoaded, which stops
             // the shape handler from applying a parked stream a second time.
             LoadDbf(dbfStream, itemOffset);
+            dbfStream.Dispose();
             for (int i = itemOffset; i < Items.Count; i++)
             {
                 MapItem item = Items[i];                
@@ -259,7 +261,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             // Reads the fixed 32-byte table header. Only two values from it are used: the record
             // count at offset 4 and the per-record byte length at offset 10.
             byte[] header = new byte[32];
-            stream.Read(header, 0, 32);
+            ReadRecord(stream, 32).CopyTo(header, 0);
 
             int noRecords = GetLittleEndianInt32(header, 4);
             int recordLength = BitConverter.ToUInt16(header, 10);
@@ -276,7 +278,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                     break;
                 if (desc[0] == 0x0d)
                     break;
-                stream.Read(desc, 1, 31);
+                ReadRecord(stream, 31).CopyTo(desc, 1);
 
                 // The name is at most 10 bytes and ends at the first zero byte. Each byte becomes
                 // one char.
@@ -304,8 +306,8 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             // aligned. Reading stops early only when a read returns nothing.
             for (int index = 0; index < noRecords; index++)
             {
-                byte[] record = new byte[recordLength];
-                if (stream.Read(record, 0, recordLength) <= 0 && recordLength > 0)
+                byte[] record = ReadRecord(stream, recordLength);
+                if (record.Length == 0 && recordLength > 0)
                     break;
 
                 // Records pair with items by position after the offset. A record beyond the
@@ -338,7 +340,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                         switch (field.Type)
                         {
                             case 'C': value = svalue; break;
-                            case 'N': value = svalue.Length > 0 ? (svalue.Contains(".") ? Convert.ToDouble(svalue) : (object)Convert.ToInt32(svalue)) : null; break;
+                            case 'N': value = svalue.Length > 0 ? (svalue.Contains(".") ? Convert.ToDouble(svalue, System.Globalization.CultureInfo.InvariantCulture) : (object)Convert.ToInt32(svalue, System.Globalization.CultureInfo.InvariantCulture)) : null; break;
                         }
 
                         // A repeated field name overwrites the earlier value for that item.
@@ -800,7 +802,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                         stringBuffer.Append(", ");
                     // Every property value is written as a JSON string, so numbers from N fields
                     // appear quoted and a null value becomes an empty string.
-                    stringBuffer.Append("\"" + metaKey.Key + "\": \"" + Convert.ToString(metaKey.Value, System.Globalization.CultureInfo.InvariantCulture) + "\"");
+                    stringBuffer.Append("\"" + EscapeJson(metaKey.Key) + "\": \"" + EscapeJson(Convert.ToString(metaKey.Value, System.Globalization.CultureInfo.InvariantCulture)) + "\"");
                     metaComma = true;
                 }
                 stringBuffer.Append("} }");
@@ -810,6 +812,21 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             stringBuffer.Append("] }");
 
             return stringBuffer.ToString();
+        }
+
+        private static string EscapeJson(string s)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in s)
+            {
+                if (c == '"' || c == '\\')
+                    sb.Append('\\').Append(c);
+                else if (c < ' ')
+                    sb.AppendFormat("\\u{0:x4}", (int)c);
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         #endregion Methods 

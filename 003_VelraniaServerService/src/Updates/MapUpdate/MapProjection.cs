@@ -61,10 +61,10 @@ namespace Velrania.Server.Service.Updates.MapUpdate
 
                 // Samples a 9 by 9 grid at eighths of the width and height, growing the converted
                 // box to cover each projected sample.
-                for (double x = r.X; x <= r.X + r.Width; x += r.Width / 8)
-                    for (double y = r.Y; y <= r.Y + r.Height; y += r.Height / 8)
+                for (int i = 0; i <= 8; i++)
+                    for (int j = 0; j <= 8; j++)
                         ExtendRectToIncludePoint(out _convertedBox, _convertedBox,
-                            Convert(new Point(x, y)));
+                            Convert(new Point(r.X + r.Width * i / 8, r.Y + r.Height * j / 8)));
 
                 //"test" the projection on the bottom right point to make sure that
                 //we're still in bounds -- this is fine for the spherical projections,
@@ -103,6 +103,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         /// <param name="e">Event args that are passed to any handler attached to the PropertyChanged event.</param>
         protected virtual void OnPropertyChanged(PropertyChangedEventArgs e)
         {
+            _originalBox = null;
             if (PropertyChanged != null)
                 PropertyChanged(this, e);
         }
@@ -164,7 +165,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
 
     /// <summary>
     /// Miller projection: latitude is scaled by 0.4 before the Mercator formula and the result by
-    /// 1.2, which keeps the poles finite. Latitude 0 maps to 0, and longitude passes through
+    /// 1.25, which keeps the poles finite. Latitude 0 maps to 0, and longitude passes through
     /// unchanged.
     /// </summary>
     public class MillerMapProjection : MapProjection
@@ -175,7 +176,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
 
         public override Point Convert(Point p)
         {
-            return new Point(p.X, 1.2 * Math.Log(Math.Tan(Math.PI / 4 + 0.4 * p.Y * Math.PI / 180)) * 180 / Math.PI);
+            return new Point(p.X, 1.25 * Math.Log(Math.Tan(Math.PI / 4 + 0.4 * p.Y * Math.PI / 180)) * 180 / Math.PI);
         }
 
         #endregion Methods 

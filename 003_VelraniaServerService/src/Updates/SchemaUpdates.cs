@@ -245,7 +245,7 @@ namespace Velrania.Server.Service.Updates
                             // Reads the UserGroupsByHub results created in step 7 into an array
                             // before any hub is changed, so the loop below does not query while
                             // writing.
-                            var infos = session.Query<UserGroupsByHub.Result, UserGroupsByHub>().ToArray();
+                            var infos = session.Query<UserGroupsByHub.Result, UserGroupsByHub>().TakeAll(session).ToArray();
 
                             foreach (var info in infos)
                                 action(info);
@@ -386,6 +386,10 @@ namespace Velrania.Server.Service.Updates
 
                             while (true)
                             {
+                                // The saves of the page before must be indexed, as offset counts
+                                // only the dashboards that still match.
+                                session.Advanced.ClearStaleIndexes();
+
                                 var baseQuery = session.Query<Dashboard>()
                                         .OrderBy(view => view.Id);
 
@@ -397,7 +401,7 @@ namespace Velrania.Server.Service.Updates
                                          select x;
 
                                 // Pages hold 128 IDs, and offset counts the dashboards already
-                                // returned by this filtered query.
+                                // returned that still match this filter after saving.
                                 var q2 = q1.Skip(offset).Take(128);
                                 var q3 = q2.Select(x => x.Id);
 
@@ -419,6 +423,9 @@ namespace Velrania.Server.Service.Updates
                                         // dashboard leaves the null-or-MinValue filter unless
                                         // Created itself is null or MinValue.
                                         d.Modified = d.Created;
+
+                                        if (d.Modified != null && d.Modified != DateTime.MinValue)
+                                            offset--;
                                     }
 
                                     parent.SaveChanges();
@@ -605,11 +612,14 @@ namespace Velrania.Server.Service.Updates
                      {
                          using (var session = store.OpenSession())
                          {
-                             // Loads every activity document with page size Int32.MaxValue, then
-                             // deletes each one by ID through the database commands. The loaded
-                             // entities are never saved; the session holds them only to supply
-                             // their IDs.
-                             session.Advanced.LoadStartingWith<Activity>("activity/", null, 0, Int32.MaxValue).ToList().ForEach(x => session.Advanced.DocumentStore.DatabaseCommands.Delete(x.Id, null));
+                             // Loads activity documents from position 0 with page size
+                             // Int32.MaxValue, then deletes each one by ID through the database
+                             // commands, repeating until none remain. The loaded entities are
+                             // never saved; the session holds them only to supply their IDs.
+                             session.Advanced.MaxNumberOfRequestsPerSession = int.MaxValue;
+                             Activity[] activities;
+                             while ((activities = session.Advanced.LoadStartingWith<Activity>("activity/", null, 0, Int32.MaxValue)).Length > 0)
+                                 activities.ToList().ForEach(x => session.Advanced.DocumentStore.DatabaseCommands.Delete(x.Id, null));
 
                              return 23;
                          }
@@ -872,6 +882,10 @@ namespace Velrania.Server.Service.Updates
 
                             while (true)
                             {
+                                // The deletions of the page before must be indexed, as offset
+                                // counts only the activities that remain.
+                                session.Advanced.ClearStaleIndexes();
+
                                 var ids = session.Query<Activity>()
                                    .OrderBy(view => view.Id)
                                    .Skip(offset)
@@ -907,6 +921,7 @@ namespace Velrania.Server.Service.Updates
                                             catch
                                             {
                                                 parent.Delete(activity);
+                                                offset--;
                                             }
                                         }
                                         else if (activity.EntityId.StartsWith("kpi/"))
@@ -922,6 +937,7 @@ namespace Velrania.Server.Service.Updates
                                             catch
                                             {
                                                 parent.Delete(activity);
+                                                offset--;
                                             }
                                         }
                                         else if (activity.EntityId.StartsWith("hub/"))
@@ -952,6 +968,7 @@ namespace Velrania.Server.Service.Updates
                                                 // A dashboard activity whose Guid matches no
                                                 // dashboard is deleted.
                                                 parent.Delete(activity);
+                                                offset--;
                                             }
                                         }
 
@@ -2155,6 +2172,8 @@ namespace Velrania.Server.Service.Updates
                                             if (asset.Infos.Any(i => i.Name == "json"))
                                             {
                                                 _logger.Info("Found existing JSON map in {0}, skipping...", dashboard.Id);
+                                                mstrm.Dispose();
+                                                dstrm.Dispose();
                                             }
                                             else
                                             {

@@ -28,17 +28,17 @@ namespace Velrania.Server.Core.Data.FileSystem
                 var fileinfos = new DirectoryInfo(path).GetFileSystemInfos("*.xlsx");
 
                 // Before the folder is scanned, cached items are dropped unless their DocumentName
-                // equals one of the current file names.
+                // starts with one of the current file names, without extension, followed by " - ".
                 DataItems = DataItems
                     .GroupBy(x => x.DocumentName)
-                    .Where(x => fileinfos.Select(f => f.Name).Contains(x.Key))
+                    .Where(x => fileinfos.Any(f => x.Key.StartsWith(f.Name.Replace(".xlsx", "") + " - ")))
                     .SelectMany(x => x).ToList();
 
                 foreach (var fileinfo in fileinfos)
                 {
-                    // A workbook is skipped only when exactly one cached group has both its file
-                    // name and its exact last write time.
-                    if (DataItems.GroupBy(x => new { name = x.DocumentName, modified = x.Modified }).SingleOrDefault(x => x.Key.name == fileinfo.Name && x.Key.modified == fileinfo.LastWriteTime) == null)
+                    // A workbook is skipped only when a cached group has one of its sheet names
+                    // and its exact last write time.
+                    if (DataItems.GroupBy(x => new { name = x.DocumentName, modified = x.Modified }).FirstOrDefault(x => x.Key.name.StartsWith(fileinfo.Name.Replace(".xlsx", "") + " - ") && x.Key.modified == fileinfo.LastWriteTime) == null)
                     {
                         var workbook = ExcelUtil.ParseExcelFile(File.OpenRead(fileinfo.FullName));
                         foreach (var sheet in workbook.Worksheets)
@@ -54,7 +54,7 @@ namespace Velrania.Server.Core.Data.FileSystem
                             var di = DataItems.SingleOrDefault(x => x.DocumentName == documentNameVal && x.Name == sheetName);
                             if (di != null)
                             {
-                                di.Modified = fileinfo.LastAccessTime;
+                                di.Modified = fileinfo.LastWriteTime;
                                 di.Data = ExcelUtil.GetDataTable(sheet).DataTableToJson();
                             }
                             else

@@ -56,24 +56,30 @@ namespace Velrania.Server.Core.Data.SharePoint
                 var request = new HttpRequestMessage(HttpMethod.Get, Server + "/_vti_bin/listdata.svc/");
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/xml"));
 
-                var client = new HttpClient(new HttpClientHandler { Credentials = cache });
-                // A non-success status becomes an exception inside the continuation. Wait rethrows
-                // it, as it does any transport failure, wrapped in an AggregateException that the
-                // catch blocks reduce to its message.
-                var task = client.SendAsync(request).ContinueWith(response =>
+                using (request)
+                using (var client = new HttpClient(new HttpClientHandler { Credentials = cache }))
                 {
-                    if (!response.Result.IsSuccessStatusCode)
-                        throw new Exception(response.Result.ReasonPhrase);
-                });
+                    // A non-success status becomes an exception inside the continuation. Wait rethrows
+                    // it, as it does any transport failure, wrapped in an AggregateException that the
+                    // catch blocks reduce to its message.
+                    var task = client.SendAsync(request).ContinueWith(response =>
+                    {
+                        using (var result = response.Result)
+                        {
+                            if (!result.IsSuccessStatusCode)
+                                throw new Exception(result.ReasonPhrase);
+                        }
+                    });
 
-                try
-                {
-                    task.Wait();
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    throw new Exception(ex.Message);
+                    try
+                    {
+                        task.Wait();
+                        return true;
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new Exception(ex.Message);
+                    }
                 }
             }
             catch (Exception ex)

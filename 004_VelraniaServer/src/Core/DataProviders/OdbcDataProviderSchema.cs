@@ -37,7 +37,7 @@ namespace Velrania.Server.Core.DataProviders
 			return this.Properties.Any(p => 
 				string.Equals(p.Name, "Driver", StringComparison.OrdinalIgnoreCase) && 
 				(string.Equals(p.Value, driverProperty.Value, StringComparison.OrdinalIgnoreCase) ||
-				p.Options.Any(o => string.Equals(o, driverProperty.Value, StringComparison.OrdinalIgnoreCase))));
+				(p.Options != null && p.Options.Any(o => string.Equals(o, driverProperty.Value, StringComparison.OrdinalIgnoreCase)))));
 		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Velrania.Server.Core.DataProviders
 			return this.Properties.Any(p => 
 				string.Equals(p.Name, "Provider", StringComparison.OrdinalIgnoreCase) && 
 				(string.Equals(p.Value, providerProperty.Value, StringComparison.OrdinalIgnoreCase) ||
-				p.Options.Any(o => string.Equals(o, providerProperty.Value, StringComparison.OrdinalIgnoreCase))));
+				(p.Options != null && p.Options.Any(o => string.Equals(o, providerProperty.Value, StringComparison.OrdinalIgnoreCase)))));
 		}
 	}
 }

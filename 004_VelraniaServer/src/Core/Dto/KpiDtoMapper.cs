@@ -14,7 +14,7 @@ namespace Velrania.Server.Core.Dto
                 .ForMember(x => x.Properties, a => a.ResolveUsing(s => 
                     {
                         // Ensure that we have a non-empty visualization value
-                        var props = s.Properties;
+                        var props = s.Properties.ToDictionary(p => p.Key, p => p.Value);
 
                         if (!props.Keys.Contains("Visualization") || props["Visualization"] == null)
                         {

@@ -37,8 +37,11 @@ namespace Velrania.Server.Core.Logging
             // Drops the oldest line when the queue is full, so it holds at most Capacity lines. If
             // Capacity is lowered later, each write removes one line and adds one, so the count
             // does not shrink.
-            if (Logs.Count >= Capacity) Logs.Dequeue();
-            Logs.Enqueue(logMessage);
+            // Each write builds a new queue, so a caller enumerating the previous one is not affected.
+            var logs = new Queue<string>(Logs);
+            if (logs.Count >= Capacity) logs.Dequeue();
+            logs.Enqueue(logMessage);
+            Logs = logs;
         }
     }
 }

@@ -153,13 +153,13 @@ namespace Velrania.Server.Core.Providers
         {
             var sw = Stopwatch.StartNew();
 
+            PrincipalContext pc = null;
+
             try
             {
                 var reUpnIdentity = new Regex(@"^(?<username>[\w+.-]+)@(?<domain>[\w+.-]+)$");
                 // Matches names like "CORP\jdoe", giving domain "CORP" and username "jdoe".
                 var reSamAccountName = new Regex(@"^(?<domain>[\w+.-]+)\\(?<username>[\w+.-]+)$");
-
-                PrincipalContext pc = null;
 
                 // All four settings are required to bind to an explicit server with the service
                 // account.
@@ -221,18 +221,19 @@ namespace Velrania.Server.Core.Providers
 
                                 // Binds to the forest's default naming context with the user's own
                                 // UPN and password, instead of using a PrincipalContext.
-                                var de = new DirectoryEntry(directoryPath,
+                                using (var de = new DirectoryEntry(directoryPath,
                                     username,
                                     password.ToUnsecureString(),
-                                    AuthenticationTypes.Secure);
-
-                                _logger.Debug("Try get NativeObject...");
-                                de.Options.Referral = ReferralChasingOption.All;
-                                // Reading NativeObject forces the actual bind, so bad credentials
-                                // throw a DirectoryServicesCOMException here, which is handled by
-                                // the catch at the end.
-                                var nObj = de.NativeObject;
-                                _logger.Debug("Got NativeObject...");
+                                    AuthenticationTypes.Secure))
+                                {
+                                    _logger.Debug("Try get NativeObject...");
+                                    de.Options.Referral = ReferralChasingOption.All;
+                                    // Reading NativeObject forces the actual bind, so bad credentials
+                                    // throw a DirectoryServicesCOMException here, which is handled by
+                                    // the catch at the end.
+                                    var nObj = de.NativeObject;
+                                    _logger.Debug("Got NativeObject...");
+                                }
                             }
 
                             using (var session = _store.OpenSession())
@@ -344,9 +345,6 @@ namespace Velrania.Server.Core.Providers
                     }
                 }
 
-                if (pc != null)
-                    pc.Dispose();
-
                 _logger.Elapsed("AuthenticateWithActiveDirectory", sw);
 
                 return isValid;
@@ -366,6 +364,11 @@ namespace Velrania.Server.Core.Providers
                 // Every other failure, including AccountLockedOutException, ends in a logged
                 // message and a false result.
                 _logger.Error(ex.Message);
+            }
+            finally
+            {
+                if (pc != null)
+                    pc.Dispose();
             }
 
             return false;

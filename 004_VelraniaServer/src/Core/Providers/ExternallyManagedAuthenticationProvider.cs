@@ -78,6 +78,12 @@ namespace Velrania.Server.Core.Providers
                     return _default.Authenticate(ref username, password, sid);
                 }
 
+                // credentials supplied directly must be verified against the store
+                if(password != null)
+                {
+                    return _default.Authenticate(ref username, password, sid);
+                }
+
                 User user = null;
 
                 using(var session = _store.OpenSession())

@@ -271,6 +271,7 @@ namespace Velrania.Server.Core.Services
                         else return "Cannot edit this activity.";
                     }
                 }
+                if (activity == null) return null;
                 _logger.Info("Edited comment.");
                 _logger.Elapsed("EditComment", started, _watch.Elapsed);
                 var dto = _mapper.Map<Activity, ActivityDto>(activity);
@@ -349,10 +350,11 @@ namespace Velrania.Server.Core.Services
             else if (context == "dashboard") secureitems2 = _auth.GetSecureItems(securepaths, outputs, x => x.Tag == entityid);
             else if (context == "hub")
             {
-                // For "hub/3" the prefix is "/hub/3", which selects the hub itself and every KPI
-                // or dashboard path beneath it.
+                // For "hub/3" the path "/hub/3" selects the hub itself and the prefix "/hub/3/"
+                // every KPI or dashboard path beneath it, but not those of hub/30.
                 var id = "/" + entityid;
-                secureitems2 = _auth.GetSecureItems(securepaths, outputs, x => x.AuthorizationPath.StartsWith(id));
+                var below = id + "/";
+                secureitems2 = _auth.GetSecureItems(securepaths, outputs, x => x.AuthorizationPath == id || x.AuthorizationPath.StartsWith(below));
             }
             else secureitems2 = _auth.GetSecureItems(securepaths, outputs);
             if (secureitems2.Count() == 0) return new ActivityDto[0];

@@ -132,8 +132,8 @@ namespace Velrania.Server.Core.Services {
 
 				_logger.Info("Backup schedule request issued.");
 
-				if(response.StatusCode == HttpStatusCode.OK) {
-					return null;
+				if(response.StatusCode != HttpStatusCode.OK) {
+					throw new ApplicationException(response.StatusDescription);
 				}
 
 				_logger.Info("Backup settings updated.");
@@ -437,7 +437,8 @@ namespace Velrania.Server.Core.Services {
 			request.RequestFormat = DataFormat.Json;
 			request.AddParameter(new Parameter {
 				Name = "execid",
-				Value = execid
+				Value = execid,
+				Type = ParameterType.UrlSegment
 			});
 
 			request.AddBody(new RemoteLogEvent {
@@ -614,7 +615,7 @@ namespace Velrania.Server.Core.Services {
 				_instance.Flush(instance);
 			} catch(Exception ex) {
 				_logger.ExceptionAsError(ex);
-				return;
+				throw;
 			}
 
 			_logger.Info("Selected certificate: {0} {1}", thumbprint, purpose);
@@ -714,14 +715,8 @@ namespace Velrania.Server.Core.Services {
 						// replacing the jsruntime means removing old pieces because the new
 						// version may not have them or they may have moved
 
-						// delete any existing jsruntime attachments
-						foreach(var attachment in _store.DatabaseCommands.GetAttachmentHeadersStartingWith("jsruntime:", 0, Int32.MaxValue)) {
-							// Every attachment whose key starts with jsruntime: is removed for
-							// both runtime types, so files dropped from the new package cannot be
-							// served alongside it.
-							_store.DatabaseCommands.DeleteAttachment(attachment.Key, null);
-							_logger.Info("Deleted existing jsruntime part {0}.", attachment.Key);
-						}
+						// collect existing jsruntime attachments
+						var oldparts = _store.DatabaseCommands.GetAttachmentHeadersStartingWith("jsruntime:", 0, Int32.MaxValue).ToList();
 
 						// web
 						AddFilesToJsRuntimeMetadata(jsr, JsRuntimeType.Web, zip);
@@ -729,11 +724,24 @@ namespace Velrania.Server.Core.Services {
 						// mobile
 						AddFilesToJsRuntimeMetadata(jsr, JsRuntimeType.Mobile, zip);
 
-						// save metadata - do this last, just in case there is a problem above. when the metadata
+						// save metadata - do this after adding the parts, just in case there is a problem above. when the metadata
 						// contains a different version than the actual runtime, they will forever be out of sync
 						var instance = _instance.Load();
 						instance.JsRuntime = jsr;
 						_instance.Flush(instance);
+
+						// delete any existing jsruntime attachments
+						var newparts = new HashSet<string>(jsr.Web.Values.Concat(jsr.Mobile.Values), StringComparer.OrdinalIgnoreCase);
+						foreach(var attachment in oldparts) {
+							// Every old attachment whose key the new package does not reuse is
+							// removed for both runtime types, so files dropped from the new
+							// package cannot be served alongside it.
+							if(newparts.Contains(attachment.Key)) {
+								continue;
+							}
+							_store.DatabaseCommands.DeleteAttachment(attachment.Key, null);
+							_logger.Info("Deleted existing jsruntime part {0}.", attachment.Key);
+						}
 					} else {
 						_logger.Info("Skipping jsruntime installation.");
 						_logger.Elapsed("InstallJsRuntime", s);
@@ -742,7 +750,7 @@ namespace Velrania.Server.Core.Services {
 				}
 			} catch(Exception ex) {
 				_logger.ExceptionAsError(ex);
-				return;
+				throw;
 			}
 
 			_logger.Info("Installed new jsruntime: {0}", jsr.Version);

@@ -226,7 +226,8 @@ namespace Velrania.Server.Core.Services
 				using (var session = _store.OpenSession())
 				{
 					var asset = session.Load<Asset>(assetid);
-					if (asset != null && asset.HubId != hubid) return "Permission denied.";
+					if (asset == null) return "Cannot find asset.";
+					if (asset.HubId != hubid) return "Permission denied.";
 
 					session.Delete(asset);
 					session.SaveChanges();
@@ -310,7 +311,9 @@ namespace Velrania.Server.Core.Services
 
 				using (var session = _store.OpenSession())
 				{
-					session.Delete(session.Load<AssetContainer>(assetcontainerid));
+					var container = session.Load<AssetContainer>(assetcontainerid);
+					if (container != null && container.HubId != hubid) return "Permission denied.";
+					session.Delete(container);
 					session.SaveChanges();
 				}
 
@@ -336,7 +339,8 @@ namespace Velrania.Server.Core.Services
 				{
 					var asset = session.Load<Asset>(assetid);
 
-					if (asset != null && asset.HubId != hubid) return "Permission denied.";
+					if (asset == null) return "Cannot find asset.";
+					if (asset.HubId != hubid) return "Permission denied.";
 
 					// Load old parent.
 					object oldparent = null;
@@ -396,6 +400,7 @@ namespace Velrania.Server.Core.Services
 				using (var session = _store.OpenSession())
 				{
 					var container = session.Load<AssetContainer>(containerid);
+					if (container != null && container.HubId != hubid) return "Permission denied.";
 
 					// Load old parent.
 					object oldparent = null;
@@ -678,7 +683,12 @@ namespace Velrania.Server.Core.Services
 					{
 						return "Permission denied.";
 					}
-					result = _mapper.Map<AssetContainer, AssetContainerDto>(session.Load<AssetContainer>(assetcontainerid));
+					var container = session.Load<AssetContainer>(assetcontainerid);
+					if (container != null && container.HubId != hubid)
+					{
+						return "Permission denied.";
+					}
+					result = _mapper.Map<AssetContainer, AssetContainerDto>(container);
 				}
 
 				_logger.Elapsed("LoadContainer", sw);

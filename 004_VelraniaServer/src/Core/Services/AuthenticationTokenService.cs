@@ -70,7 +70,8 @@ namespace Velrania.Server.Core.Services
             }
             catch (Exception e)
             {
-                // swallow patch exception
+                // log and swallow exception
+                _logger.Warn("Failed to resolve auth token {0}: {1}", token, e.ToString());
             }
 
             _logger.Debug("Resolved auth token {0} to user {1}.", token, result);

@@ -193,6 +193,11 @@ namespace Velrania.Server.Core.Services
             var allowedusergroups = authroles.Where(x => x.StartsWith("usergroup/"));
             var allowedsecuritygroups = authroles.Where(x => x.StartsWith("security/"));
 
+            if (!allowedusers.Any() && !allowedusergroups.Any() && !allowedsecuritygroups.Any())
+            {
+                return new UserDto[0];
+            }
+
             IRavenQueryable<UserSearch.Result> usresults;
 
             using (var session = _store.OpenSession())

@@ -299,9 +299,9 @@ namespace Velrania.Server.Core.Services
                         return "Permission denied.";
                     }
 
-                    // Only groups the caller can see are renumbered; the caller is the one whose
-                    // access GetGroupsInHub checks.
-                    var groups = GetGroupsInHub(execid, group.HubId);
+                    // Every group of the hub is renumbered, read as "user/1" as Reindex does, so
+                    // groups the caller cannot see keep distinct indices.
+                    var groups = GetGroupsInHub("user/1", group.HubId);
                     string.Join(" ", groups.Select(x => x.Id));
 
                     var changed = groups.Single(x => x.Id == groupid);

@@ -427,7 +427,7 @@ namespace Velrania.Server.Core.Services
                     new XElement("Name", dashboard.LiveTileInfo == null ? "Undefined" : dashboard.LiveTileInfo.Name),
                     new XElement("Value", val == null ? "Undefined" : val),
                     new XElement("Target", targ == null ? "Undefined" : targ),
-                    new XElement("KeyMetricTableGuid", dashboard.LiveTileInfo == null ? "Undefined" : dashboard.LiveTileInfo.KeyMetricTableGuid.ToString()),
+                    new XElement("KeyMetricTableGuid", dashboard.LiveTileInfo == null || dashboard.LiveTileInfo.KeyMetricTableGuid == null ? "Undefined" : dashboard.LiveTileInfo.KeyMetricTableGuid.ToString()),
                     new XElement("Comparison", dashboard.LiveTileInfo == null ? "Undefined" : dashboard.LiveTileInfo.Comparison.ToString()),
                     new XElement("NumberFormat", dashboard.LiveTileInfo == null ? "Undefined" : dashboard.LiveTileInfo.NumberFormat.ToString())
 

@@ -148,6 +148,7 @@ namespace Velrania.Server.Core.Services
             }
             catch (Exception ex)
             {
+                _logger.ExceptionAsError(ex);
                 return null;
             }
         }
@@ -178,6 +179,7 @@ namespace Velrania.Server.Core.Services
             }
             catch (Exception ex)
             {
+                _logger.ExceptionAsError(ex);
                 return null;
             }
         }
@@ -208,6 +210,7 @@ namespace Velrania.Server.Core.Services
             }
             catch (Exception ex)
             {
+                _logger.ExceptionAsError(ex);
                 return null;
             }
         }

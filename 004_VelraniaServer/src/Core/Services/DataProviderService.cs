@@ -56,9 +56,10 @@ namespace Velrania.Server.Core.Services
                             IEnumerable<string> providerids = null;
                             DataProviderService.dataProviderSchemas = GetDataProviderSchemas(providerids);
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            DataProviderService.dataProviderSchemas = Enumerable.Empty<DataProviderSchema>();
+                            _logger.Error(ex);
+                            return Enumerable.Empty<DataProviderSchema>();
                         }
                     }
                 }
@@ -163,6 +164,7 @@ namespace Velrania.Server.Core.Services
                     Name = property.Name,
                     Value = property.Value,
                     Type = "STRING",
+                    Masked = property.Name.ToUpper().Contains("PASSWORD") || property.Name.ToUpper().Contains("PWD"),
                     ReadOnly = true,
                     Optional = true,
                     Options = Enumerable.Empty<string>()

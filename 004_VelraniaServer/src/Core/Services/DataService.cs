@@ -83,6 +83,10 @@ namespace Velrania.Server.Core.Services
 
 				using (var s = _store.OpenSession())
 				{
+					if (parentid != null && s.Load<DataContainer>(parentid).HubId != hubid)
+					{
+						return "Cannot create container in another hub.";
+					}
 					s.Store(c);
 					s.SaveChanges();
 
@@ -231,6 +235,15 @@ namespace Velrania.Server.Core.Services
 						if (p.HubId != hubid)
 						{
 							return "Cannot move container to new hub.";
+						}
+						var a = p;
+						while (a.ParentId != null)
+						{
+							if (a.ParentId == containerid)
+							{
+								return "Cannot move container into its own descendant.";
+							}
+							a = s.Load<DataContainer>(a.ParentId);
 						}
 					}
 
@@ -495,11 +508,11 @@ namespace Velrania.Server.Core.Services
 					if (containerid != null)
 					{
 						var p = s.Load<DataContainer>(containerid);
-						if (p.HubId != hubid)
+						if (p.HubId != hubid || c.HubId != hubid)
 						{
 							return "Cannot move connection to new hub.";
 						}
-						if (p.Id == c.Id)
+						if (p.Id == c.ContainerId)
 						{
 							return "Nothing to do.";
 						}

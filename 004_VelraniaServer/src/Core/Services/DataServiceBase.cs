@@ -495,9 +495,9 @@ namespace Velrania.Server.Core.Services
             {
                 try
                 {
+                    view = j2.Load<DataView>(viewid);
                     if (error != null)
                         throw error;
-                    view = j2.Load<DataView>(viewid);
                     // The "_" entry holds the view's own Guid and is always kept. Any other guid
                     // is kept only if some result item carries it.
                     rawGuids["_"] = view.Guid;
@@ -528,24 +528,30 @@ namespace Velrania.Server.Core.Services
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error("Error updating data for {0}: {1}", view.Id, ex.Message);
-                    view.LastStatus = "Failed";
-                    view.LastError = ex.Message;
+                    _logger.Error("Error updating data for {0}: {1}", viewid, ex.Message);
+                    if (view != null)
+                    {
+                        view.LastStatus = "Failed";
+                        view.LastError = ex.Message;
+                    }
                 }
                 finally
                 {
-                    // Runs even after a failure, so LastUpdate is always stamped and the view is
-                    // saved. If the crontab cannot be parsed, the exception is swallowed and
+                    // Runs even after a failure, so LastUpdate is stamped and the view is
+                    // saved whenever the view exists. If the crontab cannot be parsed, the exception is swallowed and
                     // NextRunTime keeps its previous value.
-                    var now = DateTime.UtcNow;
-                    view.LastUpdate = now;
-                    try
+                    if (view != null)
                     {
-                        view.NextRunTime = CrontabSchedule.Parse(view.Crontab).GetNextOccurrence(now);
+                        var now = DateTime.UtcNow;
+                        view.LastUpdate = now;
+                        try
+                        {
+                            view.NextRunTime = CrontabSchedule.Parse(view.Crontab).GetNextOccurrence(now);
+                        }
+                        catch { }
+                        j2.SaveChanges();
+                        _logger.Info("Updated data for {0}.", view.Id);
                     }
-                    catch { }
-                    j2.SaveChanges();
-                    _logger.Info("Updated data for {0}.", view.Id);
                 }
             }
         }

@@ -487,7 +487,7 @@ namespace Velrania.Server.Core.Services
                     using (var session = _store.OpenSession())
                     {
                         var u = session.Query<UserSearch.Result, UserSearch>().SingleOrDefault(x => x.UserId == userid);
-                        if (u.UserGroups != null)
+                        if (u != null && u.UserGroups != null)
                         {
                             var ugids = _auth.GetSecureItems<UserGroup, UserGroupWithUsersTransformer>((string)null, "UserGroups", x => x.Tag == hubid)
                                 .Select(x => x.Id).ToArray();
@@ -685,6 +685,11 @@ namespace Velrania.Server.Core.Services
 
         public object GetActivityAccessForUsers(string execid, string hubid, bool wait = false)
         {
+            if (_auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid) == false)
+            {
+                return "Permission denied.";
+            }
+
             using (var session = _store.OpenSession())
             {
                 IRavenQueryable<UserSearch.Result> users = session.Query<UserSearch.Result, UserSearch>();
@@ -694,7 +699,7 @@ namespace Velrania.Server.Core.Services
                 }
                 users = users.Where(x => x.Hubs.Contains(hubid));
 
-                var allusers = users.ToArray();
+                var allusers = users.Take(Int32.MaxValue).ToArray();
 
                 var activitymangers = allusers.Where(x => x.HubsAndRoles.Contains(hubid + ":owner") == false).Select(x => new { Id = x.UserId, Username = x.Username, Name = x.Name }).ToArray();
 
@@ -713,6 +718,11 @@ namespace Velrania.Server.Core.Services
 
         public object GetActivityAccessForGroups(string execid, string hubid, bool wait = false)
         {
+            if (_auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid) == false)
+            {
+                return "Permission denied.";
+            }
+
             string[] groupids;
 
             using (var session = _store.OpenSession())

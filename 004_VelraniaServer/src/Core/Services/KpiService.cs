@@ -83,10 +83,14 @@ namespace Velrania.Server.Core.Services
                         {
                             Id = path[0],
                             GroupId = groupid,
-                            ParentId = kpiid
+                            ParentId = null
                         };
 
-                        DeleteKpi(execid, hubid, kpi);   
+                        var result = DeleteKpi(execid, hubid, kpi);
+                        if (result != null)
+                        {
+                            return result;
+                        }
                     }
 
                     // remove child includes
@@ -232,6 +236,11 @@ namespace Velrania.Server.Core.Services
 
                     // load the kpi - should throw if dne
                     var kpi = session.Load<Kpi>(id);
+
+                    if (kpi != null && kpi.GroupId != groupid)
+                    {
+                        return "Permission denied.";
+                    }
 
                     // create the dto
                     dto = _mapper.Map<Kpi, KpiDto>(kpi);
@@ -534,6 +543,11 @@ namespace Velrania.Server.Core.Services
                 {
                     var group = session.Load<DataConnection>(update.GroupId);
                     var original = session.Load<Kpi>(update.Id);
+
+                    if (original != null && original.GroupId != update.GroupId)
+                    {
+                        return "Permission denied.";
+                    }
                     
                     // get the views
                     var views = session.Query<DataView, UpdatableDataViews>()
@@ -759,11 +773,15 @@ namespace Velrania.Server.Core.Services
             var sw = Stopwatch.StartNew();
 
             // validate (hub needs to check hub level, groups and items check group level)
-            if (containerid == null && !this._auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid))
+            if ((containerid == null || containerid == hubid) && !this._auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid))
             {
                 return "Permission denied.";
             }
             else if(containerid != null && containerid.StartsWith("dataconnection/") && !this._auth.IsAllowed(execid, DataConnection.Operation.AccessDataConnection, containerid))
+            {
+                return "Permission denied.";
+            }
+            else if (containerid != null && containerid.StartsWith("kpi/") && !this.CanAccessKpi(execid, containerid))
             {
                 return "Permission denied.";
             }
@@ -829,6 +847,15 @@ namespace Velrania.Server.Core.Services
             // return the array
             _logger.Elapsed("Browse", sw);
             return kpis.Children.ToArray();
+        }
+
+        private bool CanAccessKpi(string execid, string kpiid)
+        {
+            using (var session = this._store.OpenSession())
+            {
+                var kpi = session.Load<Kpi>(kpiid);
+                return kpi == null || this._auth.IsAllowed(execid, DataConnection.Operation.AccessDataConnection, kpi.GroupId);
+            }
         }
 
         private void MaterializeData(ref DataItems.Result dataitem)

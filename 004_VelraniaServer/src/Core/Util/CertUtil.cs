@@ -28,6 +28,8 @@ using Org.BouncyCastle.Security;
 
 using X509Name = Org.BouncyCastle.Asn1.X509.X509Name;
 
+using Velrania.Server.Core.Extensions;
+
 #endregion
 
 namespace Velrania.Server.Core.Util
@@ -136,11 +138,11 @@ namespace Velrania.Server.Core.Util
         }
 
         //Must return the server cert with the private key.
-        public static X509Certificate2 GenerateCertificate(string cn, SecureString password, int bits = 1024)
+        public static X509Certificate2 GenerateCertificate(string cn, SecureString password, int bits = 2048)
         {
             //Generate a new RSA keypair for the given keylength
             var keyPairGenerator = new RsaKeyPairGenerator();
-            // The key size comes from bits, which is 1024 unless given, and randomness comes from
+            // The key size comes from bits, which is 2048 unless given, and randomness comes from
             // the CryptoAPI generator.
             keyPairGenerator.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), bits));
 
@@ -184,13 +186,14 @@ namespace Velrania.Server.Core.Util
 
             try
             {
-                certStore.Save(ms, password.ToString().ToCharArray(), new SecureRandom());
+                var plainPassword = password.ToUnsecureString();
+                certStore.Save(ms, plainPassword.ToCharArray(), new SecureRandom());
                 // Loading the PKCS#12 bytes back gives an X509Certificate2 that holds the private
                 // key; MachineKeySet puts the key in the machine key store, Exportable allows it
                 // to be exported again, and PersistKeySet keeps it after the object is released.
                 serverCert = new X509Certificate2(
                     ms.ToArray(),
-                    password.ToString(),
+                    plainPassword,
                     X509KeyStorageFlags.MachineKeySet
                     | X509KeyStorageFlags.Exportable
                     | X509KeyStorageFlags.PersistKeySet);

@@ -16,6 +16,8 @@ namespace Velrania.Server.Core.Util
             // In quartz Day and DayOfWeek should not both have a *
             if ((segments[2] == "*") && (segments[4] != "?"))
                 segments[2] = "?";
+            else if ((segments[4] == "*") && (segments[2] != "?"))
+                segments[4] = "?";
 
             return "0 " + String.Join(" ", segments);
         }

@@ -108,7 +108,7 @@ namespace Velrania.Server.Core.Util
         {
             using (var md5 = MD5.Create())
             {
-                var bytes = md5.ComputeHash(Encoding.ASCII.GetBytes(string.Join(",", items.OrderBy(x => x))));
+                var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(string.Join(",", items.OrderBy(x => x))));
                 return string.Join(null, bytes.Select(x => x.ToString("x2")));
             }
         }
@@ -277,9 +277,11 @@ namespace Velrania.Server.Core.Util
         [ImplementsCryptography("RNGCryptoServiceProvider")]
         public static SecureString GenerateSecureString(int bytes)
         {
-            RandomNumberGenerator rand = new RNGCryptoServiceProvider();
             var b = new byte[bytes];
-            rand.GetBytes(b);
+            using (RandomNumberGenerator rand = new RNGCryptoServiceProvider())
+            {
+                rand.GetBytes(b);
+            }
 
             var s = Convert.ToBase64String(b);
             var res = new SecureString();

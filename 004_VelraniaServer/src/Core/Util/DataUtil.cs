@@ -453,7 +453,7 @@ namespace Velrania.Server.Core.Util
                     for (int i = 0; i < totalCols; i++)
                     {
                         DataRow drSchemaRow = schemaTable.Rows[i];
-                        string columnName = drSchemaRow[colNameColumn] as string;
+                        string columnName = (drSchemaRow[colNameColumn] as string) ?? "";
 
                         if (ignoreColumns == null || !ignoreColumns.Any(x => columnName.Contains(x)))
                         {
@@ -480,9 +480,11 @@ namespace Velrania.Server.Core.Util
                 object sample = reader.GetValue(firstColumn);
 
                 // Does the first row have more rows after it?
-                if (!reader.Read() || numberOfRows == 0)
+                bool hasMore = reader.Read();
+                if (!hasMore || numberOfRows == 0)
                 {
                     // There is only one row, so we output a scalar
+                    truncated = hasMore;
                     writer.WriteValue(sample);
                     return;
                 }
@@ -705,7 +707,7 @@ namespace Velrania.Server.Core.Util
 
                 case "datetime":
                     // The "O" round-trip format keeps full precision and the DateTimeKind.
-                    return "\"" + ((DateTime)value).ToString("O") + "\"";
+                    return "\"" + ((value is DateTimeOffset) ? ((DateTimeOffset)value).ToString("O") : ((DateTime)value).ToString("O")) + "\"";
 
                 default:
                     // Sanitizes and then doubles any quotes, e.g. He said "hi" becomes "He said

@@ -29,45 +29,47 @@ namespace Velrania.Server.Core.Util
             // depend on the system's display language.
             SecurityIdentifier groupsid = new SecurityIdentifier(WellKnownSidType.BuiltinPerformanceMonitoringUsersSid, null);
 
-            PrincipalContext context = new PrincipalContext(ContextType.Machine);
-
-            Principal principal;
-            // Names starting with IIS or NT AUTHORITY are translated to a SID and looked up as
-            // local group principals, and Translate throws if the name is unknown; every other
-            // name is looked up as a local user by name.
-            if (username.StartsWith("IIS", StringComparison.OrdinalIgnoreCase) ||
-                username.StartsWith("NT AUTHORITY", StringComparison.OrdinalIgnoreCase))
+            using (PrincipalContext context = new PrincipalContext(ContextType.Machine))
             {
-                NTAccount account = new NTAccount(username);
-                IdentityReference sid = account.Translate(typeof(SecurityIdentifier));
-                principal = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, sid.Value);
-            }
-            else
-                principal = UserPrincipal.FindByIdentity(context, IdentityType.Name, username);
-
-            if (principal == null)
-                throw new InvalidOperationException("Could not find principal for user " + username + " to grant him an access to Performance Counters");
-
-            // Find Performance Monitoring Users via well known sid
-            using (GroupPrincipal group = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, groupsid.Value))
-            {
-                if (group == null)
-                    throw new InvalidOperationException("Could not find principal for Performance Monitoring Users group");
-
-                try
+                Principal principal;
+                // Names starting with IIS or NT AUTHORITY are translated to a SID and looked up as
+                // local group principals, and Translate throws if the name is unknown; every other
+                // name is looked up as a local user by name.
+                if (username.StartsWith("IIS", StringComparison.OrdinalIgnoreCase) ||
+                    username.StartsWith("NT AUTHORITY", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Members are added only when absent, so repeated calls leave the group
-                    // unchanged; lacking rights to change the group surfaces as
-                    // InvalidOperationException.
-                    if (!group.Members.Contains(principal))
-                    {
-                        group.Members.Add(principal);
-                        group.Save();
-                    }
+                    NTAccount account = new NTAccount(username);
+                    IdentityReference sid = account.Translate(typeof(SecurityIdentifier));
+                    principal = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, sid.Value);
                 }
-                catch (UnauthorizedAccessException x)
+                else
+                    principal = UserPrincipal.FindByIdentity(context, IdentityType.Name, username);
+
+                if (principal == null)
+                    throw new InvalidOperationException("Could not find principal for user " + username + " to grant him an access to Performance Counters");
+
+                // Find Performance Monitoring Users via well known sid
+                using (principal)
+                using (GroupPrincipal group = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, groupsid.Value))
                 {
-                    throw new InvalidOperationException("Could not add user " + username + " Performance Monitoring Users group", x);
+                    if (group == null)
+                        throw new InvalidOperationException("Could not find principal for Performance Monitoring Users group");
+
+                    try
+                    {
+                        // Members are added only when absent, so repeated calls leave the group
+                        // unchanged; lacking rights to change the group surfaces as
+                        // InvalidOperationException.
+                        if (!group.Members.Contains(principal))
+                        {
+                            group.Members.Add(principal);
+                            group.Save();
+                        }
+                    }
+                    catch (UnauthorizedAccessException x)
+                    {
+                        throw new InvalidOperationException("Could not add user " + username + " Performance Monitoring Users group", x);
+                    }
                 }
             }
         }

@@ -58,29 +58,32 @@ namespace Velrania.Server.Core.Util
                     RedirectStandardOutput = true
                 };
 
-                var p = new Process();
-                p.StartInfo = startInfo;
-                p.Start();
-
-                // Both streams are read to their end before WaitForExit, so the exit code and log
-                // lines are written only after the process has finished.
-                var output = p.StandardOutput.ReadToEnd();
-                var error = p.StandardError.ReadToEnd();
-
-                p.WaitForExit();
-
-                NLog.LogManager.GetCurrentClassLogger().Debug("{3}: {0} {1}, Exit Code: {2}", p.StartInfo.FileName, p.StartInfo.Arguments, p.ExitCode, p.Id);
-                if (!string.IsNullOrEmpty(output))
+                using (var p = new Process())
                 {
-                    NLog.LogManager.GetCurrentClassLogger().Debug("{0} output: {1}", p.Id, output);
-                }
+                    p.StartInfo = startInfo;
+                    p.Start();
 
-                if (!string.IsNullOrEmpty(error))
-                {
-                    NLog.LogManager.GetCurrentClassLogger().Debug("{0} error: {1}", p.Id, error);
-                }
+                    // Both streams are read to their end before WaitForExit, so the exit code and log
+                    // lines are written only after the process has finished.
+                    var errorRead = p.StandardError.ReadToEndAsync();
+                    var output = p.StandardOutput.ReadToEnd();
+                    var error = errorRead.Result;
 
-                return p.ExitCode;
+                    p.WaitForExit();
+
+                    NLog.LogManager.GetCurrentClassLogger().Debug("{3}: {0} {1}, Exit Code: {2}", p.StartInfo.FileName, p.StartInfo.Arguments, p.ExitCode, p.Id);
+                    if (!string.IsNullOrEmpty(output))
+                    {
+                        NLog.LogManager.GetCurrentClassLogger().Debug("{0} output: {1}", p.Id, output);
+                    }
+
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        NLog.LogManager.GetCurrentClassLogger().Debug("{0} error: {1}", p.Id, error);
+                    }
+
+                    return p.ExitCode;
+                }
             }
             catch (Exception e)
             {

@@ -142,7 +142,7 @@ namespace Velrania.Server.Core.Util
 
         /// <summary>
         /// There is no per-connection key here; only the dotted and legacy keys are checked, with
-        /// the same first-match rule and the same 0 on an unparsable value.
+        /// the same first-match rule, but an unparsable value falls back to the default.
         /// </summary>
         public static int GetDataViewMaxRecords(IDictionary<string, string> settings)
         {
@@ -160,7 +160,8 @@ namespace Velrania.Server.Core.Util
                     string othermax = null;
                     if (settings.TryGetValue(k, out othermax))
                     {
-                        int.TryParse(othermax, out max);
+                        if (!int.TryParse(othermax, out max))
+                            max = Const.DEFAULT_DATAVIEW_MAX_RECORDS;
                         break;
                     }
                 }

@@ -37,11 +37,11 @@ namespace Velrania.Server.Indexes
         /// </summary>
         public DashboardLookup()
         {
-            // Because the map walks DataSourceItems, a dashboard with an empty list emits nothing
-            // and never appears here. A dashboard with three items emits three identical entries.
+            // Because the map walks DataSourceItems, padded to one element when empty, every
+            // dashboard emits at least one entry. A dashboard with three items emits three identical entries.
             Map = dashboards =>
                  from d in dashboards
-                 from ds in d.DataSourceItems
+                 from ds in d.DataSourceItems.DefaultIfEmpty()
                  select new Result
                  {
                      DashboardId = d.Id,

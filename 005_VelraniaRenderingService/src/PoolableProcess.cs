@@ -93,10 +93,11 @@ namespace Velrania.Rendering.Service
         /// </summary>
         internal bool LifeTimeExhausted { get; set; }
         /// <summary>
-        /// Set by AbortThreadRun so that ThreadRun does nothing further if the viewer answers after
-        /// the timeout was already handled.
+        /// Set under responseLock by whichever of AbortThreadRun and ThreadRun handles the response
+        /// first, so the other does nothing further.
         /// </summary>
         private bool ThreadRunAborted { get; set; }
+        private readonly object responseLock = new object();
 
         private static readonly NLog.Logger logger = NLog.LogManager.GetLogger("Service");
 
@@ -230,6 +231,7 @@ namespace Velrania.Rendering.Service
                 {
                     logger.Error("PoolableProcess[{0}] definition is null.", Index);
                     Request.Idd.Error = new Rendering.Common.Error(String.Format("PoolableProcess[{0}] definition is null.", Index));
+                    AbortTimer();
                     Request.ResponseHandler.HandleResponse(Request);
                     CheckIn();
                     return;
@@ -241,7 +243,8 @@ namespace Velrania.Rendering.Service
                 {
                     // A false result or an exception both lead to the error response below, and
                     // the viewer is never signalled.
-                    okbuffering = Request.WriteRequestToAccessor(DefinitionFile.CreateViewAccessor());
+                    using (var defAccessor = DefinitionFile.CreateViewAccessor())
+                        okbuffering = Request.WriteRequestToAccessor(defAccessor);
                 }
                 catch (Exception ex)
                 {
@@ -253,6 +256,7 @@ namespace Velrania.Rendering.Service
                 if (!okbuffering)
                 {
                     logger.Error(Request.Idd.Error);
+                    AbortTimer();
                     Request.ResponseHandler.HandleResponse(Request);
                     CheckIn();
                     return;
@@ -268,8 +272,12 @@ namespace Velrania.Rendering.Service
 
                 // The timeout already sent an error response, replaced the process and checked in,
                 // so reading the mapped file now would repeat that work.
-                if (ThreadRunAborted) return; // bail if we've been killed already by having the thread go stale (timeout)
-                AbortTimer();
+                lock (responseLock)
+                {
+                    if (ThreadRunAborted) return; // bail if we've been killed already by having the thread go stale (timeout)
+                    ThreadRunAborted = true;
+                    AbortTimer();
+                }
                     // abort our timeout timer bc the process did respond to us anyways so we want to kill the right process
 
                 IsProcessing = false;
@@ -281,13 +289,14 @@ namespace Velrania.Rendering.Service
 
                 logger.Info("PoolableProcess[{0}] reading response.", Index);
                 
-                var resAccessor = ThumbnailFile.CreateViewAccessor();
-
+                using (var resAccessor = ThumbnailFile.CreateViewAccessor())
+                {
                 // Fills the request from the thumbnail mapped file, then clears that region with
                 // ClearResponseFromAccessor before the worker is reused.
                 Request.ReadResponseFromAccessor(resAccessor);
 
                 Request.ClearResponseFromAccessor(resAccessor);
+                }
 
                 logger.Info("PoolableProcess[{0}] Received Images from PID: {1}", Index, Process.Handle.ToString());
                 
@@ -356,8 +365,12 @@ namespace Velrania.Rendering.Service
         /// </summary>
         private void AbortThreadRun()
         {
-            ThreadRunAborted = true;
-            AbortTimer();
+            lock (responseLock)
+            {
+                if (ThreadRunAborted) return;
+                ThreadRunAborted = true;
+                AbortTimer();
+            }
             IsProcessing = false;
             logger.Info("PoolableProcess[{0}] removing timed-out process: {1}", Index, Process.Id);
             if (Request.Idd.Error == null)

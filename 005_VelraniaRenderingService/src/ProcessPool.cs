@@ -199,6 +199,13 @@ namespace Velrania.Rendering.Service
             }
 
             pp.Process = CreateProcess(pp.Index);
+            if (pp.Process == null)
+            {
+                pp.IgnoreExited = false;
+                pp.IsBeingKilled = false;
+                return;
+            }
+            pp.Process.MaxWorkingSet = (IntPtr)Program.MaxWorkingSetForProcess;
             pp.Process.EnableRaisingEvents = true;
             pp.Process.Exited += pp.Process_Exited;
             pp.RequestedGuids = new List<string>();
@@ -208,6 +215,7 @@ namespace Velrania.Rendering.Service
             // Resetting Served, RequestedGuids and the lifetime timer gives the new process fresh
             // limits, and clearing IgnoreExited re-arms crash handling.
             pp.Served = 0;
+            pp.IsFirstRun = true;
             pp.IgnoreExited = false;
             pp.IsBeingKilled = false;
         }
@@ -269,7 +277,7 @@ namespace Velrania.Rendering.Service
         /// </summary>
         private void CheckViewerAlive(PoolableProcess pp)
         {
-            if (!pp.Process.HasExited) return;
+            if (pp.Process != null && !pp.Process.HasExited) return;
             logger.Info("ProcessPool found Process exited at index {0}", pp.Index);
             KillAndReplaceProcessManually(pp);
         }

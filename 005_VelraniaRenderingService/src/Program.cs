@@ -128,17 +128,19 @@ namespace Velrania.Rendering.Service
         /// </summary>
         internal static void KillZombies()
         {
-            var p = new Process();
-            p.StartInfo.FileName = "taskkill.exe";
-            p.StartInfo.Arguments = "-f -im:" + DashboardViewerFilename;
-            p.StartInfo.RedirectStandardInput = true;
-            p.StartInfo.UseShellExecute = false;
-            p.StartInfo.RedirectStandardOutput = true;
-            p.StartInfo.CreateNoWindow = true;
-            p.Start();
-            var message = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            logger.Info("Program Killed {0} zombie processes.", Occurences("SUCCESS:", message).ToString());
+            using (var p = new Process())
+            {
+                p.StartInfo.FileName = "taskkill.exe";
+                p.StartInfo.Arguments = "-f -im:" + DashboardViewerFilename;
+                p.StartInfo.RedirectStandardInput = true;
+                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.RedirectStandardOutput = true;
+                p.StartInfo.CreateNoWindow = true;
+                p.Start();
+                var message = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                logger.Info("Program Killed {0} zombie processes.", Occurences("SUCCESS:", message).ToString());
+            }
         }
 
         /// <summary>

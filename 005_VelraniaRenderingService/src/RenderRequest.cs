@@ -182,7 +182,11 @@ namespace Velrania.Rendering.Service
             byte[] defBytes = encoding.GetBytes(Definition.ToString());
             byte[] dataBytes = encoding.GetBytes(Data.ToString());
             
-            int length = defBytes.Length + dataBytes.Length + UIntLength * 2;
+            byte[] dataSourcesBytes = encoding.GetBytes(DataSources.ToString());
+            byte[] iddBytes = BinarySerializer.Serialize(Idd);
+            byte[] assetsBytes = BinarySerializer.Serialize(Assets ?? new Dictionary<string, IDictionary<string, byte[]>>());
+
+            int length = defBytes.Length + dataBytes.Length + dataSourcesBytes.Length + 1 + iddBytes.Length + assetsBytes.Length + UIntLength * 5;
             if (length > Properties.Settings.Default.RequestMemoryFileSize * 1024)
             {
                 Idd.Error = new Error(string.Format("Request size ({0}) exceeds RequestMemoryFileSize ({1}).", length, Properties.Settings.Default.RequestMemoryFileSize * 1024));
@@ -199,7 +203,6 @@ namespace Velrania.Rendering.Service
             accessor.WriteArray(index, dataBytes, 0, dataBytes.Length);
             index += dataBytes.Length;
 
-            byte[] dataSourcesBytes = encoding.GetBytes(DataSources.ToString());
             accessor.Write(index, (uint)dataSourcesBytes.Length);
             index += UIntLength;
             accessor.WriteArray(index, dataSourcesBytes, 0, dataSourcesBytes.Length);
@@ -208,13 +211,11 @@ namespace Velrania.Rendering.Service
             accessor.Write(index, Convert.ToByte(IsDataPersonalized));
             index += 1;
 
-            byte[] iddBytes = BinarySerializer.Serialize(Idd);
             accessor.Write(index, (uint)iddBytes.Length);
             index += UIntLength;
             accessor.WriteArray(index, iddBytes, 0, iddBytes.Length);
             index += iddBytes.Length;
 
-            byte[] assetsBytes = BinarySerializer.Serialize(Assets ?? new Dictionary<string, IDictionary<string, byte[]>>());
             accessor.Write(index, (uint)assetsBytes.Length);
             index += UIntLength;
             accessor.WriteArray(index, assetsBytes, 0, assetsBytes.Length);

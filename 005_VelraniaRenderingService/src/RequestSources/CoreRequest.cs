@@ -363,7 +363,7 @@ namespace Velrania.Rendering.Service.RequestSources
                                     string dataItemName = o.Attribute("Name").Value;
                                     if (string.IsNullOrEmpty(dataItemName))
                                     {
-                                        dataItemName = dataItem.Name;
+                                        dataItemName = dataItem != null ? dataItem.Name : string.Empty;
                                     }
 
                                     var dataitem = new XElement("dataitem",
@@ -682,11 +682,11 @@ namespace Velrania.Rendering.Service.RequestSources
                     var loadedDashboard = dashboardService.Load(userId, resolvedGuid) as DashboardDto;
                     if (loadedDashboard != null)
                     {
-                        // if def str is not empty use that, otherwise just use the caches
+                        // if def str is not empty use that, otherwise there is nothing to render
                         string definition = loadedDashboard.DefinitionString;
                         if (string.IsNullOrEmpty(definition))
                         {
-                            definition = dashboard.Definition.ToString();
+                            return null;
                         }
 
                         dashboard = new DashboardCacheItem

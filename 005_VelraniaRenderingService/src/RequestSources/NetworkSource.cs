@@ -174,7 +174,14 @@ namespace Velrania.Rendering.Service.RequestSources
         public void Stop()
         {
             isRunning = false;
-            networkThread.Join();
+            if (networkThread != null)
+            {
+                networkThread.Join();
+            }
+            if (Server != null)
+            {
+                Server.Shutdown("NetworkSource stopping");
+            }
         }
     }
 }

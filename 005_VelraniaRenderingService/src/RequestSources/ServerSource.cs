@@ -138,9 +138,9 @@ namespace Velrania.Rendering.Service.RequestSources
                                     Qtr.Enqueue(newRequest);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                logger.Error("ServerSource could not query server.");
+                                logger.Error<Exception>("ServerSource could not query server: {0}", ex);
                             }
                         }
                     }
@@ -173,7 +173,10 @@ namespace Velrania.Rendering.Service.RequestSources
         public void Stop()
         {
             isRunning = false;
-            waitHandle.Set();
+            if (waitHandle != null)
+            {
+                waitHandle.Set();
+            }
             serverThread.Join();
         }
     }

@@ -68,7 +68,7 @@ namespace Velrania.Rendering.Service.ResponseHandlers
 
                 if (!outdir.Exists)
                 {
-                    outdir.Create(new DirectorySecurity(path, AccessControlSections.Access));
+                    outdir.Create();
                 }
                 if (File.Exists(outputFilePath))
                 {

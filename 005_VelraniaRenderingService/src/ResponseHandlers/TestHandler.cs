@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 
 using NLog;
@@ -29,11 +30,17 @@ namespace Velrania.Rendering.Service.ResponseHandlers
 
             if (!outdir.Exists)
             {
-                outdir.Create(new DirectorySecurity(path, AccessControlSections.Access));
+                outdir.Create();
             }
             if (File.Exists(outputFilePath))
             {
                 File.Delete(outputFilePath);
+            }
+
+            if (!Request.Idd.ImageData.Any())
+            {
+                logger.Warn("No image data to save for " + Request.Key);
+                return;
             }
 
             using (FileStream os = File.Create(outputFilePath))

@@ -81,6 +81,7 @@ namespace Velrania.Rendering.Html5.Charting
             {
                 // If the chart cannot be transformed to the parent div, the exception message is
                 // written into an HTML comment in place of the chart markup.
+                SetOpacityOnChildren(pieChart, 1);
                 return "<div><!-- " + id + ":" + ex.Message + " -->";
             }
 

@@ -10,6 +10,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -145,9 +146,9 @@ namespace Velrania.Rendering.Html5.Charting
                    sb.Append(",");
                    sb.Append(((int)Math.Round(rect.Height)).ToString());
                    sb.Append(",");
-                   sb.Append(treeMapNode.Value.ToString());
+                   sb.Append(Convert.ToString(treeMapNode.Value, CultureInfo.InvariantCulture));
                    sb.Append(",'");
-                   sb.Append(EscapeJsString(treeMapNode.Group.Replace(Environment.NewLine, "<br/>").Replace("\n", "<br/>").Replace("'", "&#27;")));
+                   sb.Append(EscapeJsString(treeMapNode.Group.Replace(Environment.NewLine, "<br/>").Replace("\n", "<br/>").Replace("'", "&#39;")));
                    sb.Append("',[");
                    var v = treeMapNode.GetPopupStrings();
                    int counter = 0;
@@ -159,7 +160,7 @@ namespace Velrania.Rendering.Html5.Charting
                            // positions in the array.
                            if (f != null)
                            { 
-                           sb.Append("'"+EscapeJsString(f.Replace(Environment.NewLine, "<br/>").Replace("\n","<br/>").Replace("'", "&#27;"))+"'");
+                           sb.Append("'"+EscapeJsString(f.Replace(Environment.NewLine, "<br/>").Replace("\n","<br/>").Replace("'", "&#39;"))+"'");
                            }
                            else
                            {
@@ -184,7 +185,7 @@ namespace Velrania.Rendering.Html5.Charting
                 sb.Append("];\n");
                 // Scale(1, false) gives the current scale factor, which the client receives
                 // alongside the already scaled node rectangles.
-                sb.Append("window." + id + ".ScaleFactor = " + Scale(1, false) + ";\n");
+                sb.Append("window." + id + ".ScaleFactor = " + Scale(1, false).ToString(CultureInfo.InvariantCulture) + ";\n");
 
                 // In a partial load, swapDiv is called with the plain id and the repl_ id before
                 // Render runs.

@@ -292,7 +292,7 @@ namespace Velrania.Rendering.Html5.Common
             sb.Append("window." + id + ".Id = '" + id + "';\n");
             // Scale(1, false) gives the renderer's scale factor for a single unit, for the client
             // script's use.
-            sb.Append("window." + id + ".ScaleFactor = " + Scale(1, false) + ";\n");
+            sb.Append("window." + id + ".ScaleFactor = " + Scale(1, false).ToString(System.Globalization.CultureInfo.InvariantCulture) + ";\n");
 
             // srollbars
             sb.Append("window." + id + "_VScrollBar = new ComponentArt_TreeList_VScrollBar('" + id + "'," + wh.Height + "," + bg.Height + ",0,false);\n");

@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -255,7 +256,7 @@ namespace Velrania.Rendering.Html5.Charting
                                     // Each entry is [x, y, label, formatted value, colour]; the
                                     // "0.##" pattern keeps at most two decimals, so 140.456 is
                                     // written as 140.46.
-                                    data.AppendFormat("[{0:0.##},{1:0.##},{2},{3},'{4}'],", p.X, p.Y, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(point.Y)), XamlToHtmlHelper.GetColorString(point.ActualColor, 1d));
+                                    data.AppendFormat(CultureInfo.InvariantCulture, "[{0:0.##},{1:0.##},{2},{3},'{4}'],", p.X, p.Y, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(point.Y)), XamlToHtmlHelper.GetColorString(point.ActualColor, 1d));
                                 }
                             }
                         }
@@ -300,7 +301,7 @@ namespace Velrania.Rendering.Html5.Charting
                                 }
                                 if (p.X >= Scale(rect.X) && p.X <= Scale(rect.X + rect.Width))
                                 {
-                                    data.AppendFormat("[{0:0.##},{1:0.##},{2},{3},'{4}'],", p.X, p.Y, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(point.Y)), XamlToHtmlHelper.GetColorString(point.ActualColor, 1d));
+                                    data.AppendFormat(CultureInfo.InvariantCulture, "[{0:0.##},{1:0.##},{2},{3},'{4}'],", p.X, p.Y, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(point.Y)), XamlToHtmlHelper.GetColorString(point.ActualColor, 1d));
                                 }
                             }
                         }
@@ -351,7 +352,7 @@ namespace Velrania.Rendering.Html5.Charting
                         }
 
                         // With no rendered points shadowDepth stays null and is written as 0.
-                        data.Append("ShadowDepth:" + (shadowDepth ?? 0) + ",");
+                        data.Append("ShadowDepth:" + (shadowDepth ?? 0).ToString(CultureInfo.InvariantCulture) + ",");
                         data.Append("ShadowColor:'" + XamlToHtmlHelper.GetColorString(shadowColor, shadowOpacity) + "',");
 
                         if (ts != null)
@@ -467,7 +468,7 @@ namespace Velrania.Rendering.Html5.Charting
                                 // Each bar entry is [x, y, width, height, fill, stroke, label,
                                 // formatted value, colour], with geometry rounded to at most two
                                 // decimals.
-                                data.AppendFormat("[{0:0.##},{1:0.##},{2:0.##},{3:0.##},{4},{5},{6},{7},'{8}'],", point.X, point.Y, barWidth, barHeight, fill, stroke, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(dataPoint.Y)), XamlToHtmlHelper.GetColorString(dataPoint.ActualColor, 1d));
+                                data.AppendFormat(CultureInfo.InvariantCulture, "[{0:0.##},{1:0.##},{2:0.##},{3:0.##},{4},{5},{6},{7},'{8}'],", point.X, point.Y, barWidth, barHeight, fill, stroke, JsonHelper.Serialize(label), JsonHelper.Serialize(GetFormattedString(dataPoint.Y)), XamlToHtmlHelper.GetColorString(dataPoint.ActualColor, 1d));
 
                                 if (!renderPoints){
                                     // Hidden now so that the bitmap taken below leaves out the
@@ -528,9 +529,9 @@ namespace Velrania.Rendering.Html5.Charting
                 StringBuilder sb = new StringBuilder();
                 sb.Append("<div id=\"").Append(cid).
                     Append("\" style=\"background-image:url("+cache.GetRequestPath(key)+");position:absolute;top:").
-                    Append(location.Y).
+                    Append(location.Y.ToString(CultureInfo.InvariantCulture)).
                     Append("px;left:").
-                    Append(location.X).
+                    Append(location.X.ToString(CultureInfo.InvariantCulture)).
                     Append("px;width:").
                     Append(width).
                     Append("px;height:").
@@ -563,7 +564,7 @@ namespace Velrania.Rendering.Html5.Charting
                 sb.Append("window." + oid + ".OverlayDivId = '" + oid + "_overlays';\n");
                 // Written in scaled pixels, the same units as the point coordinates in the Series
                 // data.
-                sb.Append("window." + oid + ".MainRect = [" + rect.X + "," + rect.Y + "," + rect.Width + "," + rect.Height + "];\n");
+                sb.Append("window." + oid + ".MainRect = [" + rect.X.ToString(CultureInfo.InvariantCulture) + "," + rect.Y.ToString(CultureInfo.InvariantCulture) + "," + rect.Width.ToString(CultureInfo.InvariantCulture) + "," + rect.Height.ToString(CultureInfo.InvariantCulture) + "];\n");
                 sb.Append("window." + oid + ".PopupType = '" + popupType + "';\n");
                 sb.Append("window." + oid + ".Orientation = '" + chart.Orientation.ToString().ToLower() + "';\n");
 

@@ -9,6 +9,7 @@
  * stroke in a tree.
  */
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -262,7 +263,7 @@ namespace ComponentArt.Html5.DataVisualization
         {
             // Alpha is the color's own alpha scaled by opacity and printed with at most two
             // decimals: A=255 with opacity 0.5 gives 0.5, and A=128 with opacity 1 gives 0.5.
-            return string.Format("rgba({0},{1},{2},{3:0.##})", c.R, c.G, c.B, (c.A * opacity / 255.0));
+            return string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3:0.##})", c.R, c.G, c.B, (c.A * opacity / 255.0));
         }
 
         public static string GetColorString(Brush brush)
@@ -568,7 +569,7 @@ namespace ComponentArt.Html5.DataVisualization
                 foreach (GradientStop stop in (b as LinearGradientBrush).GradientStops)
                 {
                     double offset = GetEffectiveLinearGradientOffset(gradient, w, h, stop.Offset);
-                    sb.Append("['" + GetColorString(stop.Color, gradient.Opacity) + "'," + stop.Offset + "],");
+                    sb.Append("['" + GetColorString(stop.Color, gradient.Opacity) + "'," + stop.Offset.ToString(CultureInfo.InvariantCulture) + "],");
                 }
 
                 sb.Append("]");

@@ -2,7 +2,7 @@
  * Renders the dashboard layout to a cached PNG with its children hidden and places it in a
  * positioned div. When the layout enables the magnifier, it adds touch handlers that flag when a
  * finger is on it. The public RenderParts picks the div id and records it for GetOutputId. In
- * partial loads it adds the replacement script, using the element's Name as the div being
+ * partial loads it adds the replacement script, using the full-load id as the div being
  * replaced.
  */
 using System.Text;
@@ -42,7 +42,7 @@ namespace Velrania.Rendering.Html5.Common
 
             string replace = "";
             if (context.IsPartialLoad)
-                replace = ConstructReplaceDivScript(context.Element.Name, id);
+                replace = ConstructReplaceDivScript("DashboardLayout", id);
             
             return styles + replace + IsMagnifiableScr((ComponentArt.Win.DataVisualization.Common.DashboardLayout)context.Element, id);
         }

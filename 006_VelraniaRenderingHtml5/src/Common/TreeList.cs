@@ -57,9 +57,9 @@ namespace Velrania.Rendering.Html5.Common
             string replaceDiv = "";
             if (context.IsPartialLoad)
             {
-                // Only on partial loads is the replacement script appended, built from the element
-                // name and the prefixed id.
-                replaceDiv = this.ConstructReplaceDivScript(context.Element.Name, outputId);
+                // Only on partial loads is the replacement script appended, built from the plain
+                // id and the prefixed id.
+                replaceDiv = this.ConstructReplaceDivScript(id, outputId);
             }
 
 

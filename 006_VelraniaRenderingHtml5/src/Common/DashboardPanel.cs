@@ -34,19 +34,24 @@ namespace Velrania.Rendering.Html5.Common
 		/// </summary>
 		private static IContainer container;
 
+		private static readonly object containerLock = new object();
+
 		private static IContainer Container
 		{
 			get
 			{
-				if (container == null)
+				lock (containerLock)
 				{
-					var builder = new ContainerBuilder();
-					builder.RegisterAssemblyModules<ModuleRegistration>(typeof(ModuleRegistration).Assembly);
+					if (container == null)
+					{
+						var builder = new ContainerBuilder();
+						builder.RegisterAssemblyModules<ModuleRegistration>(typeof(ModuleRegistration).Assembly);
 
-					container = builder.Build();
+						container = builder.Build();
+					}
+
+					return container;
 				}
-
-				return container;
 			}
 		}
 
@@ -174,12 +179,14 @@ namespace Velrania.Rendering.Html5.Common
         /// <summary>
         /// Compares the sum of the foreground's red, green and blue channels with the threshold's
         /// sum of 357. A darker foreground returns true, for example black with a sum of 0, while
-        /// white with 765 returns false. The foreground must be a solid colour brush.
+        /// white with 765 returns false. A foreground that is not a solid colour brush returns false.
         /// </summary>
         public bool IsLightStyle(ComponentArt.Win.DataVisualization.Common.DashboardPanel dp)
         {
             Color thresholdColor = Color.FromArgb(255, 119, 119, 119); 
-            Color fgColor = (dp.Foreground as SolidColorBrush).Color;
+            var brush = dp.Foreground as SolidColorBrush;
+            if (brush == null) return false;
+            Color fgColor = brush.Color;
 
             int thresholdDelta = thresholdColor.R + thresholdColor.G + thresholdColor.B;
             int fgDelta = fgColor.R + fgColor.G + fgColor.B;

@@ -1,7 +1,7 @@
 /*
  * Renders a drop-down list as an outer div plus a native select of its items, adding a bitmap of
  * the control to idd's image data, taken while its children are hidden. On a partial load the ids
- * get a "repl_" prefix, and a replace-div script keyed by the element name follows the rendered
+ * get a "repl_" prefix, and a replace-div script keyed by the full-load id follows the rendered
  * parts.
  */
 using ComponentArt.Win.DataVisualization;
@@ -12,6 +12,7 @@ using Velrania.Rendering.Common;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Net;
+using System.Globalization;
 
 namespace Velrania.Rendering.Html5.Common
 {
@@ -25,17 +26,17 @@ namespace Velrania.Rendering.Html5.Common
 
         public override string RenderParts(RenderContext context)
         {
-            // The id depends only on the type, not on the element: "DropDownList", or
-            // "repl_DropDownList" on a partial load.
-            var id = context.IsPartialLoad ? "repl_DropDownList" : "DropDownList"; // Id
+            // The id is the div id of this list, such as "DropDownList0", or "repl_DropDownList0"
+            // on a partial load.
+            var id = (context.IsPartialLoad ? "repl_" : "") + context.DivId; // Id
 
             outputId = id;
 
             var ret = RenderParts(context, id);
             var partial = "";
-            if (context.IsPartialLoad) partial = ConstructReplaceDivScript(context.Element.Name, id);
+            if (context.IsPartialLoad) partial = ConstructReplaceDivScript(context.DivId, id);
 
-            return ret + partial + BuildSelect(context, id);
+            return ret + partial;
         }
 
         private string RenderParts(RenderContext context, string id)
@@ -85,7 +86,12 @@ namespace Velrania.Rendering.Html5.Common
             var s = new StringBuilder();
             s.Append("<div id=\"");
             s.Append(id);
-            s.Append("\" style=\"overflow:hidden;");
+            s.Append("\" style=\"overflow:hidden;position:absolute;");
+            s.Append("left:" + xy.X.ToString(CultureInfo.InvariantCulture) + "px;");
+            s.Append("top:" + xy.Y.ToString(CultureInfo.InvariantCulture) + "px;");
+            s.Append("width:" + wh.Width.ToString(CultureInfo.InvariantCulture) + "px;");
+            s.Append("height:" + wh.Height.ToString(CultureInfo.InvariantCulture) + "px;");
+            s.Append("background-image:url('" + imageUrl + "');");
             s.Append("\" ");
             s.Append("class=\"ca-untouchable\">");
             return s.ToString();

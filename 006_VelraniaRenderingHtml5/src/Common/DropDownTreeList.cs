@@ -34,14 +34,14 @@ namespace Velrania.Rendering.Html5.Common
 
         public override string RenderParts(RenderContext context)
         {
-            var id = context.IsPartialLoad ? "repl_DropDownTreeList" : "DropDownTreeList"; // Id
+            var id = (context.IsPartialLoad ? "repl_DropDownTreeList_" : "DropDownTreeList_") + context.GalleryElement.Id; // Id
 
             // GetOutputId returns null until RenderParts has run.
             outputId = id;
 
             var ret = RenderParts(context, id);
             var partial = "";
-            if (context.IsPartialLoad) partial = ConstructReplaceDivScript(context.Element.Name, id);
+            if (context.IsPartialLoad) partial = ConstructReplaceDivScript("DropDownTreeList_" + context.GalleryElement.Id, id);
 
             return ret + partial;
         }

@@ -44,19 +44,23 @@ namespace Velrania.Rendering.Html5.DataGrids
         /// from ModuleRegistration's assembly.
         /// </summary>
         private static Autofac.IContainer container;
+        private static readonly object containerLock = new object();
         private static Autofac.IContainer Container
         {
             get
             {
-                if (container == null)
+                lock (containerLock)
                 {
-                    var builder = new Autofac.ContainerBuilder();
-                    builder.RegisterAssemblyModules<ModuleRegistration>(
-                        typeof(ModuleRegistration).Assembly
-                        );
-                    container = builder.Build();
+                    if (container == null)
+                    {
+                        var builder = new Autofac.ContainerBuilder();
+                        builder.RegisterAssemblyModules<ModuleRegistration>(
+                            typeof(ModuleRegistration).Assembly
+                            );
+                        container = builder.Build();
+                    }
+                    return container;
                 }
-                return container;
             }
         }
         #endregion
@@ -144,8 +148,8 @@ namespace Velrania.Rendering.Html5.DataGrids
                 if (IsLightStyle(rContext.GalleryElement as GridViewBaseGalleryElement, o)) sb.Append(" class=\"accent\"");
                 sb.Append(" style=\"");
                 sb.Append("position:absolute;");
-                sb.Append("left:" + offset.X + "px;");
-                sb.Append("top:" + offset.Y + "px;");
+                sb.Append("left:" + offset.X.ToString(CultureInfo.InvariantCulture) + "px;");
+                sb.Append("top:" + offset.Y.ToString(CultureInfo.InvariantCulture) + "px;");
                 sb.Append("width:" + width + "px;");
                 sb.Append("height:" + height + "px;");
                 // The font size follows the scaled 10px but is capped at 12px.
@@ -166,13 +170,15 @@ namespace Velrania.Rendering.Html5.DataGrids
         /// <summary>
         /// The grid counts as light when the sum of its foreground's channels is below that of the
         /// gray reference: 0x77 gives 3 × 119 = 357, so a black foreground (sum 0) adds the
-        /// "accent" class and a white one (765) does not. Foreground must be a SolidColorBrush, or
-        /// reading Color fails.
+        /// "accent" class and a white one (765) does not. A foreground that is not a SolidColorBrush
+        /// counts as not light.
         /// </summary>
         public bool IsLightStyle(GridViewBaseGalleryElement gve, ComponentArt.Win.DataVisualization.DataGrids.GridView gv)
         {
             var darkFromBorder = Color.FromArgb(0xff, 0x77, 0x77, 0x77);
-            var foregroundColor = ((gv.Foreground as SolidColorBrush).Color);
+            var brush = gv.Foreground as SolidColorBrush;
+            if (brush == null) return false;
+            var foregroundColor = brush.Color;
 
             return (darkFromBorder.R + darkFromBorder.G + darkFromBorder.B) > (foregroundColor.R + foregroundColor.G + foregroundColor.B);
         }
@@ -196,7 +202,7 @@ namespace Velrania.Rendering.Html5.DataGrids
             if (gv.EffectivePalette != null)
             {
                 var wColor = gv.EffectivePalette.GetColors("Charting", "DataPoints", 1)[0];
-                accentColor = "rgba(" + wColor.R + "," + wColor.G + "," + wColor.B + "," + (wColor.A / 255.0) + ")";
+                accentColor = "rgba(" + wColor.R + "," + wColor.G + "," + wColor.B + "," + (wColor.A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
             }
             // The three gauge colors default to these literals. A palette overrides them with its
             // three "Gauges" colors in reverse order, so cs[2] lands first.
@@ -205,9 +211,9 @@ namespace Velrania.Rendering.Html5.DataGrids
             if (gv.EffectivePalette != null)
             {
                 cs = gv.EffectivePalette.GetColors("Gauges", "", 3);
-                ac[0] = "rgba(" + cs[2].R + "," + cs[2].G + "," + cs[2].B + "," + (cs[2].A / 255.0) + ")";
-                ac[1] = "rgba(" + cs[1].R + "," + cs[1].G + "," + cs[1].B + "," + (cs[1].A / 255.0) + ")";
-                ac[2] = "rgba(" + cs[0].R + "," + cs[0].G + "," + cs[0].B + "," + (cs[0].A / 255.0) + ")";
+                ac[0] = "rgba(" + cs[2].R + "," + cs[2].G + "," + cs[2].B + "," + (cs[2].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                ac[1] = "rgba(" + cs[1].R + "," + cs[1].G + "," + cs[1].B + "," + (cs[1].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                ac[2] = "rgba(" + cs[0].R + "," + cs[0].G + "," + cs[0].B + "," + (cs[0].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
             }
 
             f.Append("\"styles\": {");

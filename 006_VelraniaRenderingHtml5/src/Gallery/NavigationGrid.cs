@@ -78,18 +78,18 @@ namespace Velrania.Rendering.Html5.Gallery
             }
 
             sb.Append(" style=\"position:absolute;top:");
-            sb.Append(bounds.Y);
+            sb.Append(bounds.Y.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;left:");
-            sb.Append(bounds.X);
+            sb.Append(bounds.X.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;width:");
-            sb.Append(bounds.Width);
+            sb.Append(bounds.Width.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;height:");
-            sb.Append(bounds.Height);
+            sb.Append(bounds.Height.ToString(CultureInfo.InvariantCulture));
             sb.Append("px; ");
             sb.Append("background-size:");
-            sb.Append(bounds.Width);
+            sb.Append(bounds.Width.ToString(CultureInfo.InvariantCulture));
             sb.Append("px ");
-            sb.Append(bounds.Height);
+            sb.Append(bounds.Height.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;");
             // The font size is the scaled 10, rounded and capped at 12. For example, if Scale(10)
             // returned 8.4 the result is 8px, and if it returned 15 the result is 12px.
@@ -114,7 +114,13 @@ namespace Velrania.Rendering.Html5.Gallery
             }
 
             System.Windows.Media.Color accent = System.Windows.Media.Color.FromArgb(255, 119, 119, 119);
-            System.Windows.Media.Color color = (panel.Foreground as System.Windows.Media.SolidColorBrush).Color;
+            var brush = panel.Foreground as System.Windows.Media.SolidColorBrush;
+            if (brush == null)
+            {
+                return false;
+            }
+
+            System.Windows.Media.Color color = brush.Color;
             return (accent.R + accent.G + accent.B) > (color.R + color.G + color.B);
         }
 
@@ -127,7 +133,7 @@ namespace Velrania.Rendering.Html5.Gallery
             {
                 System.Windows.Media.Color c = palette.GetColors("Charting", "DataPoints", 1)[0];
 
-                accent_color = "rgba(" + c.R + "," + c.G + "," + c.B + "," + (c.A / 255.0) + ")";
+                accent_color = "rgba(" + c.R + "," + c.G + "," + c.B + "," + (c.A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
             }
 
             string[] gauge_colors = new string[] { "#ae0505", "#ac8901", "#007c00" };
@@ -138,9 +144,9 @@ namespace Velrania.Rendering.Html5.Gallery
                 // The palette's three gauge colours are written in reverse order: palette colour 2
                 // goes to slot 0 and colour 0 goes to slot 2. Alpha is turned into a 0..1
                 // fraction, so 255 becomes 1.
-                gauge_colors[0] = "rgba(" + colors[2].R + "," + colors[2].G + "," + colors[2].B + "," + (colors[2].A / 255.0) + ")";
-                gauge_colors[1] = "rgba(" + colors[1].R + "," + colors[1].G + "," + colors[1].B + "," + (colors[1].A / 255.0) + ")";
-                gauge_colors[2] = "rgba(" + colors[0].R + "," + colors[0].G + "," + colors[0].B + "," + (colors[0].A / 255.0) + ")";
+                gauge_colors[0] = "rgba(" + colors[2].R + "," + colors[2].G + "," + colors[2].B + "," + (colors[2].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                gauge_colors[1] = "rgba(" + colors[1].R + "," + colors[1].G + "," + colors[1].B + "," + (colors[1].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                gauge_colors[2] = "rgba(" + colors[0].R + "," + colors[0].G + "," + colors[0].B + "," + (colors[0].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
             }
 
             sb.Append("<script type=\"text/javascript\">");

@@ -6,6 +6,7 @@
  * control inside the container.
  */
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -75,18 +76,18 @@ namespace Velrania.Rendering.Html5.Gallery
             }
 
             sb.Append(" style=\"position:absolute;top:");
-            sb.Append(bounds.Y);
+            sb.Append(bounds.Y.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;left:");
-            sb.Append(bounds.X);
+            sb.Append(bounds.X.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;width:");
-            sb.Append(bounds.Width);
+            sb.Append(bounds.Width.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;height:");
-            sb.Append(bounds.Height);
+            sb.Append(bounds.Height.ToString(CultureInfo.InvariantCulture));
             sb.Append("px; ");
             sb.Append("background-size:");
-            sb.Append(bounds.Width);
+            sb.Append(bounds.Width.ToString(CultureInfo.InvariantCulture));
             sb.Append("px ");
-            sb.Append(bounds.Height);
+            sb.Append(bounds.Height.ToString(CultureInfo.InvariantCulture));
             sb.Append("px;");
             sb.Append("font-size:" + Math.Min(12, Math.Round(this.Scale(10))) + "px;");
             sb.Append("\"></div>");
@@ -105,9 +106,15 @@ namespace Velrania.Rendering.Html5.Gallery
 
             // The accent class depends on channel sums. The gray threshold adds up to 357, so a
             // white foreground (765) gets no class and a black one (0) gets it. A null panel
-            // counts as not light.
+            // counts as not light, and so does a foreground that is not a SolidColorBrush.
             System.Windows.Media.Color accent = System.Windows.Media.Color.FromArgb(255, 119, 119, 119);
-            System.Windows.Media.Color color = (panel.Foreground as System.Windows.Media.SolidColorBrush).Color;
+            var brush = panel.Foreground as System.Windows.Media.SolidColorBrush;
+            if (brush == null)
+            {
+                return false;
+            }
+
+            System.Windows.Media.Color color = brush.Color;
             return (accent.R + accent.G + accent.B) > (color.R + color.G + color.B);
         }
 

@@ -86,11 +86,11 @@ namespace Velrania.Rendering.Html5.Gauges
                     { "positionY", bgLoc.Y },
                     { "width", bgWidth },
                     { "height", bgHeight },
-                    { "minimum", scale.Minimum },
-                    { "maximum", scale.Maximum },
-                    { "startAngle", scale.StartAngle },
-                    { "rotationAngle", scale.RotationAngle },
-                    { "clockwise", scale.SweepDirection == System.Windows.Media.SweepDirection.Clockwise },
+                    { "minimum", scale?.Minimum },
+                    { "maximum", scale?.Maximum },
+                    { "startAngle", scale?.StartAngle },
+                    { "rotationAngle", scale?.RotationAngle },
+                    { "clockwise", scale != null && scale.SweepDirection == System.Windows.Media.SweepDirection.Clockwise },
                 };
 
                 var jsonPointers = new JArray();

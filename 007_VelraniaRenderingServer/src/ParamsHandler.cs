@@ -242,7 +242,7 @@ namespace Velrania.Rendering.Server
                 string[] pair_elements = pair.Split('=');
                 if (!string.IsNullOrEmpty(pair_elements[0]))
                 {
-                    paramsFromWebconfig.Add(pair_elements[0], pair_elements[1]);
+                    paramsFromWebconfig.Add(pair_elements[0], pair_elements.Length > 1 ? pair_elements[1] : string.Empty);
                 }
             }
 

@@ -160,7 +160,7 @@ namespace Velrania.Rendering.Server
 
             if (!String.IsNullOrEmpty(parameters.xamlFile))
             {
-                xaml = parameters.xamlFile;
+                xaml = HttpUtility.JavaScriptStringEncode(parameters.xamlFile);
             }
 
             if (parameters.admin == true)
@@ -176,11 +176,11 @@ namespace Velrania.Rendering.Server
             output = injectXaml.Replace(output, xaml);
 
             // inject the output mode
-            output = injectOutput.Replace(output, parameters.output);
-            output = injectRootPanel.Replace(output, parameters.rootPanel);
-            output = injectToken.Replace(output, parameters.token);
+            output = injectOutput.Replace(output, HttpUtility.JavaScriptStringEncode(parameters.output));
+            output = injectRootPanel.Replace(output, HttpUtility.JavaScriptStringEncode(parameters.rootPanel));
+            output = injectToken.Replace(output, HttpUtility.JavaScriptStringEncode(parameters.token));
             
-            output = injectBackground.Replace(output, String.IsNullOrEmpty(parameters.bg) ? "#333" : "#" + parameters.bg);
+            output = injectBackground.Replace(output, String.IsNullOrEmpty(parameters.bg) ? "#333" : "#" + HttpUtility.HtmlEncode(parameters.bg));
 
             string jsVersion = "1.0";
             jsVersion = Utils.TimeStampForJsDll("base");
@@ -216,7 +216,7 @@ namespace Velrania.Rendering.Server
             string stuffDatacontext = "";
             if (!String.IsNullOrEmpty(parameters.datacontextJSON))
             {
-                stuffDatacontext = "var datac=eval('(" + parameters.datacontextJSON + ")');";
+                stuffDatacontext = "var datac=JSON.parse(" + HttpUtility.JavaScriptStringEncode(parameters.datacontextJSON, true) + ");";
             }
             output = injectDatacontext.Replace(output, stuffDatacontext);
 

@@ -7,8 +7,6 @@ namespace Velrania.Rendering.Server
 {
     public class Thumbnail : IHttpAsyncHandler
     {
-
-        DashboardOutput output;
         
         public void ProcessRequest(HttpContext context)
         {
@@ -20,7 +18,7 @@ namespace Velrania.Rendering.Server
             AsyncRequestState rs = (AsyncRequestState)state;
             HttpContext context = rs.Context;
            
-            output = new ThumbnailOutput();
+            DashboardOutput output = new ThumbnailOutput();
             
             Parameters parameters = Utils.QueryStringToParameters(context.Request);
 

@@ -202,7 +202,7 @@ namespace Velrania.Rendering.Server
 
             // request.Params merges query string, form, cookie and server variables. Any key
             // containing a dot is taken as a filter.
-            var filterKeys = request.Params.AllKeys.Where(k => k.Contains("."));
+            var filterKeys = request.Params.AllKeys.Where(k => k != null && k.Contains("."));
             foreach (var key in filterKeys)
             {
                 // Keys and values are URL-decoded. Two keys that decode to the same text make
@@ -441,7 +441,7 @@ namespace Velrania.Rendering.Server
             {
                 allowedParams = allowedParams.Concat(allowedSettings.Split(',')).ToArray();
             }
-            allowedParams = allowedParams.Concat(request.Params.AllKeys.Where(key => key.Contains("."))).ToArray();
+            allowedParams = allowedParams.Concat(request.Params.AllKeys.Where(key => key != null && key.Contains("."))).ToArray();
 
             if (allowedParams.Length == 0)
                 return null;
@@ -473,7 +473,7 @@ namespace Velrania.Rendering.Server
         public string ReadFileNoLock(string filename)
         {
             StringBuilder sb = new StringBuilder();
-            using (System.IO.FileStream filestream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+            using (System.IO.FileStream filestream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
             using (System.IO.StreamReader sr = new System.IO.StreamReader(filestream))
             {
                 while (sr.Peek() >= 0)

@@ -86,6 +86,8 @@ namespace Velrania.Rendering.Server
             // An unknown or missing set produces an empty body, because GetFileNamesForSet returns
             // no names for it.
             var set = request["set"] ?? string.Empty;
+            if (GetFileNamesForSet(set).Length == 0)
+                set = string.Empty;
             var sendGZippedAssets = CanGZip(context.Request);
 
             var cacheKey = GetCacheKey(set, sendGZippedAssets);
@@ -228,6 +230,7 @@ namespace Velrania.Rendering.Server
                 response.AppendHeader("Content-Encoding", "gzip");
 
             context.Response.Cache.SetCacheability(HttpCacheability.Public);
+            context.Response.Cache.VaryByHeaders["Accept-Encoding"] = true;
             context.Response.Cache.SetExpires(DateTime.Now.Add(CACHE_DURATION));
             context.Response.Cache.SetMaxAge(CACHE_DURATION);
             context.Response.Cache.AppendCacheExtension("must-revalidate, proxy-revalidate");
@@ -237,13 +240,13 @@ namespace Velrania.Rendering.Server
         }
 
         /// <summary>
-        /// True when Accept-Encoding contains the substring gzip or deflate.
+        /// True when Accept-Encoding contains the substring gzip.
         /// </summary>
         private static bool CanGZip(HttpRequest request)
         {
             var acceptEncoding = request.Headers["Accept-Encoding"];
             return !string.IsNullOrEmpty(acceptEncoding) &&
-                   (acceptEncoding.Contains("gzip") || acceptEncoding.Contains("deflate"));
+                   acceptEncoding.Contains("gzip");
         }
 
         /// <summary>

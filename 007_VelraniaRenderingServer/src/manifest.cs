@@ -15,11 +15,6 @@ namespace Velrania.Rendering.Server
 {
     public class Manifest : IHttpAsyncHandler
     {
-        /// <summary>
-        /// Replaced with a new ManifestOutput on every request.
-        /// </summary>
-        private DashboardOutput output;
-
         #region IHttpHandler Members
         public void ProcessRequest(HttpContext context)
         {
@@ -30,7 +25,7 @@ namespace Velrania.Rendering.Server
 			AsyncRequestState ats = (AsyncRequestState)state;
 			HttpContext context = ats.Context;
 
-			output = new ManifestOutput ();
+			DashboardOutput output = new ManifestOutput ();
 
 			Parameters p = Utils.QueryStringToParameters(context.Request);
 

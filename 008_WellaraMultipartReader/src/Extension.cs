@@ -78,7 +78,7 @@ namespace Wellara.MultipartReader
             string[] pLvl0 = head.Split(new [] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), pLvl1, pLvl2, pLvl3;
             foreach (var row in pLvl0)
             {
-                pLvl1 = row.Split(':');
+                pLvl1 = row.Split(new[] { ':' }, 2);
                 if (pLvl1.Length == 2)
                 {
                     pLvl2 = pLvl1[1].Split(';');
@@ -135,13 +135,17 @@ namespace Wellara.MultipartReader
             byte[] body = ToByteArray(request.InputStream);
 
             int headerStart = IndexOf(body, "\r\n", 0);
+            if (headerStart == -1)
+            {
+                yield break;
+            }
             string sep = "\r\n" + Encoding.ASCII.GetString(body, 0, headerStart);
 
             int contentStart;
             for (int end = IndexOf(body, sep, headerStart); end != -1; end = IndexOf(body, sep, headerStart))
             {
                 contentStart = IndexOf(body, "\r\n\r\n", headerStart) + 4;
-                string head = Encoding.ASCII.GetString(body, headerStart, contentStart - headerStart);
+                string head = Encoding.UTF8.GetString(body, headerStart, contentStart - headerStart);
                 IDictionary<string, string> headers = ParseHeaders(head);
                 byte[] content = new byte[end - contentStart];
                 Buffer.BlockCopy(body, contentStart, content, 0, content.Length);

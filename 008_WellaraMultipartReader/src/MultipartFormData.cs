@@ -27,7 +27,7 @@ namespace Wellara.MultipartReader {
         public FormDataPart this[string name] {
             get {
                 foreach (var row in parts) {
-                    if (row.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase)) {
+                    if (string.Equals(row.Name, name, StringComparison.InvariantCultureIgnoreCase)) {
                         return row;
                     }
                 }

@@ -43,7 +43,7 @@ namespace Velrania.Data.CSV
                     }
 
                     else if (column.PropertyInfo.PropertyType == typeof(string))
-                        writer.WriteField(value.ToString());
+                        writer.WriteField(value == null ? string.Empty : value.ToString());
 
                     else
                         writer.WriteField(value);

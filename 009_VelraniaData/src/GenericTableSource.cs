@@ -123,9 +123,8 @@ namespace Velrania.Data
                 el.SetAttribute("Kind", parameter.Kind.ToString());
                 if (parameter.DefaultValue != null)
                 {
-                    // Defaults are written through ToString. DeserializeBase parses only Numeric,
-                    // String and Boolean defaults, so a DateTime default saved here is read back
-                    // as null.
+                    // Defaults are written through ToString. DeserializeBase parses Numeric,
+                    // String, Boolean and DateTime defaults by kind.
                     el.SetAttribute("DefaultValue", parameter.DefaultValue.ToString());
                 }
                 newChild.AppendChild(el);
@@ -150,7 +149,7 @@ namespace Velrania.Data
                 if (!string.IsNullOrEmpty(parameterId) && !string.IsNullOrEmpty(parameterKind) && Enum.TryParse(parameterKind, out parsedKind))
                 {
                     object typedDefaultValue = null;
-                    if (!string.IsNullOrEmpty(parameterDefaultValue))
+                    if (parameterNode.HasAttribute("DefaultValue"))
                     {
                         switch (parsedKind)
                         {
@@ -171,6 +170,13 @@ namespace Velrania.Data
                                 if (bool.TryParse(parameterDefaultValue, out boolean))
                                 {
                                     typedDefaultValue = boolean;
+                                }
+                                break;
+                            case GenericTableParameterKind.DateTime:
+                                DateTime dateTime;
+                                if (DateTime.TryParse(parameterDefaultValue, out dateTime))
+                                {
+                                    typedDefaultValue = dateTime;
                                 }
                                 break;
                         }

@@ -1,7 +1,7 @@
 /*
  * Answers a ping with the installed version, read from the loaded instance's "version" setting and
  * returned as plain text; if loading the instance throws, the 503 status number is returned
- * instead.
+ * instead, with a 503 response status.
  */
 using System.Net;
 using Velrania.Server.Core;
@@ -29,7 +29,7 @@ namespace Velrania.Server.WebApi.v1.Services
 			}
 			catch
 			{
-				return (int)HttpStatusCode.ServiceUnavailable;
+				return new HttpResult((int)HttpStatusCode.ServiceUnavailable) { StatusCode = HttpStatusCode.ServiceUnavailable };
 			}
 			string version = instance.Settings["version"];
 			return new HttpResult(version, "text/plain");

@@ -48,9 +48,9 @@ namespace Velrania.Server.WebApi.v2.Services
 			// The projection is lazy and runs only when Items is enumerated.
 			var items = (result as string[]).Select(x => 
 			{
-				// Only the first two parts are used: a name containing a colon is cut at it, and
+				// Only the first colon splits id from name, so a name may contain colons, and
 				// an entry with no colon throws on parts[1].
-				var parts = x.Split(':');
+				var parts = x.Split(new[] { ':' }, 2);
 
 				return new AssetBrowseItem()
 				{

@@ -90,7 +90,10 @@ namespace Velrania.Server.WebApi.v2.Services
 
 				// Otherwise the result is a stream factory; it is invoked once and read fully into
 				// a byte array before caching.
-				result = (asset as Func<System.IO.Stream>)().ToBytes();
+				using (var stream = (asset as Func<System.IO.Stream>)())
+				{
+					result = stream.ToBytes();
+				}
 
 				_cache.Set(urn, result, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));
 				_cache.Set(uraccess, true, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));

@@ -73,7 +73,7 @@ namespace Velrania.Server.WebApi.v2.Services
                     AssetType = (asset as AssetDto).AssetType,
 					Name = (asset as AssetDto).Name,
 					Key = x.Name,
-					Location = String.Format("/api2/asset/item?&id={0}&key={1}", (asset as AssetDto).Id, x.Name)
+					Location = String.Format("/api2/asset/item?&id={0}&key={1}", (asset as AssetDto).Id, Uri.EscapeDataString(x.Name))
 				})
 			};
 

@@ -41,6 +41,8 @@ namespace Velrania.Server.WebApi.v2.Services
             // Request browsing
 
             var result = _data.Browse(Request.Items["uid"].ToString(), hubid, parent, false) as Indexes.DataHierarchy.Result;
+            if (result == null)
+                return new DataBrowseResponse { Items = new List<DataBrowseItem>() };
 
             // Process it
 

@@ -41,7 +41,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			var route = Request.GetRouteRoot();
 			var children = new List<DataBrowseItem>();
 
-			foreach (var child in browse.Children)
+			foreach (var child in browse != null ? browse.Children : new string[0])
 			{
 				// Token positions differ by kind. Containers use [1] as name. Connections use [1]
 				// as name and [2] as type. Views use [2] as name, [3] as type and [4] as item id.

@@ -1,8 +1,8 @@
 /*
  * Returns a dashboard's data sources for the calling user, mapped to the v2 shape with AutoMapper.
- * A result that is not a data source list gives an empty error, and a successful load returns at
- * once. When the load throws, the exception is dropped, the datasources key is added to the
- * dashboard's key list and an empty response with no error is returned.
+ * A result that is not a data source list gives an empty error. After a successful load the
+ * datasources key is added to the dashboard's key list and the data sources are returned. When
+ * the load throws, the exception is passed on to the caller.
  */
 using AutoMapper;
 using Velrania.Server.Core.Dto;
@@ -48,6 +48,7 @@ namespace Velrania.Server.WebApi.v2.Services
 
             // Process request - the Magic Begins
 
+            DataSourcesResponse outFormat;
             try
             {
                 var data = _dashboards.GetDataSources2(execid.ToString(), request.Guid);
@@ -64,41 +65,35 @@ namespace Velrania.Server.WebApi.v2.Services
 
                 var results = _mapper.Map<IEnumerable<DataSourceItemDto>, IEnumerable<DataSourceItem>>(data as IEnumerable<DataSourceItemDto>);
 
-                var outFormat = new DataSourcesResponse
+                outFormat = new DataSourcesResponse
                 {
                     Error = null,
                     DataSources = results
                 };
-
-                return outFormat;
             }
             catch (Exception)
             {
                 // Nothing more we can do, at least not here.  Can decorate error log in .Configure
+                throw;
             }
 
             // Save relationship: dashboard -> cache key
 
             var existingkeys = this._cache.Get<string[]>(dashboardkey);
-            // Reached only after the call above has thrown, since both paths inside the try
-            // return.
+            // Reached only after the call above has loaded a data source list.
             if (existingkeys == null)
             {
                 existingkeys = new string[] { cachekey };
             }
-            else
+            else if (!existingkeys.Contains(cachekey))
             {
                 existingkeys = existingkeys.Concat(new string[] { cachekey }).ToArray();
             }
 
             this._cache.Set(dashboardkey, existingkeys);
 
-            // Error is null and DataSources is unset, so this response looks like an empty
-            // success.
-            return new DataSourcesResponse
-            {
-                Error = null
-            };
+            // Return the loaded data sources.
+            return outFormat;
         }
     }
 }

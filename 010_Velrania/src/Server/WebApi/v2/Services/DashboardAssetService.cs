@@ -148,7 +148,7 @@ namespace Velrania.Server.WebApi.v2.Services
                 {
                     existingkeys = new string[] { cacheKey };
                 }
-                else
+                else if (!existingkeys.Contains(cacheKey))
                 {
                     existingkeys = existingkeys.Concat(new string[] { cacheKey }).ToArray();
                 }

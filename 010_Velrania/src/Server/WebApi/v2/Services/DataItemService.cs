@@ -110,10 +110,10 @@ namespace Velrania.Server.WebApi.v2.Services
                     {
                         existingkeys = new string[] { cachekey };
                     }
-                    else
+                    else if (!existingkeys.Contains(cachekey))
                     {
-                        // Appends the key without checking for an existing entry, and the list is
-                        // stored with no expiry.
+                        // Appends the key when it is not listed yet; the list is stored with no
+                        // expiry.
                         existingkeys = existingkeys.Concat(new string[] { cachekey }).ToArray();
                     }
 

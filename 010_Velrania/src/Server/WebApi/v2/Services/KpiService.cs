@@ -118,7 +118,7 @@ namespace Velrania.Server.WebApi.v2.Services
                 // Related dashboards are looked up by group and KPI id, not by hub.
                 var related = _kpis.GetRelatedDashboards(execid, request.GroupId, request.Id, false) as OrderedRelatedDashboardsByKpi.Result[];
 
-                if (items.Length > 0)
+                if (items != null && items.Length > 0)
                 {
                     // All children are fetched in one GetKpis call and mapped as a single array,
                     // then reshaped with the same two field sets as the parent.

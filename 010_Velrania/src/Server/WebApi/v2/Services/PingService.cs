@@ -1,14 +1,16 @@
 /*
  * Reports the server version from the loaded instance settings and, when the client asks for info,
- * where to authenticate. If loading the instance throws, the method returns the number 503 instead
- * of a PingResponse.
+ * where to authenticate. If loading the instance throws, the method returns a 503 Service Unavailable
+ * result instead of a PingResponse.
  */
 using System;
+using System.Net;
 using Autofac;
 using AutoMapper;
 using ServiceStack.ServiceInterface;
 using ServiceStack.CacheAccess;
 using ServiceStack.Common.Utils;
+using ServiceStack.Common.Web;
 using Velrania.Server.Core;
 using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Attributes;
@@ -48,7 +50,7 @@ namespace Velrania.Server.WebApi.v2.Services
             {
                 // Any exception from Load is caught and turned into this status value, so no
                 // version is read.
-                return 503;
+                return new HttpResult(HttpStatusCode.ServiceUnavailable, "Service Unavailable");
             }
 
             var response = new PingResponse()

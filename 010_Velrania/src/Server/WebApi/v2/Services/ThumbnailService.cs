@@ -26,6 +26,8 @@ namespace Velrania.Server.WebApi.v2.Services
 
         private readonly ICacheClient _cache;
 
+        private static readonly object _listLock = new object();
+
         public ThumbnailService(IDashboardService dashboards, IAuthorizationService auth, ICacheClient cache)
         {
             _dashboards = dashboards;
@@ -66,8 +68,10 @@ namespace Velrania.Server.WebApi.v2.Services
 
             byte[] output = null;
             
-            // When access is denied, output stays null and the method still returns an image/png
-            // HttpResult built from that null.
+            // When access is denied, the method returns a forbidden result without reading bytes.
+            if (!bool.Parse(allow))
+                return new HttpResult(System.Net.HttpStatusCode.Forbidden, "Access denied.");
+
             if (bool.Parse(allow))
             {
                 output = _cache.Get<byte[]>(key);
@@ -102,23 +106,29 @@ namespace Velrania.Server.WebApi.v2.Services
                     {
                         // The stream factory is invoked once and read fully into bytes before the
                         // bytes are cached.
-                        output = (thumbnail as Func<Stream>)().ToBytes();
+                        using (var stream = (thumbnail as Func<Stream>)())
+                        {
+                            output = stream.ToBytes();
+                        }
                         _cache.Set<byte[]>(key, output, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));
 
                         // The dashboard urn holds every thumbnail key cached for that dashboard.
                         // Distinct keeps a size from being listed twice, and the list is stored
                         // without an expiry.
-                        var list = _cache.Get<string[]>(id);
-                        if (list == null)
+                        lock (_listLock)
                         {
-                            list = new string[] { key };
-                        }
-                        else
-                        {
-                            list = list.Concat(new string[] { key }).Distinct().ToArray();
-                        }
+                            var list = _cache.Get<string[]>(id);
+                            if (list == null)
+                            {
+                                list = new string[] { key };
+                            }
+                            else
+                            {
+                                list = list.Concat(new string[] { key }).Distinct().ToArray();
+                            }
 
-                        _cache.Set<string[]>(id, list);
+                            _cache.Set<string[]>(id, list);
+                        }
                     }
                 }
             }

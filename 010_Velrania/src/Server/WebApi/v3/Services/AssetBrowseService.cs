@@ -62,13 +62,13 @@ namespace Velrania.Server.WebApi.v3.Services
             }
 
             var apiroot = Request.GetRouteRoot();
-            // The projection is deferred and runs when Items is enumerated. Each entry is split on
-            // colons: "asset/12:Logo" gives Id "asset/12", Name "Logo", a link to
+            // The projection is deferred and runs when Items is enumerated. Each entry is split at
+            // its first colon: "asset/12:Logo" gives Id "asset/12", Name "Logo", a link to
             // asset?hub=…&id=asset%2f12 and Object "asset". "assetcontainer/3:Icons" gives a
             // browse link with parent=assetcontainer%2f3 and Object "container".
             var wrapper = (data as string[]).Select(x => 
             {
-                var split = x.Split(':');
+                var split = x.Split(new[] { ':' }, 2);
 
                 return new AssetBrowseItem
                 {

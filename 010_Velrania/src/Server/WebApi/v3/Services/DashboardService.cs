@@ -67,9 +67,10 @@ namespace Velrania.Server.WebApi.v3.Services
 					if (!(result is string))
 					{
 						var dashboard = _mapper.Map<DashboardDto, Dashboard>(result as DashboardDto);
-						// Passing false grants update and delete rights by default, without asking
-						// the authorization service.
-						var response = PrepareResponse(dashboard, false);
+						dashboard.Id = id;
+						// Passing true asks the authorization service for Configure and Delete
+						// rights.
+						var response = PrepareResponse(dashboard, true);
 						
 						return response;
 					}
@@ -126,8 +127,12 @@ namespace Velrania.Server.WebApi.v3.Services
 				}
 				else
 				{
-					error = id;
+					error = "Could not load dashboard";
 				}
+			}
+			else
+			{
+				error = "Could not find dashboard";
 			}
 
 			return new DashboardResponse { Error = new Error { Message = error } };

@@ -31,9 +31,9 @@ namespace Velrania.Server.WebApi.v3.Services
 
 		public object Get(FederatedMetadataRequest request)
 		{
-            // Neither key has a per-host part, so a cached document is returned whatever host the
-            // later request names.
-            CacheKey = UrnId.CreateWithParts("federationmetadata");
+            // The document key includes the scheme, host and port of the request, so each host gets
+            // its own cached document.
+            CacheKey = UrnId.CreateWithParts("federationmetadata", HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority));
             CacheErrorKey = UrnId.CreateWithParts("federationmetadata-error");
 
             if (HasCachedError())

@@ -40,7 +40,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			// invariant culture so the day and month names stay English whatever the server
 			// culture.
 			if (CacheHit<byte[]>())
-				return new HttpResult(Cached, "application/zip, application/octet-stream")
+				return new HttpResult(Cached, "application/zip")
 				{
 					Headers =
 					{
@@ -60,7 +60,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
 					CacheSet(bytes);
 
-					return new HttpResult(bytes, "application/zip, application/octet-stream")
+					return new HttpResult(bytes, "application/zip")
 					{
 						Headers =
 						{

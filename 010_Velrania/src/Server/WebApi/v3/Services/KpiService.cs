@@ -99,7 +99,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			var relateddashboardresults = _kpis.GetRelatedDashboards(UserId, request.GroupId, request.Id, wait: false) as Velrania.Server.Indexes.OrderedRelatedDashboardsByKpi.Result[];
 
 			// Related KPIs are loaded only when Browse returned ids.
-			if (relatedkpiids.Length > 0)
+			if (relatedkpiids != null && relatedkpiids.Length > 0)
 			{
 				// Only the text before the first colon is used as the id; for example "k1:3"
 				// becomes "k1".

@@ -61,7 +61,10 @@ namespace Velrania.Server.WebApi.v3.Services
             // cached, tied to the dashboard and returned.
             if (result is Func<System.IO.Stream>)
             {
-                thumbData = (result as Func<System.IO.Stream>)().ToBytes();
+                using (var thumbStream = (result as Func<System.IO.Stream>)())
+                {
+                    thumbData = thumbStream.ToBytes();
+                }
                 CacheSet<byte[]>(thumbData);
                 CacheRelateToDashboard(request.Guid);
 

@@ -911,6 +911,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 			// generates no stops.
 			if (double.IsNaN(actualMinimum) || double.IsNaN(actualMaximum))
 			{
+				deferRebuildColorStops = false;
 				return;
 			}
 
@@ -938,7 +939,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 			// With a negative target, multiplicative mapping turns the order around. Limits 0..1.5
 			// at Target -100 map to 0..-150, so min and max, and likewise the neutral start and
 			// end, are swapped to keep them ascending.
-			if (Target < 0)
+			if (Target < 0 && MappingMode == TargetValueRangeMappingMode.Multiplicative)
 			{
 				double t;
 				t = actualMinimum;

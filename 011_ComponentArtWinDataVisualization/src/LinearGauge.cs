@@ -539,6 +539,10 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             if (oldValue != null)
             {
                 oldValue.CollectionChanged -= this.OnPointersChanged;
+                foreach (LinearPointer pointer in oldValue)
+                {
+                    pointer.SizeChanged -= FrameworkElement_SizeChanged;
+                }
             }
             if (newValue != null)
             {

@@ -409,6 +409,10 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             if (oldValue != null)
             {
                 oldValue.CollectionChanged -= OnPointersChanged;
+                foreach (RadialPointer p in oldValue)
+                {
+                    p.SizeChanged -= FrameworkElement_SizeChanged;
+                }
             }
 
             if (newValue != null)

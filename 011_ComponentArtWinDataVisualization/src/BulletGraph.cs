@@ -310,6 +310,8 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 		/// Sets the template for the gauge.
 		/// </summary>
 		/// <param name="orientation"></param>
+		private ResourceDictionary mergedOrientationDictionary;
+
 		private void SetStyle(Orientation orientation)
 		{
 			// The key is ComponentArt_BulletGraph_ plus Horizontal or Vertical; a missing key, or
@@ -320,15 +322,20 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 				ResourceDictionary source = Resources[key] as ResourceDictionary;
 				if (source != null)
 				{
-					// Entries are copied into a fresh dictionary that is appended to
-					// MergedDictionaries. Later merged dictionaries win lookups, so the newest
-					// orientation takes effect when ApplyTemplate runs.
+					// Entries are copied into a fresh dictionary that replaces the one merged by
+					// the previous call, so the newest orientation takes effect when ApplyTemplate
+					// runs.
 					ResourceDictionary d = new ResourceDictionary();
 					foreach (object k in source.Keys)
 					{
 						d.Add(k, source[k]);
 					}
+					if (mergedOrientationDictionary != null)
+					{
+						Resources.MergedDictionaries.Remove(mergedOrientationDictionary);
+					}
 					Resources.MergedDictionaries.Add(d);
+					mergedOrientationDictionary = d;
 					ApplyTemplate();
 				}
 			}

@@ -105,6 +105,8 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             return base.GetDefaultStepSize(minimum, maximum);
         }
 
+        private ResourceDictionary mergedRingTypeDictionary;
+
         private void SetStyle(HalfDonutRingType type)
         {
             // The key is a fixed prefix plus the enum member name, so FullRing gives a key ending
@@ -124,9 +126,13 @@ namespace ComponentArt.Win.DataVisualization.Gauges
                         resDictToAdd.Add(item, resDict[item]);
                     }
 
-                    // WPF searches merged dictionaries last-added first, so this dictionary takes
-                    // precedence over any added by earlier ring-type switches.
+                    // This dictionary replaces the one merged by the previous ring-type switch.
+                    if (mergedRingTypeDictionary != null)
+                    {
+                        Resources.MergedDictionaries.Remove(mergedRingTypeDictionary);
+                    }
                     Resources.MergedDictionaries.Add(resDictToAdd);
+                    mergedRingTypeDictionary = resDictToAdd;
 
                     ApplyTemplate();
                 }

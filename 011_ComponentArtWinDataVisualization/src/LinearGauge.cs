@@ -305,6 +305,8 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 
         // Private Methods (4) 
 
+        ResourceDictionary mergedOrientationDictionary;
+
         void SetStyle(Orientation orientation)
         {
             // For example, a Vertical orientation gives the key
@@ -316,14 +318,17 @@ namespace ComponentArt.Win.DataVisualization.Gauges
                 ResourceDictionary styles = Resources[key] as ResourceDictionary;
                 if (styles != null)
                 {
-                    // The entries are copied into a fresh dictionary and appended to
-                    // MergedDictionaries. Each call appends another one, and later merged
-                    // dictionaries are searched first, so the entries of the orientation applied
-                    // last win.
+                    // The entries are copied into a fresh dictionary that replaces the one merged
+                    // by the previous call, so the entries of the orientation applied last win.
                     ResourceDictionary copy = new ResourceDictionary();
                     foreach (object obj in styles.Keys)
                         copy.Add(obj, styles[obj]);
+                    if (this.mergedOrientationDictionary != null)
+                    {
+                        Resources.MergedDictionaries.Remove(this.mergedOrientationDictionary);
+                    }
                     Resources.MergedDictionaries.Add(copy);
+                    this.mergedOrientationDictionary = copy;
                     // Reapplies the template so the newly merged resources take effect.
                     ApplyTemplate();
                 }
@@ -347,6 +352,15 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 
         void FrameworkElement_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            // A pointer no longer in Pointers, for example after the collection was cleared, drops
+            // its handler instead of rebuilding this gauge.
+            LinearPointerCollection pointers = this.Pointers;
+            if (pointers == null || !pointers.Contains(sender as LinearPointer))
+            {
+                ((FrameworkElement)sender).SizeChanged -= FrameworkElement_SizeChanged;
+                return;
+            }
+
             Size newSize = e.NewSize;
             // Example: a pointer reports 20x10 while the stored size is 0x0, so the size is stored
             // and a rebuild runs. A second 20x10 report from any pointer is then skipped.

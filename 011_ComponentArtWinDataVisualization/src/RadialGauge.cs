@@ -157,7 +157,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 
         private void OnTypeChanged(RadialGaugeType oldValue, RadialGaugeType newValue)
         {
-            // Every change to Type merges another resource dictionary.
+            // Every change to Type replaces the merged resource dictionary for the type.
             SetStyle(newValue);
         }
 
@@ -429,7 +429,10 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             // rebuilds on this gauge.
             if (e.OldItems != null)
             {
-                ((RadialPointer)e.OldItems[0]).SizeChanged -= FrameworkElement_SizeChanged;
+                foreach (RadialPointer p in e.OldItems)
+                {
+                    p.SizeChanged -= FrameworkElement_SizeChanged;
+                }
             }
 
             if (e.NewItems != null)
@@ -695,6 +698,8 @@ namespace ComponentArt.Win.DataVisualization.Gauges
             base.Dispose(isDisposing);
         }
 
+        private ResourceDictionary mergedTypeDictionary;
+
         private void SetStyle(RadialGaugeType type)
         {
             // The resource key is a fixed prefix followed by the enum name of the type. A missing
@@ -713,8 +718,14 @@ namespace ComponentArt.Win.DataVisualization.Gauges
                         d2.Add(o, d[o]);
                     }
                     // In WPF, later merged dictionaries take precedence in resource lookup, so the
-                    // most recently chosen type's entries win. Each call adds one more dictionary.
+                    // most recently chosen type's entries win. Each call replaces the dictionary
+                    // merged by the previous call.
+                    if (mergedTypeDictionary != null)
+                    {
+                        Resources.MergedDictionaries.Remove(mergedTypeDictionary);
+                    }
                     Resources.MergedDictionaries.Add(d2);
+                    mergedTypeDictionary = d2;
                     ApplyTemplate();
                 }
             }
@@ -738,6 +749,13 @@ namespace ComponentArt.Win.DataVisualization.Gauges
         /// </summary>
         private void FrameworkElement_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            RadialPointerCollection pointers = Pointers;
+            if (pointers == null || !pointers.Cast<object>().Contains(sender))
+            {
+                ((FrameworkElement)sender).SizeChanged -= FrameworkElement_SizeChanged;
+                return;
+            }
+
             Size s = e.NewSize;
             // Resizes that repeat the last reported size are skipped. For example, two pointers
             // both changing to 200×200 cause a single rebuild.

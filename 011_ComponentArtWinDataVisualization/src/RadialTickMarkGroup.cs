@@ -190,7 +190,7 @@ namespace ComponentArt.Win.DataVisualization.Gauges
 			double spacing = ActualSpacing;
 			double offset = ActualOffset;
 			double size = ActualSize;
-			bool showMinorTickMarks = EnableMinorTickMarks;
+			bool showMinorTickMarks = EnableMinorTickMarks && MinorTickMarkTemplate != null;
 			double minorSize = GetMinorStepSize(stepSize);
 			// invert is -1 for a counterclockwise sweep; this swaps the order of the two sample
 			// values and so which of a pair of marks gets which colour.

@@ -337,6 +337,7 @@ namespace Velrania.Gallery
         double delta;
         string category = "";
         
+        if (DataSource != null)
         foreach (object row in DataSource.Rows)
         {
             dynamic dataItem = table.CreateInstance();
@@ -373,7 +374,7 @@ namespace Velrania.Gallery
             // takes the fall colour.
             if (data.Count == 1)
             {
-                dataItem.Color = color;
+                dataItem.Color = ColorExt.ToString(color);
             }
             else
             {
@@ -391,7 +392,7 @@ namespace Velrania.Gallery
         dataItem1.Y0 = 0;
         dataItem1.Y1 = lastY;
         dataItem1.D = lastY;
-        dataItem1.Color = color;
+        dataItem1.Color = ColorExt.ToString(color);
         data.Add(dataItem1);
         
 

@@ -43,12 +43,12 @@ namespace Velrania.Gallery
             DashboardPanel parent = formFactor.ParentOfType<DashboardPanel>();
             if (parent != null)
             {
-                // White by default, switched to black for the Dark theme variant. The color is
+                // Black by default, switched to white for the Dark theme variant. The color is
                 // applied only when both legends are found.
-                SolidColorBrush foreground = new SolidColorBrush(Colors.White);
+                SolidColorBrush foreground = new SolidColorBrush(Colors.Black);
                 if (parent.ThemeVariant == ThemeVariant.Dark)
                 {
-                    foreground = new SolidColorBrush(Colors.Black);
+                    foreground = new SolidColorBrush(Colors.White);
                 }
 
                 if (horizontalLegend != null && verticalLegend != null)

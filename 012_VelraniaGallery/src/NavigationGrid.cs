@@ -273,11 +273,11 @@ namespace Velrania.Gallery
             Control c = HierarchyTreeList as Control;
             if (c != null && !IsRemoteRendered)
             {
-                // Accent panels use the accent variant. A dark variant gives black text and any
-                // other variant gives white, the same rule LoadTreeData applies to the delta
+                // Accent panels use the accent variant. A dark variant gives white text and any
+                // other variant gives black, the same rule LoadTreeData applies to the delta
                 // cells.
                 ThemeVariant themeVariant = Accent ? DashboardStyle.AccentPanelVariant : DashboardStyle.PanelVariant;
-                c.Foreground = themeVariant == ThemeVariant.Dark ? new SolidColorBrush(Colors.Black) : new SolidColorBrush(Colors.White);
+                c.Foreground = themeVariant == ThemeVariant.Dark ? new SolidColorBrush(Colors.White) : new SolidColorBrush(Colors.Black);
             }
             // Takes the first data-point colour the palette gives for charting. Assigning it runs
             // OnAccentBrushPropertyChanged, which refreshes the control.
@@ -731,7 +731,7 @@ namespace Velrania.Gallery
                     var currentSelectedKey = SelectedKey;
 
                     var theme = Accent ? DashboardStyle.AccentPanelVariant : DashboardStyle.PanelVariant;
-                    Brush foreground = theme == ThemeVariant.Dark ? new SolidColorBrush(Colors.Black) : new SolidColorBrush(Colors.White);
+                    Brush foreground = theme == ThemeVariant.Dark ? new SolidColorBrush(Colors.White) : new SolidColorBrush(Colors.Black);
 
                     var dataTable = InputData as GenericTable;
                     var rows = dataTable.Rows as IEnumerable<object>;

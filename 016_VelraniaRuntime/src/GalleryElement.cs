@@ -257,7 +257,7 @@ namespace Velrania.Runtime
 					// the resolved variant.
 					myPanel.ThemeVariant = (myPanelThemeVariant == ThemeVariant.Automatic) ? ThemeVariant.Light : myPanelThemeVariant;
 					myPanel.Foreground = (myPanel.ThemeVariant == ThemeVariant.Dark) ?
-							new SolidColorBrush(Colors.Black) : new SolidColorBrush(Colors.White);
+							new SolidColorBrush(Colors.White) : new SolidColorBrush(Colors.Black);
 				}
 				else
 				{
@@ -276,12 +276,12 @@ namespace Velrania.Runtime
 		{
 			DashboardStyle dashboardStyle = this.DashboardStyle;
 			// Transparent is returned when no style is set. Here Automatic is not resolved and
-			// takes the White branch.
+			// takes the Black branch.
 			if (dashboardStyle == null)
 				return Colors.Transparent;
 
 			ThemeVariant panelVariant = this.Accent ? dashboardStyle.AccentPanelVariant : dashboardStyle.PanelVariant;
-			return (panelVariant == ThemeVariant.Dark) ? Colors.Black : Colors.White;
+			return (panelVariant == ThemeVariant.Dark) ? Colors.White : Colors.Black;
 		}
 	}
 }

@@ -342,6 +342,8 @@ namespace Velrania.Gallery
             this.SeriesDescriptors[0].CompositionKind = CompositionKind.Lift; // main
             this.SeriesDescriptors[1].CompositionKind = CompositionKind.Lift; // comparison
             this.SeriesDescriptors[1].ReuseMainSeriesColors = this.ReuseColorsOnComparisonSeries;
+            this.SeriesDescriptors[0].BarRelativeEnd = this.SeriesDescriptors[0].BarRelativeBegin;
+            this.SeriesDescriptors[1].BarRelativeEnd = this.SeriesDescriptors[1].BarRelativeBegin;
             switch (this.Visualization)
             {
                 case VisualizationKind.BarVsStepArea:
@@ -539,8 +541,9 @@ namespace Velrania.Gallery
             }
 
             // This reads MainDataSource.TimeUnit only when TimeUnit is Unspecified, and
-            // MainDataSource must be non-null at that point.
+            // only when MainDataSource is non-null.
             if (this.TimeUnit == ComponentArt.Win.DataVisualization.Common.TimeUnit.Unspecified
+               && this.MainDataSource != null
                && this.MainDataSource.TimeUnit == ComponentArt.Win.DataVisualization.Common.TimeUnit.Unspecified)
             {
                 return;

@@ -282,6 +282,7 @@ namespace Velrania.Gallery
                 {
                     treelist.SelectedItems.Clear();
                     treelist.SelectedItems.Add(treelist.Items[0]);
+                    stateCleared = true;
                     return;
                 }
 
@@ -381,7 +382,7 @@ namespace Velrania.Gallery
             }
             else if (dp.Name == selectedItemsParam.Name)
             {
-                string sks = string.Join(",", SelectedStrings);
+                string sks = SelectedStrings == null ? null : string.Join(",", SelectedStrings);
                 return sks;
             }
             return null;
@@ -1179,7 +1180,8 @@ namespace Velrania.Gallery
             {
                 // select all the void leaf nodes
                 List<TreeListDataItem> list = new List<TreeListDataItem>();
-                PopulateLeafNodes(rootNode, list);
+                if (rootNode != null)
+                    PopulateLeafNodes(rootNode, list);
 
                 // convert the leaves into the proper string
                 SelectedStrings = list.Select(leaf => (leaf.Key ?? "").ToString()).Where(key => !string.IsNullOrEmpty(key)).ToArray();

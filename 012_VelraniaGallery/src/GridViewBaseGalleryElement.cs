@@ -1023,11 +1023,11 @@ namespace Velrania.Gallery
             if (ColumnDefinitions != null && ColumnDefinitions.Count > 0)
             {
                 // Write the columns
-                foreach (var e in rootNode.GetElementsByTagName("ColumnDefinitions"))
+                foreach (var e in rootNode.GetElementsByTagName("ColumnDefinitions").Cast<System.Xml.XmlNode>().ToList())
                 {
                     // An earlier ColumnDefinitions element is removed so repeated serialization
                     // into the same node leaves one copy.
-                    rootNode.RemoveChild(e as System.Xml.XmlNode);
+                    e.ParentNode.RemoveChild(e);
                 }
                 var definitions = rootNode.OwnerDocument.CreateElement("ColumnDefinitions");
                 foreach (var c in ColumnDefinitions)
@@ -1188,10 +1188,9 @@ namespace Velrania.Gallery
                 return base.GetDashboardParameters(includeInitiatorParameters);
 
             // Build the second list of parameters with outputs and legacy inputs
-            if (parameters == null)
             {
-                // The list is built once and kept in the parameters field, so it reflects the
-                // definitions as they were on the first call.
+                // The list is rebuilt on each call and kept in the parameters field, so it
+                // reflects the current definitions.
                 parameters = new Collection<DashboardParameter>();
                 // For each column definition, create a new output drillthrough parameter
                 foreach (var cd in ColumnDefinitions)

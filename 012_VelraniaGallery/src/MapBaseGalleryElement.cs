@@ -101,7 +101,7 @@ namespace Velrania.Gallery
         /// Identifies the Map dependency property
         /// </summary>
         public static readonly DependencyProperty MapProperty =
-            DependencyProperty.Register("Map", typeof(MapSource), typeof(HeatMap),
+            DependencyProperty.Register("Map", typeof(MapSource), typeof(MapBaseGalleryElement),
             new PropertyMetadata(null, OnMapPropertyChanged));
 
         [UIProperty("Map")]
@@ -479,7 +479,7 @@ namespace Velrania.Gallery
                 string filename = Path.GetFileNameWithoutExtension(path);
                 using(Stream shp = ResourceProvider.GetStream(filename, "shp"))
                 {
-                    if(shp.Length <= 1048576) //prevent OutOfMemoryException for very large maps (1MB limit on SHP file size for custom maps)
+                    if(shp != null && shp.Length <= 1048576) //prevent OutOfMemoryException for very large maps (1MB limit on SHP file size for custom maps)
                     {
                         using(Stream dbf = ResourceProvider.GetStream(filename, "dbf"))
                         {
@@ -646,6 +646,10 @@ namespace Velrania.Gallery
                 if(Schema[targetsName] != null)
                 {
                     fieldNames.Add(Schema[targetsName].Input.FieldNames()[0]);
+                }
+                if(valuesEi == null)
+                {
+                    return;
                 }
                 ValueExpression ve = valuesEi.AggregatedByCategoryFieldVE(item, fieldNames);
 

@@ -12,6 +12,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -304,10 +305,10 @@ namespace Velrania.Gallery
             >");
             // The label column is MaxLabelWidth + 10 wide. For example, an 80 pixel label and two
             // columns with DesiredWidth 60 give widths 90, 60 and 60.
-            sb.Append("<Grid Height=\"25\" HorizontalAlignment=\"Left\"><Grid.ColumnDefinitions><ColumnDefinition Width=\"" + (MaxLabelWidth + 10) + "\" />");
+            sb.Append("<Grid Height=\"25\" HorizontalAlignment=\"Left\"><Grid.ColumnDefinitions><ColumnDefinition Width=\"" + (MaxLabelWidth + 10).ToString(CultureInfo.InvariantCulture) + "\" />");
             foreach (ScoreCardColumnDefinition cd in ColumnDefinitions)
             {
-                sb.Append("<ColumnDefinition Width=\"" + cd.DesiredWidth + "\" />");
+                sb.Append("<ColumnDefinition Width=\"" + Convert.ToString(cd.DesiredWidth, CultureInfo.InvariantCulture) + "\" />");
             }
             sb.Append("</Grid.ColumnDefinitions><TextBlock Text=\"{Binding Label}\" VerticalAlignment=\"Center\" TextTrimming=\"WordEllipsis\" />");
 
@@ -819,7 +820,7 @@ namespace Velrania.Gallery
                             {
                                 foreach (var item in treeNodes)
                                 {
-                                    if (item.Key.ToString() == currentSelectedKey.ToString())
+                                    if (item.Key != null && item.Key.ToString() == currentSelectedKey.ToString())
                                     {
                                         newSelectedItem = item;
                                         break;
@@ -944,7 +945,7 @@ namespace Velrania.Gallery
                     {
                         HeaderGridElement = ui as Grid;
                     }
-                    else if (ui is TreeList || ui is DropDownList)
+                    else if (ui is TreeList || ui is DropDownTreeList)
                     {
                         HierarchyTreeList = ui;
                         break;
@@ -1066,7 +1067,7 @@ namespace Velrania.Gallery
             {
                 // A ColumnDefinitions element that is already present is removed first, so
                 // repeated saves do not add a second copy.
-                foreach (XmlNode child in rootNode.GetElementsByTagName("ColumnDefinitions"))
+                foreach (XmlNode child in rootNode.ChildNodes.Cast<XmlNode>().Where(n => n.Name == "ColumnDefinitions").ToList())
                 {
                     rootNode.RemoveChild(child);
                 }

@@ -908,7 +908,7 @@ namespace Velrania.Gallery
                 {
                     X = (string)xColumn.GetValue(entity),
                     Value = (double)valueColumn.GetValue(entity),
-                    Percent = (double)valueColumn.GetValue(entity) / total
+                    Percent = total != 0 ? (double)valueColumn.GetValue(entity) / total : 0
                 };
 
                 x.Add(o);
@@ -990,17 +990,17 @@ namespace Velrania.Gallery
         #region Donut with total Overriding
         private void ThisPieChart_CustomDrawing(object sender, EventArgs e)
         {
-            // The chart raises this for every kind. Only DonutWithTotal draws a centre label, and
-            // the others leave the canvas as it is.
-            if (Visualization != VisualizationKind.DonutWithTotal)
-                return;
-
             var chart = sender as ChartBase;
             if (chart == null)
                 return;
 
             // Cleared on every pass, so redraws replace the total box instead of stacking copies.
             chart.CustomDrawingCanvas.Children.Clear();
+
+            // The chart raises this for every kind. Only DonutWithTotal draws a centre label, and
+            // the others only clear the canvas.
+            if (Visualization != VisualizationKind.DonutWithTotal)
+                return;
 
             double X = chart.CustomDrawingCanvas.PieCenter.X;
             double Y = chart.CustomDrawingCanvas.PieCenter.Y;

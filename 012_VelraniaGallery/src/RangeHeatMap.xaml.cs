@@ -19,6 +19,7 @@ using ComponentArt.Win.DataVisualization.Data;
 using ComponentArt.Win.DataVisualization.Common;
 using ComponentArt.Win.DataVisualization.Mapping;
 using System.Xml;
+using System.Globalization;
 
 namespace Velrania.Gallery
 {
@@ -210,12 +211,12 @@ namespace Velrania.Gallery
             // out.
             if(rs != null)
             {
-                // Doubles are written with ToString and read with TryParse, and both use the
-                // current culture.
-                rootNode.SetAttribute(MinimumRangeStopAttribute, rs.Minimum.ToString());
-                rootNode.SetAttribute(MaximumRangeStopAttribute, rs.Maximum.ToString());
-                rootNode.SetAttribute(NeutralStartRangeStopAttribute, rs.NeutralStart.ToString());
-                rootNode.SetAttribute(NeutralEndRangeStopAttribute, rs.NeutralEnd.ToString());
+                // Doubles are written with ToString in the invariant culture and read with
+                // TryParse in the invariant culture, falling back to the current culture.
+                rootNode.SetAttribute(MinimumRangeStopAttribute, rs.Minimum.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(MaximumRangeStopAttribute, rs.Maximum.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(NeutralStartRangeStopAttribute, rs.NeutralStart.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(NeutralEndRangeStopAttribute, rs.NeutralEnd.ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -240,19 +241,19 @@ namespace Velrania.Gallery
                 double d;
                 // Each stop changes only when its attribute parses, so a missing or bad value
                 // keeps the existing one.
-                if(Double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), out d))
+                if(Double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), out d))
                 {
                     rs.Minimum = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), out d))
+                if(Double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), out d))
                 {
                     rs.Maximum = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out d))
+                if(Double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out d))
                 {
                     rs.NeutralStart = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out d))
+                if(Double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out d))
                 {
                     rs.NeutralEnd = d;
                 }

@@ -261,7 +261,8 @@ namespace Velrania.Gallery
             try
             {
                 refreshScheduled = false;
-                UpdateStyles();
+                if (HierarchyTreeList != null)
+                    UpdateStyles();
 
                 ConnectToDataProvider(); 
 
@@ -384,8 +385,8 @@ namespace Velrania.Gallery
 
             var x = (e as FormFactorChangedEventArgs).NewFormFactor.Content;
             // Walks down through ContentControl content and the first child of each Panel until it
-            // reaches a TreeList or DropDownList; the element found becomes HierarchyTreeList.
-            while (!(x is TreeList) && !(x is DropDownList))
+            // reaches a TreeList or DropDownTreeList; the element found becomes HierarchyTreeList.
+            while (!(x is TreeList) && !(x is DropDownTreeList))
             {
                 if (x is ContentControl)
                     x = (x as ContentControl).Content;

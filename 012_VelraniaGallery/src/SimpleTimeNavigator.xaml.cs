@@ -1495,12 +1495,12 @@ namespace Velrania.Gallery
 
             if (dp.Name == timeStart.Name)
             {
-                return selectedTimeRange.Start;
+                return selectedTimeRange != null ? (object)selectedTimeRange.Start : null;
             }
 
             if (dp.Name == timeEnd.Name)
             {
-                return selectedTimeRange.End;
+                return selectedTimeRange != null ? (object)selectedTimeRange.End : null;
             }
 
             if (dp.Name == wpStart.Name)
@@ -1532,8 +1532,8 @@ namespace Velrania.Gallery
         /// <summary>
         /// Writes settings in two forms: Title, levels, presets, default preset and visualization
         /// as child elements, the rest as attributes. Range stops are written with ToString in the
-        /// current culture's number format, and DeserializeProperties reads them back with
-        /// double.TryParse, which also follows the current culture.
+        /// invariant culture's number format, and DeserializeProperties reads them back with the
+        /// invariant culture first and the current culture as a fallback.
         /// </summary>
         protected override void SerializeProperties(XmlElement rootNode)
         {
@@ -1562,10 +1562,10 @@ namespace Velrania.Gallery
 
             if (rangeStops != null)
             {
-                helper.SerializeAsAttribute(rootNode, MinimumRangeStopAttribute, rangeStops.Minimum.ToString());
-                helper.SerializeAsAttribute(rootNode, MaximumRangeStopAttribute, rangeStops.Maximum.ToString());
-                helper.SerializeAsAttribute(rootNode, NeutralStartRangeStopAttribute, rangeStops.NeutralStart.ToString());
-                helper.SerializeAsAttribute(rootNode, NeutralEndRangeStopAttribute, rangeStops.NeutralEnd.ToString());
+                helper.SerializeAsAttribute(rootNode, MinimumRangeStopAttribute, rangeStops.Minimum.ToString(CultureInfo.InvariantCulture));
+                helper.SerializeAsAttribute(rootNode, MaximumRangeStopAttribute, rangeStops.Maximum.ToString(CultureInfo.InvariantCulture));
+                helper.SerializeAsAttribute(rootNode, NeutralStartRangeStopAttribute, rangeStops.NeutralStart.ToString(CultureInfo.InvariantCulture));
+                helper.SerializeAsAttribute(rootNode, NeutralEndRangeStopAttribute, rangeStops.NeutralEnd.ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -1653,25 +1653,25 @@ namespace Velrania.Gallery
                 var rangeStops = this.RangeStops;
 
                 double minimum;
-                if (double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), out minimum))
+                if (TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out minimum))
                 {
                     rangeStops.Minimum = minimum;
                 }
 
                 double maximum;
-                if (double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), out maximum))
+                if (TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out maximum))
                 {
                     rangeStops.Maximum = maximum;
                 }
 
                 double neutralStart;
-                if (double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out neutralStart))
+                if (TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out neutralStart))
                 {
                     rangeStops.NeutralStart = neutralStart;
                 }
 
                 double neutralEnd;
-                if (double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out neutralEnd))
+                if (TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out neutralEnd))
                 {
                     rangeStops.NeutralEnd = neutralEnd;
                 }
@@ -1690,6 +1690,12 @@ namespace Velrania.Gallery
             catch
             {
             }
+        }
+
+        private static bool TryParseRangeStop(string text, out double value)
+        {
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                || double.TryParse(text, out value);
         }
 
         private string fieldName;

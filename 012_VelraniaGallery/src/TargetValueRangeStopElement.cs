@@ -7,6 +7,7 @@
  * and reading them back changes only the stops whose attribute holds a finite number.
  */
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Xml;
 using ComponentArt.Win.DataVisualization.Common;
@@ -164,12 +165,12 @@ namespace Velrania.Gallery
 
             if (stops != null)
             {
-                // Written with the current culture's default number format, which the
-                // culture-sensitive double.TryParse below reads back when the culture is the same.
-                rootNode.SetAttribute(MinimumRangeStopAttribute, stops.Minimum.ToString());
-                rootNode.SetAttribute(MaximumRangeStopAttribute, stops.Maximum.ToString());
-                rootNode.SetAttribute(NeutralStartRangeStopAttribute, stops.NeutralStart.ToString());
-                rootNode.SetAttribute(NeutralEndRangeStopAttribute, stops.NeutralEnd.ToString());
+                // Written with the invariant culture's number format, which TryParseRangeStop
+                // below reads back on any machine.
+                rootNode.SetAttribute(MinimumRangeStopAttribute, stops.Minimum.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(MaximumRangeStopAttribute, stops.Maximum.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(NeutralStartRangeStopAttribute, stops.NeutralStart.ToString(CultureInfo.InvariantCulture));
+                rootNode.SetAttribute(NeutralEndRangeStopAttribute, stops.NeutralEnd.ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -197,29 +198,35 @@ namespace Velrania.Gallery
 
             // A missing or unparsable attribute, NaN or infinity leaves that stop unchanged; for
             // example, a file with only MinimumRangeStop changes only the minimum.
-            if (double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), out tempDouble) &&
+            if (TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.Minimum = tempDouble;
             }
 
-            if (double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), out tempDouble) &&
+            if (TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.Maximum = tempDouble;
             }
 
-            if (double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out tempDouble) &&
+            if (TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.NeutralStart = tempDouble;
             }
 
-            if (double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out tempDouble) &&
+            if (TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.NeutralEnd = tempDouble;
             }
+        }
+
+        private static bool TryParseRangeStop(string text, out double result)
+        {
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result) ||
+                   double.TryParse(text, out result);
         }
     }
 }

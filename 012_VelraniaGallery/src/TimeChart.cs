@@ -552,7 +552,7 @@ namespace Velrania.Gallery
                         return;
                     }
 
-                    ((GetChart() as XYChart).XYChartMainArea).Add(series);
+                    CurrentChart.XYChartMainArea.Add(series);
 
                     needsSeriesRebuilding = false;
                 }

@@ -287,9 +287,9 @@ namespace Velrania.Gallery
 
             // Font size follows the space per row. With a height of 400 and 5 rows, 400 / 5 - 15 =
             // 65, then floor(65 * 0.3) = 19, and the cap of 24 leaves 19.
-            double barHeight = this.RenderSize.Height / itemsCount - 15;
+            double barHeight = itemsCount > 0 ? this.RenderSize.Height / itemsCount - 15 : 0;
             int fsize = (int)Math.Floor(barHeight * 0.3);
-            fsize = Math.Min(24, fsize);
+            fsize = Math.Max(1, Math.Min(24, fsize));
 
             SummaryDataItem it;
             itemsCount = 0;
@@ -336,7 +336,7 @@ namespace Velrania.Gallery
             // as a percentage of the width. For example, fsize 19 on a 570-wide tile gives 3 * 19
             // / 570 * 100 = 10, and with totals hidden it is 0. GetChart must return an XYChart
             // here.
-            double p = this.ShowPercentageTotals ? 3 * fsize / this.RenderSize.Width * 100 : 0;
+            double p = this.ShowPercentageTotals && this.RenderSize.Width > 0 ? 3 * fsize / this.RenderSize.Width * 100 : 0;
             (GetChart() as XYChart).CoordinatesPaddingPercentage = new Thickness(0, 0, p, 0);
 
             return items;

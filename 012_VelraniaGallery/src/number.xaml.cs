@@ -150,10 +150,13 @@ namespace Velrania.Gallery
                 formattedNumber.Language = XmlLanguage.GetLanguage(this.Language);
             }
 
-            // '*2 +1' then '-1 /2' forces XAML to update the FormattedNumber string
-            this.ViewModel.Value = (2 * this.ViewModel.Value) + 1;
-            // Example: 10 becomes 21, then (21 - 1) / 2 = 10, so the value ends where it started.
-            this.ViewModel.Value = (this.ViewModel.Value - 1) / 2;
+            if (this.ViewModel != null)
+            {
+                // '*2 +1' then '-1 /2' forces XAML to update the FormattedNumber string
+                this.ViewModel.Value = (2 * this.ViewModel.Value) + 1;
+                // Example: 10 becomes 21, then (21 - 1) / 2 = 10, so the value ends where it started.
+                this.ViewModel.Value = (this.ViewModel.Value - 1) / 2;
+            }
         }
 
         protected override void ConnectToDataProvider(DashboardElementSchemaItem item)

@@ -20,6 +20,7 @@ namespace Velrania.Server.WebViewer.Controllers
         /// </summary>
         private static string NumberLanguage;
         private static NumberFormatInfo NumberFormatInfo;
+        private static readonly object CacheLock = new object();
         public static string FormatNumber(object number, NumberFormat format)
         {
             return FormatNumber(number, format, "en-US");
@@ -29,36 +30,42 @@ namespace Velrania.Server.WebViewer.Controllers
         {
             // For example, two calls with fr-FR build the format once, and a following en-US call
             // rebuilds it.
-            if (NumberFormatInfo == null || NumberLanguage != language)
+            NumberFormatInfo nfi;
+            lock (CacheLock)
             {
-                if (string.IsNullOrEmpty(language)) {
-                    language = "en-US";
+                if (NumberFormatInfo == null || NumberLanguage != language)
+                {
+                    if (string.IsNullOrEmpty(language)) {
+                        language = "en-US";
+                    }
+                    var culture = new CultureInfo(language);
+                    var built = culture.NumberFormat;
+                    // Pattern 1 renders negative currency as -$n and percent as n% and -n%, so the
+                    // sign leads and no space comes before the percent sign.
+                    built.CurrencyNegativePattern = 1;
+                    built.PercentPositivePattern = 1;
+                    built.PercentNegativePattern = 1;
+                    NumberLanguage = language;
+                    NumberFormatInfo = built;
                 }
-                NumberLanguage = language;
-                var culture = new CultureInfo(language);
-                NumberFormatInfo = culture.NumberFormat;
-                // Pattern 1 renders negative currency as -$n and percent as n% and -n%, so the
-                // sign leads and no space comes before the percent sign.
-                NumberFormatInfo.CurrencyNegativePattern = 1;
-                NumberFormatInfo.PercentPositivePattern = 1;
-                NumberFormatInfo.PercentNegativePattern = 1;
+                nfi = NumberFormatInfo;
             }
             switch (format)
             {
                 case NumberFormat.General:
-                    return String.Format(NumberFormatInfo, "{0:n0}", number);
+                    return String.Format(nfi, "{0:n0}", number);
                 case NumberFormat.DefaultCurrency:
-                    return String.Format(NumberFormatInfo, "{0:c0}", number);
+                    return String.Format(nfi, "{0:c0}", number);
                 case NumberFormat.DefaultCurrencyWithDecimals:
-                    return String.Format(NumberFormatInfo, "{0:c}", number);
+                    return String.Format(nfi, "{0:c}", number);
                 case NumberFormat.Abbreviated:
-                    return AbbreviatedTextForValue(NumberFormatInfo, number, new[] { "n2", "n1", "n0" });
+                    return AbbreviatedTextForValue(nfi, number, new[] { "n2", "n1", "n0" });
                 case NumberFormat.AbbreviatedDefaultCurrency:
-                    return AbbreviatedTextForValue(NumberFormatInfo, number, new[] { "c2", "c1", "c0" });
+                    return AbbreviatedTextForValue(nfi, number, new[] { "c2", "c1", "c0" });
                 case NumberFormat.Percent:
                     // The p format multiplies by 100 and shows two decimals, so 0.256 gives
                     // 25.60%.
-                    return String.Format(NumberFormatInfo, "{0:p}", number);
+                    return String.Format(nfi, "{0:p}", number);
                 default:
                     // Reached only for values outside the named enum members.
                     return number == null ? "" : number.ToString();

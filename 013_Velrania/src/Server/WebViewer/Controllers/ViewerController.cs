@@ -143,7 +143,7 @@ namespace Velrania.Server.WebViewer.Controllers
                         }
                         return message;
                     }
-                    return null;
+                    return new HttpResponseMessage(HttpStatusCode.NotFound);
                 }
             }
             return new HttpResponseMessage(HttpStatusCode.NotFound);
@@ -1131,8 +1131,8 @@ namespace Velrania.Server.WebViewer.Controllers
                     var provider = AuthenticationUtil.ResolveProvider(_providers, _store, username);
                     if (provider.Value.Authenticate(ref username, cx.Request.Params["pass"].ToSecureString(), null, null))
                     {
-                        userid = cx.Request.Params["user"];
-                        var token = _tokens.Generate(cx.Request.Params["user"]);
+                        userid = username;
+                        var token = _tokens.Generate(username);
 
                         // JIT workaround
                         {
@@ -1698,7 +1698,7 @@ namespace Velrania.Server.WebViewer.Controllers
                 }
                 catch (Exception)
                 {
-                    hubs = new List<Velrania.Shared.Models.Dto.v3.Hub>();
+                    throw;
                 }
             }
 

@@ -17,19 +17,20 @@ namespace Velrania.Server.WebViewer.ModelBinders
             try
             {
                 // The body is read and parsed once for each field; for example, user=u1&password=x
-                // gives user u1 and the password x as a SecureString.
+                // gives user u1 and the password x as a SecureString; a missing field gives null.
                 bindingContext.Model = new LoginRequest()
                     {
                         user = HttpUtility.ParseQueryString(actionContext.Request.Content.ReadAsStringAsync().Result)["user"],
-                        password = HttpUtility.ParseQueryString(actionContext.Request.Content.ReadAsStringAsync().Result)["password"].ToSecureString(),
+                        password = HttpUtility.ParseQueryString(actionContext.Request.Content.ReadAsStringAsync().Result)["password"]?.ToSecureString(),
                     };
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                bindingContext.ModelState.AddModelError(bindingContext.ModelName, ex);
             }
-            // Any exception during reading or parsing is swallowed, and binding reports failure
-            // with no model set.
+            // Any exception during reading or parsing is recorded in the model state, and binding
+            // reports failure with no model set.
             return false;
         }
     }

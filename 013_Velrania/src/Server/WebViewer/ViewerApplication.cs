@@ -35,15 +35,15 @@ using StackExchange.Redis;
 namespace Velrania.Server.WebViewer
 {
     /// <summary>
-    /// Application_Start runs once per app domain; the instance keeps the container so that Dispose
-    /// can release it.
+    /// Application_Start runs once per app domain; the container is held statically so that
+    /// Application_End can release it.
     /// </summary>
     public class ViewerApplication : HttpApplication
     {
         /// <summary>
-        /// Assigned in RegisterComponents; null before start and again after Dispose.
+        /// Assigned in RegisterComponents; null before start and again after Application_End.
         /// </summary>
-        private IContainer _container;
+        private static IContainer _container;
         /// <summary>
         /// Cache lifetime that other code in this assembly can read; it stays 60 unless caching is
         /// enabled, in which case cache.interval replaces it.
@@ -60,6 +60,16 @@ namespace Velrania.Server.WebViewer
             AutoMapperConfiguration.Configure();
 
             RegisterComponents();
+        }
+
+        protected void Application_End()
+        {
+            // Setting the field to null after disposal makes a second call skip the container.
+            if (_container != null)
+            {
+                _container.Dispose();
+                _container = null;
+            }
         }
 
         /// <summary>
@@ -183,14 +193,6 @@ namespace Velrania.Server.WebViewer
         {
             if (disposing)
             {
-                // Setting the field to null after disposal makes a second Dispose call skip the
-                // container.
-                if (_container != null)
-                {
-                    _container.Dispose();
-                    _container = null;
-                }
-
                 // The base HttpApplication cleanup runs only on the disposing path.
                 base.Dispose();
             }

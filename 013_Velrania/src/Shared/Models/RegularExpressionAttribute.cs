@@ -46,6 +46,12 @@ namespace Velrania.Shared.Models
 				return false;
 			}
 
+			string path = (string)value;
+			if (path == ".." || path.EndsWith("/..") || path.EndsWith("\\.."))
+			{
+				return false;
+			}
+
 			return true;
 		}
 	}

@@ -255,7 +255,7 @@ namespace Velrania.Rendering.Common
                             return new NullCache();
                         }
                 }
-            return cache;
+            return cache ?? new NullCache();
         }
 
         /// <summary>
@@ -678,6 +678,9 @@ namespace Velrania.Rendering.Common
         /// <param name="result">An object that contains information about the status of the process.</param>
         public void EndProcessRequest(IAsyncResult result)
         {
+            var operation = result as AsyncOperation;
+            if (operation != null && operation.Error != null)
+                throw new HttpException(500, operation.Error.Message, operation.Error);
         }
 
         /// <summary>
@@ -701,6 +704,8 @@ namespace Velrania.Rendering.Common
             private object state;
             private AsyncCallback callback;
             private HttpContext context;
+
+            internal Exception Error { get; private set; }
 
             bool IAsyncResult.IsCompleted { get { return this.completed; } }
 
@@ -726,8 +731,15 @@ namespace Velrania.Rendering.Common
             private void StartAsyncTask(Object workItemState)
             {
                 // real work - streaming data directly to the client
-                var async = new ImageCacheHandler();
-                async.ProcessRequest(context);
+                try
+                {
+                    var async = new ImageCacheHandler();
+                    async.ProcessRequest(context);
+                }
+                catch (Exception ex)
+                {
+                    this.Error = ex;
+                }
 
                 // Mark the IAsyncResult as completed.
                 this.completed = true;

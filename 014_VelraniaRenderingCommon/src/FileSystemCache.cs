@@ -121,7 +121,7 @@ namespace Velrania.Rendering.Common
                     _optiPngArgs = (Settings["cache.optipng"] ?? "").ToLower();
                     if (string.IsNullOrEmpty(_optiPngArgs))
                     {
-                        _optiPngArgs = "−preserve -silent -o1";
+                        _optiPngArgs = "-preserve -silent -o1";
                     }
                 }
                 return _optiPngArgs;

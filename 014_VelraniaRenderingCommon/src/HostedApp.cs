@@ -189,7 +189,7 @@ namespace Velrania.Rendering.Common
             // Fall back to the current page's data context
             if (dataContext == null && this.CurrentPage != null && this.CurrentPage.Content != null)
             {
-                dataContext = ((Page)this.CurrentPage.Content).DataContext;
+                dataContext = ((FrameworkElement)this.CurrentPage.Content).DataContext;
             }
 
             // Changes a single property by a round trip: serialize the view model, set the token

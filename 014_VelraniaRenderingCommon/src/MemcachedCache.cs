@@ -65,8 +65,8 @@ namespace Velrania.Rendering.Common
             {
                 // ipv6 with possible port
                 var lastBead = serverStr.IndexOf(']');
-                var ipWoBrackets = serverStr.Substring(1, lastBead - 2).Split(new char[] { ':' });
-                ip = ipWoBrackets.Select(s => byte.Parse(s)).ToArray();
+                var ipWoBrackets = serverStr.Substring(1, lastBead - 1);
+                ip = IPAddress.Parse(ipWoBrackets).GetAddressBytes();
                 serverStr = serverStr.Substring(lastBead + 1);
                 if (serverStr.StartsWith(":"))
                 {
@@ -76,8 +76,7 @@ namespace Velrania.Rendering.Common
             else if (serverStr.Count(c => c == ':') > 1)
             {
                 // ipv6 without port
-                var ipPartStrs = serverStr.Split(new char[] { ':' });
-                ip = ipPartStrs.Select(s => byte.Parse(s)).ToArray();
+                ip = IPAddress.Parse(serverStr).GetAddressBytes();
             }
             else
             {

@@ -186,8 +186,8 @@ namespace Velrania.Rendering.Common
             }
             else if (key.StartsWith("Velrania."))
             {
-                // Replace changes every "Velrania" in the name, not only the leading one.
-                key = key.Replace("Velrania", "Velrania.Rendering." + name);
+                // Only the leading "Velrania" in the name is changed.
+                key = "Velrania.Rendering." + name + key.Substring("Velrania".Length);
             }
             else if (key.StartsWith("System.Windows"))
             {
@@ -563,7 +563,7 @@ namespace Velrania.Rendering.Common
             {
                 if (!twoWayOnly || (twoWayOnly && b.Mode == BindingMode.TwoWay))
                 {
-                    string btp = b.Path.Path;
+                    string btp = (b.Path != null) ? b.Path.Path : null;
                     if (!string.IsNullOrEmpty(btp))
                     {
                         l.Add(btp);

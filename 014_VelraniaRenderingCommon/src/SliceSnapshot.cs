@@ -117,7 +117,7 @@ namespace Velrania.Rendering.Common
                 return s;
             }
 
-            return val.ToString();
+            return val == null ? string.Empty : val.ToString();
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Velrania.Rendering.Common
                 }
                 else if (commandParameter.ToLower().StartsWith("#string#"))
                 {
-                    cp = commandParameter.Replace("#string#", string.Empty);
+                    cp = commandParameter.Substring("#string#".Length);
                 }
             }
 

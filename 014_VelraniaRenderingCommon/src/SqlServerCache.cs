@@ -22,11 +22,11 @@ namespace Velrania.Rendering.Common
         /// </summary>
         const string DefaultTable = "ComponentArt$DashboardServer$Cache";
         /// <summary>
-        /// This flag is shared by the whole process. Once any instance has run the create script,
-        /// it stays true for every instance, whatever table or connection string that instance
-        /// uses, and later calls skip the existence check.
+        /// This flag belongs to each instance. Once the instance has run the create script for its
+        /// own table and connection string, it stays true, and later calls on that instance skip
+        /// the existence check.
         /// </summary>
-        static bool cacheTableCreated = false;
+        bool cacheTableCreated = false;
         static readonly object cacheTableLock = new object();
 
         public SqlServerCache()
@@ -64,10 +64,10 @@ namespace Velrania.Rendering.Common
 
                 var commandText = new StringBuilder();
                 commandText.Append("DECLARE @KeyCount int ");
-                commandText.Append("BEGIN ");
+                commandText.Append("BEGIN TRANSACTION; ");
                 commandText.Append("SELECT @KeyCount = COUNT([Key]) FROM ");
                 commandText.Append(Table);
-                commandText.Append(" WHERE [Key] = @Key; ");
+                commandText.Append(" WITH (UPDLOCK, HOLDLOCK) WHERE [Key] = @Key; ");
                 commandText.Append("IF @KeyCount = 0 ");
                 commandText.Append("INSERT INTO ");
                 commandText.Append(Table);
@@ -76,7 +76,7 @@ namespace Velrania.Rendering.Common
                 commandText.Append("UPDATE ");
                 commandText.Append(Table);
                 commandText.Append(" SET [Data] = @Data, [Size] = @Size, [Expiration] = @Expiration WHERE [Key] = @Key; ");
-                commandText.Append("END");
+                commandText.Append("COMMIT TRANSACTION;");
 
                 using (var command = new SqlCommand(commandText.ToString(), connection))
                 {

@@ -56,6 +56,9 @@ namespace Velrania.Rendering.Common
 
         public TakeSnapshot(AutoResetEvent _are)
         {
+            idd = ((IHostedApp)Application.Current).DsApp.Idd;
+            CacheConfig.InterDomainData = idd;
+            Slicer = new SliceSnapshot(idd);
 
 
             BeginTakeSnapshot();

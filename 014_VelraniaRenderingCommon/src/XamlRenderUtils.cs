@@ -21,13 +21,13 @@ namespace Velrania.Rendering.Common
             int childrenCount = VisualTreeHelper.GetChildrenCount((DependencyObject)fe);
             for (int i = 0; i < childrenCount; i++)
             {
-                FrameworkElement childFE = (FrameworkElement)VisualTreeHelper.GetChild((DependencyObject)fe, i);
+                FrameworkElement childFE = VisualTreeHelper.GetChild((DependencyObject)fe, i) as FrameworkElement;
                 if (childFE is Panel)
                 {
                     p = (Panel)childFE;
                     break;
                 }
-                else if (VisualTreeHelper.GetChildrenCount(childFE) > 0)
+                else if (childFE != null && VisualTreeHelper.GetChildrenCount(childFE) > 0)
                 {
                     p = GetFirstPanel(childFE, p);
                 }

@@ -439,11 +439,10 @@ namespace Velrania.Server.ControlPanel.Controllers
         }
 
         /// <summary>
-        /// Runs only as a child action inside another view. The one-second output cache varies by
-        /// id, so repeated renders for the same hub within that second reuse the markup even if
-        /// TempData has changed.
+        /// Runs only as a child action inside another view. The markup is built afresh on every
+        /// render for the current user and the group held in TempData.
         /// </summary>
-        [ChildActionOnly, OutputCache(Duration = 1)]
+        [ChildActionOnly]
         public ActionResult DashboardsPermissionsSetter(string id)
         {
             var currentId = (User.Identity as CustomIdentity).Id;

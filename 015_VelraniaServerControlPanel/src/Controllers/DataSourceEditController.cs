@@ -743,9 +743,9 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             if (new string[] { _dpTypeSql, _dpTypeSqlAzure, _dpTypeSsas, _dpTypeOdbc, _dpTypeOleDb }.Contains(type.ToLower()))
             {
-                // A provider id that matches no schema falls back to the first schema returned,
-                // whatever its type.
-                var providerSchema = schemas.FirstOrDefault(dp => dp.Id == provider) ?? schemas.FirstOrDefault();
+                // A provider id that matches no schema falls back to the first schema returned
+                // for the requested type.
+                var providerSchema = schemas.FirstOrDefault(dp => dp.Id == provider) ?? schemas.FirstOrDefault(dp => string.Equals(dp.Type, type, StringComparison.OrdinalIgnoreCase));
 
                 var maskedPropertiesWithValues = new HashSet<string>();
 
@@ -1318,7 +1318,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             if (type.ToLower() == _dpTypeSharePoint && (this.TempData.Peek("DataViewListName") != null))
             {
                 dataView.Properties.Add(new KeyValuePair<string, string>("ListName", this.TempData.Peek("DataViewListName").ToString()));
-                dataView.Properties.Add(new KeyValuePair<string, string>("QueryString", this.TempData.Peek("DataViewQueryString").ToString()));
+                dataView.Properties.Add(new KeyValuePair<string, string>("QueryString", Convert.ToString(this.TempData.Peek("DataViewQueryString"))));
             }
             else if (type.ToLower() == _dpTypeOData && (this.TempData.Peek("DataViewUrl") != null))
             {
@@ -1955,7 +1955,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                     // A name must start with @ and then a letter, digit or one of $ # _, and the
                     // whole name must match. For example, "@Start" passes, while "Start" and "@a
                     // b" are rejected.
-                    Regex validParamName = new Regex(@"@[\p{L}{\p{Nd}}$#_][\p{L}{\p{Nd}}@$#_]*");
+                    Regex validParamName = new Regex(@"@[\p{L}\p{Nd}$#_][\p{L}\p{Nd}@$#_]*");
                     List<DataParameter> _params = new List<DataParameter>();
                     for (var i = 0; i < dtan.Length; i++)
                     {
@@ -2086,8 +2086,8 @@ namespace Velrania.Server.ControlPanel.Controllers
                 if (maskedPropertiesWithValues.Count > 0)
                 {
                     // New connections take masked values from the schema defaults; edited ones
-                    // take them from the stored connection string. Here the stored names are
-                    // matched only by their upper-cased name, without alias mapping.
+                    // take them from the stored connection string, with alias names mapped to
+                    // the schema name before matching.
                     if (string.IsNullOrEmpty(dcid))
                     {
                         var properties = schema.Properties
@@ -2106,6 +2106,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                             var existingCurrentProvider = _idps.ParseConnectionString(type, existingConnection.Properties["ConnectionString"]);
 
                             var properties = existingCurrentProvider.Properties
+                                .Select(p => new Core.DataProviders.DataProviderProperty() { Name = schema.Properties.Where(sp => sp.NameOrAliasEquals(p.Name)).Select(sp => sp.Name).FirstOrDefault() ?? p.Name, Value = p.Value })
                                 .Where(p => maskedPropertiesWithValues.Contains(p.Name.ToUpper()));
 
                             providerInput.Properties = providerInput.Properties.Concat(properties).ToList();

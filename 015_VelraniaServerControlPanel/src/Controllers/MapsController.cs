@@ -451,7 +451,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                 .Browse(identity.Id, _assetTypeMap, hubId, containerId, false);
             if (children == null || !(children is string[]))
             {
-                return Json("There was a problem retrieving the folder listing. " + children.ToString());
+                return Json("There was a problem retrieving the folder listing. " + Convert.ToString(children));
             }
             string[] childrenStr = children as string[];
 

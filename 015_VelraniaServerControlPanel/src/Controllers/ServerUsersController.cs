@@ -187,23 +187,24 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             Velrania.Server.Core.Administration.EmailTemplate template = templateResponse as Velrania.Server.Core.Administration.EmailTemplate;
 
-            MailMessage msg = new MailMessage();
             // A SmtpClient built with no arguments reads its host and port from the application's
             // mailSettings configuration. The message has no From set, so a default sender must be
             // configured there.
-            SmtpClient client = new SmtpClient();
+            using (MailMessage msg = new MailMessage())
+            using (SmtpClient client = new SmtpClient())
+            {
+                msg.To.Add(u.Email);
+                msg.Subject = template.Subject;
 
-            msg.To.Add(u.Email);
-            msg.Subject = template.Subject;
-
-            // The ticket and e-mail are URL-encoded so that characters such as '+' or '&' survive
-            // in the query string. For example, "a+b" becomes "a%2bb".
-            string url = UriUtil.BASE_URI + "Account/ResetPassword?token=" + HttpUtility.UrlEncode(ticket) + "&email=" + HttpUtility.UrlEncode(u.Email);
-            // Fills the link placeholder and turns each [cr] marker into a CRLF line break.
-            msg.Body = template.Body.Replace("[ForgotPasswordLink]", url).Replace("[cr]", "\r\n");
-            // An exception from Send is not caught here, so it leaves the action instead of
-            // becoming a JSON message.
-            client.Send(msg);
+                // The ticket and e-mail are URL-encoded so that characters such as '+' or '&' survive
+                // in the query string. For example, "a+b" becomes "a%2bb".
+                string url = UriUtil.BASE_URI + "Account/ResetPassword?token=" + HttpUtility.UrlEncode(ticket) + "&email=" + HttpUtility.UrlEncode(u.Email);
+                // Fills the link placeholder and turns each [cr] marker into a CRLF line break.
+                msg.Body = template.Body.Replace("[ForgotPasswordLink]", url).Replace("[cr]", "\r\n");
+                // An exception from Send is not caught here, so it leaves the action instead of
+                // becoming a JSON message.
+                client.Send(msg);
+            }
 
             return Json("");
         }

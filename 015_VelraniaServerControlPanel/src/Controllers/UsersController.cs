@@ -479,6 +479,12 @@ namespace Velrania.Server.ControlPanel.Controllers
                                 this.ModelState.AddModelError("", "There was a problem registering an email: " + uuid);
                             }
                         }
+                        else
+                        {
+                            ok = false;
+                            this.ModelState.AddModelError("", "Unable to invite '" + address + "': new users cannot be created.");
+                            continue;
+                        }
 
                         // Send the email
                         var mailMessage = new MailMessage();
@@ -512,10 +518,15 @@ namespace Velrania.Server.ControlPanel.Controllers
                     {
                         // The parameterless SmtpClient reads host and sender settings from the
                         // application's mail configuration.
-                        var netMail = new SmtpClient();
-                        foreach (var message in mailMessageList)
+                        using (var netMail = new SmtpClient())
                         {
-                            netMail.Send(message);
+                            foreach (var message in mailMessageList)
+                            {
+                                using (message)
+                                {
+                                    netMail.Send(message);
+                                }
+                            }
                         }
                         // The model is passed as route values, so its Id reaches InviteSuccess
                         // through the redirect URL.
@@ -651,17 +662,19 @@ namespace Velrania.Server.ControlPanel.Controllers
                     .Replace("[cr]", "\r\n");
 
                 // Send the email
-                var mailMessage = new MailMessage();
-                mailMessage.To.Add(user.Email);
-                mailMessage.Subject = subject;
+                using (var mailMessage = new MailMessage())
+                using (var netMail = new SmtpClient())
+                {
+                    mailMessage.To.Add(user.Email);
+                    mailMessage.Subject = subject;
 
-                var uri = UriUtil.BASE_URI;
-                if (isActive)
-                    uri += "Account/ActivateRegistered?RegisterToken=" + HttpUtility.UrlEncode(token) + "&EmailAddress=" + HttpUtility.UrlEncode(user.Email);
-                else uri += "Account/Activate?RegisterToken=" + HttpUtility.UrlEncode(token) + "&EmailAddress=" + HttpUtility.UrlEncode(user.Email);
-                mailMessage.Body = messageBody.Replace("[InviteLink]", uri);
-                var netMail = new SmtpClient();
-                netMail.Send(mailMessage);
+                    var uri = UriUtil.BASE_URI;
+                    if (isActive)
+                        uri += "Account/ActivateRegistered?RegisterToken=" + HttpUtility.UrlEncode(token) + "&EmailAddress=" + HttpUtility.UrlEncode(user.Email);
+                    else uri += "Account/Activate?RegisterToken=" + HttpUtility.UrlEncode(token) + "&EmailAddress=" + HttpUtility.UrlEncode(user.Email);
+                    mailMessage.Body = messageBody.Replace("[InviteLink]", uri);
+                    netMail.Send(mailMessage);
+                }
             }
             catch (Exception ex)
             {
@@ -687,7 +700,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                     return Json("There was a problem saving your changes. " + hub);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                return Json("There was a problem saving your changes. " + ex.Message);
+            }
             return Json("Your change was saved successfully.");
         }
 
@@ -706,7 +722,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                     return Json("There was a problem saving your changes. " + hub);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                return Json("There was a problem saving your changes. " + ex.Message);
+            }
             return Json("Your change was saved successfully.");
         }
 

@@ -47,6 +47,7 @@ namespace Velrania.Server.ControlPanel.Models
         /// </summary>
         private static string NumberLanguage;
         private static NumberFormatInfo NumberFormatInfo;
+        private static readonly object NumberFormatLock = new object();
 
         public static string FormatNumber(object number, NumberFormat format)
         {
@@ -59,18 +60,25 @@ namespace Velrania.Server.ControlPanel.Models
         public static string FormatNumber(object number, NumberFormat format, string language)
         {
             // lazy load of number format if needed
-            if (NumberFormatInfo == null || NumberLanguage != language)
+            NumberFormatInfo nfi;
+            lock (NumberFormatLock)
             {
-                if (String.IsNullOrEmpty(language))
-                    language = "en-US";
+                if (NumberFormatInfo == null || NumberLanguage != language)
+                {
+                    if (String.IsNullOrEmpty(language))
+                        language = "en-US";
 
-                NumberLanguage = language;
-				NumberFormatInfo = new CultureInfo(language).NumberFormat;
+                    NumberFormatInfo built = new CultureInfo(language).NumberFormat;
 
-                // pretty these up a bit
-                NumberFormatInfo.CurrencyNegativePattern = 1;
-                NumberFormatInfo.PercentPositivePattern = 1;
-                NumberFormatInfo.PercentNegativePattern = 1;
+                    // pretty these up a bit
+                    built.CurrencyNegativePattern = 1;
+                    built.PercentPositivePattern = 1;
+                    built.PercentNegativePattern = 1;
+
+                    NumberLanguage = language;
+                    NumberFormatInfo = built;
+                }
+                nfi = NumberFormatInfo;
             }
 
             // n0 rounds to an integer with group separators, c0 and c use the currency symbol, and
@@ -79,17 +87,17 @@ namespace Velrania.Server.ControlPanel.Models
             switch (format)
             {
                 case NumberFormat.General:
-                    return string.Format(NumberFormatInfo, "{0:n0}", number);
+                    return string.Format(nfi, "{0:n0}", number);
                 case NumberFormat.DefaultCurrency:
-                    return string.Format(NumberFormatInfo, "{0:c0}", number);
+                    return string.Format(nfi, "{0:c0}", number);
                 case NumberFormat.DefaultCurrencyWithDecimals:
-                    return string.Format(NumberFormatInfo, "{0:c}", number);
+                    return string.Format(nfi, "{0:c}", number);
                 case NumberFormat.Abbreviated:
-                    return AbbreviatedTextForValue(NumberFormatInfo, number, new string[] { "n2", "n1", "n0" });
+                    return AbbreviatedTextForValue(nfi, number, new string[] { "n2", "n1", "n0" });
                 case NumberFormat.AbbreviatedDefaultCurrency:
-                    return AbbreviatedTextForValue(NumberFormatInfo, number, new string[] { "c2", "c1", "c0" });
+                    return AbbreviatedTextForValue(nfi, number, new string[] { "c2", "c1", "c0" });
                 case NumberFormat.Percent:
-                    return string.Format(NumberFormatInfo, "{0:p}", number);
+                    return string.Format(nfi, "{0:p}", number);
                 default:
                     // Reached only for a value outside the enum; a null number gives "".
                     return (number != null) ? number.ToString() : "";

@@ -735,9 +735,9 @@ namespace Velrania.Runtime
 
                 var names = ApplicableFilterNames;
                 var toRemove = new Collection<string>();
-                // Names are collected first and removed afterwards, because AppliedFilterNames
+                // Names are collected first and removed afterwards, because the loop
                 // enumerates the same stored collection that is being changed.
-                foreach (var applied in AppliedFilterNames)
+                foreach (var applied in appliedFilterNames)
                 {
                     if (!names.Contains(applied))
                     {

@@ -369,8 +369,14 @@ namespace Velrania.Runtime
                             // table sources are skipped; reconnecting through
                             // ConnectGenericDatasourceParameter also re-adds the triple to the
                             // list.
-                            if (DataProvider.GenericTableSources.Any(o => o.TableName == dataSource))
-                                ConnectGenericDatasourceParameter(connectionPoint, dataSource, parameter);
+                            try
+                            {
+                                if (DataProvider.GenericTableSources.Any(o => o.TableName == dataSource))
+                                    ConnectGenericDatasourceParameter(connectionPoint, dataSource, parameter);
+                            }
+                            catch
+                            {
+                            }
                         }   
                     }
                 }

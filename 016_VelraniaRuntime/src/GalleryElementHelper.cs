@@ -113,7 +113,7 @@ namespace Velrania.Runtime
 			{
 				string elementTypeString = elementNode.GetAttribute("Type");
 				Type elementType = Type.GetType(elementTypeString);
-				if (elementType != null && !typeof(IGalleryElement).IsAssignableFrom(elementType))
+				if (elementType == null || !typeof(IGalleryElement).IsAssignableFrom(elementType))
 				{
 					return null;
 				}

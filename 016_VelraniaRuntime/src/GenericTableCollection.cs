@@ -134,7 +134,7 @@ namespace Velrania.Runtime
 
             if (oldTable != null)
             {
-                base.Remove(oldTable);
+                base.RemoveItem(IndexOf(oldTable));
             }
 
             inserting = false;
@@ -162,12 +162,15 @@ namespace Velrania.Runtime
 
             if (cp != null)
             {
-                // If the new table has a different Id, only the old point is cleared in this
-                // branch.
+                // If the new table has a different Id, the old point is cleared and the new table
+                // is written to its own point.
                 if (oldTable.Id == newTable.Id)
                     cp.Value = newTable;
                 else
+                {
                     cp.Value = null;
+                    ComputingPart.GetOrCreateInputPoint(newTable.Id).Value = newTable;
+                }
             }
             else if (newTable != null)
             {

@@ -40,7 +40,7 @@ namespace Velrania.Runtime
 		/// </summary>
 		static Dictionary<string, GenericTable> reducedTables = new Dictionary<string, GenericTable>();
 		/// <summary>
-		/// Taken only while creating a full table in GetSimulatedTable.
+		/// Taken for every read and write of fullTables and reducedTables.
 		/// </summary>
 		static object thisLock = new object();
 		public static string filterKeyName = "FilterKey";
@@ -129,16 +129,19 @@ namespace Velrania.Runtime
 		/// </summary>
 		public static void RemoveSimulatedTable(string tableName)
 		{
-			// Besides the full table, every reduced view built from it is dropped, because those
-			// keys all begin with "tableName:".
-			fullTables.Remove(tableName);
-			// ToList runs the lazy Where before the Clear below; without it the filter would read
-			// a dictionary that is already empty.
-			var filteredTables = reducedTables.Where((rt) => { return !rt.Key.StartsWith(tableName + ":"); }).ToList();
-			reducedTables.Clear();
-			foreach (var ft in filteredTables)
+			lock (thisLock)
 			{
-				reducedTables.Add(ft.Key, ft.Value);
+				// Besides the full table, every reduced view built from it is dropped, because those
+				// keys all begin with "tableName:".
+				fullTables.Remove(tableName);
+				// ToList runs the lazy Where before the Clear below; without it the filter would read
+				// a dictionary that is already empty.
+				var filteredTables = reducedTables.Where((rt) => { return !rt.Key.StartsWith(tableName + ":"); }).ToList();
+				reducedTables.Clear();
+				foreach (var ft in filteredTables)
+				{
+					reducedTables.Add(ft.Key, ft.Value);
+				}
 			}
 		}
 
@@ -173,11 +176,9 @@ namespace Velrania.Runtime
 		public static GenericTable GetSimulatedTable(string tableName)
 		{
 			GenericTable table = null;
-			// Checked once without the lock and again inside it, so only one thread creates a
-			// missing table.
-			if (!fullTables.TryGetValue(tableName, out table))
+			// Checked and created under the lock, so only one thread creates a missing table.
+			lock (thisLock)
 			{
-				lock (thisLock)
 				{
 					if (!fullTables.TryGetValue(tableName, out table))
 					{
@@ -280,18 +281,21 @@ namespace Velrania.Runtime
 			}
 			keyPart = keyPart.TrimEnd(new char[] { ',' });
 			GenericTable reducedTable = null;
-			if (reducedTables.TryGetValue(keyPart, out reducedTable))
+			lock (thisLock)
 			{
+				if (reducedTables.TryGetValue(keyPart, out reducedTable))
+				{
+					return reducedTable;
+				}
+
+				// create a reduced table
+				reducedTable = new GenericTableReduced(GetSimulatedTable(tableName), fields);
+				// Gets the plain table name, so in the provider the view takes the place of the full
+				// table.
+				reducedTable.Id = tableName;
+				reducedTables[keyPart] = reducedTable;
 				return reducedTable;
 			}
-
-			// create a reduced table
-			reducedTable = new GenericTableReduced(GetSimulatedTable(tableName), fields);
-			// Gets the plain table name, so in the provider the view takes the place of the full
-			// table.
-			reducedTable.Id = tableName;
-			reducedTables[keyPart] = reducedTable;
-			return reducedTable;
 		}
 
 		/// <summary>

@@ -58,6 +58,11 @@ namespace Velrania.Runtime
                 DataProvider = dashboardProvider;
 
             var computingEngine = dashboardProvider.ComputingEngine;
+            if (filterOutputs != null)
+            {
+                foreach (var oldCp in filterOutputs)
+                    oldCp.ValueChanged -= GlobalTimeRangeCP_ValueChanged;
+            }
             filterOutputs = new Collection<global::Parts.ConnectionPoint>();
 
             // The time range point is added first, so when it is present it always leads the

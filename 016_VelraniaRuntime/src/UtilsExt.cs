@@ -196,7 +196,7 @@ namespace Velrania.Runtime
             // 5.
             foreach (var obj in table.Rows)
             {
-                var valueKey = catInfo == null ? "*" : (string)catInfo.GetValue(obj);
+                var valueKey = catInfo == null ? "*" : ((string)catInfo.GetValue(obj) ?? string.Empty);
                 StatisticsItem[] statItems = null;
                 if (!results.TryGetValue(valueKey, out statItems))
                 {

@@ -65,5 +65,15 @@ namespace Velrania.Server.Installer.Tests
 			Assert.Equal(16, Convert.FromBase64String(first).Length);
 			Assert.NotEqual(first, second);
 		}
+
+		// An empty id cannot be put on the clipboard: the action fails and leaves its flag unset.
+		[Fact]
+		public void CopyingAnEmptyInstanceIdFailsTheAction()
+		{
+			var session = new Session();
+
+			Assert.Equal(ActionResult.Failure, CustomActions.PlaceInstanceIdInClipboard(session));
+			Assert.Equal("", session["InstanceIdInClipboardSuccess"]);
+		}
 	}
 }

@@ -95,6 +95,11 @@ namespace Velrania.Server.Service.Tests
                 var nonce = Guid.NewGuid().ToString("N");
                 var hash = ApiUtil.HashSignature(ApiUtil.CreateSignature("GET", uri.ToString().ToLowerInvariant(), stale, nonce, string.Empty), key);
                 Assert.Equal(HttpStatusCode.Unauthorized, get(hash + ":" + nonce + ":" + stale));
+                // A request dated ahead of the server by more than the maximum age is as stale.
+                var early = (ulong.Parse(ApiUtil.GetTimestamp()) + 600).ToString();
+                nonce = Guid.NewGuid().ToString("N");
+                hash = ApiUtil.HashSignature(ApiUtil.CreateSignature("GET", uri.ToString().ToLowerInvariant(), early, nonce, string.Empty), key);
+                Assert.Equal(HttpStatusCode.Unauthorized, get(hash + ":" + nonce + ":" + early));
                 Assert.Equal(HttpStatusCode.Unauthorized, get(ApiUtil.CreateAuthorizationParameter("GET", uri, null, Encoding.UTF8.GetBytes("other"))));
             }
         }

@@ -55,6 +55,17 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Matches("href=\"/main.css\\?v=[^\"]+\"", page);
         }
 
+        // R1: a dashboard path keeps its ampersand and quotes in the page's script, and a query
+        // item without a value is passed over.
+        [Fact]
+        public void ShellPageKeepsTheRequestsValuesAsText()
+        {
+            var response = RenderingHost.Get("Renderer?xaml=" + Uri.EscapeDataString("Sales & \"Ops\"") + "&embedded");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var page = RenderingHost.Text(response);
+            Assert.Contains("params[\"xaml\"] = \"sales & \\\"ops\\\"\";", page);
+        }
+
         // R2: the base set in its order from the assembly's resources, gzip when accepted; admin and html5 their own lists.
         [Fact]
         public void JsBundlesConcatenateTheSetsScripts()
@@ -71,6 +82,11 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Equal("gzip", gzip.Headers["Content-Encoding"]);
             using (var unzip = new StreamReader(new GZipStream(gzip.GetResponseStream(), CompressionMode.Decompress)))
                 Assert.Equal(plain, unzip.ReadToEnd());
+
+            // A client that takes only deflate gets the plain body.
+            var deflate = RenderingHost.Get("JsCache.axd?set=base", "deflate");
+            Assert.Null(deflate.Headers["Content-Encoding"]);
+            Assert.Equal(plain, RenderingHost.Text(deflate));
 
             var admin = RenderingHost.Text(RenderingHost.Get("JsCache.axd?set=admin"));
             Assert.Contains("$.xml", admin);

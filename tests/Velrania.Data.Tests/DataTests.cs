@@ -165,9 +165,13 @@ namespace Velrania.Data.Tests
 
             Assert.Equal("Q", read.TableName);
             Assert.Equal(150.0, read.GetParameter("TargetValueBase").DefaultValue);
-            // An empty default and a DateTime default are written but not parsed back.
-            Assert.Null(read.GetParameter("StringParam").DefaultValue);
-            Assert.Null(read.GetParameter("StartDate").DefaultValue);
+            // An empty default and a DateTime default are read back too, so the read source makes
+            // its table from its defaults alone.
+            Assert.Equal("", read.GetParameter("StringParam").DefaultValue);
+            Assert.Equal(source.GetParameter("StartDate").DefaultValue, read.GetParameter("StartDate").DefaultValue);
+            GenericTable table = null;
+            read.BeginTableCreation(new Dictionary<string, object>(), t => table = t);
+            Assert.Equal(72, table.Cast<object>().Count());
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Wellara.MultipartReader.Tests
 
 		private static HttpRequest Request(string body)
 		{
-			var bytes = Encoding.ASCII.GetBytes(body);
+			var bytes = Encoding.UTF8.GetBytes(body);
 			return new HttpContext(new PostRequest(bytes, "multipart/form-data; boundary=XyZ")).Request;
 		}
 
@@ -63,6 +63,25 @@ namespace Wellara.MultipartReader.Tests
 			Assert.Equal("PK\u0003\u0004data", Encoding.ASCII.GetString(file.Content));
 			Assert.Equal("kept", Encoding.ASCII.GetString(parts["note"].Content));
 			Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => parts["missing"]);
+		}
+
+		// A part without a name comes first; a browser that sends the file's whole Windows path,
+		// and a file name outside ASCII, sent as UTF-8; an empty body has no parts.
+		[Fact]
+		public void FindsPartsBehindANamelessOneWithPathAndUtf8FileNames()
+		{
+			var body =
+				"--XyZ\r\nContent-Disposition: form-data\r\n\r\nno name\r\n" +
+				"--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"C:\\Users\\ann\\dash.zip\"\r\n\r\nzip\r\n" +
+				"--XyZ\r\nContent-Disposition: form-data; name=\"thumb\"; filename=\"\u00dcbersicht.png\"\r\n\r\npng\r\n" +
+				"--XyZ--\r\n";
+
+			var parts = Request(body).FormDataParts();
+
+			Assert.Equal(@"C:\Users\ann\dash.zip", parts["file"].Filename);
+			Assert.Equal("zip", Encoding.ASCII.GetString(parts["file"].Content));
+			Assert.Equal("\u00dcbersicht.png", parts["thumb"].Filename);
+			Assert.Empty(Request("").FormDataParts());
 		}
 	}
 }

@@ -55,6 +55,10 @@ namespace Velrania.Data.Tests
 
             Assert.Equal("Date,Region,Price  USD,\r\n2012-01-01T00:00:00.0000000,East,10.5,a\r\n2012-02-01T00:00:00.0000000,\" West\",7,b\r\n", csv);
             Assert.Equal(string.Empty, new GenericTableToCsv().Convert(null));
+            // A null in a string column is written as an empty field.
+            var table = ReadCsv();
+            table.Columns[1].PropertyInfo.SetValue(table.Cast<object>().First(), null);
+            Assert.StartsWith("Date,Region,Price  USD,\r\n2012-01-01T00:00:00.0000000,,10.5,a\r\n", new GenericTableToCsv().Convert(table));
         }
 
         [Theory]

@@ -154,11 +154,32 @@ namespace Velrania.Server.WebApi.Tests
 
             Json("DELETE", "/api3/dashboard?guid=" + guid);
             Assert.Null(JObject.Parse(_api.Send("GET", "/api3/dashboard?guid=" + guid, _server.Token()).Text)["Dashboard"]);
+            Assert.Equal("Could not load dashboard", (string)Json("DELETE", "/api3/dashboard?guid=" + guid)["Error"]["Message"]);
             var other = Guid.NewGuid().ToString("N");
             _server.Container.Resolve<IDashboardService>().Create("user/1", _server.GroupId, new Velrania.Server.Core.Dto.DashboardDto { Name = "Old", Guid = other });
             Assert.NotNull(Json("GET", "/api3/dashboard?guid=" + other)["Dashboard"]);
             Assert.Null(Json("DELETE", "/api2/dashboard?guid=" + other)["Error"]);
             Assert.Null(JObject.Parse(_api.Send("GET", "/api3/dashboard?guid=" + other, _server.Token()).Text)["Dashboard"]);
+        }
+
+        // The rights a loaded dashboard lists are the caller's own: the hub's owner may change and
+        // delete it, a member of the hub who may only view it may not.
+        [Fact]
+        public void LoadedDashboardListsTheCallersRights()
+        {
+            var name = "member" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var member = (Velrania.Server.Core.Dto.UserDto)_server.Container.Resolve<IUserService>().Create("user/1", new Velrania.Server.Core.Dto.UserDto { Username = name, Email = name + "@example.org", Name = "A Member" }, true);
+            Assert.Null(_server.Container.Resolve<IHubService>().AddMembers("user/1", _server.HubId, new[] { member.Id }));
+            Assert.Null(_server.Container.Resolve<IDashboardService>().SetAccess("user/1", _server.DashboardId, member.Id, true));
+            _server.WaitForIndexes();
+            var token = _server.Container.Resolve<IAuthenticationTokenService>().Generate(name);
+
+            foreach (var caller in new[] { new { Token = _server.Token(), Allowed = true }, new { Token = token, Allowed = false } })
+            {
+                var permissions = Json("GET", "/api3/dashboard?guid=" + _server.DashboardGuid, caller.Token)["Dashboard"]["Permissions"];
+                Assert.Equal(new[] { "UpdateDashboard", "DeleteDashboard" }, permissions.Select(x => (string)x["Key"]));
+                Assert.All(permissions, x => Assert.Equal(caller.Allowed, (bool)x["Allowed"]));
+            }
         }
 
         [Fact]
@@ -178,6 +199,9 @@ namespace Velrania.Server.WebApi.Tests
             Assert.NotNull(Json("GET", "/api3/data/browse?hub=" + _server.HubId)["Items"]);
             Assert.NotNull(Json("GET", "/api3/asset/browse?hub=" + _server.HubId + "&assettype=image")["Items"]);
             Assert.NotNull(Json("GET", "/api2/asset/browse?hub=" + _server.HubId + "&assettype=image")["Items"]);
+            // A parent that is not stored has no children.
+            Assert.Empty(Json("GET", "/api2/data/browse?hub=" + _server.HubId + "&parent=dataconnection/404")["Items"]);
+            Assert.Empty(Json("GET", "/api3/data/browse?hub=" + _server.HubId + "&parent=dataconnection/404")["Items"]);
             Assert.NotNull(Json("GET", "/api3/dashboard/datasources?guid=" + _server.DashboardGuid)["DataSources"]);
             Assert.NotNull(Json("POST", "/api2/dashboard/datasources", null, "guid=" + _server.DashboardGuid)["DataSources"]);
         }

@@ -212,6 +212,7 @@ namespace Velrania.Server.WebViewer.Tests
                 Assert.Equal("image/png", asset.Content.Headers.ContentType.MediaType);
                 Assert.Equal(png, asset.Content.ReadAsByteArrayAsync().Result);
                 Assert.Equal(HttpStatusCode.NotFound, _server.Send(HttpMethod.Get, "serverthemeasset?key=../x").StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, _server.Send(HttpMethod.Get, "serverthemeasset?key=banner.png").StatusCode);
             }
             finally
             {

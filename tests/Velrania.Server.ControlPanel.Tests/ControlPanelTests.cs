@@ -539,6 +539,8 @@ namespace Velrania.Server.ControlPanel.Tests
             _server.WaitForIndexes();
             Assert.Contains("Exports", browser.Get("/DataSources/Index/" + Key(hub)).Text);
 
+            // Without a provider, a database type takes its own provider schema.
+            Assert.Contains("<h3>Sql connection Microsoft SQL Server</h3>", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Sql").Text);
             // A database connection from the PostgreSQL provider schema, tested, then saved, in the
             // same sign-in.
             Assert.Contains("connection-property-name-0", browser.Get("/DataSourceEdit/NewDataConnection/" + Key(hub) + "?type=Odbc&provider=odbcpostgresql").Text);
@@ -593,11 +595,16 @@ namespace Velrania.Server.ControlPanel.Tests
             Assert.Contains("ODataViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata)).Text);
             var sharepoint = ((DataConnectionDto)Service<IDataService>().CreateConnection("user/1", hub, null, "SharePoint", new DataConnectionDto { Name = "Lists", DataType = "SharePoint", Properties = new System.Collections.Generic.Dictionary<string, string>() })).Id;
             Assert.Contains("SharePointViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(sharepoint)).Text);
+            // A SharePoint view with a list name and no query string previews.
+            Assert.Contains("FinishView", browser.Post("/DataSourceEdit/SharePointViewStep2/" + Key(hub), "name", "Tasks", "listname", "Tasks", "refresh", "1 hour", "allowcaching", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "false", "isPersonalized", "false").Text);
+            var listPreview = browser.Get("/DataSourceEdit/PreviewDataView/" + Key(hub));
+            Assert.True(listPreview.Status == 200 && listPreview.Text.StartsWith("<p class=\"fail\">Data preview failed.</p>"), listPreview.Text);
             browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(odata));
             Assert.Contains("FinishView", browser.Post("/DataSourceEdit/ODataViewStep2/" + Key(hub), "name", "Orders", "url", "Orders", "refresh", "1 hour", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "false").Text);
             Assert.Contains("DBViewStep2", browser.Get("/DataSourceEdit/NewDataView/" + Key(hub) + "?connectionId=" + HttpUtility.UrlEncode(connection)).Text);
             Assert.Contains("FinishView", browser.Post("/DataSourceEdit/DBViewStep2/" + Key(hub), "name", "Regions", "query", "select region, amount from sales order by amount", "refresh", "30 6 * * 1", "allowcaching", "true", "isPersonalized", "false", "isRealTime", "false", "isOneTime", "false", "isCustomCron", "true").Text);
             Assert.Contains("Invalid parameter name.", browser.Post("/DataSourceEdit/UpdateParameters", "names", "region", "types", "String", "defaultValues", "East").Text);
+            Assert.Contains("Invalid parameter name.", browser.Post("/DataSourceEdit/UpdateParameters", "names", "@{region}", "types", "String", "defaultValues", "East").Text);
             Assert.Equal("\"\"", browser.Post("/DataSourceEdit/UpdateParameters", "names", "@region", "types", "String", "defaultValues", "East").Text);
             Assert.Contains("@region", browser.Post("/DataSourceEdit/GetParameters").Text);
             Assert.Equal("OK", browser.Post("/DataSourceEdit/FinishView/" + Key(hub)).Text);

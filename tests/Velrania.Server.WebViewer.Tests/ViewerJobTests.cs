@@ -42,6 +42,7 @@ namespace Velrania.Server.WebViewer.Tests
                 new Dictionary<string, string> { { "user", _server.UserName }, { "password", password }, { "__RequestVerificationToken", verification } });
 
             Assert.Equal(HttpStatusCode.Forbidden, post("wrong", formtoken).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, _server.Send(HttpMethod.Post, "login", cookie, new Dictionary<string, string> { { "user", _server.UserName }, { "__RequestVerificationToken", formtoken } }).StatusCode);
             Assert.NotEqual(HttpStatusCode.OK, post(ViewerServer.Password, "forged").StatusCode);
             var login = post(ViewerServer.Password, formtoken);
             Assert.Equal(HttpStatusCode.OK, login.StatusCode);

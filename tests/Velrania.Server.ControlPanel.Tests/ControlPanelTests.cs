@@ -203,6 +203,14 @@ namespace Velrania.Server.ControlPanel.Tests
             _server.WaitForIndexes();
             var home = new Browser().SignIn(username, "new-password");
             Assert.True(home.Text.Contains(Hub(hub).Name), Regex.Replace(home.Text, "<[^>]*>|\\s+", " "));
+
+            // The hub's owner, who may not create users, invites an unknown address: refused, no mail.
+            var owner = HubOwner();
+            owner.Get("/Users/Invite/" + Key(hub));
+            mails = _server.Mails().Length;
+            var refused = "other" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
+            Assert.Contains("new users cannot be created.", owner.Post("/Users/Invite/" + Key(hub), "EmailAddresses", refused).Text);
+            Assert.DoesNotContain(_server.Mails().Skip(mails), x => x.Contains(refused));
         }
 
         [Fact]

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace Velrania.Rendering.Common.Tests
@@ -50,6 +54,8 @@ namespace Velrania.Rendering.Common.Tests
         [InlineData("memcached", typeof(MemcachedCache))]
         [InlineData("azure", typeof(AzureCache))]
         [InlineData("none", typeof(NullCache))]
+        // A type named without its type setting gives no cache rather than none at all.
+        [InlineData("mine", typeof(NullCache))]
         public void CacheTypeSettingChoosesTheCache(string type, Type expected)
         {
             var settings = new NameValueCollection { { "cache.enabled", "true" } };
@@ -59,6 +65,31 @@ namespace Velrania.Rendering.Common.Tests
             settings.Add("cache.none", typeof(NullCache).AssemblyQualifiedName);
 
             Assert.IsType(expected, CacheFor(settings));
+        }
+
+        // A memcached server may be named by its IPv6 address, in brackets when a port follows.
+        [Fact]
+        public void MemcachedCacheReachesAServerNamedByItsIPv6Address()
+        {
+            var memcached = Process.Start(new ProcessStartInfo("memcached", "-u root -l ::1 -p 11218") { UseShellExecute = false });
+            try
+            {
+                for (var tries = 0; ; tries++)
+                    try { using (var probe = new TcpClient(AddressFamily.InterNetworkV6)) probe.Connect(IPAddress.IPv6Loopback, 11218); break; }
+                    catch (SocketException) when (tries < 50) { Thread.Sleep(100); }
+                var cache = new MemcachedCache();
+                cache.SetParameters(new NameValueCollection { { "servers", "[::1]:11218" } });
+                var key = Cache.CreateKey("dashboard_", ".html", Guid.NewGuid());
+                var data = new byte[] { 1, 2, 3 };
+
+                cache.Add(key, data, TimeSpan.FromMinutes(5));
+
+                Assert.Equal(data, cache.Get(key, true));
+            }
+            finally
+            {
+                memcached.Kill();
+            }
         }
 
         [Fact]

@@ -70,9 +70,9 @@ namespace Velrania.Server.Core.Data.SharePoint
                 // Removes characters not usable in a list path, spaces included, before
                 // URL-encoding, so Sales & Ops becomes SalesOps.
                 var listName = HttpUtility.UrlEncode(Regex.Replace(ListName, @"[~#%&*{}\\:<>?/+|"" ]", ""));
-                // A blank QueryString adds nothing. Otherwise ApplyParameters gets URL encoding
+                // A missing or blank QueryString adds nothing. Otherwise ApplyParameters gets URL encoding
                 // and a function that doubles single quotes, turning O'Brien into O''Brien.
-                var qs = QueryString.Trim().Length > 0 ?
+                var qs = !string.IsNullOrWhiteSpace(QueryString) ?
                          string.Format("?{0}", ApplyParameters(QueryString, HttpUtility.UrlEncode,
                                                                x => x.Replace("'", "''"))) : "";
 

@@ -110,6 +110,20 @@ namespace Velrania.Server.Core.Tests
             Assert.Contains("404", (string)new Data.Soap.Connection { Properties = new Dictionary<string, string> { { "Url", _url + "/soap/missing.xml" } } }.Test());
         }
 
+        // UpdateView takes its row limit from the instance settings; a blank max records field
+        // keeps the default limit.
+        [Fact]
+        public void ABlankMaxRecordsSettingStillRefreshesAViewWithItsRows()
+        {
+            var connection = new Data.Soap.Connection { Properties = new Dictionary<string, string> { { "Url", _url + "/soap/sales.xml" } } };
+            var view = new Data.Soap.View { Name = "Sales", Guid = "g6" };
+            var maxrecords = Util.SettingsUtil.GetDataViewMaxRecords(new Dictionary<string, string> { { "dataviews.maxrecords", "" } });
+
+            var data = Item(view.GetData(connection, CancellationToken.None, maxrecords, 30));
+
+            Assert.Contains("West", data);
+        }
+
         [Fact]
         public void ODataReadsAFeedThroughItsUrlParameterAndListsAServiceDocument()
         {

@@ -102,6 +102,7 @@ namespace Velrania.Server.Core.Tests
         [InlineData("*/15 * * * *", "0 */15 * ? * *")]
         [InlineData("0 6 * * 1", "0 0 6 ? * 1")]
         [InlineData("0 6 1 * ?", "0 0 6 1 * ?")]
+        [InlineData("0 2 15 * *", "0 0 2 15 * ?")]
         public void CrontabConvertsToQuartzForm(string crontab, string quartz)
         {
             Assert.Equal(quartz, CrontabUtil.ConvertCronTabToQuartzCronTab(crontab));

@@ -169,5 +169,41 @@ namespace Velrania.Server.Core.Tests
                 Assert.True(next > before && next <= before.AddDays(7));
             }
         }
+
+        // A view whose connection was deleted fails in its first phase; the failure is stored.
+        [Fact]
+        public void ARefreshThatFailsIsRecordedOnTheView()
+        {
+            var view = new DataView { Id = "dataview/2", Guid = Guid.NewGuid().ToString(), DataType = "Null", Name = "v", HubId = "hub/1", DataConnectionId = "dataconnection/404", Crontab = "30 6 * * 1" };
+            using (var session = _store.OpenSession())
+            {
+                session.Store(view);
+                session.SaveChanges();
+            }
+
+            new DataService(_store, _auth, _instance, _users, null, null, Mapper.Engine).UpdateView("user/1", view.Id);
+
+            using (var session = _store.OpenSession())
+            {
+                var updated = session.Load<DataView>(view.Id);
+                Assert.Equal("Failed", updated.LastStatus);
+                Assert.NotNull(updated.LastError);
+                Assert.NotNull(updated.LastUpdate);
+            }
+        }
+
+        [Fact]
+        public void AContainerDoesNotMoveIntoItsOwnChild()
+        {
+            var owner = ((UserDto)_users.Create("user/1", new UserDto { Username = "user2", Email = "2@example.org", Name = "User 2" }, true)).Id;
+            var hub = ((HubDto)new HubService(_store, _auth, _users, Mapper.Engine).Create("user/1", owner, new HubDto { Name = "Finance" })).Id;
+            var data = new DataService(_store, _auth, _instance, _users, null, null, Mapper.Engine);
+            var parent = (DataContainerDto)data.CreateContainer("user/1", hub, null, new DataContainerDto { Name = "Reports" });
+            var child = (DataContainerDto)data.CreateContainer("user/1", hub, parent.Id, new DataContainerDto { Name = "Monthly" });
+
+            Assert.NotNull(data.MoveContainer("user/1", hub, parent.Id, child.Id));
+            using (var session = _store.OpenSession())
+                Assert.Null(session.Load<DataContainer>(parent.Id).ParentId);
+        }
     }
 }

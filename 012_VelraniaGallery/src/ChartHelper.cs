@@ -18,6 +18,14 @@ namespace Velrania.Gallery
 {
     public static class ChartHelper
     {
+        // Range stops are written in the invariant culture; a value saved by an older build in
+        // the machine's own culture is read with that culture instead.
+        internal static bool TryParseRangeStop(string text, out double value)
+        {
+            return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)
+                || double.TryParse(text, out value);
+        }
+
         /// <summary>
         /// Does nothing without a form factor or when the legend is off. The template is assigned
         /// only where it differs, so repeated calls leave a legend that already has it untouched.

@@ -241,19 +241,19 @@ namespace Velrania.Gallery
                 double d;
                 // Each stop changes only when its attribute parses, so a missing or bad value
                 // keeps the existing one.
-                if(Double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(MinimumRangeStopAttribute), out d))
+                if(ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out d))
                 {
                     rs.Minimum = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(MaximumRangeStopAttribute), out d))
+                if(ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out d))
                 {
                     rs.Maximum = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out d))
+                if(ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out d))
                 {
                     rs.NeutralStart = d;
                 }
-                if(Double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || Double.TryParse(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out d))
+                if(ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out d))
                 {
                     rs.NeutralEnd = d;
                 }

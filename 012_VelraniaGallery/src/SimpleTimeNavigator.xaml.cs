@@ -1653,25 +1653,25 @@ namespace Velrania.Gallery
                 var rangeStops = this.RangeStops;
 
                 double minimum;
-                if (TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out minimum))
+                if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out minimum))
                 {
                     rangeStops.Minimum = minimum;
                 }
 
                 double maximum;
-                if (TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out maximum))
+                if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out maximum))
                 {
                     rangeStops.Maximum = maximum;
                 }
 
                 double neutralStart;
-                if (TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out neutralStart))
+                if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out neutralStart))
                 {
                     rangeStops.NeutralStart = neutralStart;
                 }
 
                 double neutralEnd;
-                if (TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out neutralEnd))
+                if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out neutralEnd))
                 {
                     rangeStops.NeutralEnd = neutralEnd;
                 }
@@ -1690,12 +1690,6 @@ namespace Velrania.Gallery
             catch
             {
             }
-        }
-
-        private static bool TryParseRangeStop(string text, out double value)
-        {
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                || double.TryParse(text, out value);
         }
 
         private string fieldName;

@@ -198,35 +198,29 @@ namespace Velrania.Gallery
 
             // A missing or unparsable attribute, NaN or infinity leaves that stop unchanged; for
             // example, a file with only MinimumRangeStop changes only the minimum.
-            if (TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out tempDouble) &&
+            if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MinimumRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.Minimum = tempDouble;
             }
 
-            if (TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out tempDouble) &&
+            if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(MaximumRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.Maximum = tempDouble;
             }
 
-            if (TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out tempDouble) &&
+            if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralStartRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.NeutralStart = tempDouble;
             }
 
-            if (TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out tempDouble) &&
+            if (ChartHelper.TryParseRangeStop(rootNode.GetAttribute(NeutralEndRangeStopAttribute), out tempDouble) &&
                 !double.IsNaN(tempDouble) && !double.IsInfinity(tempDouble))
             {
                 stops.NeutralEnd = tempDouble;
             }
-        }
-
-        private static bool TryParseRangeStop(string text, out double result)
-        {
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result) ||
-                   double.TryParse(text, out result);
         }
     }
 }

@@ -802,7 +802,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                         stringBuffer.Append(", ");
                     // Every property value is written as a JSON string, so numbers from N fields
                     // appear quoted and a null value becomes an empty string.
-                    stringBuffer.Append("\"" + EscapeJson(metaKey.Key) + "\": \"" + EscapeJson(Convert.ToString(metaKey.Value, System.Globalization.CultureInfo.InvariantCulture)) + "\"");
+                    stringBuffer.Append(Newtonsoft.Json.JsonConvert.ToString(metaKey.Key) + ": " + Newtonsoft.Json.JsonConvert.ToString(Convert.ToString(metaKey.Value, System.Globalization.CultureInfo.InvariantCulture)));
                     metaComma = true;
                 }
                 stringBuffer.Append("} }");
@@ -812,21 +812,6 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             stringBuffer.Append("] }");
 
             return stringBuffer.ToString();
-        }
-
-        private static string EscapeJson(string s)
-        {
-            var sb = new System.Text.StringBuilder();
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\')
-                    sb.Append('\\').Append(c);
-                else if (c < ' ')
-                    sb.AppendFormat("\\u{0:x4}", (int)c);
-                else
-                    sb.Append(c);
-            }
-            return sb.ToString();
         }
 
         #endregion Methods 

@@ -260,6 +260,8 @@ namespace Velrania.Runtime
 			Elements.Clear();
 
 			DataProvider.Initialize();
+
+			timeNavigator = null;
 		}
 
 		/// <summary>
@@ -813,7 +815,10 @@ namespace Velrania.Runtime
 			// so the rebuild is called directly.
 			if (string.IsNullOrEmpty(ActiveLayout))
 			{
-				ActiveLayout = layouts.Values.First().Name;
+				if (layouts.Count > 0)
+				{
+					ActiveLayout = layouts.Values.First().Name;
+				}
 			}
 			else
 			{
@@ -1158,7 +1163,7 @@ namespace Velrania.Runtime
 		/// <summary>
 		/// Tries the type name plus a counter padded to two digits, starting at 01: a type named
 		/// Gauge gets Gauge01, then Gauge02, and 100 gives Gauge100. It takes the first name that
-		/// no grid child uses. Only grid children are checked for clashes.
+		/// no added element uses. All added elements are checked for clashes.
 		/// </summary>
 		private void EnsureElementHasName(FrameworkElement element)
 		{
@@ -1170,7 +1175,7 @@ namespace Velrania.Runtime
 				{
 					string name = prefix + suffix.ToString("00");
 					bool nameExists = false;
-					foreach (FrameworkElement existingElement in Elements)
+					foreach (FrameworkElement existingElement in galleryElements.OfType<FrameworkElement>())
 					{
 						if (existingElement.Name == name)
 						{
@@ -1465,7 +1470,7 @@ namespace Velrania.Runtime
 
 		public DashboardLayout GetLayout(string layoutName)
 		{
-			if (layouts.ContainsKey(layoutName))
+			if (layoutName != null && layouts.ContainsKey(layoutName))
 			{
 				return layouts[layoutName];
 			}

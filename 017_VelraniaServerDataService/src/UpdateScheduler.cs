@@ -100,6 +100,12 @@ namespace Velrania.Server.DataService
         {
             if (schedulerThread == null)
             {
+                if (cancellationTokenSource.IsCancellationRequested)
+                {
+                    cancellationTokenSource = new CancellationTokenSource();
+                    cancellationToken = cancellationTokenSource.Token;
+                }
+
                 schedulerThread = new Thread(ScheduleUpdates);
                 schedulerThread.Start();
 

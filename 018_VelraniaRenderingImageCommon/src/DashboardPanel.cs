@@ -25,10 +25,9 @@ namespace Velrania.Rendering.Image.Common
             string result = RenderParts(context.Element, context.RootElement, context.ParentDiv, newDivId);
             string isPartialLoadScripts = "";
 
-            // The test runs on the prefixed id, so a partial load always records the id:
-            // "static_x" is skipped on a full load but becomes "repl_static_x" and is recorded on
-            // a partial load; ToLower makes "Static_x" count as static too.
-            if (!newDivId.ToLower().StartsWith("static_"))
+            // The test runs on the unprefixed id, so "static_x" is skipped on both a full and a
+            // partial load; ToLower makes "Static_x" count as static too.
+            if (!divId.ToLower().StartsWith("static_"))
             {
                 partialLoadDivNames.Add(divId);
             }

@@ -3741,7 +3741,7 @@ private double ConvertVisualToLogical(double visual)
 	// Pixels count from the animated viewport start and scale by the viewport length. With 800 px,
 	// an actual start of 0.2 and a length of 0.4, x = 400 maps to logical 0.4. A zero width maps
 	// everything to the start.
-	double visualOffset = (viewportWidth == 0) ? 0 : ((visual / viewportWidth) * BoundedLogicalViewportLength);
+	double visualOffset = (viewportWidth == 0) ? 0 : ((visual / viewportWidth) * BoundedLogicalActualViewportLength);
 	return ConvertAbsoluteToLogical(BoundedActualViewportStartTime) + visualOffset;
 }
 private DateTime ConvertVisualToAbsolute(double visual)
@@ -4750,7 +4750,8 @@ Dictionary<string, object> ITimeNavigatorRenderer.GetBackgroundObject()
 	data["Width"] = bodyPanel.Width;
 	data["Height"] = bodyPanel.ActualHeight;
 	// Background, so we can grow the component without overflowing into the background
-	data["ContentHeight"] = (Content as FrameworkElement).ActualHeight;
+	var contentElement = Content as FrameworkElement;
+	data["ContentHeight"] = (contentElement != null) ? contentElement.ActualHeight : 0.0;
 	// Aggregate everything
 	data["GroupHeight"] = groupAnnotations.Canvas.ActualHeight;
 	data["GroupCoords"] = groupAnnotations.JSCoords;
@@ -4778,7 +4779,7 @@ private string FormatColor(Color color)
 	// Opaque colours become #rrggbb hex. Translucent ones become rgba with alpha scaled to 0..1,
 	// so A = 128 gives 0.502.
 	return color.A != 255
-		? string.Format("rgba({0}, {1}, {2}, {3:0.0##})", color.R, color.G, color.B, color.A / (double)255)
+		? string.Format(System.Globalization.CultureInfo.InvariantCulture, "rgba({0}, {1}, {2}, {3:0.0##})", color.R, color.G, color.B, color.A / (double)255)
 		: string.Format("#{0:x2}{1:x2}{2:x2}", color.R, color.G, color.B);
 }
 }

@@ -276,7 +276,7 @@ namespace ComponentArt.Win.DataVisualization.TimeNavigator
             {
                 // just the timeunit changed 
                 InvalidateOutputs("Waiting for Data");
-                DataHierarchy.TimeUnit = TimeUnit;
+                if (DataHierarchy != null) DataHierarchy.TimeUnit = TimeUnit;
                 previousTimeUnit = TimeUnit;
                 return;
             }
@@ -285,7 +285,7 @@ namespace ComponentArt.Win.DataVisualization.TimeNavigator
             OutputDataSet = DataSource;
             // Needed when the unit and the data changed in the same burst, because the branch
             // above is skipped in that case.
-            DataHierarchy.TimeUnit = TimeUnit;
+            if (DataHierarchy != null) DataHierarchy.TimeUnit = TimeUnit;
             previousDataSource = DataSource;
             previousTimeUnit = TimeUnit;
             // A due time of -1 (Timeout.Infinite) leaves the timer idle until the next

@@ -226,15 +226,18 @@ namespace Velrania.Functions {
                         r[p] = sim;
                     }
 
-                    // Each field is read on its own. Only values boxed as double pass the unboxing
-                    // cast, and any other value or failed read is dropped for that field alone, so
-                    // item counts can differ between fields of one category.
+                    // Each field is read on its own. Numeric values are converted to double, and
+                    // a null, non-convertible value or failed read is dropped for that field alone,
+                    // so item counts can differ between fields of one category.
                     for (myj = 0; myj < n; myj++) {
                         try {
                             valuei = valueis[myj];
                             if (valuei.CanGetValue(value)) {
-                                myvalue = (double)valuei.GetValue(value);
-                                sim[myj].Add(myvalue);
+                                var rawValue = valuei.GetValue(value);
+                                if (rawValue != null) {
+                                    myvalue = Convert.ToDouble(rawValue, System.Globalization.CultureInfo.InvariantCulture);
+                                    sim[myj].Add(myvalue);
+                                }
                             }
                         }
                         catch {

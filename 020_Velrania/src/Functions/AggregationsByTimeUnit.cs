@@ -110,11 +110,11 @@ namespace Velrania.Functions
                 return;
             }
 
-            this.timeRange = this.TimeRange;
             // The extra tick keeps rows at the data's last time inside the half-open period tests
             // used later.
             var dr = this.InputTable.GetDataTimeRange();
             dr.End = dr.End.AddTicks(1);
+            this.timeRange = TimeRange.Intersection(this.TimeRange, dr);
 
             if (this.timeRange.Start == DateTime.MinValue) {
                 this.timeRange.Start = dr.Start;
@@ -216,10 +216,12 @@ namespace Velrania.Functions
                         }
 
                         for (j = 0; j < n; j++) {
-                            // Values are unboxed straight to double, with no null handling, unlike
-                            // the single-span aggregation.
-                            dbl = (double)variableInfos[j].GetValue(iv);
-                            rangesItemsList[idx].Item2[j].Add(dbl);
+                            // Numeric values are converted to double; null values are skipped.
+                            value = variableInfos[j].GetValue(iv);
+                            if (value != null) {
+                                dbl = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+                                rangesItemsList[idx].Item2[j].Add(dbl);
+                            }
                         }
                     }
                 }

@@ -86,7 +86,11 @@ namespace Velrania.Functions
             foreach (object row in this.InputTable.Rows) {
                 // The series value is turned into text with ToString, so values that print the
                 // same are merged into one series.
-                string seriesName = seriesNamePropertyInfo.GetValue(row).ToString();
+                object seriesNameValue = seriesNamePropertyInfo.GetValue(row);
+                if (seriesNameValue == null) {
+                    continue;
+                }
+                string seriesName = seriesNameValue.ToString();
                 xFieldPropertyInfo.GetValue(row);
                 Collection<object> collection = null;
                 if (!rowGroup.TryGetValue(seriesName, out collection)) {
@@ -114,15 +118,16 @@ namespace Velrania.Functions
             // Output rows are keyed by x value. For example, rows (A,1,10), (B,1,20) and (A,2,30)
             // give x=1 with A=10 and B=20, and x=2 with A=30 and B left unset.
             Dictionary<object, object> rowDictionary = new Dictionary<object, object>();
+            object nullXKey = new object();
             object xValue, valueValue, rowObj;
             for (int myi = 0; myi < seriesNames.Length; myi++) {
                 foreach (object row in rowGroup[seriesNames[myi]]) {
                     xValue = xFieldPropertyInfo.GetValue(row);
                     valueValue = valuePropertyInfo.GetValue(row);
-                    if (!rowDictionary.TryGetValue(xValue, out rowObj)) {
+                    if (!rowDictionary.TryGetValue(xValue ?? nullXKey, out rowObj)) {
                         rowObj = rowType.CreateInstance();
                         xPropertyInfo.SetValue(rowObj, xValue);
-                        rowDictionary[xValue] = rowObj;
+                        rowDictionary[xValue ?? nullXKey] = rowObj;
                     }
 
                     // When a series has several rows with the same x value, the later row

@@ -63,14 +63,18 @@ namespace Velrania.Functions
                     }
                     // A plain number is returned as it stands and FieldName is ignored. For
                     // example, a list whose first element is 3 (int) gives 3.0.
-                    if (obj is double || obj is int || obj is decimal)
+                    if (obj is double || obj is int || obj is decimal || obj is long || obj is float || obj is short)
                     {
                         Value = Convert.ToDouble(obj);
                         return;
                     }
                     else if (obj is string)
                     {
-                        Value = double.Parse((string)obj);
+                        double parsed;
+                        if (double.TryParse((string)obj, out parsed))
+                            Value = parsed;
+                        else
+                            Value = Undefined;
                         return;
                     }
 

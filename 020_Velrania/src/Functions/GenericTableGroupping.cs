@@ -82,6 +82,11 @@ namespace Velrania.Functions
                 foreach (var item in GroupItems[k].GroupItems)
                 {
                     string key = (string)new GenericPropertyInfo(fieldName).GetValue(item);
+                    // Rows with no value in the field are left out of every group.
+                    if (key == null)
+                    {
+                        continue;
+                    }
                     List<object> items;
                     if (!groups.TryGetValue(key, out items))
                     {

@@ -32,6 +32,7 @@ namespace Velrania.Functions
         /// with key "" mapping to the whole table.
         /// </summary>
         private Dictionary<string, GenericTable> sourcePartition;
+        private string partitionCategoryField;
 
         /// <summary>
         /// Builds the expression node with the constant settings and appends the global time
@@ -108,15 +109,15 @@ namespace Velrania.Functions
             }
             // The data end gets one extra tick so that the last row's timestamp falls inside a
             // half-open range whose End is exclusive.
-            timeRange = TimeRange;
             TimeRange dataTimeRange = InputTable.GetDataTimeRange();
             dataTimeRange.End = dataTimeRange.End.AddTicks(1);
+            timeRange = dataTimeRange;
             // MinValue and MaxValue act as open bounds and are replaced by the data's own start or
             // end.
-            if (timeRange.Start == DateTime.MinValue)
-                timeRange.Start = dataTimeRange.Start;
-            if (timeRange.End == DateTime.MaxValue)
-                timeRange.End = dataTimeRange.End;
+            if (TimeRange.Start != DateTime.MinValue)
+                timeRange.Start = TimeRange.Start;
+            if (TimeRange.End != DateTime.MaxValue)
+                timeRange.End = TimeRange.End;
             timeContext = TimeContext ?? new TimeContext();
             timeUnit = TimeUnit;
             if (timeUnit == TimeUnit.NotSpecified)
@@ -139,6 +140,11 @@ namespace Velrania.Functions
                 catPIIn = new GenericPropertyInfo(AggregationCategoryField);
                 catPIOt = new GenericPropertyInfo(AggregationCategoryField);
             }
+            else
+            {
+                catPIIn = null;
+                catPIOt = null;
+            }
             // Every variable becomes a double property of the output type, after the optional date
             // and category properties.
             nVars = VariableNames.Count;
@@ -160,11 +166,12 @@ namespace Velrania.Functions
 
         private void PartitionByCategoryField()
         {
-            // The cache is keyed only on the table reference; the same instance supplied again
-            // reuses the earlier split.
-            if (sourcePartition != null && inputTable == InputTable)
+            // The cache is keyed on the table reference and the category field; the same instance
+            // supplied again with the same field reuses the earlier split.
+            if (sourcePartition != null && inputTable == InputTable && partitionCategoryField == AggregationCategoryField)
                 return;
             inputTable = InputTable;
+            partitionCategoryField = AggregationCategoryField;
             if (string.IsNullOrEmpty(AggregationCategoryField))
             {
                 sourcePartition = new Dictionary<string, GenericTable>();
@@ -316,7 +323,7 @@ namespace Velrania.Functions
                         double value = (double)varsPIIn[iVar].GetValue(record);
                         aggregate.Add(value);
                     }
-                    double retValue = aggregate.AggregateValue(AggregationRules[iVar]);
+                    double retValue = aggregate.AggregateValue(AggregationRules.Count > iVar ? AggregationRules[iVar] : AggregationRules[0]);
                     varsPIOt[iVar].SetValue(item, retValue);
                 }
             }

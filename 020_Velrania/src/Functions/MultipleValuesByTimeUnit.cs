@@ -65,7 +65,7 @@ namespace Velrania.Functions
                 Value = null;
                 return;
             }
-            timeRange = TimeRange;
+            timeRange = new TimeRange(TimeRange.Start, TimeRange.End);
 
             // Union of the input data ranges of all series, with the end moved one tick later; it
             // serves only as the fallback for open bounds below.

@@ -88,7 +88,7 @@ namespace Velrania.Functions
                 return;
             }
 
-            this.timeRange = this.TimeRange;
+            this.timeRange = new TimeRange(this.TimeRange.Start, this.TimeRange.End);
             TimeRange vrange = this.TimeVariable.InputDataTimeRange;
             // The data end is moved one tick forward so that, used as a range end, it lies just
             // past the last data point.

@@ -99,7 +99,9 @@ namespace Velrania.Functions
                 return;
             }
 
-            this.timeRange = this.TimeRange;
+            this.timeRange = this.TimeRange == null
+                ? new TimeRange { End = DateTime.MaxValue, Start = DateTime.MinValue }
+                : new TimeRange { End = this.TimeRange.End, Start = this.TimeRange.Start };
             // The data range starts from the first variable and is narrowed by intersecting it
             // with each further variable's range. An open end of the request then defaults to time
             // where every variable has data.

@@ -46,7 +46,7 @@ namespace Velrania.Functions
 				inputTable = new GenericTableFromIEnumerable(new object[] { InputData });
 			else
 				inputTable = InputData as GenericTable;
-			if (inputTable == null || inputTable == GenericTable.Empty)
+			if (inputTable == null || inputTable == GenericTable.Empty || inputTable.IsNullOrEmpty())
 			{
 				Value = GenericTable.Empty;
 				return;

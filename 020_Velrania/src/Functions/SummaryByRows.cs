@@ -48,6 +48,11 @@ namespace Velrania.Functions
 				instance = item;
 				break;
 			}
+			if (instance == null)
+			{
+				Value = new GenericTableFromIEnumerable(new Collection<SummaryChartDataItem>());
+				return;
+			}
 			// The property list is read from the first item and used for every row, so all rows
 			// are expected to share one dynamic type.
 			DynamicType t = (instance as DynamicInstance).DynamicType;

@@ -135,9 +135,9 @@ namespace Velrania.Functions
             }
 
             PrepareFilterCache();
-            // An empty cache yields an empty table; this check runs before the full-input case
-            // below.
-            if (filteredTables.Count == 0)
+            // An empty cache yields an empty table when the filter field exists; a missing field
+            // falls through to the full-input case below.
+            if (filteredTables.Count == 0 && !filterFieldDoesNotExist)
             {
                 Value = GenericTable.Empty;
                 return;

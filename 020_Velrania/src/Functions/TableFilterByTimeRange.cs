@@ -137,7 +137,7 @@ namespace Velrania.Functions
             if (string.IsNullOrEmpty(FilterField) )
                 timeColumn = table.DateTimeColumn;
             else
-                timeColumn = inputTable.GetColumnByName(FilterField);
+                timeColumn = table.GetColumnByName(FilterField);
 
             // If the column is missing or does not hold DateTime values, no rows are yielded and
             // the result is an empty table rather than an error. The (DateTime) cast below depends

@@ -147,10 +147,14 @@ namespace Velrania.Parts
 		{
 			// With no assembly registered, the executing assembly is registered first, and a null
 			// baseType yields every type.
-			if (functionAssemblies.Count == 0)
-				UsingAssembly (Assembly.GetExecutingAssembly ().FullName);
+			Assembly[] assemblies;
+			lock (mutexLock) {
+				if (functionAssemblies.Count == 0)
+					UsingAssembly (Assembly.GetExecutingAssembly ().FullName);
+				assemblies = functionAssemblies.ToArray ();
+			}
 
-			foreach (Assembly assembly in functionAssemblies)
+			foreach (Assembly assembly in assemblies)
 				foreach (Type type in assembly.GetTypes())
 			{				
 				// select all types which match the base type

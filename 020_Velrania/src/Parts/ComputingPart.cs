@@ -192,14 +192,13 @@ namespace Velrania.Parts
 				if (!first) {
 					ind += "  ";
 					first = true;
-
-					ret = ind + cp.Id + " --> ";
 				}
+				ret = ind + cp.Id + " --> ";
 				foreach (Connection c in cp.Connections) {
 					ret = ret + c.DestinationtPoint.ToString () + ",";
 				}
-				if (ret != null)
-					ret = ret.TrimEnd (',');
+				ret = ret.TrimEnd (',');
+				Console.WriteLine (ret);
 			}
 
 			// Recurses into child function points and computing parts with the same indent.

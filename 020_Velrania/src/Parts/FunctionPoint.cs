@@ -61,6 +61,7 @@ namespace Velrania.Parts
                     lines += "  ";
                     firstInput = true;
                 }
+                Console.WriteLine(lines + input.Id);
             }
 
             firstInput = false;
@@ -72,8 +73,8 @@ namespace Velrania.Parts
                 {
                     lines += "  ";
                     firstInput = true;
-                    line = lines + output.Id + " --> ";
                 }
+                line = lines + output.Id + " --> ";
                 // Lists the destination point of each connection leaving this output, separated by
                 // commas.
                 foreach (var connection in output.Connections)
@@ -81,6 +82,7 @@ namespace Velrania.Parts
                     line += connection.DestinationtPoint.ToString() + ",";
                 }
                 line = line.TrimEnd(',');
+                Console.WriteLine(line);
             }
         }
 

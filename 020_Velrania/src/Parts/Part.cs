@@ -263,7 +263,7 @@ namespace Parts
 		internal void RemoveOutgoingConnections ()
 		{
 			foreach (ConnectionPoint cpt in Outputs) {
-				foreach (Connection conn in cpt.Connections) {
+				foreach (Connection conn in cpt.Connections.ToList ()) {
 					cpt.RemoveConnection (conn);
 				}
 			}

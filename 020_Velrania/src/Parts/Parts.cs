@@ -49,7 +49,7 @@ namespace Parts
 	public class Concetrator : Part
 	{
 		ConcentratorValueStrategy strategy;
-		object val;
+		object val = ConnectionPoint.UdefinedValue;
 
 		public Concetrator()
 		{

@@ -18,6 +18,13 @@ namespace Velrania.Parts.Tests
             public double Sales { get; set; }
         }
 
+        public class Order
+        {
+            public DateTime Date { get; set; }
+            public string Region { get; set; }
+            public int Units { get; set; }
+        }
+
         public class Point
         {
             public string Series { get; set; }
@@ -73,6 +80,8 @@ namespace Velrania.Parts.Tests
             Assert.Equal(new[] { 5.0, 7.0, 10.0, 20.0 }, both.Cast<Sale>().Select(s => s.Sales));
             Assert.Same(GenericTable.Empty, none);
             Assert.Same(table, Run(f));
+            // A filter that targets only other tables leaves this one whole.
+            Assert.Same(table, Run(new TableFilterByString { InputTable = table, FilterTargets = new[] { "Other.Region" }, SelectedStrings = new[] { "East" } }));
         }
 
         [Fact]
@@ -112,6 +121,10 @@ namespace Velrania.Parts.Tests
             Assert.Equal(20.0, Get(whole, "Sales"));
             f.InputTable = null;
             Assert.Null(Run(f));
+            // Whole-number columns count too.
+            var orders = new GenericTableFromIEnumerable(new[] { new Order { Region = "East", Units = 2 }, new Order { Region = "East", Units = 3 } });
+            var units = (GenericTable)Run(new AggregationByCategoryField { InputTable = orders, AggregationKind = AggregationKind.Sum, CategoryFieldName = "Region" });
+            Assert.Equal("East:5", units.Cast<object>().Select(r => Get(r, "Region") + ":" + Get(r, "Units")).Single());
         }
 
         [Fact]
@@ -124,8 +137,27 @@ namespace Velrania.Parts.Tests
             Assert.Equal(TimeUnit.Month, result.TimeUnit);
             Assert.Equal(new[] { Jan, Jan.AddMonths(1), Jan.AddMonths(2) }, rows.Select(r => ((TimeRange)Get(r, "TimeRange")).Start));
             Assert.Equal(new[] { 15.0, 20.0, 7.0 }, rows.Select(r => (double)Get(r, "Sales")));
+            // The open range stays open when the table later gains a newer row.
+            f.InputTable = new GenericTableFromIEnumerable(SalesTable().Cast<Sale>().Concat(new[] { new Sale { Date = Jan.AddMonths(3), Sales = 1 } }));
+            Assert.Equal(new[] { 15.0, 20.0, 7.0, 1.0 }, ((EnumerableItemsByTimeUnit)Run(f)).Cast<object>().Select(r => (double)Get(r, "Sales")));
+            // Whole-number columns are read when all numeric columns are taken.
+            var orders = new GenericTableFromIEnumerable(new[] { new Order { Date = Jan, Units = 2 }, new Order { Date = Jan.AddDays(1), Units = 3 } });
+            var units = (EnumerableItemsByTimeUnit)Run(new AggregationsByTimeUnit { InputTable = orders, TimeUnit = TimeUnit.Month, TimeRange = Range(), AggregationRule = AggregationKind.Sum });
+            Assert.Equal(5.0, Get(units.Cast<object>().Single(), "Units"));
             f.TimeUnit = TimeUnit.Undefined;
             Assert.Null(Run(f));
+        }
+
+        [Fact]
+        public void G10_MultipleAggregationsFollowTheCategoryField()
+        {
+            var f = new MultipleAggregations { InputTable = SalesTable(), AggregateByTime = true, AggregationCategoryField = "Region", VariableNames = new[] { "Sales" }, AggregationRules = new[] { AggregationKind.Sum }, TimeUnit = TimeUnit.Month, TimeRange = Range() };
+            var byRegion = (GenericTable)Run(f);
+            f.AggregationCategoryField = null;
+            var byMonth = (GenericTable)Run(f);
+
+            Assert.Equal(new[] { "East", "West" }, byRegion.Cast<object>().Select(r => (string)Get(r, "Region")).Distinct());
+            Assert.Equal(new[] { 15.0, 20.0, 7.0 }, byMonth.Cast<object>().Select(r => (double)Get(r, "Sales")));
         }
 
         [Fact]

@@ -80,20 +80,21 @@ namespace Velrania.Functions
                 singleVariable = true;
             }
             
+            this.timeRange = new TimeRange(this.TimeRange.Start, this.TimeRange.End);
+
             // One tick is added to the data's end because the span test is half-open (Start <= t <
             // End). Without it, rows stamped exactly at the last data time would be excluded.
             var dr = this.InputTable.GetDataTimeRange();
             dr.End = dr.End.AddTicks(1);
-            this.timeRange = dr;
 
             // DateTime.MinValue and DateTime.MaxValue act as open bounds and are replaced by the
             // table's actual first and last times.
-            if (this.TimeRange.Start != DateTime.MinValue) {
-                this.timeRange.Start = this.TimeRange.Start;
+            if (this.timeRange.Start == DateTime.MinValue) {
+                this.timeRange.Start = dr.Start;
             }
 
-            if (this.TimeRange.End != DateTime.MaxValue) {
-                this.timeRange.End = this.TimeRange.End;
+            if (this.timeRange.End == DateTime.MaxValue) {
+                this.timeRange.End = dr.End;
             }
 
             if (this.InputTable == null || this.InputTable == GenericTable.Empty ||

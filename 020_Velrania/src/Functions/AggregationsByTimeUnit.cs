@@ -110,11 +110,11 @@ namespace Velrania.Functions
                 return;
             }
 
+            this.timeRange = new TimeRange(this.TimeRange.Start, this.TimeRange.End);
             // The extra tick keeps rows at the data's last time inside the half-open period tests
             // used later.
             var dr = this.InputTable.GetDataTimeRange();
             dr.End = dr.End.AddTicks(1);
-            this.timeRange = TimeRange.Intersection(this.TimeRange, dr);
 
             if (this.timeRange.Start == DateTime.MinValue) {
                 this.timeRange.Start = dr.Start;

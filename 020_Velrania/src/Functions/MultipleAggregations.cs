@@ -109,15 +109,15 @@ namespace Velrania.Functions
             }
             // The data end gets one extra tick so that the last row's timestamp falls inside a
             // half-open range whose End is exclusive.
+            timeRange = new TimeRange(TimeRange.Start, TimeRange.End);
             TimeRange dataTimeRange = InputTable.GetDataTimeRange();
             dataTimeRange.End = dataTimeRange.End.AddTicks(1);
-            timeRange = dataTimeRange;
             // MinValue and MaxValue act as open bounds and are replaced by the data's own start or
             // end.
-            if (TimeRange.Start != DateTime.MinValue)
-                timeRange.Start = TimeRange.Start;
-            if (TimeRange.End != DateTime.MaxValue)
-                timeRange.End = TimeRange.End;
+            if (timeRange.Start == DateTime.MinValue)
+                timeRange.Start = dataTimeRange.Start;
+            if (timeRange.End == DateTime.MaxValue)
+                timeRange.End = dataTimeRange.End;
             timeContext = TimeContext ?? new TimeContext();
             timeUnit = TimeUnit;
             if (timeUnit == TimeUnit.NotSpecified)

@@ -100,8 +100,8 @@ namespace Velrania.Functions
             }
 
             this.timeRange = this.TimeRange == null
-                ? new TimeRange { End = DateTime.MaxValue, Start = DateTime.MinValue }
-                : new TimeRange { End = this.TimeRange.End, Start = this.TimeRange.Start };
+                ? new TimeRange(DateTime.MinValue, DateTime.MaxValue)
+                : new TimeRange(this.TimeRange.Start, this.TimeRange.End);
             // The data range starts from the first variable and is narrowed by intersecting it
             // with each further variable's range. An open end of the request then defaults to time
             // where every variable has data.

@@ -28,7 +28,7 @@ namespace Velrania.Rendering.Server.Tests
         public RenderingHost() : base(true)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            Copy(Path.Combine(root, "005_VelraniaRenderingService", "bin", "Release"), ServiceDir);
+            Copy(Path.Combine(root, "Velrania.Rendering.Service", "bin", "Release"), ServiceDir);
             var configfile = Path.Combine(ServiceDir, "Velrania.Rendering.Service.exe.config");
             var config = XDocument.Load(configfile);
             Action<string, string> add = (key, value) => config.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
@@ -55,7 +55,7 @@ namespace Velrania.Rendering.Server.Tests
             _service.BeginOutputReadLine();
             WaitFor(() => Output.Contains("Service Started..."), 120);
 
-            var app = Path.Combine(root, "007_VelraniaRenderingServer");
+            var app = Path.Combine(root, "Velrania.Rendering.Server");
             foreach (var part in new[] { "bin", "templates", "scripts", "assets" })
                 Copy(Path.Combine(app, part), Path.Combine(AppDir, part));
             File.Copy(Path.Combine(app, "Global.asax"), Path.Combine(AppDir, "Global.asax"));

@@ -31,7 +31,7 @@ namespace Velrania.Server.ControlPanel.Tests
         {
             _smtp.Start();
             new Thread(Receive) { IsBackground = true }.Start();
-            _app = new HostedApp(this, "015_VelraniaServerControlPanel", new[] { "Views", "Images" }, 9013, "/", new Dictionary<string, string>(),
+            _app = new HostedApp(this, "Velrania.Server.ControlPanel", new[] { "Views", "Images" }, 9013, "/", new Dictionary<string, string>(),
                 config => config.Descendants("network").Single().SetAttributeValue("port", SmtpPort));
             Owner = CreateUser(Guid.NewGuid().ToString());
             Member = CreateUser(MemberPassword);

@@ -42,7 +42,7 @@ namespace Velrania.Server.DataService.Tests
         public DataServiceTests(HttpCoreServer server)
         {
             _server = server;
-            var output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "017_VelraniaServerDataService", "bin", "Release"));
+            var output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "Velrania.Server.DataService", "bin", "Release"));
             foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(_dir, file.Substring(output.Length + 1));

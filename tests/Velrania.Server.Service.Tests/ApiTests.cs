@@ -129,7 +129,7 @@ namespace Velrania.Server.Service.Tests
         {
             var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dataproviderschemas");
             Directory.CreateDirectory(folder);
-            var schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "004_VelraniaServer", "Resources", "DataProviderSchemas", "OdbcPostgreSql.xml"));
+            var schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "Velrania.Server.Core", "Resources", "DataProviderSchemas", "OdbcPostgreSql.xml"));
             File.WriteAllText(Path.Combine(folder, "mine.xml"), schema.Replace("<id>odbcpostgresql</id>", "<id>mypostgresql</id>"));
 
             var response = _server.Send(Method.GET, "administration/userdataproviderschemas");

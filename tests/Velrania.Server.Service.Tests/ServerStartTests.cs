@@ -14,7 +14,7 @@ namespace Velrania.Server.Service.Tests
 
         public ServerStartTests()
         {
-            var output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_VelraniaServerService", "bin", "Release"));
+            var output = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "Velrania.Server.Service", "bin", "Release"));
             foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(_dir, file.Substring(output.Length + 1));

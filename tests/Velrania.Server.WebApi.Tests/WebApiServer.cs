@@ -74,7 +74,7 @@ namespace Velrania.Server.WebApi.Tests
 
         public WebApp(CoreServer server, int port, IDictionary<string, string> settings)
         {
-            _app = new HostedApp(server, "010_Velrania", new string[0], port, "/", settings);
+            _app = new HostedApp(server, "Velrania.Server.WebApi", new string[0], port, "/", settings);
             Url = "http://127.0.0.1:" + port;
             for (var i = 0; i < 120 && Send("GET", "/api/ping").Status == 0; i++)
                 Thread.Sleep(1000);

@@ -51,7 +51,7 @@ namespace Velrania.Server.WebViewer.Tests
             kpis.AddRelatedDashboard("user/1", kpigroup.Id, kpi.Id, dashboard.Id, 0);
             WaitForIndexes();
 
-            _app = new HostedApp(this, "013_Velrania", new[] { "Content" }, 9012, "/viewer", new Dictionary<string, string>());
+            _app = new HostedApp(this, "Velrania.Server.WebViewer", new[] { "Content" }, 9012, "/viewer", new Dictionary<string, string>());
             // The first request starts the application (its container and the store's client).
             for (var i = 0; i < 120; i++, Thread.Sleep(1000))
             {

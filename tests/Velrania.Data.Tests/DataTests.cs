@@ -29,7 +29,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G1_CsvTextBecomesTypedTableWithCleanedHeader()
+        public void CsvTextBecomesTypedTableWithCleanedHeader()
         {
             var table = ReadCsv();
             var rows = table.Cast<object>().ToList();
@@ -49,7 +49,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G2_TableBecomesCsvText()
+        public void TableBecomesCsvText()
         {
             var csv = new GenericTableToCsv().Convert(ReadCsv());
 
@@ -67,7 +67,7 @@ namespace Velrania.Data.Tests
         [InlineData("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", "ABCDEFGHIJKLMNOPQRSTUVWXYZ01234")]
         [InlineData("Long_name_that_clashes_with_one_more", "Long_name_that_clashes_with_on2")]
         [InlineData(null, "1")]
-        public void G3_WorksheetIdIsCleanedUniqueAndShort(string id, string expected)
+        public void WorksheetIdIsCleanedUniqueAndShort(string id, string expected)
         {
             var table = new GenericTableFromIEnumerable { Id = id };
             var others = new[] { "Sales", "Sales2", "Long_name_that_clashes_with_one" }.Select(o => new GenericTableFromIEnumerable { Id = o });
@@ -76,7 +76,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G4_SimulatedTableRoundTripsThroughXml()
+        public void SimulatedTableRoundTripsThroughXml()
         {
             var table = new SimulatedGenericTable { Id = "Sim", StartTime = "2012-01-01", EndTime = "2012-12-31", InputDataTimeUnit = TimeUnit.Month };
             table.SimulatedColumns.Add(new SimulatedColumn { Name = "Month", ColumnType = SimulatedColumnKind.DateCoordinate });
@@ -100,7 +100,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G4_ExcelTableRoundTripsThroughXmlWithTextAttributes()
+        public void ExcelTableRoundTripsThroughXmlWithTextAttributes()
         {
             var table = new GenericTableFromExcel { Id = "T", ExcelFilePath = "book.xlsx", SheetName = "Sheet1", InputDataTimeUnit = TimeUnit.Day };
             table.Attributes["scale"] = 3.5;
@@ -118,7 +118,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G5_RefreshFindsSheetInContextOrRefreshesItself()
+        public void RefreshFindsSheetInContextOrRefreshesItself()
         {
             var excel = new GenericTableFromExcel { ExcelFilePath = "book.xlsx", SheetName = "Sheet1" };
             var sheet = new GenericTableFromIEnumerable { Id = "Sheet1" };
@@ -133,7 +133,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G6_SourceBuildsTableFromDefaultsAndSetValues()
+        public void SourceBuildsTableFromDefaultsAndSetValues()
         {
             var source = new GenericTableSourceTest("Q");
             GenericTable byDefault = null, bySetValue = null;
@@ -158,7 +158,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G6_SourceParametersRoundTripThroughXml()
+        public void SourceParametersRoundTripThroughXml()
         {
             var source = new GenericTableSourceTest("Q");
             source.AddParameter("TargetValueBase", GenericTableParameterKind.Numeric, 150.0);
@@ -179,7 +179,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G7_SimulatedMainTableHasMonthlyRowsPerCategoryAndKey()
+        public void SimulatedMainTableHasMonthlyRowsPerCategoryAndKey()
         {
             var table = new SimulatedMainTable();
             var rows = table.Cast<MainTableItem>().ToList();
@@ -196,7 +196,7 @@ namespace Velrania.Data.Tests
         }
 
         [Fact]
-        public void G7_ReducedTableSumsNumericColumnsPerCategory()
+        public void ReducedTableSumsNumericColumnsPerCategory()
         {
             var source = new SimulatedMainTable();
             var reduced = new GenericTableReduced(source, new[] { "Category", "Metric1" });

@@ -62,7 +62,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G9_FilterByStringKeepsSelectedCategories()
+        public void FilterByStringKeepsSelectedCategories()
         {
             var table = SalesTable();
             var f = new TableFilterByString { InputTable = table, FilterTargets = new[] { "Other.Region", "Sales.Region" } };
@@ -85,7 +85,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G9_FilterByTimeRangeIsHalfOpen()
+        public void FilterByTimeRangeIsHalfOpen()
         {
             var f = new TableFilterByTimeRange { InputTable = SalesTable(), FilterField = "", TimeRange = new TimeRange(Jan, Jan.AddMonths(1).AddDays(2)) };
             var result = (GenericTable)Run(f);
@@ -99,7 +99,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G9_FilterByValueRangeIsInclusive()
+        public void FilterByValueRangeIsInclusive()
         {
             var f = new TableFilterByValueRange { InputTable = SalesTable(), FilterField = "Sales", Minimum = 7, Maximum = 10 };
             Assert.Equal(new[] { 10.0, 7.0 }, ((GenericTable)Run(f)).Cast<Sale>().Select(s => s.Sales));
@@ -108,7 +108,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G10_AggregationByCategoryField()
+        public void AggregationByCategoryField()
         {
             var f = new AggregationByCategoryField { InputTable = SalesTable(), AggregationKind = AggregationKind.Sum, CategoryFieldName = "Region" };
             var byRegion = (GenericTable)Run(f);
@@ -128,7 +128,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G10_AggregationsByTimeUnitGiveOneRowPerPeriod()
+        public void AggregationsByTimeUnitGiveOneRowPerPeriod()
         {
             var f = new AggregationsByTimeUnit { InputTable = SalesTable(), VariableNames = "Sales", TimeUnit = TimeUnit.Month, TimeRange = Range(), AggregationRule = AggregationKind.Sum };
             var result = (EnumerableItemsByTimeUnit)Run(f);
@@ -149,7 +149,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G10_MultipleAggregationsFollowTheCategoryField()
+        public void MultipleAggregationsFollowTheCategoryField()
         {
             var f = new MultipleAggregations { InputTable = SalesTable(), AggregateByTime = true, AggregationCategoryField = "Region", VariableNames = new[] { "Sales" }, AggregationRules = new[] { AggregationKind.Sum }, TimeUnit = TimeUnit.Month, TimeRange = Range() };
             var byRegion = (GenericTable)Run(f);
@@ -161,7 +161,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G11_TimeVariableValuesByTimeUnitAndInRange()
+        public void TimeVariableValuesByTimeUnitAndInRange()
         {
             var context = new TimeContext();
             var variable = (TimeDependentVariable)Run(new TimeVariableFromTable { InputTable = SalesTable(), ValueField = "Sales", TimeContext = context });
@@ -178,7 +178,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G11_SeveralVariablesInOneRange()
+        public void SeveralVariablesInOneRange()
         {
             var variables = (TimeDependentVariable[])Run(new MultipleDynamicTimeVariableFromTable { InputTable = SalesTable(), SeriesField = "Region", ValueField = "Sales", TimeContext = new TimeContext() });
             var f = new MultipleValuesInTimeRange { TimeVariables = variables, TimeRange = Range() };
@@ -191,7 +191,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G12_SummaryByRowsAndByColumns()
+        public void SummaryByRowsAndByColumns()
         {
             var grouped = Run(new AggregationByCategoryField { InputTable = SalesTable(), AggregationKind = AggregationKind.None, CategoryFieldName = "Region", AggregationFieldNames = new[] { "Sales" } });
             var byRows = (GenericTable)Run(new SummaryByRows { InputData = grouped, AggregationKind = AggregationKind.Avg });
@@ -206,7 +206,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G12_DynamicSeriesPivotPutsSeriesSideBySide()
+        public void DynamicSeriesPivotPutsSeriesSideBySide()
         {
             var table = new GenericTableFromIEnumerable(new[] { new Point { Series = "A", X = 1, Y = 10 }, new Point { Series = "B", X = 1, Y = 20 }, new Point { Series = "A", X = 2, Y = 30 } });
             var result = (GenericTable)Run(new DynamicSeriesTableConverter { InputTable = table, SeriesNameField = "Series", ValueField = "Y", XField = "X" });
@@ -218,7 +218,7 @@ namespace Velrania.Parts.Tests
         }
 
         [Fact]
-        public void G12_TimeRangeAndTimeUnitFromTable()
+        public void TimeRangeAndTimeUnitFromTable()
         {
             var table = SalesTable();
             table.InputDataTimeUnit = TimeUnit.Day;

@@ -27,7 +27,7 @@ namespace Velrania.Rendering.Server.Tests
 
     public class CacheTests
     {
-        // R15: file, memcached (Debian's, on its own port), AppFabric (the in-process stand-in) and
+        // File, memcached (Debian's, on its own port), AppFabric (the in-process stand-in) and
         // the custom type the factory loads by name each store an entry, return it and remove it.
         // SQL Server cannot run here. The file cache keeps an entry's expiry in its creation time,
         // which Mono cannot set, so its entries are read as stale ones are (as the cache handler does).

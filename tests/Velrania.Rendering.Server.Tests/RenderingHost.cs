@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Velrania.Rendering.Server.Tests
 {
-    // The core server over HTTP, the rendering service (005) started from a copy of its output
-    // folder with /console against that store, and the rendering server (007) under the xsp4 host,
+    // The core server over HTTP, the rendering service started from a copy of its output
+    // folder with /console against that store, and the rendering server under the xsp4 host,
     // whose renderer setting points at the service. Both are started once and ended by process id.
     public class RenderingHost : CoreServer, IDisposable
     {

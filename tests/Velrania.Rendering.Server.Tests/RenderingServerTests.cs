@@ -35,7 +35,7 @@ namespace Velrania.Rendering.Server.Tests
             return guid;
         }
 
-        // R1: no device and no nojs gives the shell page, its placeholders filled from the request.
+        // No device and no nojs gives the shell page, its placeholders filled from the request.
         [Fact]
         public void ShellPageFillsTheTemplateFromTheRequest()
         {
@@ -55,7 +55,7 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Matches("href=\"/main.css\\?v=[^\"]+\"", page);
         }
 
-        // R1: a dashboard path keeps its ampersand and quotes in the page's script, and a query
+        // A dashboard path keeps its ampersand and quotes in the page's script, and a query
         // item without a value is passed over.
         [Fact]
         public void ShellPageKeepsTheRequestsValuesAsText()
@@ -66,7 +66,7 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Contains("params[\"xaml\"] = \"sales & \\\"ops\\\"\";", page);
         }
 
-        // R2: the base set in its order from the assembly's resources, gzip when accepted; admin and html5 their own lists.
+        // The base set in its order from the assembly's resources, gzip when accepted; admin and html5 their own lists.
         [Fact]
         public void JsBundlesConcatenateTheSetsScripts()
         {
@@ -96,7 +96,7 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Contains("function swapDiv(", RenderingHost.Text(RenderingHost.Get("JsCache.axd?set=html5")));
         }
 
-        // R3: the page's bundle URLs serve the assets' style sheets, the main one in its order.
+        // The page's bundle URLs serve the assets' style sheets, the main one in its order.
         [Fact]
         public void CssBundlesServeTheAssetsStyleSheets()
         {
@@ -112,7 +112,7 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Equal("#dashboard{width:100%}", RenderingHost.Text(RenderingHost.Get(Regex.Match(page, "href=\"/(mobile.css\\?v=[^\"]+)\"").Groups[1].Value)));
         }
 
-        // R4: an entry of the app's file cache comes back under cache/ and vcache/; a missing key is 404.
+        // An entry of the app's file cache comes back under cache/ and vcache/; a missing key is 404.
         [Fact]
         public void CachedObjectsAreServedByKey()
         {
@@ -132,8 +132,8 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Equal(HttpStatusCode.NotFound, RenderingHost.Get("cache/" + Cache.CreateKey("dashboard_", ".png", Guid.NewGuid())).StatusCode);
         }
 
-        // R5: 007 asks 005 for the manifest over Lidgren; 005 reads the user's dashboards from the
-        // store; 007 turns the XML into HTML with scripts/Manifest.xslt.
+        // The rendering server asks the service for the manifest over Lidgren; the service reads the user's dashboards from the
+        // store; the server turns the XML into HTML with scripts/Manifest.xslt.
         [Fact]
         public void ManifestPageListsTheUsersDashboards()
         {
@@ -156,9 +156,9 @@ namespace Velrania.Rendering.Server.Tests
             Assert.Equal("Could not contact a rendering server.", RenderingHost.Text(response));
         }
 
-        // R13: a dashboard request goes to the service, which loads the definition from the store
+        // A dashboard request goes to the service, which loads the definition from the store
         // and queues it for the viewer pool; with no viewer to take it, the queue times it out and
-        // the error comes back through 007.
+        // the error comes back through the rendering server.
         [Fact]
         public void DashboardRequestsQueueForTheViewerPool()
         {

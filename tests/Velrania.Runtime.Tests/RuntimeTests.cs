@@ -114,7 +114,7 @@ namespace Velrania.Runtime.Tests
         }
 
         [Fact]
-        public void G7_SimulatedTablesAreReducedByTheRequestedFields()
+        public void SimulatedTablesAreReducedByTheRequestedFields()
         {
             var full = SimulatedDataManager.GetSimulatedTable(SimulatedDataManager.simulatedMainTableName);
             var reduced = SimulatedDataManager.GetSimulatedTableReduced(SimulatedDataManager.simulatedMainTableName, new[] { "Metric1", "Category" });

@@ -35,7 +35,7 @@ namespace Velrania.Server.Core.Tests
             Assert.Equal(name, op.ToAuthString());
         }
 
-        // The check 003's AuthenticationHandler applies to the "des" parameter.
+        // The check the core server's AuthenticationHandler applies to the "des" parameter.
         private static bool Verify(string parameter, string method, string uri, byte[] body, byte[] key)
         {
             var parts = parameter.SplitOnColon();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Velrania.Server.WebViewer.Tests
 {
-    // The viewer's jobs (V1-V6) over HTTP, as a browser calls them.
+    // The viewer's jobs over HTTP, as a browser calls them.
     [Collection("viewer")]
     public class ViewerJobTests
     {
@@ -28,7 +28,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V1_LoginFormChecksPasswordAndAntiForgeryTokenAndLogoutEndsTheToken()
+        public void LoginFormChecksPasswordAndAntiForgeryTokenAndLogoutEndsTheToken()
         {
             var page = _server.Send(HttpMethod.Get, "login");
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
@@ -64,7 +64,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V1_ExternalSignInTakesTheConfiguredHeaderAndAdfsRedirectsToTheServiceThatNeverSignsIn()
+        public void ExternalSignInTakesTheConfiguredHeaderAndAdfsRedirectsToTheServiceThatNeverSignsIn()
         {
             using (_server.Settings(new Dictionary<string, string> { { "authtype", "external" }, { "external_auth_type", "header" }, { "external_auth_key", "X-Remote-User" } }))
             {
@@ -86,7 +86,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V2_RedirectActionsSetTheAuthCookieAndGoWhereTheCodeSends()
+        public void RedirectActionsSetTheAuthCookieAndGoWhereTheCodeSends()
         {
             var query = "user=" + _server.UserName + "&pass=" + Uri.EscapeDataString(ViewerServer.Password);
             var kpis = _server.Send(HttpMethod.Get, "kpis?" + query);
@@ -116,7 +116,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V3_PagesAreFilledWithTheUsersNameTheThemesColoursAndTheBrand()
+        public void PagesAreFilledWithTheUsersNameTheThemesColoursAndTheBrand()
         {
             var token = _server.Login();
             var home = _server.Send(HttpMethod.Get, "home?active=kpis", AuthCookie(token));
@@ -141,7 +141,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V4_JsonDataListsTheHubsTilesAndRelatedJsonDataTheKpisDashboards()
+        public void JsonDataListsTheHubsTilesAndRelatedJsonDataTheKpisDashboards()
         {
             var token = _server.Login();
             var data = JObject.Parse(_server.Send(HttpMethod.Get, "jsondata?token=" + token + "&hub=" + Uri.EscapeDataString(_server.Hub)).Content.ReadAsStringAsync().Result);
@@ -162,7 +162,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V5_DashboardServesTheRuntimesPartsAndNameRedirects()
+        public void DashboardServesTheRuntimesPartsAndNameRedirects()
         {
             var token = _server.Login();
             var page = _server.Send(HttpMethod.Get, "dashboard?dashboardguid=" + _server.DashboardGuid, AuthCookie(token));
@@ -184,7 +184,7 @@ namespace Velrania.Server.WebViewer.Tests
         }
 
         [Fact]
-        public void V6_CssAndScriptsConcatenateThePagesFilesAndServerThemeAssetServesTheThemesFiles()
+        public void CssAndScriptsConcatenateThePagesFilesAndServerThemeAssetServesTheThemesFiles()
         {
             var css = _server.Send(HttpMethod.Get, "css?page=login");
             Assert.Equal("text/css", css.Content.Headers.ContentType.MediaType);

@@ -12,6 +12,7 @@ using System.Linq;
 using ServiceStack.ServiceInterface;
 using Velrania.Server.Core.Interfaces;
 using ServiceStack.Common;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v2;
 using ServiceStack.CacheAccess;
 using ServiceStack.ServiceHost;
@@ -47,7 +48,7 @@ namespace Velrania.Server.WebApi.v2.Services
             {
                 // A missing guid is reported as code 1100, with the argument name as Data, before
                 // any cache key is built from it.
-                var error = new AssetResponse { Error = new Error { Code = 1100, Data = "DashboardGuid" } };
+                var error = new AssetResponse { Error = new Error { Code = ErrorCodes.RequiredArgumentMissing, Data = "DashboardGuid" } };
                 return error;
             }
 

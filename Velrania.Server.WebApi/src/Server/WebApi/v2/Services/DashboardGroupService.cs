@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using ServiceStack.ServiceInterface;
 using Velrania.Server.Core.Interfaces;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v2;
 using Velrania.Server.Core.Dto;
 using Permission = Velrania.Shared.Models.Dto.v2.Permission;
@@ -70,7 +71,7 @@ namespace Velrania.Server.WebApi.v2.Services
             {
                 Error = new Error
                 {
-                    Code = 5000,
+                    Code = ErrorCodes.DashboardGroupErrorCreating,
                     Message = "Error creating dashboard group.",
                     Data = result as string
                 }

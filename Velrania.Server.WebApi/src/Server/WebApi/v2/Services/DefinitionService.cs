@@ -9,6 +9,7 @@ using System.Linq;
 using ServiceStack.ServiceInterface;
 using Velrania.Server.Core.Interfaces;
 using ServiceStack.Common;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v2;
 using ServiceStack.CacheAccess;
 using ServiceStack.ServiceHost;
@@ -71,7 +72,7 @@ namespace Velrania.Server.WebApi.v2.Services
                 // gives an error with no code or message, so the text is never sent.
                 if (result == null)
                 {
-                    outsideerror = new DefinitionResponse { Error = new Error { Code = 3000, Message = "Dashboard definition not found" } };
+                    outsideerror = new DefinitionResponse { Error = new Error { Code = ErrorCodes.DashboardDefinitionNotFound, Message = "Dashboard definition not found" } };
                 }
                 // Only if in debug - generated exception message
                 else if (result is string)

@@ -15,6 +15,7 @@ using ServiceStack.Common.Utils;
 using ServiceStack.Common.Web;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v2;
 
 namespace Velrania.Server.WebApi.v2.Services
@@ -94,7 +95,7 @@ namespace Velrania.Server.WebApi.v2.Services
 
                         var fail = new ThumbnailResponse() { 
                             Error = new Error() { 
-                                Code = 3001, 
+                                Code = ErrorCodes.ThumbnailNotFound, 
                                 Message = "Thumbnail not found."
                             }
                         };

@@ -8,6 +8,7 @@
  * a per-dashboard entry, which RemoveDashboardRelatedItemsFromCache removes in one call.
  */
 using Velrania.Server.Core.Interfaces;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.CacheAccess;
 using ServiceStack.Common;
@@ -142,7 +143,7 @@ namespace Velrania.Server.WebApi.v3.Services
                     {
                         Error = new Error
                         {
-                            Code = 1100,
+                            Code = ErrorCodes.RequiredArgumentMissing,
                             Data = key,
                             Message = "Required argument missing"
                         }

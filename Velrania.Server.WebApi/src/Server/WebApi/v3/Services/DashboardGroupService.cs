@@ -9,6 +9,7 @@ using Velrania.Server.Core.Dto;
 using Velrania.Server.Core.Extensions;
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.ServiceHost;
 
@@ -55,7 +56,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
 			return new ErrorResponse
 			{
-				Error = new Error { Code = 5000, Message = "Error creating dashboard group", Data = result as string },
+				Error = new Error { Code = ErrorCodes.DashboardGroupErrorCreating, Message = "Error creating dashboard group", Data = result as string },
 			};
 		}
 	}

@@ -5,6 +5,7 @@
  */
 using Velrania.Server.Core.Interfaces;
 using Velrania.Server.WebApi.Auth;
+using Velrania.Shared.Models;
 using Velrania.Shared.Models.Dto.v3;
 using ServiceStack.CacheAccess;
 using ServiceStack.Common;
@@ -57,7 +58,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			// A null result is cached as error 3000. Any other value is cached as an error
 			// carrying its text.
 			if (resultagg == null)
-				return CreateCachedError(new Error { Code = 3000, Message = "Dashboard definition not found" });
+				return CreateCachedError(new Error { Code = ErrorCodes.DashboardDefinitionNotFound, Message = "Dashboard definition not found" });
 
 			return CreateCachedError(new Error { Message = (resultagg ?? "").ToString() });
 		}

@@ -297,9 +297,7 @@ namespace Velrania.Server.WebApi
 								configoptions.SyncTimeout = 10000;
 
 								var conn = StackExchange.Redis.ConnectionMultiplexer.Connect(configoptions);
-								var redis = new RedisCacheClient(conn);
-
-								return redis;
+								return new RedisCacheClient(conn);
 							}).As<ICacheClient>()
 						       .SingleInstance();
 					}

@@ -157,8 +157,7 @@ namespace Velrania.Server.WebViewer
                             options.SyncTimeout = 10000; // 10 seconds
 
                             var connection = ConnectionMultiplexer.Connect(options);
-                            var redisClient = new RedisCacheClient(connection);
-                            return redisClient;
+                            return new RedisCacheClient(connection);
                         }).As<ICacheClient>().SingleInstance();
 
                         break;

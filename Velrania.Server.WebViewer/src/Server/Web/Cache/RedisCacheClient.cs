@@ -69,11 +69,9 @@ namespace Velrania.Server.Web.Cache
 			// A multi-key StringGet returns values in key order, which lets Zip pair them. A
 			// missing key yields a null value and so an entry holding default(T). A key listed
 			// twice makes ToDictionary throw.
-			var resultKeys = DB.StringGet(keysArray)
+			return DB.StringGet(keysArray)
 			                   .Zip(keys, (v, k) => new KeyValuePair<string, T>(k, Deserialize<T>(v)))
 			                   .ToDictionary(x => x.Key, x => x.Value);
-
-			return resultKeys;
 		}
 
 		/// <summary>
@@ -248,9 +246,7 @@ namespace Velrania.Server.Web.Cache
 			// The JSON holds no type name, so reading with a different T than was written parses
 			// the same text into that T.
 			var json = JsonConvert.SerializeObject(o);
-			var objectDataAsStream = Encoding.UTF8.GetBytes(json);
-
-			return objectDataAsStream;
+			return Encoding.UTF8.GetBytes(json);
 		}
 
 		private static T Deserialize<T>(byte[] stream)
@@ -259,8 +255,7 @@ namespace Velrania.Server.Web.Cache
 			if (stream == null)
 				return default(T);
 
-			var result = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(stream));
-			return result;
+			return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(stream));
 		}
 	}
 }

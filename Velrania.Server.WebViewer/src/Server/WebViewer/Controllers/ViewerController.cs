@@ -919,11 +919,10 @@ namespace Velrania.Server.WebViewer.Controllers
                 styles.Append(ReadText(HttpContext.Current.Server.MapPath(style)));
             }
 
-            var response = new HttpResponseMessage(HttpStatusCode.OK)
+            return new HttpResponseMessage(HttpStatusCode.OK)
                                {
                                    Content = new StringContent(styles.ToString(), Encoding.UTF8, "text/css")
                                };
-            return response;
         }
 
         [HttpGet, AllowAnonymous]
@@ -1011,9 +1010,8 @@ namespace Velrania.Server.WebViewer.Controllers
                 }
             }
 
-            var response = new HttpResponseMessage(HttpStatusCode.OK)
+            return new HttpResponseMessage(HttpStatusCode.OK)
                                {Content = new StringContent(scripts.ToString(), Encoding.UTF8, "application/javascript")};
-            return response;
         }
 
         [AllowAnonymous, HttpGet]

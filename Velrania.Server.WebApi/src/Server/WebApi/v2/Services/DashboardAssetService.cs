@@ -48,8 +48,7 @@ namespace Velrania.Server.WebApi.v2.Services
             {
                 // A missing guid is reported as code 1100, with the argument name as Data, before
                 // any cache key is built from it.
-                var error = new AssetResponse { Error = new Error { Code = ErrorCodes.RequiredArgumentMissing, Data = "DashboardGuid" } };
-                return error;
+                return new AssetResponse { Error = new Error { Code = ErrorCodes.RequiredArgumentMissing, Data = "DashboardGuid" } };
             }
 
             // Are the responses in the cache?

@@ -79,12 +79,10 @@ namespace Velrania.Server.WebApi.v2.Services
                         this.RemoveDashboardRelatedItemsFromCache(guid);
 
                         // Success is a response whose Error is null.
-                        var success = new DashboardResponse
+                        return new DashboardResponse
                         {
                             Error = null
                         };
-
-                        return success;
                     }
                     else
                     {
@@ -100,15 +98,13 @@ namespace Velrania.Server.WebApi.v2.Services
             }
 
             // Fall through error
-            var error = new DashboardResponse
+            return new DashboardResponse
             {
                 Error = new Error
                 {
                     Message = message
                 }
             };
-
-            return error;
         }
     }
 }

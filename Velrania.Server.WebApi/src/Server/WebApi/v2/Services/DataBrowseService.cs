@@ -132,11 +132,9 @@ namespace Velrania.Server.WebApi.v2.Services
                 }
             }
 
-            var response = new DataBrowseResponse { 
+            return new DataBrowseResponse { 
                 Items = items
             };
-
-            return response;
         }
     }
 }

@@ -68,7 +68,7 @@ namespace Velrania.Server.WebApi.v2.Services
                 // is not a KpiDto[]. Kpi is only set when exactly one KPI comes back, but the
                 // child and related lookups below still run either way.
                 var kpi = _kpis.GetKpis(execid, new string[] {request.Id}, false) as KpiDto[];
-                if (kpi is KpiDto[] && (kpi as KpiDto[]).Length == 1)
+                if (kpi is KpiDto[] && kpi.Length == 1)
                 {
                     var kpitemp = _mapper.Map<KpiDto, Kpi>(kpi.Single());
                     // In dictionary format the KPI carries its raw Items and Properties. Its

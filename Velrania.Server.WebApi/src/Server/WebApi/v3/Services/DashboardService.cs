@@ -70,9 +70,7 @@ namespace Velrania.Server.WebApi.v3.Services
 						dashboard.Id = id;
 						// Passing true asks the authorization service for Configure and Delete
 						// rights.
-						var response = PrepareResponse(dashboard, true);
-						
-						return response;
+						return PrepareResponse(dashboard, true);
 					}
 
 					error = result as string;
@@ -118,9 +116,7 @@ namespace Velrania.Server.WebApi.v3.Services
 						_assets.DeleteForDashboard(UserId, guid);
 						RemoveDashboardRelatedItemsFromCache(guid);
 
-						var response = new DashboardResponse { Error = null };
-
-						return response;
+						return new DashboardResponse { Error = null };
 					}
 
 					error = result;
@@ -266,9 +262,7 @@ namespace Velrania.Server.WebApi.v3.Services
 			dashboard.ThumbnailUri = string.Format("{0}/dashboard/thumbnail?guid={1}&size=", route, dashboard.Id);
 			dashboard.AssetsUri = string.Format("{0}/dashboard/assets?guid={1}", route, dashboard.Id);
 
-			var response = new DashboardResponse { Dashboard = dashboard };
-
-			return response;
+			return new DashboardResponse { Dashboard = dashboard };
 		}
 	}
 }

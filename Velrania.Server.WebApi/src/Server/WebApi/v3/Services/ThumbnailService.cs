@@ -76,7 +76,7 @@ namespace Velrania.Server.WebApi.v3.Services
                 ? CreateCachedError(404, "Not found", "image/png")
                 : CreateCachedError(new Velrania.Shared.Models.Dto.v3.Error
                 {
-                    Code = (int)ErrorCodes.ThumbnailNotFound,
+                    Code = ErrorCodes.ThumbnailNotFound,
                     Message = "Thumbnail not found"
                 });
         }

@@ -29,9 +29,9 @@ namespace Velrania.Server.WebApi.v2.Services
 		readonly IHubService _hubs;
 		readonly IMappingEngine _mapper;
 
-		public ActivityService(IActivityService actvity, IKpiService kpis, IDashboardService dashboards, IHubService hubs, IMappingEngine mapper)
+		public ActivityService(IActivityService activity, IKpiService kpis, IDashboardService dashboards, IHubService hubs, IMappingEngine mapper)
 		{
-			_activity = actvity;
+			_activity = activity;
 			_kpis = kpis;
 			_dashboards = dashboards;
 			_hubs = hubs;

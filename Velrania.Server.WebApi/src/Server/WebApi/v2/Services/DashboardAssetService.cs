@@ -93,24 +93,24 @@ namespace Velrania.Server.WebApi.v2.Services
 
                 var data = _assets.LoadForDashboard(Request.Items["uid"].ToString(), request.Guid);
 
-                object outssideerror = null;
+                object outsideerror = null;
 
                 // Any result that is not an asset sequence, such as an error text, becomes a
                 // generic error response.
                 if (!(data is IEnumerable<AssetDto>))
                 {
-                    outssideerror = new AssetResponse { Error = new Error { Message = "A problem occurred." } } ;
+                    outsideerror = new AssetResponse { Error = new Error { Message = "A problem occurred." } } ;
                 }
 
                 // Did we hit an error loading?
 
-                if (outssideerror != null)
+                if (outsideerror != null)
                 {
                     // Add keeps an entry that is already present, and the 60 second expiry lets
                     // the user retry soon.
-                    _cache.Add(cacheErrorKey, outssideerror, TimeSpan.FromSeconds(60)); // Short cache timeout
+                    _cache.Add(cacheErrorKey, outsideerror, TimeSpan.FromSeconds(60)); // Short cache timeout
 
-                    return outssideerror;
+                    return outsideerror;
                 }
 
                 // Make the response list

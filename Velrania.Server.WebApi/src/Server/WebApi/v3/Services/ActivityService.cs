@@ -25,9 +25,9 @@ namespace Velrania.Server.WebApi.v3.Services
     {
         #region Constructors
 
-        public ActivityService(IActivityService actvity, IKpiService kpis, IDashboardService dashboards, IHubService hubs, IMappingEngine mapper)
+        public ActivityService(IActivityService activity, IKpiService kpis, IDashboardService dashboards, IHubService hubs, IMappingEngine mapper)
         {
-            _activity = actvity;
+            _activity = activity;
             _kpis = kpis;
             _dashboards = dashboards;
             _hubs = hubs;
@@ -68,7 +68,7 @@ namespace Velrania.Server.WebApi.v3.Services
             // an indicator. Anything else, such as "dashboard/5" or a bare name, is treated as a
             // dashboard.
             var entityType = request.Entity.StartsWith("hub/") ? "hub" : request.Entity.StartsWith("kpi/") ? "kpi" : "dashboard";
-            object comment = null;
+            object target = null;
 
             if (entityType == "kpi")
             {
@@ -78,7 +78,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
                 if (data is KpiDto[])
                 {
-                    comment = (data as KpiDto[]).SingleOrDefault();
+                    target = (data as KpiDto[]).SingleOrDefault();
                 }
             }
             else if (entityType == "hub")
@@ -87,7 +87,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
                 if (data is HubDto)
                 {
-                    comment = data as HubDto;
+                    target = data as HubDto;
                 }
             }
             else
@@ -102,7 +102,7 @@ namespace Velrania.Server.WebApi.v3.Services
 
                     if (data is DashboardDto)
                     {
-                        comment = data as DashboardDto;
+                        target = data as DashboardDto;
                     }
                 }
             }
@@ -111,9 +111,9 @@ namespace Velrania.Server.WebApi.v3.Services
 
             // When no target was loaded, the method still returns an empty response rather than an
             // error.
-            if (comment != null)
+            if (target != null)
             {
-                var result = _activity.AddComment(UserId, comment, request.Comment);
+                var result = _activity.AddComment(UserId, target, request.Comment);
 
                 if (result is ActivityDto)
                 {

@@ -249,13 +249,13 @@ namespace Velrania.Server.Web.Cache
 			return Encoding.UTF8.GetBytes(json);
 		}
 
-		private static T Deserialize<T>(byte[] stream)
+		private static T Deserialize<T>(byte[] bytes)
 		{
 			// A missing key reaches here as a null array and gives default(T) without parsing.
-			if (stream == null)
+			if (bytes == null)
 				return default(T);
 
-			return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(stream));
+			return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(bytes));
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace Velrania.Server.WebViewer.Controllers
             var scaleFactor = ComputeScaleFactor(val);
             // The divisor is stored as a boxed int, which is why it is cast back here.
             var valueToDisplay = val / (int)scaleFactor[0];
-            var tenthsUnitText = (string)scaleFactor[1];
+            var unitText = (string)scaleFactor[1];
 
             var length = ((valueToDisplay)).ToString("n0").Length;
             // The count of integer digits chooses the decimals: 1,234,567 scales to 1.234567
@@ -89,7 +89,7 @@ namespace Velrania.Server.WebViewer.Controllers
             var format = length < 2 ? formatStrings[0] : length < 3 ? formatStrings[1] : formatStrings[2];
             result = String.Format(nfi, "{0:" + format + "}", valueToDisplay);
 
-            if (!string.IsNullOrEmpty(tenthsUnitText) && result.Length > 0)
+            if (!string.IsNullOrEmpty(unitText) && result.Length > 0)
             {
                 int insertPos = result.Length - 1;
                 // Scans back past trailing symbols so the unit lands after the last digit; for
@@ -98,7 +98,7 @@ namespace Velrania.Server.WebViewer.Controllers
                 {
                     --insertPos;
                 }
-                result = result.Insert(insertPos + 1, tenthsUnitText);
+                result = result.Insert(insertPos + 1, unitText);
             }
             return result;
         }

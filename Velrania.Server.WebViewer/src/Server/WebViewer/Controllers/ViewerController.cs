@@ -1187,11 +1187,11 @@ namespace Velrania.Server.WebViewer.Controllers
                     if (provider.Value.Authenticate(ref accountName, null, accountSid, null))
                     {
                         var token = _tokens.Generate(accountName);
-                        var usrCookie = _tokens.ResolveUserId(token);
+                        var resolvedUserId = _tokens.ResolveUserId(token);
 
-                        if (!string.IsNullOrEmpty(usrCookie))
+                        if (!string.IsNullOrEmpty(resolvedUserId))
                         {
-                            userid = usrCookie;
+                            userid = resolvedUserId;
 
                             // JIT workaround
                             var tokenCacheKey = UrnId.CreateWithParts("token", token);
@@ -1208,12 +1208,12 @@ namespace Velrania.Server.WebViewer.Controllers
                 var token = _tokens.Generate(GUEST_USER);
                 if (!string.IsNullOrEmpty(token))
                 {
-                    var usrCookie = _tokens.ResolveUserId(token);
-                    if (!string.IsNullOrEmpty(usrCookie))
+                    var resolvedUserId = _tokens.ResolveUserId(token);
+                    if (!string.IsNullOrEmpty(resolvedUserId))
                     {
                         cx.Response.SetCookie(new HttpCookie(GUEST_USER_COOKIE) { Value = "Yes" });
 
-                        userid = usrCookie;
+                        userid = resolvedUserId;
 
                         // JIT workaround
                         var tokenCacheKey = UrnId.CreateWithParts("token", token);
@@ -1792,11 +1792,11 @@ namespace Velrania.Server.WebViewer.Controllers
 
         private Stream GetThemeAssetStream(string userid, string key)
         {
-            var temeId = GetThemeId(userid);
+            var themeId = GetThemeId(userid);
 
-            if (temeId != null)
+            if (themeId != null)
             {
-                var res = GetAsset(userid, temeId, key);
+                var res = GetAsset(userid, themeId, key);
                 if (res is Func<Stream>)
                 {
                     return (res as Func<Stream>)();
@@ -1827,11 +1827,11 @@ namespace Velrania.Server.WebViewer.Controllers
             }
             else
             {
-                var temeId = GetThemeId(userid);
+                var themeId = GetThemeId(userid);
 
-                if (temeId != null)
+                if (themeId != null)
                 {
-                    return "/api2/asset/item?id=" + HttpUtility.UrlEncode(temeId) + "&token=" + token + "&key=";
+                    return "/api2/asset/item?id=" + HttpUtility.UrlEncode(themeId) + "&token=" + token + "&key=";
                 }
             }
 

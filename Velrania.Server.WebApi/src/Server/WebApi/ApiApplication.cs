@@ -158,12 +158,12 @@ namespace Velrania.Server.WebApi
 
 		/// <summary>
 		/// Mappings are configured first, and every registration is made before Build. Passing
-		/// cacheregistration replaces RegisterCache entirely, and registerperfconters set to false
+		/// cacheregistration replaces RegisterCache entirely, and registerperfcounters set to false
 		/// skips the counters.
 		/// </summary>
 		internal void Start(
 			Action<IContainerAdapter> hostconfig,
-			bool registerperfconters = true,
+			bool registerperfcounters = true,
 			Action<ContainerBuilder> cacheregistration = null)
 		{
 			AutoMapperConfiguration.Configure();
@@ -172,7 +172,7 @@ namespace Velrania.Server.WebApi
 
 			this.RegisterComponents(builder);
 
-			if (registerperfconters)
+			if (registerperfcounters)
 			{
 				this.RegisterPerformanceCounters(builder);
 			}

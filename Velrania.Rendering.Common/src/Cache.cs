@@ -179,7 +179,7 @@ namespace Velrania.Rendering.Common
             {
                 if (key.StartsWith(prefix))
                 {
-                    settings.Add((string)key, config[(string)key]);
+                    settings.Add(key, config[key]);
                 }
             }
             return settings;

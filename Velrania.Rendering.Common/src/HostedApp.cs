@@ -24,7 +24,7 @@ namespace Velrania.Rendering.Common
 {
     public class HostedApp
     {
-        public InterDomainData Idd { get { return (InterDomainData)((IHostedApp)Application.Current).Idd; } }
+        public InterDomainData Idd { get { return ((IHostedApp)Application.Current).Idd; } }
         public HwndSource MwSrc { get { return ((IHostedApp)Application.Current).MwSrc; } }
         public Window MainWindow { get { return ((IHostedApp)Application.Current).MainWindow; } }
         public bool IsShuttingDown { get; set; }

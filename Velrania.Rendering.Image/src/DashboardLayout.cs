@@ -43,7 +43,7 @@ namespace Velrania.Rendering.Image.Common
         {
             // The cast through object compiles for any element and throws InvalidCastException at
             // run time if fe is not a layout.
-            var panelFE = (ComponentArt.Win.DataVisualization.Common.DashboardLayout)(object)fe;
+            var panelFE = (ComponentArt.Win.DataVisualization.Common.DashboardLayout)fe;
             var imgSrc = RenderToBitmap(fe);
 
             panelFE.TransformToVisual(parentDiv).Transform(new Point(0, 0));

@@ -42,7 +42,7 @@ namespace Velrania.Rendering.Image.Common
 
         private string RenderParts(FrameworkElement fe, FrameworkElement root, FrameworkElement parentDiv, string id)
         {
-            var panelFE = (ComponentArt.Win.DataVisualization.Common.DashboardPanel)(object)fe;
+            var panelFE = (ComponentArt.Win.DataVisualization.Common.DashboardPanel)fe;
             var imgSrc = RenderToBitmap(fe);
 
             panelFE.TransformToVisual(parentDiv).Transform(new Point(0, 0));

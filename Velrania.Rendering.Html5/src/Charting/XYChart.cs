@@ -713,7 +713,7 @@ namespace Velrania.Rendering.Html5.Charting
         {
             if (o is int || o is double || o is float || o is decimal)
             {
-                return ComponentArt.Win.DataVisualization.Utils.NumberFormatting.FormatNumber((object)o, numberFormat, language);
+                return ComponentArt.Win.DataVisualization.Utils.NumberFormatting.FormatNumber(o, numberFormat, language);
             }
             else if (o != null)
             {

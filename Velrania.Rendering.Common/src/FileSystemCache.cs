@@ -176,8 +176,7 @@ namespace Velrania.Rendering.Common
                 {
                     using (var br = new BinaryReader(stream))
                     {
-                        var bytes = br.ReadBytes((int)Math.Min(stream.Length, Int32.MaxValue));
-                        return bytes;
+                        return br.ReadBytes((int)Math.Min(stream.Length, Int32.MaxValue));
                     }
                 }
             }

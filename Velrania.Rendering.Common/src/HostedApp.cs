@@ -173,9 +173,7 @@ namespace Velrania.Rendering.Common
             if (this.CurrentPage.Content == null) return null;
 
             // If we got here, we can return the data context
-            var dataContext = ((FrameworkElement)this.CurrentPage.Content).DataContext;
-
-            return dataContext;
+            return ((FrameworkElement)this.CurrentPage.Content).DataContext;
         }
 
         /// <summary>

@@ -253,8 +253,7 @@ namespace Velrania.Rendering.Common
             }
 
             // 2. Evaluate the command. It can be a nested property
-            FrameworkElement rootElement = fe;
-            ICommand cmd = (System.Web.UI.DataBinder.Eval(rootElement.DataContext, command) as ICommand);
+            ICommand cmd = (System.Web.UI.DataBinder.Eval(fe.DataContext, command) as ICommand);
             if (cmd != null && cmd.CanExecute(cp))
             {
                      

@@ -87,10 +87,9 @@ namespace Velrania.Rendering.Common
         /// </summary>
         private void BeginTakeSnapshot()
         {
-            string xamlFile = idd.XamlFile;
             width = idd.Width;
             height = idd.Height;
-            xamlFileName = xamlFile;
+            xamlFileName = idd.XamlFile;
             pageReady = false;
 
             HostedApp app = ((IHostedApp)Application.Current).DsApp;

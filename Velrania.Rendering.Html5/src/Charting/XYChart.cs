@@ -484,7 +484,6 @@ namespace Velrania.Rendering.Html5.Charting
                 data.Append(']');
 
                 // Create an image of the chart
-                InterDomainData idd = this.idd;
                 Cache cache = CacheFactory.GetCache();
                 // The key joins the chart name with the cache key of the shared inter-domain data
                 // and a ".png" extension, and the same key gives the request path used for the
@@ -512,8 +511,6 @@ namespace Velrania.Rendering.Html5.Charting
                     }
                 }
 
-                string cid = id;
-
                 // Calculate location of chart
                 var location = Scale(chart.TransformToVisual(context.ParentDiv).Transform(new Point(0,0)));
 
@@ -527,7 +524,7 @@ namespace Velrania.Rendering.Html5.Charting
 
                 // Build HTML, load image, render the trellis
                 StringBuilder sb = new StringBuilder();
-                sb.Append("<div id=\"").Append(cid).
+                sb.Append("<div id=\"").Append(id).
                     Append("\" style=\"background-image:url("+cache.GetRequestPath(key)+");position:absolute;top:").
                     Append(location.Y.ToString(CultureInfo.InvariantCulture)).
                     Append("px;left:").
@@ -661,8 +658,6 @@ namespace Velrania.Rendering.Html5.Charting
                     {
                         // The user id is resolved from the request token, so the dashboard path is
                         // looked up for that user.
-                        InterDomainData idd = this.idd;
-
                         var container = Container;
                         // Services are resolved inside a lifetime scope that is disposed once the
                         // GUID lookup ends.

@@ -247,14 +247,13 @@ namespace Velrania.Rendering.Html5.Common
                     // Quicker to inject the script with the dashboard guid than resolve at run-time 
                     if (!string.IsNullOrEmpty(schema.TargetDashboardName))
                     {
-                        var context = this.idd;
                         // The lifetime scope is disposed after the lookup. The user id comes from
                         // the dashboard's token, and the guid comes from the target's hub, group
                         // and name.
                         using (var scope = Container.BeginLifetimeScope())
                         {
                             IAuthenticationTokenService authenticationService = scope.Resolve<IAuthenticationTokenService>();
-                            var userId = authenticationService.ResolveUserId(context.Token);
+                            var userId = authenticationService.ResolveUserId(idd.Token);
 
                             var dashboardService = scope.Resolve<IDashboardService>();
                             var guid = dashboardService.ResolveGuidFromPath(userId, schema.TargetDashboardHub, schema.TargetDashboardGroup, schema.TargetDashboardName);

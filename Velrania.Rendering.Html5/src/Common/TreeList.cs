@@ -270,9 +270,7 @@ namespace Velrania.Rendering.Html5.Common
                 + "</div></div>");
             sb2.Append("</div>");
 
-            string scrollbars = sb.ToString() + sb2.ToString();
-
-            return scrollbars;
+            return sb.ToString() + sb2.ToString();
         }
 
         /// <summary>

@@ -321,7 +321,6 @@ namespace Velrania.Rendering.Html5.DataGrids
 
                     if (!string.IsNullOrEmpty(dts.TargetDashboardName))
                     {
-                        var idd = this.idd;
                         // The lifetime scope lasts only while the user and the dashboard GUID are
                         // resolved. If no GUID is found, settings stays null and no drillcontexts
                         // are written.

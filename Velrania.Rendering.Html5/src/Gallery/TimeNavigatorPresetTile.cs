@@ -104,8 +104,7 @@ namespace Velrania.Rendering.Html5.Gallery
         /// </summary>
         private DateTime ToUTCTime(DateTime input)
         {
-            var ret = input.ToUniversalTime();
-            return ret;
+            return input.ToUniversalTime();
         }
     }
 

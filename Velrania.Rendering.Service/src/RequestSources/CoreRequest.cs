@@ -533,9 +533,7 @@ namespace Velrania.Rendering.Service.RequestSources
                 var xs = new System.Xml.Serialization.XmlSerializer(typeof(DashboardManifest));
                 xs.Serialize(sw, dashboardManifest);
 
-                var ret = sw.ToString();
-
-                return ret;
+                return sw.ToString();
             }
         }
 

@@ -125,7 +125,7 @@ namespace Velrania.Rendering.Common
         {
             get
             {
-                var maxSize = 0;
+                var maxSize = DefaultMaxSize;
                 int.TryParse(Settings["cache.maxsize"], out maxSize);
                 return maxSize;
             }

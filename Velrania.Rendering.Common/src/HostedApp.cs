@@ -203,10 +203,10 @@ namespace Velrania.Rendering.Common
                 
                 // The cast to JValue limits edits to leaf values, so a path that reaches an object
                 // or array throws. A path that matches nothing leaves the JSON unchanged.
-                JValue sketchy = (JValue)o.SelectToken(key);
-                if (sketchy != null)
+                JValue token = (JValue)o.SelectToken(key);
+                if (token != null)
                 {
-                    sketchy.Value = newValue;
+                    token.Value = newValue;
                 }
                 json = o.ToString();
                 JsonConvert.PopulateObject(json, dataContext);

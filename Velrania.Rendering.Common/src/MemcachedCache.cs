@@ -64,10 +64,10 @@ namespace Velrania.Rendering.Common
             if (serverStr.StartsWith("[") && serverStr.Contains("]"))
             {
                 // ipv6 with possible port
-                var lastBead = serverStr.IndexOf(']');
-                var ipWoBrackets = serverStr.Substring(1, lastBead - 1);
+                var closingBracket = serverStr.IndexOf(']');
+                var ipWoBrackets = serverStr.Substring(1, closingBracket - 1);
                 ip = IPAddress.Parse(ipWoBrackets).GetAddressBytes();
-                serverStr = serverStr.Substring(lastBead + 1);
+                serverStr = serverStr.Substring(closingBracket + 1);
                 if (serverStr.StartsWith(":"))
                 {
                     int.TryParse(serverStr.Substring(1), out port);

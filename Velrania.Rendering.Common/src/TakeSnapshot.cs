@@ -350,24 +350,24 @@ namespace Velrania.Rendering.Common
 
             foreach (Match match in matches)
             {
-                string longestValue = "";
+                string shortestValue = "";
 
                 // Group 0 is the whole match, so the loop starts from it and switches to any
                 // shorter non-empty group, leaving the bare path. For url('img/a.png') it picks
                 // img/a.png, and for a quoted icons/b.png it picks icons/b.png.
                 foreach (Group g in match.Groups)
                 {
-                    if (longestValue.Length == 0 || (g.Value.Length > 0 && g.Value.Length < longestValue.Length))
+                    if (shortestValue.Length == 0 || (g.Value.Length > 0 && g.Value.Length < shortestValue.Length))
                     {
-                        longestValue = g.Value;
+                        shortestValue = g.Value;
                     }
                 }
 
                 // Duplicates are skipped while first-seen order is kept, so the ids pl0, pl1 and
                 // so on follow the order in which images appear in the html.
-                if (!imgSrcs.Contains(longestValue))
+                if (!imgSrcs.Contains(shortestValue))
                 {
-                    imgSrcs.Add(longestValue);
+                    imgSrcs.Add(shortestValue);
                 }
             }
 
@@ -428,18 +428,18 @@ namespace Velrania.Rendering.Common
             ret.AppendLine("  swapDiv('preload','repl_preload');");
             ret.Append("  partialLoadPanelIds = new Array(\"");
 
-            bool a = false;
+            bool separatorNeeded = false;
 
             foreach (string s in RenderableControl.partialLoadDivNames)
             {
-                if (a)
+                if (separatorNeeded)
                 {
                     ret.Append("\",\"");
                 }
 
                 ret.Append(s);
 
-                a = true;
+                separatorNeeded = true;
             }
 
             ret.AppendLine("\");");

@@ -66,27 +66,27 @@ namespace Velrania.Rendering.Common
                 return true;
             }
 
-            DependencyObject ddd = null;
+            DependencyObject child = null;
 
             if (fe is ComponentArt.Win.DataVisualization.Common.MultiFormFactorContentControl)
             {
-                ddd = (fe as ComponentArt.Win.DataVisualization.Common.MultiFormFactorContentControl).CurrentFormFactor;
+                child = (fe as ComponentArt.Win.DataVisualization.Common.MultiFormFactorContentControl).CurrentFormFactor;
             }
                 // ContentPresenter, ContentControl (usually they act as a layout control hosting a Grid or Border); 
                 // ItemControl (Combinated together with data template to render)
             else if ((isContentControl || fe is ContentPresenter) && VisualTreeHelper.GetChildrenCount(fe) > 0)
             {
-                ddd = VisualTreeHelper.GetChild(fe, 0);
+                child = VisualTreeHelper.GetChild(fe, 0);
             }
             else if (fe is Viewbox)
             {
-                ddd = ((Viewbox)fe).Child;
+                child = ((Viewbox)fe).Child;
             }
 
             // A child that is not a FrameworkElement ends the unwrapping at the current element.
-            if (ddd != null && ddd is FrameworkElement)
+            if (child != null && child is FrameworkElement)
             {
-                fe = (FrameworkElement)ddd;
+                fe = (FrameworkElement)child;
                 return false;
             }
 

@@ -526,20 +526,20 @@ namespace ComponentArt.Html5.DataVisualization
             // gradient orientation
 
             string ret = "";
-            string guid = GetUniqueId();
+            string gradientName = GetUniqueId();
 
             // The unique id becomes a JavaScript variable that is assigned without var. The Rect's
             // Left and Top are the start point and its Width and Height serve as the end point,
             // matching how GetRectangleScript builds it. For example, a 200x100 rectangle with
             // StartPoint (0,0) and EndPoint (0,1) gives createLinearGradient(0,0,0,100), and every
             // stop color is scaled by the gradient's Opacity.
-            ret += guid + " = context.createLinearGradient(" + GetDoubleString(r.Left) + "," + GetDoubleString(r.Top) + "," + GetDoubleString(r.Width) + "," + GetDoubleString(r.Height) + ");\n";
+            ret += gradientName + " = context.createLinearGradient(" + GetDoubleString(r.Left) + "," + GetDoubleString(r.Top) + "," + GetDoubleString(r.Width) + "," + GetDoubleString(r.Height) + ");\n";
             foreach (GradientStop stop in gradient.GradientStops)
             {
-                ret += guid + ".addColorStop(" + GetDoubleString(stop.Offset) + ",'" + GetColorString(stop.Color, gradient.Opacity) + "');\n";
+                ret += gradientName + ".addColorStop(" + GetDoubleString(stop.Offset) + ",'" + GetColorString(stop.Color, gradient.Opacity) + "');\n";
             }
 
-            ret += "context.fillStyle=" + guid + ";\n";
+            ret += "context.fillStyle=" + gradientName + ";\n";
 
             return ret;
         }

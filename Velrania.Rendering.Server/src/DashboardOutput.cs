@@ -309,7 +309,7 @@ namespace Velrania.Rendering.Server
                         // index.
                         if (cache.IsEnabled && string.IsNullOrEmpty(idd.Command))
                         {
-                            byte[] dashImageData = encoding.GetBytes(idd.Data);
+                            byte[] dashHtmlData = encoding.GetBytes(idd.Data);
                             // Each render gets a new GUID key, so a new render never overwrites
                             // HTML that an older index still lists; old entries simply expire.
                             string dashKey = Cache.CreateKey("dashboard_",
@@ -320,7 +320,7 @@ namespace Velrania.Rendering.Server
 
                             try
                             {
-                                cache.Add(dashKey, dashImageData, idd.CacheExpiration);
+                                cache.Add(dashKey, dashHtmlData, idd.CacheExpiration);
                                 cacheAddedSuccess = true;
                             }
                             catch (Exception e)

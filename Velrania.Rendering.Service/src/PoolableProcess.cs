@@ -129,7 +129,7 @@ namespace Velrania.Rendering.Service
             }
         }
 
-        private Timer T1 { get; set; }
+        private Timer TimeoutTimer { get; set; }
 
         /// <summary>
         /// Called on a worker that has already been checked out. It restarts the stopwatch, arms a
@@ -145,7 +145,7 @@ namespace Velrania.Rendering.Service
            
             AbortTimer();
 
-            T1 = new Timer();
+            TimeoutTimer = new Timer();
             // IsFirstRun is true when CheckOut picked this worker without a definition match, and
             // then the separate first-run timeout applies.
             var intervalMilliseconds = (!IsFirstRun)
@@ -154,12 +154,12 @@ namespace Velrania.Rendering.Service
 
             logger.Info("PoolableProcess[{0}] Setting timeout to {1}ms.", Index, intervalMilliseconds);
             
-            T1.Interval = intervalMilliseconds;
+            TimeoutTimer.Interval = intervalMilliseconds;
 
-            T1.AutoReset = false;
-            T1.Enabled = true;
-            T1.Elapsed += TimedAbort;
-            T1.Start();
+            TimeoutTimer.AutoReset = false;
+            TimeoutTimer.Enabled = true;
+            TimeoutTimer.Elapsed += TimedAbort;
+            TimeoutTimer.Start();
 
             Request = tr;
             // Adds each XamlFile only once, so SlotsAvailable counts distinct definitions, not
@@ -266,7 +266,7 @@ namespace Velrania.Rendering.Service
                 logger.Info("PoolableProcess[{0}] signaling and waiting...", Index);
                 IsProcessing = true;
                 // Sets DefinitionHandled and waits on DefinitionWait in one step. The wait has no
-                // timeout of its own and relies on the T1 timer; when T1 fires, AbortThreadRun
+                // timeout of its own and relies on TimeoutTimer; when TimeoutTimer fires, AbortThreadRun
                 // unblocks it by aborting the thread.
                 EventWaitHandle.SignalAndWait(DefinitionHandled, DefinitionWait);
 
@@ -447,17 +447,17 @@ namespace Velrania.Rendering.Service
         }
 
         /// <summary>
-        /// Stops, detaches and disposes the request timeout and nulls T1, so calling it again does
+        /// Stops, detaches and disposes the request timeout and nulls TimeoutTimer, so calling it again does
         /// nothing.
         /// </summary>
         internal void AbortTimer()
         {
-            if (T1 != null)
+            if (TimeoutTimer != null)
             {
-                T1.Stop();
-                T1.Elapsed -= TimedAbort;
-                T1.Dispose();
-                T1 = null;
+                TimeoutTimer.Stop();
+                TimeoutTimer.Elapsed -= TimedAbort;
+                TimeoutTimer.Dispose();
+                TimeoutTimer = null;
             }
         }
 

@@ -63,14 +63,14 @@ namespace Velrania.Rendering.Html5.Charting
                 ComponentArt.Win.DataVisualization.Charting.TreeMapNode rt = treeMap.GetRootNode();
                 ComponentArt.Win.DataVisualization.Charting.TreeMapNodeCollection visibleNodes = new ComponentArt.Win.DataVisualization.Charting.TreeMapNodeCollection();
                 ComponentArt.Win.DataVisualization.Charting.TreeMapNodeCollection descendents;
-                // temp counts the visible levels and becomes the depth at which cells are emitted.
-                // For example, with three levels of which only the first two are visible, temp is
+                // visibleLevels counts the visible levels and becomes the depth at which cells are emitted.
+                // For example, with three levels of which only the first two are visible, visibleLevels is
                 // 2 and only nodes with Depth 2 are kept.
-                int temp = 0;
+                int visibleLevels = 0;
                 foreach (ComponentArt.Win.DataVisualization.Charting.TreeMapLevel level in treeMap.Levels)
                 {
                     if (level.Visible)
-                        temp++;
+                        visibleLevels++;
 
                 }
                 // GetDescendents returns only leaves, so a node at the target depth that still has
@@ -81,7 +81,7 @@ namespace Velrania.Rendering.Html5.Charting
                     descendents = GetDescendents(child);
                     foreach (ComponentArt.Win.DataVisualization.Charting.TreeMapNode innerChild in descendents)
                     {
-                        if (innerChild.Depth == temp)
+                        if (innerChild.Depth == visibleLevels)
                             visibleNodes.Add(innerChild);
                     }
                 }

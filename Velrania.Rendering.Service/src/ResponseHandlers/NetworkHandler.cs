@@ -25,12 +25,12 @@ namespace Velrania.Rendering.Service.ResponseHandlers
             // send response to client
             try
             {
-                var rarBytes = BinarySerializer.Serialize(rr.Idd);
+                var iddBytes = BinarySerializer.Serialize(rr.Idd);
 
                 NetServer Server = NetworkSource.Instance.Server;
                 NetOutgoingMessage om = Server.CreateMessage();
-                om.Write(rarBytes.Length);
-                om.Write(rarBytes);
+                om.Write(iddBytes.Length);
+                om.Write(iddBytes);
               
                 NetIncomingMessage im = rr.IncomingMessage;
                 if (im != null)

@@ -529,7 +529,7 @@ namespace Velrania.Rendering.Server
                 alwaysCallCtor = true;
             }
 
-            InterDomainData _idd = new InterDomainData
+            return new InterDomainData
                                        {
                                            FirstLoad = p.firstLoad,
                                            XamlFile = p.xamlFile.ToLower(),
@@ -559,8 +559,6 @@ namespace Velrania.Rendering.Server
                                            BrowserUserAgent = context != null ? context.Request.UserAgent : null,
                                            ImageData = new List<DashboardImage>()
                                        };
-
-            return _idd;
         }
 
         #endregion

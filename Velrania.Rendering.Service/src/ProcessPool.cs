@@ -116,7 +116,7 @@ namespace Velrania.Rendering.Service
                 return null;
             }
 
-            var proc = System.Diagnostics.Process.Start(
+            return System.Diagnostics.Process.Start(
                 new ProcessStartInfo(procWorkDir + procFileName, args)
                 {
                     CreateNoWindow = true,
@@ -126,8 +126,6 @@ namespace Velrania.Rendering.Service
                     ErrorDialog = false
                 }
                 );
-
-            return proc;
         }
 
         /// <summary>

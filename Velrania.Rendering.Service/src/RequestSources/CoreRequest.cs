@@ -366,11 +366,10 @@ namespace Velrania.Rendering.Service.RequestSources
                                         dataItemName = dataItem != null ? dataItem.Name : string.Empty;
                                     }
 
-                                    var dataitem = new XElement("dataitem",
+                                    return new XElement("dataitem",
                                                                 new XAttribute("guid", itemGuid),
                                                                 new XAttribute("name", dataItemName),
                                                                 new XCData(dataItemData));
-                                    return dataitem;
                                 });
 
                                 foreach (var dataitem in serverData.ToArray())
@@ -470,9 +469,7 @@ namespace Velrania.Rendering.Service.RequestSources
         {
             stream.Position = 0;
 
-            var excelFile = ExcelFile.Load(stream, GemBox.Spreadsheet.LoadOptions.XlsxDefault);
-
-            return excelFile;
+            return ExcelFile.Load(stream, GemBox.Spreadsheet.LoadOptions.XlsxDefault);
         }
 
         public static DataTable GetDataTable(ExcelWorksheet worksheet)

@@ -26,21 +26,21 @@ namespace Velrania.Rendering.Viewer
           
             // Get the length of the file.
             var length = accessor.ReadUInt32(offset);
-            offset += 4;
+            offset += UIntLength;
             byte[] bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
             Definition = encoding.GetString(bytes);
             offset += bytes.Length;
 
             length = accessor.ReadUInt32(offset);
-            offset += 4;
+            offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
             Data = encoding.GetString(bytes);
             offset += bytes.Length;
 
             length = accessor.ReadUInt32(offset);
-            offset += 4;
+            offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
             DataSources = encoding.GetString(bytes);
@@ -52,7 +52,7 @@ namespace Velrania.Rendering.Viewer
             offset++;
 
             length = accessor.ReadUInt32(offset);
-            offset += 4;
+            offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
             Idd = BinarySerializer.Deserialze<InterDomainData>(bytes);
@@ -60,7 +60,7 @@ namespace Velrania.Rendering.Viewer
             offset += bytes.Length;
 
             length = accessor.ReadUInt32(offset);
-            offset += 4;
+            offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
             Assets = BinarySerializer.Deserialze<IDictionary<string, IDictionary<string, byte[]>>>(bytes);

@@ -28,7 +28,7 @@ namespace Velrania.Rendering.Service
         /// <summary>
         /// Gets the work queue.
         /// </summary>
-        public ConcurrentQueue<RenderRequest> Qtr
+        public ConcurrentQueue<RenderRequest> Requests
         {
             get;
             set;
@@ -36,7 +36,7 @@ namespace Velrania.Rendering.Service
 
         public RequestQueue()
         {
-           Qtr = new ConcurrentQueue<RenderRequest>();
+           Requests = new ConcurrentQueue<RenderRequest>();
            maxQueueTime = TimeSpan.FromSeconds(SettingDefaults.MaxSecondsInQueue);
         }
 
@@ -46,7 +46,7 @@ namespace Velrania.Rendering.Service
         private void DumpQueue()
         {
             string queue = string.Empty;
-            foreach (RenderRequest r in Qtr)
+            foreach (RenderRequest r in Requests)
             {
                 queue += r.Key + ",";
             }
@@ -60,7 +60,7 @@ namespace Velrania.Rendering.Service
         private void CheckQueuedRequestOvertime()
         {
             DateTime now = DateTime.Now;
-            foreach (RenderRequest r in Qtr)
+            foreach (RenderRequest r in Requests)
             {
                 if (r.Created + maxQueueTime < now)
                 {
@@ -88,10 +88,10 @@ namespace Velrania.Rendering.Service
 
                     // pump the queue
                     bool wait = false;
-                    while (Qtr.Count > 0 && !wait)
+                    while (Requests.Count > 0 && !wait)
                     {
                         RenderRequest rr;
-                        if (Qtr.TryPeek(out rr))
+                        if (Requests.TryPeek(out rr))
                         {
                             if (!rr.Handled)
                             {
@@ -101,7 +101,7 @@ namespace Velrania.Rendering.Service
                                 {
                                     // remove the request
                                     RenderRequest send;
-                                    while (!Qtr.TryDequeue(out send));
+                                    while (!Requests.TryDequeue(out send));
 
                                     // write it so the process subscriber can use it
                                     logger.Info("RequestQueue dispatching a RenderRequest to PID: {0} def: {1}", pp.Process.Handle.ToString(), send.Key.Split('|')[0]);
@@ -117,7 +117,7 @@ namespace Velrania.Rendering.Service
                             {
                                 // remove the handled request
                                 RenderRequest throwAway;
-                                while (!Qtr.TryDequeue(out throwAway));
+                                while (!Requests.TryDequeue(out throwAway));
                             }
                         }
                         else

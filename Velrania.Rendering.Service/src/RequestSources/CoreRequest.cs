@@ -87,7 +87,7 @@ namespace Velrania.Rendering.Service.RequestSources
                     {
                         r.ResponseHandler = new NetworkHandler();
                         r.IncomingMessage = im;
-                        this.Service.RequestQueue.Qtr.Enqueue(r);
+                        this.Service.RequestQueue.Requests.Enqueue(r);
                     }
                     else if (idd.Error != null)
                     {
@@ -114,7 +114,7 @@ namespace Velrania.Rendering.Service.RequestSources
                         else
                         {
                             logger.Info("CoreRequest adding RenderRequest to queue for DashboardId {0}", r.Key);
-                            this.Service.RequestQueue.Qtr.Enqueue(r);
+                            this.Service.RequestQueue.Requests.Enqueue(r);
                         }
                     }
                     else if (idd.Error != null)
@@ -883,10 +883,10 @@ namespace Velrania.Rendering.Service.RequestSources
                         var resourceBuff = GetFromCache<byte[]>(resourceCacheKey, isStyleAsset);
                         if (resourceBuff == null)
                         {
-                            var keyProvider = assetService.GetAssetItem(userId, asset.Id, resourceInfoKey) as Func<Stream>;
-                            if (keyProvider != null)
+                            var streamProvider = assetService.GetAssetItem(userId, asset.Id, resourceInfoKey) as Func<Stream>;
+                            if (streamProvider != null)
                             {
-                                Stream resourceStream = keyProvider();
+                                Stream resourceStream = streamProvider();
                                 using (var resourceReader = new BinaryReader(resourceStream))
                                 {
                                     try

@@ -61,7 +61,7 @@ namespace Velrania.Rendering.Service.RequestSources
         private void QueueRequests(object state)
         {
             Service = (VelraniaThumbnailService)state;
-            ConcurrentQueue<RenderRequest> Qtr = Service.RequestQueue.Qtr;
+            ConcurrentQueue<RenderRequest> requests = Service.RequestQueue.Requests;
             
             waitHandle = new ManualResetEvent(false);
 
@@ -135,7 +135,7 @@ namespace Velrania.Rendering.Service.RequestSources
                                     newRequest.ResponseHandler = new ServerHandler();
 
                                     logger.Info("ServerSource adding ThumbnailRequest to queue for DashboardId {0}", rr.Key);
-                                    Qtr.Enqueue(newRequest);
+                                    requests.Enqueue(newRequest);
                                 }
                             }
                             catch (Exception ex)

@@ -119,13 +119,13 @@ namespace Velrania.Rendering.Viewer
         /// </summary>
         private static string GetAttributeValue(XElement element, XName attributeName, string fallbackValue)
         {
-            var playerArgsAttribute = element.Attribute(attributeName);
-            if (playerArgsAttribute == null)
+            var attribute = element.Attribute(attributeName);
+            if (attribute == null)
             {
                 return fallbackValue;
             }
 
-            return playerArgsAttribute.Value;
+            return attribute.Value;
         }
 
         public Dictionary<string, object> ToDictionary()

@@ -105,9 +105,9 @@ namespace Velrania.Rendering.Viewer
             IContainer container = app.Container;
             using (var scope = container.BeginLifetimeScope())
             {
-                string requestGuid = app.CurrentResponse.Idd.Token;
+                string token = app.CurrentResponse.Idd.Token;
                 var authenticationTokenService = scope.Resolve<IAuthenticationTokenService>();
-                string userId = authenticationTokenService.ResolveUserId(requestGuid);
+                string userId = authenticationTokenService.ResolveUserId(token);
 
                 // Get the data service to return the data.
                 IDataService dataService = scope.Resolve<IDataService>();

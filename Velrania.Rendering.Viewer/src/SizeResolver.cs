@@ -27,18 +27,18 @@ namespace Velrania.Rendering.Viewer
             var size = requestedSize;
 
             // If the image is an aspect ratio that wouldn't make the min minsize, scale it up.
-            var whRatio = layoutSize.Minimum.Width / size.Width;
-            var hwRatio = layoutSize.Minimum.Height / size.Height;
-            var scaleFactor = Math.Max(whRatio, hwRatio);
+            var widthRatio = layoutSize.Minimum.Width / size.Width;
+            var heightRatio = layoutSize.Minimum.Height / size.Height;
+            var scaleFactor = Math.Max(widthRatio, heightRatio);
             if (scaleFactor > 1.0)
             {
                 size = new Size((int)Math.Round(requestedSize.Width * scaleFactor), (int)Math.Round(requestedSize.Height * scaleFactor));
             }
 
             // If the image is an aspect ratio that would overflow the max box size, scale down.
-            whRatio = layoutSize.Maximum.Width / size.Width;
-            hwRatio = layoutSize.Maximum.Height / size.Height;
-            scaleFactor = Math.Min(whRatio, hwRatio);
+            widthRatio = layoutSize.Maximum.Width / size.Width;
+            heightRatio = layoutSize.Maximum.Height / size.Height;
+            scaleFactor = Math.Min(widthRatio, heightRatio);
             if (scaleFactor < 1.0)
             {
                 size = new Size((int)Math.Round(size.Width * scaleFactor), (int)Math.Round(size.Height * scaleFactor) );

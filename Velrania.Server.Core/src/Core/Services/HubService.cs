@@ -706,13 +706,13 @@ namespace Velrania.Server.Core.Services
                 var readperms = _auth.FilterByExplicitPermissions(activitymangers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ReadActivity);
                 var manageperms = _auth.FilterByExplicitPermissions(activitymangers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ManageActivity);
 
-                var xxx = activitymangers.Where(x => x.Id.In(manageperms.Intersect(readperms)));
-                var yyy = activitymangers.Where(x => x.Id.In(readperms.Except(manageperms)));
-                var zzz = activitymangers.Except(xxx).Except(yyy);
+                var fullaccess = activitymangers.Where(x => x.Id.In(manageperms.Intersect(readperms)));
+                var readaccess = activitymangers.Where(x => x.Id.In(readperms.Except(manageperms)));
+                var noaccess = activitymangers.Except(fullaccess).Except(readaccess);
 
-                return xxx.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Full))
-                    .Concat(yyy.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Read)))
-                    .Concat(zzz.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.None))).ToDictionary(x => x.Key, x => x.Value);
+                return fullaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Full))
+                    .Concat(readaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Read)))
+                    .Concat(noaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.None))).ToDictionary(x => x.Key, x => x.Value);
             }
         }
 
@@ -733,13 +733,13 @@ namespace Velrania.Server.Core.Services
                 var readperms = _auth.FilterByExplicitPermissions(groupids, hubid, Hub.Operation.ReadActivity);
                 var manageperms = _auth.FilterByExplicitPermissions(groupids, hubid, Hub.Operation.ManageActivity);
 
-                var xxx = groupids.Where(x => x.In(manageperms.Intersect(readperms)));
-                var yyy = groupids.Where(x => x.In(readperms.Except(manageperms)));
-                var zzz = groupids.Except(xxx).Except(yyy);
+                var fullaccess = groupids.Where(x => x.In(manageperms.Intersect(readperms)));
+                var readaccess = groupids.Where(x => x.In(readperms.Except(manageperms)));
+                var noaccess = groupids.Except(fullaccess).Except(readaccess);
 
-                return xxx.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.Full))
-                    .Concat(yyy.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.Read)))
-                    .Concat(zzz.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.None))).ToDictionary(x => x.Key, x => x.Value);
+                return fullaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.Full))
+                    .Concat(readaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.Read)))
+                    .Concat(noaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x + ":" + groups.Single(g => g.Id == x).Name, Hub.ActivityAccess.None))).ToDictionary(x => x.Key, x => x.Value);
             }
         }
 

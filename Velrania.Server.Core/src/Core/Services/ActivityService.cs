@@ -151,10 +151,10 @@ namespace Velrania.Server.Core.Services
                 {
                     // A KPI comment needs access to the KPI's data connection (GroupId) as well as
                     // ManageActivity on the KPI's hub.
-                    var hub = (entity as KpiDto).GroupId;
-                    if (!_auth.IsAllowed(execid, DataConnection.Operation.AccessDataConnection, hub)) return "Permission denied.";
-                    var hub1 = (entity as KpiDto).HubId;
-                    if (!_auth.IsAllowed(execid, Hub.Operation.ManageActivity, hub1)) return "Permission denied.";
+                    var group = (entity as KpiDto).GroupId;
+                    if (!_auth.IsAllowed(execid, DataConnection.Operation.AccessDataConnection, group)) return "Permission denied.";
+                    var hub = (entity as KpiDto).HubId;
+                    if (!_auth.IsAllowed(execid, Hub.Operation.ManageActivity, hub)) return "Permission denied.";
                 }
                 else if (entity is DashboardDto)
                 {

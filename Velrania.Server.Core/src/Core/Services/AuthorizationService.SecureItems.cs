@@ -19,7 +19,7 @@ namespace Velrania.Server.Core.Services
 
     public partial class AuthorizationService
     {
-        public IEnumerable<TResult> GetSecureItems<TResult, TTransformer>(string searchinpaths, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = 128, bool wait = false) where TTransformer : AbstractTransformerCreationTask<SecureItemsLookup.Result>, new()
+        public IEnumerable<TResult> GetSecureItems<TResult, TTransformer>(string searchinpaths, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = Const.DEFAULT_QUERY_SIZE, bool wait = false) where TTransformer : AbstractTransformerCreationTask<SecureItemsLookup.Result>, new()
         {
             using (var session = _store.OpenSession())
             {
@@ -34,7 +34,7 @@ namespace Velrania.Server.Core.Services
             }
         }
 
-        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(string searchinpaths, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = 128, bool wait = false)
+        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(string searchinpaths, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = Const.DEFAULT_QUERY_SIZE, bool wait = false)
         {
             using (var session = _store.OpenSession())
             {

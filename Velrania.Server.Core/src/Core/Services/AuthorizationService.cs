@@ -960,7 +960,7 @@ namespace Velrania.Server.Core.Services
             return this.GetSecurePaths(userid, operation.Split(' '), wait);
         }
 
-        public IEnumerable<TResult> GetSecureItems<TResult, TTransformer>(IEnumerable<SecurePathLookup.Result> searchin, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = 128, bool wait = false) where TTransformer : AbstractTransformerCreationTask<SecureItemsLookup.Result>, new()
+        public IEnumerable<TResult> GetSecureItems<TResult, TTransformer>(IEnumerable<SecurePathLookup.Result> searchin, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = Const.DEFAULT_QUERY_SIZE, bool wait = false) where TTransformer : AbstractTransformerCreationTask<SecureItemsLookup.Result>, new()
         {
             string searchstring = null;
 
@@ -972,7 +972,7 @@ namespace Velrania.Server.Core.Services
             return this.GetSecureItems<TResult, TTransformer>(searchstring, entitytype, filter, search, searchterms, orderby, orderbydescending, skip, take, wait);
         }
 
-        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(IEnumerable<SecurePathLookup.Result> searchin, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = 128, bool wait = false)
+        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(IEnumerable<SecurePathLookup.Result> searchin, string entitytype, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = Const.DEFAULT_QUERY_SIZE, bool wait = false)
         {
             // Same path joining as the generic overload, handing off to the string-based
             // GetSecureItems overload.
@@ -986,7 +986,7 @@ namespace Velrania.Server.Core.Services
             return this.GetSecureItems(searchstring, entitytype, filter, search, searchterms, orderby, orderbydescending, skip, take, wait);
         }
 
-        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(IEnumerable<SecurePathLookup.Result> searchin, IEnumerable<string> entitytypes, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = 128, bool wait = false)
+        public IEnumerable<SecureItemsLookup.Result> GetSecureItems(IEnumerable<SecurePathLookup.Result> searchin, IEnumerable<string> entitytypes, Expression<Func<SecureItemsLookup.Result, bool>> filter = null, Expression<Func<SecureItemsLookup.Result, object>> search = null, string searchterms = null, Expression<Func<SecureItemsLookup.Result, string>> orderby = null, Expression<Func<SecureItemsLookup.Result, string>> orderbydescending = null, int skip = 0, int take = Const.DEFAULT_QUERY_SIZE, bool wait = false)
         {
             string searchstring = null;
 

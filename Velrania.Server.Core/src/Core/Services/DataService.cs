@@ -889,8 +889,7 @@ namespace Velrania.Server.Core.Services
 			catch (Exception ex)
 			{
 				var message = string.Format("Unable to checkout dataview {0}", id);
-				var exceptionMessage = string.Format("{0}: {1}", message, ex.Message);
-				return exceptionMessage;
+				return string.Format("{0}: {1}", message, ex.Message);
 			}
 		}
 
@@ -924,8 +923,7 @@ namespace Velrania.Server.Core.Services
 			catch (Exception ex)
 			{
 				var message = string.Format("Unable to checkout dataview {0}", id);
-				var exceptionMessage = string.Format("{0}: {1}", message, ex.Message);
-				return exceptionMessage;
+				return string.Format("{0}: {1}", message, ex.Message);
 			}
 		}
 

@@ -1058,8 +1058,7 @@ namespace Velrania.Server.Core.Services
                 }
 
                 _logger.Elapsed("LoadGroup", stopwatch);
-                var dto = _mapper.Map<UserGroup, UserGroupDto>(group);
-                return dto;
+                return _mapper.Map<UserGroup, UserGroupDto>(group);
             }
             catch (Exception ex)
             {

@@ -157,8 +157,7 @@ namespace Velrania.Server.Core.Util
         {
             using (var md5 = MD5.Create())
             {
-                var hash = md5.ComputeHash(bytes);
-                return hash;
+                return md5.ComputeHash(bytes);
             }
         }
 

@@ -452,7 +452,7 @@ namespace Velrania.Server.Core.Data
             if (parameters == null)
                 parameters = new DataParameter[0];
 
-            var rr = new List<T>();
+            var dbParameterList = new List<T>();
             var parameterMap = this.GetParameterMap(parameters);
 
             var r1 = new Regex(@"\{\{ (.+?) \}\}");
@@ -478,7 +478,7 @@ namespace Velrania.Server.Core.Data
                         m.Groups[1].Value,
                         m.Groups[2].Value,
                         parameterMap,
-                        rr,
+                        dbParameterList,
                         ref paramIndex,
                         out functionalValue);
                 }
@@ -488,7 +488,7 @@ namespace Velrania.Server.Core.Data
                     // Every occurrence gets its own parameter, even when one name appears twice.
                     var dbparam = this.CreateDbParameter<T>(paramIndex, param.Type, param.Value);
 
-                    rr.Add(dbparam);
+                    dbParameterList.Add(dbparam);
                     // Overrides supply the binding text; the counter advances only after it is
                     // built.
                     functionalValue = this.CreateDbParameterBinding(paramIndex++);
@@ -521,7 +521,7 @@ namespace Velrania.Server.Core.Data
             sb.Append(commandText.Substring(lastIndex));
 
             dbCommandText = sb.ToString();
-            dbParameters = rr;
+            dbParameters = dbParameterList;
         }
 
         /// <summary>

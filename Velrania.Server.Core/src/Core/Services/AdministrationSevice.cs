@@ -314,7 +314,7 @@ namespace Velrania.Server.Core.Services {
 				// stamped exactly at sinceutc is included.
 				var messages = jdoc.DataAsJson["Messages"].Values();
 
-				var mfm = messages.Select(x => new BackupMessage {
+				var backupmessages = messages.Select(x => new BackupMessage {
 					Message = x.SelectToken("Message").Value<string>(),
 					Severity = x.SelectToken("Severity").Value<string>(),
 					Timestamp = x.SelectToken("Timestamp").Value<DateTime>().ToUniversalTime()
@@ -322,7 +322,7 @@ namespace Velrania.Server.Core.Services {
 
 				_logger.Elapsed("GetBackupMessages", s);
 
-				return mfm;
+				return backupmessages;
 			} catch(Exception ex) {
 				return _logger.ExceptionAsError(ex);
 			}
@@ -395,7 +395,7 @@ namespace Velrania.Server.Core.Services {
 				// smaller of the count and 500, giving the most recent lines.
 				var lim = since.HasValue ? log.Skip(since.GetValueOrDefault() + 1).Count() : log.Reverse().Take(500).Count();
 
-				IList<RemoteLogEvent> ple = new List<RemoteLogEvent>();
+				IList<RemoteLogEvent> logevents = new List<RemoteLogEvent>();
 
 				for(int i = logCount - lim; i < logCount; i++) {
 					// Lines are pipe-separated with the date first and the level second; a
@@ -410,10 +410,10 @@ namespace Velrania.Server.Core.Services {
 						Message = props.Length == 5 ? props[4] : props[3]
 					};
 
-					ple.Add(rle);
+					logevents.Add(rle);
 				}
 
-				return ple.ToArray();
+				return logevents.ToArray();
 			} catch(Exception ex) {
 				return _logger.ExceptionAsError(ex);
 			}

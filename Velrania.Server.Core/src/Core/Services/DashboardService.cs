@@ -283,11 +283,11 @@ namespace Velrania.Server.Core.Services
                     var now = DateTime.UtcNow;
                     item.Created = item.Modified = now;
 
-                    var attentions = PersistData(ref item);
+                    var attachments = PersistData(ref item);
 
                     session.Store(item); //Store Document action is added to the Commands list of the RavenDB Session 
 
-                    session.Advanced.AddCascadingChildAttachments(item, attentions);
+                    session.Advanced.AddCascadingChildAttachments(item, attachments);
 
                     session.SaveChanges(); //Commands for saving are processed here, so now item has been saved
 

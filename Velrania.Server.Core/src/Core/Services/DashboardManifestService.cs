@@ -128,7 +128,7 @@ namespace Velrania.Server.Core.Services
                     // are copied into new objects carrying only the listed fields, so Description,
                     // LiveTileInfo and the rest stay at defaults. ToArray forces the copy inside
                     // the try.
-                    var m = new ManifestDto
+                    return new ManifestDto
                     {
                         Hubs = (dict.ContainsKey("Hubs")          && dict["Hubs"]          != null) ? dict["Hubs"]          as IEnumerable<HubDto>            : new HubDto[] { },
                         HubsPublish = (dict.ContainsKey("HubsPublish")            && dict["HubsPublish"]                   != null) ? dict["HubsPublish"]                   as IEnumerable<String>            : new string[]{ }, 
@@ -162,7 +162,6 @@ namespace Velrania.Server.Core.Services
                         Kpis = (dict.ContainsKey("Kpis")         && dict["Kpis"]          != null) ? dict["Kpis"]          as IEnumerable<KpiDto>           : new KpiDto[] { },
                         Themes = (dict.ContainsKey("Themes")                     && dict["Themes"]                        != null) ? dict["Themes"] as IEnumerable<AssetDto>  : new AssetDto[] { },
                     };
-                    return m;
                 }
                 catch
                 {

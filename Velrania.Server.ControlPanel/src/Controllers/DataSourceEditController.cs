@@ -223,7 +223,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             DataConnectionDto connection = _ids.LoadConnection(currentId, dcid) as DataConnectionDto;
             if(connection != null)
             {
-                var type = (string)connection.DataType;
+                var type = connection.DataType;
 
                 this.TempData["DataConnectionId"] = dcid;
                 this.TempData["DataConnectionType"] = type;
@@ -563,7 +563,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             DataViewDto connection = _ids.LoadView(currentId, dcid) as DataViewDto;
             if(connection != null)
             {
-                var type = (string)connection.DataType;
+                var type = connection.DataType;
 
                 this.TempData["DataViewId"] = dcid;
                 this.TempData["DataViewConnectionId"] = connection.DataConnectionId;
@@ -819,7 +819,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             DataConnectionDto d = _ids.LoadConnection(currentId, connectionId) as DataConnectionDto;
             if(d != null)
             {
-                var type = (string)d.DataType;
+                var type = d.DataType;
 
                 // New views default to one-time: the refresh is the one-time crontab and the flag
                 // is set, so FinishView saves them inactive unless the user changes it.
@@ -1066,7 +1066,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                         // An update also counts as success in the check below because response is
                         // the loaded DTO. When the connection cannot be loaded, response stays
                         // null and the result is "Failed.".
-                        _ids.UpdateConnection(execid: currentId, id: dcid, update: (DataConnectionDto)existingConnection);
+                        _ids.UpdateConnection(execid: currentId, id: dcid, update: existingConnection);
                     }
                 }
                 else

@@ -533,8 +533,7 @@ namespace Velrania.Server.ControlPanel.Controllers
         /// </summary>
         private string GetUrlForDashboard(string guid, string token)
         {
-            var iframeUrl = String.Format("/viewer/dashboard?dashboardguid={0}&v={1}&token={2}", guid, DateTime.Now.Ticks, token);
-            return iframeUrl;
+            return String.Format("/viewer/dashboard?dashboardguid={0}&v={1}&token={2}", guid, DateTime.Now.Ticks, token);
         }
     }
 

@@ -2175,8 +2175,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                 }
             }
 
-            var provider = new Core.DataProviders.DataProvider() { Properties = providerProperties };
-            return provider;
+            return new Core.DataProviders.DataProvider() { Properties = providerProperties };
         }
         
         /// <summary>

@@ -49,8 +49,7 @@ namespace Velrania.Server.ControlPanel.Models {
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
 
-                var o = serializer.Deserialize(jsonData, type);
-                return o;
+                return serializer.Deserialize(jsonData, type);
 
             } catch {
                 return jsonData;

@@ -423,13 +423,11 @@ namespace Velrania.Server.Service
                 .GetTypes()
                 .Where(x => x.IsSubclassOf(typeof(DataConnection)));
 
-            string[] sources = connections.Select(t => 
+            return connections.Select(t => 
                 t.GetCustomAttributes(typeof(DataTypeAttribute), true)
                 .Cast<DataTypeAttribute>()
                 .Single()
                 .GetName()).ToArray();
-
-            return sources;
         }
 
         void CreateAdminUser(Instance instance, SecureString password)

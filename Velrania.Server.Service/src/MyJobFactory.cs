@@ -25,8 +25,7 @@ namespace Velrania.Server.Service
             Type jobType = bundle.JobDetail.JobType;
             // Only the type is captured here; resolving is deferred to Execute so each run gets
             // its own dependencies.
-            MyJobWrapper job = new MyJobWrapper(_scope, jobType);
-            return job;
+            return new MyJobWrapper(_scope, jobType);
         }
 
         public void ReturnJob(IJob job)

@@ -231,7 +231,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                 dash.Name = newName;
 
-                var obj = _dashs.Update(id, dashboardId, dash as DashboardDto);
+                var obj = _dashs.Update(id, dashboardId, dash);
                 // Update signals success by returning a Dashboard entity rather than the DTO type;
                 // any other result is appended to the error text.
                 if (!(obj is Dashboard))
@@ -293,7 +293,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                 group.Name = newName;
 
-                var msg = _dashgroups.Update(id, groupId, group as DashboardGroupDto);
+                var msg = _dashgroups.Update(id, groupId, group);
                 if (msg != null)
                 {
                     return Json("There was a problem saving your changes. " + msg);

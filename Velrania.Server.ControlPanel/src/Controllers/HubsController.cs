@@ -173,7 +173,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var adminUsername = (output as UserDto).Username;
 
                 var providerSvc = AuthenticationUtil.ResolveProvider(_providers, _store, adminUsername);
-                var provider = providerSvc.Value as IAuthenticationProvider;
+                var provider = providerSvc.Value;
 
                 var response = provider.Authenticate(ref adminUsername, model.Password, null, null);
                 if (response == false)

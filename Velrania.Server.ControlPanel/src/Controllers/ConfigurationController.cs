@@ -147,10 +147,10 @@ namespace Velrania.Server.ControlPanel.Controllers
                 // One value is read from the "aft" request parameter and one from the anti-forgery
                 // cookie. A missing cookie throws here, and a mismatch throws in Validate; both
                 // land in the catch below.
-                cookieToken = HttpContext.Request.Params[ "aft" ];
-                formToken = HttpContext.Request.Cookies[ AntiForgeryConfig.CookieName ].Value;
+                formToken = HttpContext.Request.Params[ "aft" ];
+                cookieToken = HttpContext.Request.Cookies[ AntiForgeryConfig.CookieName ].Value;
 
-                AntiForgery.Validate( formToken, cookieToken );
+                AntiForgery.Validate( cookieToken, formToken );
             }
             catch ( Exception ex )
             {

@@ -622,21 +622,21 @@ namespace Velrania.Server.ControlPanel.Controllers
                 var currentUserId = (User.Identity as CustomIdentity).Id;
                 var userName = (User.Identity as CustomIdentity).Name;
 
-                var mapper = _users.Load(currentUserId, userId);
+                var loadResult = _users.Load(currentUserId, userId);
                 // Load returns a string on error; any other result is cast to the expected DTO.
-                if (mapper is string)
+                if (loadResult is string)
                 {
-                    return Json("There was a problem loading the user. " + mapper.ToString());
+                    return Json("There was a problem loading the user. " + loadResult.ToString());
                 }
-                var user = mapper as UserDto;
+                var user = loadResult as UserDto;
 
 
-                mapper = _hubs.Load(currentUserId, hubId);
-                if (mapper is string)
+                loadResult = _hubs.Load(currentUserId, hubId);
+                if (loadResult is string)
                 {
-                    return Json("There was a problem loading the hub. " + mapper.ToString());
+                    return Json("There was a problem loading the hub. " + loadResult.ToString());
                 }
-                var hub = mapper as HubDto;
+                var hub = loadResult as HubDto;
 
 
                 // Unlike Invite, this lookup runs under the caller's id. Stripping "token:" from

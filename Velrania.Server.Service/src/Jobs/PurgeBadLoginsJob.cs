@@ -55,9 +55,9 @@ namespace Velrania.Server.Service.Jobs
 
                     if (expired.Length > 0)
                     {
-                        foreach (JsonDocument session in expired)
+                        foreach (JsonDocument record in expired)
                         {
-                            _store.DatabaseCommands.Delete(session.Key, null);
+                            _store.DatabaseCommands.Delete(record.Key, null);
                         }
 
                         _logger.Debug("Purged {0} bad login records.", expired.Length);

@@ -114,7 +114,7 @@ namespace Velrania.Server.Service
                 
                 _logger.Info("Waiting for index consistency...");
                 using (var session = _store.OpenSession())
-                    session.Advanced.ClearStaleIndexes();
+                    session.Advanced.WaitForNonStaleIndexes();
             }
             
             if (instance != null)

@@ -64,9 +64,9 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            // ClearStaleIndexes is called before the bulk patch and again after
+                            // WaitForNonStaleIndexes is called before the bulk patch and again after
                             // it, bracketing the index-driven update.
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Two typed patches are applied to every matching document. The first
                             // sets a top-level IsRealtime to false. The second is a Modify on the
@@ -104,7 +104,7 @@ namespace Velrania.Server.Service.Updates
                                 UpdateByIndexPatches,
                                 true);
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 2;
                         }
@@ -114,7 +114,7 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Walks the tags in each matching document's
                             // Raven-Document-Authorization metadata. The callback leaves empty or
@@ -132,7 +132,7 @@ namespace Velrania.Server.Service.Updates
                                 },
                                 true);
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Applies the same trailing-slash rule one level deeper: each entry of
                             // the document's Permissions array has its Tags put through the slash
@@ -152,7 +152,7 @@ namespace Velrania.Server.Service.Updates
                                 },
                                 true);
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 3;
                         }
@@ -162,7 +162,7 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Repeats the Permissions tag pass of step 3 over security, user and
                             // usergroup documents. The callback only adds a slash when one is
@@ -182,7 +182,7 @@ namespace Velrania.Server.Service.Updates
                                 },
                                 true);
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 4;
                         }
@@ -240,7 +240,7 @@ namespace Velrania.Server.Service.Updates
 
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Reads the UserGroupsByHub results created in step 7 into an array
                             // before any hub is changed, so the loop below does not query while
@@ -250,7 +250,7 @@ namespace Velrania.Server.Service.Updates
                             foreach (var info in infos)
                                 action(info);
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 8;
                         }
@@ -291,7 +291,7 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             // Paging position into the ID-ordered dataview query, advanced by the
                             // number of IDs each page returned. For 300 views the pages hold 128,
@@ -370,7 +370,7 @@ namespace Velrania.Server.Service.Updates
                                 }
                             }
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 12;
                         }
@@ -380,7 +380,7 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             int offset = 0;
 
@@ -388,7 +388,7 @@ namespace Velrania.Server.Service.Updates
                             {
                                 // The saves of the page before must be indexed, as offset counts
                                 // only the dashboards that still match.
-                                session.Advanced.ClearStaleIndexes();
+                                session.Advanced.WaitForNonStaleIndexes();
 
                                 var baseQuery = session.Query<Dashboard>()
                                         .OrderBy(view => view.Id);
@@ -432,7 +432,7 @@ namespace Velrania.Server.Service.Updates
                                 }
                             }
 
-                            session.Advanced.ClearStaleIndexes();
+                            session.Advanced.WaitForNonStaleIndexes();
 
                             return 13;
                         }
@@ -490,7 +490,7 @@ namespace Velrania.Server.Service.Updates
                      {
                          using (var session = store.OpenSession())
                          {
-                             session.Advanced.ClearStaleIndexes();
+                             session.Advanced.WaitForNonStaleIndexes();
 
                              // Every data connection gets IsKpi false, Culture null and Index 0,
                              // set unconditionally, so any existing values of those fields are
@@ -670,7 +670,7 @@ namespace Velrania.Server.Service.Updates
                              // Called on the new index before the patch. That patch is the one
                              // bulk update in this step whose last argument is false, so it does
                              // not accept a stale index.
-                             session.Advanced.ClearStaleIndex(tempindex);
+                             session.Advanced.WaitForNonStaleIndex(tempindex);
 
                              // Selects each hub's Owner security group and appends ManageActivity
                              // and ReadActivity permissions at priority 50, each tagged with the
@@ -799,9 +799,9 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            // ClearStaleIndex is called on the entity-name index before the series
+                            // WaitForNonStaleIndex is called on the entity-name index before the series
                             // of AuthorizationPath patches, which all select through it.
-                            session.Advanced.ClearStaleIndex("Raven/DocumentsByEntityName");
+                            session.Advanced.WaitForNonStaleIndex("Raven/DocumentsByEntityName");
 
                             var instanceid = SettingsUtil.INSTANCE_ID;
 
@@ -884,7 +884,7 @@ namespace Velrania.Server.Service.Updates
                             {
                                 // The deletions of the page before must be indexed, as offset
                                 // counts only the activities that remain.
-                                session.Advanced.ClearStaleIndexes();
+                                session.Advanced.WaitForNonStaleIndexes();
 
                                 var ids = session.Query<Activity>()
                                    .OrderBy(view => view.Id)
@@ -1157,7 +1157,7 @@ namespace Velrania.Server.Service.Updates
                             // Step 30 reads AuthorizationPath and the old metadata permissions,
                             // and appends to the lists that step 29 created; a document without a
                             // list gets an empty one first.
-                            session.Advanced.ClearStaleIndex("Raven/DocumentsByEntityName");
+                            session.Advanced.WaitForNonStaleIndex("Raven/DocumentsByEntityName");
 
                             // For hubs, old ReadActivity and ManageActivity permissions that carry
                             // a Note, such as the per-Member ones from step 24, become explicit
@@ -1315,7 +1315,7 @@ namespace Velrania.Server.Service.Updates
 
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.ClearStaleIndex("Raven/DocumentsByEntityName");
+                            session.Advanced.WaitForNonStaleIndex("Raven/DocumentsByEntityName");
 
                             // Only the IDs are kept from this query; each activity is reloaded on
                             // its own below.

@@ -15,7 +15,7 @@ namespace Velrania.Server.Core.Extensions
 {
     public static class RavenDbExtensions
     {
-        public static void ClearStaleIndexes(this ISyncAdvancedSessionOperation operation)
+        public static void WaitForNonStaleIndexes(this ISyncAdvancedSessionOperation operation)
         {
             // Polls database statistics every 10 ms and returns only once no index is reported
             // stale, so it blocks for as long as indexing lags.
@@ -25,7 +25,7 @@ namespace Velrania.Server.Core.Extensions
             }
         }
 
-        public static void ClearStaleIndex(this ISyncAdvancedSessionOperation operation, string indexname)
+        public static void WaitForNonStaleIndex(this ISyncAdvancedSessionOperation operation, string indexname)
         {
             // Same polling, but waits only until the named index leaves the stale list.
             while (operation.DocumentStore.DatabaseCommands.GetStatistics().StaleIndexes.Contains(indexname))

@@ -82,12 +82,12 @@ namespace Velrania.Server.ControlPanel.Controllers
             // The route id is given the hub prefix, so id "7" becomes "hub/7".
             var hubId = "hub/" + id;
             var userId = (this.User.Identity as CustomIdentity).Id;
-            var isPublisher = userId == "user/1";
+            var isAdmin = userId == "user/1";
 
             // Only the caller whose id is "user/1" skips this check. Everyone else needs a
             // "HubIsOwner" TempData entry whose text converts to true. Peek reads the entry
             // without marking it for deletion, so it is still there on later requests.
-            if (!isPublisher &&
+            if (!isAdmin &&
                 (TempData.Peek("HubIsOwner") == null ||
                 !Convert.ToBoolean(TempData.Peek("HubIsOwner").ToString())))
             {

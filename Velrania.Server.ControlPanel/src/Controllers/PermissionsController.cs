@@ -556,7 +556,7 @@ namespace Velrania.Server.ControlPanel.Controllers
             if (tokens.Count() < 2)
                 return null;
 
-            var retVal = new KpiGroup()
+            return new KpiGroup()
             {
                 Id = tokens[0],
                 Name = tokens[1],
@@ -565,8 +565,6 @@ namespace Velrania.Server.ControlPanel.Controllers
                 ContainerId = parentId,
                 KPIs = new List<KpiDto>()
             };
-
-            return retVal;
         }
     }
 }

@@ -1733,7 +1733,7 @@ namespace Velrania.Gallery
         #endregion Serialize/Deserialize
 
 
-        #region 数据回填
+        #region Time Range and Viewport Inputs
 
         #region Implementation of ITimeRangeInput
 
@@ -1920,7 +1920,7 @@ namespace Velrania.Gallery
 
 
 
-        #region UI更新
+        #region UI Update
 
         /// <summary>
         /// Gives the background series the element's time context and its palette appearance with
@@ -2008,7 +2008,7 @@ namespace Velrania.Gallery
 
 
 
-        #region シーン
+        #region Visual Layout and Presets
 
         /// <summary>
         /// Update GUI CHrome

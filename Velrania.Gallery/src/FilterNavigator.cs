@@ -382,8 +382,7 @@ namespace Velrania.Gallery
             }
             else if (dp.Name == selectedItemsParam.Name)
             {
-                string sks = SelectedStrings == null ? null : string.Join(",", SelectedStrings);
-                return sks;
+                return SelectedStrings == null ? null : string.Join(",", SelectedStrings);
             }
             return null;
         }

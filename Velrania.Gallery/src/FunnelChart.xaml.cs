@@ -418,8 +418,7 @@ public sealed partial class FunnelChart : GalleryElement, global::Parts.ICanEval
         /// </summary>
         public object DefaultDataSource()
         {
-            FunnelChartDataSource fds = new FunnelChartDataSource();
-            return fds;
+            return new FunnelChartDataSource();
         }
 
         private void BuildChart()

@@ -54,8 +54,7 @@ namespace Velrania.Gallery
         {
             get
             {
-                RangeStops result = new RangeStops { Minimum = 0, Maximum = 1, NeutralStart = 0.5, NeutralEnd = 0.75, ValueOrientation = ValueOrientation.Standard };
-                return result;
+                return new RangeStops { Minimum = 0, Maximum = 1, NeutralStart = 0.5, NeutralEnd = 0.75, ValueOrientation = ValueOrientation.Standard };
             }
         }
 

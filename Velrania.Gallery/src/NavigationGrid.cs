@@ -334,8 +334,7 @@ namespace Velrania.Gallery
             // mapping is rewritten before parsing.
             sb.Replace("using:Velrania.Gallery.UserControls", "clr-namespace:Velrania.Gallery.UserControls;assembly=Velrania.Gallery");
 
-            DataTemplate template = System.Windows.Markup.XamlReader.Parse(sb.ToString()) as DataTemplate;
-            return template;
+            return System.Windows.Markup.XamlReader.Parse(sb.ToString()) as DataTemplate;
         }
 
         /// <summary>

@@ -59,8 +59,7 @@ namespace Velrania.Gallery
         {
             get
             {
-                RangeStops result = new RangeStops { Minimum = 0, Maximum = 2, NeutralStart = 1, NeutralEnd = 1, ValueOrientation = ValueOrientation.Standard };
-                return result;
+                return new RangeStops { Minimum = 0, Maximum = 2, NeutralStart = 1, NeutralEnd = 1, ValueOrientation = ValueOrientation.Standard };
             }
         }
 

@@ -49,9 +49,7 @@ namespace Velrania.Gallery
         {
             get
             {
-                RangeStops result = new RangeStops{Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1.0, ValueOrientation = ValueOrientation.Standard};
-
-                return result;
+                return new RangeStops{Minimum = 0, Maximum = 1.5, NeutralStart = 0.75, NeutralEnd = 1.0, ValueOrientation = ValueOrientation.Standard};
             }
         }
 

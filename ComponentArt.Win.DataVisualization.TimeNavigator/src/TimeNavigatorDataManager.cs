@@ -169,7 +169,7 @@ namespace ComponentArt.Win.DataVisualization.TimeNavigator
 
         internal object DataSource
         {
-            get { return (object)GetValue(DataSourceProperty); }
+            get { return GetValue(DataSourceProperty); }
             set { SetValue(DataSourceProperty, value); }
         }
         private static void OnDataSourceChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)

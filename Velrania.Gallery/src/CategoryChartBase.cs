@@ -365,7 +365,7 @@ namespace Velrania.Gallery
                 // the series has no YPath member, the dynamic call throws and null is returned.
                 try
                 {
-                    object series = (object)dataPoint.Series;
+                    object series = dataPoint.Series;
                     return ((dynamic)series).YPath;
                 }
                 catch { }

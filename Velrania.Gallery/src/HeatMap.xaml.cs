@@ -40,7 +40,7 @@ namespace Velrania.Gallery
 
         private static void OnValueOrientationPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            HeatMap map = (HeatMap)(d as HeatMap);
+            HeatMap map = d as HeatMap;
             // Recolors the live map; before load this has no effect because SetColors finds no
             // layer.
             map.SetColors();

@@ -840,7 +840,7 @@ namespace Velrania.Gallery
                     DataTemplate template = annotationVisualizationSchema.PointsAnnotationTemplate;
 
                     DataPointAnnotation annotation = new DataPointAnnotation();
-                    annotation.Template = template as DataTemplate;
+                    annotation.Template = template;
                     pieSeries.DataPointAnnotations.Add(annotation);
                 }
 

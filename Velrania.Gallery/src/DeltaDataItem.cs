@@ -75,16 +75,16 @@ namespace Velrania.Gallery
             {
                 if (Value > Comparison)
                 {
-                    return 1;
+                    return DeltaGaugeStatus.AheadOfTarget;
                 }
                 else if (Value >= Comparison * 0.8)
                 {
                     // The bound is inclusive: a Value of exactly 80% of Comparison still counts as
                     // on par.
-                    return 0;
+                    return DeltaGaugeStatus.OnTarget;
                 }
                 else
-                    return -1;
+                    return DeltaGaugeStatus.BehindTarget;
             }
 
             // Every orientation other than PositiveUp is treated as lower-is-better: below the
@@ -92,15 +92,15 @@ namespace Velrania.Gallery
             // Comparison 100: Value 90 gives 1, 115 gives 0 (115 <= 120), and 130 gives -1.
             if (Value < Comparison)
             {
-                return 1;
+                return DeltaGaugeStatus.AheadOfTarget;
             }
             else if (Value <= Comparison * 1.2)
             {
                 // The bound is inclusive: a Value of exactly 120% of Comparison is still on par.
-                return 0;
+                return DeltaGaugeStatus.OnTarget;
             }
             else
-                return -1;
+                return DeltaGaugeStatus.BehindTarget;
         }
     }
 }

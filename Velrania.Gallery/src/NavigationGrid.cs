@@ -802,7 +802,7 @@ namespace Velrania.Gallery
                                         int status = delta.GetStatus();
                                         // A status of 1 gives the good brush, 0 the bad brush, and
                                         // any other status the neutral brush.
-                                        delta.Brush = status == 1 ? good : status == 0 ? bad : neutral;
+                                        delta.Brush = status == DeltaGaugeStatus.AheadOfTarget ? good : status == DeltaGaugeStatus.OnTarget ? bad : neutral;
                                         item.Data.Add(delta);
                                     }
                                     treeNode.Data = item;

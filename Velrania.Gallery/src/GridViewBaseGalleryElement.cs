@@ -455,7 +455,7 @@ namespace Velrania.Gallery
                         else if (cd is GridViewGaugeColumnDefinition)
                         {
                             var field = (cd as GridViewGaugeColumnDefinition).ValueColumn;
-                            var mina = (cd as GridViewGaugeColumnDefinition).TargetColumn;
+                            var targetColumnName = (cd as GridViewGaugeColumnDefinition).TargetColumn;
                             // Only the exact text "Higher is Good" gives HigherIsPositive.
                             // Anything else, including the unset orientation of the gauge column
                             // generated for simulated data, gives HigherIsNegative.
@@ -470,10 +470,10 @@ namespace Velrania.Gallery
                             (cd as GridViewGaugeColumnDefinition).NumericColumns = gv.NumericColumns.Select(x => x.Name).ToArray();
 
                             var column = gv.GetColumnByName(field);
-                            var min = gv.GetColumnByName(mina);
+                            var targetColumn = gv.GetColumnByName(targetColumnName);
                             // Both the value and target columns must exist; otherwise the cells of
                             // this column stay null.
-                            if (column != null && min != null)
+                            if (column != null && targetColumn != null)
                             {
                                 for (var j = 0; j < genericRows.Count; j++)
                                 {
@@ -482,7 +482,7 @@ namespace Velrania.Gallery
                                         Language = Language,
                                         NumberFormat = NumberFormat.Currency3,
                                         Value = Convert.ToDouble(genericRows[j].GetValue(column)),
-                                        Comparison = Convert.ToDouble(genericRows[j].GetValue(min)),
+                                        Comparison = Convert.ToDouble(genericRows[j].GetValue(targetColumn)),
                                         ValueOrientation = orn,
                                     };
 

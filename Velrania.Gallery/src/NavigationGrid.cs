@@ -521,7 +521,7 @@ namespace Velrania.Gallery
             }
             else
             {
-                (HierarchyTreeList as TreeList).Indent = Structure == StructureType.List ? 0 : 20;
+                (HierarchyTreeList as TreeList).Indent = Structure == StructureType.List ? 0 : INDENT;
                 (HierarchyTreeList as TreeList).ShowCheckBoxes = AllowMultiSelect;
 
                 // The tree list only gets selection brushes. Its background is not set here.

@@ -157,7 +157,7 @@ namespace Velrania.Gallery
                 return;
             }
             (HierarchyTreeList as TreeList).ShowCheckBoxes = AllowMultiSelect;
-            (HierarchyTreeList as TreeList).Indent = Structure == StructureType.List ? 0 : 20;
+            (HierarchyTreeList as TreeList).Indent = Structure == StructureType.List ? 0 : INDENT;
 
             // The indent set just above follows Structure: Flat gives 0 so all items line up at
             // the left, any other structure gives 20. The accent choice below then picks the

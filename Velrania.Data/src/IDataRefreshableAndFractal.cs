@@ -1,6 +1,6 @@
 /*
  * Declares the refresh contract and a seeded one-dimensional fractal noise source. A Fractal
- * builds a closed random shape from its Seed once. GatValue then sums finer, smaller copies of
+ * builds a closed random shape from its Seed once. GetValue then sums finer, smaller copies of
  * that shape, each perturbed by the same seeded generator.
  */
 using ComponentArt.Win.DataVisualization.Common;
@@ -64,7 +64,7 @@ namespace Velrania.Data
         /// scaled by a random factor in [1 − Volatility/2, 1 + Volatility/2), and the sum is
         /// centred on 0.5.
         /// </summary>
-        public double GatValue(double x)
+        public double GetValue(double x)
         {
             int np = NSegments;
             // GetShape reseeds r before any draw below, so two new Fractals with the same Seed
@@ -111,7 +111,7 @@ namespace Velrania.Data
                 }
 
                 // The last point repeats the first so the shape closes, matching the wrap of x in
-                // GatValue.
+                // GetValue.
                 s[np - 1] = s[0];
 
                 for (int i = 0; i < np; i++)

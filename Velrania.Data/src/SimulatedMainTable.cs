@@ -109,7 +109,7 @@ namespace Velrania.Data
             double t = 0;
             for (int i = 0; i < nSamples; i++)
             {
-                utility[i] = fractal.GatValue(t);
+                utility[i] = fractal.GetValue(t);
 
                 minUtility = Math.Min(minUtility, utility[i]);
                 maxUtility = Math.Max(maxUtility, utility[i]);

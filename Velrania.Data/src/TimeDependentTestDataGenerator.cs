@@ -246,7 +246,7 @@ namespace Velrania.Data
             if (fractal == null)
                 fractal = new Fractal(SetNumber);
             
-            double fractalValue = fractal.GatValue(t);
+            double fractalValue = fractal.GetValue(t);
             return t * this.EndingValue + (1 - t) * this.StartingValue + this.Variation * (fractalValue - 0.5);
         }
     }

@@ -162,7 +162,7 @@ namespace Velrania.Data
 
 			// With 5 nodes the step is 0.25, so in the single-series case x takes the values 0,
 			// 0.25, 0.5, 0.75 and 1.
-			double note = 1.0 / (nodeCount - 1); // normalize x-axis to range of  0..1
+			double step = 1.0 / (nodeCount - 1); // normalize x-axis to range of  0..1
 			
 			double x = 0.0;
 			var col = new Collection<object>();
@@ -190,7 +190,7 @@ namespace Velrania.Data
 								properties[j].SetValue(obj, r);
 							}
 						}
-						x += note;
+						x += step;
 						col.Add(obj);
 					}
 				}
@@ -210,7 +210,7 @@ namespace Velrania.Data
 							properties[j].SetValue(obj, (simulatedVariables[j] as SimulatedNumericVariable).Value(x));
 						}
 					}
-					x += note;
+					x += step;
 					col.Add(obj);
 				}
 			}

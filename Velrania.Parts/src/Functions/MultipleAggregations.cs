@@ -216,12 +216,12 @@ namespace Velrania.Functions
             Collection<Tuple<TimeRange, StatisticsItem[]>> AggData = new Collection<Tuple<TimeRange, StatisticsItem[]>>();
             foreach (TimeRange time in lTimeRanges)
             {
-                StatisticsItem[] AA = new StatisticsItem[nVars];
+                StatisticsItem[] statistics = new StatisticsItem[nVars];
                 for (int i = 0; i < nVars; i++)
                 {
-                    AA[i] = new StatisticsItem();
+                    statistics[i] = new StatisticsItem();
                 }
-                AggData.Add(new Tuple<TimeRange, StatisticsItem[]>(time, AA));
+                AggData.Add(new Tuple<TimeRange, StatisticsItem[]>(time, statistics));
             }
             int nIntervals = AggData.Count;
             //Mapping instances

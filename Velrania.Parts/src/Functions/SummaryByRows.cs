@@ -60,14 +60,14 @@ namespace Velrania.Functions
 			Collection<SummaryChartDataItem> retItems = new Collection<SummaryChartDataItem>();
 			foreach (object item in inputItems)
 			{
-				StatisticsItem xx = new StatisticsItem();
+				StatisticsItem rowStatistics = new StatisticsItem();
 				// Index 0 is the label; every property from index 1 on must hold a StatisticsItem,
 				// and they are merged with the + operator before aggregating.
 				for (int i = 1; i < pinfo.Length; i++)
 				{
-					xx += (StatisticsItem)pinfo[i].GetValue(item);
+					rowStatistics += (StatisticsItem)pinfo[i].GetValue(item);
 				}
-				double value = xx.AggregateValue(this.AggregationKind);
+				double value = rowStatistics.AggregateValue(this.AggregationKind);
 				retItems.Add(new SummaryChartDataItem()
 				{
 					X = (pinfo[0].GetValue(item)).ToString(),

@@ -305,8 +305,7 @@ namespace Velrania.Runtime
 
 			// The table is fetched from SimulatedDataManager by id and fields; no source table is
 			// read here, and the data provider is not used.
-			var table = SimulatedDataManager.GetSimulatedTableReduced(id, fields);
-			return table;
+			return SimulatedDataManager.GetSimulatedTableReduced(id, fields);
 		}
 
 		//

@@ -551,8 +551,7 @@ namespace Velrania.Runtime
 			SerializeDataSourceConnections(xmlDashboardNode);
 
 			var doc = XElement.Parse(xmlDocument.GetXml());
-			string xml = doc.ToString();
-			return xml;
+			return doc.ToString();
 		}
 
 		/// <summary>

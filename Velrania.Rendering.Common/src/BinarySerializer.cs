@@ -30,7 +30,7 @@ namespace Velrania.Rendering.Common
         /// <typeparam name="T">The type of the object</typeparam>
         /// <param name="bytes">The serialized bytes.</param>
         /// <returns>The deserialized object.</returns>
-        public static T Deserialze<T>(byte[] bytes)
+        public static T Deserialize<T>(byte[] bytes)
         {
             using (var stream = new MemoryStream(bytes, 0, bytes.Length))
             {

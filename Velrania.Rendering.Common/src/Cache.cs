@@ -532,7 +532,7 @@ namespace Velrania.Rendering.Common
         {
             var serialized = Get(key, allowStale);
             if (serialized != null)
-                return BinarySerializer.Deserialze<T>(serialized);
+                return BinarySerializer.Deserialize<T>(serialized);
 
             return default(T);
         }

@@ -207,7 +207,7 @@ namespace Velrania.Rendering.Server
             if (!cache.ContainsKey(masterKey))
                 return false;
 
-            var fileKeys = BinarySerializer.Deserialze<string[]>(cache.Get(masterKey));
+            var fileKeys = BinarySerializer.Deserialize<string[]>(cache.Get(masterKey));
 
             foreach (string key in fileKeys)
             {
@@ -271,7 +271,7 @@ namespace Velrania.Rendering.Server
                     {
                         // keys[0] is the HTML entry, because the index is written with the HTML
                         // key first.
-                        string[] keys = BinarySerializer.Deserialze<string[]>(cache.Get(masterKey, true));
+                        string[] keys = BinarySerializer.Deserialize<string[]>(cache.Get(masterKey, true));
                         string html = encoding.GetString(cache.Get(keys[0], true));
 
                         idd.Data = html;

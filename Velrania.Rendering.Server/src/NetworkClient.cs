@@ -155,7 +155,7 @@ namespace Velrania.Rendering.Server
             byte[] data = msg.ReadBytes(dataSize);
             logger.Info("NetworkClient Received Data from rendering Service {0}, {1} bytes.", server.Name, dataSize);
 
-            InterDomainData idd_temp = BinarySerializer.Deserialze<InterDomainData>(data);
+            InterDomainData idd_temp = BinarySerializer.Deserialize<InterDomainData>(data);
 
             if (idd_temp.XamlFile != idd.XamlFile)
             {

@@ -239,7 +239,7 @@ namespace Velrania.Rendering.Service
             {
                 byte[] bytes = new byte[length];
                 accessor.ReadArray(UIntLength, bytes, 0, bytes.Length);
-                InterDomainData idd = BinarySerializer.Deserialze<InterDomainData>(bytes);
+                InterDomainData idd = BinarySerializer.Deserialize<InterDomainData>(bytes);
 
                 // safety check, just return nothing if they don't match
                 if (idd.XamlFile != Idd.XamlFile)

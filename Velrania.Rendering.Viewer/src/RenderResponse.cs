@@ -55,7 +55,7 @@ namespace Velrania.Rendering.Viewer
             offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
-            Idd = BinarySerializer.Deserialze<InterDomainData>(bytes);
+            Idd = BinarySerializer.Deserialize<InterDomainData>(bytes);
 
             offset += bytes.Length;
 
@@ -63,7 +63,7 @@ namespace Velrania.Rendering.Viewer
             offset += UIntLength;
             bytes = new byte[length];
             accessor.ReadArray<byte>(offset, bytes, 0, bytes.Length);
-            Assets = BinarySerializer.Deserialze<IDictionary<string, IDictionary<string, byte[]>>>(bytes);
+            Assets = BinarySerializer.Deserialize<IDictionary<string, IDictionary<string, byte[]>>>(bytes);
             offset += bytes.Length;
         }
 

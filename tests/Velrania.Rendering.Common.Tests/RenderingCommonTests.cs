@@ -111,7 +111,7 @@ namespace Velrania.Rendering.Common.Tests
                 Data = "<div id=\"DashboardLayout\"></div>"
             };
 
-            var back = BinarySerializer.Deserialze<InterDomainData>(BinarySerializer.Serialize(idd));
+            var back = BinarySerializer.Deserialize<InterDomainData>(BinarySerializer.Serialize(idd));
 
             Assert.Equal(DeliveryMode.HTML5, back.DeliveryMode);
             Assert.Equal(Layout.Auto, back.Layout);

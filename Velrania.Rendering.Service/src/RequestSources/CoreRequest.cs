@@ -59,7 +59,7 @@ namespace Velrania.Rendering.Service.RequestSources
                 logger.Info("CoreRequest QueueRequest message length {0} from client {1}", im.PeekInt32(), im.SenderConnection.RemoteUniqueIdentifier);
                 int payloadLength = im.ReadInt32();
                 byte[] payload = im.ReadBytes(payloadLength);
-                idd = BinarySerializer.Deserialze<InterDomainData>(payload);
+                idd = BinarySerializer.Deserialize<InterDomainData>(payload);
                 
                 InitializeCache(idd);
 

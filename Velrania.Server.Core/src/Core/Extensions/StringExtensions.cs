@@ -51,7 +51,7 @@ namespace Velrania.Server.Core.Extensions
             return input.Split(':');
         }
 
-        public static Int32? SafeConvertToNullalbeInt(this string value)
+        public static Int32? SafeConvertToNullableInt(this string value)
         {
             try
             {

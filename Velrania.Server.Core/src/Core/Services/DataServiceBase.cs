@@ -97,7 +97,7 @@ namespace Velrania.Server.Core.Services
                     // Properties are encrypted before Store so that only the encrypted form is
                     // written.
                     c.UpdateConstraints();
-                    EncrpytConnection(ref c);
+                    EncryptConnection(ref c);
                     using (var j = _store.OpenSession())
                     {
                         j.Store(c);
@@ -186,7 +186,7 @@ namespace Velrania.Server.Core.Services
                         c = _mapper.Map<DataConnectionDto, DataConnection>(update, c);
                         c.UpdateConstraints();
                         c.UpdateAuthorizationPath();
-                        EncrpytConnection(ref c);
+                        EncryptConnection(ref c);
                         j1.SaveChanges();
                     }
                     _logger.Info("Updated {0}.", id);
@@ -571,7 +571,7 @@ namespace Velrania.Server.Core.Services
         /// DataType performs the encryption, so its type-specific rules apply, and only Properties
         /// is copied back; the caller's object is not replaced.
         /// </summary>
-        internal void EncrpytConnection(ref DataConnection connection)
+        internal void EncryptConnection(ref DataConnection connection)
         {
             var key = SettingsUtil.DB_ENCRYPTION_KEY;
             if (string.IsNullOrWhiteSpace(key)) return;
@@ -583,7 +583,7 @@ namespace Velrania.Server.Core.Services
         }
 
         /// <summary>
-        /// Mirrors EncrpytConnection: it does nothing without a key, and otherwise decrypts through
+        /// Mirrors EncryptConnection: it does nothing without a key, and otherwise decrypts through
         /// a temporary instance of the concrete type and copies back only Properties.
         /// </summary>
         internal void DecryptConnection(ref DataConnection connection)

@@ -701,14 +701,14 @@ namespace Velrania.Server.Core.Services
 
                 var allusers = users.Take(Int32.MaxValue).ToArray();
 
-                var activitymangers = allusers.Where(x => x.HubsAndRoles.Contains(hubid + ":owner") == false).Select(x => new { Id = x.UserId, Username = x.Username, Name = x.Name }).ToArray();
+                var activitymanagers = allusers.Where(x => x.HubsAndRoles.Contains(hubid + ":owner") == false).Select(x => new { Id = x.UserId, Username = x.Username, Name = x.Name }).ToArray();
 
-                var readperms = _auth.FilterByExplicitPermissions(activitymangers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ReadActivity);
-                var manageperms = _auth.FilterByExplicitPermissions(activitymangers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ManageActivity);
+                var readperms = _auth.FilterByExplicitPermissions(activitymanagers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ReadActivity);
+                var manageperms = _auth.FilterByExplicitPermissions(activitymanagers.Select(x => x.Id).ToArray(), hubid, Hub.Operation.ManageActivity);
 
-                var fullaccess = activitymangers.Where(x => x.Id.In(manageperms.Intersect(readperms)));
-                var readaccess = activitymangers.Where(x => x.Id.In(readperms.Except(manageperms)));
-                var noaccess = activitymangers.Except(fullaccess).Except(readaccess);
+                var fullaccess = activitymanagers.Where(x => x.Id.In(manageperms.Intersect(readperms)));
+                var readaccess = activitymanagers.Where(x => x.Id.In(readperms.Except(manageperms)));
+                var noaccess = activitymanagers.Except(fullaccess).Except(readaccess);
 
                 return fullaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Full))
                     .Concat(readaccess.Select(x => new KeyValuePair<string, Hub.ActivityAccess>(x.Id + ":" + x.Username + ":" + x.Name, Hub.ActivityAccess.Read)))

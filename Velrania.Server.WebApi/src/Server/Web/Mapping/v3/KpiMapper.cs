@@ -33,8 +33,8 @@ namespace Velrania.Server.Web.Mapping.v3
                 .ForMember(x => x.RelatedLocation, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("RelatedLocation") ? s.CurrentValues["RelatedLocation"] : null))
                 .ForMember(x => x.Value, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Value") ? s.CurrentValues["Value"] : null))
                 .ForMember(x => x.Goal, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Goal") ? s.CurrentValues["Goal"] : null))
-                .ForMember(x => x.Status, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Status") ? s.CurrentValues["Status"].SafeConvertToNullalbeInt() : null))
-                .ForMember(x => x.Trend, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Trend") ? s.CurrentValues["Trend"].SafeConvertToNullalbeInt() : null))
+                .ForMember(x => x.Status, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Status") ? s.CurrentValues["Status"].SafeConvertToNullableInt() : null))
+                .ForMember(x => x.Trend, a => a.ResolveUsing(s => s.CurrentValues.ContainsKey("Trend") ? s.CurrentValues["Trend"].SafeConvertToNullableInt() : null))
                 .ForMember(x => x.TrendSet, a => a.ResolveUsing(s =>
                     {
                         if (!s.CurrentValues.ContainsKey("TrendSet"))

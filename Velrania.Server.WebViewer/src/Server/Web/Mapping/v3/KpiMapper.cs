@@ -70,16 +70,16 @@ namespace Velrania.Server.Web.Mapping.v3
                     if (!s.CurrentValues.ContainsKey("Status"))
                         return null;
 
-                    // The stored text goes through SafeConvertToNullalbeInt, since Status is
+                    // The stored text goes through SafeConvertToNullableInt, since Status is
                     // exposed as a nullable number rather than as the raw string.
-                    return s.CurrentValues["Status"].SafeConvertToNullalbeInt();
+                    return s.CurrentValues["Status"].SafeConvertToNullableInt();
                 }))
                 .ForMember(x => x.Trend, a => a.ResolveUsing(s =>
                 {
                     if (!s.CurrentValues.ContainsKey("Trend"))
                         return null;
 
-                    return s.CurrentValues["Trend"].SafeConvertToNullalbeInt();
+                    return s.CurrentValues["Trend"].SafeConvertToNullableInt();
                 }))
                 .ForMember(x => x.TrendSet, a => a.ResolveUsing(s =>
                 {

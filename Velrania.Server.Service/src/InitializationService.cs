@@ -100,9 +100,9 @@ namespace Velrania.Server.Service
                 RavenDbUtil.StopRavenDbIndexing(_store);
 
                 // Check if we need to update the database.
-                bool shoundDeleteIndexes = ApplyUpdates("user/1", instanceid);
+                bool shouldDeleteIndexes = ApplyUpdates("user/1", instanceid);
 
-                if (args.GetArgValue<bool>("/resetindexes") || shoundDeleteIndexes)
+                if (args.GetArgValue<bool>("/resetindexes") || shouldDeleteIndexes)
                 {
                     DeleteIndexes();
                     CreateIndexesAndTransformers(Assembly.GetExecutingAssembly(), _store, SchemaUpdates.CurrentVersion,  wait: false);

@@ -192,14 +192,14 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         /// Loads the shapefile from the given streams.
         /// </summary>
         /// <param name="shpStream">The .shp shapefile</param>
-        /// <param name="dbfSteam">The associated .dbf meta data file.</param>
-        public void Load(Stream shpStream, Stream dbfSteam)
+        /// <param name="dbfStream">The associated .dbf meta data file.</param>
+        public void Load(Stream shpStream, Stream dbfStream)
         {
             // Captured before LoadShp so that attribute record 0 lands on the first new item. With
             // 10 items already present and 5 shapes read, the records map to items 10 through 14.
             int indexOffset = Items.Count;
             LoadShp(shpStream);            
-            LoadDbf(dbfSteam, indexOffset);
+            LoadDbf(dbfStream, indexOffset);
         }
 
         private void ShpDownloader_OpenReadCompleted(object sender, System.Net.OpenReadCompletedEventArgs e)

@@ -137,7 +137,7 @@ namespace Velrania.Runtime
         /// <summary>
         /// Returns null when the element's data provider has no default time navigator element.
         /// </summary>
-        public static string DefaultTimeNavugatorName(this GalleryElementBase ge)
+        public static string DefaultTimeNavigatorName(this GalleryElementBase ge)
         {
             return ge.DataProvider.DefaultTimeNavGE != null ? ge.DataProvider.DefaultTimeNavGE.Name : null;
         }

@@ -1837,17 +1837,17 @@ namespace Velrania.Runtime
 		/// Evaluated lazily as the caller iterates. Only the element equal to the initiator is told
 		/// it started the drill-through, and with null no element is told.
 		/// </summary>
-		public IEnumerable<DashboardParameter> GetDashboardParameters(IGalleryElement drillTroughInitiator)
+		public IEnumerable<DashboardParameter> GetDashboardParameters(IGalleryElement drillThroughInitiator)
 		{
 			foreach (IGalleryElement ge in AllElements)
 			{
 				IProvideDashboardParameters provider = ge as IProvideDashboardParameters;
 				if (provider != null)
 				{
-					IEnumerable<DashboardParameter> geParamms = provider.GetDashboardParameters(drillTroughInitiator == ge);
-					if (geParamms != null)
+					IEnumerable<DashboardParameter> geParams = provider.GetDashboardParameters(drillThroughInitiator == ge);
+					if (geParams != null)
 					{
-						foreach (DashboardParameter dp in geParamms)
+						foreach (DashboardParameter dp in geParams)
 							yield return dp;
 					}
 				}

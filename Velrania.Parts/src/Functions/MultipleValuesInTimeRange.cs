@@ -84,7 +84,7 @@ namespace Velrania.Functions
                 if (value != this.xValueTable)
                 {
                     this.xValueTable = value;
-                    this.NotufyPropertyChanged("XValueTable");
+                    this.NotifyPropertyChanged("XValueTable");
                 }
             }
         }

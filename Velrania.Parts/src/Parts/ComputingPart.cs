@@ -143,7 +143,7 @@ namespace Velrania.Parts
 		/// <summary>
 		/// Returns all types in the function assemblies that are, or derive from, the given base type.
 		/// </summary>
-		IEnumerable<Type> GetAvilableTypes(Type baseType)
+		IEnumerable<Type> GetAvailableTypes(Type baseType)
 		{
 			// With no assembly registered, the executing assembly is registered first, and a null
 			// baseType yields every type.
@@ -243,7 +243,7 @@ namespace Velrania.Parts
 		internal Function GetFunction (string functionName)
 		{
 			// find function by name
-			foreach (Type t in GetAvilableTypes(typeof(Function)))
+			foreach (Type t in GetAvailableTypes(typeof(Function)))
 				if (t.Name == functionName)
 					return Activator.CreateInstance (t) as Function;
 			return null;

@@ -69,7 +69,7 @@ namespace Velrania.Parts
         /// Lets subclasses announce changes to other properties. Unlike Value, it allocates new
         /// event arguments on every call.
         /// </summary>
-        protected void NotufyPropertyChanged(string propertyName)
+        protected void NotifyPropertyChanged(string propertyName)
         {
             if (propertyChanged != null)
                 propertyChanged(this, new PropertyChangedEventArgs(propertyName));

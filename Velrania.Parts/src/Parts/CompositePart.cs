@@ -154,7 +154,7 @@ namespace Parts
 		internal void NotifyConnectionHoldingValue (Connection connection)
 		{
 			// Flags the receiving part so that the pass Invalidate schedules will evaluate it.
-			RegisterPartNeedingEvaluation (connection.DestinationtPoint.Part);
+			RegisterPartNeedingEvaluation (connection.DestinationPoint.Part);
 			Invalidate ();
 		}
 
@@ -396,7 +396,7 @@ namespace Parts
 			// callers check Contains before adding.
 			foreach (ConnectionPoint cp in p.Outputs)
 				foreach (Connection c in cp.Connections)
-					yield return c.DestinationtPoint.Part;
+					yield return c.DestinationPoint.Part;
 		}
 
 		Collection<Part> partCollection;

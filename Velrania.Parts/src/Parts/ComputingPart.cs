@@ -195,7 +195,7 @@ namespace Velrania.Parts
 				}
 				ret = ind + cp.Id + " --> ";
 				foreach (Connection c in cp.Connections) {
-					ret = ret + c.DestinationtPoint.ToString () + ",";
+					ret = ret + c.DestinationPoint.ToString () + ",";
 				}
 				ret = ret.TrimEnd (',');
 				Console.WriteLine (ret);

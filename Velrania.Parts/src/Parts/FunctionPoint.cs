@@ -79,7 +79,7 @@ namespace Velrania.Parts
                 // commas.
                 foreach (var connection in output.Connections)
                 {
-                    line += connection.DestinationtPoint.ToString() + ",";
+                    line += connection.DestinationPoint.ToString() + ",";
                 }
                 line = line.TrimEnd(',');
                 Console.WriteLine(line);

@@ -247,12 +247,12 @@ namespace Parts
 			Collection<Connection> toBeRemoved = new Collection<Connection> ();
 			foreach (ConnectionPoint cpt in Outputs) {
 				foreach (Connection connection in cpt.Connections) {
-					if (connection.DestinationtPoint.Part == destination)
+					if (connection.DestinationPoint.Part == destination)
 						toBeRemoved.Add (connection);
 				}
 				if (toBeRemoved.Count > 0) {
 					foreach (Connection c in toBeRemoved) {
-						c.DestinationtPoint.InputConnection = null;
+						c.DestinationPoint.InputConnection = null;
 						cpt.RemoveConnection (c);
 					}
 					toBeRemoved.Clear ();

@@ -49,7 +49,7 @@ namespace Parts
 	public class Concetrator : Part
 	{
 		ConcentratorValueStrategy strategy;
-		object val = ConnectionPoint.UdefinedValue;
+		object val = ConnectionPoint.UndefinedValue;
 
 		public Concetrator()
 		{
@@ -97,11 +97,11 @@ namespace Parts
 		{
 			this.Owner = owner;
 			this.SourcePoint = sourcePoint;
-			this.DestinationtPoint = targetPoint;
+			this.DestinationPoint = targetPoint;
 			// Registering as the destination's input connection detaches any earlier connection
 			// from another source. IsPartInput makes later changes on the target call its part's
 			// OnInputValueChanged.
-			this.DestinationtPoint.InputConnection = this;
+			this.DestinationPoint.InputConnection = this;
 			targetPoint.IsPartInput = true;
 			if (sourcePoint.IsValueDefined())
 			{
@@ -109,11 +109,11 @@ namespace Parts
 			}
 		}
 
-		object val = ConnectionPoint.UdefinedValue;
+		object val = ConnectionPoint.UndefinedValue;
 
 		public CompositePart Owner { get; private set; }
 		public ConnectionPoint SourcePoint { get; private set; }
-		public ConnectionPoint DestinationtPoint { get; private set; }
+		public ConnectionPoint DestinationPoint { get; private set; }
 		public Func<object, object> Conversion { get; set; }
 
 		public object Value
@@ -146,18 +146,18 @@ namespace Parts
 		{
 			if (Conversion != null)
 			{
-				DestinationtPoint.Value = Conversion(Value);
+				DestinationPoint.Value = Conversion(Value);
 			}
 			else
 			{
-				DestinationtPoint.Value = Value;
+				DestinationPoint.Value = Value;
 			}
 			HoldingValue = false;
 		}
 
 		public override string ToString()
 		{
-			return SourcePoint.ToString() + " -> " + DestinationtPoint.ToString();
+			return SourcePoint.ToString() + " -> " + DestinationPoint.ToString();
 		}
 	}
 
@@ -175,13 +175,13 @@ namespace Parts
 		Connection inputConnection;
 		Binding binding;
 
-		public static object UdefinedValue = SpecialValue.Undefined;
+		public static object UndefinedValue = SpecialValue.Undefined;
 
 		/// <summary>
 		/// Defaults to the undefined marker, so a new point reports IsValueDefined as false until a
 		/// value is set.
 		/// </summary>
-		public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(object), typeof(ConnectionPoint), new PropertyMetadata(UdefinedValue, OnValueChanged));
+		public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(object), typeof(ConnectionPoint), new PropertyMetadata(UndefinedValue, OnValueChanged));
 
 		public ConnectionPoint(Part part, string propertyName)
 		{
@@ -302,9 +302,9 @@ namespace Parts
 			// still refers to this connection.
 			if (connection.SourcePoint == this)
 			{
-				if (connection.DestinationtPoint.InputConnection == connection)
+				if (connection.DestinationPoint.InputConnection == connection)
 				{
-					connection.DestinationtPoint.InputConnection = null;
+					connection.DestinationPoint.InputConnection = null;
 				}
 				connections.Remove(connection);
 			}
@@ -325,10 +325,10 @@ namespace Parts
 			ConnectionPoint cp;
 			foreach (var c in connections.ToArray())
 			{
-				cp = c.DestinationtPoint;
+				cp = c.DestinationPoint;
 				// Clearing the input connection first makes ConnectToDestination create a fresh
 				// connection from point. point must belong to a part that has an Owner.
-				c.DestinationtPoint.InputConnection = null;
+				c.DestinationPoint.InputConnection = null;
 				point.ConnectToDestination(point.Part.Owner, cp);
 			}
 			this.connections.Clear();

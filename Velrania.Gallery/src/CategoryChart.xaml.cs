@@ -53,14 +53,14 @@ namespace Velrania.Gallery {
             
             InitializeComponent();
             this.SizeChanged += ChartSizeChanged;
-            this.Loaded += ChartgeLoaded;
+            this.Loaded += ChartLoaded;
         }
 
         /// <summary>
         /// If the form factor is not known yet, needLegendRefresh stays as it is, so a later
         /// DoRefresh can still queue the legend layout.
         /// </summary>
-        private void ChartgeLoaded(object sender, RoutedEventArgs e) {
+        private void ChartLoaded(object sender, RoutedEventArgs e) {
             
             if (IsDisposed) {
                 return;

@@ -101,14 +101,14 @@ namespace Velrania.Gallery
     {
       InitializeComponent();
       this.SizeChanged += new SizeChangedEventHandler(ChartSizeChanged);          
-      this.Loaded += new RoutedEventHandler(ChartgeLoaded);
+      this.Loaded += new RoutedEventHandler(ChartLoaded);
     }
 
     /// <summary>
     /// Once a form factor has been chosen, places the legend for the loaded size and clears the
     /// pending legend flag so DoRefresh does not lay it out again.
     /// </summary>
-    private void ChartgeLoaded(object sender, RoutedEventArgs e)
+    private void ChartLoaded(object sender, RoutedEventArgs e)
     {
       if (IsDisposed)
         return;

@@ -160,14 +160,14 @@ namespace Velrania.Gallery
         {
             InitializeComponent();
             this.SizeChanged += ComparisonCategoryChart_SizeChanged;
-            Loaded += ChartgeLoaded;
+            Loaded += ChartLoaded;
         }
 
         /// <summary>
         /// If FormFactor is still null at load, the legend is applied later:
         /// MFFCC_FormFactorChanged sets needLegendRefresh, and DoRefresh then calls RefreshLegend.
         /// </summary>
-        void ChartgeLoaded(object sender, RoutedEventArgs e)
+        void ChartLoaded(object sender, RoutedEventArgs e)
         {
             if (IsDisposed) { return; }
             if (FormFactor != null)

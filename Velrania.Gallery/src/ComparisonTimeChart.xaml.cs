@@ -37,7 +37,7 @@ namespace Velrania.Gallery
     {
         #region Definitions
         /// <summary>
-        /// The three ways of pairing the main and comparison series; SetVizualization turns each
+        /// The three ways of pairing the main and comparison series; SetVisualization turns each
         /// value into the style strings of the two series descriptors.
         /// </summary>
         public enum VisualizationKind
@@ -52,7 +52,7 @@ namespace Velrania.Gallery
             /// </summary>
             BarVsThinBar,
             /// <summary>
-            /// SetVizualization draws the main series as "Bar" and the comparison series as "Line".
+            /// SetVisualization draws the main series as "Bar" and the comparison series as "Line".
             /// </summary>
             LineVsBar
         }
@@ -79,7 +79,7 @@ namespace Velrania.Gallery
         {
             ComparisonTimeChart comparisonTimeChart = (ComparisonTimeChart)o;
             if (comparisonTimeChart.IsDisposed) return;
-            comparisonTimeChart.SetVizualization();
+            comparisonTimeChart.SetVisualization();
             if (comparisonTimeChart.RuntimeMode == Runtime.RuntimeMode.Running) comparisonTimeChart.Refresh();
         }
 
@@ -223,7 +223,7 @@ namespace Velrania.Gallery
         #region Constructor and Initialization
         /// <summary>
         /// Index 0 of SeriesDescriptors is always the main series and index 1 the comparison
-        /// series; SetVizualization and UpdateSeries both rely on that order.
+        /// series; SetVisualization and UpdateSeries both rely on that order.
         /// </summary>
         public ComparisonTimeChart()
         {
@@ -247,15 +247,15 @@ namespace Velrania.Gallery
                 }
             };
             // Must come after SeriesDescriptors is assigned, because it writes to indexes 0 and 1.
-            SetVizualization();
+            SetVisualization();
             this.SizeChanged += new SizeChangedEventHandler(this.ComparisonTimeChart_SizeChanged);
-            this.Loaded += new RoutedEventHandler(this.ChartgeLoaded); // for initial show of legend
+            this.Loaded += new RoutedEventHandler(this.ChartLoaded); // for initial show of legend
         }
         /// <summary>
         /// Places or hides the legend for the control's first real size. If no form factor has been
         /// chosen yet, it does nothing and leaves needLegendRefresh for DoRefresh.
         /// </summary>
-        private void ChartgeLoaded (object sender, RoutedEventArgs e)
+        private void ChartLoaded (object sender, RoutedEventArgs e)
         {
             if (this.IsDisposed)
             {
@@ -337,7 +337,7 @@ namespace Velrania.Gallery
         /// comparison descriptor, and picks the two styles from Visualization. It always ends by
         /// marking the series for rebuilding, because a style change needs new series objects.
         /// </summary>
-        private void SetVizualization()
+        private void SetVisualization()
         {
             this.SeriesDescriptors[0].CompositionKind = CompositionKind.Lift; // main
             this.SeriesDescriptors[1].CompositionKind = CompositionKind.Lift; // comparison

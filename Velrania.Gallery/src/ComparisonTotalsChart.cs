@@ -40,7 +40,7 @@ namespace Velrania.Gallery
             new PropertyMetadata(SummaryChartDataDisplayMode.ByColumns, OnDisplayModeChanged));
 
         /// <summary>
-        /// Defaults to false. A change only triggers a Refresh, because SetVizualization copies the
+        /// Defaults to false. A change only triggers a Refresh, because SetVisualization copies the
         /// value into the comparison descriptor on every pass.
         /// </summary>
         public static readonly DependencyProperty ReuseColorsOnComparisonSeriesProperty =
@@ -170,7 +170,7 @@ namespace Velrania.Gallery
             {
                 #region One-time construction
 
-                // Both descriptors start with the plain "Bar" style. SetVizualization replaces
+                // Both descriptors start with the plain "Bar" style. SetVisualization replaces
                 // these styles with BarThickRight and BarThinLeft on every refresh.
                 this.mainSeriesDescriptor = new SeriesDescriptor() { SeriesSchemaItemId = ComparisonTotalsChart.MainSeriesId, SeriesStyle = "Bar" };
                 this.compSeriesDescriptor = new SeriesDescriptor() { SeriesSchemaItemId = ComparisonTotalsChart.CompSeriesId, SeriesStyle = "Bar" };
@@ -221,7 +221,7 @@ namespace Velrania.Gallery
 
             // Set value series descriptors.
             this.SeriesDescriptors = new Collection<SeriesDescriptor>();
-            // The order matters: SetVizualization addresses index 0 as the main series and index 1
+            // The order matters: SetVisualization addresses index 0 as the main series and index 1
             // as the comparison series. Creating a new collection on each call keeps the
             // descriptors from being added twice.
             this.SeriesDescriptors.Add(this.mainSeriesDescriptor);
@@ -379,7 +379,7 @@ namespace Velrania.Gallery
             this.refreshScheduled = false;
 
             // Descriptor styles are applied on every pass, even when the chart is then hidden.
-            this.SetVizualization();
+            this.SetVisualization();
 
             if (this.CurrentXYChart != null)
             {
@@ -427,7 +427,7 @@ namespace Velrania.Gallery
             }
         }
 
-        private void SetVizualization()
+        private void SetVisualization()
         {
             // This relies on PopulateGESchema having filled SeriesDescriptors with the main
             // descriptor at index 0 and the comparison descriptor at index 1.

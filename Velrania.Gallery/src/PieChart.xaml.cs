@@ -569,7 +569,7 @@ namespace Velrania.Gallery
             // Only the legend side goes to the view model here. The slice side is read from the
             // schema by BuildChart.
             element.ViewModel.ShowPercent = element.annotationVisualizationSchema.ShowPercentsOnLegend;
-            element.ViewModel.SetFormaterTemplate(element.annotationVisualizationSchema.LegendAnnotationTemplate);
+            element.ViewModel.SetFormatterTemplate(element.annotationVisualizationSchema.LegendAnnotationTemplate);
 
             if (element.RuntimeMode == RuntimeMode.Running)
             {

@@ -38,7 +38,7 @@ namespace Velrania.Gallery
         }
         public String Language { get; set; }
 
-        internal void SetFormaterTemplate(DataTemplate formatterTemplate)
+        internal void SetFormatterTemplate(DataTemplate formatterTemplate)
         {
             // A null template clears the formatter. Otherwise the template's loaded root is kept
             // only if it is a FormattedNumber, and null is stored in its place if it is not.

@@ -82,7 +82,7 @@ namespace Velrania.Gallery
         {
             InitializeComponent();
             this.SizeChanged += TimeChart_SizeChanged;
-            this.Loaded += ChartgeLoaded;
+            this.Loaded += ChartLoaded;
             // These match the BarsStacked default of VisualizationProperty, because the change
             // callback does not run for a default value.
             SeriesKind = SeriesKind.Bar;
@@ -94,7 +94,7 @@ namespace Velrania.Gallery
         /// current size, and needLegendRefresh is cleared so the next DoRefresh does not queue a
         /// second legend pass.
         /// </summary>
-        private void ChartgeLoaded(object sender, RoutedEventArgs e)
+        private void ChartLoaded(object sender, RoutedEventArgs e)
         {
             if (IsDisposed)
             {

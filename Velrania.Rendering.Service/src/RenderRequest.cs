@@ -267,10 +267,10 @@ namespace Velrania.Rendering.Service
 
             if (length != 0)
             {
-                int clearSze = Math.Min(length + UIntLength, (int)accessor.Capacity);
-                byte[] bytes = new byte[clearSze];
-                Array.Clear(bytes, 0, clearSze);
-                accessor.WriteArray(0, bytes, 0, clearSze);
+                int clearSize = Math.Min(length + UIntLength, (int)accessor.Capacity);
+                byte[] bytes = new byte[clearSize];
+                Array.Clear(bytes, 0, clearSize);
+                accessor.WriteArray(0, bytes, 0, clearSize);
                 accessor.Flush();
                 bytes = null;
             }

@@ -274,11 +274,9 @@ namespace Velrania.Gallery
             Control c = HierarchyTreeList as Control;
             if (c != null && !IsRemoteRendered)
             {
-                // Accent panels use the accent variant. A dark variant gives white text and any
-                // other variant gives black, the same rule LoadTreeData applies to the delta
-                // cells.
-                ThemeVariant themeVariant = Accent ? DashboardStyle.AccentPanelVariant : DashboardStyle.PanelVariant;
-                c.Foreground = themeVariant == ThemeVariant.Dark ? new SolidColorBrush(Colors.White) : new SolidColorBrush(Colors.Black);
+                // The panel's foreground colour (white on a dark variant, black on any other), as
+                // LoadTreeData gives the delta cells.
+                c.Foreground = new SolidColorBrush(GetPanelForegroundColor());
             }
             // Takes the first data-point colour the palette gives for charting. Assigning it runs
             // OnAccentBrushPropertyChanged, which refreshes the control.
@@ -730,8 +728,7 @@ namespace Velrania.Gallery
                     // can be selected again afterwards.
                     var currentSelectedKey = SelectedKey;
 
-                    var theme = Accent ? DashboardStyle.AccentPanelVariant : DashboardStyle.PanelVariant;
-                    Brush foreground = theme == ThemeVariant.Dark ? new SolidColorBrush(Colors.White) : new SolidColorBrush(Colors.Black);
+                    Brush foreground = new SolidColorBrush(GetPanelForegroundColor());
 
                     var dataTable = InputData as GenericTable;
                     var rows = dataTable.Rows as IEnumerable<object>;

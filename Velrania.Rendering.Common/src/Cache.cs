@@ -126,7 +126,8 @@ namespace Velrania.Rendering.Common
             get
             {
                 var maxSize = DefaultMaxSize;
-                int.TryParse(Settings["cache.maxsize"], out maxSize);
+                if (!int.TryParse(Settings["cache.maxsize"], out maxSize))
+                    maxSize = DefaultMaxSize;
                 return maxSize;
             }
         }

@@ -55,14 +55,8 @@ namespace Velrania.Rendering.Common
         public InterDomainData idd;
 
         public TakeSnapshot(AutoResetEvent _are)
+            : this()
         {
-            idd = ((IHostedApp)Application.Current).DsApp.Idd;
-            CacheConfig.InterDomainData = idd;
-            Slicer = new SliceSnapshot(idd);
-
-
-            BeginTakeSnapshot();
-
         }
 
         /// <summary>

@@ -41,8 +41,7 @@ namespace Velrania.Rendering.Image.Common
 
         private string RenderParts(FrameworkElement fe, FrameworkElement root, FrameworkElement parentDiv, string id)
         {
-            // The cast through object compiles for any element and throws InvalidCastException at
-            // run time if fe is not a layout.
+            // The cast throws InvalidCastException at run time if fe is not a layout.
             var panelFE = (ComponentArt.Win.DataVisualization.Common.DashboardLayout)fe;
             var imgSrc = RenderToBitmap(fe);
 

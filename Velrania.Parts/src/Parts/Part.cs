@@ -262,11 +262,8 @@ namespace Parts
 
 		internal void RemoveOutgoingConnections ()
 		{
-			foreach (ConnectionPoint cpt in Outputs) {
-				foreach (Connection conn in cpt.Connections.ToList ()) {
-					cpt.RemoveConnection (conn);
-				}
-			}
+			foreach (ConnectionPoint cpt in Outputs)
+				cpt.RemoveOutputConnections ();
 		}
 
 		public override string ToString ()

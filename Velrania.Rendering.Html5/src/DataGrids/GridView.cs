@@ -21,6 +21,7 @@ using System;
 using System.Windows.Media;
 using Velrania.Runtime;
 using System.Globalization;
+using ComponentArt.Html5.DataVisualization;
 using System.Collections.Generic;
 
 
@@ -202,7 +203,7 @@ namespace Velrania.Rendering.Html5.DataGrids
             if (gv.EffectivePalette != null)
             {
                 var wColor = gv.EffectivePalette.GetColors("Charting", "DataPoints", 1)[0];
-                accentColor = "rgba(" + wColor.R + "," + wColor.G + "," + wColor.B + "," + (wColor.A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                accentColor = XamlToHtmlHelper.GetColorString(wColor, 1);
             }
             // The three gauge colors default to these literals. A palette overrides them with its
             // three "Gauges" colors in reverse order, so cs[2] lands first.
@@ -211,9 +212,9 @@ namespace Velrania.Rendering.Html5.DataGrids
             if (gv.EffectivePalette != null)
             {
                 cs = gv.EffectivePalette.GetColors("Gauges", "", 3);
-                ac[0] = "rgba(" + cs[2].R + "," + cs[2].G + "," + cs[2].B + "," + (cs[2].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
-                ac[1] = "rgba(" + cs[1].R + "," + cs[1].G + "," + cs[1].B + "," + (cs[1].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
-                ac[2] = "rgba(" + cs[0].R + "," + cs[0].G + "," + cs[0].B + "," + (cs[0].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                ac[0] = XamlToHtmlHelper.GetColorString(cs[2], 1);
+                ac[1] = XamlToHtmlHelper.GetColorString(cs[1], 1);
+                ac[2] = XamlToHtmlHelper.GetColorString(cs[0], 1);
             }
 
             f.Append("\"styles\": {");

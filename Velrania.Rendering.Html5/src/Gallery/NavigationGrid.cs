@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using ComponentArt.Html5.DataVisualization;
 namespace Velrania.Rendering.Html5.Gallery
 {
     using System.Collections.ObjectModel;
@@ -133,7 +134,7 @@ namespace Velrania.Rendering.Html5.Gallery
             {
                 System.Windows.Media.Color c = palette.GetColors("Charting", "DataPoints", 1)[0];
 
-                accent_color = "rgba(" + c.R + "," + c.G + "," + c.B + "," + (c.A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                accent_color = XamlToHtmlHelper.GetColorString(c, 1);
             }
 
             string[] gauge_colors = new string[] { "#ae0505", "#ac8901", "#007c00" };
@@ -144,9 +145,9 @@ namespace Velrania.Rendering.Html5.Gallery
                 // The palette's three gauge colours are written in reverse order: palette colour 2
                 // goes to slot 0 and colour 0 goes to slot 2. Alpha is turned into a 0..1
                 // fraction, so 255 becomes 1.
-                gauge_colors[0] = "rgba(" + colors[2].R + "," + colors[2].G + "," + colors[2].B + "," + (colors[2].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
-                gauge_colors[1] = "rgba(" + colors[1].R + "," + colors[1].G + "," + colors[1].B + "," + (colors[1].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
-                gauge_colors[2] = "rgba(" + colors[0].R + "," + colors[0].G + "," + colors[0].B + "," + (colors[0].A / 255.0).ToString(CultureInfo.InvariantCulture) + ")";
+                gauge_colors[0] = XamlToHtmlHelper.GetColorString(colors[2], 1);
+                gauge_colors[1] = XamlToHtmlHelper.GetColorString(colors[1], 1);
+                gauge_colors[2] = XamlToHtmlHelper.GetColorString(colors[0], 1);
             }
 
             sb.Append("<script type=\"text/javascript\">");

@@ -380,8 +380,6 @@ namespace Velrania.Server.Service.Updates
                     {
                         using (var session = store.OpenSession())
                         {
-                            session.Advanced.WaitForNonStaleIndexes();
-
                             int offset = 0;
 
                             while (true)

@@ -72,14 +72,9 @@ namespace Velrania.Server.Core.Providers
         {
             if(!string.IsNullOrEmpty(username))
             {
-                // if the user is one of the special system users, handle it using the default provider
-                if(username == "admin" || username == "guest")
-                {
-                    return _default.Authenticate(ref username, password, sid);
-                }
-
-                // credentials supplied directly must be verified against the store
-                if(password != null)
+                // if the user is one of the special system users, handle it using the default provider;
+                // credentials supplied directly must be verified against the store the same way
+                if(username == "admin" || username == "guest" || password != null)
                 {
                     return _default.Authenticate(ref username, password, sid);
                 }

@@ -435,11 +435,7 @@ namespace Velrania.Server.Core.Services {
 
 			var request = new RestRequest("administration/log?execid={execid}", Method.POST);
 			request.RequestFormat = DataFormat.Json;
-			request.AddParameter(new Parameter {
-				Name = "execid",
-				Value = execid,
-				Type = ParameterType.UrlSegment
-			});
+			request.AddUrlSegment("execid", execid);
 
 			request.AddBody(new RemoteLogEvent {
 				Date = date,

@@ -699,7 +699,7 @@ namespace Velrania.Server.Core.Services
                 }
                 users = users.Where(x => x.Hubs.Contains(hubid));
 
-                var allusers = users.Take(Int32.MaxValue).ToArray();
+                var allusers = users.TakeAll(session).ToArray();
 
                 var activitymanagers = allusers.Where(x => x.HubsAndRoles.Contains(hubid + ":owner") == false).Select(x => new { Id = x.UserId, Username = x.Username, Name = x.Name }).ToArray();
 

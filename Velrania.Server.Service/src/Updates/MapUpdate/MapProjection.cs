@@ -65,12 +65,6 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                     for (int j = 0; j <= 8; j++)
                         ExtendRectToIncludePoint(out _convertedBox, _convertedBox,
                             Convert(new Point(r.X + r.Width * i / 8, r.Y + r.Height * j / 8)));
-
-                //"test" the projection on the bottom right point to make sure that
-                //we're still in bounds -- this is fine for the spherical projections,
-                //but is probably a bit much for the conic projections.
-                ExtendRectToIncludePoint(out _convertedBox, _convertedBox,
-                    Convert(new Point(r.Right, r.Bottom)));
             }
             // Null when no sample projected to a finite point.
             return _convertedBox;

@@ -321,7 +321,7 @@ namespace ComponentArt.Html5.DataVisualization
         {
             // Gives at most two decimals and no trailing zeros: 3.14159 becomes 3.14, and 2.0
             // becomes 2.
-            return string.Format("{0:0.##}", d);
+            return string.Format(CultureInfo.InvariantCulture, "{0:0.##}", d);
         }
 
         private static string GetPointString(Point p, Point offset)

@@ -59,9 +59,6 @@ namespace Velrania.Server.WebApi.v2.Services
             // the dashboard.
             var cacheErrorKey = UrnId.CreateWithParts("dashboardasset-error", Request.Items["uid"].ToString(), request.Guid);
             var cacheAccessKey = UrnId.CreateWithParts("dashboardasset-access", Request.Items["uid"].ToString(), request.Guid);
-            // Holds the list of cache keys tied to this dashboard, which is read when the
-            // dashboard's cached items are cleared.
-            var dashboardkey = UrnId.CreateWithParts("dashboard", request.Guid);
 
             AssetResponse response = null;
 
@@ -141,19 +138,9 @@ namespace Velrania.Server.WebApi.v2.Services
 
                 // Record dashboard -> cache relationship
 
-                var existingkeys = _cache.Get<string[]>(dashboardkey);
                 // Adding the response key to the dashboard's list lets a dashboard change remove
-                // this response; the list is written with no expiry.
-                if (existingkeys == null)
-                {
-                    existingkeys = new string[] { cacheKey };
-                }
-                else if (!existingkeys.Contains(cacheKey))
-                {
-                    existingkeys = existingkeys.Concat(new string[] { cacheKey }).ToArray();
-                }
-
-                _cache.Set(dashboardkey, existingkeys);
+                // this response.
+                v3.Services.CacheAwareService.CacheRelateToDashboard(request.Guid, cacheKey, _cache);
             }
 
             // Both the cached path and the fresh path end here, serialised for the client's

@@ -105,19 +105,7 @@ namespace Velrania.Server.WebApi.v2.Services
                 // Save dashboard -> cache relationship
                 if (dashboardkey != null)
                 {
-                    var existingkeys = this._cache.Get<string[]>(dashboardkey);
-                    if (existingkeys == null)
-                    {
-                        existingkeys = new string[] { cachekey };
-                    }
-                    else if (!existingkeys.Contains(cachekey))
-                    {
-                        // Appends the key when it is not listed yet; the list is stored with no
-                        // expiry.
-                        existingkeys = existingkeys.Concat(new string[] { cachekey }).ToArray();
-                    }
-
-                    this._cache.Set(dashboardkey, existingkeys);
+                    v3.Services.CacheAwareService.CacheRelateToDashboard(request.DashboardGuid, cachekey, this._cache);
                 }
 
                 return dataresponse;

@@ -44,7 +44,6 @@ namespace Velrania.Server.WebApi.v2.Services
             var cachekey = UrnId.CreateWithParts("datasources", request.Guid);
             // The raw uid item is kept as is and turned into text only at the call below.
             var execid = Request.Items["uid"];
-            var dashboardkey = UrnId.CreateWithParts("dashboard", request.Guid);
 
             // Process request - the Magic Begins
 
@@ -79,18 +78,8 @@ namespace Velrania.Server.WebApi.v2.Services
 
             // Save relationship: dashboard -> cache key
 
-            var existingkeys = this._cache.Get<string[]>(dashboardkey);
             // Reached only after the call above has loaded a data source list.
-            if (existingkeys == null)
-            {
-                existingkeys = new string[] { cachekey };
-            }
-            else if (!existingkeys.Contains(cachekey))
-            {
-                existingkeys = existingkeys.Concat(new string[] { cachekey }).ToArray();
-            }
-
-            this._cache.Set(dashboardkey, existingkeys);
+            v3.Services.CacheAwareService.CacheRelateToDashboard(request.Guid, cachekey, this._cache);
 
             // Return the loaded data sources.
             return outFormat;

@@ -34,7 +34,6 @@ namespace Velrania.Server.WebApi.v2.Services
             // users.
             var cacheErrorKey = UrnId.CreateWithParts("definition-error", Request.Items["uid"].ToString(), request.Guid);
             var cacheAccessKey = UrnId.CreateWithParts("definition-access", Request.Items["uid"].ToString(), request.Guid);
-            var dashboardkey = UrnId.CreateWithParts("dashboard", request.Guid);
 
             DefinitionResponse response = null;
 
@@ -100,19 +99,8 @@ namespace Velrania.Server.WebApi.v2.Services
                 // The grant expires with the cached definition, so both are refreshed together.
                 _cache.Set(cacheAccessKey, true, TimeSpan.FromSeconds(60)); // Respond to request for dashboard
 
-                var existingkeys = _cache.Get<string[]>(dashboardkey);
-                // Listing the key under the dashboard lets a delete clear this definition; the
-                // list itself has no expiry.
-                if (existingkeys == null)
-                {
-                    existingkeys = new string[] { cacheKey };
-                }
-                else if (!existingkeys.Contains(cacheKey))
-                {
-                    existingkeys = existingkeys.Concat(new string[] { cacheKey }).ToArray();
-                }
-
-                _cache.Set(dashboardkey, existingkeys);
+                // Listing the key under the dashboard lets a delete clear this definition.
+                v3.Services.CacheAwareService.CacheRelateToDashboard(request.Guid, cacheKey, _cache);
             }
 
             // Both paths end here, serialised for the client's requested format and compression.

@@ -27,8 +27,6 @@ namespace Velrania.Server.WebApi.v2.Services
 
         private readonly ICacheClient _cache;
 
-        private static readonly object _listLock = new object();
-
         public ThumbnailService(IDashboardService dashboards, IAuthorizationService auth, ICacheClient cache)
         {
             _dashboards = dashboards;
@@ -52,8 +50,6 @@ namespace Velrania.Server.WebApi.v2.Services
             var access = UrnId.CreateWithParts("thumbnail-access", request.Guid, Request.Items["uid"].ToString());
 
             var key = UrnId.CreateWithParts("thumbnail", request.Guid, request.Size);
-
-            var id = UrnId.CreateWithParts("dashboard", request.Guid);
 
             var fault = _cache.Get<object>(error);
             if (fault != null) return fault;
@@ -114,22 +110,7 @@ namespace Velrania.Server.WebApi.v2.Services
                         _cache.Set<byte[]>(key, output, TimeSpan.FromSeconds(ApiApplication.CacheTimeout));
 
                         // The dashboard urn holds every thumbnail key cached for that dashboard.
-                        // Distinct keeps a size from being listed twice, and the list is stored
-                        // without an expiry.
-                        lock (_listLock)
-                        {
-                            var list = _cache.Get<string[]>(id);
-                            if (list == null)
-                            {
-                                list = new string[] { key };
-                            }
-                            else
-                            {
-                                list = list.Concat(new string[] { key }).Distinct().ToArray();
-                            }
-
-                            _cache.Set<string[]>(id, list);
-                        }
+                        v3.Services.CacheAwareService.CacheRelateToDashboard(request.Guid, key, _cache);
                     }
                 }
             }

@@ -173,6 +173,7 @@ namespace Velrania.Data
 				// nodeCount rows with the string column set to that entry.
 				foreach(var r in SimulatedRegionVariable.Countries.Concat(SimulatedRegionVariable.States))
 				{
+					x = 0.0;
 					for (i = 0; i < nodeCount; i++)
 					{
 						var obj = dt.CreateInstance();

@@ -56,8 +56,7 @@ namespace Velrania.Rendering.Viewer
                     IDictionary<string, object> param = parameters[key] as IDictionary<string, object>;
                     if (param != null)
                     {
-                        GetParameterType((string)param["type"]);
-                        AddParameter(key, GenericTableParameterKind.String, null);
+                        AddParameter(key, GetParameterType((string)param["type"]), null);
                     }
                 }
             }

@@ -181,8 +181,8 @@ namespace Velrania.Gallery
                 {
                     Id = ComparisonTotalsChart.XCoordinateId,
                     InputTableType = InputTableKind.AnyTable,
-                    InputFieldType = InputColumnKind.NumericField,
-                    InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn,
+                    InputFieldType = InputColumnKind.StringField,
+                    InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn,
                     Input = this.SimulatedDataManager.SimulatedCategoryTableRegion,
                     AvailableAggregationRules = AggregationKind.None,
                     Description = "Category Column"

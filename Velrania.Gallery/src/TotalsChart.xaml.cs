@@ -110,7 +110,7 @@ namespace Velrania.Gallery
             {
                 // SeriesSchemaItemId ties this bar descriptor to mainSeriesItem by id.
                 mainSeriesDescriptor = new SeriesDescriptor() { SeriesSchemaItemId = MainSeriesId, SeriesStyle = "Bar" };
-                xCoordinateItem = new DashboardElementSchemaItem() { Id = XCoordinateId, InputTableType = InputTableKind.CategorialTable, InputFieldType = InputColumnKind.NumericField, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, Input = SimulatedDataManager.SimulatedCategoryTableRegion, AvailableAggregationRules = AggregationKind.None, Description = "Category Column" };
+                xCoordinateItem = new DashboardElementSchemaItem() { Id = XCoordinateId, InputTableType = InputTableKind.CategorialTable, InputFieldType = InputColumnKind.StringField, InputColumnCollectionKind = InputColumnCollectionKind.SingleColumn, Input = SimulatedDataManager.SimulatedCategoryTableRegion, AvailableAggregationRules = AggregationKind.None, Description = "Category Column" };
                 mainSeriesItem = new DashboardElementSchemaItem() { Id = MainSeriesId, InputTableType = InputTableKind.CategorialTable, InputFieldType = InputColumnKind.NumericField, InputColumnCollectionKind = InputColumnCollectionKind.MultipleColumn, Input = SimulatedDataManager.SimulatedCategoryTableSalesComposite, AvailableAggregationRules = AggregationKind.Sum | AggregationKind.Avg | AggregationKind.Count | AggregationKind.Max | AggregationKind.Min, AggregationRule = AggregationKind.Sum, Description = "Main Series" };
                         dataSourceItem = new DashboardElementSchemaItem() { Id = DataSourceId, IsDesignerVisible = false };
                 schemaObjectsBuilt = true;

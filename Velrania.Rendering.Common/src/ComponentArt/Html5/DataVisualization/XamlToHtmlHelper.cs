@@ -280,7 +280,7 @@ namespace ComponentArt.Html5.DataVisualization
                     Color color = ((SolidColorBrush)brush).Color;
                     if (color != Colors.Transparent)
                     {
-                        ret = GetColorString(color, color.A / 255.0 * brush.Opacity);
+                        ret = GetColorString(color, brush.Opacity);
                     }
                 }
                 else if (brush is LinearGradientBrush)
@@ -309,7 +309,7 @@ namespace ComponentArt.Html5.DataVisualization
                         // R=127, G=0, B=127. With no stops the flag stays true, so this division
                         // by count never runs.
                         Color c = Color.FromArgb((byte)(alphaTotal / count), (byte)(redTotal / count), (byte)(greenTotal / count), (byte)(blueTotal / count));
-                        ret = GetColorString(c, c.A / 255.0 * brush.Opacity);
+                        ret = GetColorString(c, brush.Opacity);
                     }
                 }
             }
@@ -498,9 +498,9 @@ namespace ComponentArt.Html5.DataVisualization
                 }
             }
 
-            // b.Child is passed as the parent, so its visual children are drawn against the root
-            // canvas like everything else.
-            sb.Append(GetCanvasScript(b.Child, c));
+            // The border is passed as the parent, so its child is drawn against the root canvas
+            // like everything else.
+            sb.Append(GetCanvasScript(b, c));
 
             return sb.ToString();
         }

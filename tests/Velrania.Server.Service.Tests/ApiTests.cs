@@ -308,5 +308,38 @@ namespace Velrania.Server.Service.Tests
             Assert.Equal(SchemaUpdates.CurrentVersion, version());
             Assert.False(init.ApplyUpdates("user/1", SettingsUtil.INSTANCE_ID));
         }
+
+        [Fact]
+        public void ShapeRecordsWithoutAShapeKeepTheirAttributeRows()
+        {
+            // Three records (point, null shape, point) and three attribute rows A, B and C.
+            var shp = new MemoryStream();
+            shp.Write(new byte[100], 0, 100);
+            foreach (var type in new[] { 1, 0, 1 })
+            {
+                var content = new byte[type == 1 ? 20 : 4];
+                BitConverter.GetBytes(type).CopyTo(content, 0);
+                shp.Write(new byte[] { 0, 0, 0, 1, 0, 0, 0, (byte)(content.Length / 2) }, 0, 8);
+                shp.Write(content, 0, content.Length);
+            }
+            var dbf = new MemoryStream();
+            var header = new byte[32];
+            header[4] = 3;
+            header[10] = 2;
+            dbf.Write(header, 0, 32);
+            var field = new byte[32];
+            Encoding.ASCII.GetBytes("NAME").CopyTo(field, 0);
+            field[11] = (byte)'C';
+            field[16] = 1;
+            dbf.Write(field, 0, 32);
+            dbf.WriteByte(0x0d);
+            dbf.Write(Encoding.ASCII.GetBytes(" A B C"), 0, 6);
+            shp.Position = dbf.Position = 0;
+
+            var layer = new Velrania.Server.Service.Updates.MapUpdate.MapLayer();
+            layer.Load(shp, dbf);
+
+            Assert.Equal(new object[] { "A", "C" }, layer.Items.Select(i => i.MetaData["NAME"]).ToArray());
+        }
     }
 }

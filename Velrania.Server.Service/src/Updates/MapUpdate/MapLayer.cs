@@ -1,10 +1,10 @@
 /*
  * Parses a shape file and its attribute table into MapItem objects and renders them as a GeoJSON
  * string. Load reads the .shp stream first, appending one item per point, line or polygon record.
- * It then reads the .dbf stream and writes each record's fields into the item at the same
- * position, counting from the item total captured before loading. Coordinates can be converted
- * from UTM to longitude and latitude as they are read. At output time each point passes through
- * the MapTranslations in order and then through the MapProjection.
+ * It then reads the .dbf stream and writes each record's fields into the item of the shape record
+ * at the same position, counting from the record total captured before loading. Coordinates can
+ * be converted from UTM to longitude and latitude as they are read. At output time each point
+ * passes through the MapTranslations in order and then through the MapProjection.
  */
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
     /// </summary>
     public class MapLayer
     {
-        #region Fields (7)
+        #region Fields (8)
 
         /// <summary>
         /// The equirectangular class inherits the base Convert, which returns points unchanged.
@@ -56,6 +56,11 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         private Stream _dbfStream = null;
 
         private List<MapItem> _items;
+        /// <summary>
+        /// The item of each shape record read, in record order, with null for a record that gave
+        /// no item, so that attribute rows pair with their own record.
+        /// </summary>
+        private List<MapItem> _records = new List<MapItem>();
         /// <summary>
         /// Each translation runs on the output of the previous one, so an earlier translation can
         /// move a point into or out of a later one's source box.
@@ -195,16 +200,17 @@ namespace Velrania.Server.Service.Updates.MapUpdate
         /// <param name="dbfStream">The associated .dbf meta data file.</param>
         public void Load(Stream shpStream, Stream dbfStream)
         {
-            // Captured before LoadShp so that attribute record 0 lands on the first new item. With
-            // 10 items already present and 5 shapes read, the records map to items 10 through 14.
-            int indexOffset = Items.Count;
+            // Captured before LoadShp so that attribute record 0 lands on the first new shape
+            // record. With 10 records already read and 5 more read, the rows map to records 10
+            // through 14.
+            int indexOffset = _records.Count;
             LoadShp(shpStream);            
             LoadDbf(dbfStream, indexOffset);
         }
 
         private void ShpDownloader_OpenReadCompleted(object sender, System.Net.OpenReadCompletedEventArgs e)
         {
-            int indexOffset = Items.Count;
+            int indexOffset = _records.Count;
             LoadShp(e.Result);
             e.Result.Dispose();
             // An attribute stream that finished downloading first was parked in _dbfStream. It is
@@ -229,7 +235,7 @@ namespace Velrania.Server.Service.Updates.MapUpdate
             {
                 return;
             }
-            // The item offset travels in UserState. If the shapes are not loaded yet, the stream
+            // The record offset travels in UserState. If the shapes are not loaded yet, the stream
             // is parked instead, and the shape handler later uses its own captured offset rather
             // than UserState.
             if (_shpLoaded)
@@ -310,9 +316,9 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                 if (record.Length == 0 && recordLength > 0)
                     break;
 
-                // Records pair with items by position after the offset. A record beyond the
-                // current item count is read but not applied.
-                MapItem item = Items.Count > (itemOffset + index) ? Items[itemOffset + index] : null;
+                // Records pair with shape records by position after the offset. A record beyond
+                // the shape records, or on one that gave no item, is read but not applied.
+                MapItem item = _records.Count > (itemOffset + index) ? _records[itemOffset + index] : null;
                 if (item != null)
                 {
                     // Field data starts at byte 1 of the record, and each field follows the
@@ -424,8 +430,9 @@ namespace Velrania.Server.Service.Updates.MapUpdate
                         break;
                 }
 
-                // Items are appended in record order, which is the order the attribute records are
-                // later matched against.
+                // Every record holds its place in _records, which the attribute records are later
+                // matched against; items are appended in record order.
+                _records.Add(mapItem);
                 if (mapItem != null)
                     Items.Add(mapItem);
             }

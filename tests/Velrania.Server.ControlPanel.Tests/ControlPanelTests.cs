@@ -622,5 +622,28 @@ namespace Velrania.Server.ControlPanel.Tests
                 Assert.Equal("30 6 * * 1", session.Query<Velrania.Server.Core.Data.DataView>().Customize(x => x.WaitForNonStaleResults()).Where(x => x.DataConnectionId == connection).ToList().Single().Crontab);
         }
 
+        [Fact]
+        public void P14ScheduleMovedToUtcFromAHalfHourZone()
+        {
+            // The panel's own conversion, from its built assembly, while the local zone is UTC+5:30.
+            var convert = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(Velrania.Server.Service.Tests.HostedApp.Root, "Velrania.Server.ControlPanel", "bin", "Velrania.Server.ControlPanel.dll"))
+                .GetType("Velrania.Server.ControlPanel.Controllers.CronUtils").GetMethod("ConvertCronToUTC");
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Action clear = () => { TimeZoneInfo.ClearCachedData(); System.Globalization.CultureInfo.CurrentCulture.ClearCachedData(); };
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            clear();
+            try
+            {
+                // Monday 08:10 is 02:40 UTC; Monday 03:30 is Sunday 22:00 UTC.
+                Assert.Equal("40 2 * * 1", convert.Invoke(null, new object[] { "10 8 * * 1", false }));
+                Assert.Equal("0 22 * * 0", convert.Invoke(null, new object[] { "30 3 * * 1", false }));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                clear();
+            }
+        }
+
     }
 }

@@ -267,12 +267,12 @@ namespace Velrania.Server.ControlPanel.Controllers
                         if (minutes < 0)
                         {
                             minutes += 60;
-                            hours += 1;
+                            hours -= 1;
                         }
                         else if (minutes >= 60)
                         {
                             minutes -= 60;
-                            hours -= 1;
+                            hours += 1;
                         }
                     }
 
@@ -292,16 +292,16 @@ namespace Velrania.Server.ControlPanel.Controllers
                         if (hours < 0)
                         {
                             hours += 24;
-                            days += 1;
+                            days -= 1;
                             // weekDay records a carry of plus or minus one. The weekday list is
                             // shifted by that amount when it holds numbers.
-                            weekDay = 1;
+                            weekDay = -1;
                         }
                         else if (hours >= 24)
                         {
                             hours -= 24;
-                            days -= 1;
-                            weekDay = -1;
+                            days += 1;
+                            weekDay = 1;
                         }
                     }
 
@@ -355,13 +355,14 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                     string[] weekDays = cronSplit[4].Split(',');
 
-                    // Each comma-separated weekday gets the carry added. With no carry, weekDay is
-                    // 0 and values stay as they were.
+                    // Each comma-separated weekday gets the carry added, wrapping within 0–6, so
+                    // Sunday less one is Saturday. With no carry, weekDay is 0 and values stay as
+                    // they were.
                     if (cronSplit[4].Contains("*") == false) // days of week
                     {
                         for (int n3 = 0; n3 < weekDays.Length; n3++)
                         {
-                            weekDays[n3] = (Convert.ToInt32(weekDays[n3]) + weekDay).ToString();
+                            weekDays[n3] = ((Convert.ToInt32(weekDays[n3]) + weekDay + 7) % 7).ToString();
                         }
                     }
 
@@ -412,7 +413,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                     }
 
                     // A day or month total of zero means nothing was parsed or carried, so the
-                    // original field text is kept.
+                    // original field text is kept; so is a bare "*", which a carry does not change.
                     if (days != 0)
                     {
                         // Days
@@ -427,7 +428,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                                 d = days + d.Substring(d.IndexOf('/'));
                             }
                         }
-                        else
+                        else if (d != "*")
                         {
                             d = days.ToString();
                         }
@@ -447,7 +448,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                                 mt = months + mt.Substring(mt.IndexOf('/'));
                             }
                         }
-                        else
+                        else if (mt != "*")
                         {
                             mt = months.ToString();
                         }

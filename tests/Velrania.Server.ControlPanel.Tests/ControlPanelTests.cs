@@ -514,6 +514,9 @@ namespace Velrania.Server.ControlPanel.Tests
             var folder = browser.Post("/Maps/CreateFolder", "hubId", hub, "parentId", "", "name", "Regions").Text.Trim('"');
             _server.WaitForIndexes();
             Assert.Contains("Regions", browser.Get("/Maps/Index/" + Key(hub)).Text);
+            Assert.Equal("\"Container was successfully updated.\"", browser.Post("/Maps/EditFolder", "hubId", hub, "id", folder, "newName", "Counties").Text);
+            _server.WaitForIndexes();
+            Assert.Contains("Counties", browser.Get("/Maps/Index/" + Key(hub)).Text);
             browser.Get("/Maps/UploadMap/" + Key(hub) + "?containerId=" + HttpUtility.UrlEncode(folder));
             Assert.Contains("The map States was uploaded.", browser.PostFiles("/Maps/UploadMap/" + Key(hub), new[] { "ContainerId", folder, "MapName", "States" }, "uploadFiles", "states.shp", "shape", "uploadFiles", "states.dbf", "table").Text);
             _server.WaitForIndexes();

@@ -315,6 +315,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             var thecol = (AssetContainerDto)col;
             thecol.Name = newName;
+            errors = _assets.UpdateContainer(identity.Id, hubId, thecol);
 
             if (!String.IsNullOrEmpty(errors))
             {

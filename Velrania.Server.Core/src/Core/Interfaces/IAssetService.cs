@@ -1,8 +1,8 @@
 /*
  * Contract for assets and the containers that hold them: browsing by asset type, hub and
- * container; creating, loading, moving and deleting both; access checks; and reading or writing
- * keyed items of an asset as streams. The ForDashboard members address assets by dashboard guid
- * instead of asset id.
+ * container; creating, loading, moving and deleting both, and renaming a container; access
+ * checks; and reading or writing keyed items of an asset as streams. The ForDashboard members
+ * address assets by dashboard guid instead of asset id.
  */
 using Velrania.Server.Core.Dto;
 using System.IO;
@@ -29,6 +29,8 @@ namespace Velrania.Server.Core.Interfaces
         object LoadForDashboard(string execid, string dashboardguid);
         string Move(string execid, string assetid, string hubid, string targetcontainerid);
         string MoveContainer(string execid, string containerid, string hubid, string targetcontainerid);
+        /// <summary>Saves the name of the container update.Id.</summary>
+        string UpdateContainer(string execid, string hubid, AssetContainerDto update);
         string PutAssetItem(string execid, string assetid, string itemkey, Stream data);
     }
 }

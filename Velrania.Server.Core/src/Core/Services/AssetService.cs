@@ -450,6 +450,29 @@ namespace Velrania.Server.Core.Services
 			return null;
 		}
 
+		public string UpdateContainer(string execid, string hubid, AssetContainerDto update)
+		{
+			try
+			{
+				if (!_auth.IsAllowed(execid, Hub.Operation.CrudDashboardGroup, hubid)) return "Permission denied.";
+
+				using (var session = _store.OpenSession())
+				{
+					var container = session.Load<AssetContainer>(update.Id);
+					if (container == null || container.HubId != hubid) return "Permission denied.";
+					container.Name = update.Name;
+					container.UpdateConstraints();
+					session.SaveChanges();
+				}
+			}
+			catch (Exception ex)
+			{
+				return _logger.ExceptionAsError(ex);
+			}
+
+			return null;
+		}
+
 		public object Create(string execid, AssetDto asset)
 		{
 			var sw = Stopwatch.StartNew();

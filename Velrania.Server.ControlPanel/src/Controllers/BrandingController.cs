@@ -212,7 +212,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 				return Json("\r\nInvalid package file.");
 			}
 
-			if (filesize > MvcApplication.MaximumBrandFileSize &&
+			if (filestream.Length > MvcApplication.MaximumBrandFileSize &&
 				MvcApplication.MaximumBrandFileSize != null)
 			{
 				var max = Math.Round(Convert.ToDecimal(MvcApplication.MaximumBrandFileSize) / 1024 / 1024, 1);

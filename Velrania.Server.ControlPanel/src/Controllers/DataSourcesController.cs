@@ -257,6 +257,8 @@ namespace Velrania.Server.ControlPanel.Controllers
             foreach (var node in nodes)
             {
                 var container = ParseContainer(parentId, node);
+                if (container == null)
+                    continue;
                 if (container.Type == "datacontainer/")
                 {
                     containersList.Add(container);

@@ -509,6 +509,8 @@ namespace Velrania.Server.ControlPanel.Controllers
             foreach (var node in nodes)
             {
                 var child = ParseContainer(parentId, node);
+                if (child == null)
+                    continue;
 
                 // Only folders are opened further. Everything else is added as a leaf at the
                 // current depth.

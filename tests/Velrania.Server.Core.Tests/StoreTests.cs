@@ -135,6 +135,33 @@ namespace Velrania.Server.Core.Tests
         }
 
         [Fact]
+        public void UserGroupsAreListedOnlyToThoseWhoMayAccessTheHub()
+        {
+            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
+            string owner = user(2), outsider = user(3);
+            var hub = ((HubDto)new HubService(_store, _auth, _users, Mapper.Engine).Create("user/1", owner, new HubDto { Name = "Sales" })).Id;
+            Assert.IsType<UserGroupDto>(_users.CreateGroup(owner, hub, new UserGroupDto { Name = "Managers" }));
+
+            Assert.Equal(UserGroup.GetEveryoneGroup(hub).Id, _users.GetUserGroups(owner, hub, 10, 0).First().Id);
+            Assert.Throws<PermissionDeniedException>(() => _users.GetUserGroups(outsider, hub, 10, 0));
+        }
+
+        [Fact]
+        public void GroupMembersAreFilteredOnlyForThoseWhoMayAccessTheGroupsHub()
+        {
+            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
+            string sales = user(2), finance = user(3);
+            var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
+            var saleshub = ((HubDto)hubs.Create("user/1", sales, new HubDto { Name = "Sales" })).Id;
+            var financehub = ((HubDto)hubs.Create("user/1", finance, new HubDto { Name = "Finance" })).Id;
+            var group = ((UserGroupDto)_users.CreateGroup(finance, financehub, new UserGroupDto { Name = "Managers" })).Id;
+            Assert.Null(_users.AddUsersToUserGroup(finance, new[] { finance }, group));
+
+            Assert.Equal(new[] { finance }, _users.FilterUsersByUserGroup(finance, group, financehub, new[] { finance, sales }));
+            Assert.Throws<PermissionDeniedException>(() => _users.FilterUsersByUserGroup(sales, group, saleshub, new[] { finance }));
+        }
+
+        [Fact]
         public void RefreshingAViewRecordsItsStatusAndNextCrontabRun()
         {
             var connection = new Velrania.Server.Core.Data.Null.Connection { HubId = "hub/1", Name = "none", DataType = "Null" };

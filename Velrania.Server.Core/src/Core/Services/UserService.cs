@@ -255,6 +255,11 @@ namespace Velrania.Server.Core.Services
 	    {
 	        var stopwatch = Stopwatch.StartNew();
 
+            if (!_auth.IsAllowed(execid, Hub.Operation.AccessHub, hubid))
+            {
+                throw new PermissionDeniedException();
+            }
+
             var result = new UserGroupDto[] { };
             var take = pagesize;
             var skip = 0;
@@ -523,6 +528,12 @@ namespace Velrania.Server.Core.Services
                 using (var session = _store.OpenSession())
                 {
                     var group = session.Load<UserGroup>(groupid);
+
+                    if (!_auth.IsAllowed(execid, Hub.Operation.AccessHub, group.OwningId))
+                    {
+                        throw new PermissionDeniedException();
+                    }
+
                     result = group.UserIds.Intersect(userids).ToArray();
                 }
             }

@@ -162,6 +162,21 @@ namespace Velrania.Server.Core.Tests
         }
 
         [Fact]
+        public void ADashboardIsResolvedByItsNameInItsGroup()
+        {
+            var owner = ((UserDto)_users.Create("user/1", new UserDto { Username = "user2", Email = "2@example.org", Name = "User 2" }, true)).Id;
+            var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
+            var hub = ((HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Finance" })).Id;
+            var groups = new DashboardGroupService(_store, _users, _auth, Mapper.Engine);
+            var group = ((DashboardGroupDto)groups.Create("user/1", hub, new DashboardGroupDto { Name = "Reports" })).Id;
+            var dashboards = new DashboardService(_store, _auth, groups, hubs, _users, new ActivityService(_store, _auth, _users, Mapper.Engine), Mapper.Engine);
+            var dashboard = (Dashboard)dashboards.Create("user/1", group, new DashboardDto { Name = "Quarter", Guid = Guid.NewGuid().ToString() });
+
+            Assert.Equal(dashboard.Id, dashboards.ResolveName("user/1", "Quarter", group));
+            Assert.Null(dashboards.ResolveName("user/1", "Year", group));
+        }
+
+        [Fact]
         public void RefreshingAViewRecordsItsStatusAndNextCrontabRun()
         {
             var connection = new Velrania.Server.Core.Data.Null.Connection { HubId = "hub/1", Name = "none", DataType = "Null" };

@@ -107,7 +107,7 @@ namespace Velrania.Server.Core.Services
             var sp = Stopwatch.StartNew();
             Dashboard item;
             using (var session = _store.OpenSession())
-                item = session.LoadByUniqueConstraint<Dashboard>(x => x.Guid, groupid + ":" + name);
+                item = session.LoadByUniqueConstraint<Dashboard>(x => x.UniqueId, groupid + ":" + name);
 
             _logger.Elapsed("ResolveName", sp);
             return item?.Id;

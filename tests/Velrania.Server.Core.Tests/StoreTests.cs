@@ -177,6 +177,28 @@ namespace Velrania.Server.Core.Tests
         }
 
         [Fact]
+        public void ClearingOneEntitysGrantsKeepsTheGrantsOfAnother()
+        {
+            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
+            string owner = user(2), reader = user(3), other = user(4);
+            var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
+            var hub = ((HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Sales" })).Id;
+            Assert.Null(hubs.SetActivityAccess(owner, hub, reader, Hub.ActivityAccess.Read));
+            _auth.GrantOperationToUser<Hub>(hub, Hub.Operation.ReadActivity, other, "dashboardgroup/1/" + other);
+            using (var session = _store.OpenSession())
+                session.Query<ExplicitPermissionSearch.Result, ExplicitPermissionSearch>().Customize(x => x.WaitForNonStaleResultsAsOfNow()).ToArray();
+
+            _auth.ClearExplicitPermissions("dashboardgroup/1");
+
+            using (var session = _store.OpenSession())
+            {
+                var explicitgrants = session.Load<Hub>(hub).AuthorizationsAllowed.Where(x => x.GrantedBy == "explicit").Select(x => x.Operator);
+                Assert.Contains(reader, explicitgrants);
+                Assert.DoesNotContain(other, explicitgrants);
+            }
+        }
+
+        [Fact]
         public void RefreshingAViewRecordsItsStatusAndNextCrontabRun()
         {
             var connection = new Velrania.Server.Core.Data.Null.Connection { HubId = "hub/1", Name = "none", DataType = "Null" };

@@ -432,6 +432,7 @@ namespace Velrania.Server.Core.Services
                     // For trackedentityid hub/1, permissions noted hub/1/user/5 are dropped, while
                     // those noted hub/10/user/5 or with no note at all are kept.
                     var pp = auth.Permissions.Where(x => x.Note == null || !x.Note.StartsWith(trackedentityid + "/")).ToList();
+                    var cleared = auth.Permissions.Except(pp).Select(x => x.User ?? x.Role).ToArray();
 
                     auth.Permissions = pp;
 
@@ -439,9 +440,9 @@ namespace Velrania.Server.Core.Services
 
                     var doc = entity as IAuthorizableEntity;
 
-                    // This filter looks only at GrantedBy, so every AuthorizationsAllowed entry
-                    // marked explicit is dropped, whichever tracked entity it came from.
-                    doc.AuthorizationsAllowed = doc.AuthorizationsAllowed.Where(x => x.GrantedBy != "explicit").ToArray();
+                    // Only the explicit AuthorizationsAllowed entries of the users and groups whose
+                    // permissions were dropped go; those granted through other entities stay.
+                    doc.AuthorizationsAllowed = doc.AuthorizationsAllowed.Where(x => x.GrantedBy != "explicit" || !cleared.Contains(x.Operator)).ToArray();
 
                     session.SaveChanges();
                 }

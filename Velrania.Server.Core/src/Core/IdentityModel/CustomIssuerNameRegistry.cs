@@ -9,20 +9,20 @@ namespace Velrania.Server.Core.IdentityModel
     /// </summary>
     class CustomIssuerNameRegistry : IssuerNameRegistry
     {
-        private readonly string _name;
+        private readonly string _thumbprint;
 
         /// <summary>
-        /// Register name of certificate issuer to accept token for
+        /// Register thumbprint of signing certificate to accept token for
         /// </summary>
-        /// <param name="name">Name of certificate issuer</param>
-        public CustomIssuerNameRegistry(string name)
+        /// <param name="thumbprint">Thumbprint of signing certificate</param>
+        public CustomIssuerNameRegistry(string thumbprint)
         {
-            _name = name;
+            _thumbprint = thumbprint;
         }
 
         public override string GetIssuerName(SecurityToken securityToken)
         {
-            if (((X509SecurityToken) securityToken).Certificate.Issuer == _name)
+            if (((X509SecurityToken) securityToken).Certificate.Thumbprint == _thumbprint)
             {
                 return ((X509SecurityToken) securityToken).Certificate.IssuerName.Name;
             }

@@ -87,13 +87,13 @@ namespace Velrania.Server.Core.Providers
                 _httpmodule.ServiceConfiguration = new ServiceConfiguration();
                 // Rejects tokens for any audience other than the configured realm, requires peer
                 // or chain trust for certificates, and builds the issuer name registry from the
-                // STS certificate's issuer.
+                // STS certificate's thumbprint.
                 _httpmodule.ServiceConfiguration.AudienceRestriction.AllowedAudienceUris.Add(new Uri(this._realm));
                 _httpmodule.ServiceConfiguration.CertificateValidator =
                     X509CertificateValidator.PeerOrChainTrust;
                 _httpmodule.ServiceConfiguration.ServiceTokenResolver = rpResolver;
                 _httpmodule.ServiceConfiguration.IssuerNameRegistry =
-                    new Velrania.Server.Core.IdentityModel.CustomIssuerNameRegistry(_stscert.Issuer);
+                    new Velrania.Server.Core.IdentityModel.CustomIssuerNameRegistry(_stscert.Thumbprint);
             }
 
             if (_handlers == null)
@@ -106,7 +106,7 @@ namespace Velrania.Server.Core.Providers
                 tokenConfig.CertificateValidator = X509CertificateValidator.PeerOrChainTrust;
                 tokenConfig.ServiceTokenResolver = rpResolver;
                 tokenConfig.IssuerNameRegistry =
-                    new Velrania.Server.Core.IdentityModel.CustomIssuerNameRegistry(_stscert.Issuer);
+                    new Velrania.Server.Core.IdentityModel.CustomIssuerNameRegistry(_stscert.Thumbprint);
 
                 // Uses the same settings as the module, so both reading paths validate the same
                 // way.

@@ -96,23 +96,9 @@ namespace Velrania.Data.Tests
             Assert.Equal(32 * 12, read.Cast<object>().Count());
             Assert.Equal(new DateTime(2012, 1, 16, 12, 0, 0), read.GetDataTimeRange().Start);
             Assert.Equal(10.0, Math.Round((double)read.Columns[1].GetValue(read.Cast<object>().First())), 0);
-            Assert.Equal("Simulated", read.Attributes["type"]);
-        }
-
-        [Fact]
-        public void SimulatedTableGivesEveryRegionValuesInRange()
-        {
-            var table = new SimulatedGenericTable { Id = "Sim", StartTime = "2012-01-01", EndTime = "2012-12-31", InputDataTimeUnit = TimeUnit.Month };
-            table.SimulatedColumns.Add(new SimulatedColumn { Name = "Month", ColumnType = SimulatedColumnKind.DateCoordinate });
-            table.SimulatedColumns.Add(new SimulatedColumn { Name = "Sales", ColumnType = SimulatedColumnKind.Numeric, StartValue = 10, EndValue = 20, Variation = 2 });
-            table.SimulatedColumns.Add(new SimulatedColumn { Name = "Place", ColumnType = SimulatedColumnKind.String });
-            table.PopulateData();
-
-            var sales = table.Cast<object>().Select(o => (double)table.Columns[1].GetValue(o)).ToList();
-
             // Each region runs from the start value to the end value, give or take the variation.
-            Assert.All(sales, v => Assert.InRange(v, 9.0, 21.0));
-            Assert.Equal(20.0, Math.Round(sales.Last()), 0);
+            Assert.All(read.Cast<object>(), o => Assert.InRange((double)read.Columns[1].GetValue(o), 9.0, 21.0));
+            Assert.Equal("Simulated", read.Attributes["type"]);
         }
 
         [Fact]

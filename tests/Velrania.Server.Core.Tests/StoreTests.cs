@@ -72,6 +72,11 @@ namespace Velrania.Server.Core.Tests
             _store.Dispose();
         }
 
+        private string CreateUser(int n)
+        {
+            return ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
+        }
+
         [Fact]
         public void BadLoginsAreCountedClearedBySuccessAndLockTheAccount()
         {
@@ -115,8 +120,7 @@ namespace Velrania.Server.Core.Tests
         [Fact]
         public void HubMembersPermissionsUniqueNamesAndCascadeDelete()
         {
-            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
-            string owner = user(2), other = user(3), third = user(4);
+            string owner = CreateUser(2), other = CreateUser(3), third = CreateUser(4);
             var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
             var hub = (HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Sales" }, memberlimit: 2);
 
@@ -135,28 +139,17 @@ namespace Velrania.Server.Core.Tests
         }
 
         [Fact]
-        public void UserGroupsAreListedOnlyToThoseWhoMayAccessTheHub()
+        public void UserGroupsAndTheirMembersAreShownOnlyToThoseWhoMayAccessTheGroupsHub()
         {
-            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
-            string owner = user(2), outsider = user(3);
-            var hub = ((HubDto)new HubService(_store, _auth, _users, Mapper.Engine).Create("user/1", owner, new HubDto { Name = "Sales" })).Id;
-            Assert.IsType<UserGroupDto>(_users.CreateGroup(owner, hub, new UserGroupDto { Name = "Managers" }));
-
-            Assert.Equal(UserGroup.GetEveryoneGroup(hub).Id, _users.GetUserGroups(owner, hub, 10, 0).First().Id);
-            Assert.Throws<PermissionDeniedException>(() => _users.GetUserGroups(outsider, hub, 10, 0));
-        }
-
-        [Fact]
-        public void GroupMembersAreFilteredOnlyForThoseWhoMayAccessTheGroupsHub()
-        {
-            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
-            string sales = user(2), finance = user(3);
+            string sales = CreateUser(2), finance = CreateUser(3);
             var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
             var saleshub = ((HubDto)hubs.Create("user/1", sales, new HubDto { Name = "Sales" })).Id;
             var financehub = ((HubDto)hubs.Create("user/1", finance, new HubDto { Name = "Finance" })).Id;
             var group = ((UserGroupDto)_users.CreateGroup(finance, financehub, new UserGroupDto { Name = "Managers" })).Id;
             Assert.Null(_users.AddUsersToUserGroup(finance, new[] { finance }, group));
 
+            Assert.Equal(UserGroup.GetEveryoneGroup(financehub).Id, _users.GetUserGroups(finance, financehub, 10, 0).First().Id);
+            Assert.Throws<PermissionDeniedException>(() => _users.GetUserGroups(sales, financehub, 10, 0));
             Assert.Equal(new[] { finance }, _users.FilterUsersByUserGroup(finance, group, financehub, new[] { finance, sales }));
             Assert.Throws<PermissionDeniedException>(() => _users.FilterUsersByUserGroup(sales, group, saleshub, new[] { finance }));
         }
@@ -164,7 +157,7 @@ namespace Velrania.Server.Core.Tests
         [Fact]
         public void ADashboardIsResolvedByItsNameInItsGroup()
         {
-            var owner = ((UserDto)_users.Create("user/1", new UserDto { Username = "user2", Email = "2@example.org", Name = "User 2" }, true)).Id;
+            var owner = CreateUser(2);
             var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
             var hub = ((HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Finance" })).Id;
             var groups = new DashboardGroupService(_store, _users, _auth, Mapper.Engine);
@@ -179,8 +172,7 @@ namespace Velrania.Server.Core.Tests
         [Fact]
         public void ClearingOneEntitysGrantsKeepsTheGrantsOfAnother()
         {
-            Func<int, string> user = n => ((UserDto)_users.Create("user/1", new UserDto { Username = "user" + n, Email = n + "@example.org", Name = "User " + n }, true)).Id;
-            string owner = user(2), reader = user(3), other = user(4);
+            string owner = CreateUser(2), reader = CreateUser(3), other = CreateUser(4);
             var hubs = new HubService(_store, _auth, _users, Mapper.Engine);
             var hub = ((HubDto)hubs.Create("user/1", owner, new HubDto { Name = "Sales" })).Id;
             Assert.Null(hubs.SetActivityAccess(owner, hub, reader, Hub.ActivityAccess.Read));
@@ -259,7 +251,7 @@ namespace Velrania.Server.Core.Tests
         [Fact]
         public void AContainerDoesNotMoveIntoItsOwnChild()
         {
-            var owner = ((UserDto)_users.Create("user/1", new UserDto { Username = "user2", Email = "2@example.org", Name = "User 2" }, true)).Id;
+            var owner = CreateUser(2);
             var hub = ((HubDto)new HubService(_store, _auth, _users, Mapper.Engine).Create("user/1", owner, new HubDto { Name = "Finance" })).Id;
             var data = new DataService(_store, _auth, _instance, _users, null, null, Mapper.Engine);
             var parent = (DataContainerDto)data.CreateContainer("user/1", hub, null, new DataContainerDto { Name = "Reports" });

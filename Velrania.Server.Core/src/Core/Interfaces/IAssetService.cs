@@ -29,7 +29,7 @@ namespace Velrania.Server.Core.Interfaces
         object LoadForDashboard(string execid, string dashboardguid);
         string Move(string execid, string assetid, string hubid, string targetcontainerid);
         string MoveContainer(string execid, string containerid, string hubid, string targetcontainerid);
-        /// <summary>Saves the name of the container update.Id.</summary>
+        /// <summary>Renames the container update.Id to update.Name.</summary>
         string UpdateContainer(string execid, string hubid, AssetContainerDto update);
         string PutAssetItem(string execid, string assetid, string itemkey, Stream data);
     }

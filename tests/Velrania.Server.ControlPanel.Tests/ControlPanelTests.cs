@@ -640,6 +640,9 @@ namespace Velrania.Server.ControlPanel.Tests
                 // Monday 08:10 is 02:40 UTC; Monday 03:30 is Sunday 22:00 UTC.
                 Assert.Equal("40 2 * * 1", convert.Invoke(null, new object[] { "10 8 * * 1", false }));
                 Assert.Equal("0 22 * * 0", convert.Invoke(null, new object[] { "30 3 * * 1", false }));
+                // Every four hours from midnight, and every quarter hour, keep their steps.
+                Assert.Equal("30 2/4 * * *", convert.Invoke(null, new object[] { "0 0/4 * * *", false }));
+                Assert.Equal("0/15 * * * *", convert.Invoke(null, new object[] { "0/15 * * * *", false }));
             }
             finally
             {

@@ -368,7 +368,8 @@ namespace Velrania.Server.ControlPanel.Controllers
 
                     // The output starts from the original field text. Only the leading number is
                     // replaced, so step and range suffixes survive; for example, minute 40 with
-                    // "10-50/5" becomes "40-50/5".
+                    // "10-50/5" becomes "40-50/5". A step's start is taken modulo the step, so hour
+                    // 22 with "0/4" becomes "2/4" and the job still runs every four hours.
                     string m, h, d, mt;
                     m = cronSplit[0];
                     h = cronSplit[1];
@@ -384,7 +385,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                         }
                         else if (!m.Contains('*'))
                         {
-                            m = minutes + m.Substring(m.IndexOf('/'));
+                            m = minutes % Convert.ToInt32(m.Split('/')[1]) + m.Substring(m.IndexOf('/'));
                         }
                     }
                     else
@@ -403,7 +404,7 @@ namespace Velrania.Server.ControlPanel.Controllers
                         }
                         else if (!h.Contains('*'))
                         {
-                            h = hours + h.Substring(h.IndexOf('/'));
+                            h = hours % Convert.ToInt32(h.Split('/')[1]) + h.Substring(h.IndexOf('/'));
                         }
                     }
                     else

@@ -122,6 +122,10 @@ namespace Velrania.Server.ControlPanel.Tests
             _server.WaitForIndexes();
             var hub = Service<IHubService>().GetHubs("user/1").Single(x => x.Name == name);
             Assert.Contains(name, browser.Get("/Hubs/Index").Text);
+            // A search finds a hub wherever it sorts; at most one of two hubs sorts first.
+            var other = Hub(_server.CreateHub(5)).Name;
+            Assert.Contains(name, browser.Post("/Hubs/PageHubs", "index", "0", "pageSize", "1", "search", name).Text);
+            Assert.Contains(other, browser.Post("/Hubs/PageHubs", "index", "0", "pageSize", "1", "search", other).Text);
 
             Assert.Equal("\"\"", browser.Post("/Hubs/Update", "hubId", hub.Id, "name", name + " renamed", "memberLimit", "10", "publisherLimit", "3").Text);
             Assert.Equal(10, Hub(hub.Id).MemberLimit);

@@ -82,7 +82,7 @@ namespace Velrania.Server.ControlPanel.Controllers
         public JsonResult PageHubs(int index, int pageSize, string search)
         {
             var username = (User.Identity as CustomIdentity).Id;
-            var hubs = CookieManager.LoadMyHubs(_mapper, _hubs, username, true, pageSize, index);
+            var hubs = CookieManager.LoadMyHubs(_mapper, _hubs, username, true, int.MaxValue, 0);
             if (hubs.Count < 1)
             {
                 return Json("There was a problem retrieving your data. " + hubs.ToString());
@@ -90,7 +90,7 @@ namespace Velrania.Server.ControlPanel.Controllers
 
             var searchString = string.IsNullOrEmpty(search) ? "" : search;
 
-            var matchingHubs = hubs.Where(o => o.Name.ToLower().Contains(searchString.ToLower())).ToList();
+            var matchingHubs = hubs.Where(o => o.Name.ToLower().Contains(searchString.ToLower())).Skip(index * pageSize).Take(pageSize).ToList();
             return Json(matchingHubs);
         }
 

@@ -144,8 +144,9 @@ namespace Velrania.Parts.Tests
             var orders = new GenericTableFromIEnumerable(new[] { new Order { Date = Jan, Units = 2 }, new Order { Date = Jan.AddDays(1), Units = 3 } });
             var units = (EnumerableItemsByTimeUnit)Run(new AggregationsByTimeUnit { InputTable = orders, TimeUnit = TimeUnit.Month, TimeRange = Range(), AggregationRule = AggregationKind.Sum });
             Assert.Equal(5.0, Get(units.Cast<object>().Single(), "Units"));
+            // Without a unit, the smallest gap between the rows' dates, two weeks, gives weeks.
             f.TimeUnit = TimeUnit.Undefined;
-            Assert.Null(Run(f));
+            Assert.Equal(TimeUnit.Week, ((EnumerableItemsByTimeUnit)Run(f)).TimeUnit);
         }
 
         [Fact]
@@ -155,9 +156,12 @@ namespace Velrania.Parts.Tests
             var byRegion = (GenericTable)Run(f);
             f.AggregationCategoryField = null;
             var byMonth = (GenericTable)Run(f);
+            f.TimeUnit = TimeUnit.NotSpecified;
+            var byWeek = (GenericTable)Run(f);
 
             Assert.Equal(new[] { "East", "West" }, byRegion.Cast<object>().Select(r => (string)Get(r, "Region")).Distinct());
             Assert.Equal(new[] { 15.0, 20.0, 7.0 }, byMonth.Cast<object>().Select(r => (double)Get(r, "Sales")));
+            Assert.Equal(new[] { 10.0, 5.0, 20.0, 7.0 }, byWeek.Cast<object>().Select(r => (double)Get(r, "Sales")).Where(v => v > 0));
         }
 
         [Fact]

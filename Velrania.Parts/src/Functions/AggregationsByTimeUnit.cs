@@ -78,8 +78,7 @@ namespace Velrania.Functions
                 return;
             }
 
-            if (this.InputTable == null || this.InputTable == GenericTable.Empty ||
-                this.TimeUnit == TimeUnit.Undefined)
+            if (this.InputTable == null || this.InputTable == GenericTable.Empty)
             {
                 this.Value = null;
                 return;

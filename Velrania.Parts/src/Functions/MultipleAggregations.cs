@@ -102,7 +102,7 @@ namespace Velrania.Functions
                 return;
 
             if (InputTable == null || InputTable == GenericTable.Empty ||
-                TimeUnit == TimeUnit.NotSpecified || VariableNames == null || VariableNames.Count == 0)
+                VariableNames == null || VariableNames.Count == 0)
             {
                 Value = null;
                 return;

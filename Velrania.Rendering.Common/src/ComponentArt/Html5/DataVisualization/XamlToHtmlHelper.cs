@@ -590,8 +590,8 @@ namespace ComponentArt.Html5.DataVisualization
             if (r.Fill != null)
             {
                 // Solid fills use fillRect at the offset. Linear gradients scale their relative
-                // start and end points by the rectangle's actual size before filling. Any other
-                // fill brush draws nothing.
+                // start and end points by the rectangle's actual size and move them to the offset
+                // before filling. Any other fill brush draws nothing.
                 if (r.Fill is SolidColorBrush)
                 {
                     ret.Append("context.fillStyle='" + GetBrushStyle(r.Fill, r.Opacity) + "';\n");
@@ -601,7 +601,7 @@ namespace ComponentArt.Html5.DataVisualization
                 {
                     LinearGradientBrush gradient = r.Fill as LinearGradientBrush;
 
-                    ret.Append(GetLinearGradientFillScript(gradient, new Rect(gradient.StartPoint.X * r.ActualWidth, gradient.StartPoint.Y * r.ActualHeight, gradient.EndPoint.X * r.ActualWidth, gradient.EndPoint.Y * r.ActualHeight)));
+                    ret.Append(GetLinearGradientFillScript(gradient, new Rect(offset.X + gradient.StartPoint.X * r.ActualWidth, offset.Y + gradient.StartPoint.Y * r.ActualHeight, offset.X + gradient.EndPoint.X * r.ActualWidth, offset.Y + gradient.EndPoint.Y * r.ActualHeight)));
                     ret.Append("context.fillRect(" + GetPointString(offset) + "," + r.ActualWidth + "," + r.ActualHeight + ");\n");
                 }
             }
@@ -625,15 +625,17 @@ namespace ComponentArt.Html5.DataVisualization
             StringBuilder ret = new StringBuilder();
 
             ret.Append("context.fillStyle = '" + GetBrushStyle(tb.Foreground, tb.Opacity) + "';\n");
-			// The font string carries only the size, rounded to whole pixels by Math.Round's
-			// default round-to-even rule, so 12.5 becomes 12px and 13.5 becomes 14px.
-			ret.Append("context.font = '" + Math.Round(tb.FontSize) + "px';\n");
+			// The font string carries the size, rounded to whole pixels by Math.Round's default
+			// round-to-even rule, so 12.5 becomes 12px and 13.5 becomes 14px, and the generic
+			// family that a canvas font string needs.
+			ret.Append("context.font = '" + Math.Round(tb.FontSize) + "px sans-serif';\n");
             // A top baseline makes the offset the top-left corner of the text, matching where WPF
             // places a TextBlock.
             ret.Append("context.textBaseline = 'top';\n");
-            // Backslashes are doubled before quotes are escaped, so the added escape characters
-            // are not doubled again; It's becomes It\'s inside the single-quoted literal.
-            ret.Append("context.fillText('" + tb.Text.Replace("\\", "\\\\").Replace("'", "\\'") + "'," + GetPointString(offset) + ");\n");
+            // Backslashes are doubled before quotes and line breaks are escaped, so the added
+            // escape characters are not doubled again; It's becomes It\'s inside the
+            // single-quoted literal.
+            ret.Append("context.fillText('" + tb.Text.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n") + "'," + GetPointString(offset) + ");\n");
 
             return ret.ToString();
         }

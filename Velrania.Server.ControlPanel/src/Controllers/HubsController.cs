@@ -82,7 +82,7 @@ namespace Velrania.Server.ControlPanel.Controllers
         public JsonResult PageHubs(int index, int pageSize, string search)
         {
             var username = (User.Identity as CustomIdentity).Id;
-            var hubs = CookieManager.LoadMyHubs(_mapper, _hubs, username, true, int.MaxValue, 0);
+            var hubs = CookieManager.LoadMyHubs(_mapper, _hubs, username);
             if (hubs.Count < 1)
             {
                 return Json("There was a problem retrieving your data. " + hubs.ToString());
